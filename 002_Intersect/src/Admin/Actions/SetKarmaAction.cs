@@ -1,0 +1,33 @@
+using MessagePack;
+
+namespace Intersect.Admin.Actions;
+
+
+/// <summary>
+/// Keys 1 to 4 fix the wire layout; renumbering breaks compatibility.
+/// </summary>
+[MessagePackObject]
+public class SetKarmaAction : AdminAction
+{
+    /// <summary>
+    /// Parameterless constructor kept for MessagePack deserialisation.
+    /// </summary>
+    public SetKarmaAction()
+    {
+    }
+
+    public SetKarmaAction(string name, int amount, bool absolute) : this()
+    {
+        Name = name;
+        Amount = amount;
+        Absolute = absolute;
+    }
+
+    [Key(1)] public override Intersect.Enums.AdminAction Action { get; } = Intersect.Enums.AdminAction.SetKarma;
+
+    [Key(2)] public string Name { get; set; }
+
+    [Key(3)] public int Amount { get; set; }
+
+    [Key(4)] public bool Absolute { get; set; }
+}

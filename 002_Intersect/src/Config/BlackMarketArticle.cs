@@ -1,0 +1,13 @@
+namespace Intersect.Config;
+
+/// <summary>
+/// Articles listed in declaration order.
+/// </summary>
+public enum BlackMarketArticle
+{
+    SmokeBomb,
+
+    Disguise,
+
+    Jammer,
+}

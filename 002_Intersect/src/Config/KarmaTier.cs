@@ -1,0 +1,15 @@
+namespace Intersect.Config;
+
+public enum KarmaTier
+{
+    /// <summary>
+    /// First value, the default.
+    /// </summary>
+    Neutral,
+
+    Hero,
+
+    Suspect,
+
+    Criminal,
+}

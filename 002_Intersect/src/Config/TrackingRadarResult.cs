@@ -1,0 +1,19 @@
+namespace Intersect.Config;
+
+public enum TrackingRadarResult
+{
+    /// <summary>
+    /// Outcomes of a tracking radar request.
+    /// </summary>
+    Found,
+
+    Jammed,
+
+    Offline,
+
+    NotWanted,
+
+    NoRadar,
+
+    NotAllowed,
+}

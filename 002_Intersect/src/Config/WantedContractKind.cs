@@ -1,0 +1,11 @@
+namespace Intersect.Config;
+
+public enum WantedContractKind
+{
+    /// <summary>
+    /// Which side posted the contract.
+    /// </summary>
+    Criminal,
+
+    Police,
+}

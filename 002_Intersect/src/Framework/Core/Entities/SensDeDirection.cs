@@ -1,0 +1,18 @@
+namespace Intersect.Framework.Core.Entities;
+
+public enum SensDeDirection : byte
+{
+    /// <summary>
+    /// No direction held.
+    /// </summary>
+    Aucun,
+
+    VersLui,
+
+    Oppose,
+
+    /// <summary>
+    /// Tout à fait de côté : ni l'un ni l'autre.
+    /// </summary>
+    DeCote,
+}

@@ -1,0 +1,13 @@
+namespace Intersect.Framework.Core.GameObjects.Dungeons;
+
+public enum DungeonDifficulty : byte
+{
+    /// <summary>
+    /// Values stored as bytes.
+    /// </summary>
+    Normal = 0,
+
+    Hard = 1,
+
+    Heroic = 2,
+}

@@ -1,0 +1,51 @@
+namespace Intersect.Framework.Core.GameObjects.Dungeons;
+
+public enum DungeonFeat : byte
+{
+    /// <summary>
+    /// The dungeon was completed on Normal at least once.
+    /// </summary>
+    CompleteNormal = 0,
+
+    /// <summary>
+    /// The dungeon was completed on Hard at least once.
+    /// </summary>
+    CompleteHard = 1,
+
+    /// <summary>
+    /// The dungeon was completed on Heroic at least once.
+    /// </summary>
+    CompleteHeroic = 2,
+
+    /// <summary>
+    /// Feats stored as bytes; values are set, not in sequence.
+    /// </summary>
+    NoBeans = 3,
+
+    /// <summary>
+    /// Finished under the target time.
+    /// </summary>
+    UnderTarget = 4,
+
+    Solo = 5,
+
+    Regular = 6,
+
+    NpcUntouched = 10,
+
+    RoomUnderSeconds = 11,
+
+    RoomWithoutKo = 12,
+
+    /// <summary>
+    /// Values from 20 up are the larger feats that Legend combines.
+    /// </summary>
+    Explorer = 20,
+
+    Veteran = 21,
+
+    /// <summary>
+    /// <see cref="Explorer"/> et <see cref="Veteran"/> ensemble.
+    /// </summary>
+    Legend = 22,
+}

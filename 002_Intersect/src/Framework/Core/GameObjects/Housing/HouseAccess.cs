@@ -1,0 +1,22 @@
+namespace Intersect.Framework.Core.GameObjects.Housing;
+
+/// <summary>
+/// Stored as a byte; zero means open.
+/// </summary>
+public enum HouseAccess : byte
+{
+    /// <summary>
+    /// Anyone may step in.
+    /// </summary>
+    Open = 0,
+
+    /// <summary>
+    /// Only those the owner has listed may step in on their own.
+    /// </summary>
+    FriendsAndGuild = 1,
+
+    /// <summary>
+    /// Only the owner enters; guests knock at the door.
+    /// </summary>
+    Locked = 2,
+}

@@ -1,0 +1,11 @@
+namespace Intersect.Framework.Core.GameObjects.Maps.Attributes;
+
+public enum TerrainKind : byte
+{
+    /// <summary>
+    /// Zero means a plot that can be built on.
+    /// </summary>
+    Buildable = 0,
+
+    Prebuilt = 1,
+}

@@ -1,0 +1,10 @@
+namespace Intersect.Framework.Core.GameObjects.Rankings;
+
+/// <summary>
+/// Week is zero, so an unset period means the weekly board.
+/// </summary>
+public enum RankingPeriod : byte
+{
+    Week = 0,
+    AllTime = 1,
+}

@@ -1,0 +1,15 @@
+namespace Intersect.GameObjects;
+
+/// <summary>
+/// None at zero means no family; int-backed.
+/// </summary>
+public enum TechniqueFamily
+{
+    None = 0,
+    KiBlast = 1,
+    Beam = 2,
+    Melee = 3,
+    Support = 4,
+    Transformation = 5,
+    Ultimate = 6,
+}

@@ -1,0 +1,17 @@
+namespace Intersect.Network.Packets.Server;
+
+/// <summary>
+/// Values are explicit, so members can move without renumbering.
+/// </summary>
+public enum VanishEvent : byte
+{
+    Started = 0,
+
+    Evaded = 1,
+
+    Refused = 2,
+
+    Poursuite = 3,
+
+    Jetons = 4,
+}
