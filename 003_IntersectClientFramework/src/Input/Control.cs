@@ -1,0 +1,47 @@
+namespace Intersect.Client.Framework.Input;
+
+/// <summary>The game's controls, each bound to keys or mouse buttons by the player.</summary>
+public enum Control
+{
+    MoveUp,
+    MoveLeft,
+    MoveDown,
+    MoveRight,
+    AttackInteract,
+    AttackInteractModifier,
+    Attack,
+    Interact,
+    Jump,
+    Sprint,
+    TurnAround,
+    HealSelf,
+    Vanish,
+    Cancel,
+    OpenMenu,
+    OpenInventory,
+    OpenQuests,
+    OpenCharacterInfo,
+    OpenMap,
+    LocalMap,
+    OpenCalendar,
+    Party,
+    Friends,
+    Guild,
+    OpenRankingsKey,
+    OpenProfessionsDialogKey,
+    OpenDailyRewardsDialogKey,
+    OpenAchievementsDialogKey,
+
+    /// <summary>The hotbar's controls follow, slot i being <c>HotkeyOffset + 1 + i</c>.</summary>
+    HotkeyOffset,
+    Hotkey1,
+    Hotkey2,
+    Hotkey3,
+    Hotkey4,
+    Hotkey5,
+    Hotkey6,
+    Hotkey7,
+    Hotkey8,
+    Hotkey9,
+    Hotkey10,
+}

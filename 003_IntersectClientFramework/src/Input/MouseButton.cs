@@ -1,0 +1,9 @@
+namespace Intersect.Client.Framework.Input;
+
+public enum MouseButton
+{
+    None = -1,
+    Left,
+    Right,
+    Middle,
+}

@@ -1,0 +1,105 @@
+using Intersect.Client.Framework.Audio;
+using Intersect.Client.Framework.Content;
+using Intersect.Client.Framework.File_Management;
+using Intersect.Client.Framework.Graphics;
+using Intersect.Configuration;
+using Xunit;
+
+namespace Intersect.Tests.Framework;
+
+[Collection(FrameworkCollection.Name)]
+public sealed class ContentTests : IDisposable
+{
+    private readonly string _resources = Directory.CreateTempSubdirectory("h003-resources").FullName;
+
+    private readonly string _previous = ClientConfiguration.ResourcesDirectory;
+
+    public ContentTests()
+    {
+        Directory.CreateDirectory(Path.Combine(_resources, "gui"));
+        File.WriteAllText(Path.Combine(_resources, "gui", "Panel.png"), "png");
+        ClientConfiguration.ResourcesDirectory = _resources;
+    }
+
+    public void Dispose()
+    {
+        ClientConfiguration.ResourcesDirectory = _previous;
+        Directory.Delete(_resources, true);
+    }
+
+    [Fact]
+    public void WithoutAVaultTheVaultReadsThePlainFolder()
+    {
+        var panel = Path.Combine(_resources, "gui", "Panel.png");
+
+        Assert.False(Coffre.Actif);
+        Assert.True(Coffre.CleDuJeuPresente);
+        Assert.True(Coffre.Existe(panel));
+        Assert.False(Coffre.Existe(Path.Combine(_resources, "gui", "absent.png")));
+        Assert.True(Coffre.DossierExiste(Path.Combine(_resources, "gui")));
+        Assert.Equal([panel], Coffre.Fichiers(Path.Combine(_resources, "gui"), "*.png"));
+        Assert.Equal("png", Coffre.LireTexte(panel));
+        using var flux = Coffre.Ouvrir(panel);
+        Assert.Equal(3, flux.Length);
+    }
+
+    [Fact]
+    public void ATextureIsFoundByNameWithOrWithoutItsExtensionAndLoadedOnce()
+    {
+        var content = new Content();
+
+        var texture = content.GetTexture(TextureType.Gui, "panel.png");
+
+        Assert.Equal("Panel.png", texture?.Name);
+        Assert.Same(texture, content.GetTexture(TextureType.Gui, "PANEL"));
+        Assert.Same(content, GameContentManager.Current);
+        Assert.Null(content.GetTexture(TextureType.Gui, "absent.png"));
+        Assert.Null(content.GetTexture(TextureType.Gui, "absent.png"));
+        Assert.Null(content.GetTexture(TextureType.Item, "panel.png"));
+        Assert.Equal([Path.Combine(_resources, "gui", "Panel.png")], content.Loaded);
+    }
+
+    private sealed class Content : GameContentManager
+    {
+        public readonly List<string> Loaded = [];
+
+        protected override IGameTexture? LoadTexture(string name, string path)
+        {
+            Loaded.Add(path);
+
+            return new Texture(name);
+        }
+
+        protected override IFont? LoadFont(string name, string path) => null;
+
+        protected override GameAudioSource? LoadSound(string name, string path) => null;
+
+        protected override GameAudioSource? LoadMusic(string name, string path) => null;
+    }
+
+    private sealed class Texture(string name) : IGameTexture
+    {
+        public string Name { get; } = name;
+
+        public int Width => 1;
+
+        public int Height => 1;
+
+        public AtlasReference? AtlasReference => null;
+
+        public object? GetTexture() => null;
+
+        public Stream? OuvrirSource() => null;
+
+        public bool TryGetPixels(out Color[] pixels)
+        {
+            pixels = [];
+
+            return false;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
