@@ -12,4 +12,12 @@ public enum TechniqueFamily
     Support = 4,
     Transformation = 5,
     Ultimate = 6,
+
+    /// <summary>A technique thrown as a projectile, shown like a beam.</summary>
+    Projectile = 7,
+
+    /// <summary>The names older windows give to the families above.</summary>
+    Unknown = None,
+    Ki = KiBlast,
+    Form = Transformation,
 }

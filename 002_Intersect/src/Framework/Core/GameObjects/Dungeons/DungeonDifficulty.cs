@@ -10,4 +10,7 @@ public enum DungeonDifficulty : byte
     Hard = 1,
 
     Heroic = 2,
+
+    /// <summary>The lowest tier, under the name the dungeon rules give it.</summary>
+    Easy = Normal,
 }

@@ -15,4 +15,12 @@ public enum RankingBoard : byte
     Heroes = 7,
     Feared = 8,
     GuildLevel = 9,
+
+    /// <summary>The best times against one dungeon's boss.</summary>
+    Boss = 10,
+
+    /// <summary>The names other windows give to the boards above.</summary>
+    Guild = Guilds,
+    Karma = Heroes,
+    Shame = Feared,
 }

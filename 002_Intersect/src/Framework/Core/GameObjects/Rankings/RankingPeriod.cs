@@ -7,4 +7,9 @@ public enum RankingPeriod : byte
 {
     Week = 0,
     AllTime = 1,
+
+    /// <summary>The names other windows give to the two periods.</summary>
+    Current = Week,
+    Weekly = Week,
+    Global = AllTime,
 }

@@ -1,0 +1,18 @@
+namespace Intersect.Config;
+
+/// <summary>The size of maps and tiles, and the layers a map is drawn in.</summary>
+public class MapOptions
+{
+    public int MapWidth { get; set; } = 32;
+
+    public int MapHeight { get; set; } = 26;
+
+    public int TileWidth { get; set; } = 32;
+
+    public int TileHeight { get; set; } = 32;
+
+    public bool EnableDiagonalMovement { get; set; } = true;
+
+    /// <summary>The tile layers, bottom to top.</summary>
+    public List<string> Layers { get; set; } = ["Ground", "Mask 1", "Mask 2", "Fringe", "Fringe 2"];
+}

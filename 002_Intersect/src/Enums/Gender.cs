@@ -1,0 +1,8 @@
+namespace Intersect.Enums;
+
+public enum Gender
+{
+    Male = 0,
+
+    Female = 1,
+}

@@ -1,0 +1,6 @@
+namespace Intersect.Enums;
+
+public enum SpellType
+{
+    CombatSpell = 0,
+}
