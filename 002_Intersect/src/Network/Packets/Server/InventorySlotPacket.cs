@@ -1,0 +1,28 @@
+using MessagePack;
+
+namespace Intersect.Network.Packets.Server;
+
+/// <summary>
+/// One inventory slot: the item in it and how many.
+/// </summary>
+[MessagePackObject]
+public class InventorySlotPacket : IntersectPacket
+{
+    public InventorySlotPacket() { }
+
+    public InventorySlotPacket(int slot, Guid itemId, int quantity)
+    {
+        Slot = slot;
+        ItemId = itemId;
+        Quantity = quantity;
+    }
+
+    [Key(0)]
+    public int Slot { get; set; }
+
+    [Key(1)]
+    public Guid ItemId { get; set; }
+
+    [Key(2)]
+    public int Quantity { get; set; }
+}
