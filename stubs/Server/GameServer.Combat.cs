@@ -1,0 +1,125 @@
+using Intersect.Config;
+using Intersect.Enums;
+using Intersect.Network.Packets.Client;
+using Intersect.Network.Packets.Server;
+
+namespace Intersect.Server;
+
+/// <summary>
+/// The fighting moves: each request is shown to the map as the server's packet of it, and the
+/// packets the server sends on its own in a fight (impacts, guards, clashes, exchanges, flight, NPC
+/// warnings, loot) come by a command.
+/// </summary>
+public sealed partial class GameServer
+{
+    private void RegisterCombatHandlers()
+    {
+        On<VanishRequestPacket>(OnVanishRequest);
+        On<SprintPacket>((session, packet) =>
+            SendToMap(session.Character!.MapId, new EntitySprintPacket(session.Character.Id, EntityType.Player, session.Character.MapId, packet.Sprinting)));
+        On<ChargeKiPacket>((session, packet) =>
+            SendToMap(session.Character!.MapId, new EntityChargePacket(session.Character.Id, EntityType.Player, session.Character.MapId, packet.Charging)));
+        On<BeamRequestPacket>((session, packet) =>
+        {
+            var phase = packet.Cancel ? BeamPhase.None : packet.Charging ? BeamPhase.Charging : BeamPhase.Firing;
+            SendToMap(
+                session.Character!.MapId,
+                new EntityBeamPacket(session.Character.Id, EntityType.Player, session.Character.MapId, phase, packet.Angle, 1, packet.CibleLiee, 8f) { Courbe = packet.Courbe }
+            );
+        });
+        On<ChatPhrasePacket>((session, packet) =>
+            SendToMap(session.Character!.MapId, new ChatMessagePacket(string.IsNullOrEmpty(packet.PhraseNom) ? packet.PhraseId : packet.PhraseNom, ChatMessageType.Local, session.Character.Name)));
+        On<OfferTradeZeniPacket>((session, packet) =>
+            Send(session, new TradeStatusPacket(Math.Clamp(packet.Amount, 0, session.Character!.Zeni), 0, false, false, Random.Next(1, int.MaxValue))));
+
+        Command("impact", "un PNJ proche vous frappe", (session, _) =>
+        {
+            var attacker = NearestNpc(session);
+            SendToMap(session.Character!.MapId, new CombatImpactPacket(attacker, session.Character.Id, 1, 1, Random.Next(4) == 0));
+        });
+        Command("garde", "un coup vient mourir sur votre garde", (session, _) =>
+            Send(session, new GuardPacket(session.Character!.Id, true, 60, GuardEvent.Blocked, NearestNpc(session), 500)));
+        Command("clash", "deux boules de ki se heurtent devant vous", (session, _) =>
+        {
+            var character = session.Character!;
+            Send(
+                session,
+                new KiClashPacket(character.MapId, character.X * 32 + 16, character.Y * 32 - 48, Guid.NewGuid(), 0, Guid.NewGuid(), 0, (KiClashOutcome)Random.Next(3), 1.5f)
+            );
+        });
+        Command("echange", "/echange EVENEMENT : un échange de coups (Sonne, Choc, ClashDebut...)", (session, argument) =>
+        {
+            if (!Enum.TryParse<EchangeEvent>(argument, true, out var evenement))
+            {
+                Tell(session, "Événements : " + string.Join(", ", Enum.GetNames<EchangeEvent>()), ChatMessageType.StatusChannels);
+                return;
+            }
+
+            Send(session, new EchangePacket(evenement, session.Character!.Id, NearestNpc(session), 1500, 1, 0));
+        });
+        Command("vol", "vous envolez sur votre ki (/vol fin : atterrir)", (session, argument) =>
+        {
+            var character = session.Character!;
+            var landing = argument == "fin";
+            SendToMap(
+                character.MapId,
+                new EntityFlightPacket(character.Id, character.MapId, character.X, character.Y, landing ? FlightMode.None : FlightMode.Ki, landing ? FlightEvent.Land : FlightEvent.TakeOff, 0)
+            );
+        });
+        Command("alerte", "un PNJ proche prépare un coup imparable", (session, _) =>
+            Send(session, new NpcNoticePacket(NearestNpc(session), session.Character!.MapId, 1500, session.Character.Id, NpcNoticeGenre.Imparable, true)));
+        Command("ramasser", "/ramasser OBJET : vous ramassez un objet de ce nom", (session, argument) =>
+        {
+            var item = Data.Named(Kinds.Item, argument) ?? Data.Of(Kinds.Item).FirstOrDefault();
+            if (item != null && GiveItem(session, GameData.IdOf(item), 1))
+            {
+                Send(session, new ItemPickedUpPacket(GameData.IdOf(item), 1));
+            }
+        });
+        Command("metier", "/metier N : votre métier N gagne un niveau", (session, argument) =>
+        {
+            var metier = int.TryParse(argument, out var value) ? value : 0;
+            var professions = Data.Section<PlayerProfessionsPacket>("Professions");
+            var level = metier >= 0 && metier < professions.Levels.Length ? professions.Levels[metier] + 1 : 2;
+            SendToMap(session.Character!.MapId, new MetierNiveauPacket(session.Character.Id, metier, level));
+        });
+    }
+
+    /// <summary>
+    /// The nearest NPC on the player's map, or the player when there is none.
+    /// </summary>
+    private Guid NearestNpc(Session session)
+    {
+        var character = session.Character!;
+        return MapOf(character.MapId)?.Entities.Where(placement => placement.Type != EntityType.Player)
+                   .OrderBy(placement => Math.Abs(placement.X - character.X) + Math.Abs(placement.Y - character.Y))
+                   .FirstOrDefault()
+                   ?.Id ??
+               character.Id;
+    }
+
+    /// <summary>
+    /// The vanish moves the player the way it asked, a tile or two, shown to its map.
+    /// </summary>
+    private void OnVanishRequest(Session session, VanishRequestPacket packet)
+    {
+        var character = session.Character!;
+        var map = MapOf(character.MapId);
+        var toX = Math.Clamp(character.X + packet.SensX * 2, 0, (map?.Width ?? 32) - 1);
+        var toY = Math.Clamp(character.Y + packet.SensY * 2, 0, (map?.Height ?? 26) - 1);
+        var vanish = new VanishPacket(
+            character.Id,
+            VanishEvent.Started,
+            Guid.Empty,
+            (byte)character.X,
+            (byte)character.Y,
+            (byte)toX,
+            (byte)toY,
+            (byte)character.Direction,
+            400,
+            1500
+        );
+        (character.X, character.Y) = (toX, toY);
+        SendToMap(character.MapId, vanish);
+    }
+}

@@ -1,0 +1,309 @@
+using Intersect.Enums;
+using Intersect.Framework.Core.GameObjects.Housing;
+using Intersect.Network.Packets.Client;
+using Intersect.Network.Packets.Server;
+
+using Newtonsoft.Json.Linq;
+
+namespace Intersect.Server;
+
+/// <summary>
+/// A house standing on a plot, with its furniture.
+/// </summary>
+public sealed class House
+{
+    public HouseStateInfo State { get; set; } = new();
+
+    public List<HouseFurnitureInfo> Furniture { get; set; } = [];
+}
+
+/// <summary>
+/// Houses: buying a plot, the door, the interior and its furniture, selling and upgrading.
+/// </summary>
+public sealed partial class GameServer
+{
+    private List<House>? _houses;
+
+    private List<House> Houses => _houses ??= Data.Raw("Houses")?.ToObject<List<House>>() ?? [];
+
+    private House? HouseOf(Session session) => Houses.FirstOrDefault(house => house.State.OwnerId == session.Character!.Id);
+
+    private JObject? Capsule(Guid id) => Data.Find(Kinds.Capsule, id);
+
+    private void RegisterHouseHandlers()
+    {
+        Command("maisons", "renvoie l'état des maisons", (session, _) => SendHouseStates(session));
+        Command("toc", "quelqu'un frappe à votre porte", (session, _) =>
+        {
+            var visitor = People.FirstOrDefault(person => person.Id != session.Character!.Id && person.Online);
+            Send(session, new HouseKnockPacket { VisitorId = visitor?.Id ?? Guid.Empty, VisitorName = visitor?.Name ?? "?" });
+        });
+        On<HouseBuyPacket>(OnHouseBuy);
+        On<HouseDoorPacket>(OnHouseDoor);
+        On<HouseSetAccessPacket>(OnHouseSetAccess);
+        On<HouseShowOutPacket>((session, _) => HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.ShownOut));
+        On<HouseKnockAnswerPacket>((session, packet) =>
+            HouseResult(session, packet.Open ? Framework.Core.GameObjects.Housing.HouseResult.DoorOpened : Framework.Core.GameObjects.Housing.HouseResult.NobodyAnswers));
+        On<HouseFurniturePlacePacket>(OnFurniturePlace);
+        On<HouseFurnitureStorePacket>(OnFurnitureStore);
+        On<HouseFurnitureUsePacket>((session, _) => HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Slept));
+        On<HouseSellPacket>(OnHouseSell);
+        On<HouseUpgradePacket>(OnHouseUpgrade);
+    }
+
+    private void HouseResult(Session session, HouseResult result, string name = "", long amount = 0) =>
+        Send(session, new HouseResultPacket { Result = result, Name = name, Amount = amount });
+
+    public void SendHouseStates(Session session)
+    {
+        foreach (var house in Houses)
+        {
+            house.State.MayEnter = house.State.OwnerId == session.Character!.Id || house.State.Access == HouseAccess.Open;
+        }
+
+        Send(session, new HouseStatesPacket { States = Houses.Select(house => house.State).ToArray() });
+    }
+
+    private void SendHouseStatesToAll()
+    {
+        foreach (var player in Players)
+        {
+            SendHouseStates(player);
+        }
+    }
+
+    private HouseInteriorPacket Interior(Session session, House house)
+    {
+        var capsule = Capsule(house.State.CapsuleId);
+        return new HouseInteriorPacket
+        {
+            HouseId = house.State.HouseId,
+            MapId = house.State.MapId,
+            CapsuleId = house.State.CapsuleId,
+            OwnerId = house.State.OwnerId,
+            OwnerName = house.State.OwnerName,
+            Access = house.State.Access,
+            IsOwner = house.State.OwnerId == session.Character!.Id,
+            Furniture = house.Furniture.ToArray(),
+            Visitors = [],
+            TerrainName = MapOf(house.State.MapId)?.Name ?? string.Empty,
+            ResalePrice = (capsule?.Value<long?>("Price") ?? 0) / 2,
+            CanUpgrade = Data.Of(Kinds.Capsule).Any(other => (other.Value<long?>("Price") ?? 0) > (capsule?.Value<long?>("Price") ?? 0)),
+            TerrainWidth = capsule?.Value<int?>("Width") ?? 5,
+            TerrainHeight = capsule?.Value<int?>("Height") ?? 5,
+            OffsetX = house.State.OffsetX,
+            OffsetY = house.State.OffsetY,
+        };
+    }
+
+    /// <summary>
+    /// A free plot becomes the player's house for the price of its capsule (the cheapest when none
+    /// is chosen).
+    /// </summary>
+    private void OnHouseBuy(Session session, HouseBuyPacket packet)
+    {
+        var character = session.Character!;
+        var capsule = packet.CapsuleId != Guid.Empty
+            ? Capsule(packet.CapsuleId)
+            : Data.Of(Kinds.Capsule).OrderBy(other => other.Value<long?>("Price") ?? 0).FirstOrDefault();
+        if (HouseOf(session) != null)
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.AlreadyOwner);
+            return;
+        }
+
+        if (Houses.Any(house => house.State.MapId == packet.MapId && house.State.TerrainId == packet.TerrainId))
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.TerrainTaken);
+            return;
+        }
+
+        if (capsule == null)
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.InvalidTerrain);
+            return;
+        }
+
+        var price = capsule.Value<long?>("Price") ?? 0;
+        if (character.Zeni < price)
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.NotEnoughZeni, capsule.Value<string>("Name") ?? string.Empty, price);
+            return;
+        }
+
+        Spend(session, price);
+        Houses.Add(
+            new House
+            {
+                State = new HouseStateInfo
+                {
+                    HouseId = Guid.NewGuid(), MapId = packet.MapId, TerrainId = packet.TerrainId, CapsuleId = GameData.IdOf(capsule), OwnerId = character.Id,
+                    OwnerName = character.Name, Access = HouseAccess.FriendsAndGuild, MayEnter = true, OffsetX = Math.Max(0, packet.OffsetX),
+                    OffsetY = Math.Max(0, packet.OffsetY),
+                },
+            }
+        );
+        HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Bought, capsule.Value<string>("Name") ?? string.Empty, price);
+        SendHouseStatesToAll();
+    }
+
+    /// <summary>
+    /// The door lets in its owner, and the others as its access allows; inside is the capsule's
+    /// interior map.
+    /// </summary>
+    private void OnHouseDoor(Session session, HouseDoorPacket packet)
+    {
+        if (Houses.FirstOrDefault(house => house.State.MapId == packet.MapId && house.State.TerrainId == packet.TerrainId) is not { } house)
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.InvalidTerrain);
+            return;
+        }
+
+        var owner = house.State.OwnerId == session.Character!.Id;
+        if (!owner && house.State.Access == HouseAccess.Locked)
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Locked, house.State.OwnerName);
+            return;
+        }
+
+        if (!owner && house.State.Access == HouseAccess.FriendsAndGuild &&
+            !session.Character.Friends.Contains(house.State.OwnerName, StringComparer.OrdinalIgnoreCase))
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.FriendsOnly, house.State.OwnerName);
+            return;
+        }
+
+        Send(session, Interior(session, house));
+        if (Capsule(house.State.CapsuleId) is { } capsule && Guid.TryParse(capsule.Value<string>("InteriorMapId"), out var interior) && MapOf(interior) != null)
+        {
+            Warp(session, interior, capsule.Value<int>("InteriorX"), capsule.Value<int>("InteriorY"));
+        }
+    }
+
+    private void OnHouseSetAccess(Session session, HouseSetAccessPacket packet)
+    {
+        if (HouseOf(session) is not { } house)
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.NotYourHouse);
+            return;
+        }
+
+        house.State.Access = packet.Access;
+        HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.AccessSaved);
+        Send(session, Interior(session, house));
+        SendHouseStatesToAll();
+    }
+
+    /// <summary>
+    /// A new piece comes out of the inventory; one already placed moves.
+    /// </summary>
+    private void OnFurniturePlace(Session session, HouseFurniturePlacePacket packet)
+    {
+        if (HouseOf(session) is not { } house)
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.CannotDecorate);
+            return;
+        }
+
+        if (packet.FurnitureId != Guid.Empty)
+        {
+            if (house.Furniture.FirstOrDefault(piece => piece.Id == packet.FurnitureId) is { } piece)
+            {
+                (piece.X, piece.Y, piece.Variant, piece.Mirror) = (packet.X, packet.Y, packet.Variant, packet.Mirror);
+            }
+        }
+        else
+        {
+            var limit = Capsule(house.State.CapsuleId)?.Value<int?>("MaxFurniture") ?? 40;
+            if (house.Furniture.Count >= limit)
+            {
+                HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.FurnitureLimit);
+                return;
+            }
+
+            var slot = Array.FindIndex(session.Character!.Inventory, slot => slot.ItemId == packet.ItemId && slot.Quantity > 0);
+            if (!TakeItem(session, slot, 1))
+            {
+                HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.FurnitureRefused);
+                return;
+            }
+
+            house.Furniture.Add(
+                new HouseFurnitureInfo { Id = Guid.NewGuid(), ItemId = packet.ItemId, X = packet.X, Y = packet.Y, Variant = packet.Variant, Mirror = packet.Mirror }
+            );
+        }
+
+        Send(session, Interior(session, house));
+    }
+
+    /// <summary>
+    /// A piece, or all of them for an empty id, goes back to the inventory.
+    /// </summary>
+    private void OnFurnitureStore(Session session, HouseFurnitureStorePacket packet)
+    {
+        if (HouseOf(session) is not { } house)
+        {
+            return;
+        }
+
+        foreach (var piece in house.Furniture.Where(piece => packet.FurnitureId == Guid.Empty || piece.Id == packet.FurnitureId).ToList())
+        {
+            if (!GiveItem(session, piece.ItemId, 1))
+            {
+                HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.InventoryFull);
+                break;
+            }
+
+            house.Furniture.Remove(piece);
+        }
+
+        if (packet.FurnitureId == Guid.Empty)
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.StoredAll);
+        }
+
+        Send(session, Interior(session, house));
+    }
+
+    private void OnHouseSell(Session session, HouseSellPacket packet)
+    {
+        if (HouseOf(session) is not { } house)
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.NotYourHouse);
+            return;
+        }
+
+        var refund = (Capsule(house.State.CapsuleId)?.Value<long?>("Price") ?? 0) / 2;
+        foreach (var piece in house.Furniture)
+        {
+            GiveItem(session, piece.ItemId, 1);
+        }
+
+        Houses.Remove(house);
+        Earn(session, refund);
+        HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Sold, string.Empty, refund);
+        SendHouseStatesToAll();
+    }
+
+    private void OnHouseUpgrade(Session session, HouseUpgradePacket packet)
+    {
+        if (HouseOf(session) is not { } house || Capsule(packet.CapsuleId) is not { } capsule)
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.CannotUpgrade);
+            return;
+        }
+
+        var difference = (capsule.Value<long?>("Price") ?? 0) - (Capsule(house.State.CapsuleId)?.Value<long?>("Price") ?? 0);
+        if (difference <= 0 || !Spend(session, difference))
+        {
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.CannotUpgrade);
+            return;
+        }
+
+        house.State.CapsuleId = packet.CapsuleId;
+        (house.State.OffsetX, house.State.OffsetY) = (Math.Max(0, packet.OffsetX), Math.Max(0, packet.OffsetY));
+        HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Upgraded, capsule.Value<string>("Name") ?? string.Empty, difference);
+        Send(session, Interior(session, house));
+        SendHouseStatesToAll();
+    }
+}

@@ -1,0 +1,251 @@
+using Intersect.Enums;
+using Intersect.Network.Packets.Client;
+using Intersect.Network.Packets.Server;
+
+using Newtonsoft.Json.Linq;
+
+namespace Intersect.Server;
+
+/// <summary>
+/// What the player carries and spends: inventory, equipment, stat points, spells, zeni.
+/// </summary>
+public sealed partial class GameServer
+{
+    private void RegisterItemHandlers()
+    {
+        On<UseItemPacket>(OnUseItem);
+        On<DropItemPacket>(OnDropItem);
+        On<UnequipItemPacket>(OnUnequipItem);
+        On<UpgradeStatPacket>(OnUpgradeStat);
+        On<ReinitialiserLesPointsPacket>(OnResetPoints);
+        On<UseSpellPacket>(OnUseSpell);
+        On<EvolveSpellPacket>(OnEvolveSpell);
+    }
+
+    public JObject? Item(Guid id) => Data.Find(Kinds.Item, id);
+
+    public string ItemName(Guid id) => Item(id)?.Value<string>("Name") ?? "?";
+
+    /// <summary>
+    /// Puts items in the inventory, on a stack of the same item or in free slots; false, and nothing
+    /// changed, when they do not fit.
+    /// </summary>
+    public bool GiveItem(Session session, Guid itemId, int quantity)
+    {
+        var inventory = session.Character!.Inventory;
+        var stack = Array.FindIndex(inventory, slot => slot.ItemId == itemId && slot.Quantity > 0);
+        var stackable = Item(itemId)?.Value<bool?>("Stackable") ?? true;
+        if (stackable && stack >= 0)
+        {
+            inventory[stack].Quantity += quantity;
+            SendInventory(session, stack);
+            return true;
+        }
+
+        var free = Enumerable.Range(0, inventory.Length).Where(index => inventory[index].ItemId == Guid.Empty).Take(stackable ? 1 : quantity).ToArray();
+        if (free.Length == 0 || (!stackable && free.Length < quantity))
+        {
+            return false;
+        }
+
+        foreach (var index in free)
+        {
+            inventory[index] = (itemId, stackable ? quantity : 1);
+        }
+
+        SendInventory(session, free);
+        return true;
+    }
+
+    /// <summary>
+    /// Takes items from a slot; false when it holds fewer.
+    /// </summary>
+    public bool TakeItem(Session session, int slot, int quantity)
+    {
+        var character = session.Character!;
+        if (slot < 0 || slot >= character.Inventory.Length || quantity <= 0 || character.Inventory[slot].Quantity < quantity)
+        {
+            return false;
+        }
+
+        character.Inventory[slot].Quantity -= quantity;
+        if (character.Inventory[slot].Quantity == 0)
+        {
+            character.Inventory[slot] = (Guid.Empty, 0);
+            if (Array.IndexOf(character.Equipment, slot) is var worn and >= 0)
+            {
+                character.Equipment[worn] = -1;
+                SendEquipment(session);
+            }
+        }
+
+        SendInventory(session, slot);
+        return true;
+    }
+
+    public void SendInventory(Session session, params int[] slots)
+    {
+        var inventory = session.Character!.Inventory;
+        Send(session, new InventoryPacket(slots.Select(slot => new InventorySlotPacket(slot, inventory[slot].ItemId, inventory[slot].Quantity)).ToArray()));
+    }
+
+    public void SendEquipment(Session session)
+    {
+        var character = session.Character!;
+        Send(session, new EquipmentPacket(character.Id, character.Equipment.ToArray(), EquippedItems(character)));
+        SendToMap(character.MapId, new EquipmentPacket(character.Id, [], EquippedItems(character)), session);
+    }
+
+    /// <summary>
+    /// Spends zeni; false, with a word in the chat, when the player has too few.
+    /// </summary>
+    public bool Spend(Session session, long amount)
+    {
+        var character = session.Character!;
+        if (amount < 0 || character.Zeni < amount)
+        {
+            Tell(session, "Vous n'avez pas assez de zeni.", ChatMessageType.StatusChannels);
+            return false;
+        }
+
+        character.Zeni -= amount;
+        SendWallet(session);
+        return true;
+    }
+
+    public void Earn(Session session, long amount)
+    {
+        session.Character!.Zeni += amount;
+        SendWallet(session);
+    }
+
+    public void SendWallet(Session session) => Send(session, new WalletPacket(session.Character!.Zeni, CurrencyItemId));
+
+    /// <summary>
+    /// Equipment is worn in the slot its data names, or taken off when already worn; anything else
+    /// is used up, one at a time.
+    /// </summary>
+    private void OnUseItem(Session session, UseItemPacket packet)
+    {
+        var character = session.Character!;
+        if (packet.Slot < 0 || packet.Slot >= character.Inventory.Length || Item(character.Inventory[packet.Slot].ItemId) is not { } item)
+        {
+            return;
+        }
+
+        var equipmentSlot = item.Value<int?>("EquipmentSlot") ?? -1;
+        if (equipmentSlot >= 0 && equipmentSlot < character.Equipment.Length)
+        {
+            character.Equipment[equipmentSlot] = character.Equipment[equipmentSlot] == packet.Slot ? -1 : packet.Slot;
+            SendEquipment(session);
+            Send(session, EntityOf(character, true));
+            return;
+        }
+
+        if (TakeItem(session, packet.Slot, 1))
+        {
+            Tell(session, $"Vous utilisez {item.Value<string>("Name")}.", ChatMessageType.StatusChannels);
+        }
+    }
+
+    private void OnDropItem(Session session, DropItemPacket packet)
+    {
+        var character = session.Character!;
+        if (packet.Slot >= 0 && packet.Slot < character.Inventory.Length)
+        {
+            TakeItem(session, packet.Slot, Math.Min(Math.Max(1, packet.Quantity), character.Inventory[packet.Slot].Quantity));
+        }
+    }
+
+    private void OnUnequipItem(Session session, UnequipItemPacket packet)
+    {
+        var character = session.Character!;
+        if (packet.Slot >= 0 && packet.Slot < character.Equipment.Length)
+        {
+            character.Equipment[packet.Slot] = -1;
+            SendEquipment(session);
+        }
+    }
+
+    private void OnUpgradeStat(Session session, UpgradeStatPacket packet)
+    {
+        var character = session.Character!;
+        var points = Math.Min(packet.Points, character.StatPoints);
+        if (packet.Stat >= character.Stats.Length || points <= 0)
+        {
+            return;
+        }
+
+        character.Stats[packet.Stat] += points;
+        character.SpentPoints[packet.Stat] += points;
+        character.StatPoints -= points;
+        SendStats(session);
+    }
+
+    private void OnResetPoints(Session session, ReinitialiserLesPointsPacket packet)
+    {
+        var character = session.Character!;
+        for (var stat = 0; stat < character.Stats.Length; stat++)
+        {
+            character.Stats[stat] -= character.SpentPoints[stat];
+            character.StatPoints += character.SpentPoints[stat];
+            character.SpentPoints[stat] = 0;
+        }
+
+        SendStats(session);
+    }
+
+    /// <summary>
+    /// Experience, with a level and its stat points for each threshold passed.
+    /// </summary>
+    public void GiveExperience(Session session, long amount)
+    {
+        var character = session.Character!;
+        character.Experience += Math.Max(0, amount);
+        while (character.Experience >= ExperienceToNext(character))
+        {
+            character.Experience -= ExperienceToNext(character);
+            character.Level++;
+            character.StatPoints += 5;
+        }
+
+        SendStats(session);
+    }
+
+    public void SendStats(Session session)
+    {
+        var character = session.Character!;
+        Send(session, new EntityStatsPacket(character.Id, character.Stats.ToArray()));
+        Send(session, new ExperiencePacket(character.Level, character.Experience, ExperienceToNext(character), character.StatPoints));
+    }
+
+    /// <summary>
+    /// A spell shows its caster striking, to the others on the map.
+    /// </summary>
+    private void OnUseSpell(Session session, UseSpellPacket packet)
+    {
+        var character = session.Character!;
+        if (packet.Slot >= 0 && packet.Slot < character.Spells.Length && character.Spells[packet.Slot] != Guid.Empty)
+        {
+            SendToMap(character.MapId, new EntityAttackPacket(character.Id, packet.TargetId, 600));
+        }
+    }
+
+    /// <summary>
+    /// A spell evolves into the one its data names as its next stage.
+    /// </summary>
+    private void OnEvolveSpell(Session session, EvolveSpellPacket packet)
+    {
+        var character = session.Character!;
+        if (packet.Slot < 0 || packet.Slot >= character.Spells.Length ||
+            Data.Find(Kinds.Spell, character.Spells[packet.Slot])?.Value<string>("EvolvesInto") is not { } next ||
+            !Guid.TryParse(next, out var nextId))
+        {
+            Tell(session, "Cette technique ne peut pas encore évoluer.", ChatMessageType.StatusChannels);
+            return;
+        }
+
+        character.Spells[packet.Slot] = nextId;
+        Send(session, new SpellsPacket([new SpellSlotPacket(packet.Slot, nextId)]));
+    }
+}

@@ -1,0 +1,517 @@
+using Intersect.Enums;
+using Intersect.Framework.Core.GameObjects.Achievements;
+using Intersect.Framework.Core.GameObjects.DailyRewards;
+using Intersect.Framework.Core.GameObjects.Rankings;
+using Intersect.Framework.Core.GameObjects.WorldMap;
+using Intersect.Network.Packets.Client;
+using Intersect.Network.Packets.Server;
+
+using Newtonsoft.Json.Linq;
+
+namespace Intersect.Server;
+
+/// <summary>
+/// What one character holds of the progression windows.
+/// </summary>
+public sealed class Progress
+{
+    public int RewardDay { get; set; } = 1;
+
+    public bool RewardClaimable { get; set; } = true;
+
+    public long RewardsClaimed { get; set; }
+
+    public HashSet<string> Achievements { get; } = [];
+
+    public int TeachingMain { get; set; }
+
+    public int TeachingSecondary { get; set; }
+
+    public Dictionary<string, int> TeachingRanks { get; set; } = [];
+
+    public Dictionary<string, bool> Trials { get; } = [];
+
+    public Guid SummonedFamiliar { get; set; }
+
+    public HashSet<Guid> VisitedMaps { get; } = [];
+}
+
+/// <summary>
+/// A place the world map or a waypoint takes the player to.
+/// </summary>
+public sealed class Destination
+{
+    public Guid MapId { get; set; }
+
+    public int X { get; set; }
+
+    public int Y { get; set; }
+}
+
+/// <summary>
+/// Progression and travel: daily rewards, achievements, rankings, teachings and their trials,
+/// professions, titles, ornaments, emotes, familiars, dragon balls, equipped bags, crafting, the
+/// world boss, the world map and waypoints.
+/// </summary>
+public sealed partial class GameServer
+{
+    private readonly Dictionary<Guid, Progress> _progress = [];
+
+    public Progress ProgressOf(Session session) =>
+        _progress.TryGetValue(session.Character!.Id, out var progress) ? progress : _progress[session.Character.Id] = new Progress();
+
+    private IEnumerable<Guid> Ids(string kind) => Data.Of(kind).Select(GameData.IdOf);
+
+    private void RegisterProgressHandlers()
+    {
+        On<DailyRewardClaimPacket>(OnDailyRewardClaim);
+        Command("demain", "un nouveau jour : la récompense du jour se réclame de nouveau", (session, _) =>
+        {
+            ProgressOf(session).RewardClaimable = true;
+            SendDailyRewards(session);
+        });
+
+        Command("succes", "/succes ID : débloque le succès ID", (session, id) => UnlockAchievement(session, id));
+        On<RankingRequestPacket>(OnRankingRequest);
+        On<RankingProfileRequestPacket>(OnRankingProfileRequest);
+
+        On<SaveTeachingsPacket>(OnSaveTeachings);
+        Command("epreuve", "lance l'épreuve d'un maître (/epreuve reussie la termine)", OnTrialCommand);
+        On<TeachingTrialLeavePacket>((session, _) => EndTrial(session, false));
+
+        On<SetActiveTitlePacket>((session, packet) =>
+        {
+            session.Character!.TitleId = packet.TitleId;
+            Send(session, new PlayerTitlesPacket { TitleIds = Ids(Kinds.Title).ToArray(), ActiveTitleId = packet.TitleId });
+        });
+        On<SetActiveOrnamentPacket>((session, packet) =>
+        {
+            session.Character!.OrnamentId = packet.OrnamentId;
+            Send(session, new PlayerOrnamentsPacket { OrnamentIds = Ids(Kinds.Ornament).ToArray(), ActiveOrnamentId = packet.OrnamentId });
+        });
+        On<PlayEmotePacket>((session, packet) => SendToMap(session.Character!.MapId, new PlayEmoteResponsePacket { EntityId = session.Character.Id, EmoteId = packet.EmoteId }));
+        On<SummonFamiliarPacket>((session, packet) =>
+        {
+            var progress = ProgressOf(session);
+            progress.SummonedFamiliar = progress.SummonedFamiliar == packet.FamiliarId ? Guid.Empty : packet.FamiliarId;
+            Send(session, new FamiliarListPacket { OwnedFamiliarIds = Ids(Kinds.Familiar).ToArray(), SummonedFamiliarId = progress.SummonedFamiliar });
+        });
+
+        On<RetrieveFromEquippedBagPacket>((session, packet) => ChangeBag(session, packet.BagEquipIndex, packet.BagSlot, give: true));
+        On<UseItemFromEquippedBagPacket>((session, packet) => ChangeBag(session, packet.BagEquipIndex, packet.BagSlot, give: false));
+        On<SwapEquippedBagSlotsPacket>(OnSwapBagSlots);
+
+        Command("atelier", "ouvre l'établi (/atelier journal : les recettes seulement)", (session, argument) =>
+            Send(session, new CraftingTablePacket(Ids(Kinds.CraftTables).FirstOrDefault(), argument == "journal", false)));
+        On<CraftItemPacket>(OnCraftItem);
+
+        Command("boss", "un boss mondial apparaît (/boss fin : son résultat)", OnBossCommand);
+
+        Command("carte", "ouvre la carte du monde", (session, _) => SendWorldMap(session, false));
+        On<WorldMapTeleportPacket>(OnWorldMapTeleport);
+        Command("balises", "ouvre la liste des balises de voyage", (session, _) => SendWaypoints(session));
+        On<WaypointTeleportPacket>(OnWaypointTeleport);
+    }
+
+    /// <summary>
+    /// The progression the client shows from the start.
+    /// </summary>
+    public void SendProgress(Session session)
+    {
+        var character = session.Character!;
+        var progress = ProgressOf(session);
+        progress.VisitedMaps.Add(character.MapId);
+        SendDailyRewards(session);
+        SendAchievements(session);
+        Send(session, new TeachingsPacket { Main = progress.TeachingMain, Secondary = progress.TeachingSecondary, Ranks = progress.TeachingRanks, Trials = progress.Trials });
+        Send(session, Data.Section<PlayerProfessionsPacket>("Professions"));
+        Send(session, new PlayerTitlesPacket { TitleIds = Ids(Kinds.Title).ToArray(), ActiveTitleId = character.TitleId });
+        Send(session, new PlayerOrnamentsPacket { OrnamentIds = Ids(Kinds.Ornament).ToArray(), ActiveOrnamentId = character.OrnamentId });
+        Send(session, new EmoteListPacket { OwnedEmoteIds = Ids(Kinds.Emote).ToArray() });
+        Send(session, new FamiliarListPacket { OwnedFamiliarIds = Ids(Kinds.Familiar).ToArray(), SummonedFamiliarId = progress.SummonedFamiliar });
+        Send(session, Data.Section<DragonBallsPacket>("DragonBalls"));
+        Send(session, Bags);
+        SendHouseStates(session);
+    }
+
+    private DailyRewardEntry[] DailyRewards => Data.Raw("DailyRewards")?.ToObject<DailyRewardEntry[]>() ?? [];
+
+    private void SendDailyRewards(Session session)
+    {
+        var progress = ProgressOf(session);
+        Send(session, new DailyRewardsPacket { Rewards = DailyRewards, Day = progress.RewardDay, CanClaim = progress.RewardClaimable, TotalClaimed = progress.RewardsClaimed });
+    }
+
+    private void OnDailyRewardClaim(Session session, DailyRewardClaimPacket packet)
+    {
+        var progress = ProgressOf(session);
+        var reward = DailyRewards.FirstOrDefault(entry => entry.Day == progress.RewardDay);
+        if (!progress.RewardClaimable || reward == null)
+        {
+            Tell(session, "La récompense du jour a déjà été réclamée.", ChatMessageType.StatusChannels);
+            return;
+        }
+
+        Earn(session, reward.Zeni);
+        GiveExperience(session, reward.Experience);
+        if (Data.Named(Kinds.Item, reward.ItemName) is { } item)
+        {
+            GiveItem(session, GameData.IdOf(item), Math.Max(1, reward.ItemQuantity));
+        }
+
+        Send(session, new DailyRewardGrantedPacket { Day = progress.RewardDay, Label = reward.Label });
+        progress.RewardClaimable = false;
+        progress.RewardsClaimed++;
+        progress.RewardDay = progress.RewardDay % Math.Max(1, DailyRewards.Length) + 1;
+        SendDailyRewards(session);
+    }
+
+    private AchievementProgress[] Achievements(Session session)
+    {
+        var done = ProgressOf(session).Achievements;
+        var achievements = Data.Raw("Achievements")?.ToObject<AchievementProgress[]>() ?? [];
+        foreach (var achievement in achievements.Where(achievement => done.Contains(achievement.Id)))
+        {
+            achievement.Completed = true;
+            achievement.Value = achievement.Objective;
+        }
+
+        return achievements;
+    }
+
+    private void SendAchievements(Session session)
+    {
+        var achievements = Achievements(session);
+        Send(
+            session,
+            new AchievementsPacket
+            {
+                Achievements = achievements,
+                EarnedPoints = achievements.Where(achievement => achievement.Completed).Sum(achievement => achievement.Points),
+                TotalPoints = achievements.Sum(achievement => achievement.Points),
+            }
+        );
+    }
+
+    private void UnlockAchievement(Session session, string id)
+    {
+        if (Achievements(session).FirstOrDefault(achievement => achievement.Id == id) is not { } achievement)
+        {
+            Tell(session, "Ce succès n'existe pas : " + string.Join(", ", Achievements(session).Select(known => known.Id)), ChatMessageType.StatusChannels);
+            return;
+        }
+
+        ProgressOf(session).Achievements.Add(id);
+        Send(session, new AchievementUnlockedPacket { Id = achievement.Id, Name = achievement.Name, Points = achievement.Points });
+        SendAchievements(session);
+    }
+
+    /// <summary>
+    /// A board's value for one player: level-based boards from the characters, the others from the
+    /// data's "Rankings" table, by player name.
+    /// </summary>
+    private long RankingValue(PlayerInfo person, RankingBoard board) =>
+        board switch
+        {
+            RankingBoard.Level => person.Level,
+            RankingBoard.Power => person.Level * 100L + person.MaxVital.Sum() / 10,
+            _ => Data.Raw("Rankings")?[person.Name]?[board.ToString()]?.Value<long>() ?? 0,
+        };
+
+    private void OnRankingRequest(Session session, RankingRequestPacket packet)
+    {
+        var query = packet.Query ?? new RankingQuery();
+        List<RankingEntryInfo> entries;
+        if (query.Board is RankingBoard.Guilds or RankingBoard.GuildLevel)
+        {
+            entries = Guilds.Select(
+                    guild => new RankingEntryInfo
+                    {
+                        Id = Guid.Empty, Name = guild.Name, Value = query.Board == RankingBoard.GuildLevel ? guild.Level : guild.Experience,
+                        Members = guild.Members.Count, GuildName = guild.Name, GuildTag = guild.Tag, GuildEmblem = guild.Emblem, GuildColor = guild.Color,
+                    }
+                )
+                .ToList();
+        }
+        else
+        {
+            entries = People.Select(
+                    person => new RankingEntryInfo
+                    {
+                        Id = person.Id, Name = person.Name, ClassId = person.ClassId, Sprite = person.Sprite, Level = person.Level,
+                        Value = RankingValue(person, query.Board), GuildName = Guilds.FirstOrDefault(guild => guild.Members.ContainsKey(person.Id))?.Name ?? string.Empty,
+                    }
+                )
+                .Where(entry => entry.Value > 0)
+                .ToList();
+        }
+
+        entries = entries.OrderByDescending(entry => entry.Value).ToList();
+        for (var index = 0; index < entries.Count; index++)
+        {
+            entries[index].Rank = index + 1;
+        }
+
+        var me = entries.FirstOrDefault(entry => entry.Id == session.Character!.Id);
+        var ahead = me != null && me.Rank > 1 ? entries[me.Rank - 2].Value - me.Value : 0;
+        Send(
+            session,
+            new RankingPacket
+            {
+                Query = query, Entries = entries.Take(50).ToArray(), Me = me, MeGap = ahead, Total = entries.Count, NextInSeconds = 300,
+                WeekResetInSeconds = (long)(DateTime.UtcNow.Date.AddDays(7 - (int)DateTime.UtcNow.DayOfWeek) - DateTime.UtcNow).TotalSeconds,
+                Places = me != null ? [new RankingPlaceInfo { Query = query, Rank = me.Rank }] : [], Ready = true,
+            }
+        );
+    }
+
+    private void OnRankingProfileRequest(Session session, RankingProfileRequestPacket packet)
+    {
+        var person = Person(packet.PlayerId);
+        Send(
+            session,
+            new RankingProfilePacket
+            {
+                PlayerId = packet.PlayerId, Found = person != null, Name = person?.Name ?? string.Empty, ClassId = person?.ClassId ?? Guid.Empty,
+                Sprite = person?.Sprite ?? string.Empty, Level = person?.Level ?? 0, Power = person != null ? RankingValue(person, RankingBoard.Power) : 0,
+                GuildName = person != null ? Guilds.FirstOrDefault(guild => guild.Members.ContainsKey(person.Id))?.Name ?? string.Empty : string.Empty,
+                Online = person?.Online ?? false,
+            }
+        );
+    }
+
+    private void OnSaveTeachings(Session session, SaveTeachingsPacket packet)
+    {
+        var progress = ProgressOf(session);
+        (progress.TeachingMain, progress.TeachingSecondary, progress.TeachingRanks) = (packet.Main, packet.Secondary, packet.Ranks ?? []);
+        Send(session, new TeachingsPacket { Main = progress.TeachingMain, Secondary = progress.TeachingSecondary, Ranks = progress.TeachingRanks, Trials = progress.Trials });
+    }
+
+    private void OnTrialCommand(Session session, string argument)
+    {
+        if (argument == "reussie")
+        {
+            EndTrial(session, true);
+            return;
+        }
+
+        var trial = Data.Section<TeachingTrialPacket>("Trial");
+        trial.RemainingMs = trial.DurationMs;
+        Send(session, trial);
+    }
+
+    private void EndTrial(Session session, bool success)
+    {
+        var trial = Data.Section<TeachingTrialPacket>("Trial");
+        if (success)
+        {
+            ProgressOf(session).Trials[trial.TrialId] = true;
+        }
+
+        Send(
+            session,
+            new TeachingTrialResultPacket
+            {
+                Master = trial.Master, TrialId = trial.TrialId, Name = trial.Name, Success = success,
+                Message = success ? "Épreuve réussie." : "Épreuve abandonnée.",
+            }
+        );
+        var progress = ProgressOf(session);
+        Send(session, new TeachingsPacket { Main = progress.TeachingMain, Secondary = progress.TeachingSecondary, Ranks = progress.TeachingRanks, Trials = progress.Trials });
+    }
+
+    private EquippedBagsPacket? _bags;
+
+    private EquippedBagsPacket Bags => _bags ??= Data.Section<EquippedBagsPacket>("EquippedBags");
+
+    /// <summary>
+    /// An item leaves its bag: into the inventory, or used up.
+    /// </summary>
+    private void ChangeBag(Session session, int bag, int slot, bool give)
+    {
+        if (bag < 0 || bag >= Bags.Bags.Length || slot < 0 || slot >= Bags.Bags[bag].Items.Length || Bags.Bags[bag].Items[slot] is not { ItemId: var itemId } item ||
+            itemId == Guid.Empty)
+        {
+            return;
+        }
+
+        if (give && !GiveItem(session, itemId, Math.Max(1, item.Quantity)))
+        {
+            Tell(session, "Votre sac est plein.", ChatMessageType.StatusChannels);
+            return;
+        }
+
+        item.Quantity = give ? 0 : item.Quantity - 1;
+        if (item.Quantity <= 0)
+        {
+            Bags.Bags[bag].Items[slot] = new EquippedBagItemData();
+        }
+
+        Send(session, Bags);
+    }
+
+    private void OnSwapBagSlots(Session session, SwapEquippedBagSlotsPacket packet)
+    {
+        bool Valid(int bag, int slot) => bag >= 0 && bag < Bags.Bags.Length && slot >= 0 && slot < Bags.Bags[bag].Items.Length;
+        if (!Valid(packet.SrcBagEquipIndex, packet.SrcBagSlot) || !Valid(packet.DstBagEquipIndex, packet.DstBagSlot))
+        {
+            return;
+        }
+
+        var source = Bags.Bags[packet.SrcBagEquipIndex].Items;
+        var target = Bags.Bags[packet.DstBagEquipIndex].Items;
+        (source[packet.SrcBagSlot], target[packet.DstBagSlot]) = (target[packet.DstBagSlot], source[packet.SrcBagSlot]);
+        Send(session, Bags);
+    }
+
+    /// <summary>
+    /// A recipe of the data turns its ingredients into its item, as many times as asked and the
+    /// ingredients allow; an empty recipe stops the craft.
+    /// </summary>
+    private void OnCraftItem(Session session, CraftItemPacket packet)
+    {
+        var character = session.Character!;
+        if (packet.CraftId == Guid.Empty || Data.Find(Kinds.Crafts, packet.CraftId) is not { } recipe)
+        {
+            Send(session, new CraftingActivityPacket { EntityId = character.Id, Finished = true });
+            return;
+        }
+
+        var ingredients = (recipe["Ingredients"] as JArray ?? []).Select(ingredient => (Id: Guid.Parse(ingredient.Value<string>("ItemId")!), Quantity: ingredient.Value<int>("Quantity"))).ToList();
+        var made = 0;
+        for (; made < Math.Max(1, packet.Quantity); made++)
+        {
+            var slots = ingredients.Select(ingredient => (ingredient, Slot: Array.FindIndex(character.Inventory, slot => slot.ItemId == ingredient.Id && slot.Quantity >= ingredient.Quantity)))
+                .ToList();
+            if (slots.Any(found => found.Slot < 0))
+            {
+                break;
+            }
+
+            foreach (var (ingredient, slot) in slots)
+            {
+                TakeItem(session, slot, ingredient.Quantity);
+            }
+
+            GiveItem(session, Guid.Parse(recipe.Value<string>("ItemId")!), Math.Max(1, recipe.Value<int?>("Quantity") ?? 1));
+        }
+
+        if (made == 0)
+        {
+            Tell(session, "Il vous manque des ingrédients.", ChatMessageType.StatusChannels);
+        }
+
+        Send(
+            session,
+            new CraftingActivityPacket
+            {
+                EntityId = character.Id, RecipeId = packet.CraftId, Profession = recipe.Value<int?>("Profession") ?? 0, Duration = recipe.Value<long?>("Time") ?? 1000,
+                Index = made, Count = Math.Max(1, packet.Quantity), Finished = true,
+            }
+        );
+    }
+
+    private void OnBossCommand(Session session, string argument)
+    {
+        if (argument == "fin")
+        {
+            var result = Data.Section<BossMondialResultPacket>("WorldBossResult");
+            result.Joueurs = Players.Count();
+            SendToPlayers(result);
+            return;
+        }
+
+        var boss = Data.Section<BossMondialPacket>("WorldBoss");
+        boss.Joueurs = Players.Count();
+        SendToPlayers(boss);
+    }
+
+    private Dictionary<string, Destination> Teleports => Data.Raw("Teleports")?.ToObject<Dictionary<string, Destination>>() ?? [];
+
+    private void SendWorldMap(Session session, bool returnFromEnma)
+    {
+        var destinations = Data.Raw("WorldMap")?.ToObject<WorldMapDestination[]>() ?? [];
+        Send(session, new WorldMapPacket { Destinations = destinations, VisitedMaps = ProgressOf(session).VisitedMaps.ToArray(), RetourDEnma = returnFromEnma });
+    }
+
+    private void OnWorldMapTeleport(Session session, WorldMapTeleportPacket packet)
+    {
+        if (!Teleports.TryGetValue(packet.DestinationId ?? string.Empty, out var destination))
+        {
+            // An empty destination from the return window puts the player back at the start.
+            var start = Data.Section<StartData>("Start");
+            destination = new Destination { MapId = start.MapId, X = start.X, Y = start.Y };
+        }
+
+        Warp(session, destination.MapId, destination.X, destination.Y);
+    }
+
+    private void SendWaypoints(Session session)
+    {
+        var waypoints = Data.Of(Kinds.Waypoint);
+        Send(
+            session,
+            new WaypointListPacket
+            {
+                WaypointIds = waypoints.Select(GameData.IdOf).ToArray(),
+                WaypointNames = waypoints.Select(waypoint => waypoint.Value<string>("DisplayName") is { Length: > 0 } shown ? shown : waypoint.Value<string>("Name") ?? string.Empty).ToArray(),
+                CostItemIds = waypoints.Select(waypoint => Guid.TryParse(waypoint.Value<string>("CostItemId"), out var id) ? id : Guid.Empty).ToArray(),
+                CostAmounts = waypoints.Select(waypoint => waypoint.Value<int?>("CostAmount") ?? 0).ToArray(),
+            }
+        );
+    }
+
+    /// <summary>
+    /// A waypoint takes its cost from the inventory, then the player to its place.
+    /// </summary>
+    private void OnWaypointTeleport(Session session, WaypointTeleportPacket packet)
+    {
+        if (Data.Find(Kinds.Waypoint, packet.WaypointId) is not { } waypoint || !Guid.TryParse(waypoint.Value<string>("MapId"), out var mapId))
+        {
+            return;
+        }
+
+        var costItem = Guid.TryParse(waypoint.Value<string>("CostItemId"), out var itemId) ? itemId : Guid.Empty;
+        var cost = waypoint.Value<int?>("CostAmount") ?? 0;
+        if (costItem != Guid.Empty && cost > 0 &&
+            !TakeItem(session, Array.FindIndex(session.Character!.Inventory, slot => slot.ItemId == costItem && slot.Quantity >= cost), cost))
+        {
+            Tell(session, $"Il faut {cost} {ItemName(costItem)} pour voyager.", ChatMessageType.StatusChannels);
+            return;
+        }
+
+        Warp(session, mapId, waypoint.Value<int>("X"), waypoint.Value<int>("Y"));
+    }
+
+    /// <summary>
+    /// The player is put on another tile, on its map or another: it leaves the others where it was
+    /// and gets the maps around its new place.
+    /// </summary>
+    public void Warp(Session session, Guid mapId, int x, int y)
+    {
+        var character = session.Character!;
+        if (MapOf(mapId) == null)
+        {
+            return;
+        }
+
+        var changed = character.MapId != mapId;
+        if (changed)
+        {
+            SendToMap(character.MapId, new EntityLeftPacket(character.Id, character.MapId), session);
+        }
+
+        (character.MapId, character.X, character.Y) = (mapId, x, y);
+        ProgressOf(session).VisitedMaps.Add(mapId);
+        Send(session, new EntityMovePacket(character.Id, mapId, x, y, character.Direction, true));
+        if (changed)
+        {
+            SendMapArea(session);
+            SendToMap(mapId, EntityOf(character, false), session);
+        }
+        else
+        {
+            SendToMap(mapId, new EntityMovePacket(character.Id, mapId, x, y, character.Direction, false), session);
+        }
+    }
+}

@@ -1,0 +1,417 @@
+using Intersect.Enums;
+using Intersect.Framework.Core.Market;
+using Intersect.GameObjects.AuctionHouse;
+using Intersect.Network.Packets.Client;
+using Intersect.Network.Packets.Server;
+
+namespace Intersect.Server;
+
+public sealed class CasinoData
+{
+    public int MinBet { get; set; } = 10;
+
+    public int MaxBet { get; set; } = 1000;
+
+    /// <summary>
+    /// How many symbols a reel has.
+    /// </summary>
+    public int Symbols { get; set; } = 6;
+}
+
+public sealed class MarketData
+{
+    public int SaleTaxPercent { get; set; } = 5;
+
+    public int MaxListings { get; set; } = 10;
+
+    public List<MarketListingInfo> Listings { get; set; } = [];
+}
+
+public sealed class AuctionData
+{
+    public List<AuctionListingData> Listings { get; set; } = [];
+
+    public List<CompletedSaleData> CompletedSales { get; set; } = [];
+}
+
+/// <summary>
+/// The casino, the market (hôtel des ventes) and the older auction house.
+/// </summary>
+public sealed partial class GameServer
+{
+    private const int MarketPageSize = 12;
+
+    private AuctionData? _auction;
+
+    private CasinoData? _casino;
+
+    private MarketData? _market;
+
+    private readonly Dictionary<Guid, long> _proceeds = [];
+
+    private readonly Dictionary<Guid, MarketSearchPacket> _lastSearch = [];
+
+    private CasinoData Casino => _casino ??= Data.Section<CasinoData>("Casino");
+
+    private MarketData Market => _market ??= Data.Section<MarketData>("Market");
+
+    private AuctionData Auction => _auction ??= Data.Section<AuctionData>("AuctionHouse");
+
+    private void RegisterShopHandlers()
+    {
+        Command("casino", "ouvre la machine à sous", (session, _) => Send(session, new CasinoPacket(CurrencyItemId, Casino.MinBet, Casino.MaxBet, false)));
+        On<CasinoBetPacket>(OnCasinoBet);
+        On<CloseCasinoPacket>((session, _) => Send(session, new CasinoPacket(CurrencyItemId, Casino.MinBet, Casino.MaxBet, true)));
+
+        Command("hdv", "ouvre l'hôtel des ventes", (session, _) => Send(session, new MarketOpenPacket { Open = true }));
+        On<MarketSearchPacket>(OnMarketSearch);
+        On<MarketBuyPacket>(OnMarketBuy);
+        On<MarketSellPacket>(OnMarketSell);
+        On<MarketCancelPacket>(OnMarketCancel);
+        On<MarketCollectPacket>(OnMarketCollect);
+        On<MarketMyListingsPacket>((session, _) => SendMyListings(session));
+        On<MarketPricesPacket>(OnMarketPrices);
+
+        Command("encheres", "ouvre l'ancienne salle des enchères", (session, _) => SendAuctionHouse(session, false));
+        On<AuctionHouseActionPacket>(OnAuctionHouseAction);
+        On<CloseAuctionHousePacket>((session, _) => SendAuctionHouse(session, true));
+    }
+
+    /// <summary>
+    /// Three reels drawn at random: three alike pay ten times the bet, two alike twice.
+    /// </summary>
+    private void OnCasinoBet(Session session, CasinoBetPacket packet)
+    {
+        if (packet.BetAmount < Casino.MinBet || packet.BetAmount > Casino.MaxBet)
+        {
+            Tell(session, $"La mise va de {Casino.MinBet} à {Casino.MaxBet}.", ChatMessageType.StatusChannels);
+            return;
+        }
+
+        if (!Spend(session, packet.BetAmount))
+        {
+            return;
+        }
+
+        var reels = Enumerable.Range(0, 3).Select(_ => Random.Next(Math.Max(1, Casino.Symbols))).ToArray();
+        var alike = reels.GroupBy(reel => reel).Max(group => group.Count());
+        var winnings = alike switch
+        {
+            3 => packet.BetAmount * 10,
+            2 => packet.BetAmount * 2,
+            _ => 0,
+        };
+        session.Character!.Zeni += winnings;
+        Send(session, new CasinoResultPacket(reels, winnings, session.Character.Zeni));
+        SendWallet(session);
+    }
+
+    private static string Seller(Session session) => session.Character!.Name;
+
+    private MarketCategory CategoryOf(Guid itemId)
+    {
+        var type = Item(itemId)?["ItemType"]?.ToString() ?? string.Empty;
+        return type switch
+        {
+            "Equipment" or "1" => MarketCategory.Equipment,
+            "Consumable" or "2" => MarketCategory.Consumables,
+            _ => MarketCategory.Resources,
+        };
+    }
+
+    private MarketListingInfo Shown(MarketListingInfo listing, Session session)
+    {
+        listing.IsMine = listing.SellerName == Seller(session);
+        return listing;
+    }
+
+    private void OnMarketSearch(Session session, MarketSearchPacket packet)
+    {
+        _lastSearch[session.Character!.Id] = packet;
+        var found = Market.Listings.Where(listing => listing.State == MarketListingState.Active && listing.Quantity > 0)
+            .Where(listing => string.IsNullOrWhiteSpace(packet.Query) || ItemName(listing.ItemId).Contains(packet.Query.Trim(), StringComparison.OrdinalIgnoreCase))
+            .Where(listing => packet.Category == MarketCategory.All || CategoryOf(listing.ItemId) == packet.Category);
+        found = packet.Sort switch
+        {
+            MarketSort.PriceDescending => found.OrderByDescending(listing => listing.UnitPrice),
+            MarketSort.Newest => found.OrderByDescending(listing => listing.ExpiresAt),
+            MarketSort.Name => found.OrderBy(listing => ItemName(listing.ItemId)),
+            _ => found.OrderBy(listing => listing.UnitPrice),
+        };
+        var all = found.ToList();
+        var pages = Math.Max(1, (all.Count + MarketPageSize - 1) / MarketPageSize);
+        var page = Math.Clamp(packet.Page, 0, pages - 1);
+        Send(
+            session,
+            new MarketListingsPacket
+            {
+                Listings = all.Skip(page * MarketPageSize).Take(MarketPageSize).Select(listing => Shown(listing, session)).ToArray(),
+                Page = page,
+                PageCount = pages,
+                TotalCount = all.Count,
+                CurrencyItemId = CurrencyItemId,
+                SaleTaxPercent = Market.SaleTaxPercent,
+            }
+        );
+    }
+
+    private void MarketResult(Session session, MarketResult result, Guid itemId = default, int quantity = 0, long amount = 0) =>
+        Send(session, new MarketResultPacket { Result = result, ItemId = itemId, Quantity = quantity, Amount = amount });
+
+    /// <summary>
+    /// What is bought leaves the listing and costs its price; the seller's share waits for them.
+    /// </summary>
+    private void OnMarketBuy(Session session, MarketBuyPacket packet)
+    {
+        var listing = Market.Listings.FirstOrDefault(listing => listing.Id == packet.ListingId && listing.State == MarketListingState.Active);
+        if (listing == null || listing.UnitPrice != packet.UnitPrice || packet.Quantity <= 0 || packet.Quantity > listing.Quantity)
+        {
+            MarketResult(session, Framework.Core.Market.MarketResult.ListingUnavailable);
+            return;
+        }
+
+        if (listing.SellerName == Seller(session))
+        {
+            MarketResult(session, Framework.Core.Market.MarketResult.OwnListing);
+            return;
+        }
+
+        var cost = listing.UnitPrice * packet.Quantity;
+        if (session.Character!.Zeni < cost)
+        {
+            MarketResult(session, Framework.Core.Market.MarketResult.NotEnoughCurrency);
+            return;
+        }
+
+        if (!GiveItem(session, listing.ItemId, packet.Quantity))
+        {
+            MarketResult(session, Framework.Core.Market.MarketResult.InventoryFull);
+            return;
+        }
+
+        Spend(session, cost);
+        listing.Quantity -= packet.Quantity;
+        if (listing.Quantity == 0)
+        {
+            listing.State = MarketListingState.Sold;
+        }
+
+        var seller = People.FirstOrDefault(person => person.Name == listing.SellerName)?.Id ?? Guid.Empty;
+        _proceeds[seller] = _proceeds.GetValueOrDefault(seller) + cost * (100 - Market.SaleTaxPercent) / 100;
+        MarketResult(session, Framework.Core.Market.MarketResult.Bought, listing.ItemId, packet.Quantity, cost);
+        if (_lastSearch.TryGetValue(session.Character.Id, out var search))
+        {
+            OnMarketSearch(session, search);
+        }
+    }
+
+    private void OnMarketSell(Session session, MarketSellPacket packet)
+    {
+        var character = session.Character!;
+        if (packet.UnitPrice <= 0)
+        {
+            MarketResult(session, Framework.Core.Market.MarketResult.InvalidPrice);
+            return;
+        }
+
+        if (Market.Listings.Count(listing => listing.SellerName == Seller(session) && listing.State == MarketListingState.Active) >= Market.MaxListings)
+        {
+            MarketResult(session, Framework.Core.Market.MarketResult.TooManyListings);
+            return;
+        }
+
+        if (packet.Slot >= 0 && packet.Slot < character.Inventory.Length && Array.IndexOf(character.Equipment, packet.Slot) >= 0)
+        {
+            MarketResult(session, Framework.Core.Market.MarketResult.Equipped);
+            return;
+        }
+
+        var itemId = packet.Slot >= 0 && packet.Slot < character.Inventory.Length ? character.Inventory[packet.Slot].ItemId : Guid.Empty;
+        if (!TakeItem(session, packet.Slot, packet.Quantity))
+        {
+            MarketResult(session, Framework.Core.Market.MarketResult.InvalidQuantity);
+            return;
+        }
+
+        Market.Listings.Add(
+            new MarketListingInfo
+            {
+                Id = Guid.NewGuid(),
+                ItemId = itemId,
+                Quantity = packet.Quantity,
+                UnitPrice = packet.UnitPrice,
+                SellerName = Seller(session),
+                ExpiresAt = DateTimeOffset.UtcNow.AddDays(7).ToUnixTimeMilliseconds(),
+                State = MarketListingState.Active,
+            }
+        );
+        MarketResult(session, Framework.Core.Market.MarketResult.Listed, itemId, packet.Quantity, packet.UnitPrice * packet.Quantity);
+        SendMyListings(session);
+    }
+
+    private void OnMarketCancel(Session session, MarketCancelPacket packet)
+    {
+        var listing = Market.Listings.FirstOrDefault(
+            listing => listing.Id == packet.ListingId && listing.SellerName == Seller(session) && listing.State == MarketListingState.Active
+        );
+        if (listing == null)
+        {
+            MarketResult(session, Framework.Core.Market.MarketResult.ListingUnavailable);
+            return;
+        }
+
+        if (!GiveItem(session, listing.ItemId, listing.Quantity))
+        {
+            MarketResult(session, Framework.Core.Market.MarketResult.InventoryFull);
+            return;
+        }
+
+        Market.Listings.Remove(listing);
+        MarketResult(session, Framework.Core.Market.MarketResult.Cancelled, listing.ItemId, listing.Quantity);
+        SendMyListings(session);
+    }
+
+    private void OnMarketCollect(Session session, MarketCollectPacket packet)
+    {
+        var owed = _proceeds.GetValueOrDefault(session.Character!.Id);
+        Market.Listings.RemoveAll(listing => listing.SellerName == Seller(session) && listing.State == MarketListingState.Sold);
+        if (owed <= 0)
+        {
+            MarketResult(session, Framework.Core.Market.MarketResult.NothingToCollect);
+            return;
+        }
+
+        _proceeds.Remove(session.Character.Id);
+        Earn(session, owed);
+        MarketResult(session, Framework.Core.Market.MarketResult.Collected, Guid.Empty, 0, owed);
+        SendMyListings(session);
+    }
+
+    private void SendMyListings(Session session)
+    {
+        var mine = Market.Listings.Where(listing => listing.SellerName == Seller(session)).Select(listing => Shown(listing, session)).ToArray();
+        foreach (var sold in mine.Where(listing => listing.State == MarketListingState.Sold))
+        {
+            sold.PendingProceeds = _proceeds.GetValueOrDefault(session.Character!.Id);
+        }
+
+        Send(
+            session,
+            new MarketMyListingsResultPacket
+            {
+                Listings = mine, CurrencyItemId = CurrencyItemId, SaleTaxPercent = Market.SaleTaxPercent, MaxListings = Market.MaxListings,
+            }
+        );
+    }
+
+    /// <summary>
+    /// The prices of the items asked, from what stands on the market.
+    /// </summary>
+    private void OnMarketPrices(Session session, MarketPricesPacket packet)
+    {
+        var prices = (packet.ItemIds ?? []).Distinct()
+            .Select(
+                itemId =>
+                {
+                    var listed = Market.Listings.Where(listing => listing.ItemId == itemId && listing.State == MarketListingState.Active)
+                        .Select(listing => listing.UnitPrice)
+                        .OrderBy(price => price)
+                        .ToList();
+                    var median = listed.Count == 0 ? 0 : listed[listed.Count / 2];
+                    return new MarketPriceInfo
+                    {
+                        ItemId = itemId,
+                        Median = median,
+                        Cheapest = listed.FirstOrDefault(),
+                        Listings = listed.Count,
+                        CheapestSameRollOrBetter = listed.FirstOrDefault(),
+                        PerfectRollMedian = median,
+                    };
+                }
+            )
+            .ToArray();
+        Send(session, new MarketPricesResultPacket { Prices = prices, Slot = packet.Slot, SaleTaxPercent = Market.SaleTaxPercent });
+    }
+
+    private void SendAuctionHouse(Session session, bool close) =>
+        Send(
+            session,
+            new AuctionHousePacket
+            {
+                Listings = Auction.Listings.ToArray(),
+                CompletedSales = Auction.CompletedSales.Where(sale => sale.BuyerName != string.Empty).ToArray(),
+                CurrencyItemId = CurrencyItemId,
+                Close = close,
+            }
+        );
+
+    private void OnAuctionHouseAction(Session session, AuctionHouseActionPacket packet)
+    {
+        var character = session.Character!;
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        switch (packet.Action)
+        {
+            case AuctionHouseAction.CreateListing:
+                var itemId = packet.InventorySlot >= 0 && packet.InventorySlot < character.Inventory.Length ? character.Inventory[packet.InventorySlot].ItemId : Guid.Empty;
+                if (packet.Price > 0 && TakeItem(session, packet.InventorySlot, Math.Max(1, packet.Quantity)))
+                {
+                    Auction.Listings.Add(
+                        new AuctionListingData
+                        {
+                            Id = Guid.NewGuid(), SellerId = character.Id, SellerName = character.Name, ItemId = itemId, Quantity = Math.Max(1, packet.Quantity),
+                            Price = packet.Price, ListedAt = now, ExpiresAt = now + 7L * 24 * 3600 * 1000,
+                        }
+                    );
+                }
+
+                break;
+            case AuctionHouseAction.BuyListing:
+                if (Auction.Listings.FirstOrDefault(listing => listing.Id == packet.ListingId && listing.SellerId != character.Id) is { } bought &&
+                    character.Zeni >= bought.Price && GiveItem(session, bought.ItemId, bought.Quantity))
+                {
+                    Spend(session, bought.Price);
+                    Auction.Listings.Remove(bought);
+                    Auction.CompletedSales.Add(
+                        new CompletedSaleData
+                        {
+                            Id = bought.Id, BuyerName = character.Name, ItemId = bought.ItemId, Quantity = bought.Quantity, Price = bought.Price, SoldAt = now,
+                        }
+                    );
+                    _proceeds[bought.SellerId] = _proceeds.GetValueOrDefault(bought.SellerId) + bought.Price;
+                }
+
+                break;
+            case AuctionHouseAction.CancelListing:
+                if (Auction.Listings.FirstOrDefault(listing => listing.Id == packet.ListingId && listing.SellerId == character.Id) is { } cancelled &&
+                    GiveItem(session, cancelled.ItemId, cancelled.Quantity))
+                {
+                    Auction.Listings.Remove(cancelled);
+                }
+
+                break;
+            case AuctionHouseAction.CollectSale:
+                if (Auction.CompletedSales.FirstOrDefault(sale => sale.Id == packet.ListingId && !sale.Collected) is { } sale)
+                {
+                    sale.Collected = true;
+                    Earn(session, sale.Price);
+                }
+
+                break;
+        }
+
+        Send(
+            session,
+            new AuctionHousePacket
+            {
+                Listings = Auction.Listings.Where(
+                        listing => packet.Action != AuctionHouseAction.Search ||
+                                   string.IsNullOrWhiteSpace(packet.SearchTerm) ||
+                                   ItemName(listing.ItemId).Contains(packet.SearchTerm.Trim(), StringComparison.OrdinalIgnoreCase)
+                    )
+                    .ToArray(),
+                CompletedSales = Auction.CompletedSales.ToArray(),
+                CurrencyItemId = CurrencyItemId,
+            }
+        );
+    }
+}

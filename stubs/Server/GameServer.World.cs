@@ -1,0 +1,372 @@
+using Intersect.Enums;
+using Intersect.Network.Packets.Client;
+using Intersect.Network.Packets.Server;
+
+using Newtonsoft.Json.Linq;
+
+namespace Intersect.Server;
+
+/// <summary>
+/// A map of the data, with what stands on it.
+/// </summary>
+public sealed class MapData
+{
+    public Guid Id { get; set; }
+
+    public string Name { get; set; } = string.Empty;
+
+    public int GridX { get; set; }
+
+    public int GridY { get; set; }
+
+    public int Width { get; set; } = 32;
+
+    public int Height { get; set; } = 26;
+
+    /// <summary>
+    /// The blocked tiles, as [x, y] pairs.
+    /// </summary>
+    public List<int[]> Blocked { get; set; } = [];
+
+    public List<Placement> Entities { get; set; } = [];
+
+    public List<Trigger> Triggers { get; set; } = [];
+}
+
+/// <summary>
+/// Someone who stands on a map: an NPC of the data, a resource, or another player.
+/// </summary>
+public sealed class Placement
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+
+    public EntityType Type { get; set; } = EntityType.Npc;
+
+    /// <summary>
+    /// The NPC or resource descriptor; empty for another player.
+    /// </summary>
+    public Guid DescriptorId { get; set; }
+
+    public string Name { get; set; } = string.Empty;
+
+    public string Sprite { get; set; } = string.Empty;
+
+    public int Level { get; set; } = 1;
+
+    public int X { get; set; }
+
+    public int Y { get; set; }
+
+    public Direction Direction { get; set; } = Direction.Down;
+
+    public long[] Vital { get; set; } = [100, 100];
+
+    public long[] MaxVital { get; set; } = [100, 100];
+}
+
+/// <summary>
+/// What a tile, or striking an entity, opens: one of the stand-in's commands (see the chat).
+/// </summary>
+public sealed class Trigger
+{
+    public int X { get; set; } = -1;
+
+    public int Y { get; set; } = -1;
+
+    /// <summary>
+    /// The entity whose strike opens it, instead of a tile.
+    /// </summary>
+    public Guid EntityId { get; set; }
+
+    public string Open { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// The world: entering and leaving it, maps, moving, striking and chatting.
+/// </summary>
+public sealed partial class GameServer
+{
+    private List<MapData>? _maps;
+
+    public List<MapData> Maps => _maps ??= Data.Raw("Maps")?.ToObject<List<MapData>>() ?? [];
+
+    public MapData? MapOf(Guid id) => Maps.FirstOrDefault(map => map.Id == id);
+
+    private void RegisterWorldHandlers()
+    {
+        On<MovePacket>(OnMove);
+        On<DirectionPacket>(OnDirection);
+        On<AttackPacket>(OnAttack);
+        On<ChatMsgPacket>(OnChat);
+    }
+
+    /// <summary>
+    /// The character enters the game: the client learns of it, of what it carries, of the maps
+    /// around it and of who stands there; the others on its map learn of it.
+    /// </summary>
+    public void EnterGame(Session session, Character character)
+    {
+        session.Character = character;
+        if (MapOf(character.MapId) == null && Maps.Count > 0)
+        {
+            var start = Data.Section<StartData>("Start");
+            (character.MapId, character.X, character.Y) = MapOf(start.MapId) != null ? (start.MapId, start.X, start.Y) : (Maps[0].Id, 1, 1);
+        }
+
+        Send(session, new JoinGamePacket());
+        Send(session, EntityOf(character, isLocal: true));
+        SendPlayerState(session);
+        SendMapArea(session);
+        SendToMap(character.MapId, EntityOf(character, isLocal: false), session);
+        SendToPlayers(new JoueursEnLignePacket(Players.Count()));
+    }
+
+    public void LeaveGame(Session session)
+    {
+        if (session.Character is not { } character)
+        {
+            return;
+        }
+
+        session.Character = null;
+        SendToMap(character.MapId, new EntityLeftPacket(character.Id, character.MapId));
+        SendToPlayers(new JoueursEnLignePacket(Players.Count()));
+    }
+
+    /// <summary>
+    /// Everything the client shows of its own player.
+    /// </summary>
+    public void SendPlayerState(Session session)
+    {
+        var character = session.Character!;
+        Send(session, new InventoryPacket(character.Inventory.Select((slot, index) => new InventorySlotPacket(index, slot.ItemId, slot.Quantity)).ToArray()));
+        Send(session, new EquipmentPacket(character.Id, character.Equipment.ToArray(), EquippedItems(character)));
+        Send(session, new SpellsPacket(character.Spells.Select((spell, index) => new SpellSlotPacket(index, spell)).ToArray()));
+        Send(session, new ExperiencePacket(character.Level, character.Experience, ExperienceToNext(character), character.StatPoints));
+        Send(session, new WalletPacket(character.Zeni, CurrencyItemId));
+        SendQuests(session);
+        SendFriends(session);
+        SendParty(session);
+        SendGuild(session);
+        SendProgress(session);
+    }
+
+    public Guid CurrencyItemId => Data.Raw("CurrencyItemId")?.ToObject<Guid>() ?? Guid.Empty;
+
+    public static long ExperienceToNext(Character character) => 100L * character.Level * character.Level;
+
+    public Guid[] EquippedItems(Character character) =>
+        character.Equipment.Select(slot => slot >= 0 && slot < character.Inventory.Length ? character.Inventory[slot].ItemId : Guid.Empty).ToArray();
+
+    public EntityPacket EntityOf(Character character, bool isLocal) =>
+        new(
+            character.Id,
+            EntityType.Player,
+            isLocal,
+            character.Name,
+            character.Sprite,
+            character.Face,
+            character.Level,
+            character.MapId,
+            character.X,
+            character.Y,
+            character.Direction,
+            character.Vitals,
+            character.MaxVitals,
+            character.Stats,
+            Guid.Empty,
+            character.ClassId,
+            character.Gender,
+            EquippedItems(character),
+            0
+        );
+
+    public EntityPacket EntityOf(Placement placement, Guid mapId) =>
+        new(
+            placement.Id,
+            placement.Type,
+            false,
+            placement.Name,
+            placement.Sprite,
+            string.Empty,
+            placement.Level,
+            mapId,
+            placement.X,
+            placement.Y,
+            placement.Direction,
+            placement.Vital,
+            placement.MaxVital,
+            [],
+            placement.DescriptorId,
+            Guid.Empty,
+            Gender.Male,
+            [],
+            0
+        );
+
+    /// <summary>
+    /// The maps around the player's (its grid, then who stands on each).
+    /// </summary>
+    public void SendMapArea(Session session)
+    {
+        var character = session.Character!;
+        if (MapOf(character.MapId) is not { } current)
+        {
+            return;
+        }
+
+        var grid = new Guid[3, 3];
+        foreach (var map in Maps.Where(map => Math.Abs(map.GridX - current.GridX) <= 1 && Math.Abs(map.GridY - current.GridY) <= 1))
+        {
+            grid[map.GridX - current.GridX + 1, map.GridY - current.GridY + 1] = map.Id;
+        }
+
+        Send(session, new MapGridPacket(grid));
+        foreach (var id in grid)
+        {
+            if (MapOf(id) is not { } map)
+            {
+                continue;
+            }
+
+            var entities = map.Entities.Select(placement => EntityOf(placement, map.Id))
+                .Concat(Players.Where(other => other != session && other.Character!.MapId == map.Id).Select(other => EntityOf(other.Character!, false)))
+                .ToArray();
+            Send(session, new MapEntitiesPacket(map.Id, entities));
+        }
+    }
+
+    private void OnMove(Session session, MovePacket packet)
+    {
+        var character = session.Character!;
+        var map = MapOf(packet.MapId);
+        var blocked = map == null ||
+                      packet.X < 0 || packet.Y < 0 || packet.X >= map.Width || packet.Y >= map.Height ||
+                      map.Blocked.Any(tile => tile.Length == 2 && tile[0] == packet.X && tile[1] == packet.Y);
+        if (blocked)
+        {
+            // Back where the server holds it.
+            Send(session, new EntityMovePacket(character.Id, character.MapId, character.X, character.Y, character.Direction, true));
+            return;
+        }
+
+        var changedMap = character.MapId != packet.MapId;
+        if (changedMap)
+        {
+            SendToMap(character.MapId, new EntityLeftPacket(character.Id, character.MapId), session);
+        }
+
+        (character.MapId, character.X, character.Y, character.Direction) = (packet.MapId, packet.X, packet.Y, packet.Direction);
+        if (changedMap)
+        {
+            SendMapArea(session);
+            SendToMap(character.MapId, EntityOf(character, false), session);
+        }
+        else
+        {
+            SendToMap(character.MapId, new EntityMovePacket(character.Id, character.MapId, character.X, character.Y, character.Direction, false), session);
+        }
+
+        foreach (var trigger in map!.Triggers.Where(trigger => trigger.X == packet.X && trigger.Y == packet.Y))
+        {
+            RunCommand(session, trigger.Open);
+        }
+    }
+
+    private void OnDirection(Session session, DirectionPacket packet)
+    {
+        var character = session.Character!;
+        character.Direction = packet.Direction;
+        SendToMap(character.MapId, new EntityDirectionPacket(character.Id, packet.Direction), session);
+    }
+
+    /// <summary>
+    /// A strike is shown to the others; striking an entity the data names opens what it names.
+    /// </summary>
+    private void OnAttack(Session session, AttackPacket packet)
+    {
+        var character = session.Character!;
+        SendToMap(character.MapId, new EntityAttackPacket(character.Id, packet.Target, 400), session);
+        if (packet.Target == Guid.Empty)
+        {
+            return;
+        }
+
+        foreach (var trigger in MapOf(character.MapId)?.Triggers.Where(trigger => trigger.EntityId == packet.Target) ?? [])
+        {
+            RunCommand(session, trigger.Open);
+        }
+    }
+
+    /// <summary>
+    /// A line starting with / is one of the stand-in's commands; any other goes to its channel.
+    /// </summary>
+    private void OnChat(Session session, ChatMsgPacket packet)
+    {
+        var character = session.Character!;
+        var message = packet.Message?.Trim() ?? string.Empty;
+        if (message.Length == 0)
+        {
+            return;
+        }
+
+        if (message.StartsWith('/'))
+        {
+            RunCommand(session, message[1..]);
+            return;
+        }
+
+        if (!string.IsNullOrWhiteSpace(packet.Target))
+        {
+            var target = Players.FirstOrDefault(other => string.Equals(other.Character!.Name, packet.Target.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (target == null)
+            {
+                Tell(session, $"{packet.Target} n'est pas en ligne.", ChatMessageType.StatusChannels);
+                return;
+            }
+
+            Send(target, new ChatMessagePacket(message, ChatMessageType.Local, character.Name));
+            Send(session, new ChatMessagePacket(message, ChatMessageType.Local, character.Name));
+            return;
+        }
+
+        var line = new ChatMessagePacket(message, ChannelOf(packet.Channel), character.Name);
+        switch (line.Type)
+        {
+            case ChatMessageType.Local:
+                SendToMap(character.MapId, line);
+                break;
+            case ChatMessageType.Party:
+                foreach (var member in PartyOf(session))
+                {
+                    Send(member, line);
+                }
+
+                break;
+            case ChatMessageType.Guild:
+                foreach (var member in Players.Where(other => GuildOf(other) is { } guild && guild == GuildOf(session)))
+                {
+                    Send(member, line);
+                }
+
+                break;
+            default:
+                SendToPlayers(line);
+                break;
+        }
+    }
+
+    private static ChatMessageType ChannelOf(byte channel) => channel switch
+    {
+        0 => ChatMessageType.Local,
+        2 => ChatMessageType.Party,
+        3 => ChatMessageType.Guild,
+        _ => ChatMessageType.Global,
+    };
+
+    /// <summary>
+    /// A line of the game's own in the player's chat.
+    /// </summary>
+    public void Tell(Session session, string message, ChatMessageType type = ChatMessageType.StatusChannels) =>
+        Send(session, new ChatMessagePacket(message, type, string.Empty));
+}
