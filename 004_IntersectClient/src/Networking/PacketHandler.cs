@@ -1,0 +1,27 @@
+using Intersect.Core;
+using Intersect.Network;
+
+using Microsoft.Extensions.Logging;
+
+namespace Intersect.Client.Networking;
+
+/// <summary>
+/// Takes each packet the server sends, on the game loop, to the handling registered for its type.
+/// </summary>
+public static partial class PacketHandler
+{
+    private static readonly Dictionary<Type, Action<IntersectPacket>> Handlers = [];
+
+    private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
+
+    public static void HandlePacket(IntersectPacket packet)
+    {
+        if (Handlers.TryGetValue(packet.GetType(), out var handler))
+        {
+            handler(packet);
+            return;
+        }
+
+        ApplicationContext.Context.Value?.Logger.LogDebug("no handling yet for {Packet}", packet.GetType().Name);
+    }
+}
