@@ -20,4 +20,16 @@ public enum EtatHeritage : byte
     Tenace = 6,
 
     Riposte = 7,
+
+    // The names the client's combat code reads, for the values above (same numbers).
+    AucunTel = Aucun,
+    Front = Repousse,
+    Gele = Repousse,
+    Contre = Flanc,
+    DeFlanc = Flanc,
+    Ebranle = Flanc,
+    Emporte = Souleve,
+    Enracine = Souleve,
+    Lance = Plante,
+    Parade = Riposte,
 }

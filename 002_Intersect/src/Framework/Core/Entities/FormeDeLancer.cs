@@ -19,4 +19,11 @@ public enum FormeDeLancer : byte
     Lourd = 1 << 4,
 
     DeLHeritage = 1 << 7,
+
+    // The names the client's combat code reads, for the values above (same numbers).
+    Aucune = Simple,
+    Froide = Long,
+    Refraichie = Critique,
+    Premiere = Cueilli,
+    Heritage = DeLHeritage,
 }

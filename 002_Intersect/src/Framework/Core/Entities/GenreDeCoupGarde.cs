@@ -14,4 +14,7 @@ public enum GenreDeCoupGarde : byte
     Boule,
 
     Rayon,
+
+    // The names the client's combat code reads, for the values above (same numbers).
+    LourdElyrien = Lourd,
 }

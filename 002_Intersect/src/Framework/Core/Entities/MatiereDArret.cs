@@ -27,4 +27,15 @@ public enum MatiereDArret : byte
     Ligne = 8,
 
     Bord = 9,
+
+    // The names the client's combat code reads, for the values above (same numbers).
+    Fer = Aucune,
+    Bois = Arbre,
+    Pierre = Rocher,
+    Rocheuse = Rocher,
+    Roche = Falaise,
+    Cloison = Falaise,
+    Mur = Corps,
+    Dalle = Sol,
+    Marche = Bord,
 }

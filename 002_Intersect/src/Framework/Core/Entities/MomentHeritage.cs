@@ -15,4 +15,10 @@ public enum MomentHeritage : byte
     Onde = 1 << 2,
 
     Signature = 1 << 3,
+
+    // The names the client's combat code reads, for the values above (same numbers).
+    HorsHeritage = Aucun,
+    BouleHydro = Boule,
+    OndeDeChoc = Onde,
+    HachoirDeCanon = Signature,
 }

@@ -15,4 +15,9 @@ public enum SensDeDirection : byte
     /// Tout à fait de côté : ni l'un ni l'autre.
     /// </summary>
     DeCote,
+
+    // The names the client's combat code reads, for the values above (same numbers).
+    Parade = VersLui,
+    Contre = Oppose,
+    Algorithme = DeCote,
 }

@@ -14,4 +14,7 @@ public enum GesteDeCoup : byte
     ChargeAnnulee,
 
     FrappeDeClash = 4,
+
+    // The names the client's combat code reads, for the values above (same numbers).
+    CancelChargedStrike = ChargeAnnulee,
 }

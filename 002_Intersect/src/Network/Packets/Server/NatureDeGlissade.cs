@@ -22,4 +22,22 @@ public enum NatureDeGlissade : byte
     Pousse,
 
     Fauche,
+
+    // The names the client's combat code reads, for the values above (same numbers).
+    Glissade = Ordinaire,
+    Lancee = Projection,
+    GlissadeBallante = Projection,
+    FrapperPourSoulever = Projection,
+    Dodge = Poursuite,
+    Clignement = Poursuite,
+    Rush = Ruee,
+    VersLaCible = Ruee,
+    FlatChargeHit = Ruee,
+    Bounce = Bond,
+    Roll = Dash,
+    Rafale = Dash,
+    PitBoss = Chute,
+    LeCoupLourd = Pousse,
+    Direction = Pousse,
+    FuiteHeraldique = Fauche,
 }

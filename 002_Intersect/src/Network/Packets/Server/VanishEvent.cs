@@ -14,4 +14,8 @@ public enum VanishEvent : byte
     Poursuite = 3,
 
     Jetons = 4,
+
+    // The names the client's combat code reads, for the values above (same numbers).
+    Perfect = Evaded,
+    Escape = Poursuite,
 }
