@@ -10,4 +10,8 @@ public enum BeamPhase : byte
     Charging = 1,
 
     Firing = 2,
+
+    FlyingUp = 3,
+
+    Declined = 4,
 }

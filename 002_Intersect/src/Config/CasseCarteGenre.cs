@@ -13,4 +13,6 @@ public enum CasseCarteGenre
 
     /// <summary>Une rue, un feu rouge, un distributeur.</summary>
     Ville,
+
+    RuePassante = 3,
 }

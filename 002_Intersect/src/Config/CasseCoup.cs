@@ -23,4 +23,30 @@ public enum CasseCoup : byte
     Corps,
 
     Balle,
+
+    ChuteArbre = 8,
+
+    Crate = 9,
+
+    Eclats = 10,
+
+    Fendu = 11,
+
+    Fissure = 12,
+
+    Fleche = 13,
+
+    Hache = 14,
+
+    HeavyAxeHit = 15,
+
+    LightAxeHit = 16,
+
+    MagieMusique = 17,
+
+    Tombe = 18,
+
+    TonerreFeu = 19,
+
+    VerIFeu = 20,
 }

@@ -24,4 +24,32 @@ public enum CasseEtat : byte
     /// Réduit en miettes.
     /// </summary>
     Casse,
+
+    EnFeu = Feu,
+
+    Abattu = 4,
+
+    Accompli = 5,
+
+    Brise = 6,
+
+    Brule = 7,
+
+    Brulee = 8,
+
+    Calcinee = 9,
+
+    Encaisse = 10,
+
+    Gratte = 11,
+
+    Ouvert = 12,
+
+    Paquet = 13,
+
+    Repousse = 14,
+
+    Rompue = 15,
+
+    Tombe = 16,
 }

@@ -34,4 +34,70 @@ public enum CasseGenre
 
     /// <summary>Une poubelle qu'on a frappée.</summary>
     Poubelle,
+
+    Charbon = 10,
+
+    Colonne = 11,
+
+    Decor = 12,
+
+    DuVocable = 13,
+
+    Feuillage = 14,
+
+    France = 15,
+
+    Fruitier = 16,
+
+    GrandArbre = 17,
+
+    Haie = 18,
+
+    Hardial = 19,
+
+    Herbe = 20,
+
+    Indestructible = 21,
+
+    Lampadaire = 22,
+
+    Lave = 23,
+
+    MagieFeu = 24,
+
+    MagieTonnerre = 25,
+
+    Metal = 26,
+
+    Mur = 27,
+
+    Neige = 28,
+
+    Orgue = 29,
+
+    Palissade = 30,
+
+    Pierre = 31,
+
+    PotGemmeChampignon = 32,
+
+    PotGemmeChampignonVert = 33,
+
+    Roche = 34,
+
+    Rocher = 35,
+
+    Ruine = 36,
+
+    Sapin = 37,
+
+    SmallZone = 38,
+
+    Sol = 39,
+
+    Tree = 40,
+
+    Vigne = 41,
+
+    Vigneron = 42,
 }

@@ -18,4 +18,14 @@ public enum CasseTrace : byte
     Fissure,
 
     Empreinte,
+
+    Coupure = 4,
+
+    Effondrement = 5,
+
+    Gravats = 6,
+
+    Marque = 7,
+
+    Trou = 8,
 }

@@ -34,4 +34,12 @@ public enum FlightEvent
     /// A second stance refused to start inside its own cooldown.
     /// </summary>
     CloudRefused,
+
+    Chute = Dive,
+
+    Refuse = CloudRefused,
+
+    None = State,
+
+    Cloud = 6,
 }

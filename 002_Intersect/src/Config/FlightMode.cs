@@ -13,4 +13,6 @@ public enum FlightMode
     Cloud = 1,
 
     Ki = 2,
+
+    Nuage = Cloud,
 }

@@ -46,6 +46,9 @@ public class HeritageTechniquesVuOptions
 
     public int RayonEpaisseur3Px { get; set; }
 
+    /// <summary>The dark ring drawn around the beam, in tenths of a pixel; 0 for none.</summary>
+    public int RayonCerneDixiemes { get; set; } = 10;
+
     internal void Borner()
     {
         BouleAttenteMs = Math.Max(0, BouleAttenteMs);

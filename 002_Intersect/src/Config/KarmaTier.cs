@@ -12,4 +12,10 @@ public enum KarmaTier
     Suspect,
 
     Criminal,
+
+    Good = Hero,
+
+    Heroic = Hero,
+
+    Villain = Criminal,
 }

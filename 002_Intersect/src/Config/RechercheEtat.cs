@@ -54,4 +54,14 @@ public enum RechercheEtat : byte
     /// L'affaire est tombée sans suite.
     /// </summary>
     Semee,
+
+    Arrete = 10,
+
+    Indifferent = 11,
+
+    LveTot = 12,
+
+    Note = 13,
+
+    Surveillance = 14,
 }

@@ -10,4 +10,14 @@ public enum RibbonContractKind
     HeroHead,
 
     Sabotage,
+
+    Casse = 3,
+
+    Head = 4,
+
+    Hunted = 5,
+
+    Tracked = 6,
+
+    Transformed = 7,
 }

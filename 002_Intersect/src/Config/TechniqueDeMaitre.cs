@@ -15,4 +15,8 @@ public enum TechniqueDeMaitre : byte
     Kienzan = 2,
 
     Makankosappo = 3,
+
+    Makanko = Makankosappo,
+
+    Kihogeki = 4,
 }

@@ -16,4 +16,8 @@ public enum TrackingRadarResult
     NoRadar,
 
     NotAllowed,
+
+    TargetNotWanted = NotWanted,
+
+    TargetOffline = Offline,
 }

@@ -8,4 +8,12 @@ public enum WantedContractKind
     Criminal,
 
     Police,
+
+    Bounty = 2,
+
+    Faction = 3,
+
+    Gang = 4,
+
+    PoliceBounty = 5,
 }

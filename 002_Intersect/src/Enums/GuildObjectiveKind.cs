@@ -14,4 +14,6 @@ public enum GuildObjectiveKind
     Gathering,
     Crafting,
     ClanExperience,
+
+    Crafts = Crafting,
 }

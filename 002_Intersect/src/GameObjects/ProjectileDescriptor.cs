@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 
 namespace Intersect.GameObjects;
 
+/// <summary>A projectile: how far it flies, how many are thrown, and how it aims.</summary>
 public class ProjectileDescriptor : DatabaseObject<ProjectileDescriptor>, IFolderable
 {
     [JsonConstructor]
@@ -14,6 +15,17 @@ public class ProjectileDescriptor : DatabaseObject<ProjectileDescriptor>, IFolde
     public ProjectileDescriptor()
     {
     }
+
+    /// <summary>The distance it flies, in tiles.</summary>
+    public int Range { get; set; } = 1;
+
+    /// <summary>How many are thrown at once.</summary>
+    public int Quantity { get; set; } = 1;
+
+    /// <summary>It follows its target, or flies straight at where the target was.</summary>
+    public bool HomingBehavior { get; set; }
+
+    public bool DirectShotBehavior { get; set; }
 
     public string Folder { get; set; } = string.Empty;
 }

@@ -10,4 +10,14 @@ public enum TeachingMaster
     Tortue = 2,
     Tenshinhan = 3,
     Krillin = 4,
+
+    Aucun = None,
+
+    Roshi = Tortue,
+
+    Kami = 5,
+
+    Dende = 6,
+
+    Tsuru = 7,
 }

@@ -9,4 +9,10 @@ public enum TrialObjectiveKind
     Count = 1,
     Bar = 2,
     EnemyBar = 3,
+
+    Exchange = 4,
+
+    Kill = 5,
+
+    Meter = 6,
 }

@@ -21,4 +21,50 @@ public enum CoupHeritage : byte
     FaucheHoraire = 6,
 
     FaucheAntihoraire = 7,
+
+    Attente = 8,
+
+    Avant = 9,
+
+    Contre = 10,
+
+    CoupSaute = 11,
+
+    CrochetHautCote = 12,
+
+    DirectHautCorps = 13,
+
+    Fauche = 14,
+
+    FaucheAuSol = 15,
+
+    FaucheEnPlusieurs = 16,
+
+    Fente = 17,
+
+    Fort = 18,
+
+    Lourd = 19,
+
+    Parade = 20,
+
+    Pied = 21,
+
+    PiedEnLAir = 22,
+
+    PiedbdArmes = 23,
+
+    Retourne = 24,
+
+    Revers = 25,
+
+    Ruee = 26,
+
+    Souffle = 27,
+
+    Soulevee = 28,
+
+    Taille = 29,
+
+    Vol = 30,
 }

@@ -20,4 +20,24 @@ public enum EtatHeritage : byte
     Tenace = 6,
 
     Riposte = 7,
+
+    DeFlanc = Flanc,
+
+    AucunTel = 8,
+
+    Contre = 9,
+
+    Ebranle = 10,
+
+    Emporte = 11,
+
+    Enracine = 12,
+
+    Front = 13,
+
+    Gele = 14,
+
+    Lance = 15,
+
+    Parade = 16,
 }

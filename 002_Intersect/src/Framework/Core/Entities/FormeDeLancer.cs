@@ -19,4 +19,14 @@ public enum FormeDeLancer : byte
     Lourd = 1 << 4,
 
     DeLHeritage = 1 << 7,
+
+    Aucune = Simple,
+
+    Heritage = DeLHeritage,
+
+    Premiere = Long,
+
+    Froide = Critique,
+
+    Refraichie = Cueilli,
 }

@@ -14,4 +14,6 @@ public enum GenreDeCoupGarde : byte
     Boule,
 
     Rayon,
+
+    LourdElyrien = 5,
 }

@@ -27,4 +27,22 @@ public enum MatiereDArret : byte
     Ligne = 8,
 
     Bord = 9,
+
+    Bois = 10,
+
+    Cloison = 11,
+
+    Dalle = 12,
+
+    Fer = 13,
+
+    Marche = 14,
+
+    Mur = 15,
+
+    Pierre = 16,
+
+    Roche = 17,
+
+    Rocheuse = 18,
 }

@@ -15,4 +15,12 @@ public enum MomentHeritage : byte
     Onde = 1 << 2,
 
     Signature = 1 << 3,
+
+    HorsHeritage = Aucun,
+
+    BouleHydro = Boule,
+
+    OndeDeChoc = Onde,
+
+    HachoirDeCanon = Signature,
 }

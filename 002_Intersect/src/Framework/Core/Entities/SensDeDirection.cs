@@ -15,4 +15,10 @@ public enum SensDeDirection : byte
     /// Tout à fait de côté : ni l'un ni l'autre.
     /// </summary>
     DeCote,
+
+    Algorithme = 4,
+
+    Contre = 5,
+
+    Parade = 6,
 }

@@ -8,4 +8,6 @@ public enum MarketListingState : byte
     Active = 0,
     Expired = 1,
     Sold = 2,
+
+    InCollection = 3,
 }

@@ -28,4 +28,28 @@ public enum MarketResult : byte
     Error,
     LinkedAccount,
     AccountTooYoung,
+
+    BoughtLimited = 23,
+
+    BoundToAccount = 24,
+
+    CollectedPartially = 25,
+
+    CurrencyItemId = 26,
+
+    Empty = 27,
+
+    LinkedToken = 28,
+
+    MyListingExpired = 29,
+
+    MyListingSold = 30,
+
+    Pending = 31,
+
+    Returned = 32,
+
+    Sold = 33,
+
+    TokenTooYoung = 34,
 }

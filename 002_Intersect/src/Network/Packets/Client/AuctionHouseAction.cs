@@ -9,5 +9,7 @@ namespace Intersect.Network.Packets.Client;
         BuyListing = 2,
         CancelListing = 3,
         GetCompletedSales = 4,
-        CollectSale = 5
+        CollectSale = 5,
+        Create = CreateListing,
+        SearchSold = 6,
     }

@@ -14,4 +14,6 @@ public enum GesteDeCoup : byte
     ChargeAnnulee,
 
     FrappeDeClash = 4,
+
+    CancelChargedStrike = ChargeAnnulee,
 }

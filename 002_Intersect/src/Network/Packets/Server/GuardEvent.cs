@@ -9,4 +9,20 @@ public enum GuardEvent : byte
     Perfect = 1,
     Break = 2,
     Blocked = 3,
+
+    Aucun = None,
+
+    Broken = Break,
+
+    Rebuffade = Break,
+
+    Hit = Blocked,
+
+    Coup = Blocked,
+
+    Released = 4,
+
+    Ecourte = 5,
+
+    BreakLine = 6,
 }

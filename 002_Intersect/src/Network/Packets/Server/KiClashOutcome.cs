@@ -8,4 +8,8 @@ public enum KiClashOutcome : byte
     Tie = 0,
     FirstWins = 1,
     SecondWins = 2,
+
+    FirstStronger = FirstWins,
+
+    SecondStronger = SecondWins,
 }

@@ -22,4 +22,36 @@ public enum NatureDeGlissade : byte
     Pousse,
 
     Fauche,
+
+    Bounce = 9,
+
+    Clignement = 10,
+
+    Direction = 11,
+
+    Dodge = 12,
+
+    FlatChargeHit = 13,
+
+    FrapperPourSoulever = 14,
+
+    FuiteHeraldique = 15,
+
+    Glissade = 16,
+
+    GlissadeBallante = 17,
+
+    Lancee = 18,
+
+    LeCoupLourd = 19,
+
+    PitBoss = 20,
+
+    Rafale = 21,
+
+    Roll = 22,
+
+    Rush = 23,
+
+    VersLaCible = 24,
 }

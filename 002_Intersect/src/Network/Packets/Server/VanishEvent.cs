@@ -14,4 +14,14 @@ public enum VanishEvent : byte
     Poursuite = 3,
 
     Jetons = 4,
+
+    Cast = Started,
+
+    Denied = Refused,
+
+    Escape = Evaded,
+
+    Blocked = 5,
+
+    Perfect = 6,
 }

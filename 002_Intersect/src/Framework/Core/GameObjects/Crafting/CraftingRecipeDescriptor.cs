@@ -33,5 +33,8 @@ public class CraftingRecipeDescriptor : DatabaseObject<CraftingRecipeDescriptor>
 
     public long ProfessionExperience { get; set; }
 
+    /// <summary>The workshop that offers the recipe.</summary>
+    public Guid CraftingTableId { get; set; }
+
     public string Folder { get; set; } = string.Empty;
 }

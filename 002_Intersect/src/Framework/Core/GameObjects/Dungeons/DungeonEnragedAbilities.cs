@@ -19,4 +19,8 @@ public enum DungeonEnragedAbilities : byte
     /// Only once he is enraged.
     /// </summary>
     WhenEnraged = 1,
+
+    None = Never,
+
+    FromFight = WhenEnraged,
 }

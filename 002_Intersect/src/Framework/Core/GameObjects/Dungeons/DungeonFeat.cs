@@ -48,4 +48,34 @@ public enum DungeonFeat : byte
     /// <see cref="Explorer"/> et <see cref="Veteran"/> ensemble.
     /// </summary>
     Legend = 22,
+
+    NoBeansLost = NoBeans,
+
+    FastRoom = RoomUnderSeconds,
+
+    NoRoomKo = RoomWithoutKo,
+
+    PerfectBoss = NpcUntouched,
+
+    None = 23,
+
+    Cleared = 24,
+
+    AllBeans = 25,
+
+    Earning = 26,
+
+    Life = 27,
+
+    NoAfk = 28,
+
+    NoBreak = 29,
+
+    NoLevelling = 30,
+
+    NoSurge = 31,
+
+    Power = 32,
+
+    Speed = 33,
 }

@@ -19,4 +19,8 @@ public enum DungeonObjective : byte
     /// The named boss of the room must be gone when the exit fires.
     /// </summary>
     KillNpc = 2,
+
+    KillAllMonsters = KillAll,
+
+    ReachRoom = 3,
 }

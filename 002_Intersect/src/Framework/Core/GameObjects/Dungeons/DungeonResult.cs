@@ -66,4 +66,8 @@ public enum DungeonResult : byte
     /// This difficulty is not open yet.
     /// </summary>
     DifficultyLocked = 12,
+
+    Invalid = InvalidDungeon,
+
+    RoomFinished = RoomCleared,
 }

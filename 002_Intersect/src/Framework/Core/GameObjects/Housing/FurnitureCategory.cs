@@ -12,4 +12,12 @@ public enum FurnitureCategory : byte
     Decor = 2,
 
     Wall = 3,
+
+    Confort = Comfort,
+
+    Rangement = Storage,
+
+    Decoration = Decor,
+
+    Mur = Wall,
 }

@@ -12,4 +12,12 @@ public enum FurniturePlacement : byte
     Wall = 2,
 
     Rug = 3,
+
+    Mur = Wall,
+
+    ContreMur = AgainstWall,
+
+    Tapis = Rug,
+
+    WallItem = Wall,
 }

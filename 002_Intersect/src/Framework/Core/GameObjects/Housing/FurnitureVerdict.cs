@@ -18,4 +18,14 @@ public enum FurnitureVerdict : byte
     KeepEntranceFree = 5,
 
     Occupied = 6,
+
+    Allowed = Ok,
+
+    Clear = Ok,
+
+    Outside = OutsideRoom,
+
+    AgainstWall = AgainstWallOnly,
+
+    Entrance = KeepEntranceFree,
 }

@@ -19,4 +19,10 @@ public enum HouseAccess : byte
     /// Only the owner enters; guests knock at the door.
     /// </summary>
     Locked = 2,
+
+    Friends = FriendsAndGuild,
+
+    Kick = 3,
+
+    Admin = 4,
 }

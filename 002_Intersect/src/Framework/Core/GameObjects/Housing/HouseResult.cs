@@ -153,4 +153,20 @@ public enum HouseResult : byte
     /// The folded piece does not fit.
     /// </summary>
     FoldedDoesNotFit = 30,
+
+    AlreadyOwned = 31,
+
+    AreaTaken = 32,
+
+    CannotPlace = 33,
+
+    KnockSent = 34,
+
+    NobodyHome = 35,
+
+    NotDecoratable = 36,
+
+    NotPlotted = 37,
+
+    PackedAll = 38,
 }

@@ -24,4 +24,6 @@ public enum RotateOutcome : byte
     /// The piece shows its right hand again.
     /// </summary>
     Unmirrored = 3,
+
+    Turned = NextVariant,
 }

@@ -16,4 +16,24 @@ public enum BossAbilityKind : byte
     Fissures = 4,
 
     GoldRain = 5,
+
+    Rockfall = RockFall,
+
+    Barrage = 6,
+
+    Beam = 7,
+
+    Boulders = 8,
+
+    Hail = 9,
+
+    Laser = 10,
+
+    Lightning = 11,
+
+    OrbitalStrike = 12,
+
+    RapidFire = 13,
+
+    Rocks = 14,
 }

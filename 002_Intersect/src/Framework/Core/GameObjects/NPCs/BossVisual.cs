@@ -10,4 +10,10 @@ public enum BossVisual : byte
     GoldenColossus,
 
     Galvoria,
+
+    Normal = Standard,
+
+    Colossus = GoldenColossus,
+
+    Histoire = 3,
 }

@@ -8,4 +8,8 @@ public enum TerrainKind : byte
     Buildable = 0,
 
     Prebuilt = 1,
+
+    Free = Buildable,
+
+    Lot = Prebuilt,
 }
