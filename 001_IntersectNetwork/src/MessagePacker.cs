@@ -22,7 +22,11 @@ public sealed class MessagePacker
 
     public PacketRegistry Registry { get; }
 
-    public MessagePackSerializerOptions Options { get; } = MessagePackSerializerOptions.Standard;
+    /// <summary>
+    /// Packets are keyed MessagePack objects; a nested value whose class carries no MessagePack
+    /// attributes goes by its member names.
+    /// </summary>
+    public MessagePackSerializerOptions Options { get; } = MessagePack.Resolvers.ContractlessStandardResolver.Options;
 
     /// <summary>
     /// The packet framed for the wire, behind the key of its type.

@@ -20,7 +20,7 @@ public sealed partial class GameServer
         {
             foreach (var (name, (help, _)) in _commands.OrderBy(pair => pair.Key))
             {
-                Tell(session, $"/{name} : {help}");
+                Tell(session, help.StartsWith('/') ? help : $"/{name} : {help}");
             }
         });
     }
