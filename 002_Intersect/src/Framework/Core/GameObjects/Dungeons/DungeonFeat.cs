@@ -65,7 +65,7 @@ public enum DungeonFeat : byte
 
     Earning = 26,
 
-    Life = 27,
+    Life = CompleteHard,
 
     NoAfk = 28,
 
@@ -75,7 +75,7 @@ public enum DungeonFeat : byte
 
     NoSurge = 31,
 
-    Power = 32,
+    Power = CompleteHeroic,
 
-    Speed = 33,
+    Speed = CompleteNormal,
 }
