@@ -1,0 +1,100 @@
+using Intersect.Localization;
+
+namespace Intersect.Client.Localization;
+
+public static partial class Strings
+{
+    /// <summary>Les contrats du Ruban Rouge.</summary>
+    public static class RubanRouge
+    {
+        public static LocalizedString TrackerSmuggling = new("Livrer : {00}");
+        public static LocalizedString TrackerHead = new("Abattre {00}");
+        public static LocalizedString TrackerDeliver = new("Livraison : {00}");
+        public static LocalizedString HeadSeen = new("Vu à {00} il y a {01}");
+        public static LocalizedString TrackerPay = new("{00} zénis · +{01} réputation");
+        public static LocalizedString KindSmuggling = new("Contrebande");
+        public static LocalizedString KindSabotage = new("Sabotage");
+        public static LocalizedString KindHead = new("Contrat sur un héros");
+        public static LocalizedString Title = new("Ruban Rouge");
+        public static LocalizedString TraffickerIn = new("Trafiquant · {00}");
+        public static LocalizedString Trafficker = new("Trafiquant");
+        public static LocalizedString Reputation = new("Réputation {00} / {01}");
+        public static LocalizedString NextGrade = new("Prochain grade : {00} à {01}");
+        public static LocalizedString TopGrade = new("Grade le plus haut atteint !");
+        public static LocalizedString TabContractsCount = new("Contrats ({00})");
+        public static LocalizedString TabContracts = new("Contrats");
+        public static LocalizedString TabMarket = new("Marché noir");
+        public static LocalizedString TabGrades = new("Grades");
+        public static LocalizedString TabRules = new("Règles");
+        public static LocalizedString FooterCount = new("Contrats : {00}/{01} · aujourd'hui : {02}/{03}");
+        public static LocalizedString Bounty = new("Ta tête est mise à prix : {00} zénis");
+        public static LocalizedString NoBounty = new("Aucune prime sur ta tête");
+        public static LocalizedString Grade0 = new("Larbin");
+        public static LocalizedString Grade1 = new("Homme de main");
+        public static LocalizedString Grade2 = new("Sergent");
+        public static LocalizedString Grade3 = new("Lieutenant");
+        public static LocalizedString Grade4 = new("Commandant");
+        public static LocalizedString Grade5 = new("Général");
+        public static LocalizedString Opens0 = new("Contrebande");
+        public static LocalizedString Opens1 = new("Sabotages");
+        public static LocalizedString Opens2 = new("Déguisement au marché noir");
+        public static LocalizedString Opens3 = new("Contrats sur les héros");
+        public static LocalizedString Opens4 = new("Brouilleur au marché noir");
+        public static LocalizedString Opens5 = new("Tout le respect du Ruban Rouge");
+        public static LocalizedString NoContractYet = new("Aucun contrat pour l'instant. Reviens plus tard.");
+        public static LocalizedString GradeTag = new("Grade {00}");
+        public static LocalizedString SmugglingWho = new("À livrer à {00}");
+        public static LocalizedString HeadWho = new("Héros de niveau {00}");
+        public static LocalizedString RepChip = new("+{00} réputation");
+        public static LocalizedString SmugglingArrival = new("Livre la marchandise au receleur de {00}.");
+        public static LocalizedString SmugglingNoFly = new("Impossible de voler avec la marchandise.");
+        public static LocalizedString SmugglingSeized = new("Arrêté, tu perds la marchandise.");
+        public static LocalizedString HeadSeenNow = new("Vu à {00} à l'instant");
+        public static LocalizedString HeadDownNone = new("N'a encore arrêté aucun criminel.");
+        public static LocalizedString HeadDownOne = new("A déjà arrêté un criminel.");
+        public static LocalizedString HeadDownMany = new("A déjà arrêté {00} criminels.");
+        public static LocalizedString HeadGap = new("Ton niveau {00} : vise un héros à {01} niveaux d'écart au plus.");
+        public static LocalizedString HeadWarned = new("Le héros sera prévenu qu'on en veut à sa vie.");
+        public static LocalizedString HeadOffline = new("Hors ligne pour le moment.");
+        public static LocalizedString Taken = new("Pris");
+        public static LocalizedString Abandon = new("Abandonner");
+        public static LocalizedString DoneToday = new("Déjà fait aujourd'hui");
+        public static LocalizedString GradeLocked = new("Grade {00} requis");
+        public static LocalizedString OneAtATime = new("Un contrat à la fois");
+        public static LocalizedString NoMoreToday = new("Plus de contrat aujourd'hui");
+        public static LocalizedString Take = new("Prendre");
+        public static LocalizedString Purse = new("Ta bourse");
+        public static LocalizedString ZeniShort = new("{00} z");
+        public static LocalizedString Carried = new("Sur toi : {00}");
+        public static LocalizedString Unit = new("l'unité");
+        public static LocalizedString Unavailable = new("Indisponible");
+        public static LocalizedString GradeRequired = new("Grade {00} requis");
+        public static LocalizedString NoZeni = new("Pas assez de zénis");
+        public static LocalizedString Buy = new("Acheter");
+        public static LocalizedString SmokeBombEffect = new("Fumigène : échappe à une arrestation en cours.");
+        public static LocalizedString DisguiseEffect = new("Déguisement : les témoins ne te reconnaissent plus.");
+        public static LocalizedString JammerEffect = new("Brouilleur : les radars de traque perdent ta trace.");
+        public static LocalizedString UsedUp = new("Usage unique");
+        public static LocalizedString Minutes = new("{00} min");
+        public static LocalizedString You = new("Toi");
+        public static LocalizedString GradesNote = new("Les contrats remplis font monter ta réputation et ton grade.");
+        public static LocalizedString RulesContracts = new("Contrats");
+        public static LocalizedString RuleOutlaws = new("Le Ruban Rouge ne traite qu'avec les hors-la-loi.");
+        public static LocalizedString RuleDaily = new("{00} contrat(s) à la fois, {01} par jour au plus.");
+        public static LocalizedString RuleSabotage = new("Sabotage : frappe l'installation visée jusqu'à la détruire.");
+        public static LocalizedString RuleSmuggling = new("Contrebande : porte la marchandise au receleur, à pied.");
+        public static LocalizedString RuleHero = new("Contrat sur un héros : à {00} niveaux d'écart au plus.");
+        public static LocalizedString RulesPay = new("Paie");
+        public static LocalizedString RuleZeniOnly = new("Le Ruban Rouge paie en zénis, jamais en expérience.");
+        public static LocalizedString RuleMore = new("Plus le contrat est risqué, plus il rapporte.");
+        public static LocalizedString RuleShare = new("En groupe, la paie est partagée.");
+        public static LocalizedString RuleSpend = new("Dépense tes gains au marché noir.");
+        public static LocalizedString RulesCaught = new("Si tu te fais prendre");
+        public static LocalizedString RuleHunted = new("Pendant un contrat, la police peut te traquer.");
+        public static LocalizedString RuleArrested = new("Arrêté, tu perds {00} de réputation.");
+        public static LocalizedString RuleSeized = new("La marchandise transportée est saisie.");
+        public static LocalizedString RulesGrades = new("Grades");
+        public static LocalizedString RuleRise = new("La réputation fait monter ton grade.");
+        public static LocalizedString RuleGradeGives = new("Chaque grade ouvre de nouveaux contrats et articles.");
+    }
+}

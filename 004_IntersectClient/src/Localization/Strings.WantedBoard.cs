@@ -1,0 +1,105 @@
+using Intersect.Localization;
+
+namespace Intersect.Client.Localization;
+
+public static partial class Strings
+{
+    /// <summary>Le tableau des avis de recherche.</summary>
+    public static class WantedBoard
+    {
+        public static LocalizedString UnknownPlace = new("Lieu inconnu");
+        public static LocalizedString TrackerCompleted = new("{00} arrêté !");
+        public static LocalizedString TrackerGoBack = new("Retourne au tableau de la police pour encaisser.");
+        public static LocalizedString Reward = new("{00} zénis · {01} EXP");
+        public static LocalizedString TrackerCompletedReward = new("{00} · +{01} réputation");
+        public static LocalizedString TrackerCriminal = new("Traquer {00}");
+        public static LocalizedString TrackerPolice = new("Arrêter {00}");
+        public static LocalizedString NeverSeen = new("Jamais vu");
+        public static LocalizedString LastSeen = new("Vu à {00} il y a {01}");
+        public static LocalizedString Spotted = new("Repéré : {00}");
+        public static LocalizedString Online = new("En ligne");
+        public static LocalizedString OfflineSince = new("Hors ligne depuis {00}");
+        public static LocalizedString Offline = new("Hors ligne");
+        public static LocalizedString TrackerBounty = new("Prime : {00} zénis");
+        public static LocalizedString TrackerReward = new("Récompense : {00}");
+        public static LocalizedString ToCashIn = new("À encaisser");
+        public static LocalizedString Criminal = new("Criminel");
+        public static LocalizedString PoliceBounty = new("Prime de la police");
+        public static LocalizedString GradeTitle = new("Titre : {00}");
+        public static LocalizedString Title = new("Avis de recherche");
+        public static LocalizedString StationIn = new("Poste de police · {00}");
+        public static LocalizedString Station = new("Poste de police");
+        public static LocalizedString RadarHint = new("Le radar de traque se vend au poste de police.");
+        public static LocalizedString Reputation = new("Réputation {00} / {01}");
+        public static LocalizedString NextGrade = new("Prochain grade : {00} à {01}");
+        public static LocalizedString TopGrade = new("Grade le plus haut atteint !");
+        public static LocalizedString TabCriminals = new("Criminels ({00})");
+        public static LocalizedString TabPolice = new("Primes ({00})");
+        public static LocalizedString TabGrades = new("Grades");
+        public static LocalizedString TabRules = new("Règles");
+        public static LocalizedString ContractsHeld = new("Contrats : {00}/{01}");
+        public static LocalizedString Grade0 = new("Recrue");
+        public static LocalizedString Grade1 = new("Agent");
+        public static LocalizedString Grade2 = new("Brigadier");
+        public static LocalizedString Grade3 = new("Inspecteur");
+        public static LocalizedString Grade4 = new("Commissaire");
+        public static LocalizedString Grade5 = new("Préfet");
+        public static LocalizedString NoCriminal = new("Aucun criminel recherché. Le monde est calme.");
+        public static LocalizedString NoBounty = new("Aucune prime pour le moment.");
+        public static LocalizedString DrawnAtLevel = new("Tirées pour ton niveau {00} : niveaux {01} à {02}.");
+        public static LocalizedString Wanted = new("Recherché");
+        public static LocalizedString Level = new("Niveau {00}");
+        public static LocalizedString ClassLevel = new("{00} · niveau {01}");
+        public static LocalizedString BountyUnit = new("zénis");
+        public static LocalizedString OneMurder = new("1 meurtre");
+        public static LocalizedString Murders = new("{00} meurtres");
+        public static LocalizedString OneHunter = new("1 chasseur sur sa piste");
+        public static LocalizedString Hunters = new("{00} chasseurs sur sa piste");
+        public static LocalizedString NoHunter = new("Personne sur sa piste");
+        public static LocalizedString LevelGap = new("{00} niveaux d'écart : tu ne toucheras que {01} zénis.");
+        public static LocalizedString Full = new("Complet");
+        public static LocalizedString HonestOnly = new("Réservé aux honnêtes gens");
+        public static LocalizedString ExpiresIn = new("Expire dans {00}");
+        public static LocalizedString EliteLevel = new("Élite · niveau {00}");
+        public static LocalizedString PaidByPolice = new("Payé par la police");
+        public static LocalizedString FulfilledLine = new("Contrat rempli");
+        public static LocalizedString DoneToday = new("Déjà fait aujourd'hui");
+        public static LocalizedString Done = new("Fait");
+        public static LocalizedString Taken = new("Pris");
+        public static LocalizedString Abandon = new("Abandonner");
+        public static LocalizedString Take = new("Prendre");
+        public static LocalizedString You = new("Toi");
+        public static LocalizedString GainsTitle = new("Ce qui fait monter");
+        public static LocalizedString GainBounty = new("+{00} réputation par prime remplie");
+        public static LocalizedString GainCriminal = new("+{00} réputation par criminel arrêté");
+        public static LocalizedString GainsNote = new("La réputation ne baisse jamais.");
+        public static LocalizedString GradeBounties = new("{00} primes par jour");
+        public static LocalizedString GradeRadar = new("-{00} % sur le radar");
+        public static LocalizedString GradeElite = new("+{00} % sur les primes d'élite");
+        public static LocalizedString GradeRespect = new("Le respect de tes collègues");
+        public static LocalizedString RulesCriminals = new("Criminels");
+        public static LocalizedString RuleRace = new("Le premier qui l'arrête touche la prime.");
+        public static LocalizedString RuleShare = new("Ceux qui l'ont frappé dans les {00} s la partagent.");
+        public static LocalizedString RuleZone = new("Il doit être dans une zone JcJ pour être arrêté.");
+        public static LocalizedString RuleNobody = new("Sans chasseur, sa prime continue de grimper.");
+        public static LocalizedString RuleCloses = new("L'avis se ferme après {00} h sans meurtre.");
+        public static LocalizedString RuleGap = new("À {00} niveaux d'écart ou plus, la prime tombe à {01} %.");
+        public static LocalizedString RulesPolice = new("Primes de la police");
+        public static LocalizedString RuleDaily = new("De {00} à {01} primes par jour, selon ton grade.");
+        public static LocalizedString RuleOnce = new("Chaque prime ne se remplit qu'une fois par jour.");
+        public static LocalizedString RuleTogether = new("En groupe, chacun touche au moins {00} %.");
+        public static LocalizedString RuleNoContract = new("Pas besoin de contrat pour arrêter un criminel.");
+        public static LocalizedString RulesLogout = new("Déconnexion");
+        public static LocalizedString RuleCombat = new("En combat, ton personnage reste quelques instants.");
+        public static LocalizedString RuleOutlaw = new("Un hors-la-loi reste {00} s après s'être déconnecté.");
+        public static LocalizedString RuleChase = new("Une poursuite en cours continue sans toi.");
+        public static LocalizedString RuleOffline = new("Hors ligne plus de {00} h, un criminel quitte le tableau.");
+        public static LocalizedString RulesGrades = new("Grades");
+        public static LocalizedString RuleRise = new("La réputation fait monter ton grade.");
+        public static LocalizedString RuleGradeGives = new("Chaque grade donne plus de primes et des remises.");
+        public static LocalizedString RuleReset = new("Les primes se renouvellent chaque jour.");
+        public static LocalizedString RulesGood = new("Bon à savoir");
+        public static LocalizedString RuleContracts = new("Tu peux tenir {00} contrats à la fois.");
+        public static LocalizedString RuleHour = new("Les contrats se terminent à minuit.");
+    }
+}
