@@ -1,3 +1,4 @@
+using Intersect.Client.Core;
 using Intersect.Client.MonoGame;
 using Intersect.Configuration;
 using Intersect.Core;
@@ -20,6 +21,8 @@ public static class Program
 
         var configuration = ClientConfiguration.Load();
         ApplyTrialDelay(args, configuration.Host, logger);
+
+        CarteGraphique.DemanderLaCartePuissante();
 
         using var game = new IntersectGame();
         game.Run();

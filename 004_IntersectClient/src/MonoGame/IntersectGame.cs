@@ -1,3 +1,7 @@
+using Intersect.Client.Core;
+using Intersect.Client.General;
+using Intersect.Client.MonoGame.Graphics;
+using Intersect.Client.MonoGame.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -8,26 +12,63 @@ public class IntersectGame : Game
 {
     private readonly GraphicsDeviceManager _graphics;
 
+    private MonoInput _input;
+
     public IntersectGame()
     {
         _graphics = new GraphicsDeviceManager(this)
         {
             PreferredBackBufferWidth = 1280,
             PreferredBackBufferHeight = 720,
+            SynchronizeWithVerticalRetrace = true,
         };
+
+        // Les toiles se dessinent en cours d'image : l'écran doit garder ce qu'il a reçu avant.
+        _graphics.PreparingDeviceSettings += (_, e) =>
+            e.GraphicsDeviceInformation.PresentationParameters.RenderTargetUsage = RenderTargetUsage.PreserveContents;
 
         IsMouseVisible = true;
         Window.AllowUserResizing = true;
+        Window.ClientSizeChanged += (_, _) =>
+        {
+            // Le tampon suit la fenêtre : l'image garde ses pixels au redimensionnement.
+            if (Window.ClientBounds.Width > 0 && Window.ClientBounds.Height > 0)
+            {
+                _graphics.PreferredBackBufferWidth = Window.ClientBounds.Width;
+                _graphics.PreferredBackBufferHeight = Window.ClientBounds.Height;
+                _graphics.ApplyChanges();
+            }
+        };
+    }
+
+    protected override void Initialize()
+    {
+        base.Initialize();
+
+        Globals.InputManager = _input = new MonoInput(Window);
+        Core.Graphics.InitGraphics(new MonoRenderer(_graphics));
+        CarteGraphique.Noter();
+        Main.Start();
     }
 
     protected override void Update(GameTime gameTime)
     {
+        if (!Globals.IsRunning)
+        {
+            Exit();
+
+            return;
+        }
+
+        _input.Active = IsActive;
+        _input.Update();
+        Main.Update();
         base.Update(gameTime);
     }
 
     protected override void Draw(GameTime gameTime)
     {
-        GraphicsDevice.Clear(Microsoft.Xna.Framework.Color.Black);
+        Core.Graphics.Render(IsActive);
         base.Draw(gameTime);
     }
 }

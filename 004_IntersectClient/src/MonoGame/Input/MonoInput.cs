@@ -1,0 +1,173 @@
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Input;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using ClientInput = Intersect.Client.Core.Input;
+using Keys = Intersect.Client.Framework.GenericClasses.Keys;
+using XnaKeys = Microsoft.Xna.Framework.Input.Keys;
+
+namespace Intersect.Client.MonoGame.Input;
+
+/// <summary>
+/// The keyboard and the mouse, read once a frame: what is held, and each key and button that went
+/// down or up since the last frame, handed on to the game and to the interface.
+/// </summary>
+public sealed class MonoInput : GameInput
+{
+    private readonly HashSet<Keys> _held = [];
+
+    private readonly HashSet<Keys> _heldBefore = [];
+
+    private readonly Queue<char> _typed = new();
+
+    private MouseState _mouse;
+
+    private MouseState _mouseBefore;
+
+    private readonly Dictionary<MouseButton, bool> _buttons = [];
+
+    private readonly Dictionary<MouseButton, bool> _buttonsBefore = [];
+
+    public MonoInput(GameWindow? window)
+    {
+        if (window != null)
+        {
+            window.TextInput += (_, e) => _typed.Enqueue(e.Character);
+        }
+    }
+
+    /// <summary>Pressed keys the frame adds on top of the keyboard (the gamepad's).</summary>
+    public List<Keys> ExtraKeys { get; } = [];
+
+    public bool ExtraLeft { get; set; }
+
+    public bool ExtraRight { get; set; }
+
+    public int ExtraWheel { get; set; }
+
+    public event Action<Keys, Keys>? KeyPressed;
+
+    public event Action<Keys, Keys>? KeyReleased;
+
+    public event Action<MouseButton, bool>? MouseButtonChanged;
+
+    public event Action<int, int>? MouseMoved;
+
+    public event Action<int>? MouseWheeled;
+
+    public event Action<char>? CharacterTyped;
+
+    /// <summary>False while the window is in the background: nothing is read then.</summary>
+    public bool Active { get; set; } = true;
+
+    public override Pointf GetMousePosition() => new(_mouse.X, _mouse.Y);
+
+    /// <summary>
+    /// Held now; the modifiers answer for either side (<see cref="Keys.Shift"/> is either Shift key).
+    /// </summary>
+    public override bool IsKeyDown(Keys key) => key switch
+    {
+        Keys.Shift or Keys.ShiftKey => _held.Contains(Keys.LShiftKey) || _held.Contains(Keys.RShiftKey) || _held.Contains(Keys.ShiftKey),
+        Keys.Control or Keys.ControlKey => _held.Contains(Keys.LControlKey) || _held.Contains(Keys.RControlKey) || _held.Contains(Keys.ControlKey),
+        Keys.Alt or Keys.Menu => _held.Contains(Keys.LMenu) || _held.Contains(Keys.RMenu) || _held.Contains(Keys.Menu),
+        _ => _held.Contains(key),
+    };
+
+    public override bool IsMouseButtonDown(MouseButton button) => button switch
+    {
+        MouseButton.Left => _mouse.LeftButton == ButtonState.Pressed || ExtraLeft,
+        MouseButton.Right => _mouse.RightButton == ButtonState.Pressed || ExtraRight,
+        MouseButton.Middle => _mouse.MiddleButton == ButtonState.Pressed,
+        _ => false,
+    };
+
+    public override bool WasMouseButtonDown(MouseButton button) => _buttonsBefore.GetValueOrDefault(button);
+
+    /// <summary>The modifier held now, as a binding reads it.</summary>
+    public Keys Modifier => ClientInput.Modifier(IsKeyDown(Keys.Shift), IsKeyDown(Keys.Control), IsKeyDown(Keys.Alt));
+
+    /// <summary>Reads this frame's state and raises what changed.</summary>
+    public override void Update()
+    {
+        var active = Active;
+
+        _heldBefore.Clear();
+        _heldBefore.UnionWith(_held);
+        _held.Clear();
+
+        if (active)
+        {
+            foreach (var key in Keyboard.GetState().GetPressedKeys())
+            {
+                _held.Add(Convert(key));
+            }
+        }
+
+        _held.UnionWith(ExtraKeys);
+        _mouseBefore = _mouse;
+        _mouse = active ? Mouse.GetState() : default;
+
+        var modifier = Modifier;
+
+        foreach (var key in _held)
+        {
+            if (!_heldBefore.Contains(key))
+            {
+                KeyPressed?.Invoke(modifier, key);
+                ClientInput.OnKeyDown(modifier, key);
+            }
+        }
+
+        foreach (var key in _heldBefore)
+        {
+            if (!_held.Contains(key))
+            {
+                KeyReleased?.Invoke(modifier, key);
+            }
+        }
+
+        var position = GetMousePosition();
+
+        if (_mouse.X != _mouseBefore.X || _mouse.Y != _mouseBefore.Y)
+        {
+            MouseMoved?.Invoke((int)position.X, (int)position.Y);
+        }
+
+        _buttonsBefore.Clear();
+
+        foreach (var (button, down) in _buttons)
+        {
+            _buttonsBefore[button] = down;
+        }
+
+        Button(MouseButton.Left);
+        Button(MouseButton.Right);
+        Button(MouseButton.Middle);
+
+        var wheel = (_mouse.ScrollWheelValue - _mouseBefore.ScrollWheelValue) / 120 + ExtraWheel;
+
+        if (wheel != 0 && active)
+        {
+            MouseWheeled?.Invoke(wheel);
+        }
+
+        while (_typed.TryDequeue(out var character))
+        {
+            CharacterTyped?.Invoke(character);
+        }
+    }
+
+    private void Button(MouseButton button)
+    {
+        var now = IsMouseButtonDown(button);
+
+        if (_buttons.GetValueOrDefault(button) != now)
+        {
+            _buttons[button] = now;
+            MouseButtonChanged?.Invoke(button, now);
+        }
+    }
+
+    /// <summary>MonoGame's keys carry the same virtual-key codes as the game's.</summary>
+    public static Keys Convert(XnaKeys key) => (Keys)(int)key;
+}

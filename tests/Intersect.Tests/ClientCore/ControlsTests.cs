@@ -1,0 +1,98 @@
+using Intersect.Client.Core.Controls;
+using Intersect.Client.Framework.Database;
+using Intersect.Client.Framework.Input;
+using Intersect.Client.General;
+using Intersect.Client.MonoGame.Input;
+using Xunit;
+using Keys = Intersect.Client.Framework.GenericClasses.Keys;
+
+namespace Intersect.Tests.ClientCore;
+
+[Collection(ClientCoreCollection.Name)]
+public class ControlsTests
+{
+    private static MonoInput Hold(params Keys[] keys)
+    {
+        // Hors fenêtre, seules les touches que la manette ajoute comptent.
+        var input = new MonoInput(null) { Active = false };
+        input.ExtraKeys.AddRange(keys);
+        input.Update();
+        Globals.InputManager = input;
+
+        return input;
+    }
+
+    [Fact]
+    public void AKeyPlaysItsControlAndInTheWorldOnly()
+    {
+        var state = Globals.GameState;
+        Controls.ActiveControls = new Controls();
+
+        try
+        {
+            Hold(Keys.Up);
+            Globals.GameState = GameStates.Menu;
+
+            Assert.True(Controls.IsControlPressed(Control.MoveUp));
+            Assert.False(Controls.IsControlPressed(Control.MoveDown));
+            Assert.False(Controls.IsGameControlPressed(Control.MoveUp));
+            Assert.Contains(Control.MoveUp, Controls.GetControlsFor(Keys.None, Keys.Up));
+
+            Globals.GameState = GameStates.InGame;
+            Assert.True(Controls.IsGameControlPressed(Control.MoveUp));
+        }
+        finally
+        {
+            Globals.GameState = state;
+            Globals.InputManager = null;
+        }
+    }
+
+    [Fact]
+    public void ABindingWithAModifierWantsBothAndTellsWhichBindingIsHeld()
+    {
+        Controls.ActiveControls = new Controls();
+        Controls.ActiveControls.Bind(Control.Vanish, 0, Keys.Shift, Keys.Q);
+
+        try
+        {
+            Hold(Keys.Q);
+            Assert.False(Controls.IsControlPressed(Control.Vanish));
+
+            Hold(Keys.Q, Keys.RShiftKey);
+            Assert.True(Controls.IsControlPressed(Control.Vanish, out _, out var binding));
+            Assert.Equal((Keys.Shift, Keys.Q), (binding.Modifier, binding.Key));
+        }
+        finally
+        {
+            Globals.InputManager = null;
+        }
+    }
+
+    [Fact]
+    public void ARebindingOutlivesARestartThroughThePreferences()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"hcore-{Guid.NewGuid():N}.json");
+        var database = Globals.Database;
+
+        try
+        {
+            Globals.Database = new JsonDatabase(file);
+            var controls = new Controls();
+            controls.Bind(Control.OpenMap, 1, Keys.Control, Keys.W);
+            controls.Save();
+
+            // Au relancement : une base neuve relit le fichier.
+            Globals.Database = new JsonDatabase(file);
+            Assert.True(Controls.Load().TryGetMappingFor(Control.OpenMap, out var mapping));
+
+            Assert.Equal((Keys.None, Keys.M), (mapping.Bindings[0].Modifier, mapping.Bindings[0].Key));
+            Assert.Equal((Keys.Control, Keys.W), (mapping.Bindings[1].Modifier, mapping.Bindings[1].Key));
+        }
+        finally
+        {
+            Globals.Database = database;
+            File.Delete(file);
+        }
+    }
+}
