@@ -15,6 +15,9 @@ public static partial class Main
         Globals.Database ??= new JsonDatabase();
         Globals.Database.LoadPreferences();
         Controls.Controls.ActiveControls = Controls.Controls.Load();
+        // La langue avant tout texte : les traductions d'interface remplacent les Strings.
+        Localization.Langue.Lire();
+        Localization.Traduction.AppliquerInterface();
     }
 
     /// <summary>Once a frame.</summary>

@@ -83,7 +83,7 @@ public class StringsTests
     }
 }
 
-[CollectionDefinition(Name)]
+[CollectionDefinition(Name, DisableParallelization = true)]
 public class LocalisationCollection
 {
     public const string Name = "Localisation";
