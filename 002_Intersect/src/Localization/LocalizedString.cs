@@ -25,7 +25,7 @@ public class LocalizedString
 
     public static implicit operator string(LocalizedString? str) => str?._value ?? string.Empty;
 
-    public static implicit operator LocalizedString(string str) => new(str);
+    public static explicit operator LocalizedString(string str) => new(str);
 
     public override string ToString() => _value;
 
