@@ -7,10 +7,17 @@ namespace Intersect.Client.Networking;
 
 /// <summary>
 /// Takes each packet the server sends, on the game loop, to the handling registered for its type.
+/// The handlings live in the partial files by what they set.
 /// </summary>
 public static partial class PacketHandler
 {
     private static readonly Dictionary<Type, Action<IntersectPacket>> Handlers = [];
+
+    static PacketHandler()
+    {
+        RegisterGameData();
+        RegisterGlobals();
+    }
 
     private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
 

@@ -1,0 +1,68 @@
+using Intersect.Client.General;
+using Intersect.Framework.Core.GameObjects.Crafting;
+using Intersect.Network.Packets.Server;
+
+namespace Intersect.Client.Networking;
+
+/// <summary>
+/// What the server says of the player's own affairs, kept in <see cref="Globals"/> for the windows
+/// and the world to read.
+/// </summary>
+public static partial class PacketHandler
+{
+    private static long Now => Intersect.Framework.Core.Timing.Global.MillisecondsUtc;
+
+    private static void RegisterGlobals()
+    {
+        On<CasinoPacket>(packet =>
+        {
+            Globals.CasinoCurrencyItemId = packet.CurrencyItemId;
+            Globals.CasinoMinBet = packet.MinBet;
+            Globals.CasinoMaxBet = packet.MaxBet;
+        });
+        On<DailyRewardsPacket>(packet =>
+        {
+            Globals.DailyRewards = packet.Rewards ?? [];
+            Globals.DailyRewardDay = packet.Day;
+            Globals.DailyRewardCanClaim = packet.CanClaim;
+            Globals.DailyRewardTotal = packet.TotalClaimed;
+        });
+        On<WantedContractsPacket>(packet =>
+        {
+            Globals.WantedContracts = packet.Entries ?? [];
+            Globals.WantedContractsAt = Now;
+        });
+        On<RibbonContractHeldPacket>(packet =>
+        {
+            Globals.RibbonContract = packet.Has ? packet.Entry : null;
+            Globals.RibbonContractAt = Now;
+        });
+        On<WaypointListPacket>(packet =>
+        {
+            Globals.WaypointIds = packet.WaypointIds ?? [];
+            Globals.WaypointNames = packet.WaypointNames ?? [];
+            Globals.WaypointCostItemIds = packet.CostItemIds ?? [];
+            Globals.WaypointCostAmounts = packet.CostAmounts ?? [];
+        });
+        On<AuctionHousePacket>(packet =>
+        {
+            Globals.AuctionHouseListings = packet.Listings ?? [];
+            Globals.AuctionHouseCurrencyItemId = packet.CurrencyItemId;
+        });
+        On<AchievementsPacket>(packet =>
+        {
+            Globals.Achievements = packet.Achievements ?? [];
+            Globals.AchievementPointsEarned = packet.EarnedPoints;
+            Globals.AchievementPointsTotal = packet.TotalPoints;
+        });
+        On<DragonBallsPacket>(packet => Globals.DragonBalls = packet.Owned ?? []);
+        On<EmoteListPacket>(packet => Globals.OwnedEmotes = packet.OwnedEmoteIds ?? []);
+        On<FamiliarListPacket>(packet =>
+        {
+            Globals.OwnedFamiliars = packet.OwnedFamiliarIds ?? [];
+            Globals.SummonedFamiliarId = packet.SummonedFamiliarId;
+        });
+        On<WorldMapPacket>(packet => Globals.VisitedMaps = [.. packet.VisitedMaps ?? []]);
+        On<CraftingTablePacket>(packet => Globals.ActiveCraftingTable = packet.Close ? null : CraftingTableDescriptor.Get(packet.TableId));
+    }
+}
