@@ -1,0 +1,43 @@
+using Intersect.Client.Entities;
+using Intersect.Client.General;
+using Intersect.Client.Maps;
+
+namespace Intersect.Client.Core;
+
+public static partial class Main
+{
+    /// <summary>Le tour du monde à chaque image : les cartes reçues s'installent, puis tout bouge.</summary>
+    static partial void UpdateWorld()
+    {
+        if (Globals.GameState != GameStates.InGame)
+        {
+            return;
+        }
+
+        ChargementDesCartes.Installer();
+
+        if (Globals.NeedsMaps && Globals.Me != null && Globals.GridMaps.ContainsKey(Globals.Me.MapId))
+        {
+            Globals.NeedsMaps = false;
+            Player.FetchNewMaps();
+        }
+
+        foreach (var map in MapInstance.Lookup.Values.ToArray())
+        {
+            map.Update();
+        }
+
+        foreach (var entity in Globals.Entities.Values.ToArray())
+        {
+            if (!entity.Update() && entity != Globals.Me)
+            {
+                Globals.Entities.Remove(entity.Id);
+            }
+        }
+
+        OnWorldUpdated();
+    }
+
+    /// <summary>Ce que les traits du monde font à chaque image, après les entités.</summary>
+    static partial void OnWorldUpdated();
+}

@@ -1,0 +1,197 @@
+using Intersect.Client.Items;
+using Intersect.Client.Networking;
+using Intersect.Client.Spells;
+using Intersect.Framework.Core;
+using Intersect.Framework.Core.GameObjects.Items;
+
+namespace Intersect.Client.Entities;
+
+/// <summary>
+/// Ce que porte le joueur : le sac, les techniques apprises, les raccourcis, les zénis, et le poids de ce qu'il
+/// porte.
+/// </summary>
+public partial class Player
+{
+    /// <summary>Les cases du sac montrées par les fenêtres, libres comprises.</summary>
+    public static int CapaciteDuSac => Math.Max(0, Options.Instance.Player.MaxInventory);
+
+    /// <summary>Les techniques apprises, par case du livre.</summary>
+    public Spell?[] Spells { get; set; }
+
+    /// <summary>Les raccourcis, par case de la barre.</summary>
+    public HotbarInstance?[] Hotbar { get; set; }
+
+    /// <summary>Les zénis du porte-monnaie.</summary>
+    public long Zeni { get; set; }
+
+    /// <summary>L'objet qui tient lieu de monnaie dans les échanges.</summary>
+    public Guid CurrencyItemId { get; set; }
+
+    /// <summary>La fin de la recharge de chaque objet (<see cref="Timing.Global"/>, Milliseconds).</summary>
+    public Dictionary<Guid, long> ItemCooldowns { get; } = [];
+
+    /// <summary>La fin de la recharge de chaque technique.</summary>
+    public Dictionary<Guid, long> SpellCooldowns { get; } = [];
+
+    /// <summary>Le nombre de cet objet dans le sac.</summary>
+    public int GetQuantityOfItemInInventory(Guid itemId)
+    {
+        var count = 0;
+        foreach (var item in Inventory)
+        {
+            if (item != null && item.ItemId == itemId)
+            {
+                count += Math.Max(1, item.Quantity);
+            }
+        }
+
+        return count;
+    }
+
+    /// <summary>Les cases du sac qui tiennent un objet.</summary>
+    public int ObjetsDansLeSac() => Inventory.Count(item => item != null && item.ItemId != Guid.Empty);
+
+    /// <summary>L'objet d'une case du sac, quand la case en tient un connu.</summary>
+    private bool TryGetItem(int slot, out HeldItem item, out ItemDescriptor descriptor)
+    {
+        item = default;
+        descriptor = null!;
+        if (slot < 0 || slot >= Inventory.Length || Inventory[slot] is not { } held || held.ItemId == Guid.Empty ||
+            !ItemDescriptor.TryGet(held.ItemId, out var found))
+        {
+            return false;
+        }
+
+        item = new HeldItem(held.ItemId, held.Quantity);
+        descriptor = found;
+
+        return true;
+    }
+
+    private readonly record struct HeldItem(Guid ItemId, int Quantity);
+
+    /// <summary>Si l'objet d'une case du sac recharge encore.</summary>
+    public bool IsItemOnCooldown(int slot) => GetItemRemainingCooldown(slot) > 0;
+
+    /// <summary>Le temps de recharge qui reste à l'objet d'une case du sac, en millisecondes.</summary>
+    public long GetItemRemainingCooldown(int slot)
+    {
+        if (!TryGetItem(slot, out var item, out _) || !ItemCooldowns.TryGetValue(item.ItemId, out var until))
+        {
+            return 0;
+        }
+
+        return Math.Max(0, until - Timing.Global.Milliseconds);
+    }
+
+    /// <summary>Utilise l'objet d'une case du sac (le boire, le porter...).</summary>
+    public void TryUseItem(int slot)
+    {
+        if (!TryGetItem(slot, out _, out _) || IsItemOnCooldown(slot) || IsDying)
+        {
+            return;
+        }
+
+        PacketSender.SendUseItem(slot, TargetId);
+    }
+
+    /// <summary>Jette l'objet d'une case du sac, toute la pile.</summary>
+    public void TryDropItem(int slot)
+    {
+        if (!TryGetItem(slot, out var item, out var descriptor) || !descriptor.CanDrop)
+        {
+            return;
+        }
+
+        PacketSender.SendDropItem(slot, Math.Max(1, item.Quantity));
+    }
+
+    /// <summary>Lance la technique d'une case du livre, sur la cible.</summary>
+    public void TryUseSpell(int slot)
+    {
+        if (slot < 0 || slot >= Spells.Length || Spells[slot] is not { } spell || spell.Id == Guid.Empty || IsDying)
+        {
+            return;
+        }
+
+        if (SpellCooldowns.TryGetValue(spell.Id, out var until) && until > Timing.Global.Milliseconds)
+        {
+            return;
+        }
+
+        PacketSender.SendUseSpell(slot, TargetId);
+    }
+
+    /// <summary>Oublie la technique d'une case du livre.</summary>
+    public void TryForgetSpell(int slot)
+    {
+        if (slot < 0 || slot >= Spells.Length || Spells[slot] is not { } spell || spell.Id == Guid.Empty)
+        {
+            return;
+        }
+
+        PacketSender.SendForgetSpell(slot);
+    }
+
+    /// <summary>
+    /// Pose un raccourci : l'objet d'une case du sac (<paramref name="type"/> 0) ou la technique d'une case du
+    /// livre (1) dans la case <paramref name="hotbarSlot"/> de la barre.
+    /// </summary>
+    public void AddToHotbar(int hotbarSlot, int type, int itemIndex)
+    {
+        if (hotbarSlot < 0 || hotbarSlot >= Hotbar.Length)
+        {
+            return;
+        }
+
+        var id = type switch
+        {
+            0 when itemIndex >= 0 && itemIndex < Inventory.Length => Inventory[itemIndex]?.ItemId ?? Guid.Empty,
+            1 when itemIndex >= 0 && itemIndex < Spells.Length => Spells[itemIndex]?.Id ?? Guid.Empty,
+            _ => Guid.Empty,
+        };
+
+        Hotbar[hotbarSlot] = id == Guid.Empty ? null : new HotbarInstance { ItemOrSpellId = id };
+        PacketSender.SendHotbarUpdate(hotbarSlot, type, itemIndex);
+    }
+
+    /// <summary>Ce que le joueur porte, et ce qu'il peut porter.</summary>
+    public Charge LireLaCharge()
+    {
+        var porte = 0L;
+        var capsule = Guid.Empty;
+        var bonus = 0;
+
+        foreach (var item in Inventory)
+        {
+            if (item == null || item.ItemId == Guid.Empty || !ItemDescriptor.TryGet(item.ItemId, out var descriptor))
+            {
+                continue;
+            }
+
+            porte += (long)ReglesDeCharge.PoidsUnitaire(descriptor) * Math.Max(1, item.Quantity);
+
+            // Seule la meilleure capsule du sac compte.
+            var bonusDeCapsule = ReglesDeCharge.BonusDeCapsule(descriptor);
+            if (bonusDeCapsule > bonus)
+            {
+                bonus = bonusDeCapsule;
+                capsule = descriptor.Id;
+            }
+        }
+
+        var capacite = ReglesDeCharge.Capacite(Level, ProfessionLevels, bonus);
+
+        return new Charge(porte, capacite, capsule);
+    }
+
+    /// <summary>Le poids porté et la capacité de charge.</summary>
+    public sealed record Charge(long Porte, long Capacite, Guid Capsule)
+    {
+        /// <summary>Le joueur porte plus qu'il ne peut.</summary>
+        public bool Surcharge => Porte > Capacite;
+
+        /// <summary>Le sac est plein à neuf dixièmes ou plus.</summary>
+        public bool PresquePleine => !Surcharge && Capacite > 0 && Porte * 10 >= Capacite * 9;
+    }
+}
