@@ -13,6 +13,6 @@ public class MapOptions
 
     public bool EnableDiagonalMovement { get; set; } = true;
 
-    /// <summary>The tile layers, bottom to top.</summary>
-    public List<string> Layers { get; set; } = ["Ground", "Mask 1", "Mask 2", "Fringe", "Fringe 2"];
+    /// <summary>The tile layers, by drawing pass.</summary>
+    public MapLayerOptions Layers { get; set; } = new();
 }

@@ -15,4 +15,8 @@ public abstract class IntersectPacket
     /// fields it changed (none by default).
     /// </summary>
     public virtual Dictionary<string, SanitizedValue<object>> Sanitize() => null;
+
+    /// <summary>The packet's body as MessagePack writes it (what a cache keeps of it).</summary>
+    [IgnoreMember]
+    public byte[] Data => MessagePackSerializer.Serialize(GetType(), this, MessagePackSerializerOptions.Standard);
 }

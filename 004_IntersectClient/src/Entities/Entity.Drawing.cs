@@ -281,7 +281,7 @@ public partial class Entity
         }
 
         var order = Options.Instance.Equipment.Paperdoll.Directions;
-        var slots = row < order.Count ? order[row] : null;
+        var slots = row < order.Length ? order[row] : null;
         if (slots == null || !slots.Contains("Player"))
         {
             Graphics.DrawGameTexture(texture, source, destination, tint);

@@ -91,7 +91,7 @@ public partial class Entity : IEntity
 
     public int[] Stat { get; set; }
 
-    public List<Status> Status { get; } = [];
+    public List<IStatus> Status { get; } = [];
 
     public IItem[] Inventory { get; set; } = [];
 

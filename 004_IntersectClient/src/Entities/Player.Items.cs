@@ -16,7 +16,7 @@ public partial class Player
     public static int CapaciteDuSac => Math.Max(0, Options.Instance.Player.MaxInventory);
 
     /// <summary>Les techniques apprises, par case du livre.</summary>
-    public Spell?[] Spells { get; set; }
+    public Spell?[] Spells { get; set; } = [];
 
     /// <summary>Les raccourcis, par case de la barre.</summary>
     public HotbarInstance?[] Hotbar { get; set; }
@@ -130,7 +130,14 @@ public partial class Player
             return;
         }
 
-        PacketSender.SendForgetSpell(slot);
+        Spells[slot] = null;
+        for (var index = 0; index < Hotbar.Length; index++)
+        {
+            if (Hotbar[index]?.ItemOrSpellId == spell.Id)
+            {
+                Hotbar[index] = null;
+            }
+        }
     }
 
     /// <summary>
@@ -152,7 +159,6 @@ public partial class Player
         };
 
         Hotbar[hotbarSlot] = id == Guid.Empty ? null : new HotbarInstance { ItemOrSpellId = id };
-        PacketSender.SendHotbarUpdate(hotbarSlot, type, itemIndex);
     }
 
     /// <summary>Ce que le joueur porte, et ce qu'il peut porter.</summary>

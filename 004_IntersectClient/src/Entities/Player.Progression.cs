@@ -1,4 +1,5 @@
 using Intersect.Config;
+using Intersect.Framework.Core;
 using Intersect.Enums;
 using Intersect.Framework.Core.GameObjects.Ornaments;
 using Intersect.Framework.Core.GameObjects.Titles;

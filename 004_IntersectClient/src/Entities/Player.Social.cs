@@ -1,4 +1,5 @@
 using Intersect.Client.Framework.Entities;
+using Intersect.Config;
 using Intersect.Network.Packets.Server;
 
 namespace Intersect.Client.Entities;

@@ -18,7 +18,6 @@ public partial class Player : Entity
     public Player(Guid id) : base(id, EntityType.Player)
     {
         Inventory = new Items.Item[Math.Max(0, Options.Instance.Player.MaxInventory)];
-        Spells = new Spells.Spell[Math.Max(0, Options.Instance.Player.MaxSpells)];
         Hotbar = new HotbarInstance[Math.Max(0, Options.Instance.Player.HotbarSlotCount)];
     }
 
@@ -197,7 +196,7 @@ public partial class Player : Entity
 
     public Entity? Target => TargetId != Guid.Empty && Globals.Entities.TryGetValue(TargetId, out var target) ? target : null;
 
-    /// <summary>Vise une entité : la cible est dite au serveur.</summary>
+    /// <summary>Vise une entité.</summary>
     public bool TryTarget(Entity? target)
     {
         if (target == null || target == this || target.IsDisposed)
@@ -211,7 +210,6 @@ public partial class Player : Entity
         }
 
         TargetId = target.Id;
-        PacketSender.SendTarget(target.Id);
 
         return true;
     }
@@ -225,7 +223,6 @@ public partial class Player : Entity
         }
 
         TargetId = Guid.Empty;
-        PacketSender.SendTarget(Guid.Empty);
     }
 
     /// <summary>La cible qui n'est plus là est oubliée.</summary>
@@ -236,6 +233,15 @@ public partial class Player : Entity
             ClearTarget();
         }
     }
+
+    /// <summary>La ressource que le joueur est allé récolter d'un clic, <see cref="Guid.Empty"/> sans.</summary>
+    public Guid RecolteAuClic { get; set; }
+
+    /// <summary>Une récolte au clic est en cours.</summary>
+    public bool RecolteDejaEnCours => RecolteAuClic != Guid.Empty;
+
+    /// <summary>Renonce à la récolte au clic.</summary>
+    public void AnnulerLaRecolteAuClic() => RecolteAuClic = Guid.Empty;
 
     /// <summary>Un autre joueur du même groupe ou du même clan.</summary>
     public bool IsAllyOf(Player other) =>

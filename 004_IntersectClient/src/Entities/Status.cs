@@ -1,10 +1,11 @@
-using Intersect.Enums;
+using Intersect.Client.Framework.Entities;
 using Intersect.Framework.Core;
+using Intersect.GameObjects;
 
 namespace Intersect.Client.Entities;
 
 /// <summary>Un effet qu'un sort a laissé sur une entité, tel que le serveur le dit.</summary>
-public sealed class Status
+public sealed class Status : IStatus
 {
     public Guid SpellId { get; set; }
 

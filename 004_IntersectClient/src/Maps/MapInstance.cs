@@ -66,7 +66,7 @@ public partial class MapInstance : IMapInstance
 
     /// <summary>Les lumières posées sur la carte.</summary>
     [JsonProperty]
-    public List<LightDescriptor> Lights { get; set; } = [];
+    public List<MapLight> Lights { get; set; } = [];
 
     /// <summary>Les calques de tuiles, par nom de calque.</summary>
     public Dictionary<string, Tile[,]> Layers { get; set; } = [];

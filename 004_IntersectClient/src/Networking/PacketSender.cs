@@ -1,8 +1,10 @@
 using Intersect.Enums;
 using Intersect.Framework.Core.GameObjects.Dungeons;
 using Intersect.Framework.Core.GameObjects.Housing;
+using Intersect.Framework.Core.GameObjects.Maps;
 using Intersect.Framework.Core.GameObjects.Rankings;
 using Intersect.Framework.Core.Market;
+using Intersect.Network;
 using Intersect.Network.Packets.Client;
 
 namespace Intersect.Client.Networking;
@@ -34,6 +36,8 @@ public static class PacketSender
     public static void SendMove(Guid mapId, int x, int y, Direction direction) => Network.SendPacket(new MovePacket(mapId, x, y, direction));
 
     public static void SendDirection(Direction direction) => Network.SendPacket(new DirectionPacket(direction));
+
+    public static void SendNeedMap(ObjectCacheKey<MapDescriptor>[] keys) => Network.SendPacket(new GetObjectData<MapDescriptor>(keys));
 
     public static void SendAttack(Guid target, bool heavy = false, GesteDeCoup geste = GesteDeCoup.Ordinaire) =>
         Network.SendPacket(new AttackPacket(target, heavy, geste, 0, 0));

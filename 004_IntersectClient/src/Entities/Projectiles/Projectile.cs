@@ -2,7 +2,7 @@ using Intersect.Client.Maps;
 using Intersect.Enums;
 using Intersect.Framework.Core;
 using Intersect.Framework.Core.GameObjects.Animations;
-using Intersect.Framework.Core.GameObjects.Projectiles;
+using Intersect.GameObjects;
 
 namespace Intersect.Client.Entities.Projectiles;
 

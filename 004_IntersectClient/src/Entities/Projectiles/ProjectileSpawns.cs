@@ -1,5 +1,5 @@
 using Intersect.Enums;
-using Intersect.Framework.Core.GameObjects.Projectiles;
+using Intersect.GameObjects;
 
 namespace Intersect.Client.Entities.Projectiles;
 
