@@ -4,22 +4,19 @@ using Newtonsoft.Json;
 
 namespace Intersect.Framework.Core.GameObjects.Maps;
 
-/// <summary>
-/// A tile of a map layer: the cell (<see cref="X"/>, <see cref="Y"/>, in tiles) of a tileset it shows, and
-/// its autotile kind (0 for a plain tile).
-/// </summary>
+/// <summary>One tile of a map layer: the tileset it comes from, its place there, and its autotile kind.</summary>
 public struct Tile
 {
-    public Guid TilesetId { get; set; }
+    public Guid TilesetId;
 
-    public int X { get; set; }
+    public int X;
 
-    public int Y { get; set; }
+    public int Y;
 
-    public byte Autotile { get; set; }
+    public byte Autotile;
 
     /// <summary>The tileset's texture, set by the client once the map is read; never sent.</summary>
     [JsonIgnore]
     [IgnoreMember]
-    public object? TilesetTexture { get; set; }
+    public object? TilesetTexture;
 }
