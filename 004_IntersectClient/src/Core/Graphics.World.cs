@@ -83,9 +83,11 @@ public static partial class Graphics
             return;
         }
 
+        // La caméra traîne un instant derrière le joueur (CameraFollow).
         var center = me.Center;
-        x = center.X;
-        y = center.Y;
+        var (lagX, lagY) = CameraFollow.Lag(me);
+        x = center.X - lagX;
+        y = center.Y - lagY;
     }
 
     /// <summary>Les cartes chargées de la grille autour de celle du joueur, que la vue touche.</summary>

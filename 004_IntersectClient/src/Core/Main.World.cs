@@ -14,8 +14,6 @@ public static partial class Main
             return;
         }
 
-        ChargementDesCartes.Installer();
-
         if (Globals.NeedsMaps && Globals.Me != null && Globals.GridMaps.ContainsKey(Globals.Me.MapId))
         {
             Globals.NeedsMaps = false;

@@ -181,7 +181,7 @@ public partial class Player : Entity
 
         if (missing.Count > 0)
         {
-            ChargementDesCartes.DemanderLesVoisines(missing.ToArray());
+            MapInstance.Request(missing.ToArray());
         }
 
         MapInstance.ForgetFarMaps(position.X, position.Y);

@@ -7,10 +7,15 @@ using Intersect.Client.Entities.Events;
 using Intersect.Client.Framework.Content;
 using Intersect.Client.Framework.Maps;
 using Intersect.Client.General;
+using Intersect.Client.Networking;
+using Intersect.Configuration;
+using Intersect.Framework;
 using Intersect.Framework.Core;
 using Intersect.Framework.Core.GameObjects.Mapping.Tilesets;
 using Intersect.Framework.Core.GameObjects.Maps;
 using Intersect.Framework.Core.GameObjects.Maps.Attributes;
+using Intersect.Network;
+using Intersect.Network.Packets.Server;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -148,6 +153,64 @@ public partial class MapInstance : IMapInstance
     /// <summary>Si la carte n'a pas été demandée depuis le temps d'attente d'une réponse.</summary>
     public static bool MapNotRequested(Guid id) =>
         !RequestedAt.TryGetValue(id, out var at) || Timing.Global.Milliseconds - at > RequestTimeoutMs;
+
+    /// <summary>Demande ces cartes au serveur, sans copie en cache.</summary>
+    public static void Request(Guid[] ids)
+    {
+        UpdateMapRequestTime(ids);
+        PacketSender.SendNeedMap(ids.Select(id => new ObjectCacheKey<MapDescriptor>(new Id<MapDescriptor>(id), null, null)).ToArray());
+    }
+
+    /// <summary>
+    /// Une carte reçue du serveur : elle est lue, prend sa place dans la grille, remplace l'ancienne copie, puis
+    /// ses sons, ses autotuiles et les événements qui l'attendaient s'installent.
+    /// </summary>
+    public static MapInstance Receive(MapPacket packet)
+    {
+        var map = new MapInstance(packet.MapId);
+        lock (map.MapLock)
+        {
+            map.LireDonnees(packet.Data);
+            map.LoadTileData(packet.TileData);
+            map.AttributeData = packet.AttributeData;
+        }
+
+        if (TryGet(packet.MapId, out var previous))
+        {
+            previous.Dispose();
+        }
+
+        Lookup.Set(packet.MapId, map);
+        RequestedAt.TryRemove(packet.MapId, out _);
+        lock (map.MapLock)
+        {
+            map.FinirChargement();
+            map.CreateMapSounds();
+
+            if (packet.MapId == Globals.Me?.MapId)
+            {
+                Audio.PlayMusic(map.Music, ClientConfiguration.Instance.MusicFadeTimer, ClientConfiguration.Instance.MusicFadeTimer, true);
+            }
+
+            var position = Globals.GridMaps.TryGetValue(packet.MapId, out var onGrid) ? onGrid : new Point(packet.GridX, packet.GridY);
+            map.GridX = position.X;
+            map.GridY = position.Y;
+            map.CameraHolds = packet.CameraHolds ?? [false, false, false, false];
+            map.Autotiles.InitAutotiles(map.GenerateAutotileGrid());
+
+            if (Globals.PendingEvents.Remove(packet.MapId, out var pending))
+            {
+                foreach (var (id, evt) in pending)
+                {
+                    map.AddEvent(id, evt);
+                }
+            }
+        }
+
+        map.MarkLoadFinished();
+
+        return map;
+    }
 
     /// <summary>Oublie les cartes chargées qui ne touchent plus la case (gridX, gridY) de la grille.</summary>
     public static void ForgetFarMaps(int gridX, int gridY)
