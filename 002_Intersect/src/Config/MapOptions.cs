@@ -13,6 +13,5 @@ public class MapOptions
 
     public bool EnableDiagonalMovement { get; set; } = true;
 
-    /// <summary>The tile layers, by drawing pass.</summary>
-    public MapLayerOptions Layers { get; set; } = new();
+    public LayerOptions Layers { get; set; } = new();
 }

@@ -1,9 +1,9 @@
+using Newtonsoft.Json;
+
 namespace Intersect.Config;
 
-/// <summary>
-/// The tile layers of a map, by the pass they are drawn in: below the bodies, among them, above them.
-/// </summary>
-public class MapLayerOptions
+/// <summary>The tile layers of a map: drawn under the bodies, between them, and over them.</summary>
+public class LayerOptions
 {
     public List<string> LowerLayers { get; set; } = ["Ground", "Mask 1", "Mask 2"];
 
@@ -12,6 +12,6 @@ public class MapLayerOptions
     public List<string> UpperLayers { get; set; } = ["Fringe 2"];
 
     /// <summary>Every layer, bottom to top.</summary>
-    [Newtonsoft.Json.JsonIgnore]
+    [JsonIgnore]
     public List<string> All => [.. LowerLayers, .. MiddleLayers, .. UpperLayers];
 }
