@@ -20,10 +20,13 @@ public enum FormeDeLancer : byte
 
     DeLHeritage = 1 << 7,
 
-    // The names the client's combat code reads, for the values above (same numbers).
     Aucune = Simple,
-    Froide = Long,
-    Refraichie = Critique,
-    Premiere = Cueilli,
+
     Heritage = DeLHeritage,
+
+    Premiere = Long,
+
+    Froide = Critique,
+
+    Refraichie = Cueilli,
 }

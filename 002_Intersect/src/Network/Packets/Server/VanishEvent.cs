@@ -15,7 +15,13 @@ public enum VanishEvent : byte
 
     Jetons = 4,
 
-    // The names the client's combat code reads, for the values above (same numbers).
-    Perfect = Evaded,
-    Escape = Poursuite,
+    Cast = Started,
+
+    Denied = Refused,
+
+    Escape = Evaded,
+
+    Blocked = 5,
+
+    Perfect = 6,
 }
