@@ -39,7 +39,7 @@ internal static partial class Heritage
 
             foreach (var (x, y, sensX, retard) in Langues(pointeX, pointeY, baseX, baseY, ox, oy))
             {
-                Heritage.Effets.Bande(bande, x, y, sensX, 0f, CoucheDEffet.Faux, EchelleDesLangues, Guid.Empty, retard, maintenant, TeinteDesLangues);
+                Heritage.Effets.Bande(bande, x, y, sensX, 0f, CoucheDEffet.Sol, EchelleDesLangues, Guid.Empty, retard, maintenant, TeinteDesLangues);
             }
 
             Heritage.Particules.Lancer(pieds.X + (ox * GrainsDevantPx), pieds.Y + (oy * 8f), 5, MathF.Atan2(oy, ox), JetDesGrains.Ouvert, JetDesGrains.VMin, JetDesGrains.VMax, JetDesGrains.Gravite, JetDesGrains.VieMs, Heritage.Coups.Poussiere(pieds.X, pieds.Y), JetDesGrains.Tirets, float.NaN, 0, null, Intersect.Client.General.Globals.Random, maintenant);

@@ -15,34 +15,19 @@ internal static partial class Heritage
         internal readonly partial record struct LigneDeChoc
         {
             public Color[] Tons
-            {
-                get => htn;
-                init => htn = value;
-            }
+            { get; init; }
 
             public Int32 ArretMs
-            {
-                get => hto;
-                init => hto = value;
-            }
+            { get; init; }
 
             public Single SecoussePx
-            {
-                get => htp;
-                init => htp = value;
-            }
+            { get; init; }
 
             public ApresLeChoc Apres
-            {
-                get => htq;
-                init => htq = value;
-            }
+            { get; init; }
 
             public Int32 Gravats
-            {
-                get => htr;
-                init => htr = value;
-            }
+            { get; init; }
 
             /// <summary>
             /// Output order is strip, scale, sparks, tones, stop time, shake, after-effect, rubble.

@@ -647,7 +647,7 @@ internal static partial class Heritage
             IFloatRect source,
             IFloatRect destination,
             Color couleur,
-            float rotation)
+            float rotation = 0f)
         {
             // The witness sees the call before the null check, so it also records paints with no
             // texture.

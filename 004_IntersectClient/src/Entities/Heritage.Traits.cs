@@ -9,9 +9,9 @@ internal static partial class Heritage
 {
     internal enum PoseDuCoup : byte
     {
-        Planche,
-        Course,
-        Vol,
+        PlancheDeFrappe,
+        PlancheDuMontant,
+        VolDeFrappe,
     }
 
     internal enum RepliDuCoup : byte

@@ -17,14 +17,6 @@ internal static partial class Heritage
         /// </summary>
         internal readonly partial record struct Mesure
         {
-            public float Bas
-            {
-                // The property is backed by the hsq field declared in the other part of this
-                // partial struct.
-                get => hsq;
-                init => hsq = value;
-            }
-
             public float Hauteur => Bas - Haut;
         }
 

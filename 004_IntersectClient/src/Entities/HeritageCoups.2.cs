@@ -444,7 +444,7 @@ internal static partial class Heritage
             var oy = piedsY - HauteurDuChocPx + sensY * rayon;
             if (ligne.Bande != null)
             {
-                Effets.Bande(ligne.Bande, ox, oy, sensX, sensY, CoucheDEffet.AuNiveau, ligne.Echelle);
+                Effets.Bande(ligne.Bande, ox, oy, sensX, sensY, CoucheDEffet.SousLesCimes, ligne.Echelle);
             }
 
             // Materials without their own tones take the ground's, grass or sand, under the feet.

@@ -674,7 +674,7 @@ public static class KiBlast
         {
             CombatFeedback.MarkPredictedHit(struck.Id);
             CombatFeedback.Impact(
-                struck == me ? CombatFeedback.Poids.Light : CombatFeedback.Poids.Normal,
+                struck == me ? CombatFeedback.Poids.Coup : CombatFeedback.Poids.Recu,
                 hx,
                 hy,
                 0f,
