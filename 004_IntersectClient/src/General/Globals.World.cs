@@ -59,13 +59,27 @@ public static partial class Globals
             }
         }
 
-        // Les cartes déjà chargées prennent leur nouvelle place.
-        foreach (var map in MapInstance.Lookup.Values)
+        // Les cartes déjà chargées prennent leur nouvelle place ; celles qui sont sorties de la grille
+        // s'oublient, avec ce qui s'y tenait.
+        foreach (var map in MapInstance.Lookup.Values.ToArray())
         {
             if (GridMaps.TryGetValue(map.Id, out var position))
             {
                 map.GridX = position.X;
                 map.GridY = position.Y;
+
+                continue;
+            }
+
+            MapInstance.Lookup.Remove(map.Id);
+            map.Dispose();
+        }
+
+        foreach (var entity in Entities.Values.ToArray())
+        {
+            if (entity != Me && !GridMaps.ContainsKey(entity.MapId))
+            {
+                RemoveEntity(entity.Id);
             }
         }
 
