@@ -1,3 +1,4 @@
+using Intersect.Admin.Actions;
 using Intersect.Enums;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
@@ -30,6 +31,9 @@ public class PacketTests
         var membre = RoundTrip(new GuildMember { Name = "Goku", Rank = 2, Online = true, Equipment = [Guid.Empty] });
         Assert.Equal("Goku", membre.Name);
         Assert.Single(membre.Equipment);
+
+        var don = RoundTrip(new GiveItemAction("Goku", Guid.NewGuid(), 3));
+        Assert.Equal(("Goku", 3, Intersect.Enums.AdminAction.GiveItem), (don.Name, don.Quantity, don.Action));
     }
 
     [Fact]

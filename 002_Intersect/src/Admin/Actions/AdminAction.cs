@@ -1,3 +1,5 @@
+using MessagePack;
+
 namespace Intersect.Admin.Actions;
 
 /// <summary>
@@ -6,5 +8,7 @@ namespace Intersect.Admin.Actions;
 /// </summary>
 public abstract class AdminAction
 {
+    /// <summary>Key 1, as every action declares it; the serializer reads the key here too.</summary>
+    [Key(1)]
     public abstract Intersect.Enums.AdminAction Action { get; }
 }
