@@ -1,3 +1,7 @@
+using MessagePack;
+
+using Newtonsoft.Json;
+
 namespace Intersect.Framework.Core.GameObjects.Maps;
 
 /// <summary>One tile of a map layer: the tileset it comes from, its place there, and its autotile kind.</summary>
@@ -10,4 +14,9 @@ public struct Tile
     public int Y;
 
     public byte Autotile;
+
+    /// <summary>The tileset's texture, set by the client once the map is read; never sent.</summary>
+    [JsonIgnore]
+    [IgnoreMember]
+    public object? TilesetTexture;
 }
