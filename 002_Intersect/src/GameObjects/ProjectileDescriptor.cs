@@ -27,5 +27,11 @@ public class ProjectileDescriptor : DatabaseObject<ProjectileDescriptor>, IFolde
 
     public bool DirectShotBehavior { get; set; }
 
+    /// <summary>The time a shot takes to fly one tile, in milliseconds.</summary>
+    public int Speed { get; set; } = 200;
+
+    /// <summary>The animation that shows a shot in flight.</summary>
+    public Guid AnimationId { get; set; }
+
     public string Folder { get; set; } = string.Empty;
 }

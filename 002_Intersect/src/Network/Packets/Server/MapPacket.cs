@@ -28,7 +28,7 @@ public class MapPacket : IntersectPacket
 
     /// <summary>The map's settings, as JSON.</summary>
     [Key(6)]
-    public string Data { get; set; } = string.Empty;
+    public new string Data { get; set; } = string.Empty;
 
     /// <summary>The layers' tiles and the tiles' attributes, serialized.</summary>
     [Key(7)]
