@@ -10,7 +10,7 @@ using Intersect.Client.Localization;
 using Intersect.Config;
 using Intersect.Framework.Core;
 using Intersect.Network.Packets.Server;
-using Color = Intersect.Client.Framework.Graphics.Color;
+using Color = Intersect.Color;
 using static Intersect.Client.Localization.Strings;
 
 namespace Intersect.Client.Entities;

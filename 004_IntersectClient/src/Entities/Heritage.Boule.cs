@@ -1,7 +1,6 @@
 using System;
 using Intersect.Client.Entities;
 using Intersect.Client.Framework.Content;
-using Intersect.Client.Framework.Enums;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Graphics;
 using Intersect.Client.General;

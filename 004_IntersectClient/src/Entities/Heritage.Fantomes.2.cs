@@ -3,7 +3,7 @@ using Intersect.Client.Core;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Graphics;
 using Intersect.Config;
-using Color = Intersect.Utilities.Color;
+using Color = Intersect.Color;
 
 namespace Intersect.Client.Entities;
 

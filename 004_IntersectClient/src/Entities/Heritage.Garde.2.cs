@@ -102,15 +102,15 @@ internal static partial class Heritage
         }
 
         private static readonly List<Jet> Jets = new();
-        private static readonly Dictionary<Guid, (Tons, long)> BoulesNotees = new();
+        private static readonly Dictionary<Guid, (Tons Tons, long Depart)> BoulesNotees = new();
 
         /// <summary>
         /// Balls still expected, each with its target and the instant it was launched.
         /// </summary>
-        private static readonly List<(Guid Id, Guid Cible, long Depart)> BoulesAttendues = new();
+        private static readonly List<(Guid Cible, Guid Attaquant, long Ecoule)> BoulesAttendues = new();
 
-        // La force sur chaque entité, avec sa durée et son instant de début.
-        private static readonly Dictionary<Guid, (float Force, long DureeMs, long Depart)>
+        // Le sens du titubement sur chaque entité, avec son début et sa fin.
+        private static readonly Dictionary<Guid, (float Sens, long Depart, long Fin)>
             Titubes = new();
 
         private static readonly Random Hasard = new();

@@ -8,7 +8,7 @@ using Intersect.Enums;
 using Intersect.Framework.Core;
 using Intersect.Framework.Core.Entities;
 using Intersect.Network.Packets.Server;
-using Color = Intersect.Utilities.Color;
+using Color = Intersect.Color;
 using Global = Intersect.Framework.Core.Timing.Global;
 using GuardSharedMath = Intersect.Framework.Core.Entities.GardeRefaite;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Intersect.Client.Core;
 using Intersect.Client.Framework.File_Management;
 using Intersect.Client.General;
-using Intersect.Client.Graphics;
 using Intersect.Enums;
 using Intersect.Framework.Core;
 using Intersect.Framework.Core.Entities;
