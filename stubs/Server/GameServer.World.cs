@@ -1,7 +1,12 @@
+using System.Text;
+
 using Intersect.Enums;
+using Intersect.Framework.Core.GameObjects.Maps;
+using Intersect.Framework.Core.GameObjects.Maps.Attributes;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
 
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Intersect.Server;
@@ -31,6 +36,25 @@ public sealed class MapData
     public List<Placement> Entities { get; set; } = [];
 
     public List<Trigger> Triggers { get; set; } = [];
+
+    public string Music { get; set; } = string.Empty;
+
+    public int Brightness { get; set; } = 100;
+
+    public bool IsIndoors { get; set; }
+
+    public int Revision { get; set; } = 1;
+
+    /// <summary>
+    /// The tileset whose first tile covers the ground layer.
+    /// </summary>
+    public Guid Ground { get; set; }
+
+    /// <summary>
+    /// Attributes of tiles other than blocked ones (house plots...), as the client reads them:
+    /// X, Y, Type and the attribute's own fields.
+    /// </summary>
+    public List<JObject> Attributes { get; set; } = [];
 }
 
 /// <summary>
@@ -98,6 +122,7 @@ public sealed partial class GameServer
         On<DirectionPacket>(OnDirection);
         On<AttackPacket>(OnAttack);
         On<ChatMsgPacket>(OnChat);
+        On<GetObjectData<MapDescriptor>>(OnNeedMaps);
     }
 
     /// <summary>
@@ -205,7 +230,25 @@ public sealed partial class GameServer
         );
 
     /// <summary>
-    /// The maps around the player's (its grid, then who stands on each).
+    /// The maps that touch this one side by side, and those that touch them: one grid of the world.
+    /// </summary>
+    public List<MapData> GroupOf(MapData start)
+    {
+        var group = new List<MapData> { start };
+        for (var index = 0; index < group.Count; index++)
+        {
+            var map = group[index];
+            group.AddRange(
+                Maps.Where(other => !group.Contains(other) && Math.Abs(other.GridX - map.GridX) + Math.Abs(other.GridY - map.GridY) == 1).ToList()
+            );
+        }
+
+        return group;
+    }
+
+    /// <summary>
+    /// The grid of the player's map, then who stands on the maps around it. The client asks for
+    /// the maps themselves.
     /// </summary>
     public void SendMapArea(Session session)
     {
@@ -215,25 +258,71 @@ public sealed partial class GameServer
             return;
         }
 
-        var grid = new Guid[3, 3];
-        foreach (var map in Maps.Where(map => Math.Abs(map.GridX - current.GridX) <= 1 && Math.Abs(map.GridY - current.GridY) <= 1))
+        var group = GroupOf(current);
+        var (left, top) = (group.Min(map => map.GridX), group.Min(map => map.GridY));
+        var grid = new Guid[group.Max(map => map.GridX) - left + 1, group.Max(map => map.GridY) - top + 1];
+        foreach (var map in group)
         {
-            grid[map.GridX - current.GridX + 1, map.GridY - current.GridY + 1] = map.Id;
+            grid[map.GridX - left, map.GridY - top] = map.Id;
         }
 
         Send(session, new MapGridPacket(grid));
-        foreach (var id in grid)
+        foreach (var map in group.Where(map => Math.Abs(map.GridX - current.GridX) <= 1 && Math.Abs(map.GridY - current.GridY) <= 1))
         {
-            if (MapOf(id) is not { } map)
-            {
-                continue;
-            }
 
             var entities = map.Entities.Select(placement => EntityOf(placement, map.Id))
                 .Concat(Players.Where(other => other != session && other.Character!.MapId == map.Id).Select(other => EntityOf(other.Character!, false)))
                 .ToArray();
             Send(session, new MapEntitiesPacket(map.Id, entities));
         }
+    }
+
+    /// <summary>
+    /// Each map asked for, unless the client's cached copy is of its revision.
+    /// </summary>
+    private void OnNeedMaps(Session session, GetObjectData<MapDescriptor> packet)
+    {
+        foreach (var key in packet.Keys ?? [])
+        {
+            if (MapOf(key.Id.Guid) is { } map && key.Version != map.Revision)
+            {
+                Send(session, MapPacketOf(map));
+            }
+        }
+    }
+
+    public MapPacket MapPacketOf(MapData map)
+    {
+        var (width, height) = (map.Width, map.Height);
+        var ground = new Tile[width, height];
+        for (var x = 0; x < width; x++)
+        {
+            for (var y = 0; y < height; y++)
+            {
+                ground[x, y] = new Tile { TilesetId = map.Ground };
+            }
+        }
+
+        var attributes = map.Blocked.Where(tile => tile.Length == 2)
+            .Select(tile => new JObject { ["X"] = tile[0], ["Y"] = tile[1], ["Type"] = (int)MapAttributeType.Blocked })
+            .Concat(map.Attributes);
+        var group = GroupOf(map);
+        return new MapPacket
+        {
+            MapId = map.Id,
+            GridX = map.GridX - group.Min(other => other.GridX),
+            GridY = map.GridY - group.Min(other => other.GridY),
+            Revision = map.Revision,
+            CacheVersion = map.Revision,
+            CameraHolds = [!group.Any(other => other.GridX == map.GridX && other.GridY == map.GridY - 1), !group.Any(other => other.GridX == map.GridX && other.GridY == map.GridY + 1),
+                           !group.Any(other => other.GridX == map.GridX - 1 && other.GridY == map.GridY), !group.Any(other => other.GridX == map.GridX + 1 && other.GridY == map.GridY)],
+            Data = new JObject
+            {
+                ["Name"] = map.Name, ["Music"] = map.Music, ["Brightness"] = map.Brightness, ["IsIndoors"] = map.IsIndoors, ["Revision"] = map.Revision,
+            }.ToString(Formatting.None),
+            TileData = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new Dictionary<string, Tile[,]> { ["Ground"] = ground })),
+            AttributeData = Encoding.UTF8.GetBytes(new JArray(attributes).ToString(Formatting.None)),
+        };
     }
 
     private void OnMove(Session session, MovePacket packet)

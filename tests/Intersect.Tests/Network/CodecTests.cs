@@ -1,4 +1,7 @@
+using Intersect.Framework;
+using Intersect.Framework.Core.GameObjects.Maps;
 using Intersect.Network;
+using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
 
 using MessagePack;
@@ -31,6 +34,11 @@ public class CodecTests
             }
         );
         Assert.Equal(("Raditz", 1200L, 5, 7), (board.Criminals[0].Name, board.Criminals[0].Bounty, board.Criminals[0].OfflineMinutes, board.Reputation));
+
+        // A generic packet goes with its type argument (the map request).
+        var map = Guid.NewGuid();
+        var request = RoundTrip(new GetObjectData<MapDescriptor>([new ObjectCacheKey<MapDescriptor>(new Id<MapDescriptor>(map), "abc", 3)]));
+        Assert.Equal((map, "abc", (int?)3), (request.Keys[0].Id.Guid, request.Keys[0].Checksum, request.Keys[0].Version));
     }
 
     [Fact]
@@ -48,6 +56,8 @@ public class CodecTests
     [InlineData("Intersect.Network.Packets.Server.NoSuchPacket")]
     [InlineData("System.String")]
     [InlineData("Intersect.Network.IntersectPacket")]
+    [InlineData("Intersect.Network.Packets.Client.GetObjectData`1")]
+    [InlineData("Intersect.Network.Packets.Client.GetObjectData`1[System.String]")]
     public void AFrameOfAnUnknownTypeIsRefused(string key)
     {
         var buffer = new System.Buffers.ArrayBufferWriter<byte>();
