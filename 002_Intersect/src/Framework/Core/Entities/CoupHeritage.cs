@@ -22,49 +22,28 @@ public enum CoupHeritage : byte
 
     FaucheAntihoraire = 7,
 
-    Attente = 8,
-
-    Avant = 9,
-
-    Contre = 10,
-
-    CoupSaute = 11,
-
-    CrochetHautCote = 12,
-
-    DirectHautCorps = 13,
-
-    Fauche = 14,
-
-    FaucheAuSol = 15,
-
-    FaucheEnPlusieurs = 16,
-
-    Fente = 17,
-
-    Fort = 18,
-
-    Lourd = 19,
-
-    Parade = 20,
-
-    Pied = 21,
-
-    PiedEnLAir = 22,
-
-    PiedbdArmes = 23,
-
-    Retourne = 24,
-
-    Revers = 25,
-
-    Ruee = 26,
-
-    Souffle = 27,
-
-    Soulevee = 28,
-
-    Taille = 29,
-
-    Vol = 30,
+    // The names the client's combat code reads, for the values above (same numbers).
+    Attente = Aucun,
+    DirectHautCorps = Direct,
+    Taille = Direct,
+    CrochetHautCote = Crochet,
+    Revers = Crochet,
+    Vol = CoupDEpaule,
+    Fente = CoupDEpaule,
+    Souffle = CoupDEpaule,
+    Parade = CoupDEpaule,
+    Avant = CoupDEpaule,
+    Contre = Montant,
+    Soulevee = Montant,
+    Fort = CoupDePied,
+    Pied = CoupDePied,
+    PiedbdArmes = CoupDePied,
+    PiedEnLAir = CoupDePied,
+    Lourd = CoupDePied,
+    CoupSaute = CoupDePied,
+    Retourne = CoupDePied,
+    Fauche = FaucheHoraire,
+    FaucheAuSol = FaucheHoraire,
+    FaucheEnPlusieurs = FaucheAntihoraire,
+    Ruee = FaucheAntihoraire,
 }

@@ -21,23 +21,15 @@ public enum EtatHeritage : byte
 
     Riposte = 7,
 
+    // The names the client's combat code reads, for the values above (same numbers).
+    AucunTel = Aucun,
+    Front = Repousse,
+    Gele = Repousse,
+    Contre = Flanc,
     DeFlanc = Flanc,
-
-    AucunTel = 8,
-
-    Contre = 9,
-
-    Ebranle = 10,
-
-    Emporte = 11,
-
-    Enracine = 12,
-
-    Front = 13,
-
-    Gele = 14,
-
-    Lance = 15,
-
-    Parade = 16,
+    Ebranle = Flanc,
+    Emporte = Souleve,
+    Enracine = Souleve,
+    Lance = Plante,
+    Parade = Riposte,
 }

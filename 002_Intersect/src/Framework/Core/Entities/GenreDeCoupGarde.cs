@@ -15,5 +15,6 @@ public enum GenreDeCoupGarde : byte
 
     Rayon,
 
-    LourdElyrien = 5,
+    // The names the client's combat code reads, for the values above (same numbers).
+    LourdElyrien = Lourd,
 }
