@@ -1,4 +1,7 @@
+using Intersect.Client.Entities;
 using Intersect.Client.Framework.Entities;
+using Intersect.Client.General;
+using Intersect.Client.Maps;
 
 namespace Intersect.Client.Core.Sounds;
 
@@ -6,7 +9,7 @@ namespace Intersect.Client.Core.Sounds;
 /// A sound placed on a map tile (or following an entity): it fades with the distance to the
 /// player, beyond which it is not heard, and bows to <see cref="Audio.Silence"/> unless told not to.
 /// </summary>
-public partial class MapSound : Sound
+public class MapSound : Sound
 {
     private readonly int _distance;
 
@@ -56,23 +59,46 @@ public partial class MapSound : Sound
     }
 
     protected override float Mix() =>
-        Audio.SoundVolume * Fade * (IgnoresSilence ? 1f : Audio.Silence) * Heard(_x, _y, _mapId, _distance);
+        Audio.SoundVolume * Fade * (IgnoresSilence ? 1f : Audio.Silence) * Heard();
 
-    /// <summary>
-    /// How loud a tile sounds to the player, 1 on it down to 0 at <paramref name="distance"/>
-    /// tiles; a position of -1 is heard everywhere on its map.
-    /// </summary>
+    /// <summary>How loud a sound <paramref name="tilesAway"/> tiles away is: 1 on it, 0 from <paramref name="distance"/> tiles.</summary>
     public static float Falloff(float tilesAway, int distance) =>
         distance <= 0 ? 1f : Math.Clamp(1f - tilesAway / distance, 0f, 1f);
 
-    private static float Heard(int x, int y, Guid mapId, int distance)
+    /// <summary>
+    /// The share of the sound the player hears: from the entity it follows, else from its tile; a
+    /// sound on a map that is not loaded, or with no player yet, is not heard.
+    /// </summary>
+    private float Heard()
     {
-        var heard = 1f;
-        DistanceToPlayer(x, y, mapId, distance, ref heard);
+        if (Source is Entity { IsDisposed: false } entity)
+        {
+            UpdatePosition(entity.X, entity.Y, entity.MapId);
+        }
 
-        return heard;
+        if (_distance <= 0)
+        {
+            return 1f;
+        }
+
+        if (Globals.Me is not { } me || !MapInstance.TryGet(_mapId, out var map))
+        {
+            return 0f;
+        }
+
+        var tileWidth = Options.Instance.Map.TileWidth;
+        var tileHeight = Options.Instance.Map.TileHeight;
+
+        // Une position de -1 s'entend partout sur sa carte.
+        if (_x < 0 || _y < 0)
+        {
+            return me.MapId == _mapId ? 1f : 0f;
+        }
+
+        var center = me.Center;
+        var dx = (map.X + (_x + 0.5f) * tileWidth - center.X) / tileWidth;
+        var dy = (map.Y + (_y + 0.5f) * tileHeight - center.Y) / tileHeight;
+
+        return Falloff(MathF.Sqrt(dx * dx + dy * dy), _distance);
     }
-
-    /// <summary>Set by the world: the sound's share once the player's distance is known.</summary>
-    static partial void DistanceToPlayer(int x, int y, Guid mapId, int distance, ref float heard);
 }
