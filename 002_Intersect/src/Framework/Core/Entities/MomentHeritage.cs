@@ -16,11 +16,9 @@ public enum MomentHeritage : byte
 
     Signature = 1 << 3,
 
+    // The names the client's combat code reads, for the values above (same numbers).
     HorsHeritage = Aucun,
-
     BouleHydro = Boule,
-
     OndeDeChoc = Onde,
-
     HachoirDeCanon = Signature,
 }

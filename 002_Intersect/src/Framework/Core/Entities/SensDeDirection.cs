@@ -16,9 +16,8 @@ public enum SensDeDirection : byte
     /// </summary>
     DeCote,
 
-    Algorithme = 4,
-
-    Contre = 5,
-
-    Parade = 6,
+    // The names the client's combat code reads, for the values above (same numbers).
+    Parade = VersLui,
+    Contre = Oppose,
+    Algorithme = DeCote,
 }
