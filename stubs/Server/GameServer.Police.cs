@@ -66,11 +66,11 @@ public sealed partial class GameServer
         });
         On<PayHellBailPacket>(OnPayHellBail);
 
-        Command("karma", "/karma N : fixe le karma (négatif : hors-la-loi)", (session, argument) =>
+        Command("karma", "/karma N : fixe le karma (négatif : suspect, puis criminel)", (session, argument) =>
         {
             var karma = int.TryParse(argument, out var value) ? value : 0;
             Send(session, new KarmaPacket { Karma = karma });
-            Send(session, new KarmaStatusPacket { PlayerId = session.Character!.Id, Tier = Math.Clamp(-karma / 100, 0, 3) });
+            Send(session, new KarmaStatusPacket { PlayerId = session.Character!.Id, Tier = (int)Options.Instance.Karma.TierOf(karma) });
         });
 
         Command("recherche", "/recherche N : la police vous poursuit (chaleur de 0 à 100)", (session, argument) =>

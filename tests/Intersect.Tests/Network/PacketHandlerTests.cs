@@ -1,5 +1,6 @@
 using Intersect.Client.General;
 using Intersect.Client.Networking;
+using Intersect.Enums;
 using Intersect.Framework.Core.GameObjects.Crafting;
 using Intersect.Network.Packets.Server;
 using Intersect.Tests.ClientCore;
@@ -28,6 +29,38 @@ public class PacketHandlerTests
         Assert.Same(table, Globals.ActiveCraftingTable);
         PacketHandler.HandlePacket(new CraftingTablePacket(id, false, true));
         Assert.Null(Globals.ActiveCraftingTable);
+    }
+
+    private static EntityPacket Player(Guid id, bool local) =>
+        new(id, EntityType.Player, local, "Goku", "goku.png", "", 7, Guid.NewGuid(), 3, 4, Direction.Down, [100, 50], [100, 50], [], Guid.Empty, Guid.Empty, Gender.Male, [], 0);
+
+    [Fact]
+    public void TheLocalPlayerAndWhatItHoldsComeFromTheServer()
+    {
+        Globals.ClearWorld();
+        var me = Guid.NewGuid();
+        var other = Guid.NewGuid();
+        var item = Guid.NewGuid();
+
+        PacketHandler.HandlePacket(Player(me, true));
+        PacketHandler.HandlePacket(Player(other, false));
+        PacketHandler.HandlePacket(new WalletPacket(1234, item));
+        PacketHandler.HandlePacket(new InventoryPacket([new InventorySlotPacket(2, item, 5)]));
+        PacketHandler.HandlePacket(new SpellsPacket([new SpellSlotPacket(40, item)]));
+        PacketHandler.HandlePacket(new EntityVitalsPacket(other, [20, 10], [100, 50]));
+
+        Assert.Equal(me, Globals.Me!.Id);
+        Assert.Equal(1234, Globals.Me.Zeni);
+        Assert.Equal((item, 5), (Globals.Me.Inventory[2].ItemId, Globals.Me.Inventory[2].Quantity));
+        Assert.Equal(item, Globals.Me.Spells[40]!.Id);
+        Assert.Equal(20, Globals.Entities[other].Vital[0]);
+
+        // Whoever leaves is forgotten, but never the local player.
+        PacketHandler.HandlePacket(new EntityLeftPacket(other, Guid.Empty));
+        PacketHandler.HandlePacket(new EntityLeftPacket(me, Guid.Empty));
+        Assert.False(Globals.Entities.ContainsKey(other));
+        Assert.Same(Globals.Me, Globals.Entities[me]);
+        Globals.ClearWorld();
     }
 
     [Fact]

@@ -1,0 +1,217 @@
+using Intersect.Client.Entities;
+using Intersect.Client.General;
+using Intersect.Client.Items;
+using Intersect.Client.Maps;
+using Intersect.Client.Spells;
+using Intersect.Config;
+using Intersect.GameObjects;
+using Intersect.Network.Packets.Server;
+
+namespace Intersect.Client.Networking;
+
+/// <summary>
+/// The world as the server shows it: entering the game, the map grid, the maps, the entities and
+/// their moves, and what the local player holds.
+/// </summary>
+public static partial class PacketHandler
+{
+    private static void RegisterWorld()
+    {
+        On<JoinGamePacket>(_ =>
+        {
+            Globals.ClearWorld();
+            Globals.WaitingOnServer = false;
+            Globals.JoiningGame = true;
+            Globals.GameState = GameStates.InGame;
+        });
+        On<MapGridPacket>(packet => Globals.SetMapGrid(packet.Grid));
+        On<MapPacket>(packet => MapInstance.Receive(packet));
+        On<MapAreaPacket>(packet =>
+        {
+            foreach (var map in packet.Maps ?? [])
+            {
+                MapInstance.Receive(map);
+            }
+        });
+        On<EntityPacket>(packet => Entity.Receive(packet));
+        On<MapEntitiesPacket>(Entity.ReceiveMapEntities);
+        On<EntityMovePacket>(Entity.ReceiveMove);
+        On<EntityLeftPacket>(packet => Globals.RemoveEntity(packet.Id));
+        On<EntityDirectionPacket>(packet => WithEntity(packet.Id, entity => entity.DirectionFacing = packet.Direction));
+        On<EntityVitalsPacket>(packet => WithEntity(packet.Id, entity =>
+        {
+            CopyInto(packet.Vitals, entity.Vital);
+            CopyInto(packet.MaxVitals, entity.MaxVital);
+        }));
+        On<EntityStatsPacket>(packet => WithEntity(packet.Id, entity => CopyInto(packet.Stats, entity.Stat)));
+        On<EquipmentPacket>(packet => WithEntity(packet.EntityId, entity =>
+        {
+            // The local player learns which of its slots it wears; the others, the items they show.
+            if (entity == Globals.Me)
+            {
+                CopyInto(packet.InventorySlots, entity.MyEquipment);
+            }
+
+            CopyInto(packet.ItemIds, entity.Equipment);
+        }));
+
+        On<ExperiencePacket>(packet => WithMe(me =>
+        {
+            me.Level = packet.Level;
+            me.Experience = packet.Experience;
+            me.ExperienceToNextLevel = packet.ExperienceToNextLevel;
+            me.StatPoints = packet.StatPoints;
+        }));
+        On<WalletPacket>(packet => WithMe(me =>
+        {
+            me.Zeni = packet.Zeni;
+            me.CurrencyItemId = packet.CurrencyItemId;
+        }));
+        On<InventoryPacket>(packet => WithMe(me =>
+        {
+            foreach (var slot in packet.Slots ?? [])
+            {
+                if (slot.Slot >= 0 && slot.Slot < me.Inventory.Length)
+                {
+                    me.Inventory[slot.Slot] = new Item { ItemId = slot.ItemId, Quantity = slot.Quantity };
+                }
+            }
+        }));
+        On<SpellsPacket>(packet => WithMe(me =>
+        {
+            // The spell book is as long as the server's slots.
+            var slots = packet.Slots ?? [];
+            if (slots.Length > 0 && slots.Max(slot => slot.Slot) >= me.Spells.Length)
+            {
+                var spells = me.Spells;
+                Array.Resize(ref spells, slots.Max(slot => slot.Slot) + 1);
+                me.Spells = spells;
+            }
+
+            foreach (var slot in slots)
+            {
+                if (slot.Slot >= 0)
+                {
+                    me.Spells[slot.Slot] = slot.SpellId == Guid.Empty ? null : new Spell { Id = slot.SpellId };
+                }
+            }
+        }));
+        On<QuestProgressPacket>(packet => WithMe(me =>
+        {
+            me.QuestProgress = (packet.Quests ?? []).ToDictionary(
+                quest => quest.QuestId,
+                quest => new QuestProgress { Completed = quest.Completed, TaskId = quest.TaskId, TaskProgress = quest.TaskProgress }
+            );
+            me.HiddenQuests = packet.HiddenQuests ?? [];
+        }));
+        On<PlayerTitlesPacket>(packet => WithMe(me =>
+        {
+            me.TitleIds = packet.TitleIds ?? [];
+            me.TitleId = packet.ActiveTitleId;
+        }));
+        On<PlayerOrnamentsPacket>(packet => WithMe(me =>
+        {
+            me.OrnamentIds = packet.OrnamentIds ?? [];
+            me.OrnamentId = packet.ActiveOrnamentId;
+        }));
+        On<TeachingsPacket>(packet => WithMe(me =>
+        {
+            me.TeachingMain = (TeachingMaster)packet.Main;
+            me.TeachingSecondary = (TeachingMaster)packet.Secondary;
+            me.TeachingRanks = packet.Ranks ?? [];
+            me.TeachingTrials = packet.Trials ?? [];
+        }));
+        On<PlayerProfessionsPacket>(packet => WithMe(me =>
+        {
+            me.ProfessionLevels = packet.Levels ?? [];
+            me.ProfessionExperience = packet.Experience ?? [];
+            me.ProfessionNextLevel = packet.NextLevel ?? [];
+            me.ProfessionMaximumLevel = packet.MaximumLevel;
+            me.ProfessionSpeedPerLevel = packet.SpeedPerLevel;
+            me.ProfessionRarityPerLevel = packet.RarityPerLevel;
+            me.ProfessionAbundancePerLevel = packet.AbundancePerLevel;
+            me.ProfessionPreciseBase = packet.PreciseBase;
+            me.ProfessionPrecisePerLevel = packet.PrecisePerLevel;
+            me.ProfessionCraftExperiencePerSecond = packet.CraftExperiencePerSecond;
+            me.ProfessionsVersion++;
+        }));
+        On<KarmaPacket>(packet => WithMe(me => me.Karma = packet.Karma));
+        On<KarmaStatusPacket>(packet => WithEntity(packet.PlayerId, entity =>
+        {
+            if (entity is Player player)
+            {
+                player.KarmaTier = (KarmaTier)packet.Tier;
+            }
+        }));
+
+        On<PartyPacket>(packet => WithMe(me => me.Party = (packet.Members ?? [])
+            .Select(member => (Framework.Entities.IPartyMember)new PartyMember
+            {
+                Id = member.Id,
+                Name = member.Name,
+                Level = member.Level,
+                Vital = member.Vital ?? [],
+                MaxVital = member.MaxVital ?? [],
+                MapId = member.MapId,
+                Sprite = Globals.Entities.TryGetValue(member.Id, out var entity) ? entity.Sprite : string.Empty,
+            })
+            .ToList()));
+        On<FriendsPacket>(packet => WithMe(me => me.Friends = (packet.Friends ?? [])
+            .Select(friend => (Framework.Entities.IFriendInstance)new FriendInstance
+            {
+                Name = friend.Name,
+                Sprite = friend.Sprite,
+                Face = friend.Face,
+                Level = friend.Level,
+                Online = friend.Online,
+                Map = friend.Map,
+                LastSeenMinutes = friend.LastSeenMinutes,
+            })
+            .ToList()));
+        On<GuildPacket>(packet => WithMe(me =>
+        {
+            me.Guild = packet.Name ?? string.Empty;
+            me.Rank = packet.Rank;
+            me.GuildTag = packet.Tag ?? string.Empty;
+            me.GuildEmblem = packet.Emblem;
+            me.GuildColor = packet.Color;
+            me.GuildMotd = packet.Motd ?? string.Empty;
+            me.GuildLevel = packet.Level;
+            me.GuildExperience = packet.Experience;
+            me.GuildExperienceToNext = packet.ExperienceToNext;
+            me.GuildWeekExperience = packet.WeekExperience;
+            me.GuildMembers = packet.Members ?? [];
+            me.GuildObjectives = packet.Objectives ?? [];
+            me.GuildObjectivesEndAt = Intersect.Framework.Core.Timing.Global.Milliseconds + packet.ObjectivesRemainingMs;
+            me.GuildApplications = packet.Applications ?? [];
+            me.GuildActivity = packet.Activity ?? [];
+        }));
+    }
+
+    private static void WithEntity(Guid id, Action<Entity> action)
+    {
+        if (Globals.Entities.TryGetValue(id, out var entity))
+        {
+            action(entity);
+        }
+    }
+
+    private static void WithMe(Action<Player> action)
+    {
+        if (Globals.Me is { } me)
+        {
+            action(me);
+        }
+    }
+
+    /// <summary>
+    /// The values received, in their place; those missing keep theirs.
+    /// </summary>
+    private static void CopyInto<T>(T[]? from, T[]? into)
+    {
+        if (from != null && into != null)
+        {
+            Array.Copy(from, into, Math.Min(from.Length, into.Length));
+        }
+    }
+}
