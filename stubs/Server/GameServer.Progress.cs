@@ -132,6 +132,7 @@ public sealed partial class GameServer
         Send(session, Data.Section<DragonBallsPacket>("DragonBalls"));
         Send(session, Bags);
         SendHouseStates(session);
+        SendDungeonStatuses(session);
     }
 
     private DailyRewardEntry[] DailyRewards => Data.Raw("DailyRewards")?.ToObject<DailyRewardEntry[]>() ?? [];

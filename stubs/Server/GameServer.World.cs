@@ -154,6 +154,7 @@ public sealed partial class GameServer
         }
 
         session.Character = null;
+        _runs.Remove(character.Id);
         SendToMap(character.MapId, new EntityLeftPacket(character.Id, character.MapId));
         SendToPlayers(new JoueursEnLignePacket(Players.Count()));
     }

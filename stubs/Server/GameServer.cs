@@ -59,6 +59,7 @@ public sealed partial class GameServer : IDisposable
         RegisterProgressHandlers();
         RegisterCombatHandlers();
         RegisterHouseHandlers();
+        RegisterDungeonHandlers();
         RegisterWindowHandlers();
     }
 
