@@ -46,6 +46,7 @@ public class IntersectGame : Game
         base.Initialize();
 
         Globals.InputManager = _input = new MonoInput(Window);
+        Core.Input.Attach(_input);
         Core.Graphics.InitGraphics(new MonoRenderer(_graphics));
         CarteGraphique.Noter();
         Main.Start();

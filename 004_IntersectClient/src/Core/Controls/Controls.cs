@@ -144,7 +144,10 @@ public sealed class Controls
             return false;
         }
 
-        return binding.Key.TryGetMouseButton(out var button) ? input.IsMouseButtonDown(button) : input.IsKeyDown(binding.Key);
+        // Un bouton enfoncé sur l'interface ne joue pas dans le monde.
+        return binding.Key.TryGetMouseButton(out var button)
+            ? input.IsMouseButtonDown(button) && !Input.IsTakenByInterface(button)
+            : input.IsKeyDown(binding.Key);
     }
 
     private static IEnumerable<(Control, ControlBinding[])> Defaults()

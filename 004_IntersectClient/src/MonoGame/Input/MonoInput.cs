@@ -51,7 +51,7 @@ public sealed class MonoInput : GameInput
 
     public event Action<MouseButton, bool>? MouseButtonChanged;
 
-    public event Action<int, int>? MouseMoved;
+    public event Action<int, int, int, int>? MouseMoved;
 
     public event Action<int>? MouseWheeled;
 
@@ -114,7 +114,6 @@ public sealed class MonoInput : GameInput
             if (!_heldBefore.Contains(key))
             {
                 KeyPressed?.Invoke(modifier, key);
-                ClientInput.OnKeyDown(modifier, key);
             }
         }
 
@@ -130,7 +129,7 @@ public sealed class MonoInput : GameInput
 
         if (_mouse.X != _mouseBefore.X || _mouse.Y != _mouseBefore.Y)
         {
-            MouseMoved?.Invoke((int)position.X, (int)position.Y);
+            MouseMoved?.Invoke((int)position.X, (int)position.Y, _mouse.X - _mouseBefore.X, _mouse.Y - _mouseBefore.Y);
         }
 
         _buttonsBefore.Clear();
