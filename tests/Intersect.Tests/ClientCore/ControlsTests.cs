@@ -1,5 +1,6 @@
 using Intersect.Client.Core.Controls;
 using Intersect.Client.Framework.Database;
+using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.General;
 using Intersect.Client.MonoGame.Input;
@@ -8,12 +9,14 @@ using Keys = Intersect.Client.Framework.GenericClasses.Keys;
 
 namespace Intersect.Tests.ClientCore;
 
-[Collection(ClientCoreCollection.Name)]
+// Le clavier de l'interface décide si une touche joue : ces tests passent avec ceux de l'interface.
+[Collection(nameof(InputHandler))]
 public class ControlsTests
 {
     private static MonoInput Hold(params Keys[] keys)
     {
         // Hors fenêtre, seules les touches que la manette ajoute comptent.
+        InputHandler.SetKeyboardFocus(null);
         var input = new MonoInput(null) { Active = false };
         input.ExtraKeys.AddRange(keys);
         input.Update();
