@@ -220,7 +220,7 @@ public class GwenTests
         Assert.Equal((120, 130), (window.X, window.Y));
 
         InputHandler.OnMouseMoved(canvas, 200, 250, 0, 0);
-        Assert.True(InputHandler.OnMouseWheel(canvas, -120));
+        Assert.True(InputHandler.OnMouseWheel(canvas, -1));
         Assert.Equal(ScrollControl.WheelStep, list.VerticalScroll);
         Assert.False(list.VerticalScrollBar.IsHidden);
 

@@ -159,13 +159,7 @@ public class ScrollControl : Base
             return base.OnMouseWheeled(delta);
         }
 
-        var notches = delta / 120;
-        if (notches == 0)
-        {
-            notches = Math.Sign(delta);
-        }
-
-        _verticalScrollBar.SetScrollAmount((VerticalScroll - notches * WheelStep) / (float)travel);
+        _verticalScrollBar.SetScrollAmount((VerticalScroll - delta * WheelStep) / (float)travel);
         return true;
     }
 }

@@ -46,6 +46,10 @@ public static class InputHandler
         return HoveredControl != null || MouseFocus != null;
     }
 
+    /// <summary>The pointer moved to a point of the canvas, from where it last was.</summary>
+    public static bool OnMouseMoved(Canvas canvas, int x, int y) =>
+        OnMouseMoved(canvas, x, y, x - MousePosition.X, y - MousePosition.Y);
+
     /// <summary>A mouse button went down or up.</summary>
     public static bool OnMouseButton(Canvas canvas, MouseButton button, bool down)
     {
@@ -139,7 +143,7 @@ public static class InputHandler
         return true;
     }
 
-    /// <summary>The wheel turned; positive upward, 120 a notch as the devices count it.</summary>
+    /// <summary>The wheel turned by some notches, positive upward.</summary>
     public static bool OnMouseWheel(Canvas canvas, int delta)
     {
         UpdateHoveredControl(canvas);
