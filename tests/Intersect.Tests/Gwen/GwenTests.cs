@@ -183,17 +183,20 @@ public class GwenTests
         canvas.DoThink();
         Assert.Equal("Newest", combo.Text);
 
+        // The list opens under the box, an item a row.
         Click(canvas, 20, 20);
         canvas.DoThink();
-        Assert.True(combo.IsOpen);
-        // The list opens under the box, an item a row.
+        InputHandler.OnMouseMoved(canvas, 20, 30 + 22 + 11);
+        Assert.Equal("Cheapest", Assert.IsType<MenuItem>(InputHandler.HoveredControl).Text);
         Click(canvas, 20, 30 + 22 + 11);
 
         var args = Assert.Single(selected);
         Assert.Equal("1", args.SelectedItem?.UserData);
         Assert.Same(args.SelectedItem, combo.SelectedItem);
         Assert.Equal("Cheapest", combo.Text);
-        Assert.False(combo.IsOpen);
+        // Chosen, the list closes: the point shows what lies under it again.
+        InputHandler.OnMouseMoved(canvas, 20, 30 + 22 + 11);
+        Assert.Null(InputHandler.HoveredControl);
     }
 
     [Fact]

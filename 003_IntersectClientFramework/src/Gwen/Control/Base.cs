@@ -23,8 +23,6 @@ public class Base : IDisposable
 
     private Point _minimumSize = new(1, 1);
 
-    private Point _maximumSize = new(int.MaxValue, int.MaxValue);
-
     private Pos _dock;
 
     private Margin _margin;
@@ -101,7 +99,7 @@ public class Base : IDisposable
         }
     }
 
-    public virtual void AddChild(Base child)
+    private void AddChild(Base child)
     {
         if (_innerPanel != null && child != _innerPanel)
         {
@@ -214,7 +212,7 @@ public class Base : IDisposable
         }
     }
 
-    public bool IsDisposed => _disposed;
+    internal bool IsDisposed => _disposed;
 
     public void Dispose()
     {
@@ -250,7 +248,7 @@ public class Base : IDisposable
     public Rectangle RenderBounds => new(0, 0, _bounds.Width, _bounds.Height);
 
     /// <summary>The area left for children and text once the padding is taken.</summary>
-    public Rectangle InnerBounds => new(
+    protected Rectangle InnerBounds => new(
         _padding.Left,
         _padding.Top,
         Math.Max(0, _bounds.Width - _padding.Left - _padding.Right),
@@ -291,29 +289,17 @@ public class Base : IDisposable
         }
     }
 
-    public Point MaximumSize
-    {
-        get => _maximumSize;
-        set
-        {
-            _maximumSize = value;
-            SetSize(_bounds.Width, _bounds.Height);
-        }
-    }
-
     public bool SetPosition(int x, int y) => SetBounds(x, y, _bounds.Width, _bounds.Height);
 
     public bool SetPosition(float x, float y) => SetPosition((int)x, (int)y);
 
     public bool SetSize(int width, int height) => SetBounds(_bounds.X, _bounds.Y, width, height);
 
-    public bool SetBounds(Rectangle bounds) => SetBounds(bounds.X, bounds.Y, bounds.Width, bounds.Height);
-
-    /// <summary>Places and sizes the control, held between its minimum and maximum size.</summary>
+    /// <summary>Places and sizes the control, no smaller than its minimum size.</summary>
     public virtual bool SetBounds(int x, int y, int width, int height)
     {
-        width = Math.Max(Math.Min(width, _maximumSize.X), _minimumSize.X);
-        height = Math.Max(Math.Min(height, _maximumSize.Y), _minimumSize.Y);
+        width = Math.Max(width, _minimumSize.X);
+        height = Math.Max(height, _minimumSize.Y);
         if (_bounds.X == x && _bounds.Y == y && _bounds.Width == width && _bounds.Height == height)
         {
             return false;
@@ -336,7 +322,7 @@ public class Base : IDisposable
     }
 
     /// <summary>A point of this control in canvas coordinates.</summary>
-    public Point LocalPosToCanvas(Point point)
+    public Point ToCanvas(Point point)
     {
         for (var control = this; control != null && control is not CanvasControl; control = control._parent)
         {
@@ -346,12 +332,10 @@ public class Base : IDisposable
         return point;
     }
 
-    public Point ToCanvas(Point point) => LocalPosToCanvas(point);
-
     /// <summary>A canvas point in this control's coordinates.</summary>
     public Point CanvasPosToLocal(Point point)
     {
-        var origin = LocalPosToCanvas(new Point(0, 0));
+        var origin = ToCanvas(new Point(0, 0));
         return new Point(point.X - origin.X, point.Y - origin.Y);
     }
 
@@ -401,13 +385,8 @@ public class Base : IDisposable
     /// <summary>How the control places itself in its parent at each layout.</summary>
     public Alignments[] Alignment { get; set; } = [];
 
-    public bool NeedsLayout => _needsLayout;
-
     /// <summary>Asks for this control to be laid out again before it is next drawn.</summary>
     public void Invalidate() => _needsLayout = true;
-
-    /// <summary>Lays out this control and its children now.</summary>
-    public void DoLayout() => RecurseLayout(SafeSkin, true);
 
     /// <summary>Called once, before the control is first laid out.</summary>
     protected virtual void EnsureInitialized()
@@ -434,10 +413,10 @@ public class Base : IDisposable
     {
     }
 
-    internal void RecurseLayout(Skin.Base? skin, bool force = false)
+    internal void RecurseLayout(Skin.Base? skin)
     {
         skin = _skin ?? skin;
-        if (_hidden)
+        if (_hidden || _disposed)
         {
             return;
         }
@@ -453,7 +432,7 @@ public class Base : IDisposable
             DoPrelayout(skin);
         }
 
-        if (_needsLayout || force)
+        if (_needsLayout)
         {
             _needsLayout = false;
             if (skin != null)
@@ -672,8 +651,6 @@ public class Base : IDisposable
         }
     }
 
-    public bool IsVisible => !_hidden;
-
     public bool IsVisibleInParent
     {
         get => !_hidden;
@@ -686,18 +663,6 @@ public class Base : IDisposable
     public virtual void Show() => IsHidden = false;
 
     public virtual void Hide() => IsHidden = true;
-
-    public void ToggleHidden()
-    {
-        if (_hidden)
-        {
-            Show();
-        }
-        else
-        {
-            Hide();
-        }
-    }
 
     /// <summary>Whether the pointer reaches this control; off, it lets the clicks through to what lies under.</summary>
     public bool MouseInputEnabled { get; set; } = true;
@@ -726,7 +691,7 @@ public class Base : IDisposable
     public bool HasFocus => InputHandler.KeyboardFocus == this;
 
     /// <summary>Whether the left button went down on this control and is still held.</summary>
-    public bool IsActive => InputHandler.MouseFocus == this;
+    protected bool IsActive => InputHandler.MouseFocus == this;
 
     #endregion
 
@@ -745,7 +710,7 @@ public class Base : IDisposable
     /// <summary>The skin, or null while the control is out of any skinned tree.</summary>
     public Skin.Base? SafeSkin => Skin;
 
-    public string? ToolTipText { get; private set; }
+    internal string? ToolTipText { get; private set; }
 
     public IFont? TooltipFont { get; set; }
 
@@ -757,7 +722,7 @@ public class Base : IDisposable
     internal void DoRender(Skin.Base skin)
     {
         skin = _skin ?? skin;
-        if (_hidden)
+        if (_hidden || _disposed)
         {
             return;
         }
@@ -817,7 +782,7 @@ public class Base : IDisposable
 
     internal void ThinkTree()
     {
-        if (_hidden)
+        if (_hidden || _disposed)
         {
             return;
         }
@@ -985,6 +950,4 @@ public class Base : IDisposable
     public virtual bool DragAndDrop_HandleDrop(Package package, int x, int y) => false;
 
     #endregion
-
-    public override string ToString() => $"{GetType().Name} {Name}";
 }

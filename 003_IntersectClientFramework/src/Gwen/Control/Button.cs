@@ -49,7 +49,7 @@ public class Button : Label
         }
     }
 
-    public IGameTexture? GetStateTexture(ComponentState state) => _stateTextures.GetValueOrDefault(state);
+    private IGameTexture? GetStateTexture(ComponentState state) => _stateTextures.GetValueOrDefault(state);
 
     protected override void Layout(Skin.Base skin)
     {

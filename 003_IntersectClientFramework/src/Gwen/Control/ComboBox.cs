@@ -27,9 +27,9 @@ public class ComboBox : Button
 
     public event GwenEventHandler<ItemSelectedEventArgs>? ItemSelected;
 
-    public IReadOnlyList<MenuItem> Items => _menu.Children.OfType<MenuItem>().ToList();
+    private IReadOnlyList<MenuItem> Items => _menu.Children.OfType<MenuItem>().ToList();
 
-    public bool IsOpen => !_menu.IsHidden && _menu.Parent != null;
+    private bool IsOpen => !_menu.IsHidden && _menu.Parent != null;
 
     /// <summary>The chosen item; setting it shows it without raising <see cref="ItemSelected"/>.</summary>
     public MenuItem? SelectedItem
@@ -65,14 +65,14 @@ public class ComboBox : Button
     }
 
     /// <summary>Chooses an item as the player does: it is shown, the list closes, the event is raised.</summary>
-    public void SelectItem(MenuItem item, bool userAction = true)
+    private void SelectItem(MenuItem item, bool userAction = true)
     {
         SelectedItem = item;
         Close();
         ItemSelected?.Invoke(this, new ItemSelectedEventArgs(item, userAction));
     }
 
-    public void Open()
+    private void Open()
     {
         if (Canvas is not { } canvas)
         {
@@ -96,7 +96,7 @@ public class ComboBox : Button
         _menu.BringToFront();
     }
 
-    public void Close() => _menu.Hide();
+    private void Close() => _menu.Hide();
 
     protected override void OnMouseClicked(MouseButton mouseButton, Point mousePosition, bool userAction = true)
     {

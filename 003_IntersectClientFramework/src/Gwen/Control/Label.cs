@@ -54,7 +54,7 @@ public class Label : Base
     }
 
     /// <summary>The text drawn: the override when there is one.</summary>
-    public string DisplayedText => _textOverride ?? _text;
+    protected string DisplayedText => _textOverride ?? _text;
 
     public int TextLength => _text.Length;
 
@@ -184,7 +184,7 @@ public class Label : Base
     }
 
     /// <summary>The font the text is drawn with.</summary>
-    public IFont? ResolvedFont(Skin.Base? skin) =>
+    protected IFont? ResolvedFont(Skin.Base? skin) =>
         _font ?? (UsesHeadingFace ? skin?.HeadingFont : null) ?? skin?.DefaultFont;
 
     /// <summary>Sizes the label to its text and padding.</summary>

@@ -15,7 +15,7 @@ public class Menu : ScrollControl
     }
 
     /// <summary>The control the menu belongs to: presses on it leave the menu to it.</summary>
-    public Base? Owner { get; set; }
+    internal Base? Owner { get; set; }
 
     /// <summary>Whether the items leave no room on their left for an icon.</summary>
     public bool IconMarginDisabled { get; set; }

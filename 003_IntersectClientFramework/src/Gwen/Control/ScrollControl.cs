@@ -75,10 +75,6 @@ public class ScrollControl : Base
         set => base.ShouldClip = value;
     }
 
-    public bool CanScrollH => _canScrollH;
-
-    public bool CanScrollV => _canScrollV;
-
     /// <summary>Which ways the view scrolls; only the vertical way has a bar.</summary>
     public void EnableScroll(bool horizontal, bool vertical)
     {

@@ -63,7 +63,7 @@ public class TextBox : Label
         set => _cursorEnd = Math.Clamp(value, 0, TextLength);
     }
 
-    public bool HasSelection => _cursorPos != _cursorEnd;
+    private bool HasSelection => _cursorPos != _cursorEnd;
 
     /// <summary>The texture drawn under the text; by name from the interface textures when none is given.</summary>
     public void SetBackgroundTemplate(IGameTexture? texture, string? fileName)
@@ -97,7 +97,7 @@ public class TextBox : Label
     }
 
     /// <summary>Puts a fragment in place of the selection, when it is allowed.</summary>
-    public void InsertText(string text)
+    private void InsertText(string text)
     {
         if (string.IsNullOrEmpty(text))
         {

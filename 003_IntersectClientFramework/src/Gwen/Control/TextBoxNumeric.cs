@@ -11,11 +11,8 @@ public class TextBoxNumeric : TextBox
     }
 
     /// <summary>The number typed; 0 while the box is empty.</summary>
-    public virtual double Value
-    {
-        get => double.TryParse(Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0;
-        set => SetValue(value);
-    }
+    public double Value =>
+        double.TryParse(Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0;
 
     public void SetValue(double value, bool doEvents = true) =>
         SetText(value.ToString(CultureInfo.InvariantCulture), doEvents);

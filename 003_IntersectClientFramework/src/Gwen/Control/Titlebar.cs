@@ -32,7 +32,7 @@ public class Titlebar : Dragger
     /// <summary>The title.</summary>
     public Label Label { get; }
 
-    public Button CloseButton { get; }
+    internal Button CloseButton { get; }
 
     protected override void Render(Skin.Base skin)
     {

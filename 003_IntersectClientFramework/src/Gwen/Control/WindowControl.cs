@@ -60,12 +60,6 @@ public class WindowControl : Base
 
     public Rectangle TitleBarBounds => _titlebar.Bounds;
 
-    public string Title
-    {
-        get => TitleLabel.Text;
-        set => TitleLabel.Text = value;
-    }
-
     /// <summary>Whether the title bar shows the close button.</summary>
     public bool IsClosable
     {
@@ -92,10 +86,10 @@ public class WindowControl : Base
     }
 
     /// <summary>Whether the window sits over a darkened canvas that keeps the clicks.</summary>
-    public bool IsModal => Parent is Modal;
+    private bool IsModal => Parent is Modal;
 
     /// <summary>Puts the window over a layer that covers the canvas and keeps the clicks from what lies under.</summary>
-    public void MakeModal()
+    private void MakeModal()
     {
         if (IsModal || Parent is not { } parent)
         {
@@ -140,10 +134,10 @@ public class WindowControl : Base
     }
 
     /// <summary>The pointer is over the window or one of its controls.</summary>
-    public bool IsUnderPointer => InputHandler.IsWithin(InputHandler.HoveredControl, this);
+    private bool IsUnderPointer => InputHandler.IsWithin(InputHandler.HoveredControl, this);
 
     /// <summary>The window is the frontmost of its siblings.</summary>
-    public bool IsOnTop => Parent is not { } parent ||
+    private bool IsOnTop => Parent is not { } parent ||
                            parent.OwnChildren.LastOrDefault(child => !child.IsHidden) == this ||
                            parent is Modal;
 

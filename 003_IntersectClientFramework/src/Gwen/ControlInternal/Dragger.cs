@@ -20,7 +20,7 @@ public class Dragger : Base
     /// <summary>The control moved; the dragger itself when unset.</summary>
     public Base? Target { get; set; }
 
-    public bool IsHeld { get; private set; }
+    protected bool IsHeld { get; private set; }
 
     /// <summary>Raised each time the target moved under the pointer.</summary>
     public event GwenEventHandler<EventArgs>? Dragged;

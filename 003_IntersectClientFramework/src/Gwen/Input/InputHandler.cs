@@ -153,7 +153,7 @@ public static class InputHandler
     /// <summary>A key went down or up: it goes to the control that has the keyboard; Tab, unused, moves the keyboard on.</summary>
     public static bool OnKeyEvent(Canvas canvas, Keys key, bool down)
     {
-        if (KeyboardFocus is not { } focus || !focus.IsVisibleInTree || focus.Canvas != canvas)
+        if (KeyboardFocus is not { } focus || !focus.IsVisibleInTree || focus.Canvas != canvas || focus.IsDisabled)
         {
             return false;
         }
@@ -175,7 +175,7 @@ public static class InputHandler
     /// <summary>A character was typed: it goes to the control that has the keyboard.</summary>
     public static bool OnCharacter(Canvas canvas, char character)
     {
-        if (KeyboardFocus is not { } focus || !focus.IsVisibleInTree || focus.Canvas != canvas)
+        if (KeyboardFocus is not { } focus || !focus.IsVisibleInTree || focus.Canvas != canvas || focus.IsDisabled)
         {
             return false;
         }
@@ -204,7 +204,7 @@ public static class InputHandler
     /// <summary>Puts the pointer, as the interface sees it, in the middle of a control.</summary>
     internal static void MoveMouseOver(Base control)
     {
-        MousePosition = control.LocalPosToCanvas(new Point(control.Width / 2, control.Height / 2));
+        MousePosition = control.ToCanvas(new Point(control.Width / 2, control.Height / 2));
         if (control.Canvas is { } canvas)
         {
             UpdateHoveredControl(canvas);
@@ -212,15 +212,7 @@ public static class InputHandler
     }
 
     /// <summary>Once a frame: what moved or changed under a still pointer is hovered in turn.</summary>
-    internal static void OnCanvasThink(Canvas canvas)
-    {
-        if (HoveredControl != null && HoveredControl.Canvas != canvas && HoveredControl.Canvas != null)
-        {
-            return;
-        }
-
-        UpdateHoveredControl(canvas);
-    }
+    internal static void OnCanvasThink(Canvas canvas) => UpdateHoveredControl(canvas);
 
     private static void UpdateHoveredControl(Canvas canvas)
     {

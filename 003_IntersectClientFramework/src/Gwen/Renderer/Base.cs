@@ -8,7 +8,7 @@ namespace Intersect.Client.Framework.Gwen.Renderer;
 /// drawn: <see cref="RenderOffset"/> places them on the canvas, <see cref="ClipRegion"/> (canvas
 /// coordinates) cuts them, and <see cref="Scale"/> turns canvas units into screen pixels.
 /// </summary>
-public abstract class Base : IDisposable
+public abstract class Base
 {
     public Color DrawColor { get; set; } = Color.White;
 
@@ -21,7 +21,7 @@ public abstract class Base : IDisposable
     /// <summary>Screen pixels per canvas unit.</summary>
     public float Scale { get; set; } = 1f;
 
-    public bool ClipRegionVisible => ClipRegion.Width > 0 && ClipRegion.Height > 0;
+    internal bool ClipRegionVisible => ClipRegion.Width > 0 && ClipRegion.Height > 0;
 
     public virtual void Begin()
     {
@@ -41,11 +41,11 @@ public abstract class Base : IDisposable
     {
     }
 
-    public void AddRenderOffset(Rectangle offset) =>
+    internal void AddRenderOffset(Rectangle offset) =>
         RenderOffset = new Point(RenderOffset.X + offset.X, RenderOffset.Y + offset.Y);
 
     /// <summary>Narrows the clip to a local rectangle.</summary>
-    public void AddClipRegion(Rectangle rect) =>
+    internal void AddClipRegion(Rectangle rect) =>
         ClipRegion = Intersect(
             ClipRegion,
             new Rectangle(rect.X + RenderOffset.X, rect.Y + RenderOffset.Y, rect.Width, rect.Height)
@@ -103,9 +103,4 @@ public abstract class Base : IDisposable
 
     /// <summary>The size a text takes, in canvas units.</summary>
     public abstract Point MeasureText(IFont? font, int fontSize, string? text);
-
-    public virtual void Dispose()
-    {
-        GC.SuppressFinalize(this);
-    }
 }

@@ -16,8 +16,6 @@ public class IntersectRenderer : Base
         _renderer = renderer;
     }
 
-    public GameRenderer GameRenderer => _renderer;
-
     /// <summary>How the next drawings blend with what is under them.</summary>
     public GameBlendModes BlendMode { get; set; } = GameBlendModes.None;
 
