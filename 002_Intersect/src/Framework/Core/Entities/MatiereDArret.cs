@@ -28,21 +28,14 @@ public enum MatiereDArret : byte
 
     Bord = 9,
 
-    Bois = 10,
-
-    Cloison = 11,
-
-    Dalle = 12,
-
-    Fer = 13,
-
-    Marche = 14,
-
-    Mur = 15,
-
-    Pierre = 16,
-
-    Roche = 17,
-
-    Rocheuse = 18,
+    // The names the client's combat code reads, for the values above (same numbers).
+    Fer = Aucune,
+    Bois = Arbre,
+    Pierre = Rocher,
+    Rocheuse = Rocher,
+    Roche = Falaise,
+    Cloison = Falaise,
+    Mur = Corps,
+    Dalle = Sol,
+    Marche = Bord,
 }

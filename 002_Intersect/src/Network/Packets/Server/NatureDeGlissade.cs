@@ -23,35 +23,21 @@ public enum NatureDeGlissade : byte
 
     Fauche,
 
-    Bounce = 9,
-
-    Clignement = 10,
-
-    Direction = 11,
-
-    Dodge = 12,
-
-    FlatChargeHit = 13,
-
-    FrapperPourSoulever = 14,
-
-    FuiteHeraldique = 15,
-
-    Glissade = 16,
-
-    GlissadeBallante = 17,
-
-    Lancee = 18,
-
-    LeCoupLourd = 19,
-
-    PitBoss = 20,
-
-    Rafale = 21,
-
-    Roll = 22,
-
-    Rush = 23,
-
-    VersLaCible = 24,
+    // The names the client's combat code reads, for the values above (same numbers).
+    Glissade = Ordinaire,
+    Lancee = Projection,
+    GlissadeBallante = Projection,
+    FrapperPourSoulever = Projection,
+    Dodge = Poursuite,
+    Clignement = Poursuite,
+    Rush = Ruee,
+    VersLaCible = Ruee,
+    FlatChargeHit = Ruee,
+    Bounce = Bond,
+    Roll = Dash,
+    Rafale = Dash,
+    PitBoss = Chute,
+    LeCoupLourd = Pousse,
+    Direction = Pousse,
+    FuiteHeraldique = Fauche,
 }
