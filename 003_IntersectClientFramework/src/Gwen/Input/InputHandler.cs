@@ -46,6 +46,10 @@ public static class InputHandler
         return HoveredControl != null || MouseFocus != null;
     }
 
+    /// <summary>The pointer moved to a point of the canvas, from where it last was.</summary>
+    public static bool OnMouseMoved(Canvas canvas, int x, int y) =>
+        OnMouseMoved(canvas, x, y, x - MousePosition.X, y - MousePosition.Y);
+
     /// <summary>A mouse button went down or up.</summary>
     public static bool OnMouseButton(Canvas canvas, MouseButton button, bool down)
     {
@@ -139,7 +143,7 @@ public static class InputHandler
         return true;
     }
 
-    /// <summary>The wheel turned; positive upward, 120 a notch as the devices count it.</summary>
+    /// <summary>The wheel turned by some notches, positive upward.</summary>
     public static bool OnMouseWheel(Canvas canvas, int delta)
     {
         UpdateHoveredControl(canvas);
@@ -149,7 +153,7 @@ public static class InputHandler
     /// <summary>A key went down or up: it goes to the control that has the keyboard; Tab, unused, moves the keyboard on.</summary>
     public static bool OnKeyEvent(Canvas canvas, Keys key, bool down)
     {
-        if (KeyboardFocus is not { } focus || !focus.IsVisibleInTree || focus.Canvas != canvas)
+        if (KeyboardFocus is not { } focus || !focus.IsVisibleInTree || focus.Canvas != canvas || focus.IsDisabled)
         {
             return false;
         }
@@ -171,7 +175,7 @@ public static class InputHandler
     /// <summary>A character was typed: it goes to the control that has the keyboard.</summary>
     public static bool OnCharacter(Canvas canvas, char character)
     {
-        if (KeyboardFocus is not { } focus || !focus.IsVisibleInTree || focus.Canvas != canvas)
+        if (KeyboardFocus is not { } focus || !focus.IsVisibleInTree || focus.Canvas != canvas || focus.IsDisabled)
         {
             return false;
         }
@@ -200,7 +204,7 @@ public static class InputHandler
     /// <summary>Puts the pointer, as the interface sees it, in the middle of a control.</summary>
     internal static void MoveMouseOver(Base control)
     {
-        MousePosition = control.LocalPosToCanvas(new Point(control.Width / 2, control.Height / 2));
+        MousePosition = control.ToCanvas(new Point(control.Width / 2, control.Height / 2));
         if (control.Canvas is { } canvas)
         {
             UpdateHoveredControl(canvas);
@@ -208,15 +212,7 @@ public static class InputHandler
     }
 
     /// <summary>Once a frame: what moved or changed under a still pointer is hovered in turn.</summary>
-    internal static void OnCanvasThink(Canvas canvas)
-    {
-        if (HoveredControl != null && HoveredControl.Canvas != canvas && HoveredControl.Canvas != null)
-        {
-            return;
-        }
-
-        UpdateHoveredControl(canvas);
-    }
+    internal static void OnCanvasThink(Canvas canvas) => UpdateHoveredControl(canvas);
 
     private static void UpdateHoveredControl(Canvas canvas)
     {
