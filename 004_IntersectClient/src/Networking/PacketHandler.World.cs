@@ -69,31 +69,20 @@ public static partial class PacketHandler
         }));
         On<InventoryPacket>(packet => WithMe(me =>
         {
-            foreach (var slot in packet.Slots ?? [])
+            var slots = packet.Slots ?? [];
+            me.Inventory = Grown(me.Inventory, slots.Select(slot => slot.Slot));
+            foreach (var slot in slots.Where(slot => slot.Slot >= 0))
             {
-                if (slot.Slot >= 0 && slot.Slot < me.Inventory.Length)
-                {
-                    me.Inventory[slot.Slot] = new Item { ItemId = slot.ItemId, Quantity = slot.Quantity };
-                }
+                me.Inventory[slot.Slot] = new Item { ItemId = slot.ItemId, Quantity = slot.Quantity };
             }
         }));
         On<SpellsPacket>(packet => WithMe(me =>
         {
-            // The spell book is as long as the server's slots.
             var slots = packet.Slots ?? [];
-            if (slots.Length > 0 && slots.Max(slot => slot.Slot) >= me.Spells.Length)
+            me.Spells = Grown(me.Spells, slots.Select(slot => slot.Slot));
+            foreach (var slot in slots.Where(slot => slot.Slot >= 0))
             {
-                var spells = me.Spells;
-                Array.Resize(ref spells, slots.Max(slot => slot.Slot) + 1);
-                me.Spells = spells;
-            }
-
-            foreach (var slot in slots)
-            {
-                if (slot.Slot >= 0)
-                {
-                    me.Spells[slot.Slot] = slot.SpellId == Guid.Empty ? null : new Spell { Id = slot.SpellId };
-                }
+                me.Spells[slot.Slot] = slot.SpellId == Guid.Empty ? null : new Spell { Id = slot.SpellId };
             }
         }));
         On<QuestProgressPacket>(packet => WithMe(me =>
@@ -202,6 +191,20 @@ public static partial class PacketHandler
         {
             action(me);
         }
+    }
+
+    /// <summary>
+    /// The bag and the spell book are as long as the slots the server names.
+    /// </summary>
+    private static T[] Grown<T>(T[] slots, IEnumerable<int> named)
+    {
+        var needed = named.DefaultIfEmpty(-1).Max() + 1;
+        if (needed > slots.Length)
+        {
+            Array.Resize(ref slots, needed);
+        }
+
+        return slots;
     }
 
     /// <summary>

@@ -4,6 +4,7 @@ using Intersect.Enums;
 using Intersect.Framework.Core.GameObjects.Crafting;
 using Intersect.Network.Packets.Server;
 using Intersect.Tests.ClientCore;
+using Intersect.Tests.World;
 
 using Xunit;
 
@@ -31,6 +32,24 @@ public class PacketHandlerTests
         Assert.Null(Globals.ActiveCraftingTable);
     }
 
+    [Fact]
+    public void PlayerAffairsLandInGlobals()
+    {
+        PacketHandler.HandlePacket(new CasinoPacket(Guid.NewGuid(), 25, 900, false));
+        Assert.Equal((25, 900), (Globals.CasinoMinBet, Globals.CasinoMaxBet));
+
+        var contract = new RibbonContractEntryPacket { Key = "tete-1" };
+        PacketHandler.HandlePacket(new RibbonContractHeldPacket { Has = true, Entry = contract });
+        Assert.Same(contract, Globals.RibbonContract);
+        PacketHandler.HandlePacket(new RibbonContractHeldPacket { Has = false, Entry = contract });
+        Assert.Null(Globals.RibbonContract);
+    }
+}
+
+/// <summary>The world's state is shared with the world's tests.</summary>
+[Collection(WorldCollection.Name)]
+public class WorldPacketHandlerTests
+{
     private static EntityPacket Player(Guid id, bool local) =>
         new(id, EntityType.Player, local, "Goku", "goku.png", "", 7, Guid.NewGuid(), 3, 4, Direction.Down, [100, 50], [100, 50], [], Guid.Empty, Guid.Empty, Gender.Male, [], 0);
 
@@ -61,18 +80,5 @@ public class PacketHandlerTests
         Assert.False(Globals.Entities.ContainsKey(other));
         Assert.Same(Globals.Me, Globals.Entities[me]);
         Globals.ClearWorld();
-    }
-
-    [Fact]
-    public void PlayerAffairsLandInGlobals()
-    {
-        PacketHandler.HandlePacket(new CasinoPacket(Guid.NewGuid(), 25, 900, false));
-        Assert.Equal((25, 900), (Globals.CasinoMinBet, Globals.CasinoMaxBet));
-
-        var contract = new RibbonContractEntryPacket { Key = "tete-1" };
-        PacketHandler.HandlePacket(new RibbonContractHeldPacket { Has = true, Entry = contract });
-        Assert.Same(contract, Globals.RibbonContract);
-        PacketHandler.HandlePacket(new RibbonContractHeldPacket { Has = false, Entry = contract });
-        Assert.Null(Globals.RibbonContract);
     }
 }
