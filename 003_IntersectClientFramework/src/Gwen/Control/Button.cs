@@ -51,14 +51,7 @@ public class Button : Label
 
     private IGameTexture? GetStateTexture(ComponentState state) => _stateTextures.GetValueOrDefault(state);
 
-    protected override void Layout(Skin.Base skin)
-    {
-        base.Layout(skin);
-        if (AutoSizeToContents && _addLanguagePadding)
-        {
-            SetSize(Width + 2 * LanguagePadding, Height);
-        }
-    }
+    protected override int ExtraWidth => _addLanguagePadding ? 2 * LanguagePadding : 0;
 
     protected override ComponentState CurrentState
     {

@@ -187,7 +187,7 @@ public class Label : Base
     protected IFont? ResolvedFont(Skin.Base? skin) =>
         _font ?? (UsesHeadingFace ? skin?.HeadingFont : null) ?? skin?.DefaultFont;
 
-    /// <summary>Sizes the label to its text and padding.</summary>
+    /// <summary>Sizes the label to its text and padding, but for the side its dock stretches.</summary>
     public void SizeToContents()
     {
         if (SafeSkin is not { } skin)
@@ -197,8 +197,16 @@ public class Label : Base
 
         var lines = Lines(skin);
         var size = MeasureLines(skin, lines);
-        SetSize(size.X + Padding.Left + Padding.Right, size.Y + Padding.Top + Padding.Bottom);
+        var width = Dock & (Pos.Top | Pos.Bottom | Pos.Fill);
+        var height = Dock & (Pos.Left | Pos.Right | Pos.Fill);
+        SetSize(
+            width != Pos.None ? Width : size.X + Padding.Left + Padding.Right + ExtraWidth,
+            height != Pos.None ? Height : size.Y + Padding.Top + Padding.Bottom
+        );
     }
+
+    /// <summary>Room added beside the text when the label sizes to it.</summary>
+    protected virtual int ExtraWidth => 0;
 
     protected override void Layout(Skin.Base skin)
     {

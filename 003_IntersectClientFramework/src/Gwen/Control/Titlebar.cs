@@ -5,8 +5,11 @@ namespace Intersect.Client.Framework.Gwen.Control;
 /// <summary>The bar on top of a window: it holds the title and the close button, and drags the window.</summary>
 public class Titlebar : Dragger
 {
+    private readonly WindowControl _window;
+
     public Titlebar(WindowControl window) : base(window, "Titlebar")
     {
+        _window = window;
         Target = window;
         Dock = Pos.Top;
         SetSize(window.Width, 24);
@@ -34,10 +37,11 @@ public class Titlebar : Dragger
 
     internal Button CloseButton { get; }
 
+    /// <summary>The bar's plate, drawn on the windows that carry no image of their own.</summary>
     protected override void Render(Skin.Base skin)
     {
         base.Render(skin);
-        if (!ShouldDrawBackground)
+        if (!ShouldDrawBackground || _window.HasImage)
         {
             return;
         }

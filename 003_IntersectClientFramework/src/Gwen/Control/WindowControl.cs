@@ -122,6 +122,9 @@ public class WindowControl : Base
         }
     }
 
+    /// <summary>Whether the window is drawn with an image rather than the skin's plate.</summary>
+    internal bool HasImage => _images.Count > 0;
+
     /// <summary>Hides the window, raises <see cref="Closed"/>, and deletes it when it deletes on close.</summary>
     public virtual void Close()
     {
