@@ -75,10 +75,6 @@ public class ScrollControl : Base
         set => base.ShouldClip = value;
     }
 
-    public bool CanScrollH => _canScrollH;
-
-    public bool CanScrollV => _canScrollV;
-
     /// <summary>Which ways the view scrolls; only the vertical way has a bar.</summary>
     public void EnableScroll(bool horizontal, bool vertical)
     {
@@ -159,13 +155,7 @@ public class ScrollControl : Base
             return base.OnMouseWheeled(delta);
         }
 
-        var notches = delta / 120;
-        if (notches == 0)
-        {
-            notches = Math.Sign(delta);
-        }
-
-        _verticalScrollBar.SetScrollAmount((VerticalScroll - notches * WheelStep) / (float)travel);
+        _verticalScrollBar.SetScrollAmount((VerticalScroll - delta * WheelStep) / (float)travel);
         return true;
     }
 }
