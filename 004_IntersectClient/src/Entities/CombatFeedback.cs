@@ -1147,13 +1147,13 @@ public static class CombatFeedback
             return;
         }
 
-        var progress = sinceHit / (float)RippleMs;
-        var size = Math.Max(width, height) * (0.5f + 0.9f * progress);
+        var onde = sinceHit / (float)RippleMs;
+        var size = Math.Max(width, height) * (0.5f + 0.9f * onde);
         Core.Graphics.DrawGameTexture(
             ripple,
             new FloatRect(0, 0, ripple.Width, ripple.Height),
             new FloatRect(anchorX - size / 2, anchorY - size / 2, size, size),
-            new Color((int)(220 * (1f - progress)), color.R, color.G, color.B)
+            new Color((int)(220 * (1f - onde)), color.R, color.G, color.B)
         );
     }
 
@@ -1273,7 +1273,7 @@ public static class CombatFeedback
     {
         if (Heritage.Actif)
         {
-            Heritage.Effets.DessinerDansLeTri(entity, dansLeDos: true);
+            Heritage.Effets.DessinerDansLeTri(entity, derriere: true);
         }
         DrawSparksOn(entity, behind: true);
     }
@@ -1283,7 +1283,7 @@ public static class CombatFeedback
         DrawSparksOn(entity, behind: false);
         if (Heritage.Actif)
         {
-            Heritage.Effets.DessinerDansLeTri(entity, dansLeDos: false);
+            Heritage.Effets.DessinerDansLeTri(entity, derriere: false);
         }
     }
 

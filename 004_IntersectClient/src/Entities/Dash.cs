@@ -14,7 +14,7 @@ public sealed class Dash
     public NatureDeGlissade Nature { get; init; }
 
     /// <summary>Les traits du coup lourd qui la cause (<see cref="FeaturesDuCoupLourd"/>).</summary>
-    public byte FormeHeritage { get; init; }
+    public FormeDeLancer FormeHeritage { get; init; }
 
     /// <summary>Ce sur quoi elle s'arrête, et les dégâts de l'arrêt.</summary>
     public MatiereDArret ArretHeritage { get; init; }
@@ -26,6 +26,9 @@ public sealed class Dash
 
     /// <summary>Le décalage d'arrivée depuis la case d'arrivée, en pixels.</summary>
     public (float X, float Y) EndOffset { get; init; }
+
+    /// <summary>Le corps y est jeté par le coup d'un autre : projeté ou repoussé.</summary>
+    public bool IsKnockback => Nature is NatureDeGlissade.Projection or NatureDeGlissade.Pousse;
 
     public long StartedAt { get; init; }
 

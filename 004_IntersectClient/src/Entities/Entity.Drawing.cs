@@ -86,7 +86,7 @@ public partial class Entity
     public int DureeDuGeste() => CalculateAttackTime();
 
     /// <summary>Joue la pose du sort pendant <paramref name="durationMs"/> millisecondes.</summary>
-    public void PlaySpellPose(int durationMs)
+    public void PlaySpellPose(long durationMs)
     {
         CastTimer = Timing.Global.Milliseconds + Math.Max(0, durationMs);
         ResetSpriteFrame();

@@ -242,7 +242,7 @@ internal static partial class Heritage
 
         internal static readonly float[] ImagesDuLancer = { 0.1f, 0.26f, 0.46f };
         internal static readonly Color CremeDuLancer = new(255, 244, 227, 200);
-        internal static readonly Heritage.Coups.Jet JetDuLancer = new(ImageDuLancerForce, 40f, 120f, 160f, 300, Droit: true);
+        internal static readonly Heritage.Coups.Jet JetDuLancer = new(ImageDuLancerForce, 40f, 120f, 160f, 300, Tirets: true);
 
         /// <summary>
         /// This is a fixed pool. Only the first _lances slots are live, packed oldest first.

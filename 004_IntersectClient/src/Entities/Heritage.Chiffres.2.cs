@@ -526,6 +526,39 @@ partial class Heritage
             return new FloatRect(x - largeur / 2f, pied - hauteur, largeur, hauteur);
         }
 
+        /// <summary>
+        /// Le milieu du chiffre poussé de son côté (<paramref name="cote"/>, la droite à défaut) hors des encres
+        /// déjà posées, à <see cref="MargePx"/> de celle qu'il croisait ; un chiffre qui ne croise rien reste où il
+        /// est.
+        /// </summary>
+        internal static float Ecarte(float x, float pied, in Mesure mesure, float echelle, sbyte cote, ReadOnlySpan<FloatRect> vues)
+        {
+            var demiLargeur = mesure.Largeur * echelle / 2f;
+            // Each pass clears one ink, so as many passes as inks always end clear.
+            for (var passe = 0; passe < vues.Length; passe++)
+            {
+                var encre = Encre(x, pied, mesure, echelle);
+                var croisee = -1;
+                for (var i = 0; i < vues.Length && croisee < 0; i++)
+                {
+                    if (SeCroisent(in encre, in vues[i]))
+                    {
+                        croisee = i;
+                    }
+                }
+
+                if (croisee < 0)
+                {
+                    break;
+                }
+
+                var vue = vues[croisee];
+                x = cote < 0 ? vue.X - MargePx - demiLargeur : vue.X + vue.Width + MargePx + demiLargeur;
+            }
+
+            return x;
+        }
+
         internal static float Echelle(long age)
         {
             // Starts at the birth scale and shrinks linearly to 1 over 110 ms; for example, with a

@@ -659,6 +659,59 @@ internal static partial class Heritage
 			return son;
 		}
 
+		/// <summary>
+		/// Les pixels de l'étincelle à cet instant, de la tête (priorité 1) à la queue (0), dans
+		/// <paramref name="tampon"/>, et son opacité ; faux quand elle est éteinte. La tête file en
+		/// ralentissant, sa course s'enroule de K1 puis de K2, et la traînée raccourcit en mourant.
+		/// </summary>
+		private static bool Pixels(in Etincelle etincelle, long maintenant, List<(int Corde, int Depart, float Coup)> tampon, out float alpha)
+		{
+			tampon.Clear();
+			var age = maintenant - etincelle.Depart;
+			if (age < 0 || age >= etincelle.VieMs || etincelle.VieMs <= 0)
+			{
+				alpha = 0f;
+				return false;
+			}
+
+			var t = age / (float)etincelle.VieMs;
+			// Flat for the first 60 % of the life, then a linear fade.
+			alpha = t < 0.6f ? 1f : (1f - t) / 0.4f;
+			var course = etincelle.Vitesse * etincelle.VieMs / 1000f;
+			var parcouru = course * t * (1f - t / 2f);
+			var longueur = MathF.Max(1f, etincelle.Longueur * (1f - t * 0.5f));
+			var pas = Math.Max(1, (int)MathF.Ceiling(parcouru));
+			var x = etincelle.X;
+			var y = etincelle.Y;
+			var points = new (float X, float Y)[pas + 1];
+			points[0] = (x, y);
+			for (var i = 1; i <= pas; i++)
+			{
+				var u = i / (float)pas * parcouru / MathF.Max(1f, course);
+				var angle = etincelle.Angle + etincelle.K1 * u + etincelle.K2 * u * u;
+				var d = parcouru / pas;
+				x += MathF.Cos(angle) * d;
+				y += MathF.Sin(angle) * d;
+				points[i] = (x, y);
+			}
+
+			// From the head back along the path, as far as the streak is long.
+			var derniere = (int.MinValue, int.MinValue);
+			for (var i = pas; i >= 0 && pas - i <= longueur; i--)
+			{
+				var pixel = ((int)MathF.Floor(points[i].X + 0.5f), (int)MathF.Floor(points[i].Y + 0.5f));
+				if (pixel == derniere)
+				{
+					continue;
+				}
+
+				derniere = pixel;
+				tampon.Add((pixel.Item1, pixel.Item2, 1f - (pas - i) / longueur));
+			}
+
+			return tampon.Count > 0;
+		}
+
 		private static Color Teinte(Color ton, float alpha) =>
 			alpha >= 1f ? ton : new((int)(ton.A * Math.Clamp(alpha, 0f, 1f)), ton.R, ton.G, ton.B);
 	}

@@ -124,13 +124,14 @@ internal static partial class Heritage
                 sol ? "kiai_sol" : "kiai_sol_v", x, y,
                 ux, uy,
                 couche: default,
-                intensite: 1f, maintenant: maintenant
+                echelle: 1f, corps: Guid.Empty, retardMs: 0, maintenant: maintenant
             );
             Heritage.Effets.Bande(
                 sol ? "kiai" : "kiai_v", x, y + SousLesPiedsPx, ux, uy,
                 CoucheDuFront(ux, uy),
-                intensite: 1f,
-                auteurId: lanceur.Id,
+                echelle: 1f,
+                corps: lanceur.Id,
+                retardMs: 0,
                 maintenant: maintenant
             );
 
@@ -138,7 +139,7 @@ internal static partial class Heritage
                 x + ux * GrainsDevantPx, y, Grains, MathF.Atan2(uy, ux),
                 JetDesGrains.Ouvert, JetDesGrains.VMin, JetDesGrains.VMax, JetDesGrains.Gravite,
                 JetDesGrains.VieMs, Heritage.Coups.Poussiere(x, y), JetDesGrains.Tirets,
-                rnd: Client.General.Globals.Random, maintenant: maintenant
+                float.NaN, 0, null, hasard: Client.General.Globals.Random, maintenant: maintenant
             );
         }
 

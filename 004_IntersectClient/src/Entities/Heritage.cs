@@ -8,6 +8,7 @@ using Intersect.Client.Networking;
 using Intersect.Enums;
 using Intersect.Framework.Core;
 using Intersect.Framework.Core.Entities;
+using Intersect.GameObjects;
 using Intersect.Network.Packets.Server;
 using Microsoft.Extensions.Logging;
 using static Intersect.Framework.Core.Entities.HeritageRegles;

@@ -1,0 +1,341 @@
+using Intersect.Client.Core.Controls;
+using Intersect.Client.Core.Sounds;
+using Intersect.Client.Framework.Input;
+using Intersect.Client.General;
+using Intersect.Client.Maps;
+using Intersect.Client.Networking;
+using Intersect.Enums;
+using Intersect.Framework.Core;
+using Intersect.Framework.Core.Entities;
+using Intersect.Framework.Core.GameObjects.Maps.Attributes;
+using Intersect.Network.Packets.Client;
+
+namespace Intersect.Client.Entities;
+
+/// <summary>
+/// Les coups du joueur de ce client : la touche d'attaque (un coup, ou une charge tenue puis lâchée), et, quand
+/// les Arts de bataille sont actifs (<see cref="Heritage"/>), le coup que les touches demandent dans la série.
+/// </summary>
+public partial class Player
+{
+    /// <summary>La distance, en cases, au-delà de laquelle un coup ne touche pas sa cible.</summary>
+    private const float PorteeDuCoupCases = 1.5f;
+
+    private bool _attaqueTenue;
+
+    private long _attaqueTenueDepuis;
+
+    private bool _chargeCommencee;
+
+    /// <summary>Le rang du dernier coup de la série, son heure, et le rang d'avant lui.</summary>
+    private int _rang;
+
+    private int _rangAvant;
+
+    private long _dernierCoupA;
+
+    /// <summary>Le dernier front d'une direction déjà pris par un coup.</summary>
+    private long _dernierFrontUtilise = long.MinValue;
+
+    /// <summary>La durée que ce client a donnée au coup en cours.</summary>
+    private int _dureeLocale;
+
+    private Guid _rueeCible;
+
+    private long _rueeFin;
+
+    /// <summary>La part de la recharge du bond qui reste, de 0 (prêt) à 1.</summary>
+    public float RechargeDuDash { get; set; }
+
+    /// <summary>La série est ouverte : le dernier coup date de moins que la fenêtre d'une série.</summary>
+    public bool SerieHeritageOuverte => _rang > 0 && Timing.Global.Milliseconds - _dernierCoupA <= Options.Instance.Combat.ComboWindow;
+
+    /// <summary>Un appui attend que le coup en cours finisse.</summary>
+    public bool UnCoupAttendHeritage(long maintenant) => AppuiQuiAttendHeritage != 0;
+
+    /// <summary>Une direction est tenue : l'élan la suit plutôt que la cible.</summary>
+    public bool DirectionTenuePourLElan() => Heritage.Appuis.Tenues.Any(tenue => tenue);
+
+    /// <summary>La série garde son rang : le coup qui vient la continue.</summary>
+    public void GarderLeRangHeritage() => _dernierCoupA = Timing.Global.Milliseconds;
+
+    /// <summary>Un coup repris (choc, refus) rend à la série le rang qu'elle avait avant lui.</summary>
+    public void RendreLeCompteDAvant(Guid cible)
+    {
+        _rang = _rangAvant;
+        PasDuCoup = Math.Max(0, _rangAvant);
+        if (_rang == 0)
+        {
+            EnnemiDeLaSerieHeritage = Guid.Empty;
+        }
+    }
+
+    /// <summary>Le coup que les touches demandent contre un corps à (<paramref name="ecartX"/>, <paramref name="ecartY"/>).</summary>
+    public (CoupHeritage coup, Direction touche, long pressa, SensDeDirection sens) DemandeHeritageContre(float ecartX, float ecartY)
+    {
+        var maintenant = DeplacementLibre.MaintenantLocal;
+
+        return Heritage.Choix.Demande(
+            Heritage.Appuis.PresseA, Heritage.Appuis.Tenues, maintenant, maintenant, _dernierFrontUtilise, true, ecartX, ecartY, Level);
+    }
+
+    /// <summary>Le coup qui sortirait maintenant contre la cible.</summary>
+    public CoupHeritage DemandeHeritageProbable()
+    {
+        var demande = CoupHeritage.Aucun;
+        if (Target is { } cible && PositionMonde(out var x, out var y) && cible.PositionMonde(out var cx, out var cy))
+        {
+            demande = DemandeHeritageContre(cx - x, cy - y).coup;
+        }
+
+        return HeritageRegles.Suite(RangSuivant(), demande, Options.Instance.Combat.ComboHits).Coup;
+    }
+
+    /// <summary>La ruée que le serveur fait faire vers <paramref name="cible"/> : son coup part à l'arrivée.</summary>
+    public void NoterLaRueeHeritage(Guid cible, int dureeMs)
+    {
+        _rueeCible = cible;
+        _rueeFin = Timing.Global.Milliseconds + Math.Max(0, dureeMs);
+    }
+
+    /// <summary>
+    /// L'écho d'un coup qui vient de la ruée : il part à l'arrivée sur la cible de la ruée. Faux sans ruée
+    /// notée.
+    /// </summary>
+    public bool FrapperALArriveeDeLaRuee(byte pas, byte coup, int duree)
+    {
+        if (_rueeCible == Guid.Empty || !HeritageRegles.EstUnCoupJoue(coup) ||
+            !Globals.Entities.TryGetValue(_rueeCible, out var cible) || cible == null)
+        {
+            return false;
+        }
+
+        _rueeCible = Guid.Empty;
+        Jouer(cible, (CoupHeritage)coup, pas, 0, duree + Options.Instance.Combat.Heritage.MargeClientMs);
+        Heritage.LancerALArrivee(this, cible, (CoupHeritage)coup);
+
+        return true;
+    }
+
+    /// <summary>
+    /// L'écho du serveur pour le coup en cours : son pas dans la série, et sa durée, sur laquelle la fin du geste
+    /// se recale. Un coup nul le refuse : le geste s'arrête là.
+    /// </summary>
+    public void EchoHeritage(byte pas, byte coup, int duree)
+    {
+        DernierCoupRefuseHeritage = coup == (byte)CoupHeritage.Aucun;
+        if (DernierCoupRefuseHeritage)
+        {
+            AttackTimer = Math.Min(AttackTimer, Timing.Global.Milliseconds);
+            FinirLeCoup();
+
+            return;
+        }
+
+        if (pas > 0)
+        {
+            _rang = pas;
+            PasDuCoup = pas;
+        }
+
+        var (fin, dureeLocale) = Heritage.Choix.FinRecalee(AttackTimer, _dureeLocale, duree);
+        AttackTimer = fin;
+        _dureeLocale = dureeLocale;
+    }
+
+    /// <summary>
+    /// Où une poussée de (<paramref name="reculX"/>, <paramref name="reculY"/>) sur <paramref name="reculTotal"/>
+    /// pixels mène la cible depuis (<paramref name="x"/>, <paramref name="y"/>), arrêtée par les murs de ses
+    /// cartes.
+    /// </summary>
+    public (float X, float Y) BornerUnePousseeHeritage(Entity cible, float x, float y, float reculX, float reculY, float reculTotal)
+    {
+        var carte = Options.Instance.Map;
+
+        return Heritage.Poussee.Borner(
+            x, y, reculX, reculY, reculTotal, cible.RayonDuCorps, carte.TileWidth, carte.TileHeight, CaseBloquee, null, true);
+    }
+
+    /// <summary>Une case du monde qui arrête les corps : un mur, ou hors des cartes chargées.</summary>
+    private static bool CaseBloquee(int caseX, int caseY)
+    {
+        var carte = Options.Instance.Map;
+        var grilleX = (int)MathF.Floor(caseX / (float)carte.MapWidth);
+        var grilleY = (int)MathF.Floor(caseY / (float)carte.MapHeight);
+        if (!MapInstance.TryGet(Globals.MapAt(grilleX, grilleY), out var map) || map == null)
+        {
+            return true;
+        }
+
+        return map.AttributeAt(caseX - grilleX * carte.MapWidth, caseY - grilleY * carte.MapHeight) is MapBlockedAttribute;
+    }
+
+    /// <summary>Ce que les coups font du joueur de ce client à chaque image, après son pas.</summary>
+    partial void OnLocalUpdated(long now) => UpdateCombat(now);
+
+    private void UpdateCombat(long now)
+    {
+        Heritage.Appuis.Relever();
+        Echanges.SuivreLaCharge(this);
+        Echanges.SuivreLaRuee(this);
+        Heritage.Suivre(this);
+
+        if (CoupEnCours != CoupHeritage.Aucun && !IsAttacking)
+        {
+            FinirLeCoup();
+        }
+
+        if (EnnemiDeLaSerieHeritage != Guid.Empty && !SerieHeritageOuverte)
+        {
+            EnnemiDeLaSerieHeritage = Guid.Empty;
+        }
+
+        var tenue = !IsBusy && (Controls.IsGameControlPressed(Control.AttackInteract) || Controls.IsGameControlPressed(Control.Attack));
+        var neuf = tenue && !_attaqueTenue;
+        if (neuf)
+        {
+            _attaqueTenueDepuis = now;
+        }
+
+        _attaqueTenue = tenue;
+        if (Clash.LireLaTouche(this, neuf))
+        {
+            return;
+        }
+
+        if (neuf || AppuiQuiAttendHeritage != 0 && !IsAttacking)
+        {
+            AppuiQuiAttendHeritage = 0;
+            Frapper(now);
+        }
+        else if (tenue && !_chargeCommencee && Target != null && !Heritage.Actif &&
+                 now - _attaqueTenueDepuis >= Options.Instance.Combat.CoupChargeArmementMs)
+        {
+            // Held past the arming time: the charge begins.
+            _chargeCommencee = true;
+            Echanges.CommencerLaCharge(this);
+            PacketSender.SendAttack(TargetId, false, GesteDeCoup.ChargeDebut);
+        }
+        else if (!tenue && _chargeCommencee)
+        {
+            _chargeCommencee = false;
+            Echanges.LacherLaChargeLocale(this, Target);
+            PacketSender.SendAttack(TargetId, true, GesteDeCoup.ChargeLacher);
+        }
+    }
+
+    /// <summary>
+    /// Un appui sur la touche d'attaque. Pendant un geste, l'appui attend sa fin. Sinon le coup part vers la
+    /// cible : celui que les touches demandent dans la série quand les Arts de bataille sont actifs.
+    /// </summary>
+    private void Frapper(long now)
+    {
+        if (IsDying || IsCasting || IsBlocking || Heritage.EtatSubi(this))
+        {
+            return;
+        }
+
+        if (IsAttacking)
+        {
+            if (Heritage.Actif)
+            {
+                AppuiQuiAttendHeritage = DeplacementLibre.MaintenantLocal;
+            }
+
+            return;
+        }
+
+        Heritage.AvantUneAutreAction();
+        var cible = Target is { IsDisposed: false, IsDying: false } visee && APortee(visee) ? visee : null;
+        if (!Heritage.Actif)
+        {
+            var duree = CalculateAttackTime();
+            AttackTimer = now + duree;
+            ResetSpriteFrame();
+            Tourner(cible);
+            CombatAudio.Swing(this);
+            PacketSender.SendAttack(cible?.Id ?? Guid.Empty);
+            if (cible != null)
+            {
+                CombatFeedback.OnLocalStrike(cible, duree);
+            }
+
+            return;
+        }
+
+        if (cible == null || !PositionMonde(out var x, out var y) || !cible.PositionMonde(out var cx, out var cy))
+        {
+            return;
+        }
+
+        var local = DeplacementLibre.MaintenantLocal;
+        var (demande, _, pressa, _) = Heritage.Choix.Demande(
+            Heritage.Appuis.PresseA, Heritage.Appuis.Tenues, Heritage.Appuis.CoupPresseA, local, _dernierFrontUtilise, false,
+            cx - x, cy - y, Level);
+        if (demande != CoupHeritage.Aucun)
+        {
+            _dernierFrontUtilise = pressa;
+        }
+
+        var (rang, coup) = HeritageRegles.Suite(RangSuivant(), demande, Options.Instance.Combat.ComboHits);
+        _rangAvant = _rang;
+        Jouer(cible, coup, rang, 0, HeritageRegles.DureeClient(coup, CalculateAttackTime()));
+        Tourner(cible);
+        PacketSender.SendAttack(cible.Id);
+        Heritage.Lancer(this, cible, coup);
+    }
+
+    /// <summary>Le rang du prochain coup : la suite de la série ouverte sur la même cible, sinon le premier.</summary>
+    private byte RangSuivant() =>
+        (byte)(SerieHeritageOuverte && EnnemiDeLaSerieHeritage == TargetId ? Math.Min(_rang + 1, byte.MaxValue) : 1);
+
+    /// <summary>Joue le coup <paramref name="coup"/> au pas <paramref name="rang"/> de la série, pour <paramref name="duree"/> millisecondes.</summary>
+    private void Jouer(Entity cible, CoupHeritage coup, int rang, int avance, int duree)
+    {
+        var now = Timing.Global.Milliseconds;
+        _dureeLocale = Math.Max(1, duree);
+        AttackTimer = now + _dureeLocale;
+        _rang = Math.Max(1, rang);
+        PasDuCoup = _rang;
+        _dernierCoupA = now;
+        EnnemiDeLaSerieHeritage = cible.Id;
+        DernierCoupRefuseHeritage = false;
+        CibleDuCoupEnCours = cible.Id;
+        NoterLeCoupHeritage(coup, avance, cible.Id);
+        ChoisirLaPlancheDuPas((byte)Math.Clamp(_rang, 1, byte.MaxValue));
+        ResetSpriteFrame();
+    }
+
+    private void FinirLeCoup()
+    {
+        NoterLeCoupHeritage(CoupHeritage.Aucun, 0, Guid.Empty);
+        CibleDuCoupEnCours = Guid.Empty;
+    }
+
+    /// <summary>La cible est assez près pour que le coup la touche.</summary>
+    private bool APortee(Entity cible)
+    {
+        if (!PositionMonde(out var x, out var y) || !cible.PositionMonde(out var cx, out var cy))
+        {
+            return false;
+        }
+
+        var portee = PorteeDuCoupCases * Options.Instance.Map.TileWidth + cible.RayonDuCorps;
+
+        return (cx - x) * (cx - x) + (cy - y) * (cy - y) <= portee * portee;
+    }
+
+    /// <summary>Le joueur se tourne vers la cible, et le dit au serveur.</summary>
+    private void Tourner(Entity? cible)
+    {
+        if (cible == null || !PositionMonde(out var x, out var y) || !cible.PositionMonde(out var cx, out var cy) ||
+            CorpsACorps.DirectionVers(cx - x, cy - y) is not (not Direction.None and var direction) ||
+            direction == DirectionFacing)
+        {
+            return;
+        }
+
+        DirectionFacing = direction;
+        PacketSender.SendDirection(direction);
+    }
+}
