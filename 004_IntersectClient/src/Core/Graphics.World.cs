@@ -19,6 +19,8 @@ public static partial class Graphics
 
         var maps = VisibleMaps(me);
         var layers = Options.Instance.Map.Layers;
+        TuilesAnimees.Relire();
+        SolsPeints.Servir();
 
         foreach (var map in maps)
         {

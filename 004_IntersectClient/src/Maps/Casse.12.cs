@@ -12,8 +12,6 @@ using Intersect.Config;
 using Intersect.Enums;
 using Intersect.Framework.Core.GameObjects.Casse;
 using Intersect.Framework.Core.GameObjects.Maps;
-using Intersect.Framework.Core.GenericClasses;
-using Intersect.Framework.Graphics;
 using Intersect.Models;
 
 using Microsoft.Extensions.Logging;

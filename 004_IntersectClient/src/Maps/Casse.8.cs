@@ -11,7 +11,6 @@ using Intersect.Core;
 using Intersect.Framework.Core;
 using Intersect.Framework.Core.GameObjects.Casse;
 using Intersect.Framework.Core.GameObjects.Maps;
-using Intersect.Framework.Core.Graphics;
 using Microsoft.Extensions.Logging;
 
 namespace Intersect.Client.Maps;

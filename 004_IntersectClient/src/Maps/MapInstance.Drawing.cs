@@ -1,6 +1,9 @@
 using Intersect.Client.Core;
 using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Content;
 using Intersect.Client.Framework.Graphics;
+using Intersect.Client.General;
+using Intersect.Framework.Core;
 
 namespace Intersect.Client.Maps;
 
@@ -42,6 +45,13 @@ public partial class MapInstance
 
         foreach (var layer in layers)
         {
+            // Un calque peint d'une pièce remplace ses tuiles, dès que son image est posée.
+            if (SolsPeints.Texture(Id, layer) is { } peint)
+            {
+                Graphics.DrawGameTexture(peint, new FloatRect(0, 0, peint.Width, peint.Height), Bounds, Color.White);
+                continue;
+            }
+
             if (!Layers.TryGetValue(layer, out var tiles) || !Autotiles.Layers.TryGetValue(layer, out var autotiles))
             {
                 continue;
@@ -63,9 +73,16 @@ public partial class MapInstance
 
                     if (autotile.RenderState == MapAutotiles.RENDER_STATE_NORMAL)
                     {
+                        var (planche, caseX, caseY) = (tileset, tile.X, tile.Y);
+                        if (TuilesAnimees.Trouver(tileset.Name, tile.X, tile.Y, out var animation, out var dx, out var dy))
+                        {
+                            var (image, imageX, imageY) = TuilesAnimees.Image(animation!, dx, dy, Timing.Global.Milliseconds);
+                            (planche, caseX, caseY) = (Globals.ContentManager?.GetTexture(TextureType.Tileset, image) ?? tileset, imageX, imageY);
+                        }
+
                         Graphics.DrawGameTexture(
-                            tileset,
-                            new FloatRect(tile.X * tileWidth, tile.Y * tileHeight, tileWidth, tileHeight),
+                            planche,
+                            new FloatRect(caseX * tileWidth, caseY * tileHeight, tileWidth, tileHeight),
                             new FloatRect(left, top, tileWidth, tileHeight),
                             Color.White
                         );

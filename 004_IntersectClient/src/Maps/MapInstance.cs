@@ -391,6 +391,7 @@ public partial class MapInstance : IMapInstance
     public void MarkLoadFinished()
     {
         IsLoaded = true;
+        SolsPeints.Preparer(Id);
 
         for (var x = -1; x <= 1; x++)
         {
@@ -514,6 +515,7 @@ public partial class MapInstance : IMapInstance
         IsDisposed = true;
         IsLoaded = false;
         ClearMapSounds();
+        SolsPeints.Oublier(Id);
 
         foreach (var entity in LocalEntities.Values)
         {

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using fl = Intersect.Client.Maps.Meteo.EtatVille;
 
 namespace Intersect.Client.Maps;
 public static partial class Meteo
@@ -112,21 +113,21 @@ public static partial class Meteo
     /// share, as "ventsable" and "soleil" do in the desert; every key must exist in TousLesTemps.
     /// </summary>
     private static readonly Dictionary<Climat, string[]> ParClimat = new () {
-        [Climat.Iles] = new[] { "soleil","nuageux","venteux","pluie","orage","brouillard" },
+        [Climat.Dehors] = new[] { "soleil","nuageux","venteux","pluie","orage","brouillard" },
         [Climat.Desert] = new[] { "canicule","soleil","ventsable","ventsable","tempete","soleil" },
-        [Climat.Mer] = new[] { "calme","calme","calme","calme","calme","calme" },
+        [Climat.Interieur] = new[] { "calme","calme","calme","calme","calme","calme" },
     };
     /// <summary>
-    /// One entry per GenreZone; the number and flags are per zone, and only Interieur sets canon.
+    /// One entry per GenreZone; the number and flags are per zone, and only Ile has the sea.
     /// </summary>
     private static readonly Dictionary<GenreZone, Zone> Zones = new ()
     {
-        [GenreZone.Dehors] = new (GenreZone.Dehors, 14,true,true),
-        [GenreZone.Interieur] = new (GenreZone.Interieur, 8,true,true,canon:true),
-        [GenreZone.Souterrain] = new (GenreZone.Souterrain, 4,false,false),
-        [GenreZone.Terrasse] = new (GenreZone.Terrasse, 24,true,true),
-        [GenreZone.Volant] = new (GenreZone.Volant, 0,false,true),
-        [GenreZone.DeLePoque] = new (GenreZone.DeLePoque, 0,false,false),
+        [GenreZone.Tempere] = new (GenreZone.Tempere, 14,true,true,false),
+        [GenreZone.Ile] = new (GenreZone.Ile, 14,true,true,true),
+        [GenreZone.Desert] = new (GenreZone.Desert, 0,false,true,false),
+        [GenreZone.Foret] = new (GenreZone.Foret, 24,true,true,false),
+        [GenreZone.Montagne] = new (GenreZone.Montagne, 4,false,true,false),
+        [GenreZone.Interieur] = new (GenreZone.Interieur, 8,true,true,false),
     };
     private static bool _actif = true;
     private static float _minutesParMeteo = 8f;

@@ -226,7 +226,7 @@ public static partial class Meteo
 
         public IGameTexture? TexEnseignes;
 
-        public required (short porche, short route, bool desert)[] Routes = [];
+        public (short porche, short route, bool desert)[] Routes = [];
 
         public Vitre2[] Vitres = [];
 

@@ -9,7 +9,6 @@ using Intersect.Client.Framework.Graphics;
 using Intersect.Client.General;
 using Intersect.Core;
 using Intersect.Framework.Core.GameObjects.Maps;
-using Intersect.Client.Utilities;
 using Microsoft.Extensions.Logging;
 
 namespace Intersect.Client.Maps;

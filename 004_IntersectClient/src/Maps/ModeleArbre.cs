@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using Intersect.Client.Core;
-using Intersect.Client.Core.Graphics;
+using static Intersect.Client.Core.Graphics;
 using Intersect.Client.Framework.Graphics;
 using Intersect.Core;
 using Microsoft.Extensions.Logging;

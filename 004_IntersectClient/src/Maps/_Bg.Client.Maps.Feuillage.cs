@@ -181,7 +181,7 @@ public static class Feuillage
                 // target, or attacked or cast within the last 3000 ms, and stands within 192 px.
                 var moinMeme = entite == moi;
 
-                if (!moinMeme && Vector2.Distance(position, centre) <= PorteeDuCombat)
+                if (!moinMeme && Vector2.Distance(new Vector2(position.X, position.Y), new Vector2(centre.X, centre.Y)) <= PorteeDuCombat)
                 {
                     if (entite.IsAttacking || entite.IsCasting)
                     {

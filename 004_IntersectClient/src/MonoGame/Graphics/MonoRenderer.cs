@@ -53,6 +53,11 @@ public class MonoRenderer : GameRenderer
 
     private FloatRect _view;
 
+    /// <summary>La toile des cimes, le temps que le feuillage s'y dessine et s'y troue.</summary>
+    private RenderTarget2D? _cimes;
+
+    private bool _dansLesCimes;
+
     public MonoRenderer(GraphicsDeviceManager manager)
     {
         _manager = manager;
@@ -83,6 +88,7 @@ public class MonoRenderer : GameRenderer
         Flush();
         GraphicsDevice.SetRenderTarget(null);
         _target = null;
+        _dansLesCimes = false;
         ClipRectangle = null;
         Clear(new Color(255, 0, 0, 0));
     }
@@ -340,19 +346,60 @@ public class MonoRenderer : GameRenderer
         _target = target.Target;
     }
 
+    /// <summary>
+    /// Ce qui se dessine à l'écran passe dans la toile des cimes, vide, jusqu'à <see cref="FinirCimes"/> :
+    /// le feuillage s'y pose, puis les trouées y sont découpées.
+    /// </summary>
+    public bool CommencerCimes()
+    {
+        Flush();
+        var (largeur, hauteur) = (GraphicsDevice.PresentationParameters.BackBufferWidth, GraphicsDevice.PresentationParameters.BackBufferHeight);
+        if (_cimes == null || _cimes.Width != largeur || _cimes.Height != hauteur)
+        {
+            _cimes?.Dispose();
+            _cimes = new RenderTarget2D(GraphicsDevice, largeur, hauteur);
+            CompterUneTexture();
+        }
+
+        GraphicsDevice.SetRenderTarget(_cimes);
+        GraphicsDevice.Clear(XnaColor.Transparent);
+        _target = _cimes;
+        _dansLesCimes = true;
+
+        return true;
+    }
+
+    /// <summary>La toile des cimes, trouée, revient sur l'écran.</summary>
+    public void FinirCimes()
+    {
+        if (!_dansLesCimes || _cimes == null)
+        {
+            return;
+        }
+
+        Flush();
+        _dansLesCimes = false;
+        GraphicsDevice.SetRenderTarget(null);
+        _target = null;
+        _batch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullNone);
+        _batch.Draw(_cimes, XnaVector2.Zero, XnaColor.White);
+        _batch.End();
+        CompterUnDessin();
+    }
+
     private void Prepare(IGameRenderTexture? renderTarget, GameBlendModes blend, FloatRect? clip = null)
     {
-        var target = (renderTarget as MonoRenderTexture)?.Target;
+        var target = (renderTarget as MonoRenderTexture)?.Target ?? (_dansLesCimes ? _cimes : null);
 
         // Sur l'écran, la vue ; dans une toile, les coordonnées sont déjà celles de la vue.
-        var matrix = target == null
+        var matrix = renderTarget == null
             ? Matrix.CreateTranslation(-_view.X, -_view.Y, 0) * Matrix.CreateScale(Scale, Scale, 1)
             : Matrix.CreateScale(Scale, Scale, 1);
 
         XnaRectangle? scissor = null;
 
         // Le découpage vaut pour l'écran : celui du renderer, resserré par celui du texte.
-        if (target == null && (ClipRectangle != null || clip != null))
+        if (renderTarget == null && (ClipRectangle != null || clip != null))
         {
             var zone = GraphicsDevice.PresentationParameters.Bounds;
 
