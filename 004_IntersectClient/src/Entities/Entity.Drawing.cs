@@ -374,15 +374,14 @@ public partial class Entity
             return;
         }
 
-        var font = Graphics.ActionMsgFont;
         var top = GetTop();
         var centerX = Origin.X;
 
         if (ShowsName)
         {
-            var size = renderer.MeasureText(Name, font, NameFontSize, 1f);
+            var size = Graphics.MeasureWorldText(Name, NameFontSize);
             top -= size.Y + 2;
-            renderer.DrawString(Name, font, NameFontSize, MathF.Round(centerX - size.X / 2f), MathF.Round(top), 1f, NameColor, false, null, null, Color.Black);
+            Graphics.DrawWorldText(Name, NameFontSize, centerX - size.X / 2f, top, NameColor, Color.Black);
         }
 
         var health = (int)Enums.Vital.Health;
@@ -399,11 +398,11 @@ public partial class Entity
 
         foreach (var bubble in Enumerable.Reverse(ChatBubbles))
         {
-            var size = renderer.MeasureText(bubble.Text, font, NameFontSize, 1f);
+            var size = Graphics.MeasureWorldText(bubble.Text, NameFontSize);
             top -= size.Y + 6;
             var box = new FloatRect(MathF.Round(centerX - size.X / 2f - 3), MathF.Round(top - 2), size.X + 6, size.Y + 4);
             Graphics.DrawGameTexture(renderer.WhitePixel, new FloatRect(0, 0, 1, 1), box, new Color(220, 255, 255, 255));
-            renderer.DrawString(bubble.Text, font, NameFontSize, box.X + 3, box.Y + 2, 1f, Color.Black, false);
+            Graphics.DrawWorldText(bubble.Text, NameFontSize, box.X + 3, box.Y + 2, Color.Black, null);
         }
     }
 

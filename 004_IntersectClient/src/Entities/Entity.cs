@@ -113,19 +113,19 @@ public partial class Entity : IEntity
     #endregion
 
     /// <summary>
-    /// Le pas d'une case, en millisecondes : la vitesse le raccourcit, jusqu'à un quart de seconde.
+    /// Le pas d'une case, en millisecondes : 400 sans vitesse, que la vitesse raccourcit jusqu'à 150.
     /// </summary>
     public virtual float GetMovementTime()
     {
         var speed = Stat.Length > (int)Enums.Stat.Speed ? Stat[(int)Enums.Stat.Speed] : 0;
-        var time = 1000f / (1f + Math.Max(0, speed) / 10f);
+        var time = 400f * 10f / (10f + Math.Max(0, speed));
 
         if (IsSprinting)
         {
             time *= 0.6f;
         }
 
-        return Math.Max(250f, Math.Min(1000f, time));
+        return Math.Clamp(time, 150f, 400f);
     }
 
     /// <summary>

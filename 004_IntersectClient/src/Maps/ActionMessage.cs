@@ -40,16 +40,16 @@ public sealed class ActionMessage : IActionMessage
     /// <summary>Dessine le mot, plus haut et plus pâle à mesure qu'il vieillit.</summary>
     public void Draw()
     {
-        if (Graphics.Renderer is not { } renderer || IsOver)
+        if (Graphics.Renderer == null || IsOver)
         {
             return;
         }
 
         var age = (Timing.Global.Milliseconds - CreatedAt) / (float)LifeMs;
-        var size = renderer.MeasureText(Text, Graphics.ActionMsgFont, 10, 1f);
+        var size = Graphics.MeasureWorldText(Text, 10);
         var x = Map.X + (X + 0.5f) * Options.Instance.Map.TileWidth - size.X / 2f;
         var y = Map.Y + Y * Options.Instance.Map.TileHeight - 8 - age * 24;
         var alpha = (int)(255 * Math.Clamp(1.5f - age * 1.5f, 0f, 1f));
-        renderer.DrawString(Text, Graphics.ActionMsgFont, 10, MathF.Round(x), MathF.Round(y), 1f, new Color(alpha, Color.R, Color.G, Color.B), false, null, null, new Color(alpha, 0, 0, 0));
+        Graphics.DrawWorldText(Text, 10, x, y, new Color(alpha, Color.R, Color.G, Color.B), new Color(alpha, 0, 0, 0));
     }
 }
