@@ -3,11 +3,12 @@ using Intersect.Client.Entities;
 using Intersect.Client.Maps;
 using Intersect.Enums;
 using Intersect.Framework.Core.GameObjects.Maps.Attributes;
+using Intersect.Tests.ClientCore;
 using Xunit;
 
 namespace Intersect.Tests.World;
 
-[Collection(WorldCollection.Name)]
+[Collection(ClientCoreCollection.Name)]
 public sealed class MapAndVitalsTests
 {
     [Fact]

@@ -3,11 +3,12 @@ using Intersect.Client.Entities;
 using Intersect.Client.General;
 using Intersect.Client.Maps;
 using Intersect.Enums;
+using Intersect.Tests.ClientCore;
 using Xunit;
 
 namespace Intersect.Tests.World;
 
-[Collection(WorldCollection.Name)]
+[Collection(ClientCoreCollection.Name)]
 public sealed class MovementTests : IDisposable
 {
     private readonly Guid _west = Guid.NewGuid();
