@@ -3,12 +3,11 @@ using Intersect.Client.Entities;
 using Intersect.Client.Maps;
 using Intersect.Enums;
 using Intersect.Framework.Core.GameObjects.Maps.Attributes;
-using Intersect.Tests.ClientCore;
 using Xunit;
 
 namespace Intersect.Tests.World;
 
-[Collection(ClientCoreCollection.Name)]
+[Collection(WorldCollection.Name)]
 public sealed class MapAndVitalsTests
 {
     [Fact]

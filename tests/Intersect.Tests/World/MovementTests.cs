@@ -3,12 +3,11 @@ using Intersect.Client.Entities;
 using Intersect.Client.General;
 using Intersect.Client.Maps;
 using Intersect.Enums;
-using Intersect.Tests.ClientCore;
 using Xunit;
 
 namespace Intersect.Tests.World;
 
-[Collection(ClientCoreCollection.Name)]
+[Collection(WorldCollection.Name)]
 public sealed class MovementTests : IDisposable
 {
     private readonly Guid _west = Guid.NewGuid();
