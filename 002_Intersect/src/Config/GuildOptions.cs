@@ -8,8 +8,8 @@ public class GuildOptions
 
     public GuildRank[] Ranks { get; set; } =
     [
-        new() { Title = "Master" },
-        new() { Title = "Officer" },
+        new() { Title = "Master", Permissions = new() { Invite = true, Kick = true, Promote = true, Demote = true } },
+        new() { Title = "Officer", Permissions = new() { Invite = true, Kick = true } },
         new() { Title = "Member" },
         new() { Title = "Recruit" },
     ];

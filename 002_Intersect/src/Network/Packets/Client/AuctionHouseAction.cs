@@ -11,5 +11,7 @@ namespace Intersect.Network.Packets.Client;
         GetCompletedSales = 4,
         CollectSale = 5,
         Create = CreateListing,
+        Buy = BuyListing,
+        Cancel = CancelListing,
         SearchSold = 6,
     }
