@@ -10,19 +10,15 @@ public enum GuardEvent : byte
     Break = 2,
     Blocked = 3,
 
-    Aucun = None,
-
-    Broken = Break,
-
-    Rebuffade = Break,
-
-    Hit = Blocked,
-
-    Coup = Blocked,
-
+    /// <summary>The guard is let down.</summary>
     Released = 4,
 
-    Ecourte = 5,
-
-    BreakLine = 6,
+    // The names the client's combat code reads, for the values above (same numbers).
+    Aucun = None,
+    Ecourte = Perfect,
+    BreakLine = Perfect,
+    Rebuffade = Break,
+    Broken = Break,
+    Coup = Blocked,
+    Hit = Blocked,
 }
