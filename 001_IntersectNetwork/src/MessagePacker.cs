@@ -98,12 +98,6 @@ public sealed class MessagePacker
     }
 
     /// <summary>
-    /// The payload of a packet, without its type key: what <see cref="IntersectPacket.Data"/> holds.
-    /// </summary>
-    public byte[] Serialize<T>(T packet) where T : IntersectPacket =>
-        MessagePackSerializer.Serialize(packet.GetType(), packet, Options);
-
-    /// <summary>
     /// Reads the payload of a packet of a known type (a cached <see cref="IntersectPacket.Data"/>).
     /// </summary>
     /// <param name="data">The payload.</param>

@@ -42,11 +42,11 @@ public class CodecTests
     }
 
     [Fact]
-    public void APayloadReadsBackAsItsPacketAndUnreadableDataAsNull()
+    public void ACachedPayloadReadsBackAsItsPacketAndUnreadableDataAsNull()
     {
         var packet = new CasinoPacket(Guid.NewGuid(), 3, 9, true);
 
-        var read = MessagePacker.Instance.Deserialize<CasinoPacket>(MessagePacker.Instance.Serialize(packet), true);
+        var read = MessagePacker.Instance.Deserialize<CasinoPacket>(packet.Data, true);
 
         Assert.Equal((packet.CurrencyItemId, 9, true), (read!.CurrencyItemId, read.MaxBet, read.Close));
         Assert.Null(MessagePacker.Instance.Deserialize<CasinoPacket>([0xc1, 0x00], true));
