@@ -28,6 +28,7 @@ public static partial class Graphics
         }
 
         OnGroundDrawn();
+        OnKiGroundDrawn();
 
         var entities = VisibleEntities(maps);
         foreach (var entity in entities)
@@ -36,6 +37,7 @@ public static partial class Graphics
         }
 
         OnEntitiesDrawn();
+        OnKiEntitiesDrawn();
 
         foreach (var map in maps)
         {
@@ -48,6 +50,7 @@ public static partial class Graphics
         }
 
         OnUpperLayersDrawn();
+        OnKiUpperLayersDrawn();
 
         foreach (var entity in entities)
         {
@@ -63,6 +66,7 @@ public static partial class Graphics
         }
 
         OnWorldDrawn();
+        OnKiWorldDrawn();
     }
 
     /// <summary>Après le sol, avant les entités (les ombres, les marques au sol).</summary>
@@ -76,6 +80,18 @@ public static partial class Graphics
 
     /// <summary>Après tout le monde.</summary>
     static partial void OnWorldDrawn();
+
+    /// <summary>Le ki, le vol et les formes au sol, avant les entités.</summary>
+    static partial void OnKiGroundDrawn();
+
+    /// <summary>Le ki, le vol et les formes devant les entités.</summary>
+    static partial void OnKiEntitiesDrawn();
+
+    /// <summary>Le ki, le vol et les formes au-dessus du décor : ce qui vole, le ciel.</summary>
+    static partial void OnKiUpperLayersDrawn();
+
+    /// <summary>Le ki, le vol et les formes par-dessus tout le monde : les voiles, les repères.</summary>
+    static partial void OnKiWorldDrawn();
 
     /// <summary>La caméra suit le joueur de ce client.</summary>
     static partial void CameraCenter(ref float x, ref float y)

@@ -41,6 +41,9 @@ public sealed class Animation
         Y = y;
     }
 
+    /// <summary>On l'a cachée : elle ne se dessine pas.</summary>
+    public bool Hidden => _hidden;
+
     public void Hide() => _hidden = true;
 
     public void Show() => _hidden = false;

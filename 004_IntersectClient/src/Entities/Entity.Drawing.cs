@@ -275,6 +275,7 @@ public partial class Entity
         var drawn = false;
 
         OnDrawing(row, ref texture, ref source, ref destination, ref tint, ref drawn);
+        OnKiDrawing(row, ref texture, ref source, ref destination, ref tint, ref drawn);
         if (drawn)
         {
             return;
@@ -289,6 +290,8 @@ public partial class Entity
 
         if (slots == null)
         {
+            OnKiDrawn(texture, source, destination, tint);
+
             return;
         }
 
@@ -303,6 +306,8 @@ public partial class Entity
 
             DrawPaperdoll(slot, texture, source, destination);
         }
+
+        OnKiDrawn(texture, source, destination, tint);
     }
 
     /// <summary>
@@ -310,6 +315,12 @@ public partial class Entity
     /// dessin tout entier (<paramref name="drawn"/>).
     /// </summary>
     partial void OnDrawing(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination, ref Color tint, ref bool drawn);
+
+    /// <summary>Ce que le ki, le vol et les formes changent au dessin d'une entité, et ce qu'ils dessinent derrière elle.</summary>
+    partial void OnKiDrawing(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination, ref Color tint, ref bool drawn);
+
+    /// <summary>Ce que le ki, le vol et les formes dessinent devant l'entité, une fois son corps et ses tenues dessinés.</summary>
+    partial void OnKiDrawn(IGameTexture texture, FloatRect source, FloatRect destination, Color tint);
 
     private void DrawPaperdoll(string slotName, IGameTexture body, FloatRect source, FloatRect destination)
     {

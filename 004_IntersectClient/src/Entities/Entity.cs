@@ -46,6 +46,12 @@ public partial class Entity : IEntity
 
     public bool IsHidden { get; set; }
 
+    /// <summary>Il se montre : sur sa carte, rien ne le cache.</summary>
+    public virtual bool ShouldDraw => !IsHidden;
+
+    /// <summary>La souris est sur son image.</summary>
+    public bool IsHovered { get; set; }
+
     public bool IsDisposed { get; private set; }
 
     #region La place
@@ -303,14 +309,20 @@ public partial class Entity : IEntity
         UpdateStep();
         UpdateDash(now);
         UpdateSpriteFrame(now);
+        var mouse = Globals.InputManager is { } input ? Graphics.ConvertToWorldPoint(input.GetMousePosition()) : (Pointf?)null;
+        IsHovered = mouse is { } point && WorldPos.Contains(point.X, point.Y);
         ChatBubbles.RemoveAll(bubble => bubble.ExpiresAt <= now);
         OnUpdated(now);
+        OnKiUpdated(now);
 
         return true;
     }
 
     /// <summary>Ce que les traits du monde font de l'entité à chaque image (après le pas et la glissade).</summary>
     partial void OnUpdated(long now);
+
+    /// <summary>Ce que le ki, le vol et les formes suivent de l'entité à chaque image.</summary>
+    partial void OnKiUpdated(long now);
 
     private void UpdateStep()
     {
@@ -402,21 +414,25 @@ public partial class Entity : IEntity
                 return new Pointf(0, 0);
             }
 
-            return new Pointf(
-                map.X + X * Options.Instance.Map.TileWidth + Options.Instance.Map.TileWidth / 2f + OffsetX,
-                map.Y + Y * Options.Instance.Map.TileHeight + Options.Instance.Map.TileHeight + OffsetY
-            );
+            var x = map.X + X * Options.Instance.Map.TileWidth + Options.Instance.Map.TileWidth / 2f + OffsetX;
+            var y = map.Y + Y * Options.Instance.Map.TileHeight + Options.Instance.Map.TileHeight + OffsetY;
+            OnKiOrigin(ref x, ref y);
+
+            return new Pointf(x, y);
         }
     }
 
+    /// <summary>Où le vol porte les pieds : la glissade d'un déplacement reçu, et la hauteur.</summary>
+    partial void OnKiOrigin(ref float x, ref float y);
+
     /// <summary>Le milieu du corps dessiné.</summary>
-    public Pointf Center
+    public System.Numerics.Vector2 Center
     {
         get
         {
             var body = WorldPos;
 
-            return new Pointf(body.X + body.Width / 2f, body.Y + body.Height / 2f);
+            return new System.Numerics.Vector2(body.X + body.Width / 2f, body.Y + body.Height / 2f);
         }
     }
 

@@ -2438,11 +2438,11 @@ public static class Flight
         if (sprint.Active && source.Width > 0)
         {
             var forme = FormAura.ContourOf(texture, source);
-            if (forme is { Contour.Length: > 0 })
+            if (forme is { Rim.Length: > 0 })
             {
                 // Body box measured on the top pixels if there are any, otherwise on the whole
                 // contour.
-                MeasureBody(sprint, forme.Value.Haut.Length > 0 ? forme.Value.Haut : forme.Value.Contour);
+                MeasureBody(sprint, forme.Value.Solid.Length > 0 ? forme.Value.Solid : forme.Value.Rim);
                 // 0.16 tongues per millisecond, about 160 per second, with fractions carried over.
                 sprint.TongueDebt += dt * 0.16f;
                 while (sprint.TongueDebt >= 1f)
@@ -2450,8 +2450,8 @@ public static class Flight
                     sprint.TongueDebt--;
 
                     // 30 % des langues partent du haut du corps.
-                    var hauts = forme.Value.Haut.Length > 0 && Noise.NextDouble() < 0.3;
-                    var pixels = hauts ? forme.Value.Haut : forme.Value.Contour;
+                    var hauts = forme.Value.Solid.Length > 0 && Noise.NextDouble() < 0.3;
+                    var pixels = hauts ? forme.Value.Solid : forme.Value.Rim;
                     var (x, y) = pixels[Noise.Next(pixels.Length)];
 
                     // Tongues from the top of the body go to layer 2 (in front of the avatar,

@@ -32,8 +32,6 @@ namespace Intersect.Client.Entities
 
             if (entity is Player) Mort.DessinerFlaque(entity, bounds);
 
-            if (entity is Player) Mort.DessinerFlaque(entity, bounds);
-
             // Un sprite qui dessine déjà son cercle de sol doit rester nu. La liste vient
             // de ombres.json, ce qui permet de nettoyer des ressources déjà en jeu sans
             // toucher à la BDD.

@@ -481,7 +481,7 @@ internal static partial class Heritage
         /// <summary>La figure d'un corps: sa silhouette, la forme du joueur pour qui le voit (§16.3, §16.9).</summary>
         private static IGameTexture SilhouetteDuJeu(IGameTexture texture, FloatRect source)
         {
-            return KiCharge.MaskOf(texture, source);
+            return KiCharge.MaskOf(texture, source, 0);
         }
 
         /// <summary>

@@ -134,7 +134,7 @@ internal static partial class Heritage
 				// The mask is built once and cached in the slot; the ref is needed for the cache
 				// to persist.
 				var masque = image.Silhouette ??=
-					Masque != null ? Masque.Invoke(image.Planche, image.Source) : KiCharge.MaskOf(image.Planche, image.Source);
+					Masque != null ? Masque.Invoke(image.Planche, image.Source) : KiCharge.MaskOf(image.Planche, image.Source, 0);
 				if (masque is { } silhouette)
 				{
 					// Example: Force 0.8, 300 ms into a 600 ms life gives alpha 0.4, drawn as 102.

@@ -4,7 +4,7 @@ using Intersect.Client.Framework.Graphics;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Core;
 using Intersect.Client.General;
-using static Intersect.Framework.Core.Timing;
+using Intersect.Framework.Core.Timing;
 
 namespace Intersect.Client.Entities;
 

@@ -45,6 +45,7 @@ public partial class Player : Entity
             ProcessTarget();
             ProcessMovement();
             OnLocalUpdated(now);
+            OnKiLocalUpdated(now);
         }
 
         return true;
@@ -52,6 +53,9 @@ public partial class Player : Entity
 
     /// <summary>Ce que les traits du monde font du joueur de ce client à chaque image, après son pas.</summary>
     partial void OnLocalUpdated(long now);
+
+    /// <summary>Ce que l'esquive, le sprint et la glissade lisent des touches du joueur de ce client.</summary>
+    partial void OnKiLocalUpdated(long now);
 
     /// <summary>Occupé : un dialogue, une fenêtre de commerce ou d'échange retient le joueur.</summary>
     public bool IsBusy => Globals.EventDialogs.Count > 0 || Globals.EventHolds.Count > 0;
@@ -106,8 +110,18 @@ public partial class Player : Entity
             return;
         }
 
+        var held = false;
+        OnKiMovement(direction, ref held);
+        if (held)
+        {
+            return;
+        }
+
         TryMove(direction);
     }
+
+    /// <summary>Ce qui retient le joueur de ce client : l'esquive qui le fige, la chute du vol, une case où l'on ne vole pas.</summary>
+    partial void OnKiMovement(Direction direction, ref bool held);
 
     /// <summary>
     /// Un pas dans une direction : vers la case voisine, sur la carte voisine au bord. Une case bloquée

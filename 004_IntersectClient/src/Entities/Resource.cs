@@ -24,9 +24,6 @@ public partial class Resource : Entity
 
     public ResourceDescriptor? Descriptor => ResourceDescriptor.TryGet(DescriptorId, out var descriptor) ? descriptor : null;
 
-    /// <summary>La souris est sur la ressource.</summary>
-    public bool IsHovered { get; set; }
-
     /// <summary>La ressource que le joueur est allé récolter d'un clic.</summary>
     public bool CibleDeRecolteAuClic => Globals.Me is { } me && me.RecolteAuClic == Id;
 

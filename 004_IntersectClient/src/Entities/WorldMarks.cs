@@ -43,9 +43,6 @@ public static class WorldMarks
     {
         var now = Timing.Global.Milliseconds;
 
-        // Scorch the grass at the spot.
-        GrassReact.Burn(x, y, big);
-
         // The ground shakes.
         Vent.Secouer(x, y, big ? 1.6f : 1f, 1f);
 
@@ -57,7 +54,6 @@ public static class WorldMarks
         );
 
         // Let the local creatures react to the hit.
-        CaveLife.OnKiImpact(x, y, big);
         DesertLife.OnKiImpact(x, y, big);
         CityLife.OnKiImpact(x, y, big);
 

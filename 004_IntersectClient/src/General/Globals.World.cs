@@ -128,5 +128,9 @@ public static partial class Globals
         GridMaps.Clear();
         NeedsMaps = true;
         MapInstance.ClearAll();
+        OnKiWorldCleared();
     }
+
+    /// <summary>Le ki, le vol et les formes oublient le monde quitté.</summary>
+    static partial void OnKiWorldCleared();
 }

@@ -66,6 +66,14 @@ public partial class MapInstance : IMapInstance
     [JsonProperty]
     public bool IsIndoors { get; set; }
 
+    /// <summary>On ne vole pas au-dessus de cette carte.</summary>
+    [JsonProperty]
+    public bool VolInterdit { get; set; }
+
+    /// <summary>Les personnages n'y montrent pas l'équipement qu'ils portent.</summary>
+    [JsonProperty]
+    public bool HideEquipment { get; set; }
+
     [JsonProperty]
     public int Revision { get; set; }
 

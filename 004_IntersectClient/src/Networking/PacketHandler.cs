@@ -18,7 +18,11 @@ public static partial class PacketHandler
         RegisterGameData();
         RegisterGlobals();
         RegisterWorld();
+        RegisterKi();
     }
+
+    /// <summary>Ce que le serveur dit du ki, du vol, de l'esquive et du sprint.</summary>
+    static partial void RegisterKi();
 
     private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
 

@@ -50,6 +50,8 @@ public static class PacketSender
 
     public static void SendVanishRequest(sbyte sensX, sbyte sensY) => Network.SendPacket(new VanishRequestPacket(sensX, sensY));
 
+    public static void SendSprint(bool sprinting) => Network.SendPacket(new SprintPacket(sprinting));
+
     public static void SendEauDesCases(Guid mapId, byte[] cases) => Network.SendPacket(new EauDesCasesPacket(mapId, cases));
 
     public static void SendChatMsg(string message, byte channel, string target = "") => Network.SendPacket(new ChatMsgPacket(message, channel, target));

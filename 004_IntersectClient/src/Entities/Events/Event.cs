@@ -41,11 +41,8 @@ public partial class Event : Entity
     /// <summary>Le repère de quête au-dessus de lui : 0 aucun, 1 une quête à prendre, 2 une quête à rendre.</summary>
     public int QuestMarker { get; set; }
 
-    /// <summary>La souris est sur lui.</summary>
-    public bool IsHovered { get; set; }
-
     /// <summary>Il se montre : il a une image.</summary>
-    public bool ShouldDraw => !IsHidden && Graphic is { Type: not EventGraphicType.None };
+    public override bool ShouldDraw => !IsHidden && Graphic is { Type: not EventGraphicType.None };
 
     protected override bool ShowsName => !HideName && IsHovered && base.ShowsName;
 

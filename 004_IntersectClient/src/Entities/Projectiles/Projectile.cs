@@ -136,6 +136,12 @@ public partial class Projectile : Entity
     {
         foreach (var spawn in _spawns)
         {
+            // Une boule de ki en vol se dessine entre les corps, à la rangée de son sol (KiBlast).
+            if (spawn.KiStarted && !spawn.KiImpacted)
+            {
+                continue;
+            }
+
             spawn.Anim?.Draw(false);
             spawn.Anim?.Draw(true);
         }

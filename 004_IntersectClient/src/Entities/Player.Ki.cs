@@ -1,0 +1,43 @@
+using Intersect.Client.Core.Controls;
+using Intersect.Client.Framework.Input;
+using Intersect.Client.Networking;
+using Intersect.Enums;
+
+namespace Intersect.Client.Entities;
+
+/// <summary>
+/// Ce que l'esquive, le sprint et le vol lisent des touches du joueur de ce client, et ce qui le retient.
+/// </summary>
+public partial class Player
+{
+    /// <summary>Avant que l'esquive le fige, le joueur se pose sur la case où le serveur le sait déjà : le pas en cours s'achève.</summary>
+    public void PoserSaPositionAvantDeSeFiger() => StopMoving();
+
+    /// <summary>Le sens du bond que les touches tenues demandent, sur chaque axe : -1, 0 ou 1.</summary>
+    public (sbyte X, sbyte Y) DirectionTenuePourLeBond() => (
+        (sbyte)((Controls.IsGameControlPressed(Control.MoveRight) ? 1 : 0) - (Controls.IsGameControlPressed(Control.MoveLeft) ? 1 : 0)),
+        (sbyte)((Controls.IsGameControlPressed(Control.MoveDown) ? 1 : 0) - (Controls.IsGameControlPressed(Control.MoveUp) ? 1 : 0))
+    );
+
+    partial void OnKiLocalUpdated(long now)
+    {
+        // Le sprint suit sa touche, et le serveur le sait à chaque changement.
+        var sprinte = Controls.IsGameControlPressed(Control.Sprint);
+        if (sprinte != IsSprinting)
+        {
+            IsSprinting = sprinte;
+            PacketSender.SendSprint(sprinte);
+        }
+
+        Vanish.UpdateInput(this);
+        SprintDust.Observe(this, SprintSkid.Observe(this));
+    }
+
+    partial void OnKiMovement(Direction direction, ref bool held)
+    {
+        var (dx, dy) = Delta(direction);
+        held = Vanish.EstFige(this) ||
+               Flight.IsDown(this) ||
+               Flight.IsAirborne(this) && Flight.BlocksFlight(this, new Point(X + dx, Y + dy));
+    }
+}
