@@ -289,6 +289,8 @@ public partial class Entity
 
         if (slots == null)
         {
+            OnDrawn(row, texture, source, destination, tint);
+
             return;
         }
 
@@ -303,6 +305,8 @@ public partial class Entity
 
             DrawPaperdoll(slot, texture, source, destination);
         }
+
+        OnDrawn(row, texture, source, destination, tint);
     }
 
     /// <summary>
@@ -310,6 +314,9 @@ public partial class Entity
     /// dessin tout entier (<paramref name="drawn"/>).
     /// </summary>
     partial void OnDrawing(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination, ref Color tint, ref bool drawn);
+
+    /// <summary>Ce que les traits du monde dessinent par-dessus l'entité, une fois son corps et ses tenues dessinés.</summary>
+    partial void OnDrawn(int row, IGameTexture texture, FloatRect source, FloatRect destination, Color tint);
 
     private void DrawPaperdoll(string slotName, IGameTexture body, FloatRect source, FloatRect destination)
     {

@@ -18,7 +18,11 @@ public static partial class PacketHandler
         RegisterGameData();
         RegisterGlobals();
         RegisterWorld();
+        RegisterCombat();
     }
+
+    /// <summary>The combat's packets (PacketHandler.Combat.cs), once its files are in the build.</summary>
+    static partial void RegisterCombat();
 
     private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
 

@@ -1,0 +1,31 @@
+using Intersect.Client.Entities;
+
+namespace Intersect.Client.Core;
+
+/// <summary>
+/// Les passes du monde où le combat dessine : le sang et les traces au sol sous les corps, les chocs, les
+/// charges et les étincelles devant eux, puis les mots, les chiffres et le voile de la mort par-dessus tout.
+/// </summary>
+public static partial class Graphics
+{
+    static partial void OnGroundDrawn()
+    {
+        Blood.DrawGround();
+        Echanges.DrawGround();
+    }
+
+    static partial void OnEntitiesDrawn()
+    {
+        Blood.Draw();
+        Echanges.DrawFront();
+        Echanges.DrawUnderCanopy();
+        CombatFeedback.DrawUnderCanopy();
+    }
+
+    static partial void OnWorldDrawn()
+    {
+        CombatFeedback.Draw();
+        Mort.DessinerVoile();
+        Mort.DessinerBlanc();
+    }
+}

@@ -1,0 +1,83 @@
+using Intersect.Client.Framework.Entities;
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Graphics;
+using Intersect.Client.General;
+using Intersect.Framework.Core;
+
+namespace Intersect.Client.Entities;
+
+/// <summary>
+/// Ce que les coups font de chaque corps à chaque image : sa chute quand sa vie tombe à zéro, les suites
+/// d'un échange (<see cref="Echanges"/>), et son dessin (la pose d'un coup ou de la mort, le recul, la garde,
+/// l'éclat des coups reçus, les étincelles et le bouclier autour).
+/// </summary>
+public partial class Entity
+{
+    partial void OnUpdated(long now)
+    {
+        Echanges.Observer(this);
+
+        // La vie tombée à zéro : le corps meurt, une seule fois.
+        if (IsDead && !IsDying)
+        {
+            CombatFeedback.OnDeath(this);
+            Mort.Commencer(this);
+            IsDying = true;
+        }
+    }
+
+    partial void OnDrawing(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination, ref Color tint, ref bool drawn)
+    {
+        var now = Timing.Global.Milliseconds;
+        IGameTexture? pose = texture;
+        if (Mort.TryPose(this, row, ref texture, ref source) || Heritage.TryPose(this, row, ref pose, ref source))
+        {
+            texture = pose ?? texture;
+        }
+        else if (Echanges.ImageDeCombat(this, SpriteFrames) is { } image && source.Width > 0)
+        {
+            // A charge holds the first frame of the strike.
+            source = source with { X = image * source.Width };
+        }
+
+        var origin = Origin;
+        destination = new FloatRect(MathF.Round(origin.X - source.Width / 2f), MathF.Round(origin.Y - source.Height), source.Width, source.Height);
+        destination = destination with { Y = destination.Y - MathF.Round(Echanges.Hauteur(this)) };
+        destination = Mort.Pose(this, destination);
+        destination = CombatFeedback.AdjustGuardPose(this, destination, false);
+        if (Heritage.Actif)
+        {
+            destination = Heritage.Garde.Tituber(this, destination, now);
+        }
+
+        var (_, ecrasement) = Echanges.Pose(this);
+        destination = destination with { X = destination.X + ecrasement };
+
+        var alpha = Mort.Alpha(this, tint.A);
+        if (IsDying && this is not Player)
+        {
+            alpha = CombatFeedback.DeathAlpha(this, alpha);
+        }
+
+        tint = new Color(Math.Clamp(alpha, 0, 255), tint.R, tint.G, tint.B);
+
+        CombatFeedback.DrawSparksBehind(this);
+        CombatFeedback.DrawShield(this, destination, false);
+        Telegraphe.DessinerContour(this, destination, texture, source);
+    }
+
+    partial void OnDrawn(int row, IGameTexture texture, FloatRect source, FloatRect destination, Color tint)
+    {
+        // L'éclat blanc d'un coup reçu, par-dessus le corps.
+        var blanc = CombatFeedback.WhiteFlash(this);
+        if (blanc > 0 && KiCharge.MaskOf(texture, source, 0) is { } masque)
+        {
+            Core.Graphics.DrawGameTexture(masque, new FloatRect(0, 0, masque.Width, masque.Height), destination, new Color(Math.Min(blanc, (int)tint.A), 255, 255, 255));
+        }
+
+        Mort.DessinerAme(this, texture, source, destination, tint.A);
+        Aureole.Dessiner(this, texture, source, destination, tint.A);
+        CombatFeedback.DrawShield(this, destination, true);
+        CombatFeedback.DrawSparksInFront(this);
+    }
+}

@@ -1,0 +1,68 @@
+using Intersect.Client.Entities;
+using Intersect.Client.General;
+using Intersect.Client.Maps;
+using Intersect.Network.Packets.Server;
+
+namespace Intersect.Client.Networking;
+
+/// <summary>
+/// Le combat tel que le serveur le dit : les échanges de coups, les impacts, la garde, les mots au-dessus des
+/// corps et les coups qu'un monstre annonce.
+/// </summary>
+public static partial class PacketHandler
+{
+    static partial void RegisterCombat()
+    {
+        On<EchangePacket>(Echanges.OnEchange);
+        On<CombatImpactPacket>(packet => Differer(packet.AttackerId, () => CombatFeedback.OnImpact(packet)));
+        On<GuardPacket>(packet =>
+        {
+            CombatFeedback.OnGuard(packet);
+            Heritage.Garde.SurGarde(packet);
+            Heritage.Rang.SurGarde(packet);
+        });
+        On<NpcNoticePacket>(packet =>
+        {
+            if (Globals.Me is { } me && packet.Cible == me.Id)
+            {
+                CoupsDifferes.ViseMoi(packet.Id);
+            }
+
+            Telegraphe.Recevoir(packet);
+        });
+        On<ActionMsgPacket>(packet => Differer(packet.AttackerId, () => RecevoirLeMot(packet)));
+    }
+
+    /// <summary>Un coup d'un autre part quand son auteur est à sa place à l'écran (<see cref="CoupsDifferes"/>).</summary>
+    private static void Differer(Guid auteurId, Action faire)
+    {
+        Globals.Entities.TryGetValue(auteurId, out var auteur);
+        if (!CoupsDifferes.Differer(auteur, faire))
+        {
+            faire();
+        }
+    }
+
+    /// <summary>
+    /// Un mot au-dessus d'un corps : un chiffre de dégâts le fait tressaillir ; les Arts de bataille écrivent
+    /// leurs chiffres eux-mêmes, les autres mots montent de sa case.
+    /// </summary>
+    private static void RecevoirLeMot(ActionMsgPacket packet)
+    {
+        if (Heritage.Chiffres.EstUnDegat(packet.Message) && Heritage.Chiffres.Valeur(packet.Message, out var degat))
+        {
+            CombatFeedback.OnHit(packet.EntityId, degat, packet.AttackerId);
+        }
+
+        if (Heritage.Actif && Heritage.Chiffres.Prendre(packet) ||
+            !Globals.Entities.TryGetValue(packet.EntityId, out var entite) || entite?.MapInstance is not { } map)
+        {
+            return;
+        }
+
+        var couleur = packet.Message.StartsWith('-') ? new Color(255, 240, 60, 60)
+            : packet.Message.StartsWith('+') ? new Color(255, 90, 230, 90)
+            : Color.White;
+        map.ActionMessages.Add(new ActionMessage(map, entite.X, entite.Y, packet.Message, couleur, entite.Id));
+    }
+}
