@@ -78,16 +78,45 @@ public static partial class Graphics
     /// <summary>La caméra suit le joueur de ce client.</summary>
     static partial void CameraCenter(ref float x, ref float y)
     {
-        if (Globals.Me is not { } me || me.MapInstance == null)
+        if (Globals.Me is not { MapInstance: { } map } me)
         {
             return;
         }
 
-        // La caméra traîne un instant derrière le joueur (CameraFollow).
+        // La caméra traîne un instant derrière le joueur (CameraFollow), et s'arrête aux bords que la carte
+        // retient : haut, bas, gauche, droite.
         var center = me.Center;
         var (lagX, lagY) = CameraFollow.Lag(me);
-        x = center.X - lagX;
-        y = center.Y - lagY;
+        var bounds = map.Bounds;
+        var holds = map.CameraHolds;
+        x = Hold(center.X - lagX, CurrentView.Width / 2f, bounds.X, bounds.X + bounds.Width, Held(holds, 2), Held(holds, 3));
+        y = Hold(center.Y - lagY, CurrentView.Height / 2f, bounds.Y, bounds.Y + bounds.Height, Held(holds, 0), Held(holds, 1));
+    }
+
+    private static bool Held(bool[] holds, int side) => side < holds.Length && holds[side];
+
+    /// <summary>
+    /// Le centre de la vue sur un axe, retenu par les bords tenus : la vue ne passe pas un bord tenu, et se
+    /// centre sur la carte quand elle est plus grande qu'elle entre deux bords tenus.
+    /// </summary>
+    public static float Hold(float center, float halfView, float start, float end, bool holdStart, bool holdEnd)
+    {
+        if (holdStart && holdEnd && end - start <= halfView * 2f)
+        {
+            return (start + end) / 2f;
+        }
+
+        if (holdStart && center - halfView < start)
+        {
+            center = start + halfView;
+        }
+
+        if (holdEnd && center + halfView > end)
+        {
+            center = end - halfView;
+        }
+
+        return center;
     }
 
     /// <summary>Les cartes chargées de la grille autour de celle du joueur, que la vue touche.</summary>

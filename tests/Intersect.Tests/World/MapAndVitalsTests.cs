@@ -48,3 +48,22 @@ public sealed class MapAndVitalsTests
         Assert.True(entity.IsDead);
     }
 }
+
+public sealed class CameraTests
+{
+    [Theory]
+    [InlineData(50f, true, true, 100f)]
+    [InlineData(950f, true, true, 900f)]
+    [InlineData(50f, false, true, 50f)]
+    [InlineData(500f, true, true, 500f)]
+    public void The_view_stops_at_the_edges_the_map_holds(float center, bool holdStart, bool holdEnd, float expected)
+    {
+        Assert.Equal(expected, Intersect.Client.Core.Graphics.Hold(center, 100f, 0f, 1000f, holdStart, holdEnd));
+    }
+
+    [Fact]
+    public void A_map_smaller_than_the_view_is_centred_between_held_edges()
+    {
+        Assert.Equal(150f, Intersect.Client.Core.Graphics.Hold(20f, 400f, 0f, 300f, true, true));
+    }
+}
