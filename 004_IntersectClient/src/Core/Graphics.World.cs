@@ -28,6 +28,7 @@ public static partial class Graphics
         }
 
         OnGroundDrawn();
+        OnGroundDrawnLife();
 
         var entities = VisibleEntities(maps);
         foreach (var entity in entities)
@@ -36,6 +37,7 @@ public static partial class Graphics
         }
 
         OnEntitiesDrawn();
+        OnEntitiesDrawnLife();
 
         foreach (var map in maps)
         {
@@ -48,6 +50,7 @@ public static partial class Graphics
         }
 
         OnUpperLayersDrawn();
+        OnUpperLayersDrawnLife();
 
         foreach (var entity in entities)
         {
@@ -63,6 +66,7 @@ public static partial class Graphics
         }
 
         OnWorldDrawn();
+        OnWorldDrawnLife();
     }
 
     /// <summary>Après le sol, avant les entités (les ombres, les marques au sol).</summary>
@@ -76,6 +80,18 @@ public static partial class Graphics
 
     /// <summary>Après tout le monde.</summary>
     static partial void OnWorldDrawn();
+
+    /// <summary>
+    /// Les mêmes passes pour la vie du monde (récolte, artisanat, métiers, donjons, maisons, figurants), après
+    /// celles du combat.
+    /// </summary>
+    static partial void OnGroundDrawnLife();
+
+    static partial void OnEntitiesDrawnLife();
+
+    static partial void OnUpperLayersDrawnLife();
+
+    static partial void OnWorldDrawnLife();
 
     /// <summary>La caméra suit le joueur de ce client.</summary>
     static partial void CameraCenter(ref float x, ref float y)

@@ -34,8 +34,12 @@ public static partial class Main
         }
 
         OnWorldUpdated();
+        OnWorldUpdatedLife();
     }
 
     /// <summary>Ce que les traits du monde font à chaque image, après les entités.</summary>
     static partial void OnWorldUpdated();
+
+    /// <summary>Ce que la vie du monde fait à chaque image, après le combat.</summary>
+    static partial void OnWorldUpdatedLife();
 }

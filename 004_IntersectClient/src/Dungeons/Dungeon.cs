@@ -10,7 +10,6 @@ using Intersect.Client.General;
 using Intersect.Client.Interface.Game.Chat;
 using Intersect.Client.Localization;
 using Intersect.Enums;
-using Intersect.Framework.Core.Config;
 using Intersect.Framework.Core.GameObjects.Dungeons;
 using Intersect.Framework.Core.GameObjects.NPCs;
 using Intersect.Framework.Core.Timing;

@@ -997,7 +997,7 @@ public static class DungeonWorld
             colosse.Vu = true;
             colosse.Enrage = enrage;
             colosse.MapId = entite.MapId;
-            colosse.Pieds = entite.Origin;
+            colosse.Pieds = new Vector2(entite.Origin.X, entite.Origin.Y);
             // Keeps the first death time while health stays at 0, and goes back to 0 if health
             // returns.
             colosse.MortDepuis = pv <= 0 ? colosse.MortDepuis == 0 ? now : colosse.MortDepuis : 0;

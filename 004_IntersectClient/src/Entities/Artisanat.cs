@@ -5,7 +5,7 @@ using Intersect.Client.General;
 using Intersect.Client.MonoGame.Graphics;
 using Intersect.Framework.Core;
 using Intersect.Network.Packets.Server;
-using Color = Intersect.Client.Framework.Graphics.Color;
+using Color = Intersect.Color;
 
 namespace Intersect.Client.Entities;
 

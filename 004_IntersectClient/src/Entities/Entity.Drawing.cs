@@ -280,6 +280,8 @@ public partial class Entity
             return;
         }
 
+        OnDrawingLife(row, ref texture, ref source, ref destination);
+
         var order = Options.Instance.Equipment.Paperdoll.Directions;
         var slots = row < order.Length ? order[row] : null;
         if (slots == null || !slots.Contains("Player"))
@@ -290,6 +292,7 @@ public partial class Entity
         if (slots == null)
         {
             OnDrawn(row, texture, source, destination, tint);
+            OnDrawnLife(texture, source, destination);
 
             return;
         }
@@ -307,6 +310,7 @@ public partial class Entity
         }
 
         OnDrawn(row, texture, source, destination, tint);
+        OnDrawnLife(texture, source, destination);
     }
 
     /// <summary>
@@ -317,6 +321,14 @@ public partial class Entity
 
     /// <summary>Ce que les traits du monde dessinent par-dessus l'entité, une fois son corps et ses tenues dessinés.</summary>
     partial void OnDrawn(int row, IGameTexture texture, FloatRect source, FloatRect destination, Color tint);
+
+    /// <summary>
+    /// Ce que la vie du monde change au dessin d'une entité (le geste d'un métier, ce qui se dessine derrière
+    /// elle), puis ce qu'elle dessine devant.
+    /// </summary>
+    partial void OnDrawingLife(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination);
+
+    partial void OnDrawnLife(IGameTexture texture, FloatRect source, FloatRect destination);
 
     private void DrawPaperdoll(string slotName, IGameTexture body, FloatRect source, FloatRect destination)
     {

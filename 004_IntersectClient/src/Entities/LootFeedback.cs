@@ -6,7 +6,6 @@ using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Graphics;
 using Intersect.Client.General;
 using Intersect.Framework.Core.GameObjects.Items;
-using Intersect.Framework.Core.GameObjects.Professions;
 using Intersect.Framework.Core.Timing;
 using Intersect.Models;
 using Intersect.Client.Core;

@@ -21,6 +21,12 @@ public static class Professions
     public const int Hunter = 4;
     public const int GatheringCount = 5;
 
+    // The harvesting professions, numbered as the tools that use them (ResourceDescriptor.ResourceTool).
+    public const int BucheronId = 0;
+    public const int MineurId = 1;
+    public const int HerboristeId = 2;
+    public const int PecheurId = 3;
+
     public static bool IsValid(int profession) => profession is >= 0 and < Count;
 
     public static bool IsCrafting(int profession)

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using Intersect.Client.Framework.Entities;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Graphics;
-using Intersect.Client.Framework.GraphicsEditor;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.General;
 using Intersect.Client.Maps;
@@ -11,8 +10,6 @@ namespace Intersect.Client.Entities;
 
 public static partial class Recolte
 {
-    private sealed partial record RondDEau;
-
     private sealed class GoutteDEau
     {
         public Guid MapId;

@@ -197,7 +197,6 @@ public static partial class Recolte
     }
 
     private enum EtatFlotteur { Range, Main, Vol, Eau, SurLigne, Ramene }
-    private enum EtatPoisson { Croisiere, Fuite, Curieux, Ferre }
     private enum EtatPrise { Vol, Pendu, Panier }
     private enum FormeBois { Copeau, Eclat, Ecorce }
     private enum Genre { Bois, Sciure, Goutte, Feuille }

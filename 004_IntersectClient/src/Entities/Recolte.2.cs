@@ -4,7 +4,6 @@ using Intersect.Client.Core;
 using Intersect.Client.Entities;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Graphics;
-using Intersect.Client.Framework.Sounds;
 using Intersect.Client.General;
 using Intersect.Client.Maps;
 using Intersect.Enums;
@@ -901,7 +900,7 @@ public static partial class Recolte
 
         for (var goutte = 0; goutte < 3; goutte++)
         {
-            AjouterGoutteDEau(pecheur.CoinMapId, prise.SolX + ((float) Hasard.NextDouble() - 0.5f) * 6f, prise.SolY, prise.Hauteur, ((float) Hasard.NextDouble() - 0.5f) * BouillonRx, 0, 20f + (float) Hasard.NextDouble() * 25f, instant + goutte * 30);
+            AjouterGoutteDEau(pecheur.CoinMapId, prise.SolX + ((float) Hasard.NextDouble() - 0.5f) * 6f, prise.SolY, prise.Hauteur, ((float) Hasard.NextDouble() - 0.5f) * BouillonRx, 0, 20f + (float) Hasard.NextDouble() * 25f, instant + goutte * 30, 1, CentreDuCoinX(pecheur), CentreDuCoinY(pecheur));
         }
 
         SonDePeche($"recolte_peche_debat_{1 + Hasard.Next(2)}.wav", entite);

@@ -5,25 +5,17 @@ using Intersect.Client.Framework.Gwen;
 using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.Framework.Maps;
-using Intersect.Client.Framework.Network;
 using Intersect.Client.Maps;
 using Intersect.Core;
 using Intersect.Framework.Core;
 using Intersect.GameObjects;
-using Intersect.Client.Extensions;
 using Intersect.Client.Framework.Content;
 using Intersect.Client.Framework.File_Management;
 using Intersect.Client.Framework.Graphics;
-using Intersect.Client.Framework.Localization;
-using Intersect.Client.Framework.Sys;
 using Intersect.Client.General;
-using Intersect.Client.Input;
 using Intersect.Client.Interface;
 using Intersect.Client.Interface.Game;
-using Intersect.Client.Interface.Game.GameTexts;
 using Intersect.Client.Interface.Menu;
-using Intersect.Client.Interface.Game.DescriptionWindows;
-using Intersect.Client.Interface.Game.Tip;
 using Intersect.Client.Interface.Shared;
 using Intersect.Client.Items;
 using Intersect.Client.Localization;
@@ -34,13 +26,7 @@ using Intersect.Enums;
 using Intersect.Framework.Core.GameObjects.Events;
 using Intersect.Framework.Core.GameObjects.Mapping;
 using Intersect.Framework.Core.GameObjects.Maps;
-using Intersect.Framework.Core.GameObjects.Maps.MapList;
 using Intersect.Framework.Core.GameObjects.Resources;
-using Intersect.Framework.File_Management;
-using Intersect.Framework.Reflection;
-using Intersect.GameObjects.Events;
-using Intersect.GameObjects.Maps;
-using Intersect.GameObjects.Switches_and_Variables;
 using Intersect.Network;
 using Microsoft.Extensions.Logging;
 using static Intersect.Client.Entities.Recolte;
@@ -54,7 +40,7 @@ namespace Intersect.Client.Entities;
         /// </summary>
         private enum EtatPoisson
         {
-            Visible,
+            Croisiere,
             Effraye,
             Fuite,
             Ferre,

@@ -481,7 +481,7 @@ public static partial class Recolte
         _ressourceDuJoueur = ressource.Id;
 
         // Si l'on sait déjà que ce coup épuisera la ressource, le son viendra avec sa fin.
-        bool dernierCoup = etat.DerniereProgression > 0L && ressource.Vital[(int)Vitals.Health] <= etat.DerniereProgression;
+        bool dernierCoup = etat.DerniereProgression > 0L && ressource.Vital[(int)Vital.Health] <= etat.DerniereProgression;
         Geste(ressource, etat, joueur, precis: false, jouerSon: !dernierCoup, maintenant);
     }
 
@@ -630,7 +630,7 @@ public static partial class Recolte
                 }
 
                 // Le prochain coup achèvera la ressource : on prépare sa fin.
-                if (!ressource.IsDead && attente.Valeur > 0L && ressource.Vital[(int)Vitals.Health] <= attente.Valeur)
+                if (!ressource.IsDead && attente.Valeur > 0L && ressource.Vital[(int)Vital.Health] <= attente.Valeur)
                 {
                     if (fouettement)
                     {
@@ -722,7 +722,7 @@ public static partial class Recolte
 
         int metier = Metier(ressource);
         var (ix, iy, sens) = PointDImpact(ressource, recolteur, metier);
-        int pose = carte.Y + (ressource.Y + 1) * HauteurCase;
+        var pose = carte.Y + (ressource.Y + 1) * HauteurCase;
 
         bool caseVidee = false;
 
@@ -785,7 +785,7 @@ public static partial class Recolte
 
         int metier = Metier(ressource);
         var (ix, iy, sens) = PointDImpact(ressource, recolteur, metier);
-        int pose = carte.Y + (ressource.Y + 1) * HauteurCase;
+        var pose = carte.Y + (ressource.Y + 1) * HauteurCase;
 
         switch (metier)
         {
@@ -826,7 +826,7 @@ public static partial class Recolte
 
         int metier = Metier(ressource);
         var (ix, iy, sens) = PointDImpact(ressource, recolteur, metier);
-        int pose = carte.Y + (ressource.Y + 1) * HauteurCase;
+        var pose = carte.Y + (ressource.Y + 1) * HauteurCase;
 
         switch (metier)
         {
@@ -873,7 +873,7 @@ public static partial class Recolte
         }
 
         float ressourceX = carte.X + ressource.X * TailleCase + TailleCase / 2f;
-        int ressourceY = carte.Y + (ressource.Y + 1) * HauteurCase; // le pied de la case
+        var ressourceY = carte.Y + (ressource.Y + 1) * HauteurCase; // le pied de la case
 
         int enX = 0;
         int enY = 0;
@@ -885,7 +885,7 @@ public static partial class Recolte
 
             if (MapInstance.TryGet(recolteur.MapId, out var dCarte))
             {
-                int y = dCarte.Y + (recolteur.Y + 1) * HauteurCase;
+                var y = dCarte.Y + (recolteur.Y + 1) * HauteurCase;
                 enY = y < ressourceY - 4 ? -1 : y > ressourceY + 4 ? 1 : 0;
             }
         }
@@ -899,7 +899,7 @@ public static partial class Recolte
             );
         }
 
-        int y0 = ressourceY - HauteurDuPoing;
+        var y0 = ressourceY - HauteurDuPoing;
         if (enX == 0)
         {
             return (ressourceX, y0, 0);

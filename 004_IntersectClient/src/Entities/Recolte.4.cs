@@ -653,7 +653,7 @@ public static partial class Recolte
     }
 
     /// <summary>Les pixels d'un segment, dans l'ordre du tracé.</summary>
-    private static IEnumerable<(int x, int y)> Segment(int x0, int y0, int x1, int y1)
+    private static IEnumerable<(int X, int Y)> Segment(int x0, int y0, int x1, int y1)
     {
         var dx = Math.Abs(x1 - x0);
         var sx = x0 < x1 ? 1 : -1;

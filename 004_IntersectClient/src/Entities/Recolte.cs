@@ -800,9 +800,9 @@ namespace Intersect.Client.Entities
 
             pecheur.DernierGeste = maintenant;
             pecheur.MordDepuis = -1;
-            // While the float is still in the air, on the water or bitten, the hook is deferred
+            // While the float is still in hand or in the air, the hook is deferred until it lands
             // rather than applied now.
-            if (pecheur.Flotteur is EtatFlotteur.Air or EtatFlotteur.Eau or EtatFlotteur.Mordu)
+            if (pecheur.Flotteur is EtatFlotteur.Main or EtatFlotteur.Vol)
             {
                 pecheur.FerrerEnAttente = true;
                 // |= keeps a precise flag already set by an earlier gesture.
@@ -829,7 +829,7 @@ namespace Intersect.Client.Entities
                 return true;
             }
 
-            if (pecheur.Flotteur is EtatFlotteur.Air or EtatFlotteur.Eau or EtatFlotteur.Mordu)
+            if (pecheur.Flotteur is EtatFlotteur.Main or EtatFlotteur.Vol)
             {
                 if (pecheur.FerrerEnAttente)
                 {
@@ -877,7 +877,7 @@ namespace Intersect.Client.Entities
 
             pecheur.DernierGeste = maintenant;
             pecheur.MordDepuis = -1;
-            if (pecheur.Flotteur is EtatFlotteur.Air or EtatFlotteur.Eau or EtatFlotteur.Mordu)
+            if (pecheur.Flotteur is EtatFlotteur.Main or EtatFlotteur.Vol)
             {
                 pecheur.PriseEnAttente = true;
             }
@@ -936,7 +936,7 @@ namespace Intersect.Client.Entities
             pecheur.Poisson = null;
             // With the float still airborne or no line built, there is nothing to reel in: it is
             // stowed at once.
-            if (pecheur.Flotteur == EtatFlotteur.Air || !pecheur.CordePrete)
+            if (pecheur.Flotteur == EtatFlotteur.Vol || !pecheur.CordePrete)
             {
                 pecheur.Flotteur = EtatFlotteur.Range;
                 pecheur.DureeRamener = 0;

@@ -19,10 +19,14 @@ public static partial class PacketHandler
         RegisterGlobals();
         RegisterWorld();
         RegisterCombat();
+        RegisterLife();
     }
 
     /// <summary>The combat's packets (PacketHandler.Combat.cs), once its files are in the build.</summary>
     static partial void RegisterCombat();
+
+    /// <summary>The world's life's packets: harvesting, crafting, professions, dungeons, houses (PacketHandler.Life.cs).</summary>
+    static partial void RegisterLife();
 
     private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
 
