@@ -158,34 +158,4 @@ public static partial class Graphics
             .ThenBy(entity => entity.Origin.X)
             .ToList();
     }
-
-    /// <summary>
-    /// La taille d'un texte du monde, en pixels du monde : la police est tirée à la taille de l'écran, pour
-    /// rester nette sous le zoom de la vue.
-    /// </summary>
-    public static System.Numerics.Vector2 MeasureWorldText(string text, int size)
-    {
-        var zoom = Math.Max(0.01f, ZoomDeLaVue);
-
-        return Renderer?.MeasureText(text, ActionMsgFont, (int)MathF.Round(size * zoom), 1f / zoom) ?? default;
-    }
-
-    /// <summary>Écrit un texte dans le monde, net sous le zoom de la vue, son coin haut gauche en (x, y).</summary>
-    public static void DrawWorldText(string text, int size, float x, float y, Color color, Color? border)
-    {
-        var zoom = Math.Max(0.01f, ZoomDeLaVue);
-        Renderer?.DrawString(
-            text,
-            ActionMsgFont,
-            (int)MathF.Round(size * zoom),
-            MathF.Round(x * zoom) / zoom,
-            MathF.Round(y * zoom) / zoom,
-            1f / zoom,
-            color,
-            false,
-            null,
-            null,
-            border
-        );
-    }
 }

@@ -379,9 +379,9 @@ public partial class Entity
 
         if (ShowsName)
         {
-            var size = Graphics.MeasureWorldText(Name, NameFontSize);
+            var size = TexteMonde.Mesurer(Name, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize));
             top -= size.Y + 2;
-            Graphics.DrawWorldText(Name, NameFontSize, centerX - size.X / 2f, top, NameColor, Color.Black);
+            TexteMonde.Ecrire(Name, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize), centerX - size.X / 2f, top, NameColor, Color.Black);
         }
 
         var health = (int)Enums.Vital.Health;
@@ -398,11 +398,11 @@ public partial class Entity
 
         foreach (var bubble in Enumerable.Reverse(ChatBubbles))
         {
-            var size = Graphics.MeasureWorldText(bubble.Text, NameFontSize);
+            var size = TexteMonde.Mesurer(bubble.Text, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize));
             top -= size.Y + 6;
             var box = new FloatRect(MathF.Round(centerX - size.X / 2f - 3), MathF.Round(top - 2), size.X + 6, size.Y + 4);
             Graphics.DrawGameTexture(renderer.WhitePixel, new FloatRect(0, 0, 1, 1), box, new Color(220, 255, 255, 255));
-            Graphics.DrawWorldText(bubble.Text, NameFontSize, box.X + 3, box.Y + 2, Color.Black, null);
+            TexteMonde.Ecrire(bubble.Text, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize), box.X + 3, box.Y + 2, Color.Black);
         }
     }
 

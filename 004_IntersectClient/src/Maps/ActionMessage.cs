@@ -1,4 +1,5 @@
 using Intersect.Client.Core;
+using Intersect.Client.Entities;
 using Intersect.Client.Framework.Maps;
 using Intersect.Framework.Core;
 
@@ -46,10 +47,10 @@ public sealed class ActionMessage : IActionMessage
         }
 
         var age = (Timing.Global.Milliseconds - CreatedAt) / (float)LifeMs;
-        var size = Graphics.MeasureWorldText(Text, 10);
+        var size = TexteMonde.Mesurer(Text, Graphics.ActionMsgFont, TexteMonde.Taille(10));
         var x = Map.X + (X + 0.5f) * Options.Instance.Map.TileWidth - size.X / 2f;
         var y = Map.Y + Y * Options.Instance.Map.TileHeight - 8 - age * 24;
         var alpha = (int)(255 * Math.Clamp(1.5f - age * 1.5f, 0f, 1f));
-        Graphics.DrawWorldText(Text, 10, x, y, new Color(alpha, Color.R, Color.G, Color.B), new Color(alpha, 0, 0, 0));
+        TexteMonde.Ecrire(Text, Graphics.ActionMsgFont, TexteMonde.Taille(10), x, y, new Color(alpha, Color.R, Color.G, Color.B), new Color(alpha, 0, 0, 0));
     }
 }
