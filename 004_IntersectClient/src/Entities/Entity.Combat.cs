@@ -30,7 +30,11 @@ public partial class Entity
     public void AddDash(Dash dash)
     {
         DashQueue.Enqueue(dash);
+        OnDashAdded(dash);
     }
+
+    /// <summary>Ce que les traits du monde font d'une glissade reçue (le combat : projections, ruées, esquives).</summary>
+    partial void OnDashAdded(Dash dash);
 
     private void UpdateDash(long now)
     {

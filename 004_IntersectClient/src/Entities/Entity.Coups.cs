@@ -7,8 +7,8 @@ using Intersect.Framework.Core;
 namespace Intersect.Client.Entities;
 
 /// <summary>
-/// Ce que les coups font de chaque corps à chaque image : sa chute quand sa vie tombe à zéro, les suites
-/// d'un échange (<see cref="Echanges"/>), et son dessin (la pose d'un coup ou de la mort, le recul, la garde,
+/// Ce que les coups font de chaque corps : sa chute quand sa vie tombe à zéro, les suites d'un échange
+/// (<see cref="Echanges"/>), les glissades qu'il reçoit, et son dessin (la pose d'un coup ou de la mort, le recul, la garde,
 /// l'éclat des coups reçus, les étincelles et le bouclier autour).
 /// </summary>
 public partial class Entity
@@ -24,6 +24,21 @@ public partial class Entity
             Mort.Commencer(this);
             IsDying = true;
         }
+    }
+
+    partial void OnDashAdded(Dash dash)
+    {
+        Echanges.OnDash(this, dash);
+        if (!Heritage.Actif)
+        {
+            return;
+        }
+
+        var dureeMs = (int)Math.Max(0, dash.EndsAt - dash.StartedAt);
+        Heritage.Poussee.Reprise(this);
+        Heritage.Rang.SurGlissade(this, dash.Nature);
+        Heritage.SurGlissadeDeRuee(this, dash.Nature, dash.AuteurId, dureeMs);
+        Heritage.Garde.Talons(this, dash.Nature, dash.EndOffset.X - dash.StartOffset.X, dash.EndOffset.Y - dash.StartOffset.Y, dureeMs);
     }
 
     partial void OnDrawing(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination, ref Color tint, ref bool drawn)

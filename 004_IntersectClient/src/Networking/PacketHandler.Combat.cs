@@ -1,6 +1,7 @@
 using Intersect.Client.Entities;
 using Intersect.Client.General;
 using Intersect.Client.Maps;
+using Intersect.Framework.Core;
 using Intersect.Network.Packets.Server;
 
 namespace Intersect.Client.Networking;
@@ -31,6 +32,27 @@ public static partial class PacketHandler
             Telegraphe.Recevoir(packet);
         });
         On<ActionMsgPacket>(packet => Differer(packet.AttackerId, () => RecevoirLeMot(packet)));
+        On<EntityAttackPacket>(RecevoirLeGeste);
+    }
+
+    /// <summary>
+    /// Un autre corps frappe : il joue son geste pour la durée dite, avec son souffle ; le joueur de ce client
+    /// joue les siens lui-même.
+    /// </summary>
+    private static void RecevoirLeGeste(EntityAttackPacket packet)
+    {
+        if (!Globals.Entities.TryGetValue(packet.Id, out var entite) || entite == null || entite == Globals.Me)
+        {
+            return;
+        }
+
+        entite.AttackTimer = Timing.Global.Milliseconds + Math.Max(1, packet.AttackTimeMs);
+        entite.ResetSpriteFrame();
+        Heritage.SouffleDUnAutre(entite, 0);
+        if (Globals.Me is { } me && packet.TargetId == me.Id)
+        {
+            CoupsDifferes.ViseMoi(entite.Id);
+        }
     }
 
     /// <summary>Un coup d'un autre part quand son auteur est à sa place à l'écran (<see cref="CoupsDifferes"/>).</summary>
