@@ -118,7 +118,7 @@ public partial class Player : Entity
         if (!TryStep(MapId, X, Y, direction, out var toMap, out var toX, out var toY) ||
             IsBlocked(toMap, toX, toY))
         {
-            Face(direction);
+            TurnTo(direction);
 
             return false;
         }
@@ -144,7 +144,7 @@ public partial class Player : Entity
     }
 
     /// <summary>Se tourne vers une direction, et le dit au serveur quand elle change.</summary>
-    public void Face(Direction direction)
+    public void TurnTo(Direction direction)
     {
         if (direction == Direction.None || direction == DirectionFacing)
         {
