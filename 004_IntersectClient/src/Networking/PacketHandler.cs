@@ -18,7 +18,11 @@ public static partial class PacketHandler
         RegisterGameData();
         RegisterGlobals();
         RegisterWorld();
+        RegisterInterface();
     }
+
+    /// <summary>The interface's packets (PacketHandler.Interface.cs), once its files are in the build.</summary>
+    static partial void RegisterInterface();
 
     private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
 

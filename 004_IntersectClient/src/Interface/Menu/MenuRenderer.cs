@@ -32,5 +32,8 @@ internal enum MenuScreen
     Credits,
     Selection,
     Creation,
-    Overlay
+    Overlay,
+    Reset,
+    Sent,
+    Schedule
 }

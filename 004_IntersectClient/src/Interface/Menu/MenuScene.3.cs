@@ -175,7 +175,7 @@ internal sealed partial class MenuScene : System.IDisposable
             22f,
             alpha,
             SwatchCut,
-            visualOnly: true
+            danger: true
         );
         BackButton("select:logout", Strings.MenuScene.Logout, panelX + deleteWidth + 30f, y + LabelPx, alpha);
     }

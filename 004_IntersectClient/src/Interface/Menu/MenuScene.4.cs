@@ -115,7 +115,7 @@ internal sealed partial class MenuScene : IDisposable
             // A character screen is returned to only while the session is still marked active and
             // the network is connected. Otherwise the session state and previews are cleared and
             // the scene falls back to the main screen.
-            var sessionResumes = resume is MenuScreen.Selection or MenuScreen.Creation && _sessionActive && Network.IsConnected;
+            var sessionResumes = resume is MenuScreen.Selection or MenuScreen.Creation && _sessionActive && Networking.Network.IsConnected;
 
             if (sessionResumes)
             {
@@ -531,7 +531,7 @@ internal sealed partial class MenuScene : IDisposable
 
         var pose = _logoPose.Value(now);
         _logo.Draw(now, MenuDraw.Lerp(50f, 36f, pose), MenuDraw.Lerp(26f, -14f, pose), MenuDraw.Lerp(1f, 0.6f, pose),
-            _logoAlpha.Value(now), screen: _screen is not MenuScreen.Creation and not MenuScreen.Selection);
+            _logoAlpha.Value(now), idleBolts: _screen is not MenuScreen.Creation and not MenuScreen.Selection);
 
         DrawTitle(now);
         DrawNav(now);
@@ -562,7 +562,7 @@ internal sealed partial class MenuScene : IDisposable
         if (farewellAlpha > 0.001f)
         {
             MenuDraw.Text(MenuDraw.Upper(Strings.MenuScene.Farewell), MenuFont.Saira, 42f, MenuDraw.Width / 2f, MenuDraw.Height / 2f - 25f,
-                MenuDraw.Alpha(MenuDraw.White, farewellAlpha), align: MenuAlign.Center, spacing: 0.30f, boxHeight: 50f);
+                MenuDraw.Alpha(MenuDraw.White, farewellAlpha), align: MenuAlign.Center, spacingEm: 0.30f, lineHeight: 50f);
         }
 
         MenuDraw.End();
@@ -868,7 +868,7 @@ internal sealed partial class MenuScene : IDisposable
 
         // One line leads in from the left to the word, another leads out on its right.
         MenuDraw.HorizontalRamp(LineInRamp, left, y + tick, line, 2f, MenuDraw.Alpha(Color.White, invite), GameBlendModes.Add);
-        MenuDraw.Text(label, MenuFont.Saira, size, left + line + gap, y, MenuDraw.Alpha(MenuDraw.White, invite), align: MenuAlign.Left, spacing: 0.36f, boxHeight: 30f);
+        MenuDraw.Text(label, MenuFont.Saira, size, left + line + gap, y, MenuDraw.Alpha(MenuDraw.White, invite), align: MenuAlign.Left, spacingEm: 0.36f, lineHeight: 30f);
 
         var exit = left + line + gap + width + gap;
         MenuDraw.HorizontalRamp(LineOutRamp, exit, y + tick, line, 2f, MenuDraw.Alpha(Color.White, invite), GameBlendModes.Add);
@@ -902,7 +902,7 @@ internal sealed partial class MenuScene : IDisposable
 
             var label = MenuDraw.Upper(entries[i].Label);
             MenuDraw.Text(label, MenuFont.Saira, SwatchSize, x, y, selected ? MenuDraw.Alpha(MenuDraw.Night, itemAlpha) : MenuDraw.Rgba(0xF2, 0xF2, 0xF2, 0.70f * itemAlpha),
-                align: MenuAlign.Left, spacing: 0.012f, boxHeight: NavItemHeight);
+                align: MenuAlign.Left, spacingEm: 0.012f, lineHeight: NavItemHeight);
 
             // Rows are clickable only once they are more than half faded in on the main screen.
             // The hit area is 820 wide, which is wider than the text.
@@ -918,7 +918,7 @@ internal sealed partial class MenuScene : IDisposable
             var hintY = top + entries.Length * NavItemHeight + 24f;
             MenuDraw.Rect(124f, hintY + 14f, 36f, 2f, MenuDraw.Alpha(MenuDraw.KiLight, hintAlpha), GameBlendModes.Add);
             MenuDraw.Text(entries[_navIndex].Hint, MenuFont.ChakraMedium, 21f, 174f, hintY, MenuDraw.Alpha(MenuDraw.Mist, hintAlpha),
-                align: MenuAlign.Left, boxHeight: 29f);
+                align: MenuAlign.Left, lineHeight: 29f);
         }
     }
 }

@@ -35,7 +35,7 @@ internal sealed partial class MenuScene
         if (!string.IsNullOrWhiteSpace(discord))
         {
             var caption = MenuDraw.Upper(Strings.MenuScene.Discord);
-            var captionWidth = MenuDraw.Measure(caption, MenuFont.Chakra, 15f, 0.16f).X;
+            var captionWidth = MenuDraw.Measure(caption, MenuFont.Chakra, 15f, 0.16f).Width;
             // The chip is 54 px of icon space before the caption and 22 px of padding after it.
             var width = 54f + captionWidth + 22f;
             var x = right - width;
@@ -94,7 +94,7 @@ internal sealed partial class MenuScene
         }
 
         var statusLabel = MenuDraw.Upper(text);
-        var textWidth = MenuDraw.Measure(statusLabel, MenuFont.Chakra, 15f, 0.16f).X;
+        var textWidth = MenuDraw.Measure(statusLabel, MenuFont.Chakra, 15f, 0.16f).Width;
         // The status chip is 44 px of diamond space before the label and 22 px after it.
         var statusWidth = 44f + textWidth + 22f;
         var statusX = right - statusWidth;
@@ -172,7 +172,7 @@ internal sealed partial class MenuScene
 
         // Pagination on the right, the arrows hugging it.
         var counter = $"{_newsPage + 1} / {news.Count}";
-        var counterWidth = MenuDraw.Measure(counter, MenuFont.Chakra, 15f, 0.08f).X;
+        var counterWidth = MenuDraw.Measure(counter, MenuFont.Chakra, 15f, 0.08f).Width;
         // The arrows and counter are laid out right to left: next arrow, an 8 px gap, the counter,
         // an 8 px gap, the previous arrow.
         var nextArrow = x + CardWidth - 26f - 34f;
@@ -302,7 +302,7 @@ internal sealed partial class MenuScene
             {
                 var (keyGroup, action) = hints[index];
                 var label = MenuDraw.Upper(action);
-                var labelWidth = MenuDraw.Measure(label, MenuFont.Chakra, SwatchGap, 0.14f).X;
+                var labelWidth = MenuDraw.Measure(label, MenuFont.Chakra, SwatchGap, 0.14f).Width;
                 cursor -= labelWidth;
                 if (draw)
                 {
@@ -511,7 +511,7 @@ internal sealed partial class MenuScene
             return;
         }
 
-        var textWidth = MenuDraw.Measure(_toastText, MenuFont.ChakraMedium, 19f, 0).X;
+        var textWidth = MenuDraw.Measure(_toastText, MenuFont.ChakraMedium, 19f, 0).Width;
         var width = 25f + textWidth + 26f;
         var x = MenuDraw.Width / 2f - width / 2;
         var y = MenuDraw.Height - 128 - 58.6f + (1f - alpha) * LabelPx;

@@ -58,7 +58,7 @@ internal sealed partial class MenuScene : IDisposable
         if (!Options.IsLoaded || Options.Instance.SmtpValid)
         {
             var forgot = Strings.MenuScene.ForgotPassword.ToString();
-            var forgotWidth = MenuDraw.Measure(forgot, MenuFont.Chakra, 17, 0).x;
+            var forgotWidth = MenuDraw.Measure(forgot, MenuFont.Chakra, 17, 0).Width;
             Link("login:forgot", forgot, innerX + PanelInner - forgotWidth, y + 0.8f, alpha, 17);
         }
 
@@ -147,7 +147,7 @@ internal sealed partial class MenuScene : IDisposable
                 innerX,
                 y + index * forgotAdvance,
                 MenuDraw.Alpha(MenuDraw.Mist, alpha),
-                rowHeight: forgotAdvance
+                lineHeight: forgotAdvance
             );
         }
 
@@ -412,7 +412,7 @@ internal sealed partial class MenuScene : IDisposable
             Diamond(innerX + 7, y + 14.5f, 9, MenuDraw.Alpha(MenuDraw.Ki, alpha));
             for (var index = 0; index < lines.Count; index++)
             {
-                MenuDraw.Text(lines[index], MenuFont.ChakraMedium, 20, innerX + 28, y + index * 29, MenuDraw.Alpha(MenuDraw.Mist, alpha), rowHeight: 29);
+                MenuDraw.Text(lines[index], MenuFont.ChakraMedium, 20, innerX + 28, y + index * 29, MenuDraw.Alpha(MenuDraw.Mist, alpha), lineHeight: 29);
             }
 
             y += lines.Count * 29f + 14;
@@ -559,7 +559,7 @@ internal sealed partial class MenuScene : IDisposable
         _headerAlpha.Set(character ? 1 : 0, now, 350, entering ? 200 : 0);
         _headerSlide.Set(character ? 1 : 0, now, 500, entering ? 200 : 0, MenuDraw.EaseSlide);
         _selectionAlpha.Set(screen == MenuScreen.Selection ? 1 : 0, now, 350);
-        _ficheSlide.Set(screen == MenuScreen.Selection ? 1 : 0, now, 550, easing: MenuDraw.EaseSlide);
+        _ficheSlide.Set(screen == MenuScreen.Selection ? 1 : 0, now, 550, Ease: MenuDraw.EaseSlide);
         _creationAlpha.Set(screen == MenuScreen.Creation ? 1 : 0, now, 350);
         // The tweens above run on every change. The stage reset and class setup below happen only
         // on an actual move into a character screen.
@@ -581,10 +581,10 @@ internal sealed partial class MenuScene : IDisposable
         _classIndex = Math.Clamp(_classIndex, 0, Math.Max(0, _classes.Count - 1));
         // One tween per list row. This is rebuilt here because ListRows depends on the new
         // _classes.
-        _classShift = Enumerable.Range(0, ListRows).Select(_ => new SceneTween()).ToArray();
+        _classShift = Enumerable.Range(0, ListRows).Select(_ => new SceneTween(0f)).ToArray();
         ((Label)_characterName).Text = string.Empty;
         _creationError = string.Empty;
-        SelectClass(_classIndex, now, announce: false);
+        SelectClass(_classIndex, now, sound: false);
     }
 
     private void Materialize(long now)

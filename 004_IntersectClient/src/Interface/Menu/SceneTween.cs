@@ -23,7 +23,7 @@ internal sealed class SceneTween
 
     public float Target => _to;
 
-    public void Set(float target, long now, float durationMs, float delayMs = 0f, Func<float, float>? ease = null)
+    public void Set(float target, long now, float durationMs, float Delay = 0f, Func<float, float>? Ease = null)
     {
         // Re-setting the current target is ignored, so calling this every frame doesn't restart
         // the motion.
@@ -38,8 +38,8 @@ internal sealed class SceneTween
         _start = now;
         // At least 1 ms, so Value never divides by zero.
         _duration = MathF.Max(1f, durationMs);
-        _delay = delayMs;
-        _ease = ease ?? MenuDraw.EaseOut;
+        _delay = Delay;
+        _ease = Ease ?? MenuDraw.EaseOut;
     }
 
     public void Snap(float value)

@@ -1,0 +1,112 @@
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Gwen.Control;
+using Intersect.Client.Interface.Game.Chat;
+
+namespace Intersect.Client.Interface.Game;
+
+/// <summary>
+/// The interface in the game: the canvas the HUD and the windows hang on, the menu that opens
+/// them, and one field and one Toggle for each window it owns. A window is created the first
+/// time it is opened and kept for the rest of the session.
+/// </summary>
+public sealed partial class GameInterface : IInterfaceOwner, IDisposable
+{
+    public GameInterface(Canvas gameCanvas)
+    {
+        GameCanvas = gameCanvas;
+        GameMenu = new GameMenu(this);
+        CreateHud();
+    }
+
+    public Canvas GameCanvas { get; }
+
+    public Canvas Root => GameCanvas;
+
+    /// <summary>The buttons and keys that open the windows.</summary>
+    public GameMenu GameMenu { get; }
+
+    /// <summary>The chat's input field holds the keyboard.</summary>
+    public bool ChatFocussed => false;
+
+    /// <summary>A banner of the announcements is on screen.</summary>
+    public bool IsAnnouncementShowing => false;
+
+    /// <summary>Creates the HUD: the panels that stay on screen through the game.</summary>
+    private void CreateHud()
+    {
+    }
+
+    /// <summary>
+    /// The screen rectangles the HUD covers, so that markers drawn on the world keep clear of them.
+    /// </summary>
+    public void ZonesDeLInterface(List<FloatRect> zones)
+    {
+        zones.Clear();
+        foreach (var child in GameCanvas.Children)
+        {
+            if (!child.IsHidden && child.MouseInputEnabled && child.Width > 0 && child.Height > 0)
+            {
+                var origin = child.ToCanvas(new Point(0, 0));
+                zones.Add(new FloatRect(origin.X, origin.Y, child.Width, child.Height));
+            }
+        }
+    }
+
+    /// <summary>An alert in the game: a line of the chat.</summary>
+    public void ShowAlert(string message, string? title, AlertType alertType)
+    {
+        var color = alertType == AlertType.Error ? CustomColors.Alerts.Error : CustomColors.Alerts.Info;
+        ChatboxMsg.AddMessage(new ChatboxMsg(string.IsNullOrEmpty(title) ? message : $"{title} : {message}", color));
+    }
+
+    /// <summary>Puts a text in the chat's input field, ready to be finished and sent.</summary>
+    public void SetChatboxText(string text)
+    {
+    }
+
+    public void ToggleAchievementsWindow()
+    {
+    }
+
+    public void ToggleCalendarWindow()
+    {
+    }
+
+    public void ToggleDailyRewardWindow()
+    {
+    }
+
+    public void ToggleProfessionsWindow()
+    {
+    }
+
+    public void ToggleRankingsScreen()
+    {
+    }
+
+    public void ToggleTeachingsScreen()
+    {
+    }
+
+    public void ToggleWorldMapWindow()
+    {
+    }
+
+    /// <summary>Each frame: the menu's keys, the windows' own updates, then the canvas.</summary>
+    public void Update(float elapsedSeconds)
+    {
+        GameMenu.Update();
+        GameCanvas.DoThink();
+    }
+
+    public void Draw()
+    {
+        GameCanvas.RenderCanvas();
+    }
+
+    public void Dispose()
+    {
+        GameMenu.Dispose();
+        GameCanvas.Dispose();
+    }
+}

@@ -1,0 +1,126 @@
+using Intersect.Client.Core;
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Input;
+using Intersect.Client.General;
+
+namespace Intersect.Client.Interface.Game;
+
+/// <summary>
+/// What opens the game's windows: the player's keys for them, and the menus' entries. Each window
+/// it opens has one field and one Toggle here; the windows of the interface itself are toggled on
+/// <see cref="GameInterface"/>.
+/// </summary>
+public sealed partial class GameMenu : IDisposable
+{
+    private readonly GameInterface _ui;
+
+    private readonly HashSet<MenuBadge> _news = [];
+
+    public GameMenu(GameInterface ui)
+    {
+        _ui = ui;
+        Input.KeyDown += OnKeyDown;
+    }
+
+    /// <summary>Whether an entry has something new the player has not opened yet.</summary>
+    public bool HasNews(MenuBadge badge) => _news.Contains(badge);
+
+    /// <summary>Marks or clears an entry's news badge.</summary>
+    public void SetNews(MenuBadge badge, bool news)
+    {
+        if (news)
+        {
+            _news.Add(badge);
+        }
+        else
+        {
+            _news.Remove(badge);
+        }
+    }
+
+    public void ToggleInventoryWindow()
+    {
+    }
+
+    public void ToggleSpellsWindow()
+    {
+    }
+
+    public void ToggleCharacterWindow()
+    {
+    }
+
+    public void ToggleQuestsWindow()
+    {
+        _news.Remove(MenuBadge.Quests);
+    }
+
+    public void ToggleFriendsWindow()
+    {
+        _news.Remove(MenuBadge.Friends);
+    }
+
+    public void TogglePartyWindow()
+    {
+        _news.Remove(MenuBadge.Party);
+    }
+
+    public void ToggleGuildWindow()
+    {
+        _news.Remove(MenuBadge.Guild);
+    }
+
+    /// <summary>Opens the journal on a quest.</summary>
+    public void OpenQuest(Guid questId)
+    {
+    }
+
+    /// <summary>Opens the journal on a contract (a bounty, a criminal, a Red Ribbon contract).</summary>
+    public void OpenContract(string key)
+    {
+    }
+
+    /// <summary>Each frame, with the interface.</summary>
+    public void Update()
+    {
+    }
+
+    /// <summary>The keys bound to the windows, when nothing else has the keyboard.</summary>
+    private void OnKeyDown(Keys modifier, Keys key)
+    {
+        if (Globals.GameState != GameStates.InGame || Interface.HasInputFocus() ||
+            Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree))
+        {
+            return;
+        }
+
+        var pressed = Core.Controls.Controls.GetControlsFor(modifier, key).ToHashSet();
+        foreach (var (control, open) in Bindings)
+        {
+            if (pressed.Contains(control))
+            {
+                open();
+                return;
+            }
+        }
+    }
+
+    /// <summary>Each control that opens a window, and what it opens.</summary>
+    private IEnumerable<(Control Control, Action Open)> Bindings =>
+    [
+        (Control.OpenInventory, ToggleInventoryWindow),
+        (Control.OpenQuests, ToggleQuestsWindow),
+        (Control.OpenCharacterInfo, ToggleCharacterWindow),
+        (Control.OpenMap, _ui.ToggleWorldMapWindow),
+        (Control.OpenCalendar, _ui.ToggleCalendarWindow),
+        (Control.Party, TogglePartyWindow),
+        (Control.Friends, ToggleFriendsWindow),
+        (Control.Guild, ToggleGuildWindow),
+        (Control.OpenRankingsKey, _ui.ToggleRankingsScreen),
+        (Control.OpenProfessionsDialogKey, _ui.ToggleProfessionsWindow),
+        (Control.OpenDailyRewardsDialogKey, _ui.ToggleDailyRewardWindow),
+        (Control.OpenAchievementsDialogKey, _ui.ToggleAchievementsWindow),
+    ];
+
+    public void Dispose() => Input.KeyDown -= OnKeyDown;
+}

@@ -1,0 +1,18 @@
+using Intersect.Client.Framework.Gwen.Control;
+using Intersect.Client.Interface.Menu;
+
+namespace Intersect.Client.Interface;
+
+public static partial class Interface
+{
+    /// <summary>The main menu, while no character is in the game.</summary>
+    public static MainMenu? MenuUi => _menu as MainMenu;
+
+    static partial void CreateMenu(Canvas menuCanvas) => _menu = new MainMenu(menuCanvas);
+
+    static partial void UpdateMenu(float elapsedSeconds) => MenuUi?.Update(elapsedSeconds);
+
+    static partial void DrawMenu() => MenuUi?.Draw();
+
+    static partial void ShowMenuMessage(string message) => MenuUi?.ShowMessage(message);
+}
