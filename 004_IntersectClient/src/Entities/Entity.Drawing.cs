@@ -86,7 +86,7 @@ public partial class Entity
     public int DureeDuGeste() => CalculateAttackTime();
 
     /// <summary>Joue la pose du sort pendant <paramref name="durationMs"/> millisecondes.</summary>
-    public void PlaySpellPose(int durationMs)
+    public void PlaySpellPose(long durationMs)
     {
         CastTimer = Timing.Global.Milliseconds + Math.Max(0, durationMs);
         ResetSpriteFrame();
@@ -289,6 +289,8 @@ public partial class Entity
 
         if (slots == null)
         {
+            OnDrawn(row, texture, source, destination, tint);
+
             return;
         }
 
@@ -303,6 +305,8 @@ public partial class Entity
 
             DrawPaperdoll(slot, texture, source, destination);
         }
+
+        OnDrawn(row, texture, source, destination, tint);
     }
 
     /// <summary>
@@ -310,6 +314,9 @@ public partial class Entity
     /// dessin tout entier (<paramref name="drawn"/>).
     /// </summary>
     partial void OnDrawing(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination, ref Color tint, ref bool drawn);
+
+    /// <summary>Ce que les traits du monde dessinent par-dessus l'entité, une fois son corps et ses tenues dessinés.</summary>
+    partial void OnDrawn(int row, IGameTexture texture, FloatRect source, FloatRect destination, Color tint);
 
     private void DrawPaperdoll(string slotName, IGameTexture body, FloatRect source, FloatRect destination)
     {
@@ -374,15 +381,14 @@ public partial class Entity
             return;
         }
 
-        var font = Graphics.ActionMsgFont;
         var top = GetTop();
         var centerX = Origin.X;
 
         if (ShowsName)
         {
-            var size = renderer.MeasureText(Name, font, NameFontSize, 1f);
+            var size = TexteMonde.Mesurer(Name, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize));
             top -= size.Y + 2;
-            renderer.DrawString(Name, font, NameFontSize, MathF.Round(centerX - size.X / 2f), MathF.Round(top), 1f, NameColor, false, null, null, Color.Black);
+            TexteMonde.Ecrire(Name, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize), centerX - size.X / 2f, top, NameColor, Color.Black);
         }
 
         var health = (int)Enums.Vital.Health;
@@ -399,11 +405,11 @@ public partial class Entity
 
         foreach (var bubble in Enumerable.Reverse(ChatBubbles))
         {
-            var size = renderer.MeasureText(bubble.Text, font, NameFontSize, 1f);
+            var size = TexteMonde.Mesurer(bubble.Text, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize));
             top -= size.Y + 6;
             var box = new FloatRect(MathF.Round(centerX - size.X / 2f - 3), MathF.Round(top - 2), size.X + 6, size.Y + 4);
             Graphics.DrawGameTexture(renderer.WhitePixel, new FloatRect(0, 0, 1, 1), box, new Color(220, 255, 255, 255));
-            renderer.DrawString(bubble.Text, font, NameFontSize, box.X + 3, box.Y + 2, 1f, Color.Black, false);
+            TexteMonde.Ecrire(bubble.Text, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize), box.X + 3, box.Y + 2, Color.Black);
         }
     }
 

@@ -18,8 +18,12 @@ public static partial class PacketHandler
         RegisterGameData();
         RegisterGlobals();
         RegisterWorld();
+        RegisterCombat();
         RegisterInterface();
     }
+
+    /// <summary>The combat's packets (PacketHandler.Combat.cs), once its files are in the build.</summary>
+    static partial void RegisterCombat();
 
     /// <summary>The interface's packets (PacketHandler.Interface.cs), once its files are in the build.</summary>
     static partial void RegisterInterface();
