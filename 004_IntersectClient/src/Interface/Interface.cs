@@ -6,7 +6,6 @@ using Intersect.Client.Interface.Game;
 using Intersect.Client.Interface.Menu;
 using Intersect.Client.Framework.Gwen.Renderer;
 using Intersect.Client.MonoGame.Graphics;
-using Intersect.Client.MonoGame.Input;
 
 using Base = Intersect.Client.Framework.Gwen.Control.Base;
 
@@ -34,8 +33,6 @@ public static partial class Interface
 
     /// <summary>What the canvases draw with: the Gwen renderer over the game's, and the default font.</summary>
     public static Framework.Gwen.Skin.Base? Skin { get; private set; }
-
-    private static bool _inputJoined;
 
     /// <summary>The main menu's owner, set by the menu's part (Interface.Menu.cs).</summary>
     private static IInterfaceOwner? _menu;
@@ -71,7 +68,6 @@ public static partial class Interface
             canvas.SetSize(renderer.ScreenWidth, renderer.ScreenHeight);
         }
 
-        Input.TextInputFocused = HasInputFocus();
         if (GameUi != null)
         {
             GameUi.Update(elapsedSeconds);
@@ -134,38 +130,9 @@ public static partial class Interface
     {
         var renderer = Graphics.Renderer;
         Skin ??= new Framework.Gwen.Skin.Base(new IntersectRenderer(renderer), (renderer as MonoRenderer)?.DefaultFont);
-        JoinInput();
         var canvas = new Canvas(Skin, name);
         canvas.SetSize(renderer.ScreenWidth, renderer.ScreenHeight);
         return canvas;
-    }
-
-    /// <summary>
-    /// Hands what the player does with the mouse and the keyboard to the canvas shown: the control
-    /// under the pointer, the one that has the keyboard.
-    /// </summary>
-    private static void JoinInput()
-    {
-        if (_inputJoined || Globals.InputManager is not MonoInput input)
-        {
-            return;
-        }
-
-        _inputJoined = true;
-        input.MouseMoved += (x, y) => WithCanvas(canvas => InputHandler.OnMouseMoved(canvas, x, y));
-        input.MouseButtonChanged += (button, down) => WithCanvas(canvas => InputHandler.OnMouseButton(canvas, button, down));
-        input.MouseWheeled += delta => WithCanvas(canvas => InputHandler.OnMouseWheel(canvas, delta));
-        input.KeyPressed += (_, key) => WithCanvas(canvas => InputHandler.OnKeyEvent(canvas, key, true));
-        input.KeyReleased += (_, key) => WithCanvas(canvas => InputHandler.OnKeyEvent(canvas, key, false));
-        input.CharacterTyped += character => WithCanvas(canvas => InputHandler.OnCharacter(canvas, character));
-    }
-
-    private static void WithCanvas(Func<Canvas, bool> action)
-    {
-        if (CurrentInterface?.Root is { } canvas)
-        {
-            action(canvas);
-        }
     }
 
     /// <summary>Whether a text field of the interface holds the keyboard.</summary>
