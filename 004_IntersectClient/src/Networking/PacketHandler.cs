@@ -19,11 +19,15 @@ public static partial class PacketHandler
         RegisterGlobals();
         RegisterWorld();
         RegisterCombat();
+        RegisterLife();
         RegisterInterface();
     }
 
     /// <summary>The combat's packets (PacketHandler.Combat.cs), once its files are in the build.</summary>
     static partial void RegisterCombat();
+
+    /// <summary>The world's life's packets: harvesting, crafting, professions, dungeons, houses (PacketHandler.Life.cs).</summary>
+    static partial void RegisterLife();
 
     /// <summary>The interface's packets (PacketHandler.Interface.cs), once its files are in the build.</summary>
     static partial void RegisterInterface();
