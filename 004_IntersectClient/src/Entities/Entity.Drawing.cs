@@ -281,6 +281,8 @@ public partial class Entity
             return;
         }
 
+        OnDrawingLife(row, ref texture, ref source, ref destination);
+
         var order = Options.Instance.Equipment.Paperdoll.Directions;
         var slots = row < order.Length ? order[row] : null;
         if (slots == null || !slots.Contains("Player"))
@@ -290,6 +292,8 @@ public partial class Entity
 
         if (slots == null)
         {
+            OnDrawn(row, texture, source, destination, tint);
+            OnDrawnLife(texture, source, destination);
             OnKiDrawn(texture, source, destination, tint);
 
             return;
@@ -307,6 +311,8 @@ public partial class Entity
             DrawPaperdoll(slot, texture, source, destination);
         }
 
+        OnDrawn(row, texture, source, destination, tint);
+        OnDrawnLife(texture, source, destination);
         OnKiDrawn(texture, source, destination, tint);
     }
 
@@ -315,6 +321,17 @@ public partial class Entity
     /// dessin tout entier (<paramref name="drawn"/>).
     /// </summary>
     partial void OnDrawing(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination, ref Color tint, ref bool drawn);
+
+    /// <summary>Ce que les traits du monde dessinent par-dessus l'entité, une fois son corps et ses tenues dessinés.</summary>
+    partial void OnDrawn(int row, IGameTexture texture, FloatRect source, FloatRect destination, Color tint);
+
+    /// <summary>
+    /// Ce que la vie du monde change au dessin d'une entité (le geste d'un métier, ce qui se dessine derrière
+    /// elle), puis ce qu'elle dessine devant.
+    /// </summary>
+    partial void OnDrawingLife(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination);
+
+    partial void OnDrawnLife(IGameTexture texture, FloatRect source, FloatRect destination);
 
     /// <summary>Ce que le ki, le vol et les formes changent au dessin d'une entité, et ce qu'ils dessinent derrière elle.</summary>
     partial void OnKiDrawing(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination, ref Color tint, ref bool drawn);
@@ -390,9 +407,9 @@ public partial class Entity
 
         if (ShowsName)
         {
-            var size = Graphics.MeasureWorldText(Name, NameFontSize);
+            var size = TexteMonde.Mesurer(Name, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize));
             top -= size.Y + 2;
-            Graphics.DrawWorldText(Name, NameFontSize, centerX - size.X / 2f, top, NameColor, Color.Black);
+            TexteMonde.Ecrire(Name, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize), centerX - size.X / 2f, top, NameColor, Color.Black);
         }
 
         var health = (int)Enums.Vital.Health;
@@ -409,11 +426,11 @@ public partial class Entity
 
         foreach (var bubble in Enumerable.Reverse(ChatBubbles))
         {
-            var size = Graphics.MeasureWorldText(bubble.Text, NameFontSize);
+            var size = TexteMonde.Mesurer(bubble.Text, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize));
             top -= size.Y + 6;
             var box = new FloatRect(MathF.Round(centerX - size.X / 2f - 3), MathF.Round(top - 2), size.X + 6, size.Y + 4);
             Graphics.DrawGameTexture(renderer.WhitePixel, new FloatRect(0, 0, 1, 1), box, new Color(220, 255, 255, 255));
-            Graphics.DrawWorldText(bubble.Text, NameFontSize, box.X + 3, box.Y + 2, Color.Black, null);
+            TexteMonde.Ecrire(bubble.Text, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize), box.X + 3, box.Y + 2, Color.Black);
         }
     }
 
