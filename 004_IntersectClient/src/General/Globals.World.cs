@@ -128,5 +128,9 @@ public static partial class Globals
         GridMaps.Clear();
         NeedsMaps = true;
         MapInstance.ClearAll();
+        OnWorldCleared();
     }
+
+    /// <summary>Ce que les traits du monde oublient avec lui (le combat : ses effets, ses états, ses mots).</summary>
+    static partial void OnWorldCleared();
 }
