@@ -20,6 +20,7 @@ public static partial class PacketHandler
         RegisterWorld();
         RegisterCombat();
         RegisterLife();
+        RegisterInterface();
     }
 
     /// <summary>The combat's packets (PacketHandler.Combat.cs), once its files are in the build.</summary>
@@ -27,6 +28,9 @@ public static partial class PacketHandler
 
     /// <summary>The world's life's packets: harvesting, crafting, professions, dungeons, houses (PacketHandler.Life.cs).</summary>
     static partial void RegisterLife();
+
+    /// <summary>The interface's packets (PacketHandler.Interface.cs), once its files are in the build.</summary>
+    static partial void RegisterInterface();
 
     private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
 
