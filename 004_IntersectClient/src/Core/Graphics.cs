@@ -40,7 +40,19 @@ public static partial class Graphics
     public static float EchelleDuMonde { get; set; } = 1f;
 
     /// <summary>The view's zoom from the world to the window.</summary>
-    public static float ZoomDeLaVue => WorldScale * EchelleDuMonde;
+    public static float ZoomDeLaVue
+    {
+        get
+        {
+            var zoom = WorldScale * EchelleDuMonde;
+            ZoomDuCombat(ref zoom);
+
+            return zoom;
+        }
+    }
+
+    /// <summary>The punch of a blow on the view's zoom (written with the combat).</summary>
+    static partial void ZoomDuCombat(ref float zoom);
 
     /// <summary>The interface's scale for the screen size: 1 at 1280×720, by half steps up to 3.</summary>
     public static float EchelleDeLInterface { get; set; } = 1f;
@@ -115,6 +127,9 @@ public static partial class Graphics
     /// <summary>Where the camera looks this frame (set with the world; the view stays put without it).</summary>
     static partial void CameraCenter(ref float x, ref float y);
 
+    /// <summary>The shake of a blow on where the camera looks (written with the combat).</summary>
+    static partial void CameraDuCombat(ref float x, ref float y);
+
     /// <summary>The per-frame measures of the game's own drawing.</summary>
     static partial void ChronoDeLImage(bool fenetreActive);
 
@@ -125,6 +140,7 @@ public static partial class Graphics
         var x = CurrentView.X + CurrentView.Width / 2f;
         var y = CurrentView.Y + CurrentView.Height / 2f;
         CameraCenter(ref x, ref y);
+        CameraDuCombat(ref x, ref y);
         CurrentView = new FloatRect(MathF.Round(x - width / 2f), MathF.Round(y - height / 2f), width, height);
     }
 
