@@ -104,7 +104,7 @@ public static class KiLight
 
             if (Echanges.LueurDe(entity) is { } lueur)
             {
-                Lights.Add(new Light(center.X, center.Y + 4f, lueur.Radius, lueur.Intensity, lueur.Color));
+                Lights.Add(new Light(center.X, center.Y + 4f, lueur.Rayon, lueur.Force, lueur.Couleur));
             }
         }
 
