@@ -1,5 +1,6 @@
 using MessagePack;
 using Intersect.Framework.Core.GameObjects.Dungeons;
+using Intersect.Framework.Core.GameObjects.NPCs;
 using Intersect.Network;
 
 namespace Intersect.Network.Packets.Server;
@@ -21,9 +22,9 @@ public class DungeonTelegraphPacket : IntersectPacket
     [Key(1)]
     public Guid BossId { get; set; }
 
-    /// <summary>Forme visée : 0 cercle, 1 croix.</summary>
+    /// <summary>La technique que le boss annonce.</summary>
     [Key(2)]
-    public byte Kind { get; set; }
+    public BossAbilityKind Kind { get; set; }
 
     /// <summary>Temps avant le coup, en ms.</summary>
     [Key(3)]
