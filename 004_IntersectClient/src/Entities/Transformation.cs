@@ -25,7 +25,7 @@ namespace Intersect.Client.Entities;
 /// flashes, with a veil before and after: the world darkens as he builds and
 /// comes back slowly once the light is up.
 /// </summary>
-public static class Transformation
+public static partial class Transformation
 {
     private enum Kind
     {

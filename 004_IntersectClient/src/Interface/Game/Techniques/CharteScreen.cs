@@ -428,7 +428,7 @@ public abstract class CharteScreen : Base
 
         TechniqueArt.GlowRect(renderer, new Rectangle(titleX - _d.L(18), cy - _d.L(30), titleSize.X + _d.L(36), _d.L(60)), A(TechniqueArt.Ki, 0.28f), false, "tech_lueur.png");
         TechniqueArt.Styled(renderer, TechniqueArt.Display, Pt(40), titleText, titleX, cy - titleSize.Y / 2,
-            new TechniqueArt.Stops(TechniqueArt.White, 0.3f, new Intersect.Color(255, 255, 194, 122), 0.75f, TechniqueArt.Ki), _fade, editorial: true);
+            new TechniqueArt.Stops(TechniqueArt.White, 0.3f, new Intersect.Color(255, 255, 194, 122), 0.75f, TechniqueArt.Ki), _fade, italic: true);
 
         TechniqueArt.Spaced(renderer, TechniqueArt.Label, Pt(12), thread.ToUpperInvariant(), titleX + titleSize.X + _d.L(26), cy, _d.Em(0.22f, 12), A(TechniqueArt.Dim));
 
