@@ -29,6 +29,7 @@ public static partial class Graphics
 
         OnGroundDrawn();
         OnGroundDrawnLife();
+        OnKiGroundDrawn();
 
         var entities = VisibleEntities(maps);
         foreach (var entity in entities)
@@ -38,6 +39,7 @@ public static partial class Graphics
 
         OnEntitiesDrawn();
         OnEntitiesDrawnLife();
+        OnKiEntitiesDrawn();
 
         foreach (var map in maps)
         {
@@ -51,6 +53,7 @@ public static partial class Graphics
 
         OnUpperLayersDrawn();
         OnUpperLayersDrawnLife();
+        OnKiUpperLayersDrawn();
 
         foreach (var entity in entities)
         {
@@ -67,6 +70,7 @@ public static partial class Graphics
 
         OnWorldDrawn();
         OnWorldDrawnLife();
+        OnKiWorldDrawn();
     }
 
     /// <summary>Après le sol, avant les entités (les ombres, les marques au sol).</summary>
@@ -92,6 +96,18 @@ public static partial class Graphics
     static partial void OnUpperLayersDrawnLife();
 
     static partial void OnWorldDrawnLife();
+
+    /// <summary>Le ki, le vol et les formes au sol, avant les entités.</summary>
+    static partial void OnKiGroundDrawn();
+
+    /// <summary>Le ki, le vol et les formes devant les entités.</summary>
+    static partial void OnKiEntitiesDrawn();
+
+    /// <summary>Le ki, le vol et les formes au-dessus du décor : ce qui vole, le ciel.</summary>
+    static partial void OnKiUpperLayersDrawn();
+
+    /// <summary>Le ki, le vol et les formes par-dessus tout le monde : les voiles, les repères.</summary>
+    static partial void OnKiWorldDrawn();
 
     /// <summary>La caméra suit le joueur de ce client.</summary>
     static partial void CameraCenter(ref float x, ref float y)

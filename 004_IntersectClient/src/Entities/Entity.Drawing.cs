@@ -275,6 +275,7 @@ public partial class Entity
         var drawn = false;
 
         OnDrawing(row, ref texture, ref source, ref destination, ref tint, ref drawn);
+        OnKiDrawing(row, ref texture, ref source, ref destination, ref tint, ref drawn);
         if (drawn)
         {
             return;
@@ -293,6 +294,7 @@ public partial class Entity
         {
             OnDrawn(row, texture, source, destination, tint);
             OnDrawnLife(texture, source, destination);
+            OnKiDrawn(texture, source, destination, tint);
 
             return;
         }
@@ -311,6 +313,7 @@ public partial class Entity
 
         OnDrawn(row, texture, source, destination, tint);
         OnDrawnLife(texture, source, destination);
+        OnKiDrawn(texture, source, destination, tint);
     }
 
     /// <summary>
@@ -329,6 +332,12 @@ public partial class Entity
     partial void OnDrawingLife(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination);
 
     partial void OnDrawnLife(IGameTexture texture, FloatRect source, FloatRect destination);
+
+    /// <summary>Ce que le ki, le vol et les formes changent au dessin d'une entité, et ce qu'ils dessinent derrière elle.</summary>
+    partial void OnKiDrawing(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination, ref Color tint, ref bool drawn);
+
+    /// <summary>Ce que le ki, le vol et les formes dessinent devant l'entité, une fois son corps et ses tenues dessinés.</summary>
+    partial void OnKiDrawn(IGameTexture texture, FloatRect source, FloatRect destination, Color tint);
 
     private void DrawPaperdoll(string slotName, IGameTexture body, FloatRect source, FloatRect destination)
     {
