@@ -33,6 +33,7 @@ public static partial class Graphics
         var entities = VisibleEntities(maps);
         foreach (var entity in entities)
         {
+            OnEntityDrawingLife(entity);
             entity.Draw();
         }
 
@@ -86,6 +87,9 @@ public static partial class Graphics
     /// celles du combat.
     /// </summary>
     static partial void OnGroundDrawnLife();
+
+    /// <summary>Juste avant chaque entité : ce qui se range avec elle (les maisons et leurs meubles, par rangée).</summary>
+    static partial void OnEntityDrawingLife(Entity entity);
 
     static partial void OnEntitiesDrawnLife();
 

@@ -885,9 +885,9 @@ public static class CityLife
         {
             var zone = Meteo.ZoneDe(map);
 
-            // Only town and forest zones get ambient life; a visible map of any other kind
-            // contributes nothing even if town data exists for it.
-            if (zone is not (GenreZone.VilleSigle or GenreZone.VilleDouble or GenreZone.Foret))
+            // Only temperate (town) and forest zones get ambient life; a visible map of any other
+            // kind contributes nothing even if town data exists for it.
+            if (zone is not (GenreZone.Tempere or GenreZone.Foret))
             {
                 continue;
             }

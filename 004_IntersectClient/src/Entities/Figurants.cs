@@ -308,7 +308,7 @@ public static class Figurants
         for (var i = 0; i < ville.Gens.Count; i++)
         {
             var un = ville.Gens[i];
-            if (un.Etat != Figurant.Etats.Serenite || un.IsMoving)
+            if (un.Etat != Figurant.Etats.Pause || un.IsMoving)
             {
                 continue;
             }
@@ -318,7 +318,7 @@ public static class Figurants
             for (var j = i + 1; j < ville.Gens.Count; j++)
             {
                 var autre = ville.Gens[j];
-                if (autre.Etat != Figurant.Etats.Serenite || autre.IsMoving || un.Y != autre.Y || Math.Abs(un.X - autre.X) != 1)
+                if (autre.Etat != Figurant.Etats.Pause || autre.IsMoving || un.Y != autre.Y || Math.Abs(un.X - autre.X) != 1)
                 {
                     continue;
                 }

@@ -128,5 +128,9 @@ public static partial class Globals
         GridMaps.Clear();
         NeedsMaps = true;
         MapInstance.ClearAll();
+        OnWorldClearedLife();
     }
+
+    /// <summary>Ce que la vie du monde oublie avec lui (les donjons, les maisons).</summary>
+    static partial void OnWorldClearedLife();
 }

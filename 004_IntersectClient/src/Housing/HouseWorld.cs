@@ -369,7 +369,7 @@ public static class HouseWorld
         {
             // The footprint is tinted by whether the current placement is allowed. The same
             // verdict picks both the fill and the stronger-alpha outline.
-            var legal = Decoration.CurrentVerdict() == PlacementVerdict.Ok;
+            var legal = Decoration.CurrentVerdict() == FurnitureVerdict.Ok;
             var footprint = HousingRules.FurnitureFootprint(piece, Decoration.Variant, spot.X, spot.Y);
             var left = room.X + footprint.X * TileWidth;
             var top = room.Y + footprint.Y * TileHeight;
