@@ -128,8 +128,16 @@ public static partial class Globals
         GridMaps.Clear();
         NeedsMaps = true;
         MapInstance.ClearAll();
+        OnWorldCleared();
+        OnKiWorldCleared();
         OnWorldClearedLife();
     }
+
+    /// <summary>Ce que les traits du monde oublient avec lui (le combat : ses effets, ses états, ses mots).</summary>
+    static partial void OnWorldCleared();
+
+    /// <summary>Le ki, le vol et les formes oublient le monde quitté.</summary>
+    static partial void OnKiWorldCleared();
 
     /// <summary>Ce que la vie du monde oublie avec lui (les donjons, les maisons).</summary>
     static partial void OnWorldClearedLife();
