@@ -2,6 +2,7 @@ using Intersect.Client.Framework.Gwen;
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.Framework.Gwen.Skin;
+using Base = Intersect.Client.Framework.Gwen.Control.Base;
 using Intersect.Framework.Core;
 
 namespace Intersect.Client.Interface.Game;
@@ -11,7 +12,7 @@ namespace Intersect.Client.Interface.Game;
 /// refreshes its rows while it stays open, and flips below the slot when there is no room above.
 /// Its content is <see cref="Content"/>, a single <see cref="DropdownPanel"/> that draws the whole popup at once.
 /// </summary>
-public abstract class AnchoredMenu : Menu
+public abstract class AnchoredMenu : Framework.Gwen.Control.Menu
 {
     private const int Gap = 20;
     private const int GapBelow = 6;
@@ -108,16 +109,16 @@ public abstract class AnchoredMenu : Menu
     {
     }
 
-    protected override void Render(Skin.Base skin)
+    protected override void Render(Framework.Gwen.Skin.Base skin)
     {
     }
 
-    protected override void RenderUnder(Skin.Base skin)
+    protected override void RenderUnder(Framework.Gwen.Skin.Base skin)
     {
         DropdownPanel.DrawPlate(skin.Renderer, Width, Height);
     }
 
-    protected override void RenderOver(Skin.Base skin)
+    protected override void RenderOver(Framework.Gwen.Skin.Base skin)
     {
         base.RenderOver(skin);
 
@@ -134,7 +135,7 @@ public abstract class AnchoredMenu : Menu
         DropdownPanel.DrawNotch(skin.Renderer, int.Clamp(notchX, 16, int.Max(16, Width - 16)), Height);
     }
 
-    protected override void Layout(Skin.Base skin)
+    protected override void Layout(Framework.Gwen.Skin.Base skin)
     {
         base.Layout(skin);
         // Each layout places the popup again, so it follows the slot when the popup's size or the

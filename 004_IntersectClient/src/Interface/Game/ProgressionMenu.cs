@@ -3,6 +3,7 @@ using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.General;
 using Intersect.Client.Localization;
+using static Intersect.Client.Interface.Game.DropdownPanel;
 
 namespace Intersect.Client.Interface.Game;
 

@@ -246,7 +246,7 @@ public sealed class RoueDesMenus : Base
 
         var cx = Width / 2;
         var cy = Height / 2;
-        TechniqueArt.Glow(jeu, cx, cy, 240, TechniqueArt.Alpha(TechniqueArt.Ki, 0.08f), centering: true);
+        TechniqueArt.Glow(jeu, cx, cy, 240, TechniqueArt.Alpha(TechniqueArt.Ki, 0.08f), additive: true);
 
         for (var i = 0; i < _niveau.Length; i++)
         {
@@ -264,7 +264,7 @@ public sealed class RoueDesMenus : Base
 
             if (vise)
             {
-                TechniqueArt.Glow(jeu, x, y, Taille * 0.95f, TechniqueArt.Alpha(TechniqueArt.Ki, 0.45f), centering: true);
+                TechniqueArt.Glow(jeu, x, y, Taille * 0.95f, TechniqueArt.Alpha(TechniqueArt.Ki, 0.45f), additive: true);
             }
 
             TechniqueArt.Image(jeu, "tech_hexa_bord.png", cadre, trace);

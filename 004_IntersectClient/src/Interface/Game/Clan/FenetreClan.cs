@@ -1155,7 +1155,7 @@ internal sealed class FenetreClan : FenetreCharte
                 Strings.Guilds.PerksTip.ToString(niveau, (niveau - 1) * 5, MarketWindow.FormatAmount(Globals.Me?.GuildWeekExperience ?? 0L)));
         }
 
-        AddHit(zone, "niveau");
+        AddHit(zone, "niveau", () => { });
 
         // The next block starts after the 64-pixel height and an 8-pixel gap.
         return y + 64f + 8f;

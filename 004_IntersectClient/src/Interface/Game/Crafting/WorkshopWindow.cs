@@ -143,7 +143,7 @@ public sealed class WorkshopWindow : WindowControl
         _pricesVersion++;
     }
 
-    protected override void DoPrelayout(Skin.Base skin)
+    protected override void DoPrelayout(Framework.Gwen.Skin.Base skin)
     {
         base.DoPrelayout(skin);
         if (IsHidden || Globals.Me is not { } me)

@@ -15,6 +15,7 @@ using Intersect.Client.Localization;
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.Framework.Gwen.Renderer;
+using Base = Intersect.Client.Framework.Gwen.Renderer.Base;
 using Intersect.Client.Networking;
 
 namespace Intersect.Client.Interface.Game.Groupe;
@@ -132,7 +133,8 @@ internal sealed class FenetreGroupe : FenetreCharte
         }
 
         Networking.PacketSender.SendPartyInvite(joueur);
-        _invitation.SetText(string.Empty, focus: true);
+        _invitation.SetText(string.Empty);
+        _invitation.Focus();
     }
 
     private bool ChampAuClavier() => ReferenceEquals(InputHandler.KeyboardFocus, _invitation);
@@ -472,7 +474,7 @@ internal sealed class FenetreGroupe : FenetreCharte
             var cx = _d.X(598f);
             var cy = 320f;
 
-            TechniqueArt.Glow(renderer, cx, _d.Y(cy), _d.L(120f), A(TechniqueArt.Ki, 0.12f), centered: true);
+            TechniqueArt.Glow(renderer, cx, _d.Y(cy), _d.L(120f), A(TechniqueArt.Ki, 0.12f), additive: true);
             var embleme = _d.L(44f);
             Lisser("galvoria_carte_icone_groupe.png", new Rectangle(cx - embleme / 2, _d.Y(cy) - embleme / 2, embleme, embleme), A(TechniqueArt.Soft, 0.8f));
             cy += 52f;
@@ -506,7 +508,7 @@ internal sealed class FenetreGroupe : FenetreCharte
             TechniqueArt.Fill(renderer, libre, A(TechniqueArt.White, 0.015f));
             TechniqueArt.Outline(renderer, libre, A(TechniqueArt.Line, 0.7f));
 
-            Hexagone(renderer, _d.R(CenterLeft + 16f + 12f, y + 21f, 54f, 54f), GreyFrame, null, TechniqueArt.White, eteint: true);
+            Hexagone(renderer, _d.R(CenterLeft + 16f + 12f, y + 21f, 54f, 54f), GreyFrame, null, TechniqueArt.White, vide: true);
             var plus = _d.L(16f);
             Lisser("galvoria_amis_icone_ajout.png", new Rectangle(libre.X + _d.L(39f) - plus / 2, libre.Y + _d.L(48f) - plus / 2, plus, plus), A(TechniqueArt.Dim));
 
@@ -675,7 +677,7 @@ internal sealed class FenetreGroupe : FenetreCharte
 
         var reserve = _d.R(970f, 70f, 244f, 196f);
         TechniqueArt.FillVertical(renderer, reserve, A(new Color(255, 10, 18, 32)), A(new Color(255, 13, 21, 36)));
-        TechniqueArt.Glow(renderer, reserve.X + reserve.Width / 2f, reserve.Bottom - _d.L(50f), _d.L(96f), A(membreEtChef, 0.3f), centered: true);
+        TechniqueArt.Glow(renderer, reserve.X + reserve.Width / 2f, reserve.Bottom - _d.L(50f), _d.L(96f), A(membreEtChef, 0.3f), additive: true);
         // Buttons stack upward from the bottom in 42-unit steps, and reversing the list keeps the
         // first action on top.
         TechniqueArt.Outline(renderer, reserve, A(TechniqueArt.Line));
@@ -688,7 +690,7 @@ internal sealed class FenetreGroupe : FenetreCharte
         var y = 288f;
         // The name is wrapped to a single line so that a long name cannot push the layout below it
         // downward.
-        TechniqueArt.TextMiddle(renderer, TechniqueArt.Heavy, Pt(23f), TechniqueArt.Wrap(renderer, TechniqueArt.Heavy, Pt(23f), membre.Name, largeur, maxLignes: 1).FirstOrDefault(), x, _d.Y(y), A(moi ? TechniqueArt.Gold : TechniqueArt.Text));
+        TechniqueArt.TextMiddle(renderer, TechniqueArt.Heavy, Pt(23f), TechniqueArt.Wrap(renderer, TechniqueArt.Heavy, Pt(23f), membre.Name, largeur, maxLines: 1).FirstOrDefault(), x, _d.Y(y), A(moi ? TechniqueArt.Gold : TechniqueArt.Text));
         y += 22f;
 
         TechniqueArt.TextMiddle(renderer, TechniqueArt.Body, Pt(12.5f), Strings.Parties.LevelShort.ToString(membre.Level), x, _d.Y(y), A(TechniqueArt.Gold));
@@ -712,7 +714,7 @@ internal sealed class FenetreGroupe : FenetreCharte
             TechniqueArt.TextMiddle(renderer, TechniqueArt.Label, Pt(12f), Strings.Parties.OutOfRange, x, _d.Y(y), A(Rouge));
             y += 16f;
 
-            foreach (var ligne in TechniqueArt.Wrap(renderer, TechniqueArt.Body, Pt(11.5f), Strings.Parties.RangeHint, largeur, maxLignes: 2))
+            foreach (var ligne in TechniqueArt.Wrap(renderer, TechniqueArt.Body, Pt(11.5f), Strings.Parties.RangeHint, largeur, maxLines: 2))
             {
                 TechniqueArt.TextMiddle(renderer, TechniqueArt.Body, Pt(11.5f), ligne, x, _d.Y(y), A(TechniqueArt.Dim));
                 y += 15f;

@@ -127,7 +127,7 @@ internal sealed partial class FenetreJournal : FenetreCharte
         }
         else if (index < 0 && _choisie.Length > 0)
         {
-            _choisie = elements.FirstOrDefault(element => !element.EstUnGroupe)?.Entree?.Cle ?? string.Empty;
+            _choisie = elements.FirstOrDefault(element => !element.EstUnGroupe).Entree?.Cle ?? string.Empty;
         }
     }
 

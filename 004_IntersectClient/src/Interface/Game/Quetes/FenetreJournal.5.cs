@@ -428,7 +428,7 @@ internal sealed partial class FenetreJournal : FenetreCharte
         }
     }
 
-    private Rectangle Vitrine(Base renderer, Color couleur, string puce, string filigrane, string etiquette, string valeur, string complement)
+    private Rectangle Vitrine(Base renderer, Color couleur, string puce, string filigrane, string etiquette, string valeur, string complement = "")
     {
         var boite = _d.R(873 + 41, VitrineTop, 298, VitrineHauteur);
         TechniqueArt.FillVertical(renderer, boite, A(new Color(255, 10, 16, 28)), A(new Color(255, 13, 20, 34)));

@@ -19,7 +19,7 @@ namespace Intersect.Client.Interface.Game.Quetes;
 /// The journal. A sidebar of grouped quest lists on the left and a
 /// billet on the right.
 /// </summary>
-internal sealed partial class FenetreJournal : FenetreCharte
+internal sealed partial class FenetreJournal
 {
     private void DessinerFicheQuete(
         Base renderer, Player me, Entree entree
@@ -272,7 +272,7 @@ internal sealed partial class FenetreJournal : FenetreCharte
             );
             BoutonCreux(
                 renderer, rect, Strings.Journal.BoutonAbandonQuete,
-                "abandon", Rouge, on: true
+                "abandon", Rouge, actif: true
             );
             AddHit(rect, "abandon", () => DemanderAbandon(quete));
         }
@@ -289,7 +289,7 @@ internal sealed partial class FenetreJournal : FenetreCharte
         BoutonCreux(
             renderer, suivre,
             guidee ? Strings.QuestTracker.Following : Strings.QuestTracker.Follow,
-            "fleche", guidee ? KiClair : null, on: true, icone: "losange"
+            "fleche", guidee ? KiClair : null, actif: true, picto: "losange"
         );
         AddHit(suivre, "fleche",
             () => Flecher(quete));
@@ -310,7 +310,7 @@ internal sealed partial class FenetreJournal : FenetreCharte
 
         BoutonCreux(renderer, marquer, ancree ? Strings.QuestLog.TrackUnpin
                 : Strings.QuestLog.TrackTooltipPin, "suivi",
-            on: punaisable, icone: ancree ? "galvoria_epingle.png" : "galvoria_epingle_vide.png");
+            actif: punaisable, picto: ancree ? "galvoria_epingle.png" : "galvoria_epingle_vide.png");
         // The id is captured on its own so the hit callback does not hold on to the descriptor.
         var id = quete.Id;
         AddHit(marquer, "suivi", () => Punaiser(id));

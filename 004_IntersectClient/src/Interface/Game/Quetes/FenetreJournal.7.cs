@@ -283,7 +283,7 @@ internal sealed partial class FenetreJournal : FenetreCharte
 
     /// <summary>Bouton creux, sur la charte : un fond léger, un contour, un picto éventuel et du texte.</summary>
     private void BoutonCreux(
-        Base renderer, Framework.GenericClasses.Rectangle rect, string texte, string cle, Color? couleur, bool actif, string picto
+        Base renderer, Framework.GenericClasses.Rectangle rect, string texte, string cle, Color? couleur = null, bool actif = true, string? picto = null
     )
     {
         // An inactive button never shows hover, even when its key is under the cursor.

@@ -30,7 +30,7 @@ internal sealed partial class FenetreJournal : FenetreCharte
         Terminee,
     }
 
-    private enum Genre
+    internal enum Genre
     {
         Histoire,
         Enseignement,

@@ -1,4 +1,3 @@
-using Intersect.Client.Core.Controls.Gwen.Control.EventArguments;
 using Intersect.Client.Framework.File_Management;
 using Intersect.Client.Framework.Gwen;
 using Intersect.Client.Framework.Gwen.Control;
@@ -205,7 +204,7 @@ internal sealed partial class FenetreJournal : FenetreCharte
         BringToFront();
     }
 
-    protected override void DoPrelayout(Skin.Base skin)
+    protected override void DoPrelayout(Framework.Gwen.Skin.Base skin)
     {
         base.DoPrelayout(skin);
 

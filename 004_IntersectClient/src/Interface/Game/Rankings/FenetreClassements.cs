@@ -26,7 +26,6 @@ using Intersect.Core;
 using Intersect.Client.Interface;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.Framework.Content;
-using Intersect.Client.Input;
 using Intersect.Network.Packets.Server;
 
 using Intersect.Client.Core;
@@ -44,7 +43,6 @@ using Intersect.Framework.Core.GameObjects.Titles;
 using Intersect.Client.Entities;
 using Intersect.Client.Interface.Game.Clan;
 using Intersect.Client.Interface.Game.Housing;
-using Intersect.Framework.Reflection;
 using Intersect.Localization;
 
 

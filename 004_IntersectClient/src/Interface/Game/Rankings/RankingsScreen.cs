@@ -96,7 +96,7 @@ internal sealed class RankingsScreen : CharteScreen
     {
         base.Show();
         // Opening always asks for a fresh page of the last query.
-        RankingState.Request(_query, refresh: true);
+        RankingState.Request(_query, force: true);
     }
 
     #endregion
@@ -146,7 +146,7 @@ internal sealed class RankingsScreen : CharteScreen
         if (_refreshAt > 0 && now >= _refreshAt)
         {
             _refreshAt = 0;
-            RankingState.Request(_query, refresh: true);
+            RankingState.Request(_query, force: true);
         }
     }
 

@@ -358,8 +358,10 @@ internal sealed class AchievementsScreen : CharteScreen
             renderer,
             Strings.Achievements.Title,
             Strings.Succes.Thread,
-            new Gauge(Strings.Succes.GaugeCount, $"{tous.Count(succes => succes.Completed)} / {tous.Length}", TechniqueArt.Text),
-            new Gauge(Strings.Succes.GaugePoints, Nombre(gagnes) + " / " + Nombre(total), TechniqueArt.Gold)
+            [
+                new Gauge(Strings.Succes.GaugeCount, $"{tous.Count(succes => succes.Completed)} / {tous.Length}", TechniqueArt.Text),
+                new Gauge(Strings.Succes.GaugePoints, Nombre(gagnes) + " / " + Nombre(total), TechniqueArt.Gold)
+            ]
         );
         // A category that no card holds any more is dropped back to the overview, so a refreshed
         // list never leaves an empty category open.

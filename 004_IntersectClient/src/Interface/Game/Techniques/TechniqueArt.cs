@@ -507,7 +507,7 @@ internal static class TechniqueArt
 
     /// <summary>Word-wraps @text to @width px, capped at @maxLines (ellipsis on overflow). Newlines in
     /// the text start a new paragraph.</summary>
-    public static List<string> Wrap(Base renderer, IFont? font, int size, string text, int width, int maxLines)
+    public static List<string> Wrap(Base renderer, IFont? font, int size, string text, int width, int maxLines = 1)
     {
         var lines = new List<string>();
         if (font == null || string.IsNullOrWhiteSpace(text) || width <= 0)
