@@ -86,16 +86,17 @@ public static partial class Graphics
     /// Draws one frame: the world through the camera when in game, then the interface on the
     /// screen.
     /// </summary>
-    public static void Render(bool fenetreActive)
+    public static void Render()
     {
         if (Renderer is not { } renderer)
         {
             return;
         }
 
-        ChronoDeLImage(fenetreActive);
+        using var image = ChronoImage.Etape("dessin", principale: true);
 
         renderer.Begin();
+        ChronoImage.DebutDesTours();
 
         EchelleDeLInterface = ScaleFor(renderer.ScreenWidth, renderer.ScreenHeight);
         WorldScale = BaseWorldScale * EchelleDeLInterface;
@@ -114,6 +115,7 @@ public static partial class Graphics
         (renderer as MonoRenderer)?.View = new FloatRect(0, 0, renderer.ScreenWidth, renderer.ScreenHeight);
         renderer.Scale = 1f;
         DrawInterface();
+        ChronoImage.Tour("interface");
 
         renderer.End();
     }
@@ -130,9 +132,6 @@ public static partial class Graphics
     /// <summary>The shake of a blow on where the camera looks (written with the combat).</summary>
     static partial void CameraDuCombat(ref float x, ref float y);
 
-    /// <summary>The per-frame measures of the game's own drawing.</summary>
-    static partial void ChronoDeLImage(bool fenetreActive);
-
     private static void UpdateView()
     {
         var width = Renderer.ScreenWidth / ZoomDeLaVue;
@@ -140,8 +139,15 @@ public static partial class Graphics
         var x = CurrentView.X + CurrentView.Width / 2f;
         var y = CurrentView.Y + CurrentView.Height / 2f;
         CameraCenter(ref x, ref y);
+        var (suiviX, suiviY) = (x, y);
         CameraDuCombat(ref x, ref y);
         CurrentView = new FloatRect(MathF.Round(x - width / 2f), MathF.Round(y - height / 2f), width, height);
+
+        // Le retard de la caméra sur le joueur, pour la trace des à-coups quand elle est demandée.
+        if (Globals.Me is { } me)
+        {
+            TraceDeplacement.Noter(me, me.Center.X - suiviX, me.Center.Y - suiviY, CurrentView);
+        }
     }
 
     public static void DrawGameTexture(

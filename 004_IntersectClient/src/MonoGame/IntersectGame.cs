@@ -61,6 +61,10 @@ public class IntersectGame : Game
             return;
         }
 
+        // En tête de tour : l'image qui vient de finir est jugée.
+        ChronoImage.NouvelleImage(IsActive);
+
+        using var tour = ChronoImage.Etape("mise a jour", principale: true);
         _input.Active = IsActive;
         _input.Update();
         Main.Update();
@@ -69,7 +73,7 @@ public class IntersectGame : Game
 
     protected override void Draw(GameTime gameTime)
     {
-        Core.Graphics.Render(IsActive);
+        Core.Graphics.Render();
         base.Draw(gameTime);
     }
 }
