@@ -130,6 +130,7 @@ public static partial class Globals
         MapInstance.ClearAll();
         OnWorldCleared();
         OnKiWorldCleared();
+        OnWorldClearedLife();
     }
 
     /// <summary>Ce que les traits du monde oublient avec lui (le combat : ses effets, ses états, ses mots).</summary>
@@ -137,4 +138,7 @@ public static partial class Globals
 
     /// <summary>Le ki, le vol et les formes oublient le monde quitté.</summary>
     static partial void OnKiWorldCleared();
+
+    /// <summary>Ce que la vie du monde oublie avec lui (les donjons, les maisons).</summary>
+    static partial void OnWorldClearedLife();
 }
