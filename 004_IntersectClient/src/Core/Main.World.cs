@@ -25,7 +25,9 @@ public static partial class Main
             map.Update();
         }
 
-        foreach (var entity in Globals.Entities.Values.ToArray())
+        var fige = false;
+        MondeFige(ref fige);
+        foreach (var entity in fige ? [] : Globals.Entities.Values.ToArray())
         {
             if (!entity.Update() && entity != Globals.Me)
             {
@@ -36,6 +38,9 @@ public static partial class Main
         OnWorldUpdated();
         OnWorldUpdatedLife();
     }
+
+    /// <summary>Les corps restent figés le temps d'un arrêt sur un coup (écrit avec le combat).</summary>
+    static partial void MondeFige(ref bool fige);
 
     /// <summary>Ce que les traits du monde font à chaque image, après les entités.</summary>
     static partial void OnWorldUpdated();

@@ -170,6 +170,28 @@ public partial class Player
         return map.AttributeAt(caseX - grilleX * carte.MapWidth, caseY - grilleY * carte.MapHeight) is MapBlockedAttribute;
     }
 
+    /// <summary>
+    /// Une technique lancée pendant un coup attend que son contact soit jugé, puis part liée à la cible du coup
+    /// (<see cref="Heritage.Lien"/>), le joueur tourné vers elle.
+    /// </summary>
+    partial void OnUsingSpell(int slot, ref Guid target, ref bool held)
+    {
+        if (!Heritage.Actif)
+        {
+            return;
+        }
+
+        if (Heritage.Lien.Garder(this, slot))
+        {
+            held = true;
+
+            return;
+        }
+
+        target = Heritage.Lien.CibleDe(target);
+        Heritage.Lien.Tourner(this);
+    }
+
     /// <summary>Ce que les coups font du joueur de ce client à chaque image, après son pas.</summary>
     partial void OnLocalUpdated(long now) => UpdateCombat(now);
 

@@ -119,8 +119,22 @@ public partial class Player
             return;
         }
 
-        PacketSender.SendUseSpell(slot, TargetId);
+        var target = TargetId;
+        var held = false;
+        OnUsingSpell(slot, ref target, ref held);
+        if (held)
+        {
+            return;
+        }
+
+        PacketSender.SendUseSpell(slot, target);
     }
+
+    /// <summary>
+    /// Ce que les coups font d'une technique lancée : la retenir le temps de juger le coup en cours, la lier à sa
+    /// cible (écrit avec le combat).
+    /// </summary>
+    partial void OnUsingSpell(int slot, ref Guid target, ref bool held);
 
     /// <summary>Oublie la technique d'une case du livre.</summary>
     public void TryForgetSpell(int slot)
