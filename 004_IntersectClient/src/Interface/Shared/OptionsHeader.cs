@@ -1,6 +1,7 @@
 using Intersect.Client.Framework.Gwen;
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.Interface.Game.EntityPanel;
+using Skin = Intersect.Client.Framework.Gwen.Skin;
 
 namespace Intersect.Client.Interface.Shared;
 

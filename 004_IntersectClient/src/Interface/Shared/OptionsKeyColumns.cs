@@ -1,5 +1,6 @@
 using Intersect.Client.Framework.Gwen;
 using Intersect.Client.Framework.Gwen.Control;
+using Skin = Intersect.Client.Framework.Gwen.Skin;
 
 namespace Intersect.Client.Interface.Shared;
 

@@ -7,6 +7,7 @@ using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.Framework.Graphics;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game.Techniques;
+using Skin = Intersect.Client.Framework.Gwen.Skin;
 
 namespace Intersect.Client.Interface.Shared;
 
@@ -132,7 +133,7 @@ public static class WindowTitle
             var upper = heading.ToUpperInvariant();
 
             // Largest step whose glyphs fit the label's own box.
-            var window = renderer.MeasureText(writing, _title.FontSize, heading, 1f);
+            var window = renderer.MeasureText(writing, _title.FontSize, heading);
             // The size search runs only when the uppercased text changes; a changed label size or
             // font size alone does not trigger it.
             if (!string.Equals(_measuredText, upper, StringComparison.Ordinal))
@@ -181,15 +182,14 @@ public static class WindowTitle
             var y = textPos.Y + window.Y / 2 - glyphs.Y / 2;
             var accent = Accent;
             // Drawn shadow first, then the glyphs with a gradient from white to the accent.
-            TechniqueArt.Styled(renderer, display, _size, upper, x + 1, y + 2, TechniqueArt.Stops.Solid(Shadow), 0.55f, center: true);
+            TechniqueArt.Styled(renderer, display, _size, upper, x + 1, y + 2, TechniqueArt.Stops.Solid(Shadow), 0.55f);
             TechniqueArt.Styled(
                 renderer, display, _size, upper, x, y,
                 new TechniqueArt.Stops(
                     TechniqueArt.White, 0.3f,
                     TechniqueArt.Mix(accent, TechniqueArt.White, 0.45f), 0.75f,
                     accent
-                ),
-                center: true
+                )
             );
 
             // Accent rule tucked under the glyphs, fading out to the right.
