@@ -129,8 +129,12 @@ public static partial class Globals
         NeedsMaps = true;
         MapInstance.ClearAll();
         OnWorldCleared();
+        OnKiWorldCleared();
     }
 
     /// <summary>Ce que les traits du monde oublient avec lui (le combat : ses effets, ses états, ses mots).</summary>
     static partial void OnWorldCleared();
+
+    /// <summary>Le ki, le vol et les formes oublient le monde quitté.</summary>
+    static partial void OnKiWorldCleared();
 }

@@ -21,6 +21,7 @@ public static partial class PacketHandler
         RegisterCombat();
         RegisterLife();
         RegisterInterface();
+        RegisterKi();
     }
 
     /// <summary>The combat's packets (PacketHandler.Combat.cs), once its files are in the build.</summary>
@@ -31,6 +32,9 @@ public static partial class PacketHandler
 
     /// <summary>The interface's packets (PacketHandler.Interface.cs), once its files are in the build.</summary>
     static partial void RegisterInterface();
+
+    /// <summary>Ce que le serveur dit du ki, du vol, de l'esquive et du sprint (PacketHandler.Ki.cs).</summary>
+    static partial void RegisterKi();
 
     private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
 
