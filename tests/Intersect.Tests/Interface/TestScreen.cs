@@ -1,0 +1,176 @@
+using System.Numerics;
+
+using Intersect.Client.Core;
+using Intersect.Client.Framework.Audio;
+using Intersect.Client.Framework.Content;
+using Intersect.Client.Framework.File_Management;
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Graphics;
+using Intersect.Client.Framework.Input;
+using Intersect.Client.General;
+using Intersect.Configuration;
+
+namespace Intersect.Tests.Interface;
+
+/// <summary>
+/// A screen for the interface's tests: a renderer that draws nothing but keeps the texts written
+/// on it, and content whose fonts and textures are files named in a resources folder of its own.
+/// </summary>
+internal sealed class TestScreen : GameRenderer, IDisposable
+{
+    private readonly string _resources = Path.Combine(Path.GetTempPath(), "interface-tests-" + Guid.NewGuid().ToString("N"));
+
+    public TestScreen(params string[] entities)
+    {
+        Directory.CreateDirectory(Path.Combine(_resources, "fonts"));
+        Directory.CreateDirectory(Path.Combine(_resources, "entities"));
+        foreach (var font in new[] { "chakrapetch", "chakrapetchmedium", "rajdhanibold", "sairamenu" })
+        {
+            File.WriteAllBytes(Path.Combine(_resources, "fonts", font + ".ttf"), []);
+        }
+
+        foreach (var entity in entities)
+        {
+            File.WriteAllBytes(Path.Combine(_resources, "entities", entity), []);
+        }
+
+        ClientConfiguration.ResourcesDirectory = _resources;
+        Globals.ContentManager = new Content();
+        Graphics.Renderer = this;
+        Globals.InputManager = new NoInput();
+    }
+
+    /// <summary>Every text drawn since the last <see cref="Clear"/>.</summary>
+    public List<string> Texts { get; } = [];
+
+    public override int ScreenWidth => 1920;
+
+    public override int ScreenHeight => 1080;
+
+    public override IGameTexture WhitePixel { get; } = new Texture("pixel", 1, 1);
+
+    public override Rectangle? ClipRectangle { get; set; }
+
+    public override void End()
+    {
+    }
+
+    protected override void BeginFrame()
+    {
+    }
+
+    public override void Clear(Color color) => Texts.Clear();
+
+    public override void DrawTexture(IGameTexture texture, float sx, float sy, float sw, float sh, float tx, float ty, float tw, float th, Color renderColor, IGameRenderTexture? renderTarget = null, GameBlendModes blendMode = GameBlendModes.None, object? effect = null, float rotationDegrees = 0f)
+    {
+    }
+
+    public override void DrawString(string text, IFont font, int fontSize, float x, float y, float fontScale, Color fontColor, bool worldPos = true, IGameRenderTexture? renderTexture = null, FloatRect? viewport = null, Color? borderColor = null)
+    {
+        Texts.Add(text);
+    }
+
+    public override void DrawStringScaled(string text, IFont font, int fontSize, float x, float y, float scale, Color color, float spacing = 0)
+    {
+        Texts.Add(text);
+    }
+
+    public override Vector2 MeasureText(string text, IFont? font, int fontSize, float fontScale) => new(text.Length * 6, 10);
+
+    public override Vector2 MeasureTextScaled(string text, IFont? font, int fontSize, float scale, float spacing = 0) => new(text.Length * 6, 10);
+
+    public override (float Top, float Bottom) MeasureTextInk(string text, IFont? font, int fontSize, float fontScale) => (0, 10);
+
+    public override IGameRenderTexture CreateRenderTexture(int width, int height) => new RenderTexture(width, height);
+
+    public override IGameTexture CreateTextureFromPixels(string name, int width, int height, byte[] rgba, Func<Stream>? source = null) => new Texture(name, width, height);
+
+    public override IGameTexture CreateTextureFromStreamFactory(string name, Func<Stream> factory) => new Texture(name, 1, 1);
+
+    public override IGameTexture LoadTexture(string name, string filePath) => new Texture(name, 128, 192);
+
+    public override bool TryReadPixels(IGameTexture texture, out byte[] pixels, out int width, out int height)
+    {
+        (pixels, width, height) = ([], 0, 0);
+        return false;
+    }
+
+    public void Dispose()
+    {
+        Graphics.Renderer = null;
+        Globals.InputManager = null;
+        Globals.ContentManager = null;
+        ClientConfiguration.ResourcesDirectory = "resources";
+        Directory.Delete(_resources, true);
+    }
+
+    /// <summary>A mouse that stays out of the screen, no key held.</summary>
+    private sealed class NoInput : GameInput
+    {
+        public override bool IsKeyDown(Keys key) => false;
+
+        public override bool IsMouseButtonDown(MouseButton button) => false;
+
+        public override bool WasMouseButtonDown(MouseButton button) => false;
+
+        public override Pointf GetMousePosition() => new(-1, -1);
+
+        public override void Update()
+        {
+        }
+    }
+
+    private sealed class Content : GameContentManager
+    {
+        protected override IGameTexture? LoadTexture(string name, string path) => new Texture(name, 128, 192);
+
+        protected override IFont? LoadFont(string name, string path) => new Font(Path.GetFileNameWithoutExtension(name));
+
+        protected override GameAudioSource? LoadSound(string name, string path) => null;
+
+        protected override GameAudioSource? LoadMusic(string name, string path) => null;
+    }
+
+    private sealed class Font(string name) : IFont
+    {
+        public string Name { get; } = name;
+
+        public IReadOnlyList<int> SupportedSizes { get; } = [];
+    }
+
+    private class Texture(string name, int width, int height) : IGameTexture
+    {
+        public string Name { get; } = name;
+
+        public int Width { get; } = width;
+
+        public int Height { get; } = height;
+
+        public AtlasReference? AtlasReference => null;
+
+        public object? GetTexture() => null;
+
+        public Stream? OuvrirSource() => null;
+
+        public bool TryGetPixels(out Color[] pixels)
+        {
+            pixels = [];
+            return false;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    private sealed class RenderTexture(int width, int height) : Texture("target", width, height), IGameRenderTexture
+    {
+        public void Clear(Color color)
+        {
+        }
+
+        public void End()
+        {
+        }
+    }
+}
