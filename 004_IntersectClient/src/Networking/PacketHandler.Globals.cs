@@ -61,6 +61,7 @@ public static partial class PacketHandler
         {
             Globals.OwnedFamiliars = packet.OwnedFamiliarIds ?? [];
             Globals.SummonedFamiliarId = packet.SummonedFamiliarId;
+            Interface.Interface.GameUi?.FamiliarWindow?.NotifyUpdate();
         });
         On<WorldMapPacket>(packet => Globals.VisitedMaps = [.. packet.VisitedMaps ?? []]);
         On<CraftingTablePacket>(packet => Globals.ActiveCraftingTable = packet.Close ? null : CraftingTableDescriptor.Get(packet.TableId));

@@ -22,6 +22,7 @@ public static partial class PacketHandler
         RegisterLife();
         RegisterInterface();
         RegisterKi();
+        RegisterSocial();
     }
 
     /// <summary>The combat's packets (PacketHandler.Combat.cs), once its files are in the build.</summary>
@@ -35,6 +36,9 @@ public static partial class PacketHandler
 
     /// <summary>Ce que le serveur dit du ki, du vol, de l'esquive et du sprint (PacketHandler.Ki.cs).</summary>
     static partial void RegisterKi();
+
+    /// <summary>The chat, the rankings, the trade and the social windows (PacketHandler.Social.cs).</summary>
+    static partial void RegisterSocial();
 
     private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
 

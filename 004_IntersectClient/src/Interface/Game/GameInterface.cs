@@ -26,7 +26,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     public GameMenu GameMenu { get; }
 
     /// <summary>The chat's input field holds the keyboard.</summary>
-    public bool ChatFocussed => false;
+    public bool ChatFocussed => Chatbox?.IsFocussed ?? false;
 
     /// <summary>A banner of the announcements is on screen.</summary>
     public bool IsAnnouncementShowing => false;
@@ -34,6 +34,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     /// <summary>Creates the HUD: the panels that stay on screen through the game.</summary>
     private void CreateHud()
     {
+        CreateSocialHud();
     }
 
     /// <summary>
@@ -60,9 +61,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     }
 
     /// <summary>Puts a text in the chat's input field, ready to be finished and sent.</summary>
-    public void SetChatboxText(string text)
-    {
-    }
+    public void SetChatboxText(string text) => Chatbox?.SetText(text);
 
     public void ToggleAchievementsWindow()
     {
@@ -96,6 +95,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     public void Update(float elapsedSeconds)
     {
         GameMenu.Update();
+        UpdateSocial(elapsedSeconds);
         GameCanvas.DoThink();
     }
 

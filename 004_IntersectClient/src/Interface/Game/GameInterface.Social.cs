@@ -1,0 +1,146 @@
+using Intersect.Client.Framework.Gwen.Control;
+using Intersect.Client.Framework.Input;
+using Intersect.Client.General;
+using Intersect.Client.Interface.Game.Chat;
+using Intersect.Client.Interface.Game.Emote;
+using Intersect.Client.Interface.Game.Familiar;
+using Intersect.Client.Localization;
+
+using Base = Intersect.Client.Framework.Gwen.Control.Base;
+
+namespace Intersect.Client.Interface.Game;
+
+/// <summary>
+/// The social and progression side of the game interface: the chat, the menu dock at the bottom
+/// right with its two dropdowns (progression, social), the gamepad's menu wheel, and the emote and
+/// familiar popups the dock opens.
+/// </summary>
+public sealed partial class GameInterface
+{
+    /// <summary>Between the dock's cases.</summary>
+    private const int DockGap = 2;
+
+    private readonly List<(MenuDockCase Case, Func<bool> Open, Func<int> Badge)> _dockCases = [];
+
+    private Base? _dock;
+
+    public Chatbox? Chatbox { get; private set; }
+
+    public ProgressionMenu? ProgressionMenu { get; private set; }
+
+    public SocialMenu? SocialMenu { get; private set; }
+
+    /// <summary>The gamepad's menu wheel (the controller opens it).</summary>
+    public RoueDesMenus? RoueDesMenus { get; private set; }
+
+    public EmoteWindow? EmoteWindow { get; private set; }
+
+    public FamiliarWindow? FamiliarWindow { get; private set; }
+
+    private void CreateSocialHud()
+    {
+        Chatbox = new Chatbox(GameCanvas);
+        ProgressionMenu = new ProgressionMenu(GameCanvas);
+        SocialMenu = new SocialMenu(GameCanvas);
+        EmoteWindow = new EmoteWindow(GameCanvas);
+        FamiliarWindow = new FamiliarWindow(GameCanvas);
+        RoueDesMenus = new RoueDesMenus(GameCanvas, this);
+        CreateDock();
+    }
+
+    /// <summary>
+    /// The dock's cases: the same entries as the menu wheel, then the emotes and the familiars.
+    /// </summary>
+    private void CreateDock()
+    {
+        _dock = new Base(GameCanvas, "MenuDock") { MouseInputEnabled = false };
+        AddDockCase(Strings.GameMenu.Items, "inventory", Control.OpenInventory, () => GameMenu.ToggleInventoryWindow());
+        AddDockCase(Strings.GameMenu.Spells, "spell", null, () => GameMenu.ToggleSpellsWindow());
+        AddDockCase(Strings.GameMenu.Character, "character", Control.OpenCharacterInfo, () => GameMenu.ToggleCharacterWindow());
+        AddDockCase(
+            Strings.MenuWheel.Quests, "quests", Control.OpenQuests, () => GameMenu.ToggleQuestsWindow(),
+            badge: () => GameMenu.HasNews(MenuBadge.Quests) ? -1 : 0
+        );
+        AddDockCase(Strings.MenuWheel.Map, "map", Control.OpenMap, ToggleWorldMapWindow);
+        AddDockCase(
+            Strings.GameMenu.Progression, "progression", null, null,
+            dropdown: ProgressionMenu,
+            badge: () => Globals.DailyRewardCanClaim || GameMenu.HasNews(MenuBadge.Progression) ? -1 : 0
+        );
+        AddDockCase(
+            Strings.GameMenu.Social, "social", null, null,
+            dropdown: SocialMenu,
+            badge: () => GameMenu.HasNews(MenuBadge.Friends) || GameMenu.HasNews(MenuBadge.Party) || GameMenu.HasNews(MenuBadge.Guild) ? -1 : 0
+        );
+        AddDockCase("Emotes", "emote", null, null, popup: EmoteWindow);
+        AddDockCase("Familier", "familiar", null, () => FamiliarWindow?.ToggleVisibility(), open: () => FamiliarWindow is { IsHidden: false });
+        PlaceDock();
+    }
+
+    private void AddDockCase(
+        string label,
+        string icon,
+        Control? key,
+        Action? action,
+        AnchoredMenu? dropdown = null,
+        EmoteWindow? popup = null,
+        Func<bool>? open = null,
+        Func<int>? badge = null
+    )
+    {
+        MenuDockCase? dockCase = null;
+        dockCase = new MenuDockCase(_dock!, $"Dock_{icon}")
+        {
+            Label = label,
+            Icon = icon,
+            Key = key is { } control ? DropdownPanel.KeyOf(control) ?? string.Empty : string.Empty,
+            Action = () =>
+            {
+                action?.Invoke();
+                dropdown?.ToggleHidden(dockCase!);
+                if (popup != null)
+                {
+                    popup.ToggleVisibility();
+                    popup.PositionAboveButton(dockCase!);
+                }
+            },
+        };
+        open ??= dropdown != null ? () => !dropdown.IsHidden : popup != null ? () => !popup.IsHidden : () => false;
+        _dockCases.Add((dockCase, open, badge ?? (() => 0)));
+    }
+
+    /// <summary>Keeps the dock at the bottom right of the canvas.</summary>
+    private void PlaceDock()
+    {
+        if (_dock == null)
+        {
+            return;
+        }
+
+        var width = _dockCases.Count * MenuDockCase.Side + (_dockCases.Count - 1) * DockGap;
+        var x = GameCanvas.Width - width - 4;
+        var y = GameCanvas.Height - MenuDockCase.Height - 10;
+        if (_dock.X != x || _dock.Y != y || _dock.Width != width)
+        {
+            _dock.SetBounds(x, y, width, MenuDockCase.Height);
+            for (var index = 0; index < _dockCases.Count; index++)
+            {
+                _dockCases[index].Case.SetPosition(index * (MenuDockCase.Side + DockGap), 0);
+            }
+        }
+    }
+
+    /// <summary>Each frame: the dock follows the canvas, its cases their windows, the familiars their list.</summary>
+    private void UpdateSocial(float elapsedSeconds)
+    {
+        PlaceDock();
+        foreach (var (dockCase, open, badge) in _dockCases)
+        {
+            dockCase.IsOpen = open();
+            dockCase.Badge = badge();
+            dockCase.Advance(elapsedSeconds);
+        }
+
+        FamiliarWindow?.Update();
+    }
+}
