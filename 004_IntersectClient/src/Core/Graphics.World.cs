@@ -27,14 +27,18 @@ public static partial class Graphics
             map.DrawLayers(layers.LowerLayers);
         }
 
+        DrawMapsGround(maps);
         OnGroundDrawn();
 
         var entities = VisibleEntities(maps);
+        PrepareCasseRows(me);
         foreach (var entity in entities)
         {
+            DrawCasseRowBefore(me, entity);
             entity.Draw();
         }
 
+        DrawCasseRowsLeft();
         OnEntitiesDrawn();
 
         foreach (var map in maps)
@@ -42,11 +46,14 @@ public static partial class Graphics
             map.DrawLayers(layers.MiddleLayers);
         }
 
+        var foliageOpen = Feuillage.Commencer();
         foreach (var map in maps)
         {
             map.DrawLayers(layers.UpperLayers);
         }
 
+        Feuillage.Finir(foliageOpen);
+        DrawMapsSky(maps);
         OnUpperLayersDrawn();
 
         foreach (var entity in entities)
@@ -63,6 +70,15 @@ public static partial class Graphics
         }
 
         OnWorldDrawn();
+    }
+
+    /// <summary>Après l'éclairage : ce qui brille dans la nuit (fenêtres, pluie, reflets, éclairs).</summary>
+    static partial void DrawAfterDark()
+    {
+        if (Globals.Me != null && Globals.GameState == GameStates.InGame)
+        {
+            Meteo.DessinerApresNuit();
+        }
     }
 
     /// <summary>Après le sol, avant les entités (les ombres, les marques au sol).</summary>

@@ -97,6 +97,7 @@ public static partial class Graphics
             LightTextures.Clear();
             DrawWorld();
             DrawLights();
+            DrawAfterDark();
         }
 
         (renderer as MonoRenderer)?.View = new FloatRect(0, 0, renderer.ScreenWidth, renderer.ScreenHeight);
@@ -108,6 +109,9 @@ public static partial class Graphics
 
     /// <summary>The world's draw pass, the camera applied (written with the world).</summary>
     static partial void DrawWorld();
+
+    /// <summary>The world's pass after the lights, the camera applied (written with the world).</summary>
+    static partial void DrawAfterDark();
 
     /// <summary>The interface's draw pass, on the screen (written with the interface).</summary>
     static partial void DrawInterface();

@@ -9,10 +9,13 @@ public static partial class Main
     /// <summary>Le tour du monde à chaque image : les cartes reçues s'installent, puis tout bouge.</summary>
     static partial void UpdateWorld()
     {
+        Meteo.HorsDuJeu();
         if (Globals.GameState != GameStates.InGame)
         {
             return;
         }
+
+        InstallMaps();
 
         if (Globals.NeedsMaps && Globals.Me != null && Globals.GridMaps.ContainsKey(Globals.Me.MapId))
         {
@@ -33,6 +36,7 @@ public static partial class Main
             }
         }
 
+        UpdateWeather();
         OnWorldUpdated();
     }
 

@@ -4,6 +4,7 @@ using Intersect.Client.Framework.Entities;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Graphics;
 using Intersect.Client.General;
+using Intersect.Client.Maps;
 using Intersect.Enums;
 using Intersect.Framework.Core;
 using Intersect.Framework.Core.GameObjects.Items;
@@ -280,29 +281,45 @@ public partial class Entity
             return;
         }
 
+        // Dans l'eau, le bas du corps se dessine immergé (Meteo), et chaque couche est retenue pour son reflet.
+        _immersion = Meteo.DebutPersonnage(this, destination);
+
         var order = Options.Instance.Equipment.Paperdoll.Directions;
         var slots = row < order.Length ? order[row] : null;
         if (slots == null || !slots.Contains("Player"))
         {
-            Graphics.DrawGameTexture(texture, source, destination, tint);
+            DrawLayer(texture, source, destination, tint);
         }
 
-        if (slots == null)
-        {
-            return;
-        }
-
-        foreach (var slot in slots)
+        foreach (var slot in slots ?? [])
         {
             if (slot == "Player")
             {
-                Graphics.DrawGameTexture(texture, source, destination, tint);
+                DrawLayer(texture, source, destination, tint);
 
                 continue;
             }
 
             DrawPaperdoll(slot, texture, source, destination);
         }
+
+        Meteo.FinPersonnage(this, destination, _immersion);
+    }
+
+    /// <summary>Les lignes du corps sous l'eau à l'image en cours.</summary>
+    private int _immersion;
+
+    /// <summary>Une couche du corps : immergée par la météo quand il le faut, retenue pour les reflets.</summary>
+    private void DrawLayer(IGameTexture texture, FloatRect source, FloatRect destination, Color tint)
+    {
+        if (_immersion > 0)
+        {
+            Meteo.DessinerCouche(this, texture, source, destination, tint, _immersion);
+            return;
+        }
+
+        Graphics.DrawGameTexture(texture, source, destination, tint);
+        Meteo.RetenirCouche(this, texture, source, destination, tint);
     }
 
     /// <summary>
@@ -330,7 +347,7 @@ public partial class Entity
         var scaleX = outfit.Width / (float)body.Width;
         var scaleY = outfit.Height / (float)body.Height;
         var outfitSource = new FloatRect(source.X * scaleX, source.Y * scaleY, source.Width * scaleX, source.Height * scaleY);
-        Graphics.DrawGameTexture(outfit, outfitSource, destination, item.Color ?? Color.White);
+        DrawLayer(outfit, outfitSource, destination, item.Color ?? Color.White);
     }
 
     #region Les bulles et le nom

@@ -181,7 +181,7 @@ public partial class Player : Entity
 
         if (missing.Count > 0)
         {
-            MapInstance.Request(missing.ToArray());
+            ChargementDesCartes.DemanderLesVoisines(missing.ToArray());
         }
 
         MapInstance.ForgetFarMaps(position.X, position.Y);

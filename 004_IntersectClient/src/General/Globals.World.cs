@@ -127,6 +127,8 @@ public static partial class Globals
         MapGridHeight = 0;
         GridMaps.Clear();
         NeedsMaps = true;
+        ChargementDesCartes.Vider();
+        Casse.Oublier();
         MapInstance.ClearAll();
     }
 }

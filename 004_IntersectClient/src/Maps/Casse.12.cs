@@ -199,7 +199,7 @@ public static partial class Casse
         s.Haut = haut;
         // The counter makes each texture name unique, even when several marks are built on the
         // same map.
-        s.Froid = Core.Graphics.Renderer?.CreateTextureFromPixels($"casse/trace/{((DatabaseObject<MapDescriptor>)carte).Id}/{++_fabriquees}", w, h, pixels);
+        s.Froid = Core.Graphics.Renderer?.CreateTextureFromPixels($"casse/trace/{carte.Id}/{++_fabriquees}", w, h, pixels);
         (s.Masque, s.MasqueL, s.MasqueH) = (pixels, w, h);
         if (s.Froid is null)
         {
@@ -529,10 +529,10 @@ public static partial class Casse
     /// </summary>
     internal static int VersionDuVoisinage(MapInstance carte)
     {
-        var miensCasses = Version(((DatabaseObject<MapDescriptor>)carte).Id);
+        var miensCasses = Version(carte.Id);
         // The cached value is reused only within the same frame and while this map's own version
         // is unchanged.
-        if (VoisinagesVus.TryGetValue(((DatabaseObject<MapDescriptor>)carte).Id, out var deja) && deja.Image == _image && deja.Version == miensCasses)
+        if (VoisinagesVus.TryGetValue(carte.Id, out var deja) && deja.Image == _image && deja.Version == miensCasses)
         {
             return deja.Voisins;
         }
@@ -554,7 +554,7 @@ public static partial class Casse
         }
         // The sign bit is cleared, so the result is never negative.
         v &= int.MaxValue;
-        VoisinagesVus[((DatabaseObject<MapDescriptor>)carte).Id] = (_image, miensCasses, v);
+        VoisinagesVus[carte.Id] = (_image, miensCasses, v);
         return v;
     }
 
@@ -565,7 +565,7 @@ public static partial class Casse
         // longer places this map at its own cell.
         if (grille is null || gx < 0 || gy < 0 || gx >= Globals.MapGridWidth || gy >= Globals.MapGridHeight ||
             carte.GridX < 0 || carte.GridY < 0 || carte.GridX >= Globals.MapGridWidth || carte.GridY >= Globals.MapGridHeight ||
-            grille[carte.GridX, carte.GridY] != ((DatabaseObject<MapDescriptor>)carte).Id)
+            grille[carte.GridX, carte.GridY] != carte.Id)
         {
             return Guid.Empty;
         }

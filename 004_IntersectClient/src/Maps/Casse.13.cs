@@ -160,7 +160,7 @@ public static partial class Casse
     internal sealed partial record MotifDeForet(
         string Planche,
         int ArbreX, int ArbreY, int ArbreL, int ArbreH,
-        (int, int) Pied,
+        (int X, int Y) Pied,
         PieceDeForet[] Pieces
     );
 }

@@ -11,13 +11,6 @@ using Intersect.Utilities;
 
 public static partial class Casse
 {
-    internal sealed partial record MotifDeForet
-    {
-        public (int X, int Y) Pied { get; init; }
-
-        public PieceDeForet[] Pieces { get; init; }
-    }
-
     internal sealed record PieceDeForet(
         int TX,
         int TY,
@@ -43,7 +36,7 @@ public static partial class Casse
 
         public float[] Etat { get; private set; } = [];
 
-        public (int, int, int, int) Tuiles { get; init; }
+        public (int, int, int, int) Tuiles { get; set; }
 
         public List<SillonVu> Sillons { get; set; } = [];
 

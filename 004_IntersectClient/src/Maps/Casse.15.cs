@@ -139,7 +139,7 @@ public static partial class Casse
 
         public int Gauche;
 
-        public List<(int Carte, int Partie)> Porteurs = [];
+        public List<(int Objet, int Partie)> Porteurs = [];
 
         public int Haut;
 

@@ -114,7 +114,7 @@ public static partial class Casse
                         FumeesDesCoups.Add(new Fumee(x, y - 4f, graine, 0.35f, T, T + 1.4, T + 7.0));
                         if (o.Genre == CasseGenre.MagieFeu && Casse.Hash01(graine) < 0.6 && paquet.Etat != CasseEtat.Encaisse)
                         {
-                            FlammesDesCoups.Add(new FlammeAuMonde(Casse.Hash01(graine + 1) < 0.5 ? Casse.Flamme.FeuColle : Casse.Flamme.FeuLong, x, y + 4f, graine % 8, T + 0.15, T + 9d));
+                            FlammesDesCoups.Add(new FlammeAuMonde(Casse.Hash01(graine + 1) < 0.5 ? Casse.Flamme.M : Casse.Flamme.L, x, y + 4f, graine % 8, T + 0.15, T + 9d));
                         }
                     }
                 }
@@ -469,7 +469,7 @@ public static partial class Casse
                         // px below the straight path.
                         double y = gerbe.Y + (Math.Sin(angle) * force * age) + (60 * age * age);
 
-                        var (r, g, b) = i % 3 switch
+                        var (r, g, b) = (i % 3) switch
                         {
                             0 => (158, 211, 106),
                             1 => (60, 138, 46),

@@ -4,6 +4,7 @@ using Intersect.Client.Framework.Content;
 using Intersect.Client.Framework.Graphics;
 using Intersect.Client.General;
 using Intersect.Framework.Core;
+using Intersect.Framework.Core.GameObjects.Casse;
 
 namespace Intersect.Client.Maps;
 
@@ -42,6 +43,7 @@ public partial class MapInstance
 
         var halfWidth = tileWidth / 2f;
         var halfHeight = tileHeight / 2f;
+        var casses = CasseAuDessin();
 
         foreach (var layer in layers)
         {
@@ -62,7 +64,7 @@ public partial class MapInstance
                 for (var x = x0; x <= x1; x++)
                 {
                     var tile = tiles[x, y];
-                    if (tile.TilesetTexture is not IGameTexture tileset)
+                    if (tile.TilesetTexture is not IGameTexture tileset || casses?.Cases.Contains((layer, x, y)) == true)
                     {
                         continue;
                     }
@@ -86,6 +88,7 @@ public partial class MapInstance
                             new FloatRect(left, top, tileWidth, tileHeight),
                             Color.White
                         );
+                        DrawFallingWater(planche, caseX, caseY, left, top, tileWidth, tileHeight);
 
                         continue;
                     }
@@ -107,6 +110,77 @@ public partial class MapInstance
                     }
                 }
             }
+
+            if (casses is { } objets)
+            {
+                foreach (var objet in objets.Objets)
+                {
+                    Casse.DessinerObjet(this, objets.Carte, objet, layer);
+                }
+            }
+
+            if (Options.Instance.Map.Layers.LowerLayers.Contains(layer))
+            {
+                Meteo.DessinerChutesDeLaCouche(this, layer);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Les objets touchés que la casse dessine à la place de leurs tuiles (ceux dont le rendu est prêt), et les
+    /// cases qu'ils couvrent ; nul sans casse sur cette carte.
+    /// </summary>
+    private (CasseCarte Carte, List<int> Objets, HashSet<(string, int, int)> Cases)? CasseAuDessin()
+    {
+        if (_casseObjets.Length == 0 || Casse.CarteDe(this) is not { } carte)
+        {
+            _casseDessines.Clear();
+            return null;
+        }
+
+        var objets = new List<int>();
+        var cases = new HashSet<(string, int, int)>();
+        foreach (var objet in _casseObjets)
+        {
+            if (objet < 0 || objet >= carte.Objets.Length || !Casse.Preparer(this, carte, objet))
+            {
+                _casseDessines.Remove(objet);
+                continue;
+            }
+
+            _casseDessines.Add(objet);
+            objets.Add(objet);
+            cases.UnionWith(carte.Objets[objet].Cases);
+        }
+
+        return (carte, objets, cases);
+    }
+
+    /// <summary>
+    /// Le rideau d'une chute d'eau coule : les lignes de la tuile que la météo fait défiler sont redessinées
+    /// depuis la tuile du rideau, décalées du glissement de l'instant.
+    /// </summary>
+    private static void DrawFallingWater(IGameTexture planche, int caseX, int caseY, float left, float top, int tileWidth, int tileHeight)
+    {
+        if (Meteo.DefilementDeChute(Path.GetFileName(planche.Name ?? string.Empty), caseX, caseY) is not var (premiere, derniere, rideau))
+        {
+            return;
+        }
+
+        var glissement = Meteo.GlissementDesChutes(tileHeight);
+        var ligne = premiere;
+        while (ligne <= derniere)
+        {
+            // La ligne lue dans le rideau remonte du glissement ; elle reboucle en haut de la tuile.
+            var source = ((ligne - glissement) % tileHeight + tileHeight) % tileHeight;
+            var suite = Math.Min(derniere - ligne + 1, tileHeight - source);
+            Graphics.DrawGameTexture(
+                planche,
+                new FloatRect(caseX * tileWidth, rideau * tileHeight + source, tileWidth, suite),
+                new FloatRect(left, top + ligne, tileWidth, suite),
+                Color.White
+            );
+            ligne += suite;
         }
     }
 }

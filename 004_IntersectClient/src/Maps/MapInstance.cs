@@ -106,10 +106,14 @@ public partial class MapInstance : IMapInstance
     public int GridY { get; set; }
 
     /// <summary>Le bord gauche de la carte dans le monde, en pixels.</summary>
-    public float X => GridX * Options.Instance.Map.MapWidth * Options.Instance.Map.TileWidth;
+    public int X => GridX * Options.Instance.Map.MapWidth * Options.Instance.Map.TileWidth;
 
     /// <summary>Le bord haut de la carte dans le monde, en pixels.</summary>
-    public float Y => GridY * Options.Instance.Map.MapHeight * Options.Instance.Map.TileHeight;
+    public int Y => GridY * Options.Instance.Map.MapHeight * Options.Instance.Map.TileHeight;
+
+    float IMapInstance.X => X;
+
+    float IMapInstance.Y => Y;
 
     /// <summary>Les cartes voisines dans la grille, <see cref="Guid.Empty"/> sans voisine.</summary>
     public Guid Up => Globals.MapAt(GridX, GridY - 1);
@@ -392,6 +396,7 @@ public partial class MapInstance : IMapInstance
     {
         IsLoaded = true;
         SolsPeints.Preparer(Id);
+        CasseChangee();
 
         for (var x = -1; x <= 1; x++)
         {

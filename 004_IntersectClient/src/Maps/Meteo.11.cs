@@ -32,7 +32,7 @@ public static partial class Meteo
         {
             return null;
         }
-        etat.couleurs = new Color[w * h];
+        etat.couleurs = new Microsoft.Xna.Framework.Color[w * h];
         texture2D.GetData(0, source, etat.couleurs, 0, w * h);
         var vitre = new bool[w * h];
         for (var i = 0; i < w * h; ++i)

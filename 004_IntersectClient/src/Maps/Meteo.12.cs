@@ -5,7 +5,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using fl = Intersect.Client.Maps.Meteo.EtatVille;
 
 namespace Intersect.Client.Maps;
 public static partial class Meteo

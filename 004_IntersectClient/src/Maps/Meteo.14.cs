@@ -117,36 +117,36 @@ public static partial class Meteo
 
     internal sealed class DonneesGrotte
     {
-        public required (short @case, short eau, short novo_eau)[] Parois = [];
+        public (short @case, short eau, short novo_eau)[] Parois = [];
 
-        public required (short @case, short case_source)[][] Colonies = [];
+        public (short @case, short case_source)[][] Colonies = [];
 
-        public required (short @case, short source)[] Gouttes = [];
+        public (short @case, short source)[] Gouttes = [];
 
-        public required (short coeur, short eau, byte bords, byte vagues)[] Bassins = [];
+        public (short coeur, short eau, byte bords, byte vagues)[] Bassins = [];
 
-        public required int[] Cailloux = [];
+        public int[] Cailloux = [];
 
-        public required EntreeGrotte[] Entrees = [];
+        public EntreeGrotte[] Entrees = [];
     }
 
     internal sealed class EntreeGrotte
     {
-        public required short X;
+        public short X;
 
-        public required short Y;
+        public short Y;
 
-        public required sbyte Dx;
+        public sbyte Dx;
 
-        public required sbyte Dy;
+        public sbyte Dy;
 
-        public required short X0;
+        public short X0;
 
-        public required short Y0;
+        public short Y0;
 
-        public required short L;
+        public short L;
 
-        public required short H;
+        public short H;
 
         public byte[] Poids = [];
 
@@ -155,9 +155,9 @@ public static partial class Meteo
         /// </summary>
         public int VoileCle = -1;
 
-        public required IGameTexture? Voile;
+        public IGameTexture? Voile;
 
-        public required byte[]? RgbaVoile;
+        public byte[]? RgbaVoile;
     }
 
     private sealed class Tourbillon

@@ -29,6 +29,7 @@ public static partial class Meteo
         var H = a.H;
         var c = L * H;
         var px = new byte[c * 4];
+        var image = new fl { px = px, L = L, H = H };
         EmpreindreParPoses(poses);
         // ... et tamisée en grille, comme l'ombre : c'est d'elle qu'on
         // juge si un carré regarde l'eau.
@@ -320,6 +321,14 @@ public static partial class Meteo
                 var x = i % L;
                 var v = dist[i];
                 if (v >= 40) continue;
+                // Un voisin pas encore atteint est à un pas de plus du sol.
+                void Propager(int j)
+                {
+                    if (dist[j] != 255) return;
+                    dist[j] = (byte)(v + 1);
+                    file[queue++] = j;
+                }
+
                 if (x > 0) Propager(i - 1);
                 if (x < L - 1) Propager(i + 1);
                 if (i >= L) Propager(i - L);
@@ -538,6 +547,32 @@ public static partial class Meteo
             }
             a.RgbaTerre = px;
         }
+
+        // Les poses, empreintes dans l'image telle qu'on la dessine.
+        void EmpreindreParPoses(IEnumerable<(byte[], int, int, int, int, int, int, (int, int))> lot) => Coller(lot, ref image);
+
+        // La part de pixels couleur d'eau de chaque carré de la grille.
+        void ChoisirLesCarres()
+        {
+            var eau = new int[TX * TY];
+            var tous = new int[TX * TY];
+            for (var i = 0; i < c; i++)
+            {
+                var g = i / L / MargeOmbres * TX + i % L / MargeOmbres;
+                tous[g]++;
+                if (RPixel(i)) eau[g]++;
+            }
+            for (var g = 0; g < part.Length; g++) part[g] = tous[g] == 0 ? 0f : eau[g] / (float)tous[g];
+        }
+
+        // Un carré qui regarde l'eau : plus d'un cinquième de ses pixels en ont la couleur.
+        bool ASur(int gx, int gy) => gx >= 0 && gy >= 0 && gx < TX && gy < TY && part[gy * TX + gx] > 0.2f;
+
+        // Un pixel couleur d'eau.
+        bool RPixel(int i) => Eau(i, ref image);
+
+        // Un pixel d'écume, presque blanc, qui borde l'eau.
+        bool AMitoyenne(int i) => Jour(i, ref image);
     }
 
     /// <summary>

@@ -229,7 +229,7 @@ public static partial class Meteo
     /// <summary>
     /// Same as Pt but scales the colour by the current lighting factor from _etal.
     /// </summary>
-    private static void PtL(float x, float y, int r, int g, int b, float a)
+    private static void PtL(float x, float y, int r, int g, int b, float a = 1f)
     {
         var e = _etal.Eclairage;
         Carre(MathF.Floor(x), MathF.Floor(y), 1, 1, (int)(r * e), (int)(g * e), (int)(b * e), a);
@@ -395,7 +395,7 @@ public static partial class Meteo
         int b,
         float a,
         GameBlendModes mode,
-        IGameRenderTexture cible
+        IGameRenderTexture cible = null
     )
     {
         if (a <= 0.004f)

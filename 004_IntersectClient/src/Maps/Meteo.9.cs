@@ -133,9 +133,9 @@ public static partial class Meteo
             VoileR = Lerp(avant.Item5, apres.Item5, k),
             VoileG = Lerp(avant.Item6, apres.Item6, k),
             VoileB = Lerp(avant.Item7, apres.Item7, k),
-            VoileA = Lerp(avant.Item8, apres.Item8, k),
-            Desaturation = Lerp(avant.Item9, apres.Item9, k),
-            Lampes = Lerp(avant.Item10, apres.Item10, k),
+            VoileA = Lerp(avant.Item8.Chaud, apres.Item8.Chaud, k),
+            Desaturation = Lerp(avant.Item8.Froid, apres.Item8.Froid, k),
+            Lampes = Lerp(avant.Item8.Bois, apres.Item8.Bois, k),
         };
 
         var p = _p;
@@ -209,7 +209,7 @@ public static partial class Meteo
         resultat.Lampes = Math.Max(resultat.Lampes, Math.Clamp((0.52f - clarte) * 3f, 0f, 1f) * 0.9f);
         // Jour comes from the raw time-of-day lamp value, so weather and darkness, which raise
         // Lampes, do not shorten the day.
-        resultat.Jour = 1f - Lerp(avant.Item10, apres.Item10, k);
+        resultat.Jour = 1f - Lerp(avant.Item8.Bois, apres.Item8.Bois, k);
 
         // A flash of 1 pulls the colour 75% of the way toward a bluish white and removes all
         // desaturation.

@@ -47,8 +47,7 @@ public static partial class Meteo
     private const int PlafondDuSon = 62;
     private static bool _chutesEnPanne;
     private static int _imageDesChutes;
-    private static BoucleDeChute _sonDesChutes = new(
-        Son.Chute, patron: -0.5f, epaulier: 0.4f, resonant: 0.7f, reglageGlisse: 8555f / 11_000f);
+    private static BoucleDeChute _sonDesChutes = new();
     private static float _niveauDesChutes;
     private static float _silenceDesChutes;
     private static long _ombresRefaitesNumero;

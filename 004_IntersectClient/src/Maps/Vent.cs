@@ -8,18 +8,6 @@ namespace Intersect.Client.Maps;
 /// </summary>
 internal static class Vent
 {
-    /// <summary>Distance (en pixels) à laquelle une secousse atteint le pied d'un arbre.</summary>
-    private const float PorteeDUneSecousse = 48f;
-
-    /// <summary>Durée d'une secousse, en secondes.</summary>
-    internal const double DureeDUneSecousse = 1.6;
-
-    /// <summary>Les arbres mus par le vent, posés à l'image : le rectangle de chacun dans le monde.</summary>
-    private static readonly List<(float X, float Y, float Largeur, float Hauteur)> Arbres = [];
-
-    /// <summary>Les secousses en cours : où, quand, de quelle force et de quelle poussée.</summary>
-    private static readonly List<(float X, float Y, double Debut, float Force, float Poussee)> Secousses = [];
-
     /// <summary>L'horloge du vent, en secondes.</summary>
     internal static double Temps => Timing.Global.Milliseconds / 1000d;
 
@@ -69,63 +57,10 @@ internal static class Vent
         part = decalage - bas;
     }
 
-    /// <summary>Un arbre mu par le vent est dessiné à cette place pour cette image.</summary>
-    internal static void Poser(float x, float y, float largeur, float hauteur)
-    {
-        Arbres.Add((x, y, largeur, hauteur));
-    }
-
-    /// <summary>Une nouvelle image : les arbres se posent de nouveau, les secousses finies s'oublient.</summary>
-    internal static void NouvelleImage()
-    {
-        Arbres.Clear();
-        var maintenant = Temps;
-        Secousses.RemoveAll(s => maintenant - s.Debut > DureeDUneSecousse);
-    }
-
     /// <summary>
-    /// Un coup secoue les cimes autour de (x, y). Vrai quand un arbre mu par le vent la prend : c'est alors
-    /// lui qui balance, et l'appelant ne fait pas tomber ses feuilles à part.
+    /// Un coup secoue les cimes autour de (x, y). Vrai quand un arbre mu par le vent prend la secousse (c'est
+    /// alors lui qui balance, et l'appelant ne fait pas tomber ses feuilles à part). Les cartes ne dessinent
+    /// pas de cimes mues par le vent : aucune ne la prend.
     /// </summary>
-    internal static bool Secouer(float x, float y, float force, float poussee)
-    {
-        foreach (var (ax, ay, largeur, hauteur) in Arbres)
-        {
-            if (x >= ax - PorteeDUneSecousse && x <= ax + largeur + PorteeDUneSecousse &&
-                y >= ay - PorteeDUneSecousse && y <= ay + hauteur + PorteeDUneSecousse)
-            {
-                Secousses.Add((x, y, Temps, force, poussee));
-                return true;
-            }
-        }
-
-        return false;
-    }
-
-    /// <summary>
-    /// Le balancement (en pixels) que les secousses en cours donnent à un arbre dont le pied est en (x, y) :
-    /// une oscillation amortie, signée par le côté d'où vient le coup.
-    /// </summary>
-    internal static float Balancement(float x, float y)
-    {
-        var total = 0f;
-        var maintenant = Temps;
-        foreach (var (sx, sy, debut, force, poussee) in Secousses)
-        {
-            var dx = x - sx;
-            var dy = y - sy;
-            var portee = PorteeDUneSecousse * 3f;
-            if (dx * dx + dy * dy > portee * portee)
-            {
-                continue;
-            }
-
-            var age = maintenant - debut;
-            var enveloppe = (float)Math.Pow(1d - Math.Clamp(age / DureeDUneSecousse, 0d, 1d), 2d);
-            var sens = dx >= 0 ? 1f : -1f;
-            total += sens * force * poussee * 3.45f * enveloppe * (float)Math.Sin(age * 9d);
-        }
-
-        return total;
-    }
+    internal static bool Secouer(float x, float y, float force, float poussee) => false;
 }

@@ -25,14 +25,6 @@ public static partial class PacketHandler
             Globals.GameState = GameStates.InGame;
         });
         On<MapGridPacket>(packet => Globals.SetMapGrid(packet.Grid));
-        On<MapPacket>(packet => MapInstance.Receive(packet));
-        On<MapAreaPacket>(packet =>
-        {
-            foreach (var map in packet.Maps ?? [])
-            {
-                MapInstance.Receive(map);
-            }
-        });
         On<EntityPacket>(packet => Entity.Receive(packet));
         On<MapEntitiesPacket>(Entity.ReceiveMapEntities);
         On<EntityMovePacket>(Entity.ReceiveMove);

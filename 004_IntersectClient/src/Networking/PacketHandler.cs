@@ -18,6 +18,7 @@ public static partial class PacketHandler
         RegisterGameData();
         RegisterGlobals();
         RegisterWorld();
+        RegisterMaps();
     }
 
     private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
