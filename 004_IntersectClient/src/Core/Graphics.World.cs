@@ -29,6 +29,8 @@ public static partial class Graphics
 
         DrawMapsGround(maps);
         OnGroundDrawn();
+        OnGroundDrawnLife();
+        OnKiGroundDrawn();
 
         var entities = VisibleEntities(maps);
         PrepareCasseRows(me);
@@ -40,6 +42,8 @@ public static partial class Graphics
 
         DrawCasseRowsLeft();
         OnEntitiesDrawn();
+        OnEntitiesDrawnLife();
+        OnKiEntitiesDrawn();
 
         foreach (var map in maps)
         {
@@ -55,6 +59,8 @@ public static partial class Graphics
         Feuillage.Finir(foliageOpen);
         DrawMapsSky(maps);
         OnUpperLayersDrawn();
+        OnUpperLayersDrawnLife();
+        OnKiUpperLayersDrawn();
 
         foreach (var entity in entities)
         {
@@ -70,6 +76,8 @@ public static partial class Graphics
         }
 
         OnWorldDrawn();
+        OnWorldDrawnLife();
+        OnKiWorldDrawn();
     }
 
     /// <summary>Après l'éclairage : ce qui brille dans la nuit (fenêtres, pluie, reflets, éclairs).</summary>
@@ -93,19 +101,72 @@ public static partial class Graphics
     /// <summary>Après tout le monde.</summary>
     static partial void OnWorldDrawn();
 
+    /// <summary>
+    /// Les mêmes passes pour la vie du monde (récolte, artisanat, métiers, donjons, maisons, figurants), après
+    /// celles du combat.
+    /// </summary>
+    static partial void OnGroundDrawnLife();
+
+    static partial void OnEntitiesDrawnLife();
+
+    static partial void OnUpperLayersDrawnLife();
+
+    static partial void OnWorldDrawnLife();
+
+    /// <summary>Le ki, le vol et les formes au sol, avant les entités.</summary>
+    static partial void OnKiGroundDrawn();
+
+    /// <summary>Le ki, le vol et les formes devant les entités.</summary>
+    static partial void OnKiEntitiesDrawn();
+
+    /// <summary>Le ki, le vol et les formes au-dessus du décor : ce qui vole, le ciel.</summary>
+    static partial void OnKiUpperLayersDrawn();
+
+    /// <summary>Le ki, le vol et les formes par-dessus tout le monde : les voiles, les repères.</summary>
+    static partial void OnKiWorldDrawn();
+
     /// <summary>La caméra suit le joueur de ce client.</summary>
     static partial void CameraCenter(ref float x, ref float y)
     {
-        if (Globals.Me is not { } me || me.MapInstance == null)
+        if (Globals.Me is not { MapInstance: { } map } me)
         {
             return;
         }
 
-        // La caméra traîne un instant derrière le joueur (CameraFollow).
+        // La caméra traîne un instant derrière le joueur (CameraFollow), et s'arrête aux bords que la carte
+        // retient : haut, bas, gauche, droite.
         var center = me.Center;
         var (lagX, lagY) = CameraFollow.Lag(me);
-        x = center.X - lagX;
-        y = center.Y - lagY;
+        var bounds = map.Bounds;
+        var holds = map.CameraHolds;
+        x = Hold(center.X - lagX, CurrentView.Width / 2f, bounds.X, bounds.X + bounds.Width, Held(holds, 2), Held(holds, 3));
+        y = Hold(center.Y - lagY, CurrentView.Height / 2f, bounds.Y, bounds.Y + bounds.Height, Held(holds, 0), Held(holds, 1));
+    }
+
+    private static bool Held(bool[] holds, int side) => side < holds.Length && holds[side];
+
+    /// <summary>
+    /// Le centre de la vue sur un axe, retenu par les bords tenus : la vue ne passe pas un bord tenu, et se
+    /// centre sur la carte quand elle est plus grande qu'elle entre deux bords tenus.
+    /// </summary>
+    public static float Hold(float center, float halfView, float start, float end, bool holdStart, bool holdEnd)
+    {
+        if (holdStart && holdEnd && end - start <= halfView * 2f)
+        {
+            return (start + end) / 2f;
+        }
+
+        if (holdStart && center - halfView < start)
+        {
+            center = start + halfView;
+        }
+
+        if (holdEnd && center + halfView > end)
+        {
+            center = end - halfView;
+        }
+
+        return center;
     }
 
     /// <summary>Les cartes chargées de la grille autour de celle du joueur, que la vue touche.</summary>
@@ -144,35 +205,5 @@ public static partial class Graphics
             .OrderBy(entity => entity.SortY)
             .ThenBy(entity => entity.Origin.X)
             .ToList();
-    }
-
-    /// <summary>
-    /// La taille d'un texte du monde, en pixels du monde : la police est tirée à la taille de l'écran, pour
-    /// rester nette sous le zoom de la vue.
-    /// </summary>
-    public static System.Numerics.Vector2 MeasureWorldText(string text, int size)
-    {
-        var zoom = Math.Max(0.01f, ZoomDeLaVue);
-
-        return Renderer?.MeasureText(text, ActionMsgFont, (int)MathF.Round(size * zoom), 1f / zoom) ?? default;
-    }
-
-    /// <summary>Écrit un texte dans le monde, net sous le zoom de la vue, son coin haut gauche en (x, y).</summary>
-    public static void DrawWorldText(string text, int size, float x, float y, Color color, Color? border)
-    {
-        var zoom = Math.Max(0.01f, ZoomDeLaVue);
-        Renderer?.DrawString(
-            text,
-            ActionMsgFont,
-            (int)MathF.Round(size * zoom),
-            MathF.Round(x * zoom) / zoom,
-            MathF.Round(y * zoom) / zoom,
-            1f / zoom,
-            color,
-            false,
-            null,
-            null,
-            border
-        );
     }
 }

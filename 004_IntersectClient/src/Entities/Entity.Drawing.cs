@@ -87,7 +87,7 @@ public partial class Entity
     public int DureeDuGeste() => CalculateAttackTime();
 
     /// <summary>Joue la pose du sort pendant <paramref name="durationMs"/> millisecondes.</summary>
-    public void PlaySpellPose(int durationMs)
+    public void PlaySpellPose(long durationMs)
     {
         CastTimer = Timing.Global.Milliseconds + Math.Max(0, durationMs);
         ResetSpriteFrame();
@@ -276,10 +276,13 @@ public partial class Entity
         var drawn = false;
 
         OnDrawing(row, ref texture, ref source, ref destination, ref tint, ref drawn);
+        OnKiDrawing(row, ref texture, ref source, ref destination, ref tint, ref drawn);
         if (drawn)
         {
             return;
         }
+
+        OnDrawingLife(row, ref texture, ref source, ref destination);
 
         // Dans l'eau, le bas du corps se dessine immergé (Meteo), et chaque couche est retenue pour son reflet.
         _immersion = Meteo.DebutPersonnage(this, destination);
@@ -304,6 +307,9 @@ public partial class Entity
         }
 
         Meteo.FinPersonnage(this, destination, _immersion);
+        OnDrawn(row, texture, source, destination, tint);
+        OnDrawnLife(texture, source, destination);
+        OnKiDrawn(texture, source, destination, tint);
     }
 
     /// <summary>Les lignes du corps sous l'eau à l'image en cours.</summary>
@@ -327,6 +333,23 @@ public partial class Entity
     /// dessin tout entier (<paramref name="drawn"/>).
     /// </summary>
     partial void OnDrawing(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination, ref Color tint, ref bool drawn);
+
+    /// <summary>Ce que les traits du monde dessinent par-dessus l'entité, une fois son corps et ses tenues dessinés.</summary>
+    partial void OnDrawn(int row, IGameTexture texture, FloatRect source, FloatRect destination, Color tint);
+
+    /// <summary>
+    /// Ce que la vie du monde change au dessin d'une entité (le geste d'un métier, ce qui se dessine derrière
+    /// elle), puis ce qu'elle dessine devant.
+    /// </summary>
+    partial void OnDrawingLife(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination);
+
+    partial void OnDrawnLife(IGameTexture texture, FloatRect source, FloatRect destination);
+
+    /// <summary>Ce que le ki, le vol et les formes changent au dessin d'une entité, et ce qu'ils dessinent derrière elle.</summary>
+    partial void OnKiDrawing(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination, ref Color tint, ref bool drawn);
+
+    /// <summary>Ce que le ki, le vol et les formes dessinent devant l'entité, une fois son corps et ses tenues dessinés.</summary>
+    partial void OnKiDrawn(IGameTexture texture, FloatRect source, FloatRect destination, Color tint);
 
     private void DrawPaperdoll(string slotName, IGameTexture body, FloatRect source, FloatRect destination)
     {
@@ -396,9 +419,9 @@ public partial class Entity
 
         if (ShowsName)
         {
-            var size = Graphics.MeasureWorldText(Name, NameFontSize);
+            var size = TexteMonde.Mesurer(Name, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize));
             top -= size.Y + 2;
-            Graphics.DrawWorldText(Name, NameFontSize, centerX - size.X / 2f, top, NameColor, Color.Black);
+            TexteMonde.Ecrire(Name, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize), centerX - size.X / 2f, top, NameColor, Color.Black);
         }
 
         var health = (int)Enums.Vital.Health;
@@ -415,11 +438,11 @@ public partial class Entity
 
         foreach (var bubble in Enumerable.Reverse(ChatBubbles))
         {
-            var size = Graphics.MeasureWorldText(bubble.Text, NameFontSize);
+            var size = TexteMonde.Mesurer(bubble.Text, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize));
             top -= size.Y + 6;
             var box = new FloatRect(MathF.Round(centerX - size.X / 2f - 3), MathF.Round(top - 2), size.X + 6, size.Y + 4);
             Graphics.DrawGameTexture(renderer.WhitePixel, new FloatRect(0, 0, 1, 1), box, new Color(220, 255, 255, 255));
-            Graphics.DrawWorldText(bubble.Text, NameFontSize, box.X + 3, box.Y + 2, Color.Black, null);
+            TexteMonde.Ecrire(bubble.Text, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize), box.X + 3, box.Y + 2, Color.Black);
         }
     }
 

@@ -19,7 +19,23 @@ public static partial class PacketHandler
         RegisterGlobals();
         RegisterWorld();
         RegisterMaps();
+        RegisterCombat();
+        RegisterLife();
+        RegisterInterface();
+        RegisterKi();
     }
+
+    /// <summary>The combat's packets (PacketHandler.Combat.cs), once its files are in the build.</summary>
+    static partial void RegisterCombat();
+
+    /// <summary>The world's life's packets: harvesting, crafting, professions, dungeons, houses (PacketHandler.Life.cs).</summary>
+    static partial void RegisterLife();
+
+    /// <summary>The interface's packets (PacketHandler.Interface.cs), once its files are in the build.</summary>
+    static partial void RegisterInterface();
+
+    /// <summary>Ce que le serveur dit du ki, du vol, de l'esquive et du sprint (PacketHandler.Ki.cs).</summary>
+    static partial void RegisterKi();
 
     private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
 
