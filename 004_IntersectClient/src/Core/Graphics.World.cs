@@ -37,6 +37,7 @@ public static partial class Graphics
         foreach (var entity in entities)
         {
             DrawCasseRowBefore(me, entity);
+            OnEntityDrawingLife(entity);
             entity.Draw();
         }
 
@@ -106,6 +107,9 @@ public static partial class Graphics
     /// celles du combat.
     /// </summary>
     static partial void OnGroundDrawnLife();
+
+    /// <summary>Juste avant chaque entité : ce qui se range avec elle (les maisons et leurs meubles, par rangée).</summary>
+    static partial void OnEntityDrawingLife(Entity entity);
 
     static partial void OnEntitiesDrawnLife();
 

@@ -88,13 +88,14 @@ public sealed class CasseTests : IDisposable
                 new CasseEtatPacket { Objet = 2, Partie = 1, Etat = CasseEtat.Feu, Points = 30, PointsMax = 80, FeuMs = 5000 },
             ],
         });
+        var apres = Intersect.Framework.Core.Timing.Global.Milliseconds;
 
         // The part only in the old states is gone; the burning one started 5 s ago.
         Assert.Null(Casse.EtatDe(_mapId, 1, 0));
         var feu = Casse.EtatDe(_mapId, 2, 1);
         Assert.NotNull(feu);
         Assert.Equal((CasseEtat.Feu, 30, 80), (feu.Etat, feu.Points, feu.Max));
-        Assert.InRange(avant - feu.Depuis, 4990, 5100);
+        Assert.InRange(feu.Depuis, avant - 5000, apres - 5000);
         Assert.Equal([2], _map.CasseObjets);
     }
 }
