@@ -1,25 +1,13 @@
 using Intersect.Network.Packets.Server;
 
-// The smallest versions of the classes that the map features (Casse, Meteo, Feuillage) and ChronoImage
-// call and whose first-commit files are not in the build yet (KiLight.cs, CombatFeedback.cs,
-// Figurants.cs, Flight.cs, Heritage*.cs: the combat and town-life features; ConseilDePerformances.cs:
-// the interface's alert). Only the members those files call are here, each doing what it does while its
-// feature is absent. Delete each class here when its file enters the build: its real members replace it.
-
-namespace Intersect.Client.Core
-{
-    /// <summary>Sans l'interface, pas de conseil de performances à afficher.</summary>
-    internal static class ConseilDePerformances
-    {
-        public static void Bilan(double imageMoyenneMs)
-        {
-        }
-    }
-}
+// The smallest versions of the classes that the map features (Casse, Meteo, Feuillage) call and whose
+// first-commit files are not in the build yet (KiLight.cs, CombatFeedback.cs, Figurants.cs, Flight.cs,
+// Heritage*.cs: the combat and town-life features). Only the members those files call are here, each
+// doing what it does while its feature is absent. Delete each class here when its file enters the build:
+// its real members replace it.
 
 namespace Intersect.Client.Entities
 {
-
     /// <summary>La lumière d'un point du monde (la même que celle de KiLight.cs).</summary>
     public static class KiLight
     {
