@@ -27,17 +27,21 @@ public static partial class Graphics
             map.DrawLayers(layers.LowerLayers);
         }
 
+        DrawMapsGround(maps);
         OnGroundDrawn();
         OnGroundDrawnLife();
         OnKiGroundDrawn();
 
         var entities = VisibleEntities(maps);
+        PrepareCasseRows(me);
         foreach (var entity in entities)
         {
+            DrawCasseRowBefore(me, entity);
             OnEntityDrawingLife(entity);
             entity.Draw();
         }
 
+        DrawCasseRowsLeft();
         OnEntitiesDrawn();
         OnEntitiesDrawnLife();
         OnKiEntitiesDrawn();
@@ -47,11 +51,14 @@ public static partial class Graphics
             map.DrawLayers(layers.MiddleLayers);
         }
 
+        var foliageOpen = Feuillage.Commencer();
         foreach (var map in maps)
         {
             map.DrawLayers(layers.UpperLayers);
         }
 
+        Feuillage.Finir(foliageOpen);
+        DrawMapsSky(maps);
         OnUpperLayersDrawn();
         OnUpperLayersDrawnLife();
         OnKiUpperLayersDrawn();
@@ -72,6 +79,15 @@ public static partial class Graphics
         OnWorldDrawn();
         OnWorldDrawnLife();
         OnKiWorldDrawn();
+    }
+
+    /// <summary>Après l'éclairage : ce qui brille dans la nuit (fenêtres, pluie, reflets, éclairs).</summary>
+    static partial void DrawAfterDark()
+    {
+        if (Globals.Me != null && Globals.GameState == GameStates.InGame)
+        {
+            Meteo.DessinerApresNuit();
+        }
     }
 
     /// <summary>Après le sol, avant les entités (les ombres, les marques au sol).</summary>

@@ -18,6 +18,7 @@ public static partial class PacketHandler
         RegisterGameData();
         RegisterGlobals();
         RegisterWorld();
+        RegisterMaps();
         RegisterCombat();
         RegisterLife();
         RegisterInterface();
