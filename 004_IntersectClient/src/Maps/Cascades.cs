@@ -159,14 +159,19 @@ internal static class Cascades
     }
 
     /// <summary>
-    /// Les pixels de la carte où l'eau tombe : les lignes de rideau des tuiles de chute données, en (x, y)
-    /// pixels du coin de la tuile et rangée depuis la lèvre, là où les poses sont opaques.
+    /// Les pixels de la carte où l'eau tombe : les lignes de rideau des tuiles de chute données (le coin de la
+    /// tuile en pixels et sa rangée depuis la lèvre), là où une pose dessinée sur cette tuile est opaque.
     /// </summary>
-    internal static bool[] Masque<T>(List<T> poses, List<(int, int, int)> chutes, int largeur, int hauteur)
+    internal static bool[] Masque(
+        List<(byte[] Pixels, int L, int H, int Ox, int Oy, int W, int T, (int Ox, int Oy) Pose)> poses,
+        List<(int, int, int)> chutes,
+        int largeur,
+        int hauteur
+    )
     {
         var masque = new bool[largeur * hauteur];
         var tuile = Options.Instance.Map.TileHeight;
-        var largeurTuile = Options.Instance.Map.TileWidth;
+        var parCase = poses.ToLookup(p => p.Pose);
         foreach (var (x0, y0, rangee) in chutes)
         {
             if (LignesDeChute(rangee, tuile) is not var (premiere, derniere))
@@ -174,13 +179,22 @@ internal static class Cascades
                 continue;
             }
 
-            for (var y = y0 + premiere; y <= y0 + derniere && y < hauteur; y++)
+            foreach (var pose in parCase[(x0, y0)])
             {
-                for (var x = x0; x < x0 + largeurTuile && x < largeur; x++)
+                for (var ligne = premiere; ligne <= derniere && ligne < pose.T; ligne++)
                 {
-                    if (x >= 0 && y >= 0)
+                    for (var colonne = 0; colonne < pose.W; colonne++)
                     {
-                        masque[y * largeur + x] = true;
+                        var (x, y, sx, sy) = (x0 + colonne, y0 + ligne, pose.Ox + colonne, pose.Oy + ligne);
+                        if (x < 0 || y < 0 || x >= largeur || y >= hauteur || sx >= pose.L || sy >= pose.H)
+                        {
+                            continue;
+                        }
+
+                        if (pose.Pixels[(sy * pose.L + sx) * 4 + 3] >= 128)
+                        {
+                            masque[y * largeur + x] = true;
+                        }
                     }
                 }
             }

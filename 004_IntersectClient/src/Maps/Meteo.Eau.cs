@@ -26,7 +26,8 @@ public static partial class Meteo
     private static Analyse? AnalyseEn(float x, float y, out MapInstance? carte)
     {
         var (px, py) = ((int)MathF.Floor(x), (int)MathF.Floor(y));
-        if (_analyseEau is { } derniere && _carteEau is { } sienne && Contient(derniere, sienne, px, py))
+        if (_analyseEau is { } derniere && _carteEau is { } sienne && Contient(derniere, sienne, px, py) &&
+            Analyses.TryGetValue(sienne.Id, out var encore) && ReferenceEquals(encore, derniere))
         {
             carte = sienne;
             return derniere;
