@@ -9,10 +9,13 @@ public static partial class Main
     /// <summary>Le tour du monde à chaque image : les cartes reçues s'installent, puis tout bouge.</summary>
     static partial void UpdateWorld()
     {
+        Meteo.HorsDuJeu();
         if (Globals.GameState != GameStates.InGame)
         {
             return;
         }
+
+        InstallMaps();
 
         if (Globals.NeedsMaps && Globals.Me != null && Globals.GridMaps.ContainsKey(Globals.Me.MapId))
         {
@@ -25,7 +28,9 @@ public static partial class Main
             map.Update();
         }
 
-        foreach (var entity in Globals.Entities.Values.ToArray())
+        var fige = false;
+        MondeFige(ref fige);
+        foreach (var entity in fige ? [] : Globals.Entities.Values.ToArray())
         {
             if (!entity.Update() && entity != Globals.Me)
             {
@@ -33,9 +38,13 @@ public static partial class Main
             }
         }
 
+        UpdateWeather();
         OnWorldUpdated();
         OnWorldUpdatedLife();
     }
+
+    /// <summary>Les corps restent figés le temps d'un arrêt sur un coup (écrit avec le combat).</summary>
+    static partial void MondeFige(ref bool fige);
 
     /// <summary>Ce que les traits du monde font à chaque image, après les entités.</summary>
     static partial void OnWorldUpdated();
