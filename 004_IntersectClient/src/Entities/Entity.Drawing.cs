@@ -107,11 +107,11 @@ public partial class Entity
         _frameAt = Timing.Global.Milliseconds;
     }
 
-    /// <summary>Relit les planches de l'entité, de sa forme quand elle en a pris une.</summary>
+    /// <summary>Relit les planches de l'entité, de sa forme quand elle en a pris une (<see cref="Transformation.TextureNameFor"/>).</summary>
     public virtual void LoadTextures()
     {
         AnimatedTextures.Clear();
-        var name = string.IsNullOrWhiteSpace(TransformedSprite) ? Sprite : TransformedSprite;
+        var name = Transformation.TextureNameFor(Sprite, TransformedSprite);
         var content = Globals.ContentManager;
 
         if (content == null || string.IsNullOrWhiteSpace(name))
@@ -209,7 +209,7 @@ public partial class Entity
     public bool TryGetFrame(int row, out IGameTexture? texture, out FloatRect source)
     {
         source = default;
-        var name = string.IsNullOrWhiteSpace(TransformedSprite) ? Sprite : TransformedSprite;
+        var name = Transformation.TextureNameFor(Sprite, TransformedSprite);
 
         if (Texture != null && SpriteSheets.ForEntity(name) is { } sheet)
         {

@@ -14,7 +14,14 @@ public static partial class PacketHandler
 {
     static partial void RegisterCombat()
     {
-        On<EchangePacket>(Echanges.OnEchange);
+        // Les techniques de maître prennent leurs propres événements ; les autres sont des échanges de coups.
+        On<EchangePacket>(packet =>
+        {
+            if (!Maitres.OnEchange(packet))
+            {
+                Echanges.OnEchange(packet);
+            }
+        });
         On<CombatImpactPacket>(packet => Differer(packet.AttackerId, () => CombatFeedback.OnImpact(packet)));
         On<GuardPacket>(packet =>
         {

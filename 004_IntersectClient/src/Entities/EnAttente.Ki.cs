@@ -1,0 +1,63 @@
+using System.Globalization;
+
+// The smallest versions of the classes that the ki, flight and combat features call and whose first-commit
+// files are not in the build yet (CityLife.cs, DesertLife.cs, Wildlife.cs, DungeonWorld.cs, MarketWindow.cs,
+// Manette.cs: the town and desert life, the dungeons, the market window, the gamepad). Only the members
+// those files call are here, each doing what it does while its feature is absent. Delete each class here
+// when its file enters the build: its real members replace it.
+
+namespace Intersect.Client.Entities
+{
+    /// <summary>Sans la vie de la ville, personne ne fuit un impact de ki.</summary>
+    public static class CityLife
+    {
+        public static void OnKiImpact(float x, float y, bool big)
+        {
+        }
+    }
+
+    /// <summary>Sans la vie du désert, pas de cratère dans le sable.</summary>
+    public static class DesertLife
+    {
+        public static void OnKiImpact(float x, float y, bool big)
+        {
+        }
+    }
+
+    /// <summary>Sans la faune, rien ne s'envole.</summary>
+    public static class Wildlife
+    {
+        public static void Scare(float x, float y, float radius)
+        {
+        }
+    }
+}
+
+namespace Intersect.Client.Dungeons
+{
+    /// <summary>Sans les donjons, pas de boss colossal à faire trembler.</summary>
+    public static class DungeonWorld
+    {
+        public static void BossFrappe(Entities.Entity boss, Entities.Entity attaquant)
+        {
+        }
+    }
+}
+
+namespace Intersect.Client.Interface.Game
+{
+    /// <summary>La façon dont le marché écrit un montant : les milliers séparés d'une espace.</summary>
+    public class MarketWindow
+    {
+        public static string FormatAmount(long value) => value.ToString("#,0", CultureInfo.InvariantCulture).Replace(',', ' ');
+    }
+}
+
+namespace Intersect.Client.Core.Controls
+{
+    /// <summary>Sans la manette, le clavier et la souris sont seuls en usage.</summary>
+    public static class Manette
+    {
+        public static bool EnUsage => false;
+    }
+}

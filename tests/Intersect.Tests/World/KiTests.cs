@@ -1,0 +1,149 @@
+using System.Text;
+using Intersect.Client.Entities;
+using Intersect.Client.General;
+using Intersect.Client.Maps;
+using Intersect.Client.Networking;
+using Intersect.Config;
+using Intersect.Enums;
+using Intersect.Network.Packets.Server;
+using Xunit;
+
+namespace Intersect.Tests.World;
+
+/// <summary>Le ki, le vol et l'esquive tels que le serveur les dit, sur un joueur posé sur une carte.</summary>
+[Collection(WorldCollection.Name)]
+public sealed class KiTests : IDisposable
+{
+    private readonly Guid _here = Guid.NewGuid();
+
+    private readonly Guid _east = Guid.NewGuid();
+
+    private readonly Player _me = new(Guid.NewGuid());
+
+    public KiTests()
+    {
+        var grid = new Guid[2, 1];
+        grid[0, 0] = _here;
+        grid[1, 0] = _east;
+        Globals.SetMapGrid(grid);
+        Load(_here);
+        Load(_east).VolInterdit = true;
+        Globals.Me = _me;
+        Globals.AddEntity(_me);
+        _me.MoveTo(_here, 5, 5, Direction.Down);
+    }
+
+    private static MapInstance Load(Guid id)
+    {
+        var map = new MapInstance(id) { AttributeData = Encoding.UTF8.GetBytes("[]") };
+        MapInstance.Lookup.Set(id, map);
+
+        return map;
+    }
+
+    public void Dispose() => Globals.ClearWorld();
+
+    [Fact]
+    public void A_takeoff_lifts_the_body_after_its_crouch_and_a_landing_glides_it_down_onto_the_new_tile()
+    {
+        var ground = _me.Origin;
+        PacketHandler.HandlePacket(new EntityFlightPacket(_me.Id, _here, 5, 5, FlightMode.Ki, FlightEvent.Cloud, 0));
+
+        // The crouch keeps the feet on the ground; then the body rises to the ki's height and is drawn there.
+        Assert.False(Flight.IsAirborne(_me));
+        Thread.Sleep(700);
+        Assert.True(Flight.IsAirborne(_me));
+        Assert.Equal(ground.Y - Flight.Altitude(_me), _me.Origin.Y);
+        Assert.Equal(FlightMode.Ki, _me.FlightMode);
+
+        // Landing two tiles further: the entity stands on the new tile at once, but is drawn from where it was.
+        PacketHandler.HandlePacket(new EntityFlightPacket(_me.Id, _here, 7, 5, FlightMode.None, FlightEvent.Land, 0));
+        Assert.Equal((7, 5), (_me.X, _me.Y));
+        Assert.True(Flight.IsGliding(_me));
+        Assert.InRange(_me.Origin.X, ground.X - 1, ground.X + Options.Instance.Map.TileWidth);
+
+        Thread.Sleep(500);
+        Assert.False(Flight.IsAirborne(_me));
+        Assert.False(Flight.IsGliding(_me));
+        Assert.Equal((ground.X + 2 * Options.Instance.Map.TileWidth, ground.Y), (_me.Origin.X, _me.Origin.Y));
+    }
+
+    [Fact]
+    public void A_flyer_is_held_before_a_map_where_flight_is_forbidden_or_missing()
+    {
+        var lastColumn = Options.Instance.Map.MapWidth - 1;
+        _me.MoveTo(_here, lastColumn, 5, Direction.Right);
+
+        Assert.False(Flight.BlocksFlight(_me, new Point(lastColumn - 1, 5)));
+        Assert.True(Flight.BlocksFlight(_me, new Point(lastColumn + 1, 5)));
+        Assert.True(Flight.BlocksFlight(_me, new Point(lastColumn, -1)));
+    }
+
+    [Fact]
+    public void A_dodge_flickers_its_window_then_lands_the_body_on_its_tile_with_its_slide_dropped()
+    {
+        PacketHandler.HandlePacket(new VanishPacket(_me.Id, VanishEvent.Cast, Guid.Empty, 5, 5, 7, 5, (byte)Direction.Right, 400, 1500));
+
+        // The body blinks while the window is open: half its alpha every other slice.
+        var alphas = new HashSet<byte>();
+        var until = Timing.Global.Milliseconds + 300;
+        while (alphas.Count < 2 && Timing.Global.Milliseconds < until)
+        {
+            alphas.Add(Vanish.Flicker(_me, 200));
+            Thread.Sleep(5);
+        }
+
+        Assert.Equal(new byte[] { 100, 200 }, alphas.Order());
+
+        _me.AddDash(new Dash { StartOffset = (-32, 0), EndOffset = (0, 0), StartedAt = Timing.Global.Milliseconds, EndsAt = Timing.Global.Milliseconds + 300 });
+        PacketHandler.HandlePacket(new VanishPacket(_me.Id, VanishEvent.Evaded, Guid.Empty, 5, 5, 7, 5, (byte)Direction.Right, 0, 0));
+
+        Assert.Equal((7, 5, Direction.Right), (_me.X, _me.Y, _me.DirectionFacing));
+        Assert.Null(_me.Dashing);
+        Assert.Empty(_me.DashQueue);
+        Assert.Equal(200, Vanish.Flicker(_me, 200));
+    }
+
+    [Fact]
+    public void The_dodge_gauge_counts_the_tokens_the_server_gave_and_those_that_came_due_since()
+    {
+        _me.Level = 50;
+        Assert.True(Vanish.Jetons(Timing.Global.Milliseconds, out var jetons, out var maximum, out _));
+        Assert.Equal(maximum, jetons);
+
+        var recharge = Options.Instance.Combat.EsquiveJetonRechargeMs;
+        PacketHandler.HandlePacket(new VanishPacket(_me.Id, VanishEvent.Jetons, Guid.Empty, 5, 5, 5, 5, 0, 0, 0) { Jetons = 0, JetonProchainMs = 100 });
+        var now = Timing.Global.Milliseconds;
+        Vanish.Jetons(now, out jetons, out _, out var part);
+        Assert.Equal(0, jetons);
+        Assert.InRange(part, 0.9f, 1f);
+
+        Vanish.Jetons(now + 100 + recharge / 2, out jetons, out _, out part);
+        Assert.Equal(1, jetons);
+        Assert.InRange(part, 0.4f, 0.6f);
+    }
+
+    [Fact]
+    public void A_beam_the_server_shows_makes_its_player_beam_from_in_front_of_the_body_until_it_is_declined()
+    {
+        PacketHandler.HandlePacket(new EntityBeamPacket(_me.Id, EntityType.Player, _here, BeamPhase.Firing, 0f, 1, Guid.Empty, 8f));
+
+        Assert.True(_me.IsBeaming);
+        Assert.True(KiBeam.IsActive(_me));
+        Assert.True(KiBeam.OrigineDuTir(_me) is var (x, _) && x > _me.Center.X);
+
+        PacketHandler.HandlePacket(new EntityBeamPacket(_me.Id, EntityType.Player, _here, BeamPhase.Declined, 0f, 1, Guid.Empty, 8f));
+        Assert.Equal(BeamPhase.Declined, KiBeam.PhaseOf(_me));
+        Assert.False(_me.IsBeaming);
+        Assert.Null(KiBeam.OrigineDuTir(_me));
+    }
+
+    [Fact]
+    public void The_form_taken_keeps_the_own_sprite_only_for_kaioken_on_the_own_effigy()
+    {
+        Assert.Equal("goku.png", Transformation.TextureNameFor("goku.png", null));
+        Assert.Equal("goku.png", Transformation.TextureNameFor("goku.png", "goku_kaioken.png"));
+        Assert.Equal("vegeta_kaioken.png", Transformation.TextureNameFor("goku.png", "vegeta_kaioken.png"));
+        Assert.Equal("goku_ssj.png", Transformation.TextureNameFor("goku.png", "goku_ssj.png"));
+    }
+}
