@@ -97,7 +97,7 @@ internal abstract class FenetreCharte : Base
 
     private readonly record struct Zone(Rectangle Rect, string Cle, Action? Action, string? Son = null);
 
-    protected readonly record struct LigneBulle(string Nom, string Valeur, long Ecart, string? TexteEcart);
+    protected readonly record struct LigneBulle(string Nom, string Valeur, long Ecart, string? TexteEcart = null);
 
     protected readonly record struct Puce(
         string Cle,

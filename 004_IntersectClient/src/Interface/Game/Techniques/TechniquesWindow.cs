@@ -935,7 +935,7 @@ public sealed class TechniquesWindow : CharteScreen
                 ),
                 TechniqueArt.Alpha(new Color(255, 255, 160, 40), 0.9f * (1 - pulse)),
                 additive: true,
-                textureName: "tech_lueur_couleur.png"
+                texture: "tech_lueur_couleur.png"
             );
             TechniqueArt.GlowRect(
                 renderer,
@@ -947,7 +947,7 @@ public sealed class TechniquesWindow : CharteScreen
                 ),
                 TechniqueArt.Alpha(TechniqueArt.White, 0.9f * (1 - pulse)),
                 additive: true,
-                textureName: "tech_lueur_coeur.png"
+                texture: "tech_lueur_coeur.png"
             );
         }
 
@@ -1049,13 +1049,13 @@ public sealed class TechniquesWindow : CharteScreen
             var titleLeft = centerX - titleSpan.X / 2;
             var titleTop = titleY - titleSpan.Y / 2;
             TechniqueArt.GlowRect(renderer, new Rectangle(titleLeft - _d.L(40), titleY - _d.L(80), titleSpan.X + _d.L(80), _d.L(160)),
-                TechniqueArt.Alpha(new Color(255, 255, 160, 50), 0.7f * vName), additive: false, textureName: "tech_lueur.png");
+                TechniqueArt.Alpha(new Color(255, 255, 160, 50), 0.7f * vName), additive: false, texture: "tech_lueur.png");
             TechniqueArt.Styled(renderer, TechniqueArt.Display, this.Pt(titleSize), title,
-                titleLeft, titleTop + _d.L(4), TechniqueArt.Stops.Solid(new Color(255, 42, 18, 4)), vName, centered: true);
+                titleLeft, titleTop + _d.L(4), TechniqueArt.Stops.Solid(new Color(255, 42, 18, 4)), vName, italic: true);
             TechniqueArt.Styled(renderer, TechniqueArt.Display, this.Pt(titleSize), title,
                 titleLeft, titleTop,
                 new TechniqueArt.Stops(TechniqueArt.White, 0.3f, new Color(255, 255, 211, 106), 0.65f, TechniqueArt.Ki),
-                vName, centered: true);
+                vName, italic: true);
         }
 
         streakTop += 118;
@@ -1173,7 +1173,7 @@ public sealed class TechniquesWindow : CharteScreen
                 TechniqueArt.GlowRect(
                     renderer,
                     new Rectangle(seal.X - _d.L(12), seal.Y - _d.L(6), seal.Width + _d.L(24), seal.Height + _d.L(12)),
-                    A(color, 0.6f), additive: true, textureName: "tech_lueur.png"
+                    A(color, 0.6f), additive: true, texture: "tech_lueur.png"
                 );
             }
             else
@@ -1395,7 +1395,7 @@ public sealed class TechniquesWindow : CharteScreen
             TechniqueArt.GlowRect(
                 renderer,
                 new Rectangle(seal.X - _d.L(14), seal.Y, seal.Width + _d.L(28), seal.Height),
-                A(color, 0.55f), additive: true, textureName: "tech_lueur.png"
+                A(color, 0.55f), additive: true, texture: "tech_lueur.png"
             );
         }
         else
@@ -1458,7 +1458,7 @@ public sealed class TechniquesWindow : CharteScreen
                 var pulse = 0.5f - 0.5f * MathF.Cos(Timing.Global.MillisecondsUtc / 1600f * MathF.PI * 2);
                 TechniqueArt.GlowRect(renderer,
                     new Rectangle(badge.X - _d.L(14), badge.Y - _d.L(10), badge.Width + _d.L(28), badge.Height + _d.L(20)),
-                    A(TechniqueArt.Gold, 0.45f * pulse), additive: true, textureName: "tech_lueur.png");
+                    A(TechniqueArt.Gold, 0.45f * pulse), additive: true, texture: "tech_lueur.png");
                 TechniqueArt.Patch(renderer, "tech_biais4.png", badge, A(TechniqueArt.Mix(TechniqueArt.Gold, TechniqueArt.White, 1 - 0.2f * pulse)), 5);
                 TechniqueArt.Spaced(renderer, TechniqueArt.Label, this.Pt(12), ready, badge.X + _d.L(7), stageLineY, readyLetters, A(new Color(255, 26, 18, 6)));
             }
@@ -1525,12 +1525,12 @@ public sealed class TechniquesWindow : CharteScreen
         var textTop = textY - span.Y / 2;
         var centerX = _d.X(624);
         TechniqueArt.GlowRect(renderer, new Rectangle(centerX - _d.L(20), textY - _d.L(46), span.X + _d.L(40), _d.L(92)),
-            A(color, 0.3f), additive: false, textureName: "tech_lueur.png");
+            A(color, 0.3f), additive: false, texture: "tech_lueur.png");
         TechniqueArt.Styled(renderer, TechniqueArt.Display, this.Pt(size), title, centerX, textTop + _d.L(3),
-            TechniqueArt.Stops.Solid(TechniqueArt.Black), 0.6f * _fade, centered: true);
+            TechniqueArt.Stops.Solid(TechniqueArt.Black), 0.6f * _fade, italic: true);
         TechniqueArt.Styled(renderer, TechniqueArt.Display, this.Pt(size), title, centerX, textTop,
             new TechniqueArt.Stops(TechniqueArt.White, 0.35f, TechniqueArt.Mix(color, TechniqueArt.White, 0.6f), 0.7f, color),
-            _fade, centered: true);
+            _fade, italic: true);
 
         var description = string.IsNullOrWhiteSpace(spell.Description)
             ? Strings.Techniques.NoDescription.ToString()
@@ -1669,7 +1669,7 @@ public sealed class TechniquesWindow : CharteScreen
                 TechniqueArt.GlowRect(
                     renderer,
                     new Rectangle(frame.X - _d.L(12), frame.Y - _d.L(12), frame.Width + _d.L(24), frame.Height + _d.L(24)),
-                    A(color, 0.3f), additive: true, textureName: "tech_lueur.png"
+                    A(color, 0.3f), additive: true, texture: "tech_lueur.png"
                 );
                 TechniqueArt.Image(renderer, "tech_pip.png", frame, A(TechniqueArt.Mix(color, TechniqueArt.Black, 0.55f)));
                 TechniqueArt.Image(renderer, "tech_pip_haut.png", frame, A(TechniqueArt.Mix(color, TechniqueArt.White, 0.85f)));
@@ -2152,14 +2152,14 @@ public sealed class TechniquesWindow : CharteScreen
                 TechniqueArt.GlowRect(
                     renderer,
                     new Rectangle(rect.X - _d.L(12), rect.Y - _d.L(12), rect.Width + _d.L(24), rect.Height + _d.L(24)),
-                    A(color, 0.4f), additive: true, textureName: "tech_lueur.png"
+                    A(color, 0.4f), additive: true, texture: "tech_lueur.png"
                 );
             }
 
             TechniqueArt.Fill(renderer, rect, A(BarBack));
             if (chosen)
             {
-                TechniqueArt.GlowRect(renderer, rect, A(color, 0.25f), additive: true, textureName: "tech_lueur.png");
+                TechniqueArt.GlowRect(renderer, rect, A(color, 0.25f), additive: true, texture: "tech_lueur.png");
             }
 
             TechniqueArt.Outline(renderer, rect, A(chosen ? color : hot ? TechniqueArt.Soft : TechniqueArt.Line), 1);
@@ -2411,7 +2411,7 @@ public sealed class TechniquesWindow : CharteScreen
             TechniqueArt.GlowRect(
                 renderer,
                 new Rectangle(button.X - _d.L(spread), button.Y - _d.L(spread), button.Width + _d.L(spread * 2), button.Height + _d.L(spread * 2)),
-                A(new Color(255, 255, 170, 60), hot ? 0.8f : 0.45f), additive: false, textureName: "tech_lueur.png"
+                A(new Color(255, 255, 170, 60), hot ? 0.8f : 0.45f), additive: false, texture: "tech_lueur.png"
             );
         }
 
@@ -2503,8 +2503,8 @@ public sealed class TechniquesWindow : CharteScreen
         var bounds = new Rectangle((int)MathF.Round(SX(x) - reach), (int)MathF.Round(SY(y) - reach), (int)MathF.Round(reach * 2), (int)MathF.Round(reach * 2));
 
         // A coloured halo with a white core.
-        TechniqueArt.GlowRect(renderer, bounds, A(color, alpha), additive: true, textureName: "tech_lueur_couleur.png");
-        TechniqueArt.GlowRect(renderer, bounds, A(TechniqueArt.White, alpha), additive: true, textureName: "tech_lueur_coeur.png");
+        TechniqueArt.GlowRect(renderer, bounds, A(color, alpha), additive: true, texture: "tech_lueur_couleur.png");
+        TechniqueArt.GlowRect(renderer, bounds, A(TechniqueArt.White, alpha), additive: true, texture: "tech_lueur_coeur.png");
     }
 
     private void SceneFill(Intersect.Client.Framework.Gwen.Renderer.Base renderer, float x, float y, float width, float height, Color color)
@@ -2901,7 +2901,7 @@ public sealed class TechniquesWindow : CharteScreen
                 (int)MathF.Round(beam * 2 * _zoom)
             );
 
-            TechniqueArt.GlowRect(renderer, beamBounds, A(tint, alpha), additive: true, textureName: "tech_faisceau.png");
+            TechniqueArt.GlowRect(renderer, beamBounds, A(tint, alpha), additive: true, texture: "tech_faisceau.png");
         }
 
         SceneGlow(renderer, player + 14, fromY, thickness * 1.8f, color, 0.9f);
@@ -3034,7 +3034,7 @@ public sealed class TechniquesWindow : CharteScreen
             var halfWidth = 6 - MathF.Abs(spread) * 2;
             var x = centerX + spread * 13;
             var bounds = new Rectangle(SX(x - halfWidth), SY(floor - height), (int)MathF.Round(halfWidth * 2 * _zoom), (int)MathF.Round(height * _zoom));
-            TechniqueArt.GlowRect(renderer, bounds, A(aura, 0.75f), additive: true, textureName: "tech_flamme.png");
+            TechniqueArt.GlowRect(renderer, bounds, A(aura, 0.75f), additive: true, texture: "tech_flamme.png");
         }
     }
 
@@ -3561,7 +3561,7 @@ public sealed class TechniquesWindow : CharteScreen
                 TechniqueArt.GlowRect(
                     renderer,
                     new Rectangle(rect.X - _d.L(14), rect.Y - _d.L(14), rect.Width + _d.L(28), rect.Height + _d.L(28)),
-                    A(couleur, 0.65f), additive: true, textureName: "tech_lueur.png"
+                    A(couleur, 0.65f), additive: true, texture: "tech_lueur.png"
                 );
                 TechniqueArt.Fill(renderer, rect, A(TechniqueArt.Mix(couleur, BarBack, 0.28f)));
                 TechniqueArt.Outline(renderer, rect, A(TechniqueArt.Mix(couleur, TechniqueArt.White, 0.8f)), Math.Max(2, _d.L(2)));
@@ -3596,7 +3596,7 @@ public sealed class TechniquesWindow : CharteScreen
             TechniqueArt.GlowRect(
                 renderer,
                 new Rectangle(rect.X - spread, rect.Y - spread, rect.Width + spread * 2, rect.Height + spread * 2),
-                A(couleur, 0.7f * (1 - progress)), additive: true, textureName: "tech_lueur.png"
+                A(couleur, 0.7f * (1 - progress)), additive: true, texture: "tech_lueur.png"
             );
             TechniqueArt.Outline(renderer, rect, A(TechniqueArt.Mix(TechniqueArt.White, couleur, 1 - progress), 1 - progress), Math.Max(2, _d.L(2)));
         }
