@@ -15,6 +15,7 @@ public sealed partial class GameServer
     {
         On<UseItemPacket>(OnUseItem);
         On<DropItemPacket>(OnDropItem);
+        On<SwapItemsPacket>(OnSwapItems);
         On<UnequipItemPacket>(OnUnequipItem);
         On<UpgradeStatPacket>(OnUpgradeStat);
         On<ReinitialiserLesPointsPacket>(OnResetPoints);
@@ -155,6 +156,27 @@ public sealed partial class GameServer
         {
             TakeItem(session, packet.Slot, Math.Min(Math.Max(1, packet.Quantity), character.Inventory[packet.Slot].Quantity));
         }
+    }
+
+    /// <summary>
+    /// Two inventory slots trade places; a worn item stays worn from its new slot.
+    /// </summary>
+    private void OnSwapItems(Session session, SwapItemsPacket packet)
+    {
+        var character = session.Character!;
+        if (packet.From < 0 || packet.To < 0 || packet.From >= character.Inventory.Length || packet.To >= character.Inventory.Length)
+        {
+            return;
+        }
+
+        (character.Inventory[packet.From], character.Inventory[packet.To]) = (character.Inventory[packet.To], character.Inventory[packet.From]);
+        for (var worn = 0; worn < character.Equipment.Length; worn++)
+        {
+            character.Equipment[worn] = character.Equipment[worn] == packet.From ? packet.To : character.Equipment[worn] == packet.To ? packet.From : character.Equipment[worn];
+        }
+
+        SendInventory(session, packet.From, packet.To);
+        SendEquipment(session);
     }
 
     private void OnUnequipItem(Session session, UnequipItemPacket packet)

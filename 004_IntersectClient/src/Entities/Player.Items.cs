@@ -106,6 +106,25 @@ public partial class Player
         PacketSender.SendDropItem(slot, Math.Max(1, item.Quantity));
     }
 
+    /// <summary>
+    /// Échange deux cases du sac : tout de suite à l'écran (l'équipement porté suit sa case), puis chez le serveur.
+    /// </summary>
+    public void SwapItems(int from, int to)
+    {
+        if (from == to || from < 0 || to < 0 || from >= Inventory.Length || to >= Inventory.Length)
+        {
+            return;
+        }
+
+        (Inventory[from], Inventory[to]) = (Inventory[to], Inventory[from]);
+        for (var index = 0; index < MyEquipment.Length; index++)
+        {
+            MyEquipment[index] = MyEquipment[index] == from ? to : MyEquipment[index] == to ? from : MyEquipment[index];
+        }
+
+        PacketSender.SendSwapItems(from, to);
+    }
+
     /// <summary>Lance la technique d'une case du livre, sur la cible.</summary>
     public void TryUseSpell(int slot)
     {
@@ -187,13 +206,35 @@ public partial class Player
         }
 
         var capacite = ReglesDeCharge.Capacite(Level, ProfessionLevels, bonus);
+        var niveauxDeMetier = ProfessionLevels.Sum(niveau => Math.Max(0, niveau - 1));
 
-        return new Charge(porte, capacite, capsule);
+        return new Charge(porte, capacite, capsule)
+        {
+            ParLeNiveau = ReglesDeCharge.ParNiveau * Math.Max(0, Level),
+            NiveauxDeMetier = niveauxDeMetier,
+            ParLesMetiers = ReglesDeCharge.BonusDesMetiers(ProfessionLevels),
+            ParLaCapsule = bonus,
+        };
     }
 
-    /// <summary>Le poids porté et la capacité de charge.</summary>
+    /// <summary>Le poids porté et la capacité de charge, avec les parts qui font cette capacité.</summary>
     public sealed record Charge(long Porte, long Capacite, Guid Capsule)
     {
+        /// <summary>La part du niveau du joueur.</summary>
+        public int ParLeNiveau { get; init; }
+
+        /// <summary>Les niveaux de métier qui comptent (le premier de chaque métier n'apporte rien).</summary>
+        public int NiveauxDeMetier { get; init; }
+
+        /// <summary>La part des métiers.</summary>
+        public int ParLesMetiers { get; init; }
+
+        /// <summary>La part de la meilleure capsule du sac.</summary>
+        public int ParLaCapsule { get; init; }
+
+        /// <summary>Le poids porté, en pour cent de la capacité.</summary>
+        public int Pourcent => Capacite > 0 ? (int)(Porte * 100 / Capacite) : 0;
+
         /// <summary>Le joueur porte plus qu'il ne peut.</summary>
         public bool Surcharge => Porte > Capacite;
 

@@ -22,6 +22,10 @@ public static partial class Strings
         public static LocalizedString CategoryQuest = new("Quête");
         public static LocalizedString CategoryTechniques = new("Techniques");
         public static LocalizedString CategoryAll = new("Tout");
+        public static LocalizedString BagHeading = new("Sac");
+        public static LocalizedString BagCount = new("{00} objets");
+        public static LocalizedString BagFiltered = new("{00} sur {01} objets");
+        public static LocalizedString Search = new("Chercher un objet…");
         public static LocalizedString Cooldown = new("Recharge");
         public static LocalizedString Seconds = new("{00} s");
         public static LocalizedString TitlesHeading = new("Titres");

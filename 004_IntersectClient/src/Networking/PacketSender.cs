@@ -62,6 +62,8 @@ public static class PacketSender
 
     public static void SendDropItem(int slot, int quantity) => Network.SendPacket(new DropItemPacket(slot, quantity));
 
+    public static void SendSwapItems(int from, int to) => Network.SendPacket(new SwapItemsPacket(from, to));
+
     public static void SendUseSpell(int slot, Guid targetId = default) => Network.SendPacket(new UseSpellPacket(slot, targetId));
 
     public static void SendUnequipItem(int slot) => Network.SendPacket(new UnequipItemPacket(slot));

@@ -39,18 +39,6 @@ public class MapSound : Sound
     /// <summary>Still heard while the world is silenced.</summary>
     public bool IgnoresSilence { get; set; }
 
-    public float Pitch
-    {
-        get => mSound?.Pitch ?? 0f;
-        set
-        {
-            if (mSound != null)
-            {
-                mSound.Pitch = value;
-            }
-        }
-    }
-
     public void UpdatePosition(int x, int y, Guid mapId)
     {
         _x = x;

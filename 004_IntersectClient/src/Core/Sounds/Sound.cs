@@ -56,6 +56,19 @@ public class Sound
 
     public bool Loaded { get; protected set; }
 
+    /// <summary>The sound's pitch, -1 (an octave down) to 1 (an octave up).</summary>
+    public float Pitch
+    {
+        get => mSound?.Pitch ?? 0f;
+        set
+        {
+            if (mSound != null)
+            {
+                mSound.Pitch = value;
+            }
+        }
+    }
+
     /// <summary>Advances the sound by one frame; false once it is over.</summary>
     public virtual bool Update()
     {

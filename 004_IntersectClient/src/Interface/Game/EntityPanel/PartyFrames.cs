@@ -15,6 +15,7 @@ using Intersect.Client.Framework.Gwen.Renderer;
 using Intersect.Enums;
 using Intersect.GameObjects;
 using Color = Intersect.Color;
+using Vitals = Intersect.Enums.Vital;
 
 namespace Intersect.Client.Interface.Game.EntityPanel;
 

@@ -467,7 +467,7 @@ internal sealed partial class FenetreInventaire
         if (envoyees)
         {
             _valideA = Timing.Global.MillisecondsUtc;
-            this.Son("valider", 0f);
+            Son("valider", 0f);
         }
     }
 

@@ -293,11 +293,10 @@ internal sealed partial class FenetreInventaire
         var libelles = effets.Select(
             effet => $"{effet.Label} {PersonnageScreen.Signe(effet.Amount, true)}"
         ).ToList();
-        var largeurs = libelles.Select(libelle => _renderer!.MeasureText(libelle, TechniqueArt.Body, _d.L(12f)).X).ToList();
+        var etiquette = new EtiquetteBonus { renderer = renderer, fenetre = this, hauteur = hauteurLigne };
+        var largeurs = libelles.Select(etiquette.LargeurTexte).ToList();
         // Largeur de la puce « +n » qui résume l'excédent.
-        int Largeur(int n) => _renderer!.MeasureText(
-            "+" + n.ToString(CultureInfo.InvariantCulture), TechniqueArt.Body, _d.L(12f)
-        ).X + _d.L(16f);
+        int Largeur(int n) => etiquette.LargeurBonus(n);
 
         var depart = zone.X + TechniqueArt.TextMiddle(
             renderer, TechniqueArt.Body, Pt(12f), Strings.Inventaire.BonusFromGear.ToString(),
@@ -349,14 +348,14 @@ internal sealed partial class FenetreInventaire
         }
         foreach (var (item, x, ligneInscrite) in placer)
         {
-            PuceBonus(
-                renderer, libelles[item], x, zone.Y + ligneInscrite * pasLigne, largeurs[item]
+            etiquette.Dessiner(
+                libelles[item], x, zone.Y + ligneInscrite * pasLigne, largeurs[item]
             );
         }
         if (reste > 0)
         {
-            PuceBonus(
-                renderer, "+" + reste.ToString(CultureInfo.InvariantCulture), puce,
+            etiquette.Dessiner(
+                "+" + reste.ToString(CultureInfo.InvariantCulture), puce,
                 zone.Y + pasLigne, Largeur(reste)
             );
         }

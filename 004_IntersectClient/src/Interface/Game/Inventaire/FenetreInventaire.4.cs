@@ -30,7 +30,7 @@ namespace Intersect.Client.Interface.Game.Inventaire
 		private readonly List<int> _vides = new List<int>();
 		private readonly List<int> _montrees = new List<int>();
 		private readonly int[] _comptes = new int[Enum.GetValues<Categorie>().Length];
-		private readonly List<(PanoplieDescriptor, int, int)> _panopliesPortees = new List<(PanoplieDescriptor, int, int)>();
+		private readonly List<(PanoplieDescriptor Panoplie, int Portees, int Taille)> _panopliesPortees = new List<(PanoplieDescriptor Panoplie, int Portees, int Taille)>();
 		private bool _vueSale = true;
 		private int _appuiSac = -1;
 		private int _appuiEmplacement = -1;

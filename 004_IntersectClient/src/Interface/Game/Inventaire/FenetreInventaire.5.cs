@@ -61,7 +61,7 @@ internal sealed partial class FenetreInventaire : FenetreCharte
         Son("raccourci");
         // Only hotkeys 0 to 9 map to a key name, counted from Key1. Any other index, or a key with
         // no name, uses the generic "put on bar" text.
-        var touche = raccourci is >= 0 and < 10 ? DropdownPanel.KeyOf(Control.Key1 + raccourci) : null;
+        var touche = raccourci is >= 0 and < 10 ? DropdownPanel.KeyOf(Control.Hotkey1 + raccourci) : null;
         Annoncer(string.IsNullOrWhiteSpace(touche)
             ? Strings.Inventaire.PutOnBar.ToString(nom)
             : Strings.Inventaire.PutOnKey.ToString(nom, touche.Trim().ToUpperInvariant()));

@@ -21,68 +21,6 @@ internal sealed partial class FenetreInventaire : FenetreCharte
 
     private enum Pointe { Rien, Sac, Porte, Vide, Panoplie, Autre }
 
-    private readonly partial struct Entree : IEquatable<Entree>
-    {
-        /// <summary>
-        /// Relies on the struct's own Equals, so it matches field-by-field comparison rather than
-        /// reference identity.
-        /// </summary>
-        public static bool operator ==(Entree left, Entree right) => left.Equals(right);
-
-        public override int GetHashCode()
-        {
-            // Fields are mixed in the same order Equals compares them, so entries equal under
-            // Equals always produce the same hash.
-            var hash = EqualityComparer<int>.Default.GetHashCode(etx);
-            // Each step multiplies by a fixed odd constant before adding the next field, so
-            // swapping two field values usually changes the result; int overflow wraps silently in
-            // the default unchecked context.
-            hash = hash * -1521134295 + EqualityComparer<ItemDescriptor>.Default.GetHashCode(ety);
-            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(etz);
-            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(eua);
-            hash = hash * -1521134295 + EqualityComparer<Categorie>.Default.GetHashCode(eub);
-            hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(euc);
-            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(eud);
-            return hash;
-        }
-
-        public override bool Equals(object obj) => obj is Entree autre && Equals(autre);
-
-        /// <summary>
-        /// Equality covers all seven fields; two entries for the same item in different slots or
-        /// with different quantities are not equal.
-        /// </summary>
-        public bool Equals(Entree other) =>
-            EqualityComparer<int>.Default.Equals(etx, other.etx) &&
-            EqualityComparer<ItemDescriptor>.Default.Equals(ety, other.ety) &&
-            EqualityComparer<int>.Default.Equals(etz, other.etz) &&
-            EqualityComparer<int>.Default.Equals(eua, other.eua) &&
-            EqualityComparer<Categorie>.Default.Equals(eub, other.eub) &&
-            EqualityComparer<bool>.Default.Equals(euc, other.euc) &&
-            EqualityComparer<int>.Default.Equals(eud, other.eud);
-
-        /// <summary>
-        /// Out parameters follow declaration order, so positional patterns on Entree depend on this
-        /// ordering.
-        /// </summary>
-        public void Deconstruct(
-            out int Case,
-            out ItemDescriptor Objet,
-            out int Quantite,
-            out int Rarete,
-            out Categorie Categorie,
-            out bool Meilleur,
-            out int NiveauRequis)
-        {
-            Case = this.Case;
-            Objet = this.Objet;
-            Quantite = this.Quantite;
-            Rarete = this.Rarete;
-            Categorie = this.Categorie;
-            Meilleur = this.Meilleur;
-            NiveauRequis = this.NiveauRequis;
-        }
-    }
 
     private readonly record struct Ecart(long Valeur, Color Couleur);
 

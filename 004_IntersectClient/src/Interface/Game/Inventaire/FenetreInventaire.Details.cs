@@ -12,12 +12,12 @@ using Intersect.Framework.Core.GameObjects.Panoplies;
 using Intersect.Client.Interface.Game.EntityPanel;
 using Intersect.Client.Interface.Game.Personnage;
 using Intersect.Client.Interface.Game.Techniques;
-using Intersect.Client.Network;
 using Intersect.Models;
-using Character = Intersect.Client.Entities.Player;
 using Frame = Intersect.Client.Interface.Game.Techniques.FenetreCharte.Bulle;
 
 namespace Intersect.Client.Interface.Game.Inventaire;
+
+using Character = Intersect.Client.Entities.Player;
 
 /// <summary>
 /// Ce qu'on écrit quand on pose la loupe sur un objet : son effet, ce qu'il
@@ -564,7 +564,7 @@ internal sealed partial class FenetreInventaire
         {
             var lignes = string.Join(
                 ", ",
-                Interface.Game.DescriptionWindows.ItemDescriptionWindow.Lignes(palier)
+                DescriptionWindows.ItemDescriptionWindow.Lignes(palier)
             );
             bulle.Paliers.Add(
                 (

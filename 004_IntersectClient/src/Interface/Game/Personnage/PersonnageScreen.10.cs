@@ -297,7 +297,7 @@ public sealed partial class PersonnageScreen : CharteScreen
     /// <summary>
     /// La place de chaque emplacement d'équipement autour de la silhouette du personnage.
     /// </summary>
-    private static readonly Dictionary<string, (float, float)> PlacesEmplacements = new()
+    private static readonly Dictionary<string, (float X, float Y)> PlacesEmplacements = new()
     {
         ["tete"] = (76, 140),
         ["tenue"] = (76, 272),
@@ -313,9 +313,4 @@ public sealed partial class PersonnageScreen : CharteScreen
     private static readonly int[] Tour = [0, 2, 3, 1];
 
     internal readonly partial record struct Ligne(string Nom, string Aide, string Valeur, long? Ecart, bool Pourcent, bool Effet);
-
-    /// <summary>
-    /// Les apports cumulés de statistiques, vitaux et effets des objets équipés.
-    /// </summary>
-    internal readonly record struct Apports(int[] Stats, long[] Vitaux, Dictionary<ItemEffect, int> Effets);
 }

@@ -8,11 +8,9 @@ using Intersect.Client.Framework.Gwen;
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.Framework.Gwen.Renderer;
 using Intersect.Client.Framework.Gwen.Skin;
-using Intersect.Client.Interface.Game.Compass;
 using Intersect.Client.Interface.Menu;
 using Intersect.Client.Networking;
 
-using Intersect.Framework.Core.GameObjects.Attributes;
 using Intersect.Framework.Core.GameObjects.Items;
 using Intersect.Framework.Core.GameObjects.Maps;
 using Intersect.Framework.Core.GameObjects.NPCs;

@@ -97,7 +97,7 @@ internal abstract class FenetreCharte : Base
 
     private readonly record struct Zone(Rectangle Rect, string Cle, Action? Action, string? Son = null);
 
-    protected readonly record struct LigneBulle(string Nom, string Valeur, long Ecart, string? TexteEcart = null);
+    protected internal readonly record struct LigneBulle(string Nom, string Valeur, long Ecart, string? TexteEcart = null);
 
     protected readonly record struct Puce(
         string Cle,
@@ -110,7 +110,7 @@ internal abstract class FenetreCharte : Base
     );
 
     /// <summary>Le contenu d'une bulle d'information.</summary>
-    protected sealed class Bulle
+    protected internal sealed class Bulle
     {
         public Framework.Graphics.IGameTexture? Icone;
 
