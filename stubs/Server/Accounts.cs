@@ -79,6 +79,13 @@ public sealed class Character
 
     public Guid[] Spells { get; set; } = [];
 
+    /// <summary>
+    /// Each spell slot's mastery rank (1 to 5) and the experience gathered toward the next.
+    /// </summary>
+    public int[] SpellRanks { get; set; } = [];
+
+    public int[] SpellExperience { get; set; } = [];
+
     public Dictionary<Guid, (bool Completed, Guid TaskId, int Progress)> Quests { get; } = [];
 
     public List<string> Friends { get; } = [];

@@ -246,6 +246,8 @@ public sealed partial class GameServer
             Inventory = new (Guid, int)[start.InventorySlots],
             Equipment = Enumerable.Repeat(-1, start.EquipmentSlots).ToArray(),
             Spells = new Guid[start.SpellSlots],
+            SpellRanks = Enumerable.Repeat(1, start.SpellSlots).ToArray(),
+            SpellExperience = new int[start.SpellSlots],
         };
 
         for (var index = 0; index < start.Items.Count && index < character.Inventory.Length; index++)
@@ -253,10 +255,11 @@ public sealed partial class GameServer
             character.Inventory[index] = (start.Items[index].ItemId, Math.Max(1, start.Items[index].Quantity));
         }
 
-        var spells = (classe["Spells"] as JArray ?? []).Select(spell => spell.Value<string>("Id") ?? spell.ToString()).ToList();
+        var spells = (classe["Spells"] as JArray ?? []).ToList();
         for (var index = 0; index < spells.Count && index < character.Spells.Length; index++)
         {
-            character.Spells[index] = Guid.TryParse(spells[index], out var spellId) ? spellId : Guid.Empty;
+            character.Spells[index] = Guid.TryParse(spells[index].Value<string>("Id") ?? spells[index].ToString(), out var spellId) ? spellId : Guid.Empty;
+            character.SpellRanks[index] = Math.Clamp(spells[index].Value<int?>("Rank") ?? 1, 1, 5);
         }
 
         return character;

@@ -242,32 +242,62 @@ public sealed partial class GameServer
     }
 
     /// <summary>
-    /// A spell shows its caster striking, to the others on the map.
+    /// A spell shows its caster striking, to the others on the map. A technique with mastery gains
+    /// the experience its data gives per cast, and a rank each time it has gathered what the rank owes.
     /// </summary>
     private void OnUseSpell(Session session, UseSpellPacket packet)
     {
         var character = session.Character!;
-        if (packet.Slot >= 0 && packet.Slot < character.Spells.Length && character.Spells[packet.Slot] != Guid.Empty)
+        if (packet.Slot < 0 || packet.Slot >= character.Spells.Length || character.Spells[packet.Slot] == Guid.Empty)
         {
-            SendToMap(character.MapId, new EntityAttackPacket(character.Id, packet.TargetId, 600));
+            return;
         }
+
+        SendToMap(character.MapId, new EntityAttackPacket(character.Id, packet.TargetId, 600));
+
+        var perRank = Data.Find(Kinds.Spell, character.Spells[packet.Slot])?["Mastery"]?.Value<int?>("ExperiencePerRank") ?? 0;
+        if (perRank <= 0 || character.SpellRanks[packet.Slot] >= 5)
+        {
+            return;
+        }
+
+        character.SpellExperience[packet.Slot] += perRank;
+        var owed = perRank * character.SpellRanks[packet.Slot];
+        if (character.SpellExperience[packet.Slot] >= owed)
+        {
+            character.SpellExperience[packet.Slot] -= owed;
+            character.SpellRanks[packet.Slot]++;
+        }
+
+        SendSpells(session, packet.Slot);
     }
 
     /// <summary>
-    /// A spell evolves into the one its data names as its next stage.
+    /// A spell at its top rank evolves into the one its data names as its next stage, which starts
+    /// at the first rank.
     /// </summary>
     private void OnEvolveSpell(Session session, EvolveSpellPacket packet)
     {
         var character = session.Character!;
-        if (packet.Slot < 0 || packet.Slot >= character.Spells.Length ||
-            Data.Find(Kinds.Spell, character.Spells[packet.Slot])?.Value<string>("EvolvesInto") is not { } next ||
-            !Guid.TryParse(next, out var nextId))
+        if (packet.Slot < 0 || packet.Slot >= character.Spells.Length || character.SpellRanks[packet.Slot] < 5 ||
+            Data.Find(Kinds.Spell, character.Spells[packet.Slot])?["Mastery"]?.Value<string>("EvolvesIntoId") is not { } next ||
+            !Guid.TryParse(next, out var nextId) || nextId == Guid.Empty)
         {
             Tell(session, "Cette technique ne peut pas encore évoluer.", ChatMessageType.StatusChannels);
             return;
         }
 
         character.Spells[packet.Slot] = nextId;
-        Send(session, new SpellsPacket([new SpellSlotPacket(packet.Slot, nextId)]));
+        character.SpellRanks[packet.Slot] = 1;
+        character.SpellExperience[packet.Slot] = 0;
+        SendSpells(session, packet.Slot);
+    }
+
+    public void SendSpells(Session session, params int[] slots)
+    {
+        var character = session.Character!;
+        Send(session, new SpellsPacket(slots
+            .Select(slot => new SpellSlotPacket(slot, character.Spells[slot], character.SpellRanks[slot], character.SpellExperience[slot]))
+            .ToArray()));
     }
 }

@@ -167,7 +167,7 @@ public sealed partial class GameServer
         var character = session.Character!;
         Send(session, new InventoryPacket(character.Inventory.Select((slot, index) => new InventorySlotPacket(index, slot.ItemId, slot.Quantity)).ToArray()));
         Send(session, new EquipmentPacket(character.Id, character.Equipment.ToArray(), EquippedItems(character)));
-        Send(session, new SpellsPacket(character.Spells.Select((spell, index) => new SpellSlotPacket(index, spell)).ToArray()));
+        SendSpells(session, Enumerable.Range(0, character.Spells.Length).ToArray());
         Send(session, new ExperiencePacket(character.Level, character.Experience, ExperienceToNext(character), character.StatPoints));
         Send(session, new WalletPacket(character.Zeni, CurrencyItemId));
         SendQuests(session);

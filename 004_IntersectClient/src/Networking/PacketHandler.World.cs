@@ -82,7 +82,9 @@ public static partial class PacketHandler
             me.Spells = Grown(me.Spells, slots.Select(slot => slot.Slot));
             foreach (var slot in slots.Where(slot => slot.Slot >= 0))
             {
-                me.Spells[slot.Slot] = slot.SpellId == Guid.Empty ? null : new Spell { Id = slot.SpellId };
+                var before = me.Spells[slot.Slot];
+                me.Spells[slot.Slot] = slot.SpellId == Guid.Empty ? null : new Spell { Id = slot.SpellId, Rank = slot.Rank, Experience = slot.Experience };
+                Interface.Game.Techniques.TechniqueProgress.Receive(slot.Slot, before, me.Spells[slot.Slot]);
             }
         }));
         On<QuestProgressPacket>(packet => WithMe(me =>

@@ -34,6 +34,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     /// <summary>Creates the HUD: the panels that stay on screen through the game.</summary>
     private void CreateHud()
     {
+        CreateEntityPanels();
     }
 
     /// <summary>
@@ -96,6 +97,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     public void Update(float elapsedSeconds)
     {
         GameMenu.Update();
+        UpdateEntityPanels();
         GameCanvas.DoThink();
     }
 

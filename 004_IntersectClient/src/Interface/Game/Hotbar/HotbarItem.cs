@@ -1,15 +1,86 @@
+using Intersect.Client.Framework.Content;
+using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
+using Intersect.Client.Framework.Gwen.Control.EventArguments;
+using Intersect.Client.Framework.Input;
+using Intersect.Client.General;
+using Intersect.Client.Interface.Game.EntityPanel;
+using Intersect.Client.Interface.Game.Techniques;
+using Intersect.Framework.Core.GameObjects.Items;
+using Intersect.GameObjects;
 
 namespace Intersect.Client.Interface.Game.Hotbar;
 
-/// <summary>A case of the hotbar: what is dropped on it is bound to its index.</summary>
+/// <summary>
+/// A case of the hotbar: the item or technique bound to its index, with the key that fires it. What
+/// the windows drop on it is bound to its index; a click fires it.
+/// </summary>
 public partial class HotbarItem : ImagePanel
 {
     public HotbarItem(Base parent, int slotIndex) : base(parent, $"HotbarItem{slotIndex}")
     {
         SlotIndex = slotIndex;
+        MouseInputEnabled = true;
+        Clicked += OnClicked;
     }
 
     /// <summary>The case's index in the player's hotbar.</summary>
     public int SlotIndex { get; }
+
+    /// <summary>The id bound to the case: an item's or a technique's, or empty.</summary>
+    private Guid Bound => Globals.Me?.Hotbar is { } hotbar && SlotIndex < hotbar.Length ? hotbar[SlotIndex]?.ItemOrSpellId ?? Guid.Empty : Guid.Empty;
+
+    /// <summary>The bag slot holding the bound item, or -1.</summary>
+    private static int BagSlotOf(Guid itemId) =>
+        Globals.Me?.Inventory is { } bag ? Array.FindIndex(bag, item => item != null && item.ItemId == itemId) : -1;
+
+    private void OnClicked(Base sender, MouseButtonState arguments)
+    {
+        if (arguments.MouseButton != MouseButton.Left || Globals.Me is not { } me || Bound is var id && id == Guid.Empty)
+        {
+            return;
+        }
+
+        if (ItemDescriptor.TryGet(id, out _))
+        {
+            if (BagSlotOf(id) is var slot and >= 0)
+            {
+                me.TryUseItem(slot);
+            }
+        }
+        else if (TechniqueProgress.SlotOf(id) is var spell and >= 0)
+        {
+            me.TryUseSpell(spell);
+        }
+    }
+
+    protected override void Render(Framework.Gwen.Skin.Base skin)
+    {
+        var renderer = skin.Renderer;
+        var rect = new Rectangle(0, 0, Width, Height);
+        TechniqueArt.Fill(renderer, rect, new Color(204, 7, 10, 18));
+        TechniqueArt.Outline(renderer, rect, IsHovered ? TechniqueArt.Gold : TechniqueArt.Line2);
+
+        var id = Bound;
+        ItemDescriptor.TryGet(id, out var item);
+        var icon = item != null ? Globals.ContentManager.GetTexture(TextureType.Item, item.Icon)
+            : SpellDescriptor.TryGet(id, out var spell) ? Globals.ContentManager.GetTexture(TextureType.Spell, spell.Icon)
+            : null;
+        if (icon != null)
+        {
+            var side = Math.Min(Width, Height) - 8;
+            GalvoriaHud.Draw(renderer, icon, (Width - side) / 2, (Height - side) / 2, side, side, TechniqueArt.White);
+        }
+
+        if (item is { IsStackable: true } && Globals.Me is { } me)
+        {
+            TechniqueArt.TextRight(renderer, TechniqueArt.Body, 9, GalvoriaHud.Amount(me.GetQuantityOfItemInInventory(id)), Width - 3, Height - 7, TechniqueArt.Text);
+        }
+
+        var key = DropdownPanel.KeyOf(Framework.Input.Control.Hotkey1 + SlotIndex);
+        if (!string.IsNullOrWhiteSpace(key))
+        {
+            TechniqueArt.Write(renderer, TechniqueArt.Label, 9, key.Trim().ToUpperInvariant(), 3, 2, TechniqueArt.Soft);
+        }
+    }
 }
