@@ -7,6 +7,8 @@ using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Menu;
+using Intersect.Client.Interface.Shared;
+using Intersect.Client.Framework.Input;
 using Intersect.Client.Localization;
 using Intersect.Client.Networking;
 using Intersect.Configuration;
@@ -16,6 +18,7 @@ using Intersect.Network.Packets.Server;
 
 using Xunit;
 
+using Base = Intersect.Client.Framework.Gwen.Control.Base;
 using ClientNetwork = Intersect.Client.Networking.Network;
 using Ui = Intersect.Client.Interface.Interface;
 
@@ -202,4 +205,25 @@ public sealed class MenuTests : IDisposable
 
         Assert.Equal(id, Assert.IsType<DeleteCharacterPacket>(Assert.Single(_received)).CharacterId);
     }
+
+    [Fact]
+    public void TheOptionsOpenOverTheMenuAndAChipTakesTheNextKey()
+    {
+        Ui.MenuUi!.OpenSettings();
+        Assert.True(Ui.MenuUi.IsEngineWindowOpen);
+
+        var sheet = Descendants(Ui.MenuUi.MenuCanvas).OfType<OptionsSheet>().Single();
+        var controls = Intersect.Client.Core.Controls.Controls.ActiveControls = new();
+        sheet.KeyPicked!(Control.Jump, 1);
+        Assert.True(sheet.IsListening!(Control.Jump, 1));
+        Input.OnKeyDown(Keys.Shift, Keys.J);
+
+        Assert.False(sheet.IsListening(Control.Jump, 1));
+        Assert.True(controls.TryGetMappingFor(Control.Jump, out var mapping));
+        Assert.Equal((Keys.Shift, Keys.J), (mapping.Bindings[1].Modifier, mapping.Bindings[1].Key));
+        Assert.Equal("Maj + J", sheet.KeyLabel!(Control.Jump, 1).Text);
+    }
+
+    private static IEnumerable<Base> Descendants(Base root) =>
+        root.Children.SelectMany(child => Descendants(child).Prepend(child));
 }

@@ -1,5 +1,6 @@
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.General;
+using Intersect.Client.Interface.Shared;
 using Intersect.Network;
 using Intersect.Network.Packets.Server;
 
@@ -14,7 +15,7 @@ public sealed class MainMenu : IInterfaceOwner, IDisposable
 {
     private readonly MenuScene _scene;
 
-    private WindowControl? _settings;
+    private SettingsWindow? _settings;
 
     public MainMenu(Canvas menuCanvas)
     {
@@ -50,8 +51,8 @@ public sealed class MainMenu : IInterfaceOwner, IDisposable
 
     public void OpenSettings()
     {
-        // TODO settings window
-
+        _settings ??= new SettingsWindow(MenuCanvas);
+        _settings.Show();
     }
 
     public void Update(float elapsedSeconds)
