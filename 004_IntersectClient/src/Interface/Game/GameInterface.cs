@@ -1,6 +1,7 @@
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
-using Intersect.Client.Interface.Game.Chat;
+using Intersect.Client.Interface.Shared;
+using Intersect.Client.Localization;
 
 namespace Intersect.Client.Interface.Game;
 
@@ -53,11 +54,11 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
         }
     }
 
-    /// <summary>An alert in the game: a line of the chat.</summary>
+    /// <summary>An alert in the game: a notice card over the game.</summary>
     public void ShowAlert(string message, string? title, AlertType alertType)
     {
-        var color = alertType == AlertType.Error ? CustomColors.Alerts.Error : CustomColors.Alerts.Info;
-        ChatboxMsg.AddMessage(new ChatboxMsg(string.IsNullOrEmpty(title) ? message : $"{title} : {message}", color));
+        var heading = string.IsNullOrEmpty(title) ? Strings.ConfirmCard.GameName.ToString() : title;
+        ConfirmCardWindow.OpenNotice(heading, heading, message);
     }
 
     /// <summary>Puts a text in the chat's input field, ready to be finished and sent.</summary>

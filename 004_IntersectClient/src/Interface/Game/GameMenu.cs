@@ -1,7 +1,10 @@
 using Intersect.Client.Core;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Input;
+using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.General;
+using Intersect.Client.Interface.Shared;
+using Intersect.Framework.Core;
 
 namespace Intersect.Client.Interface.Game;
 
@@ -80,6 +83,28 @@ public sealed partial class GameMenu : IDisposable
     {
     }
 
+    /// <summary>
+    /// The menu key: it closes what is open on top (the card, then the front window), and with
+    /// nothing open it asks whether to quit the game.
+    /// </summary>
+    public void OpenMenu()
+    {
+        if (ConfirmCardWindow.Current is { } card)
+        {
+            card.Cancel();
+            return;
+        }
+
+        if (_ui.GameCanvas.Children.OfType<WindowControl>().LastOrDefault(window => window.IsVisibleInTree) is { } front)
+        {
+            front.Close();
+            return;
+        }
+
+        var inCombat = (Globals.Me?.CombatTimer ?? 0) > Timing.Global.Milliseconds;
+        ConfirmCardWindow.OpenQuit(inCombat, () => Globals.IsRunning = false);
+    }
+
     /// <summary>Each frame, with the interface.</summary>
     public void Update()
     {
@@ -88,7 +113,7 @@ public sealed partial class GameMenu : IDisposable
     /// <summary>The keys bound to the windows, when nothing else has the keyboard.</summary>
     private void OnKeyDown(Keys modifier, Keys key)
     {
-        if (Globals.GameState != GameStates.InGame || Interface.HasInputFocus() ||
+        if (Globals.GameState != GameStates.InGame || Interface.GameUi?.GameMenu != this || Interface.HasInputFocus() ||
             Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree))
         {
             return;
@@ -108,6 +133,7 @@ public sealed partial class GameMenu : IDisposable
     /// <summary>Each control that opens a window, and what it opens.</summary>
     private IEnumerable<(Control Control, Action Open)> Bindings =>
     [
+        (Control.OpenMenu, OpenMenu),
         (Control.OpenInventory, ToggleInventoryWindow),
         (Control.OpenQuests, ToggleQuestsWindow),
         (Control.OpenCharacterInfo, ToggleCharacterWindow),
