@@ -87,6 +87,7 @@ public static partial class Graphics
         if (Globals.Me != null && Globals.GameState == GameStates.InGame)
         {
             Meteo.DessinerApresNuit();
+            OnAfterDarkLife();
         }
     }
 
@@ -116,6 +117,9 @@ public static partial class Graphics
     static partial void OnUpperLayersDrawnLife();
 
     static partial void OnWorldDrawnLife();
+
+    /// <summary>Après l'éclairage, ce que la vie du monde fait briller dans la nuit.</summary>
+    static partial void OnAfterDarkLife();
 
     /// <summary>Le ki, le vol et les formes au sol, avant les entités.</summary>
     static partial void OnKiGroundDrawn();

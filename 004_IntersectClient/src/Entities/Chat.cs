@@ -11,7 +11,7 @@ namespace Intersect.Client.Entities;
 /// </summary>
 public sealed class Chat : Figurant
 {
-    internal readonly (int, int) Repos;
+    internal readonly (int X, int Y) Repos;
     /// <summary>
     /// Phases are 0 sitting, 1 going away, 2 waiting away, and 3 returning to Repos.
     /// </summary>

@@ -986,7 +986,7 @@ public static class DesertLife
             var data = Meteo.DesertDe(instance);
             if (data == null || index >= data.Carcasses.Length) continue;
             var local = data.Carcasses[index];
-            int localX = local.X, localY = local.Y;
+            int localX = local.Cx, localY = local.Cy;
             foreach (var vulture in flock)
             {
                 var x = instance.X + localX + MathF.Cos(vulture.Angle) * vulture.Radius + 12f;

@@ -1,23 +1,32 @@
+using Intersect.Client.Framework.Entities;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Graphics;
-using Intersect.Client.Framework.Entities;
 
 namespace Intersect.Client.Entities;
 
 /// <summary>
-/// Ce que la vie du monde fait au dessin de chaque corps : le geste d'un métier sur la planche d'attaque, et
-/// l'élan qui l'accompagne.
+/// Ce que la vie du monde fait au dessin de chaque corps : le geste d'un métier (la pêche, la roche, l'établi)
+/// sur la planche d'attaque et l'élan qui l'accompagne, et la canne derrière et devant lui.
 /// </summary>
 public partial class Entity
 {
     partial void OnDrawingLife(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination)
     {
-        if (Artisanat.ImageDeTravail(this, SpriteFrames) is { } image)
+        var image = Recolte.PoseDePeche(this) ?? Recolte.ImageDeFrappe(this) ?? Artisanat.ImageDeTravail(this, SpriteFrames);
+        if (image is { } geste)
         {
-            PoseDeGeste(row, image, ref texture, ref source, ref destination);
+            PoseDeGeste(row, geste, ref texture, ref source, ref destination);
         }
 
+        destination = Recolte.PoseElan(this, destination);
         destination = Artisanat.PoseElan(this, destination);
+
+        Recolte.DessinerCanne(this, texture, source, destination, false);
+    }
+
+    partial void OnDrawnLife(IGameTexture texture, FloatRect source, FloatRect destination)
+    {
+        Recolte.DessinerCanne(this, texture, source, destination, true);
     }
 
     /// <summary>

@@ -230,7 +230,7 @@ public static partial class Meteo
 
         public Vitre2[] Vitres = [];
 
-        public (short X0, short Y0, short L, short H, byte R, byte G, byte B)[] Enseignes = [];
+        public (short X, short Y, short Width, short Height, byte R, byte G, byte B)[] Enseignes = [];
 
         public (short X, short Y)[] Tuyaux = [];
 

@@ -71,6 +71,12 @@ public static partial class PacketHandler
     /// </summary>
     private static void RecevoirLeMot(ActionMsgPacket packet)
     {
+        // Sur une ressource, « -N » est l'avancée d'un coup de récolte, que la récolte montre à sa façon.
+        if (Globals.Entities.TryGetValue(packet.EntityId, out var frappee) && frappee is Resource ressource && Recolte.SurMessage(ressource, packet.Message))
+        {
+            return;
+        }
+
         if (Heritage.Chiffres.EstUnDegat(packet.Message) && Heritage.Chiffres.Valeur(packet.Message, out var degat))
         {
             CombatFeedback.OnHit(packet.EntityId, degat, packet.AttackerId);

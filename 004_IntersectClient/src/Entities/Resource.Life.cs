@@ -1,0 +1,28 @@
+namespace Intersect.Client.Entities;
+
+public partial class Resource
+{
+    /// <summary>Épuisée à la dernière image ; rien avant la première.</summary>
+    private bool? _epuisee;
+
+    /// <summary>La ressource que le serveur épuise puis fait repousser : la récolte joue sa fin et sa repousse.</summary>
+    public override bool Update()
+    {
+        var vivante = base.Update();
+        if (_epuisee is { } avant && avant != IsDead)
+        {
+            if (IsDead)
+            {
+                Recolte.SurEpuisement(this);
+            }
+            else
+            {
+                Recolte.SurRepousse(this);
+            }
+        }
+
+        _epuisee = IsDead;
+
+        return vivante;
+    }
+}
