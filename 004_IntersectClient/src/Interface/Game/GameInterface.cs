@@ -1,6 +1,7 @@
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
-using Intersect.Client.Interface.Game.Chat;
+using Intersect.Client.Interface.Shared;
+using Intersect.Client.Localization;
 
 namespace Intersect.Client.Interface.Game;
 
@@ -26,7 +27,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     public GameMenu GameMenu { get; }
 
     /// <summary>The chat's input field holds the keyboard.</summary>
-    public bool ChatFocussed => false;
+    public bool ChatFocussed => Chatbox?.IsFocussed ?? false;
 
     /// <summary>A banner of the announcements is on screen.</summary>
     public bool IsAnnouncementShowing => false;
@@ -35,6 +36,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     private void CreateHud()
     {
         CreateEntityPanels();
+        CreateSocialHud();
     }
 
     /// <summary>
@@ -53,17 +55,15 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
         }
     }
 
-    /// <summary>An alert in the game: a line of the chat.</summary>
+    /// <summary>An alert in the game: a notice card over the game.</summary>
     public void ShowAlert(string message, string? title, AlertType alertType)
     {
-        var color = alertType == AlertType.Error ? CustomColors.Alerts.Error : CustomColors.Alerts.Info;
-        ChatboxMsg.AddMessage(new ChatboxMsg(string.IsNullOrEmpty(title) ? message : $"{title} : {message}", color));
+        var heading = string.IsNullOrEmpty(title) ? Strings.ConfirmCard.GameName.ToString() : title;
+        ConfirmCardWindow.OpenNotice(heading, heading, message);
     }
 
     /// <summary>Puts a text in the chat's input field, ready to be finished and sent.</summary>
-    public void SetChatboxText(string text)
-    {
-    }
+    public void SetChatboxText(string text) => Chatbox?.SetText(text);
 
     public void ToggleAchievementsWindow()
     {
@@ -98,6 +98,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     {
         GameMenu.Update();
         UpdateEntityPanels();
+        UpdateSocial(elapsedSeconds);
         GameCanvas.DoThink();
     }
 
