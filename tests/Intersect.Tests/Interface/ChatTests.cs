@@ -1,0 +1,63 @@
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Networking;
+using Intersect.Enums;
+using Intersect.Network.Packets.Client;
+using Intersect.Network.Packets.Server;
+
+using Xunit;
+
+namespace Intersect.Tests.Interface;
+
+/// <summary>The chat of the game: what the player types goes to the server, what it says is shown.</summary>
+[Collection(InterfaceCollection.Name)]
+public sealed class ChatTests : IDisposable
+{
+    private readonly InGame _game = new();
+
+    public void Dispose() => _game.Dispose();
+
+    [Fact]
+    public void EnterOpensTheFieldAndTheLineTypedGoesToTheLocalChannel()
+    {
+        _game.Press(Keys.Return);
+        Assert.True(_game.Game.ChatFocussed);
+
+        _game.Type("/aide");
+        _game.Press(Keys.Return);
+
+        var line = Assert.Single(_game.Requests<ChatMsgPacket>());
+        Assert.Equal(("/aide", CanalDeTchat.Local, string.Empty), (line.Message, line.Channel, line.Target));
+        // The keyboard goes back to the game, the field empty.
+        Assert.False(_game.Game.ChatFocussed);
+        _game.Press(Keys.Return);
+        _game.Press(Keys.Return);
+        Assert.Single(_game.Requests<ChatMsgPacket>());
+    }
+
+    [Fact]
+    public void AWhisperStartedFromAWindowGoesToThatPlayerAloneAndAnEmptyOneIsNotSent()
+    {
+        _game.Game.SetChatboxText("/pm Krilin ");
+        Assert.True(_game.Game.ChatFocussed);
+        _game.Press(Keys.Return);
+        Assert.Empty(_game.Requests<ChatMsgPacket>());
+
+        _game.Game.SetChatboxText("/pm Krilin ");
+        _game.Type("on se voit au Kame House");
+        _game.Press(Keys.Return);
+
+        var line = Assert.Single(_game.Requests<ChatMsgPacket>());
+        Assert.Equal(("on se voit au Kame House", CanalDeTchat.Prive, "Krilin"), (line.Message, line.Channel, line.Target));
+    }
+
+    [Fact]
+    public void TheServersLinesAreShownWithTheirSpeaker()
+    {
+        PacketHandler.HandlePacket(new ChatMessagePacket("Salut Goku !", ChatMessageType.Local, "Krilin"));
+        PacketHandler.HandlePacket(new ChatMessagePacket("Commande inconnue : /x", ChatMessageType.StatusChannels, string.Empty));
+
+        var drawn = _game.Drawn();
+        Assert.Contains("Krilin : Salut Goku !", drawn);
+        Assert.Contains("Commande inconnue : /x", drawn);
+    }
+}

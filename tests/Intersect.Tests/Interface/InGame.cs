@@ -1,0 +1,134 @@
+using System.Net;
+using System.Net.Sockets;
+
+using Intersect.Client.Core;
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Gwen.Control;
+using Intersect.Client.Framework.Gwen.Input;
+using Intersect.Client.Framework.Input;
+using Intersect.Client.General;
+using Intersect.Client.Interface.Game;
+using Intersect.Configuration;
+using Intersect.Network;
+
+using Xunit;
+
+using ClientNetwork = Intersect.Client.Networking.Network;
+using Ui = Intersect.Client.Interface.Interface;
+
+namespace Intersect.Tests.Interface;
+
+/// <summary>
+/// The game's interface as the program runs it, for the windows' tests: a character in the game,
+/// the interface opened by its owner, the client talking to a server on this machine that keeps
+/// each request it receives.
+/// </summary>
+internal sealed class InGame : IDisposable
+{
+    private readonly TestScreen _screen = new("hero.png");
+
+    private readonly ServerNetwork _server;
+
+    public InGame()
+    {
+        int port;
+        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        }
+
+        _server = new ServerNetwork("127.0.0.1", port);
+        _server.PacketReceived += (_, packet) => Received.Add(packet);
+        Assert.True(_server.Start());
+        ClientConfiguration.Instance.Port = (ushort)port;
+
+        ClientNetwork.Close();
+        ClientNetwork.Connect();
+        Pump(() => ClientNetwork.IsConnected);
+        // The interface keeps the skin it first drew with: this screen's renderer takes its place.
+        typeof(Ui).GetProperty(nameof(Ui.Skin))!.SetValue(null, null);
+        Globals.GameState = GameStates.InGame;
+        Ui.OpenGame();
+    }
+
+    /// <summary>Every request the server received.</summary>
+    public List<IntersectPacket> Received { get; } = [];
+
+    public GameInterface Game => Ui.GameUi!;
+
+    public Canvas Canvas => Game.GameCanvas;
+
+    public void Dispose()
+    {
+        Globals.GameState = GameStates.Menu;
+        Ui.OpenMenu();
+        ClientNetwork.Close();
+        _server.Dispose();
+        _screen.Dispose();
+    }
+
+    /// <summary>Runs the frames (network, interface) until <paramref name="done"/> or 5 seconds.</summary>
+    public void Pump(Func<bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (!done() && DateTime.UtcNow < deadline)
+        {
+            ClientNetwork.Update();
+            _server.Update();
+            Ui.Update(0.016f);
+            Thread.Sleep(5);
+        }
+    }
+
+    /// <summary>Runs the frames for a while.</summary>
+    public void Wait(int milliseconds)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        Pump(() => DateTime.UtcNow >= until);
+    }
+
+    /// <summary>The requests of one kind the server received, once they had the time to arrive.</summary>
+    public List<T> Requests<T>() where T : IntersectPacket
+    {
+        Wait(150);
+        return Received.OfType<T>().ToList();
+    }
+
+    /// <summary>A key as the devices report it: to the interface first, then to the game.</summary>
+    public void Press(Keys key)
+    {
+        if (!InputHandler.OnKeyEvent(Canvas, key, true))
+        {
+            Input.OnKeyDown(Keys.None, key);
+        }
+
+        InputHandler.OnKeyEvent(Canvas, key, false);
+        Wait(50);
+    }
+
+    public void Type(string text)
+    {
+        foreach (var character in text)
+        {
+            InputHandler.OnCharacter(Canvas, character);
+        }
+    }
+
+    /// <summary>A left click on a control, where it stands on the canvas.</summary>
+    public void Click(Base control)
+    {
+        var at = control.ToCanvas(new Point(control.Width / 2, control.Height / 2));
+        InputHandler.OnMouseMoved(Canvas, at.X, at.Y);
+        InputHandler.OnMouseButton(Canvas, MouseButton.Left, true);
+        InputHandler.OnMouseButton(Canvas, MouseButton.Left, false);
+        Wait(50);
+    }
+
+    /// <summary>Every text the interface draws now.</summary>
+    public List<string> Drawn()
+    {
+        _screen.Clear(Color.Black);
+        Ui.Draw();
+        return _screen.Texts;
+    }
+}

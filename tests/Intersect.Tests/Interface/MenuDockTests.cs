@@ -1,0 +1,91 @@
+using Intersect.Client.General;
+using Intersect.Client.Interface.Game;
+using Intersect.Client.Interface.Game.Rankings;
+using Intersect.Client.Localization;
+using Intersect.Client.Networking;
+using Intersect.Framework.Core.GameObjects.Rankings;
+using Intersect.Network.Packets.Client;
+using Intersect.Network.Packets.Server;
+
+using Xunit;
+
+namespace Intersect.Tests.Interface;
+
+/// <summary>The menus that open the others: the dock with its dropdowns, and the gamepad's wheel.</summary>
+[Collection(InterfaceCollection.Name)]
+public sealed class MenuDockTests : IDisposable
+{
+    private readonly InGame _game = new();
+
+    public void Dispose()
+    {
+        Globals.DailyRewardCanClaim = false;
+        _game.Dispose();
+    }
+
+    private MenuDockCase Case(string icon) =>
+        _game.Canvas.Children.Single(child => child.Name == "MenuDock").Children.OfType<MenuDockCase>().Single(dockCase => dockCase.Icon == icon);
+
+    [Fact]
+    public void TheProgressionCaseOpensItsMenuAboveItWithTheDaysRewardAndThePowerPlace()
+    {
+        Globals.DailyRewardCanClaim = true;
+        PacketHandler.HandlePacket(new RankingPacket
+        {
+            Places = [new RankingPlaceInfo { Query = new RankingQuery { Board = RankingBoard.Power, Period = RankingPeriod.AllTime }, Rank = 7 }],
+        });
+
+        var progression = Case("progression");
+        _game.Click(progression);
+
+        var menu = _game.Game.ProgressionMenu!;
+        Assert.False(menu.IsHidden);
+        Assert.True(menu.Y + menu.Height <= progression.ToCanvas(new(0, 0)).Y);
+        Assert.True(progression.IsOpen);
+        var drawn = _game.Drawn();
+        Assert.Contains(Strings.DropdownMenus.Available.ToString(), drawn);
+        Assert.Contains(Strings.Rankings.MenuPlace.ToString(7), drawn);
+
+        // A click on the social case closes it and opens the other.
+        _game.Click(Case("social"));
+        Assert.True(menu.IsHidden);
+        Assert.False(_game.Game.SocialMenu!.IsHidden);
+    }
+
+    [Fact]
+    public void ARankingPageAskedAgainWithinASecondIsNotSentTwiceUnlessForced()
+    {
+        var query = new RankingQuery { Board = RankingBoard.Level };
+        RankingState.Request(query, force: true);
+        RankingState.Request(query);
+        Assert.Single(_game.Requests<RankingRequestPacket>());
+
+        RankingState.Request(new RankingQuery { Board = RankingBoard.Level, Period = RankingPeriod.AllTime });
+        RankingState.Request(query, force: true);
+        Assert.Equal(3, _game.Requests<RankingRequestPacket>().Count);
+    }
+
+    [Fact]
+    public void TheWheelAimsBySliceUnfoldsAGroupAndStepsBackOutOfIt()
+    {
+        var wheel = _game.Game.RoueDesMenus!;
+        wheel.Ouvrir();
+
+        // Seven entries: pushing left lands on the sixth, the progression group; a small push keeps the aim.
+        wheel.Viser(-1, 0);
+        wheel.Viser(0.3f, 0.2f);
+        Assert.Contains(Strings.MenuWheel.HelpOpenGroup.ToString(), _game.Drawn());
+        Assert.Contains(Strings.GameMenu.Progression.ToString().ToUpperInvariant(), _game.Drawn());
+
+        wheel.Relacher();
+        Assert.True(wheel.EstOuverte);
+        var drawn = _game.Drawn();
+        Assert.Contains(Strings.MenuWheel.HelpGroup.ToString(), drawn);
+        Assert.Contains(Strings.MenuWheel.Rewards.ToString(), drawn);
+
+        wheel.Retour();
+        Assert.Contains(Strings.MenuWheel.HelpOpenGroup.ToString(), _game.Drawn());
+        wheel.Retour();
+        Assert.False(wheel.EstOuverte);
+    }
+}
