@@ -20,6 +20,8 @@ public sealed class HudTests : IDisposable
 {
     private readonly InGame _game = new();
 
+    public HudTests() => _game.EnterAsPlayer();
+
     public void Dispose() => _game.Dispose();
 
     private static Guid Descriptor(string kind, string json)

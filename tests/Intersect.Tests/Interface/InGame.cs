@@ -2,10 +2,12 @@ using System.Net;
 using System.Net.Sockets;
 
 using Intersect.Client.Core;
+using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.General;
+using Intersect.Client.Interface.Game;
 using Intersect.Client.Networking;
 using Intersect.Configuration;
 using Intersect.Enums;
@@ -20,8 +22,9 @@ using Ui = Intersect.Client.Interface.Interface;
 namespace Intersect.Tests.Interface;
 
 /// <summary>
-/// The game as the windows' tests play it: a server on this machine that keeps what the client
-/// sends, the local player the server announced, and the game's interface opened over a test screen.
+/// The game's interface as the program runs it, for the windows' tests: a character in the game,
+/// the interface opened by its owner, the client talking to a server on this machine that keeps
+/// each request it receives.
 /// </summary>
 internal sealed class InGame : IDisposable
 {
@@ -39,30 +42,34 @@ internal sealed class InGame : IDisposable
 
         _server = new ServerNetwork("127.0.0.1", port);
         _server.PacketReceived += (_, packet) => Received.Add(packet);
-        _server.Start();
+        Assert.True(_server.Start());
         ClientConfiguration.Instance.Port = (ushort)port;
+
         ClientNetwork.Close();
         ClientNetwork.Connect();
         Pump(() => ClientNetwork.IsConnected);
-
-        Globals.ClearWorld();
-        PacketHandler.HandlePacket(new JoinGamePacket());
-        PacketHandler.HandlePacket(new EntityPacket(
-            MeId, EntityType.Player, true, "Sangoku", "hero.png", "", 3, Guid.NewGuid(), 3, 4, Direction.Down,
-            [250, 80], [320, 120], [10, 10, 10, 10, 10], Guid.Empty, Guid.Empty, Gender.Male, [], 0
-        ));
-        // The interface keeps the skin it first drew with: this screen's canvas gets one over this screen.
+        // The interface keeps the skin it first drew with: this screen's renderer takes its place.
         typeof(Ui).GetProperty(nameof(Ui.Skin))!.SetValue(null, null);
+        Globals.GameState = GameStates.InGame;
         Ui.OpenGame();
-        Frames(3);
     }
 
-    public Guid MeId { get; } = Guid.NewGuid();
-
-    /// <summary>What the client sent the server.</summary>
+    /// <summary>Every request the server received.</summary>
     public List<IntersectPacket> Received { get; } = [];
 
-    public Canvas Canvas => Ui.GameUi!.GameCanvas;
+    public GameInterface Game => Ui.GameUi!;
+
+    public Canvas Canvas => Game.GameCanvas;
+
+    public void Dispose()
+    {
+        Globals.GameState = GameStates.Menu;
+        Ui.OpenMenu();
+        Globals.ClearWorld();
+        ClientNetwork.Close();
+        _server.Dispose();
+        _screen.Dispose();
+    }
 
     /// <summary>Runs the frames (network, interface) until <paramref name="done"/> or 5 seconds.</summary>
     public void Pump(Func<bool> done)
@@ -77,54 +84,78 @@ internal sealed class InGame : IDisposable
         }
     }
 
-    public void Frames(int count)
+    /// <summary>Runs the frames for a while.</summary>
+    public void Wait(int milliseconds)
     {
-        for (var frame = 0; frame < count; frame++)
+        var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        Pump(() => DateTime.UtcNow >= until);
+    }
+
+    /// <summary>The requests of one kind the server received, once they had the time to arrive.</summary>
+    public List<T> Requests<T>() where T : IntersectPacket
+    {
+        Wait(150);
+        return Received.OfType<T>().ToList();
+    }
+
+    /// <summary>A key as the devices report it: to the interface first, then to the game.</summary>
+    public void Press(Keys key)
+    {
+        if (!InputHandler.OnKeyEvent(Canvas, key, true))
         {
-            ClientNetwork.Update();
-            _server.Update();
-            Ui.Update(0.016f);
+            Input.OnKeyDown(Keys.None, key);
+        }
+
+        InputHandler.OnKeyEvent(Canvas, key, false);
+        Wait(50);
+    }
+
+    public void Type(string text)
+    {
+        foreach (var character in text)
+        {
+            InputHandler.OnCharacter(Canvas, character);
         }
     }
 
-    /// <summary>Waits for the first packet of this kind the server receives.</summary>
+    /// <summary>A left click on a control, where it stands on the canvas.</summary>
+    public void Click(Base control)
+    {
+        var at = control.ToCanvas(new Point(control.Width / 2, control.Height / 2));
+        InputHandler.OnMouseMoved(Canvas, at.X, at.Y);
+        InputHandler.OnMouseButton(Canvas, MouseButton.Left, true);
+        InputHandler.OnMouseButton(Canvas, MouseButton.Left, false);
+        Wait(50);
+    }
+
+    /// <summary>
+    /// The local player as the server announces it: level 3, 250 of 320 life, 80 of 120 ki; the
+    /// frames that follow show it.
+    /// </summary>
+    public Guid EnterAsPlayer()
+    {
+        var id = Guid.NewGuid();
+        Globals.ClearWorld();
+        PacketHandler.HandlePacket(new EntityPacket(
+            id, EntityType.Player, true, "Sangoku", "hero.png", "", 3, Guid.NewGuid(), 3, 4, Direction.Down,
+            [250, 80], [320, 120], [10, 10, 10, 10, 10], Guid.Empty, Guid.Empty, Gender.Male, [], 0
+        ));
+        Wait(50);
+        return id;
+    }
+
+    /// <summary>The one request of this kind the server received, once it had the time to arrive.</summary>
     public T Sent<T>() where T : IntersectPacket
     {
         Pump(() => Received.OfType<T>().Any());
         return Assert.Single(Received.OfType<T>());
     }
 
-    /// <summary>The texts the interface draws on a frame.</summary>
+    /// <summary>Every text the interface draws now.</summary>
     public List<string> Drawn()
     {
         _screen.Clear(Color.Black);
         Ui.Draw();
-        return [.. _screen.Texts];
-    }
-
-    /// <summary>A left click at a point of the screen, as the devices report it.</summary>
-    public void Click(int x, int y)
-    {
-        InputHandler.OnMouseMoved(Canvas, x, y, 0, 0);
-        InputHandler.OnMouseButton(Canvas, MouseButton.Left, true);
-        InputHandler.OnMouseButton(Canvas, MouseButton.Left, false);
-        Frames(1);
-    }
-
-    /// <summary>A left click in the middle of a control.</summary>
-    public void Click(Base control)
-    {
-        var at = control.ToCanvas(new Point(control.Width / 2, control.Height / 2));
-        Click(at.X, at.Y);
-    }
-
-    public void Dispose()
-    {
-        Ui.OpenMenu();
-        Globals.ClearWorld();
-        Globals.GameState = GameStates.Menu;
-        ClientNetwork.Close();
-        _server.Dispose();
-        _screen.Dispose();
+        return _screen.Texts;
     }
 }
