@@ -1,10 +1,10 @@
 using System.Globalization;
 
 // The smallest versions of the classes that the ki, flight and combat features call and whose first-commit
-// files are not in the build yet (CityLife.cs, DesertLife.cs, Wildlife.cs, DungeonWorld.cs, MarketWindow.cs,
-// Manette.cs: the town and desert life, the dungeons, the market window, the gamepad). Only the members
-// those files call are here, each doing what it does while its feature is absent. Delete each class here
-// when its file enters the build: its real members replace it.
+// files are not in the build yet (CityLife.cs, DungeonWorld.cs, MarketWindow.cs, Manette.cs: the town life,
+// the dungeons, the market window, the gamepad). Only the members those files call are here, each doing what
+// it does while its feature is absent. Delete each class here when its file enters the build: its real
+// members replace it.
 
 namespace Intersect.Client.Entities
 {
@@ -12,22 +12,6 @@ namespace Intersect.Client.Entities
     public static class CityLife
     {
         public static void OnKiImpact(float x, float y, bool big)
-        {
-        }
-    }
-
-    /// <summary>Sans la vie du désert, pas de cratère dans le sable.</summary>
-    public static class DesertLife
-    {
-        public static void OnKiImpact(float x, float y, bool big)
-        {
-        }
-    }
-
-    /// <summary>Sans la faune, rien ne s'envole.</summary>
-    public static class Wildlife
-    {
-        public static void Scare(float x, float y, float radius)
         {
         }
     }
