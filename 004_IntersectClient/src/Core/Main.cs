@@ -27,6 +27,7 @@ public static partial class Main
         UpdateWorld();
         UpdateInterface();
         Audio.Update();
+        PresenceDiscord.Suivre();
     }
 
     /// <summary>The world's turn (written with the world).</summary>

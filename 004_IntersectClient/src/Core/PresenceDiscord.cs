@@ -342,9 +342,7 @@ public static class PresenceDiscord
     {
         var maintenant = Environment.TickCount64;
 
-        // Discord's IPC here relies on Windows named pipes; elsewhere the method returns before
-        // any state is touched.
-        if (maintenant < _prochainReleve || !OperatingSystem.IsWindows())
+        if (maintenant < _prochainReleve)
         {
             return;
         }
