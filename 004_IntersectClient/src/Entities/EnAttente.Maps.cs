@@ -28,6 +28,8 @@ namespace Intersect.Client.Entities
         public static void Alerte(Guid mapId, float x, float y, int portee)
         {
         }
+
+        public static int PassantsAutourDeMoi(int cases) => 0;
     }
 
     /// <summary>Sans le vol, personne n'est en l'air.</summary>

@@ -19,6 +19,7 @@ public static partial class PacketHandler
             Globals.CasinoCurrencyItemId = packet.CurrencyItemId;
             Globals.CasinoMinBet = packet.MinBet;
             Globals.CasinoMaxBet = packet.MaxBet;
+            Interface.Interface.GameUi?.OpenCasino(packet.Close);
         });
         On<DailyRewardsPacket>(packet =>
         {
@@ -43,11 +44,13 @@ public static partial class PacketHandler
             Globals.WaypointNames = packet.WaypointNames ?? [];
             Globals.WaypointCostItemIds = packet.CostItemIds ?? [];
             Globals.WaypointCostAmounts = packet.CostAmounts ?? [];
+            Interface.Interface.GameUi?.OpenWaypoints();
         });
         On<AuctionHousePacket>(packet =>
         {
             Globals.AuctionHouseListings = packet.Listings ?? [];
             Globals.AuctionHouseCurrencyItemId = packet.CurrencyItemId;
+            Interface.Interface.GameUi?.OpenAuctionHouse(packet);
         });
         On<AchievementsPacket>(packet =>
         {
@@ -63,7 +66,11 @@ public static partial class PacketHandler
             Globals.SummonedFamiliarId = packet.SummonedFamiliarId;
             Interface.Interface.GameUi?.FamiliarWindow?.NotifyUpdate();
         });
-        On<WorldMapPacket>(packet => Globals.VisitedMaps = [.. packet.VisitedMaps ?? []]);
+        On<WorldMapPacket>(packet =>
+        {
+            Globals.VisitedMaps = [.. packet.VisitedMaps ?? []];
+            Interface.Interface.GameUi?.OpenWorldMap(packet);
+        });
         On<CraftingTablePacket>(packet => Globals.ActiveCraftingTable = packet.Close ? null : CraftingTableDescriptor.Get(packet.TableId));
     }
 }

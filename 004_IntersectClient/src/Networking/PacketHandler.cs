@@ -24,6 +24,7 @@ public static partial class PacketHandler
         RegisterInterface();
         RegisterKi();
         RegisterSocial();
+        RegisterWorldUi();
     }
 
     /// <summary>The combat's packets (PacketHandler.Combat.cs), once its files are in the build.</summary>
@@ -40,6 +41,9 @@ public static partial class PacketHandler
 
     /// <summary>The chat, the rankings, the trade and the social windows (PacketHandler.Social.cs).</summary>
     static partial void RegisterSocial();
+
+    /// <summary>The world's windows: shops, the law, detention, the world boss (PacketHandler.Monde.cs).</summary>
+    static partial void RegisterWorldUi();
 
     private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
 

@@ -458,7 +458,7 @@ public sealed class CalendarWindow : GwenEnum
         _seasonChip.Text.Text = Calendrier.NomDeSaison(season);
         _seasonChip.Text.SetTextColor(SeasonColor(season), ComponentState.Normal);
 
-        _keyChip.Text.Text = DropdownPanel.KeyOf(CtrlEnum.Calendar) ?? string.Empty;
+        _keyChip.Text.Text = DropdownPanel.KeyOf(CtrlEnum.OpenCalendar) ?? string.Empty;
 
         LayoutChips();
 

@@ -212,7 +212,7 @@ namespace Intersect.Client.Interface.Game
         {
             return !fenetre.IsHidden &&
                    fenetre.Titlebar.MouseInputEnabled &&
-                   fenetre is not ConfirmCardWindow and not RequestCardWindow and not WorldMapWindow;
+                   fenetre is not ConfirmCardWindow and not WorldMapWindow;
         }
 
         static bool Dans(Base controle, Base ancetre)

@@ -35,6 +35,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     private void CreateHud()
     {
         CreateSocialHud();
+        CreateWorldHud();
     }
 
     /// <summary>
@@ -67,10 +68,6 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     {
     }
 
-    public void ToggleCalendarWindow()
-    {
-    }
-
     public void ToggleDailyRewardWindow()
     {
     }
@@ -87,15 +84,12 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     {
     }
 
-    public void ToggleWorldMapWindow()
-    {
-    }
-
     /// <summary>Each frame: the menu's keys, the windows' own updates, then the canvas.</summary>
     public void Update(float elapsedSeconds)
     {
         GameMenu.Update();
         UpdateSocial(elapsedSeconds);
+        UpdateWorldUi();
         GameCanvas.DoThink();
     }
 

@@ -1613,12 +1613,12 @@ public class MarketWindow : WindowControl
     {
         var chose = TryGetSelected(out var item, out var descriptor);
         _sellHint.IsHidden = chose;
-        foreach (Base element in [
+        foreach (var element in new Base[] {
                      _sellSlot, _sellName, _sellOwned, _quantityLabel, _quantityBack, _quantityMax,
                      _priceLabel, _priceBack, _priceCoin,
                      _cheapestHint, _sameRollHint,
                      _summaryRule, _totalLabel, _totalValue, _taxLineLabel, _taxLineValue, _netRule, _netLabel, _netValue, _netCoin,
-                 ])
+                 })
         {
             element.IsHidden = !chose;
         }

@@ -112,7 +112,7 @@ namespace Intersect.Client.Interface.Game.AuctionHouse
             return true;
         }
 
-        protected override void Render(Skin.Base skin)
+        protected override void Render(Framework.Gwen.Skin.Base skin)
         {
             base.Render(skin);
 

@@ -309,7 +309,7 @@ internal sealed class BossHud : Intersect.Client.Framework.Gwen.Control.Base
         // Measuring first lets the title be centred by hand and sizes the glow to 60% of its
         // width.
         var taille = TechniqueArt.Measure(renderer, TechniqueArt.Display, d.Pt(34f), titre);
-        TechniqueArt.Glow(renderer, rect.X + rect.Width / 2f, rect.Y + d.L(40f), taille.X * 0.6f, TechniqueArt.Alpha(accent, 0.25f * fondu), overlay: true);
+        TechniqueArt.Glow(renderer, rect.X + rect.Width / 2f, rect.Y + d.L(40f), taille.X * 0.6f, TechniqueArt.Alpha(accent, 0.25f * fondu), additive: true);
         TechniqueArt.Styled(
             renderer,
             TechniqueArt.Display,
