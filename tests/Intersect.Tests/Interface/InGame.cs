@@ -8,8 +8,11 @@ using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game;
+using Intersect.Client.Networking;
 using Intersect.Configuration;
+using Intersect.Enums;
 using Intersect.Network;
+using Intersect.Network.Packets.Server;
 
 using Xunit;
 
@@ -62,6 +65,7 @@ internal sealed class InGame : IDisposable
     {
         Globals.GameState = GameStates.Menu;
         Ui.OpenMenu();
+        Globals.ClearWorld();
         ClientNetwork.Close();
         _server.Dispose();
         _screen.Dispose();
@@ -122,6 +126,29 @@ internal sealed class InGame : IDisposable
         InputHandler.OnMouseButton(Canvas, MouseButton.Left, true);
         InputHandler.OnMouseButton(Canvas, MouseButton.Left, false);
         Wait(50);
+    }
+
+    /// <summary>
+    /// The local player as the server announces it: level 3, 250 of 320 life, 80 of 120 ki; the
+    /// frames that follow show it.
+    /// </summary>
+    public Guid EnterAsPlayer()
+    {
+        var id = Guid.NewGuid();
+        Globals.ClearWorld();
+        PacketHandler.HandlePacket(new EntityPacket(
+            id, EntityType.Player, true, "Sangoku", "hero.png", "", 3, Guid.NewGuid(), 3, 4, Direction.Down,
+            [250, 80], [320, 120], [10, 10, 10, 10, 10], Guid.Empty, Guid.Empty, Gender.Male, [], 0
+        ));
+        Wait(50);
+        return id;
+    }
+
+    /// <summary>The one request of this kind the server received, once it had the time to arrive.</summary>
+    public T Sent<T>() where T : IntersectPacket
+    {
+        Pump(() => Received.OfType<T>().Any());
+        return Assert.Single(Received.OfType<T>());
     }
 
     /// <summary>Every text the interface draws now.</summary>
