@@ -11,5 +11,7 @@ namespace Intersect.Client.Entities
         public static void Alerte(Guid mapId, float x, float y, int portee)
         {
         }
+
+        public static int PassantsAutourDeMoi(int cases) => 0;
     }
 }
