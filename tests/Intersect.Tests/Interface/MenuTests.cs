@@ -10,6 +10,7 @@ using Intersect.Client.Interface.Menu;
 using Intersect.Client.Interface.Shared;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.Localization;
+using Intersect.Client.MonoGame.Input;
 using Intersect.Client.Networking;
 using Intersect.Configuration;
 using Intersect.Network;
@@ -44,6 +45,9 @@ public sealed class MenuTests : IDisposable
 
     private readonly List<IntersectPacket> _received = [];
 
+    /// <summary>The keyboard, as the game reads it: each key goes to the menu's canvas, then to the scene.</summary>
+    private readonly MonoInput _keyboard = new(null) { Active = false };
+
     public MenuTests()
     {
         int port;
@@ -63,6 +67,8 @@ public sealed class MenuTests : IDisposable
         ClientNetwork.Close();
         ClientNetwork.Connect();
         Pump(() => ClientNetwork.IsConnected);
+        Globals.InputManager = _keyboard;
+        Input.Attach(_keyboard);
         Ui.OpenMenu();
     }
 
@@ -96,7 +102,10 @@ public sealed class MenuTests : IDisposable
 
     private void Press(Keys key)
     {
-        Input.OnKeyDown(Keys.None, key);
+        _keyboard.ExtraKeys.Add(key);
+        _keyboard.Update();
+        _keyboard.ExtraKeys.Remove(key);
+        _keyboard.Update();
         Wait(600);
     }
 
@@ -216,7 +225,11 @@ public sealed class MenuTests : IDisposable
         var controls = Intersect.Client.Core.Controls.Controls.ActiveControls = new();
         sheet.KeyPicked!(Control.Jump, 1);
         Assert.True(sheet.IsListening!(Control.Jump, 1));
-        Input.OnKeyDown(Keys.Shift, Keys.J);
+        _keyboard.ExtraKeys.Add(Keys.LShiftKey);
+        _keyboard.Update();
+        Assert.True(sheet.IsListening(Control.Jump, 1));
+        _keyboard.ExtraKeys.Add(Keys.J);
+        _keyboard.Update();
 
         Assert.False(sheet.IsListening(Control.Jump, 1));
         Assert.True(controls.TryGetMappingFor(Control.Jump, out var mapping));

@@ -1,6 +1,10 @@
+using Intersect.Client.Core;
+using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
+using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Shared;
+using Intersect.Client.MonoGame.Input;
 using Intersect.Network;
 using Intersect.Network.Packets.Server;
 
@@ -21,6 +25,10 @@ public sealed class MainMenu : IInterfaceOwner, IDisposable
     {
         MenuCanvas = menuCanvas;
         _scene = new MenuScene(this, menuCanvas);
+        if (Globals.InputManager is MonoInput input)
+        {
+            input.KeyPressed += OnKeyPressed;
+        }
     }
 
     public Canvas MenuCanvas { get; }
@@ -114,8 +122,28 @@ public sealed class MainMenu : IInterfaceOwner, IDisposable
     /// <summary>Shown by an alert while the menu is up.</summary>
     internal void ShowMessage(string message) => _scene.ShowToast(message);
 
+    /// <summary>
+    /// A text field of the menu takes every key it is given, but the scene reads them all the same:
+    /// Enter submits its form, Escape goes back, and its shortcuts look whether a field is typing.
+    /// The keys the field left, the game's input hands on by itself.
+    /// </summary>
+    private void OnKeyPressed(Keys modifier, Keys key)
+    {
+        if (key != Keys.Tab &&
+            InputHandler.KeyboardFocus is TextBox { IsVisibleInTree: true, IsDisabled: false } field &&
+            field.Canvas == MenuCanvas)
+        {
+            Input.OnKeyDown(modifier, key);
+        }
+    }
+
     public void Dispose()
     {
+        if (Globals.InputManager is MonoInput input)
+        {
+            input.KeyPressed -= OnKeyPressed;
+        }
+
         _scene.Dispose();
         MenuCanvas.Dispose();
     }

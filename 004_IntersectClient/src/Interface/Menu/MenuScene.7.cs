@@ -93,11 +93,11 @@ internal sealed partial class MenuScene : IDisposable
         }
 
         /// <summary>
-        /// The field never acts on Enter itself, and leaves the key to the scene, which submits.
+        /// Returning true treats Return as handled, so the field never acts on Enter itself.
         /// </summary>
         protected override bool OnKeyReturn(bool down)
         {
-            return false;
+            return true;
         }
     }
 

@@ -270,9 +270,16 @@ public sealed class SettingsWindow : WindowControl
             return;
         }
 
+        // A modifier alone binds nothing: it waits for the key it goes with.
+        if (key is Keys.ShiftKey or Keys.LShiftKey or Keys.RShiftKey or Keys.ControlKey or Keys.LControlKey or Keys.RControlKey
+            or Keys.Menu or Keys.LMenu or Keys.RMenu)
+        {
+            return;
+        }
+
         _listening = null;
         _notice.Notice = null;
-        if (key == Keys.Escape || key is Keys.ShiftKey or Keys.ControlKey or Keys.Menu)
+        if (key == Keys.Escape)
         {
             return;
         }
