@@ -35,6 +35,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     /// <summary>Creates the HUD: the panels that stay on screen through the game.</summary>
     private void CreateHud()
     {
+        CreateEntityPanels();
         CreateSocialHud();
     }
 
@@ -96,6 +97,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     public void Update(float elapsedSeconds)
     {
         GameMenu.Update();
+        UpdateEntityPanels();
         UpdateSocial(elapsedSeconds);
         GameCanvas.DoThink();
     }
