@@ -37,6 +37,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     {
         CreateEntityPanels();
         CreateSocialHud();
+        CreateWorldHud();
     }
 
     /// <summary>
@@ -69,10 +70,6 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     {
     }
 
-    public void ToggleCalendarWindow()
-    {
-    }
-
     public void ToggleDailyRewardWindow()
     {
     }
@@ -89,16 +86,13 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     {
     }
 
-    public void ToggleWorldMapWindow()
-    {
-    }
-
     /// <summary>Each frame: the menu's keys, the windows' own updates, then the canvas.</summary>
     public void Update(float elapsedSeconds)
     {
         GameMenu.Update();
         UpdateEntityPanels();
         UpdateSocial(elapsedSeconds);
+        UpdateWorldUi();
         GameCanvas.DoThink();
     }
 
