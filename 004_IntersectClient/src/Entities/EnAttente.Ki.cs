@@ -1,10 +1,7 @@
-using System.Globalization;
-
 // The smallest versions of the classes that the ki, flight and combat features call and whose first-commit
-// files are not in the build yet (CityLife.cs, DungeonWorld.cs, MarketWindow.cs, Manette.cs: the town life,
-// the dungeons, the market window, the gamepad). Only the members those files call are here, each doing what
-// it does while its feature is absent. Delete each class here when its file enters the build: its real
-// members replace it.
+// files are not in the build yet (CityLife.cs, DungeonWorld.cs, Manette.cs: the town life, the dungeons, the
+// gamepad). Only the members those files call are here, each doing what it does while its feature is absent.
+// Delete each class here when its file enters the build: its real members replace it.
 
 namespace Intersect.Client.Entities
 {
@@ -25,15 +22,6 @@ namespace Intersect.Client.Dungeons
         public static void BossFrappe(Entities.Entity boss, Entities.Entity attaquant)
         {
         }
-    }
-}
-
-namespace Intersect.Client.Interface.Game
-{
-    /// <summary>La façon dont le marché écrit un montant : les milliers séparés d'une espace.</summary>
-    public class MarketWindow
-    {
-        public static string FormatAmount(long value) => value.ToString("#,0", CultureInfo.InvariantCulture).Replace(',', ' ');
     }
 }
 
