@@ -6,7 +6,8 @@ namespace Intersect.Client.Entities;
 
 /// <summary>
 /// Ce que la vie du monde fait au dessin de chaque corps : le geste d'un métier (la pêche, la roche, l'établi)
-/// sur la planche d'attaque et l'élan qui l'accompagne, et la canne derrière et devant lui.
+/// sur la planche d'attaque et l'élan qui l'accompagne, la canne derrière et devant lui, et la flambée d'un
+/// niveau de métier à ses pieds.
 /// </summary>
 public partial class Entity
 {
@@ -21,6 +22,7 @@ public partial class Entity
         destination = Recolte.PoseElan(this, destination);
         destination = Artisanat.PoseElan(this, destination);
 
+        ProfessionLevelUp.DrawAura(this, destination);
         Recolte.DessinerCanne(this, texture, source, destination, false);
     }
 

@@ -4,13 +4,16 @@ using Intersect.Network.Packets.Server;
 namespace Intersect.Client.Networking;
 
 /// <summary>
-/// The world's life as the server tells it: crafting at the workbenches, the maps where movement is free.
+/// The world's life as the server tells it: crafting at the workbenches, profession levels and what is picked
+/// up, the maps where movement is free.
 /// </summary>
 public static partial class PacketHandler
 {
     static partial void RegisterLife()
     {
         On<CraftingActivityPacket>(Artisanat.SurActivite);
+        On<MetierNiveauPacket>(packet => WithEntity(packet.EntityId, entity => ProfessionLevelUp.Begin(entity, packet.Metier, packet.Niveau)));
+        On<ItemPickedUpPacket>(packet => LootFeedback.OnCrafted(packet.ItemId, packet.Quantity, packet.Properties, packet.Precise));
         On<CartesLibresPacket>(packet => DeplacementLibre.RecevoirCartes(packet.Cartes, packet.CartesMonstres));
         On<EntitesLibresPacket>(packet => DeplacementLibre.NoterTempsServeur(packet.Temps));
     }

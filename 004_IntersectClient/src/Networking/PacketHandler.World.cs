@@ -42,6 +42,7 @@ public static partial class PacketHandler
             if (entity == Globals.Me)
             {
                 CopyInto(packet.InventorySlots, entity.MyEquipment);
+                PanoplieSuivi.ApresEquipement();
             }
 
             CopyInto(packet.ItemIds, entity.Equipment);
@@ -67,6 +68,8 @@ public static partial class PacketHandler
             {
                 me.Inventory[slot.Slot] = new Item { ItemId = slot.ItemId, Quantity = slot.Quantity };
             }
+
+            PanoplieSuivi.ApresSacComplet();
         }));
         On<SpellsPacket>(packet => WithMe(me =>
         {
@@ -117,6 +120,7 @@ public static partial class PacketHandler
             me.ProfessionPrecisePerLevel = packet.PrecisePerLevel;
             me.ProfessionCraftExperiencePerSecond = packet.CraftExperiencePerSecond;
             me.ProfessionsVersion++;
+            LootFeedback.OnProfessionExperience(packet.GainedProfession, packet.Gained);
         }));
         On<KarmaPacket>(packet => WithMe(me => me.Karma = packet.Karma));
         On<KarmaStatusPacket>(packet => WithEntity(packet.PlayerId, entity =>
