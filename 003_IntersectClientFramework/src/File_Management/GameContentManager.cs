@@ -49,11 +49,15 @@ public abstract class GameContentManager
 
     public IGameTexture? GetTexture(TextureType type, string name) => Charger(FolderOf(type), name, LoadTexture);
 
-    public IFont? GetFont(string name) => Charger("fonts", name, LoadFont);
+    /// <summary>A font the resources lack is answered with the engine's default one, so that the text still shows.</summary>
+    public IFont? GetFont(string name) => Charger("fonts", name, LoadFont) ?? Charger("fonts", DefaultFontName, LoadFont);
 
     public GameAudioSource? GetSound(string name) => Charger("sounds", name, LoadSound);
 
     public GameAudioSource? GetMusic(string name) => Charger("music", name, LoadMusic);
+
+    /// <summary>The font the engine ships, that stands for the ones the resources lack.</summary>
+    protected virtual string? DefaultFontName => null;
 
     /// <summary>Loads a texture from its file; <paramref name="name"/> is the file's name.</summary>
     protected abstract IGameTexture? LoadTexture(string name, string path);

@@ -77,7 +77,7 @@ public static partial class Graphics
         Renderer = renderer;
         var content = new MonoContentManager(renderer);
         Globals.ContentManager = content;
-        renderer.DefaultFont = content.GetFont(MonoContentManager.DefaultFontName);
+        renderer.DefaultFont = content.GetFont(MonoContentManager.DefaultFont);
         ActionMsgFont = renderer.DefaultFont;
         CurrentView = new FloatRect(0, 0, renderer.ScreenWidth / WorldScale, renderer.ScreenHeight / WorldScale);
     }

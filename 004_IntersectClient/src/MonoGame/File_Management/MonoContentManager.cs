@@ -14,7 +14,9 @@ namespace Intersect.Client.MonoGame.File_Management;
 public sealed class MonoContentManager(MonoRenderer? renderer) : GameContentManager
 {
     /// <summary>The font of the text that names none, or one that the resources lack.</summary>
-    public const string DefaultFontName = "dejavusans";
+    public const string DefaultFont = "dejavusans";
+
+    protected override string DefaultFontName => DefaultFont;
 
     protected override IGameTexture? LoadTexture(string name, string path) => renderer?.LoadTexture(name, path);
 
