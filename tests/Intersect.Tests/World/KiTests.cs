@@ -1,7 +1,14 @@
 using System.Text;
 using Intersect.Client.Entities;
+using Intersect.Client.Entities.Events;
+using Intersect.Configuration;
+using Intersect.Client.Framework.Content;
+using Intersect.Client.Framework.Entities;
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Graphics;
 using Intersect.Client.General;
 using Intersect.Client.Maps;
+using Intersect.Client.MonoGame.File_Management;
 using Intersect.Client.Networking;
 using Intersect.Config;
 using Intersect.Enums;
@@ -136,6 +143,91 @@ public sealed class KiTests : IDisposable
         Assert.Equal(BeamPhase.Declined, KiBeam.PhaseOf(_me));
         Assert.False(_me.IsBeaming);
         Assert.Null(KiBeam.OrigineDuTir(_me));
+    }
+
+    [Fact]
+    public void An_ultra_form_taken_builds_its_aura_and_dropping_it_ends_the_show()
+    {
+        // The form's sounds are looked up in an empty resources folder: none plays.
+        var dossier = Directory.CreateTempSubdirectory();
+        var ressources = ClientConfiguration.ResourcesDirectory;
+        try
+        {
+            ClientConfiguration.ResourcesDirectory = dossier.FullName;
+            Globals.ContentManager = new MonoContentManager(null);
+
+            _me.Sprite = "goku.png";
+            _me.Update();
+            Assert.Equal(1f, Transformation.FormAuraStrength(_me, Timing.Global.Milliseconds));
+
+            _me.TransformedSprite = "goku_ui.png";
+            _me.Update();
+            Assert.InRange(Transformation.FormAuraStrength(_me, Timing.Global.Milliseconds), 0f, 0.5f);
+
+            _me.TransformedSprite = null;
+            _me.Update();
+            Assert.Equal(1f, Transformation.FormAuraStrength(_me, Timing.Global.Milliseconds));
+        }
+        finally
+        {
+            ClientConfiguration.ResourcesDirectory = ressources;
+            Globals.ContentManager = null;
+            dossier.Delete(true);
+        }
+    }
+
+    [Fact]
+    public void A_floating_event_hovers_above_its_shadow_and_lands_while_a_dialogue_with_it_is_open()
+    {
+        var evenement = new Event(Guid.NewGuid(), _here) { Passable = false };
+        evenement.AnimatedTextures[SpriteAnimations.Floating] = new Planche();
+        evenement.Update();
+
+        var source = new FloatRect(0, 0, 32, 48);
+        Assert.True(Levitation.Couper(evenement, ref source, out var ombre, out var hauteur));
+        Assert.Equal((43f, 5f), (source.Height, ombre.Height));
+        Assert.True(hauteur >= Levitation.Ombre);
+
+        Globals.EventDialogs.Add(new EventDialog { EventId = evenement.Id });
+        try
+        {
+            evenement.Update();
+            Thread.Sleep(Levitation.EveilMs + 50);
+            evenement.Update();
+            source = new FloatRect(0, 0, 32, 48);
+            Assert.False(Levitation.Couper(evenement, ref source, out _, out _));
+            Assert.Equal(48f, source.Height);
+        }
+        finally
+        {
+            Globals.EventDialogs.Clear();
+        }
+    }
+
+    private sealed class Planche : IGameTexture
+    {
+        public string Name => "flotte.png";
+
+        public int Width => 64;
+
+        public int Height => 192;
+
+        public AtlasReference? AtlasReference => null;
+
+        public object? GetTexture() => null;
+
+        public Stream? OuvrirSource() => null;
+
+        public bool TryGetPixels(out Color[] pixels)
+        {
+            pixels = [];
+
+            return false;
+        }
+
+        public void Dispose()
+        {
+        }
     }
 
     [Fact]
