@@ -1,8 +1,10 @@
 using Intersect.Client.Entities;
+using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.General;
 using Intersect.Client.Maps;
 using Intersect.Enums;
 using Intersect.Framework.Core.GameObjects.Resources;
+using Intersect.Tests.Interface;
 
 using Xunit;
 
@@ -90,5 +92,42 @@ public sealed class RecolteTests : IDisposable
         Recolte.SurCoupLocal(dead, other);
         Recolte.SurCoupLocal(deep, other);
         Assert.Null(Recolte.PoseDePeche(other));
+    }
+
+    [Fact]
+    public void A_cast_lands_then_a_strike_on_the_water_and_the_spots_last_blow_pull_the_catch_out()
+    {
+        using var screen = new TestScreen();
+        var spot = Spot(ResourceDescriptor.ResourceTool.FishingRod, 1, 7, 6);
+        spot.Update();
+        var corps = new FloatRect(160, 132, 32, 48);
+
+        // Each frame the angler's rod is drawn, which runs his session, and the harvest's pass reads the server.
+        void Images(Func<bool> jusqua, int ms)
+        {
+            var fin = DateTime.UtcNow.AddMilliseconds(ms);
+            while (!jusqua() && DateTime.UtcNow < fin)
+            {
+                Recolte.DessinerCanne(_me, null!, new FloatRect(0, 0, 32, 48), corps, false);
+                Recolte.Dessiner();
+                Thread.Sleep(15);
+            }
+        }
+
+        Recolte.SurCoupLocal(spot, _me);
+        Images(() => false, 1000);
+        Assert.Equal(0, Recolte.PoseDePeche(_me));
+
+        // The server's next blow takes the spot's last points: the angler strikes the float on the water...
+        Recolte.SurMessage(spot, "-10");
+        Images(() => false, 120);
+        Assert.Equal(0, Recolte.PoseDePeche(_me));
+
+        // ...and the spot runs out: the catch comes out, the angler in his catching frame, pulled back.
+        spot.Vital[(int)Vital.Health] = 0;
+        spot.Update();
+        Images(() => Recolte.PoseDePeche(_me) == 1 && Recolte.PoseElan(_me, corps).X < corps.X, 600);
+        Assert.Equal(1, Recolte.PoseDePeche(_me));
+        Assert.InRange(Recolte.PoseElan(_me, corps).X, corps.X - 2, corps.X - 1);
     }
 }
