@@ -1,4 +1,5 @@
 using Intersect.Network;
+using Intersect.Network.Packets.Server;
 
 using Microsoft.Extensions.Logging;
 
@@ -46,6 +47,9 @@ public sealed partial class GameServer : IDisposable
         {
             _sessions[id] = new Session(id);
             _logger.LogInformation("client {Id} connected", id);
+
+            // The settings first: the menu reads some of them before the login.
+            Send(_sessions[id], new ConfigPacket(Options.ToJson(Options.Instance)));
         };
         _network.ClientDisconnected += OnDisconnected;
         _network.PacketReceived += OnPacket;

@@ -1,3 +1,6 @@
+using Galvoria.Paquets;
+
+using Intersect.Client.Framework.File_Management;
 using Intersect.Core;
 using Intersect.Models;
 using Intersect.Network;
@@ -19,7 +22,15 @@ public static partial class PacketHandler
         .GroupBy(type => type.Name)
         .ToDictionary(group => group.Key, group => group.First());
 
-    private static void RegisterGameData() => On<GameObjectPacket>(OnGameObjects);
+    /// <summary>
+    /// The game's settings, the key of its resources' vault, and its data.
+    /// </summary>
+    private static void RegisterGameData()
+    {
+        On<ConfigPacket>(packet => Options.LoadFromServer(packet.Config));
+        On<CleDesRessourcesPacket>(packet => Coffre.PoserLaCleDuJeu(packet.Cle));
+        On<GameObjectPacket>(OnGameObjects);
+    }
 
     /// <summary>
     /// Each descriptor read from its JSON into the lookup of its class, where the game's code
