@@ -1,0 +1,67 @@
+using Intersect.Client.Entities;
+using Intersect.Client.General;
+using Intersect.Client.Networking;
+using Intersect.Enums;
+using Intersect.Framework.Core;
+using Intersect.Network.Packets.Server;
+using Xunit;
+
+namespace Intersect.Tests.World;
+
+/// <summary>The fight as the server tells it: the guard's outcomes and a body falling.</summary>
+[Collection(WorldCollection.Name)]
+public sealed class CombatTests : IDisposable
+{
+    private readonly Player _me = new(Guid.NewGuid());
+
+    private readonly Entity _monstre = new(Guid.NewGuid(), EntityType.GlobalEntity);
+
+    public CombatTests()
+    {
+        Globals.Me = _me;
+        Globals.AddEntity(_me);
+        Globals.AddEntity(_monstre);
+    }
+
+    public void Dispose() => Globals.ClearWorld();
+
+    [Fact]
+    public void A_broken_guard_drops_and_stuns_and_a_perfect_one_stuns_the_attacker()
+    {
+        _me.IsBlocking = true;
+        var avant = Timing.Global.Milliseconds;
+
+        PacketHandler.HandlePacket(new GuardPacket(_me.Id, true, 0, GuardEvent.Break, _monstre.Id, 750));
+
+        Assert.False(_me.IsBlocking);
+        Assert.InRange(_me.GuardStunnedUntil, avant + 750, Timing.Global.Milliseconds + 750);
+        Assert.True(_me.GuardLockedUntil >= avant + Options.Instance.Combat.GuardBreakCooldown);
+        Assert.Equal(0, _monstre.GuardStunnedUntil);
+
+        PacketHandler.HandlePacket(new GuardPacket(_me.Id, true, 80, GuardEvent.Perfect, _monstre.Id, 400));
+
+        Assert.True(_me.IsBlocking);
+        Assert.Equal(80, _me.GuardPercent);
+        Assert.True(_monstre.GuardStunnedUntil >= avant + 400);
+    }
+
+    [Fact]
+    public void A_body_whose_life_falls_to_zero_starts_dying_once()
+    {
+        var vie = (int)Vital.Health;
+        _monstre.MaxVital[vie] = 100;
+        _monstre.Vital[vie] = 40;
+        _monstre.Update();
+        Assert.False(_monstre.IsDying);
+
+        _monstre.Vital[vie] = 0;
+        _monstre.Update();
+        var mort = _monstre.DyingAt;
+
+        Assert.True(_monstre.IsDying);
+        Assert.True(mort > 0);
+
+        _monstre.Update();
+        Assert.Equal(mort, _monstre.DyingAt);
+    }
+}
