@@ -4,6 +4,7 @@ using Intersect.Client.General;
 using Intersect.Client.Interface.Game.Chat;
 using Intersect.Client.Interface.Game.Emote;
 using Intersect.Client.Interface.Game.Familiar;
+using Intersect.Client.Interface.Game.Recompenses;
 using Intersect.Client.Localization;
 
 using Base = Intersect.Client.Framework.Gwen.Control.Base;
@@ -36,6 +37,10 @@ public sealed partial class GameInterface
     public EmoteWindow? EmoteWindow { get; private set; }
 
     public FamiliarWindow? FamiliarWindow { get; private set; }
+
+    private FenetreRecompenses? _recompenses;
+
+    public void ToggleDailyRewardWindow() => (_recompenses ??= new FenetreRecompenses(GameCanvas)).Toggle();
 
     private void CreateSocialHud()
     {
@@ -142,5 +147,6 @@ public sealed partial class GameInterface
         }
 
         FamiliarWindow?.Update();
+        _recompenses?.Update();
     }
 }

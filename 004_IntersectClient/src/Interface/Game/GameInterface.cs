@@ -70,10 +70,6 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     {
     }
 
-    public void ToggleDailyRewardWindow()
-    {
-    }
-
     public void ToggleProfessionsWindow()
     {
     }

@@ -95,9 +95,18 @@ public sealed partial class GameMenu : IDisposable
             return;
         }
 
-        if (_ui.GameCanvas.Children.OfType<WindowControl>().LastOrDefault(window => window.IsVisibleInTree) is { } front)
+        // The charte windows (Fenetre*) are no WindowControls: the front one is hidden.
+        if (_ui.GameCanvas.Children.LastOrDefault(child => child is WindowControl or Techniques.FenetreCharte && child.IsVisibleInTree) is { } front)
         {
-            front.Close();
+            if (front is WindowControl window)
+            {
+                window.Close();
+            }
+            else
+            {
+                front.Hide();
+            }
+
             return;
         }
 

@@ -1,0 +1,47 @@
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.General;
+using Intersect.Client.Interface.Game.Recompenses;
+using Intersect.Client.Networking;
+using Intersect.Framework.Core.GameObjects.DailyRewards;
+using Intersect.Network.Packets.Client;
+using Intersect.Network.Packets.Server;
+
+using Xunit;
+
+namespace Intersect.Tests.Interface;
+
+/// <summary>The progression's windows, opened by their keys: the day's reward and the achievements.</summary>
+[Collection(InterfaceCollection.Name)]
+public sealed class ProgressionTests : IDisposable
+{
+    private readonly InGame _game = new();
+
+    public ProgressionTests() => _game.EnterAsPlayer();
+
+    public void Dispose()
+    {
+        Globals.DailyRewardCanClaim = false;
+        _game.Dispose();
+    }
+
+    [Fact]
+    public void TheDaysRewardIsClaimedOnceWhileTheServerAllowsIt()
+    {
+        PacketHandler.HandlePacket(new DailyRewardsPacket(
+            [new DailyRewardEntry { Day = 1, Zeni = 100 }, new DailyRewardEntry { Day = 2, Zeni = 250 }], 2, true, 1
+        ));
+        _game.Press(Keys.U);
+        var window = _game.Canvas.Children.OfType<FenetreRecompenses>().Single();
+        Assert.True(window.IsOpen);
+
+        _game.ClickZone(window, "reclamer");
+        _game.Sent<DailyRewardClaimPacket>();
+        Assert.False(Globals.DailyRewardCanClaim);
+        Assert.False(window.Reclamer());
+        Assert.Single(_game.Requests<DailyRewardClaimPacket>());
+
+        // The menu key closes the window in front.
+        _game.Press(Keys.Escape);
+        Assert.False(window.IsOpen);
+    }
+}
