@@ -146,6 +146,7 @@ public partial class Player
             return;
         }
 
+        OnKiUsingSpell(spell.Id);
         PacketSender.SendUseSpell(slot, target);
     }
 
@@ -154,6 +155,9 @@ public partial class Player
     /// cible (écrit avec le combat).
     /// </summary>
     partial void OnUsingSpell(int slot, ref Guid target, ref bool held);
+
+    /// <summary>Ce que les techniques de maître font d'une technique lancée (écrit avec le ki).</summary>
+    partial void OnKiUsingSpell(Guid spellId);
 
     /// <summary>Oublie la technique d'une case du livre.</summary>
     public void TryForgetSpell(int slot)

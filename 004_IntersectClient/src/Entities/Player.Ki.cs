@@ -1,6 +1,9 @@
+using Intersect.Client.Core;
 using Intersect.Client.Core.Controls;
 using Intersect.Client.Framework.Input;
+using Intersect.Client.General;
 using Intersect.Client.Networking;
+using Intersect.Config;
 using Intersect.Enums;
 
 namespace Intersect.Client.Entities;
@@ -31,6 +34,38 @@ public partial class Player
 
         Vanish.UpdateInput(this);
         SprintDust.Observe(this, SprintSkid.Observe(this));
+
+        // Le tir de Makankosappo chargé suit le pointeur.
+        if (Maitres.ChargeDe(this) == TechniqueDeMaitre.Makankosappo)
+        {
+            Maitres.Viser(this, AngleVersLePointeur());
+        }
+    }
+
+    partial void OnKiUsingSpell(Guid spellId)
+    {
+        // Une technique de maître qui se tient commence sa charge sans attendre le serveur, tournée vers le pointeur.
+        var technique = Options.Instance.Maitres.TechniqueDe(spellId);
+        if (MaitresOptions.SeTient(technique))
+        {
+            Maitres.CommencerLocal(this, technique, AngleVersLePointeur());
+        }
+    }
+
+    /// <summary>L'angle du corps vers le pointeur, en degrés, y vers le bas ; sans souris, celui du regard.</summary>
+    private float AngleVersLePointeur()
+    {
+        if (Globals.InputManager is { } entrees)
+        {
+            var pointeur = Graphics.ConvertToWorldPoint(entrees.GetMousePosition());
+            var centre = Center;
+
+            return MathF.Atan2(pointeur.Y - centre.Y, pointeur.X - centre.X) * 180f / MathF.PI;
+        }
+
+        var (dx, dy) = Delta(DirectionFacing);
+
+        return MathF.Atan2(dy, dx) * 180f / MathF.PI;
     }
 
     partial void OnKiMovement(Direction direction, ref bool held)

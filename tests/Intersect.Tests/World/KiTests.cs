@@ -10,6 +10,7 @@ using Intersect.Client.General;
 using Intersect.Client.Maps;
 using Intersect.Client.MonoGame.File_Management;
 using Intersect.Client.Networking;
+using Intersect.Client.Spells;
 using Intersect.Config;
 using Intersect.Enums;
 using Intersect.Network.Packets.Server;
@@ -143,6 +144,22 @@ public sealed class KiTests : IDisposable
         Assert.Equal(BeamPhase.Declined, KiBeam.PhaseOf(_me));
         Assert.False(_me.IsBeaming);
         Assert.Null(KiBeam.OrigineDuTir(_me));
+    }
+
+    [Fact]
+    public void Casting_a_held_master_technique_starts_its_charge_at_once_and_an_instant_one_does_not()
+    {
+        var maitres = Options.Instance.Maitres;
+        _me.Spells = [new Spell { Id = maitres.EblouissementSortId }, new Spell { Id = maitres.KienzanSortId }];
+
+        _me.TryUseSpell(0);
+        Assert.Equal(TechniqueDeMaitre.Aucune, Maitres.ChargeDe(_me));
+
+        _me.TryUseSpell(1);
+        Assert.Equal(TechniqueDeMaitre.Kienzan, Maitres.ChargeDe(_me));
+        Assert.True(Maitres.IsActive(_me));
+
+        Maitres.AnnulerLocal(_me);
     }
 
     [Fact]
