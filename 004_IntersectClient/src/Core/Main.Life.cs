@@ -9,11 +9,12 @@ public static partial class Main
     private static long _dernierCoupVu;
 
     /// <summary>
-    /// La vie du monde à chaque image : les coins de pêche sous la souris, et le coup que le joueur vient de
-    /// porter devant une ressource, joué tout de suite sans attendre le serveur.
+    /// La vie du monde à chaque image : les lieux (Main.Places.cs), les coins de pêche sous la souris, et le coup
+    /// que le joueur vient de porter devant une ressource, joué tout de suite sans attendre le serveur.
     /// </summary>
     static partial void OnWorldUpdatedLife()
     {
+        OnWorldUpdatedPlaces();
         Recolte.SurvolerLesCoinsDePeche();
 
         if (Globals.Me is not { } moi || moi.AttackTimer == _dernierCoupVu)
@@ -27,6 +28,9 @@ public static partial class Main
             Recolte.SurCoupLocal(ressource, moi);
         }
     }
+
+    /// <summary>Les passants de la ville, et la touche d'action devant une porte ou l'entrée d'un donjon.</summary>
+    static partial void OnWorldUpdatedPlaces();
 
     /// <summary>La ressource que le coup du joueur frappe : sur la case devant lui, ou le coin de pêche où il lance.</summary>
     private static Resource? RessourceDevant(Player moi)

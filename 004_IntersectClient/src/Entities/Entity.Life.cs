@@ -22,6 +22,7 @@ public partial class Entity
         destination = Recolte.PoseElan(this, destination);
         destination = Artisanat.PoseElan(this, destination);
 
+        OnDrawingPlaces(texture, source, destination);
         ProfessionLevelUp.DrawAura(this, destination);
         Recolte.DessinerCanne(this, texture, source, destination, false);
     }
@@ -29,7 +30,13 @@ public partial class Entity
     partial void OnDrawnLife(IGameTexture texture, FloatRect source, FloatRect destination)
     {
         Recolte.DessinerCanne(this, texture, source, destination, true);
+        OnDrawnPlaces(texture, source, destination);
     }
+
+    /// <summary>Le colosse d'un donjon : ses pas, sa lueur derrière lui, ses yeux devant (Entity.Places.cs).</summary>
+    partial void OnDrawingPlaces(IGameTexture texture, FloatRect source, FloatRect destination);
+
+    partial void OnDrawnPlaces(IGameTexture texture, FloatRect source, FloatRect destination);
 
     /// <summary>
     /// Le geste d'un métier se joue sur la planche d'attaque, à l'image donnée, les pieds à la même place.

@@ -16,5 +16,9 @@ public static partial class PacketHandler
         On<ItemPickedUpPacket>(packet => LootFeedback.OnCrafted(packet.ItemId, packet.Quantity, packet.Properties, packet.Precise));
         On<CartesLibresPacket>(packet => DeplacementLibre.RecevoirCartes(packet.Cartes, packet.CartesMonstres));
         On<EntitesLibresPacket>(packet => DeplacementLibre.NoterTempsServeur(packet.Temps));
+        RegisterPlaces();
     }
+
+    /// <summary>The dungeons' and the houses' packets (PacketHandler.Places.cs).</summary>
+    static partial void RegisterPlaces();
 }
