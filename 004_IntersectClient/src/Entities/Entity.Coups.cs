@@ -2,6 +2,7 @@ using Intersect.Client.Framework.Entities;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Graphics;
 using Intersect.Client.General;
+using Intersect.Config;
 using Intersect.Framework.Core;
 
 namespace Intersect.Client.Entities;
@@ -13,6 +14,9 @@ namespace Intersect.Client.Entities;
 /// </summary>
 public partial class Entity
 {
+    /// <summary>Le début de la charge du rayon en cours, 0 sans charge.</summary>
+    private long _rayonChargeDepuis;
+
     partial void OnUpdated(long now)
     {
         Echanges.Observer(this);
@@ -43,6 +47,14 @@ public partial class Entity
 
     partial void OnDrawing(int row, ref IGameTexture texture, ref FloatRect source, ref FloatRect destination, ref Color tint, ref bool drawn)
     {
+        // A dodge's dash hides the body until it ends.
+        if (Echanges.Cache(this))
+        {
+            drawn = true;
+
+            return;
+        }
+
         var now = Timing.Global.Milliseconds;
         IGameTexture? pose = texture;
         if (Mort.TryPose(this, row, ref texture, ref source) || Heritage.TryPose(this, row, ref pose, ref source))
@@ -56,6 +68,12 @@ public partial class Entity
         }
 
         var origin = Origin;
+        if (Clash.Cache(this))
+        {
+            // Held on its point through a body clash, without the step aside.
+            origin = new Pointf(origin.X - OffsetX, origin.Y - OffsetY);
+        }
+
         destination = new FloatRect(MathF.Round(origin.X - source.Width / 2f), MathF.Round(origin.Y - source.Height), source.Width, source.Height);
         destination = destination with { Y = destination.Y - MathF.Round(Echanges.Hauteur(this)) };
         destination = Mort.Pose(this, destination);
@@ -75,6 +93,17 @@ public partial class Entity
         }
 
         tint = new Color(Math.Clamp(alpha, 0, 255), tint.R, tint.G, tint.B);
+
+        // The crown of a beam's charge follows its length, read before the body's strips are drawn.
+        if (KiBeam.PhaseOf(this) == BeamPhase.Charging)
+        {
+            _rayonChargeDepuis = _rayonChargeDepuis == 0 ? now : _rayonChargeDepuis;
+            Heritage.Rayon.SuivreLaCharge(this, now - _rayonChargeDepuis);
+        }
+        else
+        {
+            _rayonChargeDepuis = 0;
+        }
 
         CombatFeedback.DrawSparksBehind(this);
         CombatFeedback.DrawShield(this, destination, false);

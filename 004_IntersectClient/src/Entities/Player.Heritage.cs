@@ -192,6 +192,10 @@ public partial class Player
         Heritage.Lien.Tourner(this);
     }
 
+    /// <summary>Le joueur ne marche pas pendant le geste d'un coup qui fige, un clash qui le tient, ni étourdi.</summary>
+    partial void OnCombatMovement(Direction direction, ref bool held) =>
+        held |= Heritage.MarcheFigee(this) || Clash.Retient(this) || Echanges.EstSonne(this);
+
     /// <summary>Ce que les coups font du joueur de ce client à chaque image, après son pas.</summary>
     partial void OnLocalUpdated(long now) => UpdateCombat(now);
 

@@ -111,6 +111,7 @@ public partial class Player : Entity
         }
 
         var held = false;
+        OnCombatMovement(direction, ref held);
         OnKiMovement(direction, ref held);
         if (held)
         {
@@ -119,6 +120,9 @@ public partial class Player : Entity
 
         TryMove(direction);
     }
+
+    /// <summary>Ce qui retient le joueur de ce client au combat : le geste d'un coup, un clash, un étourdissement.</summary>
+    partial void OnCombatMovement(Direction direction, ref bool held);
 
     /// <summary>Ce qui retient le joueur de ce client : l'esquive qui le fige, la chute du vol, une case où l'on ne vole pas.</summary>
     partial void OnKiMovement(Direction direction, ref bool held);
