@@ -63,6 +63,9 @@ public partial class Player
     /// <summary>Les épreuves des maîtres, réussies ou non, par leur identifiant.</summary>
     public Dictionary<string, bool> TeachingTrials { get; set; } = [];
 
+    /// <summary>Counts the teachings the server has sent: a screen that saw this number has nothing new to read.</summary>
+    public int TeachingsVersion { get; set; }
+
     public bool HasPassedTrial(TeachingTrialInfo? trial) =>
         trial != null && TeachingTrials.TryGetValue(trial.Id, out var passed) && passed;
 

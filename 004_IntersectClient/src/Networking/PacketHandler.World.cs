@@ -103,6 +103,7 @@ public static partial class PacketHandler
             me.TeachingSecondary = (TeachingMaster)packet.Secondary;
             me.TeachingRanks = packet.Ranks ?? [];
             me.TeachingTrials = packet.Trials ?? [];
+            me.TeachingsVersion++;
         }));
         On<PlayerProfessionsPacket>(packet => WithMe(me =>
         {

@@ -24,6 +24,7 @@ public static partial class PacketHandler
         RegisterInterface();
         RegisterKi();
         RegisterSocial();
+        RegisterCharacter();
     }
 
     /// <summary>The combat's packets (PacketHandler.Combat.cs), once its files are in the build.</summary>
@@ -34,6 +35,9 @@ public static partial class PacketHandler
 
     /// <summary>The interface's packets (PacketHandler.Interface.cs), once its files are in the build.</summary>
     static partial void RegisterInterface();
+
+    /// <summary>The packets of the player's own windows and HUD (PacketHandler.Character.cs).</summary>
+    static partial void RegisterCharacter();
 
     /// <summary>Ce que le serveur dit du ki, du vol, de l'esquive et du sprint (PacketHandler.Ki.cs).</summary>
     static partial void RegisterKi();

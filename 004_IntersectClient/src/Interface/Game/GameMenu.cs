@@ -95,9 +95,17 @@ public sealed partial class GameMenu : IDisposable
             return;
         }
 
-        if (_ui.GameCanvas.Children.OfType<WindowControl>().LastOrDefault(window => window.IsVisibleInTree) is { } front)
+        if (_ui.GameCanvas.Children.LastOrDefault(window => window is WindowControl or Techniques.FenetreCharte && window.IsVisibleInTree) is { } front)
         {
-            front.Close();
+            if (front is WindowControl control)
+            {
+                control.Close();
+            }
+            else
+            {
+                front.Hide();
+            }
+
             return;
         }
 
@@ -114,7 +122,7 @@ public sealed partial class GameMenu : IDisposable
     private void OnKeyDown(Keys modifier, Keys key)
     {
         if (Globals.GameState != GameStates.InGame || Interface.GameUi?.GameMenu != this || Interface.HasInputFocus() ||
-            Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree))
+            _ui.HandleWindowKey(modifier, key) || Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree))
         {
             return;
         }
