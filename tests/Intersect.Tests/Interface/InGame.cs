@@ -122,7 +122,13 @@ internal sealed class InGame : IDisposable
     public void Click(Base control)
     {
         var at = control.ToCanvas(new Point(control.Width / 2, control.Height / 2));
-        InputHandler.OnMouseMoved(Canvas, at.X, at.Y);
+        Click(at.X, at.Y);
+    }
+
+    /// <summary>A left click at a point of the canvas.</summary>
+    public void Click(int x, int y)
+    {
+        InputHandler.OnMouseMoved(Canvas, x, y);
         InputHandler.OnMouseButton(Canvas, MouseButton.Left, true);
         InputHandler.OnMouseButton(Canvas, MouseButton.Left, false);
         Wait(50);

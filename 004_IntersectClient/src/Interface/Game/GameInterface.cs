@@ -36,6 +36,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     private void CreateHud()
     {
         CreateEntityPanels();
+        CreateCharacterPieces();
         CreateSocialHud();
         CreateWorldHud();
     }
@@ -82,15 +83,14 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     {
     }
 
-    public void ToggleTeachingsScreen()
-    {
-    }
+    public void ToggleTeachingsScreen() => ToggleEnseignements();
 
     /// <summary>Each frame: the menu's keys, the windows' own updates, then the canvas.</summary>
     public void Update(float elapsedSeconds)
     {
         GameMenu.Update();
         UpdateEntityPanels();
+        UpdateCharacterWindows();
         UpdateSocial(elapsedSeconds);
         UpdateWorldUi();
         GameCanvas.DoThink();

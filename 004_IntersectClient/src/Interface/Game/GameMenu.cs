@@ -41,17 +41,11 @@ public sealed partial class GameMenu : IDisposable
         }
     }
 
-    public void ToggleInventoryWindow()
-    {
-    }
+    public void ToggleInventoryWindow() => _ui.ToggleInventaire(Inventaire.FenetreInventaire.Onglet.Sac);
 
-    public void ToggleSpellsWindow()
-    {
-    }
+    public void ToggleSpellsWindow() => _ui.ToggleTechniques();
 
-    public void ToggleCharacterWindow()
-    {
-    }
+    public void ToggleCharacterWindow() => _ui.ToggleInventaire(Inventaire.FenetreInventaire.Onglet.Caracteristiques);
 
     public void ToggleQuestsWindow()
     {
