@@ -89,11 +89,12 @@ public sealed partial class GameMenu : IDisposable
             return;
         }
 
-        if (_ui.GameCanvas.Children.LastOrDefault(window => window is WindowControl or Techniques.FenetreCharte && window.IsVisibleInTree) is { } front)
+        // The charte windows (Fenetre*) are no WindowControls: the front one is hidden.
+        if (_ui.GameCanvas.Children.LastOrDefault(child => child is WindowControl or Techniques.FenetreCharte && child.IsVisibleInTree) is { } front)
         {
-            if (front is WindowControl control)
+            if (front is WindowControl window)
             {
-                control.Close();
+                window.Close();
             }
             else
             {
