@@ -431,7 +431,13 @@ public sealed partial class GameServer
 
     private void SendWorldMap(Session session, bool returnFromEnma)
     {
-        var destinations = Data.Raw("WorldMap")?.ToObject<WorldMapDestination[]>() ?? [];
+        // The destinations in the world map file's own keys; whether each is open, from the data.
+        var destinations = (Data.Raw("WorldMap") as JArray ?? []).Select(entry =>
+        {
+            var destination = entry.ToObject<WorldMapDestination>()!;
+            destination.Unlocked = (bool?)entry["Unlocked"] ?? false;
+            return destination;
+        }).ToArray();
         Send(session, new WorldMapPacket { Destinations = destinations, VisitedMaps = ProgressOf(session).VisitedMaps.ToArray(), RetourDEnma = returnFromEnma });
     }
 
