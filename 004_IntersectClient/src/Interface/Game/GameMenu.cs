@@ -41,17 +41,11 @@ public sealed partial class GameMenu : IDisposable
         }
     }
 
-    public void ToggleInventoryWindow()
-    {
-    }
+    public void ToggleInventoryWindow() => _ui.ToggleInventaire(Inventaire.FenetreInventaire.Onglet.Sac);
 
-    public void ToggleSpellsWindow()
-    {
-    }
+    public void ToggleSpellsWindow() => _ui.ToggleTechniques();
 
-    public void ToggleCharacterWindow()
-    {
-    }
+    public void ToggleCharacterWindow() => _ui.ToggleInventaire(Inventaire.FenetreInventaire.Onglet.Caracteristiques);
 
     public void ToggleQuestsWindow()
     {
@@ -123,7 +117,7 @@ public sealed partial class GameMenu : IDisposable
     private void OnKeyDown(Keys modifier, Keys key)
     {
         if (Globals.GameState != GameStates.InGame || Interface.GameUi?.GameMenu != this || Interface.HasInputFocus() ||
-            Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree))
+            _ui.HandleWindowKey(modifier, key) || Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree))
         {
             return;
         }
