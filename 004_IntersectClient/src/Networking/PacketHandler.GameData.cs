@@ -1,7 +1,9 @@
 using Galvoria.Paquets;
 
 using Intersect.Client.Framework.File_Management;
+using Intersect.Client.Localization;
 using Intersect.Core;
+using Intersect.Enums;
 using Intersect.Models;
 using Intersect.Network;
 using Intersect.Network.Packets.Server;
@@ -23,6 +25,26 @@ public static partial class PacketHandler
         .ToDictionary(group => group.Key, group => group.First());
 
     /// <summary>
+    /// The kind of record each descriptor class is, for the translation of the kinds it translates.
+    /// </summary>
+    private static readonly Dictionary<string, GameObjectType> RecordKinds = new()
+    {
+        ["AnimationDescriptor"] = GameObjectType.Animation,
+        ["ClassDescriptor"] = GameObjectType.Class,
+        ["ItemDescriptor"] = GameObjectType.Item,
+        ["NPCDescriptor"] = GameObjectType.Npc,
+        ["ProjectileDescriptor"] = GameObjectType.Projectile,
+        ["QuestDescriptor"] = GameObjectType.Quest,
+        ["ResourceDescriptor"] = GameObjectType.Resource,
+        ["SpellDescriptor"] = GameObjectType.Spell,
+        ["CraftingTableDescriptor"] = GameObjectType.CraftTables,
+        ["CraftingRecipeDescriptor"] = GameObjectType.Crafts,
+        ["MapDescriptor"] = GameObjectType.Map,
+        ["EventDescriptor"] = GameObjectType.Event,
+        ["TilesetDescriptor"] = GameObjectType.Tileset,
+    };
+
+    /// <summary>
     /// The game's settings, the key of its resources' vault, and its data.
     /// </summary>
     private static void RegisterGameData()
@@ -33,8 +55,9 @@ public static partial class PacketHandler
     }
 
     /// <summary>
-    /// Each descriptor read from its JSON into the lookup of its class, where the game's code
-    /// finds it by id.
+    /// Each descriptor read from its JSON, its texts put in the player's language (a record of a
+    /// known kind as that kind says, any other as an object), into the lookup of its class, where
+    /// the game's code finds it by id.
     /// </summary>
     private static void OnGameObjects(GameObjectPacket packet)
     {
@@ -50,6 +73,15 @@ public static partial class PacketHandler
         {
             if (JsonConvert.DeserializeObject(json, type) is IDatabaseObject descriptor)
             {
+                if (RecordKinds.TryGetValue(type.Name, out var kind))
+                {
+                    Traduction.Fiche(kind, descriptor);
+                }
+                else
+                {
+                    Traduction.Objet(descriptor);
+                }
+
                 set.Invoke(lookup, [descriptor.Id, descriptor]);
             }
         }
