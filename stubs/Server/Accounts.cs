@@ -16,7 +16,7 @@ public sealed class Account
 
     public string Email { get; init; } = string.Empty;
 
-    public string PasswordHash { get; init; } = string.Empty;
+    public string PasswordHash { get; set; } = string.Empty;
 
     public List<Character> Characters { get; } = [];
 
@@ -85,6 +85,11 @@ public sealed class Character
     public int[] SpellRanks { get; set; } = [];
 
     public int[] SpellExperience { get; set; } = [];
+
+    /// <summary>
+    /// The item or spell of each hotbar slot, empty for none.
+    /// </summary>
+    public Guid[] Hotbar { get; set; } = new Guid[Math.Max(0, Options.Instance.Player.HotbarSlotCount)];
 
     public Dictionary<Guid, (bool Completed, Guid TaskId, int Progress)> Quests { get; } = [];
 

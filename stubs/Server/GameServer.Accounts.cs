@@ -2,6 +2,8 @@ using Intersect.Enums;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
 
+using Microsoft.Extensions.Logging;
+
 using Newtonsoft.Json.Linq;
 
 namespace Intersect.Server;
@@ -19,6 +21,7 @@ public sealed partial class GameServer
     [
         typeof(LoginPacket), typeof(CreateAccountPacket), typeof(LogoutPacket), typeof(NewCharacterPacket),
         typeof(CreateCharacterPacket), typeof(DeleteCharacterPacket), typeof(SelectCharacterPacket),
+        typeof(RequestPasswordResetPacket),
     ];
 
     private void RegisterAccountHandlers()
@@ -30,6 +33,7 @@ public sealed partial class GameServer
         On<CreateCharacterPacket>(OnCreateCharacter);
         On<DeleteCharacterPacket>(OnDeleteCharacter);
         On<SelectCharacterPacket>(OnSelectCharacter);
+        On<RequestPasswordResetPacket>(OnRequestPasswordReset);
     }
 
     private void Refuse(Session session, string header, string error) => Send(session, new ErrorMessagePacket(header, error));
@@ -59,6 +63,29 @@ public sealed partial class GameServer
         }
 
         OpenSession(session, account);
+    }
+
+    /// <summary>
+    /// The account of the name or e-mail given gets a new password, which the mail would carry: the
+    /// stand-in has no mail, its console stands for it.
+    /// </summary>
+    private void OnRequestPasswordReset(Session session, RequestPasswordResetPacket packet)
+    {
+        var asked = packet.NameOrEmail?.Trim() ?? string.Empty;
+        var account = asked.Length == 0
+            ? null
+            : AccountNamed(asked) ?? Accounts.FirstOrDefault(other => string.Equals(other.Email, asked, StringComparison.OrdinalIgnoreCase));
+        if (account == null)
+        {
+            Refuse(session, "Mot de passe oublié", "Aucun compte ne porte ce nom ou cette adresse e-mail.");
+            return;
+        }
+
+        // The client sends the hash of what is typed, which is kept hashed again, as at the creation.
+        var password = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
+        account.PasswordHash = Account.Hash(Account.Hash(password));
+        _logger.LogInformation("mail to {Email} ({Account}): your new password is {Password}", account.Email, account.Name, password);
+        Send(session, new PasswordResetSentPacket());
     }
 
     private void OnCreateAccount(Session session, CreateAccountPacket packet)

@@ -21,6 +21,8 @@ public sealed partial class GameServer
         On<ReinitialiserLesPointsPacket>(OnResetPoints);
         On<UseSpellPacket>(OnUseSpell);
         On<EvolveSpellPacket>(OnEvolveSpell);
+        On<ForgetSpellPacket>(OnForgetSpell);
+        On<HotbarUpdatePacket>(OnHotbarUpdate);
     }
 
     public JObject? Item(Guid id) => Data.Find(Kinds.Item, id);
@@ -291,6 +293,52 @@ public sealed partial class GameServer
         character.SpellRanks[packet.Slot] = 1;
         character.SpellExperience[packet.Slot] = 0;
         SendSpells(session, packet.Slot);
+    }
+
+    /// <summary>
+    /// A forgotten spell leaves its slot and the hotbar.
+    /// </summary>
+    private void OnForgetSpell(Session session, ForgetSpellPacket packet)
+    {
+        var character = session.Character!;
+        if (packet.Slot < 0 || packet.Slot >= character.Spells.Length || character.Spells[packet.Slot] == Guid.Empty)
+        {
+            return;
+        }
+
+        var spell = character.Spells[packet.Slot];
+        character.Spells[packet.Slot] = Guid.Empty;
+        character.SpellRanks[packet.Slot] = 1;
+        character.SpellExperience[packet.Slot] = 0;
+        for (var index = 0; index < character.Hotbar.Length; index++)
+        {
+            if (character.Hotbar[index] == spell)
+            {
+                character.Hotbar[index] = Guid.Empty;
+            }
+        }
+
+        SendSpells(session, packet.Slot);
+    }
+
+    /// <summary>
+    /// The hotbar slot keeps the item of the inventory slot or the spell of the spell slot named,
+    /// for the next time the character enters the game.
+    /// </summary>
+    private void OnHotbarUpdate(Session session, HotbarUpdatePacket packet)
+    {
+        var character = session.Character!;
+        if (packet.Slot < 0 || packet.Slot >= character.Hotbar.Length)
+        {
+            return;
+        }
+
+        character.Hotbar[packet.Slot] = packet.Type switch
+        {
+            0 when packet.Index >= 0 && packet.Index < character.Inventory.Length => character.Inventory[packet.Index].ItemId,
+            1 when packet.Index >= 0 && packet.Index < character.Spells.Length => character.Spells[packet.Index],
+            _ => Guid.Empty,
+        };
     }
 
     public void SendSpells(Session session, params int[] slots)

@@ -168,6 +168,7 @@ public sealed partial class GameServer
         Send(session, new InventoryPacket(character.Inventory.Select((slot, index) => new InventorySlotPacket(index, slot.ItemId, slot.Quantity)).ToArray()));
         Send(session, new EquipmentPacket(character.Id, character.Equipment.ToArray(), EquippedItems(character)));
         SendSpells(session, Enumerable.Range(0, character.Spells.Length).ToArray());
+        Send(session, new HotbarPacket(character.Hotbar.ToArray()));
         Send(session, new ExperiencePacket(character.Level, character.Experience, ExperienceToNext(character), character.StatPoints));
         Send(session, new WalletPacket(character.Zeni, CurrencyItemId));
         SendQuests(session);
@@ -420,7 +421,7 @@ public sealed partial class GameServer
             return;
         }
 
-        var line = new ChatMessagePacket(message, ChannelOf(packet.Channel), character.Name);
+        var line = new ChatMessagePacket(message, CanalDeTchat.Genre(packet.Channel) ?? ChatMessageType.Global, character.Name);
         switch (line.Type)
         {
             case ChatMessageType.Local:
@@ -445,14 +446,6 @@ public sealed partial class GameServer
                 break;
         }
     }
-
-    private static ChatMessageType ChannelOf(byte channel) => channel switch
-    {
-        0 => ChatMessageType.Local,
-        2 => ChatMessageType.Party,
-        3 => ChatMessageType.Guild,
-        _ => ChatMessageType.Global,
-    };
 
     /// <summary>
     /// A line of the game's own in the player's chat.

@@ -32,6 +32,9 @@ public static class Program
         var port = File.Exists(settings) ? JObject.Parse(File.ReadAllText(settings)).Value<int?>("Port") ?? 5400 : 5400;
         var data = GameData.Load(args.Length > 1 ? args[1] : DataFile);
 
+        // The stand-in answers the password resets, its console standing for the mail.
+        Options.Instance.SmtpValid = true;
+
         using var server = new GameServer("127.0.0.1", port, data, logger);
         if (!server.Start())
         {

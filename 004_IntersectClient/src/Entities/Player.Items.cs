@@ -175,6 +175,8 @@ public partial class Player
                 Hotbar[index] = null;
             }
         }
+
+        PacketSender.SendForgetSpell(slot);
     }
 
     /// <summary>
@@ -196,6 +198,7 @@ public partial class Player
         };
 
         Hotbar[hotbarSlot] = id == Guid.Empty ? null : new HotbarInstance { ItemOrSpellId = id };
+        PacketSender.SendHotbarUpdate(hotbarSlot, type, itemIndex);
     }
 
     /// <summary>Ce que le joueur porte, et ce qu'il peut porter.</summary>

@@ -128,6 +128,7 @@ public static partial class Strings
         public static LocalizedString ForgotTitle = new("Récupérer mon compte");
         public static LocalizedString UsernameOrEmail = new("Nom de compte ou e-mail");
         public static LocalizedString ForgotButton = new("Envoyer");
+        public static LocalizedString ForgotSent = new("C'est envoyé : regarde tes e-mails pour te connecter à nouveau.");
         public static LocalizedString CreditsKicker = new("Merci");
         public static LocalizedString CreditsTitle = new("Crédits");
         public static LocalizedString TierSummit = new("Sommet");

@@ -82,6 +82,15 @@ public static partial class PacketHandler
                 Interface.Game.Techniques.TechniqueProgress.Receive(slot.Slot, before, me.Spells[slot.Slot]);
             }
         }));
+        On<HotbarPacket>(packet => WithMe(me =>
+        {
+            var slots = packet.Slots ?? [];
+            for (var index = 0; index < me.Hotbar.Length; index++)
+            {
+                var id = index < slots.Length ? slots[index] : Guid.Empty;
+                me.Hotbar[index] = id == Guid.Empty ? null : new HotbarInstance { ItemOrSpellId = id };
+            }
+        }));
         On<QuestProgressPacket>(packet => WithMe(me =>
         {
             me.QuestProgress = (packet.Quests ?? []).ToDictionary(

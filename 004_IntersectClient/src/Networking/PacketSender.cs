@@ -31,6 +31,8 @@ public static class PacketSender
 
     public static void SendSelectCharacter(Guid characterId) => Network.SendPacket(new SelectCharacterPacket(characterId));
 
+    public static void SendRequestPasswordReset(string nameOrEmail) => Network.SendPacket(new RequestPasswordResetPacket(nameOrEmail));
+
     // The world.
 
     public static void SendMove(Guid mapId, int x, int y, Direction direction) => Network.SendPacket(new MovePacket(mapId, x, y, direction));
@@ -73,6 +75,10 @@ public static class PacketSender
     public static void SendReinitialiserLesPoints() => Network.SendPacket(new ReinitialiserLesPointsPacket());
 
     public static void SendEvolveSpell(int slot) => Network.SendPacket(new EvolveSpellPacket(slot));
+
+    public static void SendForgetSpell(int slot) => Network.SendPacket(new ForgetSpellPacket(slot));
+
+    public static void SendHotbarUpdate(int slot, int type, int index) => Network.SendPacket(new HotbarUpdatePacket(slot, type, index));
 
     public static void SendSetActiveTitle(Guid titleId) => Network.SendPacket(new SetActiveTitlePacket(titleId));
 

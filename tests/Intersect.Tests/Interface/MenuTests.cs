@@ -176,6 +176,22 @@ public sealed class MenuTests : IDisposable
     }
 
     [Fact]
+    public void TheForgottenPasswordFormAsksTheServerAndItsAnswerBringsBackTheLogin()
+    {
+        Ui.MenuUi!.Scene.ShowForgot();
+        Wait(600);
+        Fields[6].Text = "hero@example.fr";
+        Press(Keys.Return);
+        Pump(() => _received.Count > 0);
+
+        Assert.Equal("hero@example.fr", Assert.IsType<RequestPasswordResetPacket>(Assert.Single(_received)).NameOrEmail);
+        PacketHandler.HandlePacket(new PasswordResetSentPacket());
+        Wait(600);
+        Assert.Contains(Drawn(), text => text == Strings.MenuScene.ForgotSent.ToString());
+        Assert.False(Globals.WaitingOnServer);
+    }
+
+    [Fact]
     public void TheCharactersTheServerSendsAreShownAndTheOneChosenEntersTheGame()
     {
         var id = Guid.NewGuid();

@@ -3,15 +3,18 @@ using System.Reflection;
 using Galvoria.Paquets;
 
 using Intersect.Client.Framework.Database;
+using Intersect.Client.General;
 using Intersect.Client.Localization;
 using Intersect.Client.Networking;
 using Intersect.Configuration;
+using Intersect.Enums;
 using Intersect.Framework.Core.GameObjects.Items;
 using Intersect.Framework.Core.GameObjects.PlayerClass;
 using Intersect.Framework.Core.GameObjects.Titles;
 using Intersect.Network.Packets.Server;
 using Intersect.Tests.Framework;
 using Intersect.Tests.Localization;
+using Intersect.Tests.World;
 
 using Xunit;
 
@@ -104,5 +107,25 @@ public sealed class TranslatedGameDataTests : IDisposable
         // A class is a kind of record whose texts stay as written.
         Assert.Equal("Guerrier", ClassDescriptor.Get(classe)!.Name);
         Assert.Equal("The Brave", TitleDescriptor.Get(title)!.Name);
+    }
+}
+
+/// <summary>The hotbar the server kept comes back to the local player.</summary>
+[Collection(WorldCollection.Name)]
+public class HotbarPacketTests
+{
+    [Fact]
+    public void TheHotbarKeptByTheServerFillsTheLocalPlayersAndEmptiesTheRest()
+    {
+        Globals.ClearWorld();
+        var spell = Guid.NewGuid();
+        PacketHandler.HandlePacket(new EntityPacket(Guid.NewGuid(), EntityType.Player, true, "Goku", "goku.png", "", 7, Guid.NewGuid(), 3, 4, Direction.Down, [100, 50], [100, 50], [], Guid.Empty, Guid.Empty, Gender.Male, [], 0));
+        Globals.Me!.Hotbar[1] = new() { ItemOrSpellId = Guid.NewGuid() };
+
+        PacketHandler.HandlePacket(new HotbarPacket([spell, Guid.Empty]));
+
+        Assert.Equal(spell, Globals.Me.Hotbar[0]!.ItemOrSpellId);
+        Assert.Null(Globals.Me.Hotbar[1]);
+        Globals.ClearWorld();
     }
 }

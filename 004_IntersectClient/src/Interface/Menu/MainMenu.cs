@@ -102,6 +102,13 @@ public sealed class MainMenu : IInterfaceOwner, IDisposable
         _scene.ShowCreation(force);
     }
 
+    /// <summary>The account asked for has been sent what it takes to log in again.</summary>
+    public void ShowPasswordResetSent()
+    {
+        Globals.WaitingOnServer = false;
+        _scene.ShowPasswordResetSent();
+    }
+
     /// <summary>A refusal of the server: on the panel that asked when it can, as an alert otherwise.</summary>
     public void ShowError(string header, string message)
     {

@@ -677,9 +677,19 @@ internal sealed partial class MenuScene
             return;
         }
 
-        // No request carries a password reset to the server yet: the form checks its field only.
         _panelErrors[(int)Panel.Forgot] = string.Empty;
         Sound("menu_click.wav");
+        StartBusy(MenuScreen.Forgot, now, Strings.MenuScene.ForgotButton, 1300f);
+        _pendingAction = () => PacketSender.SendRequestPasswordReset(name);
+    }
+
+    /// <summary>The reset is on its way: back to the login, which says so.</summary>
+    internal void ShowPasswordResetSent()
+    {
+        _pendingAction = null;
+        ClearBusy();
+        Go(MenuScreen.Login, Now, false);
+        Toast(Strings.MenuScene.ForgotSent);
     }
 
     /// <summary>Keeps or forgets the account for the next login, as "remember me" says.</summary>
