@@ -115,6 +115,7 @@ public static partial class PacketHandler
             me.TeachingSecondary = (TeachingMaster)packet.Secondary;
             me.TeachingRanks = packet.Ranks ?? [];
             me.TeachingTrials = packet.Trials ?? [];
+            me.TeachingsVersion++;
         }));
         On<PlayerProfessionsPacket>(packet => WithMe(me =>
         {
