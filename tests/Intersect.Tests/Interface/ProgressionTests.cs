@@ -25,7 +25,7 @@ public sealed class ProgressionTests : IDisposable
     }
 
     [Fact]
-    public void TheDaysRewardIsClaimedOnceWhileTheServerAllowsIt()
+    public void TheDaysRewardIsClaimedOnceWhileTheServerAllowsItByItsButtonOrEnter()
     {
         PacketHandler.HandlePacket(new DailyRewardsPacket(
             [new DailyRewardEntry { Day = 1, Zeni = 100 }, new DailyRewardEntry { Day = 2, Zeni = 250 }], 2, true, 1
@@ -34,14 +34,18 @@ public sealed class ProgressionTests : IDisposable
         var window = _game.Canvas.Children.OfType<FenetreRecompenses>().Single();
         Assert.True(window.IsOpen);
 
-        _game.ClickZone(window, "reclamer");
+        // Enter claims while the window is open, and once only.
+        _game.Press(Keys.Return);
         _game.Sent<DailyRewardClaimPacket>();
         Assert.False(Globals.DailyRewardCanClaim);
-        Assert.False(window.Reclamer());
+        Assert.Throws<InvalidOperationException>(() => _game.ClickZone(window, "reclamer"));
         Assert.Single(_game.Requests<DailyRewardClaimPacket>());
+        Assert.False(_game.Game.ChatFocussed);
 
-        // The menu key closes the window in front.
+        // The menu key closes the window in front; Enter then goes to the chat.
         _game.Press(Keys.Escape);
         Assert.False(window.IsOpen);
+        _game.Press(Keys.Return);
+        Assert.True(_game.Game.ChatFocussed);
     }
 }

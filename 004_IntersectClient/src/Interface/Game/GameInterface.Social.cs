@@ -1,3 +1,5 @@
+using Intersect.Client.Core;
+using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.General;
@@ -44,6 +46,7 @@ public sealed partial class GameInterface
 
     private void CreateSocialHud()
     {
+        Input.KeyDown += OnSocialKey;
         Chatbox = new Chatbox(GameCanvas);
         ProgressionMenu = new ProgressionMenu(GameCanvas);
         SocialMenu = new SocialMenu(GameCanvas);
@@ -133,6 +136,26 @@ public sealed partial class GameInterface
                 _dockCases[index].Case.SetPosition(index * (MenuDockCase.Side + DockGap), 0);
             }
         }
+    }
+
+    /// <summary>
+    /// Enter, while nothing else has the keyboard: the day's reward when its window is open and
+    /// it can be claimed, otherwise the chat's field.
+    /// </summary>
+    private void OnSocialKey(Keys modifier, Keys key)
+    {
+        if (key != Keys.Return || modifier != Keys.None || Globals.GameState != GameStates.InGame ||
+            Interface.GameUi != this || Interface.HasInputFocus())
+        {
+            return;
+        }
+
+        if (_recompenses is { IsOpen: true } recompenses && recompenses.Reclamer())
+        {
+            return;
+        }
+
+        Chatbox?.Open();
     }
 
     /// <summary>Each frame: the dock follows the canvas, its cases their windows, the familiars their list.</summary>

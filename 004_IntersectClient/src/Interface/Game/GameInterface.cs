@@ -100,6 +100,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     public void Dispose()
     {
         GameMenu.Dispose();
+        Core.Input.KeyDown -= OnSocialKey;
         GameCanvas.Dispose();
     }
 }

@@ -14,9 +14,9 @@ namespace Intersect.Client.Interface.Game.Chat;
 
 /// <summary>
 /// The chat, at the bottom left of the game: the last lines of <see cref="ChatboxMsg"/> over the
-/// field the player types in. Enter takes the keyboard to the field, and Enter in it sends the
-/// line: "/pm NAME text" to one player, any other line (the server's commands included) to the
-/// local channel.
+/// field the player types in. Enter (handed on by the game interface) takes the keyboard to the
+/// field, and Enter in it sends the line: "/pm NAME text" to one player, any other line (the
+/// server's commands included) to the local channel.
 /// </summary>
 public sealed class Chatbox : Base
 {
@@ -45,7 +45,6 @@ public sealed class Chatbox : Base
         _field.SubmitPressed += (_, _) => Send();
         Interface.FocusComponents.Add(_field);
         Place();
-        Input.KeyDown += OnKeyDown;
     }
 
     /// <summary>The field holds the keyboard.</summary>
@@ -84,10 +83,10 @@ public sealed class Chatbox : Base
         PacketSender.SendChatMsg(line, CanalDeTchat.Local);
     }
 
-    /// <summary>Enter, while nothing else has the keyboard, opens the field.</summary>
-    private void OnKeyDown(Keys modifier, Keys key)
+    /// <summary>Takes the keyboard to the field.</summary>
+    public void Open()
     {
-        if (key == Keys.Return && Globals.GameState == GameStates.InGame && !IsHidden && !Interface.HasInputFocus())
+        if (!IsHidden)
         {
             _field.Focus();
         }
@@ -134,7 +133,6 @@ public sealed class Chatbox : Base
 
     protected override void Dispose(bool disposing)
     {
-        Input.KeyDown -= OnKeyDown;
         Interface.FocusComponents.Remove(_field);
         base.Dispose(disposing);
     }
