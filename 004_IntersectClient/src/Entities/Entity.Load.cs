@@ -163,6 +163,12 @@ public partial class Entity
             return;
         }
 
+        // A position from the server ends the push a blow predicted.
+        if (Heritage.Poussee.IgnoreLaPosition(entity, (long)DeplacementLibre.TempsServeur))
+        {
+            return;
+        }
+
         if (packet.Correction)
         {
             entity.MapId = packet.MapId;

@@ -311,6 +311,22 @@ public partial class Player
         Heritage.Lancer(this, cible, coup);
     }
 
+    /// <summary>Le joueur passe devant la cible qu'il vient de frapper (<see cref="Heritage.Devant"/>).</summary>
+    public override float SortY
+    {
+        get
+        {
+            if (!Heritage.Actif)
+            {
+                return base.SortY;
+            }
+
+            Heritage.RangeePourLeTri(this, (int)MathF.Floor(Origin.Y / Math.Max(1, Options.Instance.Map.TileHeight)));
+
+            return Heritage.PiedsPourLeTri(this);
+        }
+    }
+
     /// <summary>Le rang du prochain coup : la suite de la série ouverte sur la même cible, sinon le premier.</summary>
     private byte RangSuivant() =>
         (byte)(SerieHeritageOuverte && EnnemiDeLaSerieHeritage == TargetId ? Math.Min(_rang + 1, byte.MaxValue) : 1);

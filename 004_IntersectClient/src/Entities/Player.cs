@@ -228,6 +228,7 @@ public partial class Player : Entity
         }
 
         TargetId = target.Id;
+        Heritage.Cible.CibleDesignee(this, target.Id);
 
         return true;
     }

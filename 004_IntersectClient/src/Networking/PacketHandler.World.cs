@@ -50,6 +50,12 @@ public static partial class PacketHandler
 
         On<ExperiencePacket>(packet => WithMe(me =>
         {
+            // The experience gained within a level, once the first figures are known, is shown over the player.
+            if (me.ExperienceToNextLevel > 0 && packet.Level == me.Level && packet.Experience > me.Experience)
+            {
+                CombatFeedback.OnExperience(packet.Experience - me.Experience);
+            }
+
             me.Level = packet.Level;
             me.Experience = packet.Experience;
             me.ExperienceToNextLevel = packet.ExperienceToNextLevel;
