@@ -1,4 +1,7 @@
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.General;
+using Intersect.Client.Interface.Game.DescriptionWindows;
 using Intersect.Client.Interface.Game.Techniques;
 using Intersect.Client.Networking;
 using Intersect.Framework.Core.GameObjects.Items;
@@ -45,6 +48,18 @@ public sealed class HudTests : IDisposable
         _game.Click(Ui.GameUi!.Hotbar!.Items[0]);
 
         Assert.Equal(3, _game.Sent<UseItemPacket>().Slot);
+
+        // Over a case that holds a technique, the technique's card shows above the bar, and goes.
+        var kikoho = Descriptor("SpellDescriptor", """ "Name":"Kikoho" """);
+        PacketHandler.HandlePacket(new SpellsPacket([new SpellSlotPacket(2, kikoho)]));
+        Globals.Me.AddToHotbar(1, 1, 2);
+        var hotbar = Ui.GameUi.Hotbar;
+        var over = hotbar.Items[1].ToCanvas(new Point(10, 10));
+        InputHandler.OnMouseMoved(_game.Canvas, over.X, over.Y);
+        var card = Assert.Single(_game.Canvas.Children.OfType<TechniqueTooltip>());
+        Assert.True(card.Y + card.Height <= hotbar.Items[1].ToCanvas(new Point(0, 0)).Y);
+        InputHandler.OnMouseMoved(_game.Canvas, 5, 5);
+        Assert.Empty(_game.Canvas.Children.OfType<TechniqueTooltip>());
     }
 
     [Fact]

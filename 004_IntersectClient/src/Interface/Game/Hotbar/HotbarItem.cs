@@ -4,6 +4,7 @@ using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.Framework.Gwen.Control.EventArguments;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.General;
+using Intersect.Client.Interface.Game.DescriptionWindows;
 using Intersect.Client.Interface.Game.EntityPanel;
 using Intersect.Client.Interface.Game.Techniques;
 using Intersect.Framework.Core.GameObjects.Items;
@@ -22,7 +23,11 @@ public partial class HotbarItem : ImagePanel
         SlotIndex = slotIndex;
         MouseInputEnabled = true;
         Clicked += OnClicked;
+        HoverEnter += (_, _) => ShowDescription();
+        HoverLeave += (_, _) => HideDescription();
     }
+
+    private TechniqueTooltip? _tooltip;
 
     /// <summary>The case's index in the player's hotbar.</summary>
     public int SlotIndex { get; }
@@ -52,6 +57,30 @@ public partial class HotbarItem : ImagePanel
         {
             me.TryUseSpell(spell);
         }
+    }
+
+    /// <summary>Over a case: the description of the item it holds, or the technique's card above the bar.</summary>
+    private void ShowDescription()
+    {
+        HideDescription();
+        var id = Bound;
+        if (ItemDescriptor.TryGet(id, out var item))
+        {
+            Interface.GameUi?.ItemDescriptionWindow.Show(item, Math.Max(1, Globals.Me?.GetQuantityOfItemInInventory(id) ?? 1));
+        }
+        else if (SpellDescriptor.TryGet(id, out var spell) && Interface.GameUi?.GameCanvas is { } canvas)
+        {
+            _tooltip = new TechniqueTooltip(canvas, spell);
+            var at = ToCanvas(new Point(Width / 2, 0));
+            _tooltip.SetPosition(Math.Clamp(at.X - _tooltip.Width / 2, 0, Math.Max(0, canvas.Width - _tooltip.Width)), Math.Max(0, at.Y - _tooltip.Height - 8));
+        }
+    }
+
+    private void HideDescription()
+    {
+        Interface.GameUi?.ItemDescriptionWindow.Hide();
+        _tooltip?.Dispose();
+        _tooltip = null;
     }
 
     protected override void Render(Framework.Gwen.Skin.Base skin)
