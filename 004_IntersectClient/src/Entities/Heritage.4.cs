@@ -19,7 +19,7 @@ internal static partial class Heritage
     /// </summary>
     internal static partial class Lezardes
     {
-        private static void Tracer(
+        internal static void Tracer(
             byte[] rgba, int cote, (double X, double Y)[] points, Color ton, int epais, int dx, int dy
         )
         {

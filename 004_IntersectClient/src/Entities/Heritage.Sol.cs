@@ -203,7 +203,7 @@ internal static partial class Heritage
 
         private static bool Fabriquer(ref Marque marque)
         {
-            var toile = Peindre(marque.Genre, marque.Dx, marque.Dy, marque.Tons, GraineDe(marque.X, marque.Y));
+            var toile = Peindre(marque.Genre, marque.Dx, marque.Dy, marque.Tons, Lezardes.GraineDe(marque.X, marque.Y));
             var nom = $"heritage/sol/{++_fabriquees}";
             marque.Texture = Fabrique is not null
                 ? Fabrique(nom, toile.Largeur, toile.Hauteur, toile.Rgba)
@@ -218,8 +218,6 @@ internal static partial class Heritage
             marque.Haut = (int)MathF.Round(marque.Y - (float)toile.OrigineY);
             return true;
         }
-
-        internal static uint GraineDe(float x, float y) => (uint)((int)x * 73856093 ^ (int)y * 19349663);
 
         /// <summary>
         /// Peint une marque dans sa toile : le creux sombre au milieu, ses lèvres claires autour. L'origine de la
@@ -240,10 +238,10 @@ internal static partial class Heritage
 
                 case Genre.Talons:
                     var (nx, ny) = Normale(dx, dy);
-                    foreach (var cote in new[] { -1f, 1f })
+                    foreach (var talon in new[] { -1f, 1f })
                     {
-                        var ox = nx * EcartDesTalonsPx * cote;
-                        var oy = ny * EcartDesTalonsPx * cote;
+                        var ox = nx * EcartDesTalonsPx * talon;
+                        var oy = ny * EcartDesTalonsPx * talon;
                         traits.Add(Ligne(ox, oy, ox + dx, oy + dy, ref alea, 0.4));
                     }
 
@@ -297,28 +295,29 @@ internal static partial class Heritage
                 maxY = Math.Max(maxY, y);
             }
 
+            // The square canvas of the cracks' painter, the mark set in its middle.
             var marge = MargePx + epais;
-            var largeur = (int)Math.Ceiling(maxX - minX) + 2 * marge;
-            var hauteur = (int)Math.Ceiling(maxY - minY) + 2 * marge;
-            var rgba = new byte[largeur * hauteur * 4];
-            var origineX = marge - minX;
-            var origineY = marge - minY;
+            var cote = (int)Math.Ceiling(Math.Max(maxX - minX, maxY - minY)) + 2 * marge;
+            var rgba = new byte[cote * cote * 4];
+            var origineX = (cote - (maxX - minX)) / 2 - minX;
+            var origineY = (cote - (maxY - minY)) / 2 - minY;
             var creux = tons is { Length: > 0 } ? tons[0] : Color.Black;
             var levre = tons is { Length: > 1 } ? tons[^1] : creux;
+            var places = traits.Select(trait => trait.Select(point => (point.X + origineX, point.Y + origineY)).ToArray()).ToList();
 
             // Les lèvres d'abord, pour que le creux d'une trace ne soit jamais recouvert par la lèvre d'une
             // autre.
-            foreach (var trait in traits)
+            foreach (var trait in places)
             {
-                Tracer(rgba, largeur, hauteur, trait, origineX - 1, origineY - 1, epais + 2, levre, 140);
+                Lezardes.Tracer(rgba, cote, trait, levre, epais + 2, -1, -1);
             }
 
-            foreach (var trait in traits)
+            foreach (var trait in places)
             {
-                Tracer(rgba, largeur, hauteur, trait, origineX, origineY, epais, creux, 220);
+                Lezardes.Tracer(rgba, cote, trait, creux, epais, 0, 0);
             }
 
-            return new Toile(rgba, largeur, hauteur, origineX, origineY);
+            return new Toile(rgba, cote, cote, origineX, origineY);
         }
 
         private static (float X, float Y) Normale(float dx, float dy)
@@ -339,33 +338,6 @@ internal static partial class Heritage
             }
 
             return points;
-        }
-
-        private static void Tracer(byte[] rgba, int largeur, int hauteur, (double X, double Y)[] points, double ox, double oy, int epais, Color ton, byte alpha)
-        {
-            for (var p = 1; p < points.Length; p++)
-            {
-                var (ax, ay) = points[p - 1];
-                var (bx, by) = points[p];
-                var pas = Math.Max(1, (int)Math.Ceiling(Math.Max(Math.Abs(bx - ax), Math.Abs(by - ay))));
-                for (var i = 0; i <= pas; i++)
-                {
-                    var t = (double)i / pas;
-                    var x = (int)Math.Floor(ox + ax + (bx - ax) * t - epais / 2d + 0.5);
-                    var y = (int)Math.Floor(oy + ay + (by - ay) * t - epais / 2d + 0.5);
-                    for (var iy = Math.Max(0, y); iy < Math.Min(hauteur, y + epais); iy++)
-                    {
-                        for (var ix = Math.Max(0, x); ix < Math.Min(largeur, x + epais); ix++)
-                        {
-                            var k = (iy * largeur + ix) * 4;
-                            rgba[k] = ton.R;
-                            rgba[k + 1] = ton.G;
-                            rgba[k + 2] = ton.B;
-                            rgba[k + 3] = alpha;
-                        }
-                    }
-                }
-            }
         }
     }
 }

@@ -104,8 +104,9 @@ public sealed class HeritageTests : IDisposable
         Heritage.Sol.Dessiner(5050);
         Heritage.Sol.Dessiner(5500);
         var toile = Assert.Single(toiles);
-        // The 30 px furrow, its lips and margin on both sides.
-        Assert.True(toile.Width > 30 && toile.Height < toile.Width);
+        // The 30 px furrow, its lips and margin on both sides, in the cracks' square canvas.
+        Assert.True(toile.Width > 30 + 2 * Heritage.Sol.MargePx);
+        Assert.Equal(toile.Width, toile.Height);
         Assert.False(toile.Liberee);
 
         Heritage.Sol.Dessiner(6000);
