@@ -43,6 +43,9 @@ public sealed class MapData
 
     public bool IsIndoors { get; set; }
 
+    /// <summary>0 where players may fight each other, 1 in a safe zone (the client's MapZone).</summary>
+    public int ZoneType { get; set; }
+
     public int Revision { get; set; } = 1;
 
     /// <summary>
@@ -320,6 +323,7 @@ public sealed partial class GameServer
             Data = new JObject
             {
                 ["Name"] = map.Name, ["Music"] = map.Music, ["Brightness"] = map.Brightness, ["IsIndoors"] = map.IsIndoors, ["Revision"] = map.Revision,
+                ["ZoneType"] = map.ZoneType,
             }.ToString(Formatting.None),
             TileData = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new Dictionary<string, Tile[,]> { ["Ground"] = ground })),
             AttributeData = Encoding.UTF8.GetBytes(new JArray(attributes).ToString(Formatting.None)),

@@ -644,6 +644,10 @@ public static partial class Strings
     {
         public static LocalizedString KeyDecline = new("Échap");
         public static LocalizedString KeyAccept = new("Entrée");
+        public static LocalizedString KnockTitle = new("On frappe");
+        public static LocalizedString KnockPrompt = new("frappe à ta porte.");
+        public static LocalizedString KnockOpen = new("Ouvrir");
+        public static LocalizedString KnockRefuse = new("Laisser fermé");
     }
 
     /// <summary>Le détecteur de puissance.</summary>

@@ -59,5 +59,6 @@ public static partial class PacketHandler
 
         On<BossMondialPacket>(BossMondial.OnEtat);
         On<BossMondialResultPacket>(BossMondial.OnResultat);
+        On<JoueursEnLignePacket>(packet => MiniMapPanel.JoueursEnLigne = packet.Nombre);
     }
 }

@@ -219,6 +219,8 @@ public static class PacketSender
 
     public static void SendHouseShowOut(Guid visitorId) => Network.SendPacket(new HouseShowOutPacket(visitorId));
 
+    public static void SendHouseKnockAnswer(Guid visitorId, bool open) => Network.SendPacket(new HouseKnockAnswerPacket(visitorId, open));
+
     public static void SendHouseFurniturePlace(Guid furnitureId, Guid itemId, int x, int y, int variant, bool mirror) =>
         Network.SendPacket(new HouseFurniturePlacePacket(furnitureId, itemId, x, y, variant, mirror));
 

@@ -1,8 +1,12 @@
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Input;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game.AuctionHouse;
 using Intersect.Client.Interface.Game.Boss;
 using Intersect.Client.Interface.Game.Casino;
 using Intersect.Client.Interface.Game.DescriptionWindows;
+using Intersect.Client.Interface.Game.Dungeons;
+using Intersect.Client.Interface.Game.Housing;
 using Intersect.Network.Packets.Server;
 
 namespace Intersect.Client.Interface.Game;
@@ -18,6 +22,8 @@ public sealed partial class GameInterface
 
     /// <summary>The item tooltip the windows share, created the first time one asks for it.</summary>
     public ItemDescriptionWindow ItemDescriptionWindow => _itemDescriptionWindow ??= new ItemDescriptionWindow(GameCanvas);
+
+    public MiniMapPanel? MiniMapPanel { get; private set; }
 
     public HellPanel? HellPanel { get; private set; }
 
@@ -40,11 +46,15 @@ public sealed partial class GameInterface
 
     public WaypointWindow? WaypointWindow { get; private set; }
 
-    /// <summary>The panels of the world that stay on screen: detention, pursuit, world boss.</summary>
+    /// <summary>
+    /// The panels of the world that stay on screen: the minimap, detention, pursuit, world boss.
+    /// The dungeons' and the houses' own pieces come with the canvas the first time they update.
+    /// </summary>
     private void CreateWorldHud()
     {
         // A new game starts with no pursuit of the last one on screen.
         RecherchePanel.Oublier();
+        MiniMapPanel = new MiniMapPanel(GameCanvas);
         HellPanel = new HellPanel(GameCanvas);
         RecherchePanel = new RecherchePanel(GameCanvas);
         BossHud = new BossHud(GameCanvas);
@@ -54,6 +64,9 @@ public sealed partial class GameInterface
     /// <summary>Each frame: the HUD pieces follow the game, the open windows their data.</summary>
     private void UpdateWorldUi()
     {
+        MiniMapPanel?.Update();
+        DungeonInterface.Update();
+        HouseInterface.Update();
         HellPanel?.Update();
         RecherchePanel?.Update();
         BossHud?.Update();
@@ -65,6 +78,23 @@ public sealed partial class GameInterface
         CasinoWindow?.Update();
         MarketWindow?.Update();
     }
+
+    /// <summary>
+    /// The keys the dungeons' and the houses' screens answer before the game: the menu key closes
+    /// the one in front, Enter confirms the dungeon's entry or the house's choice.
+    /// </summary>
+    internal static bool HandleWorldKey(Keys modifier, Keys key)
+    {
+        if (Core.Controls.Controls.GetControlsFor(modifier, key).Contains(Control.OpenMenu))
+        {
+            return DungeonInterface.CloseOnEscape() || HouseInterface.CloseOnEscape();
+        }
+
+        return key == Keys.Enter && (DungeonInterface.ConfirmOnEnter() || HouseInterface.ConfirmOnEnter());
+    }
+
+    /// <summary>What the interface draws straight on the screen under its windows: the local map, while its key is held.</summary>
+    private static void DrawWorldUi() => LocalMap.Draw();
 
     public void ToggleCalendarWindow() => (CalendarWindow ??= new CalendarWindow(GameCanvas)).Toggle();
 

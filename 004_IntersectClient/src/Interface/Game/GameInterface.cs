@@ -94,6 +94,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
 
     public void Draw()
     {
+        DrawWorldUi();
         GameCanvas.RenderCanvas();
     }
 

@@ -117,7 +117,8 @@ public sealed partial class GameMenu : IDisposable
     private void OnKeyDown(Keys modifier, Keys key)
     {
         if (Globals.GameState != GameStates.InGame || Interface.GameUi?.GameMenu != this || Interface.HasInputFocus() ||
-            _ui.HandleWindowKey(modifier, key) || Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree))
+            _ui.HandleWindowKey(modifier, key) || GameInterface.HandleWorldKey(modifier, key) ||
+            Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree))
         {
             return;
         }

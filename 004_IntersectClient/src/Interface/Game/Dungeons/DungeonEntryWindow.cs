@@ -23,6 +23,7 @@ using Intersect.Framework.Core;
 using Microsoft.Extensions.Logging;
 
 using Intersect.Client.Framework.Gwen.Renderer;
+using Base = Intersect.Client.Framework.Gwen.Renderer.Base;
 
 namespace Intersect.Client.Interface.Game.Dungeons;
 

@@ -8,7 +8,7 @@ using Intersect.Client.Framework.File_Management;
 using Intersect.Client.Framework.Graphics;
 using Intersect.Client.Interface.Game.EntityPanel;
 using Intersect.Client.Interface.Game.Techniques;
-using Intersect.Client.Interface.Game.Techniques.CharteScreen;
+using static Intersect.Client.Interface.Game.Techniques.CharteScreen;
 using Intersect.Framework.Core.GameObjects.Dungeons;
 using Intersect.Client.Core;
 using Intersect.Client.Maps;

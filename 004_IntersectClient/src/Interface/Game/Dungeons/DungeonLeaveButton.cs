@@ -4,7 +4,7 @@ using Intersect.Client.General;
 using Intersect.Client.Interface.Game.DescriptionWindows;
 using Intersect.Client.Interface.Game.Housing;
 using Intersect.Client.Interface.Game.Techniques;
-using Intersect.Client.Interface.Game.Techniques.CharteScreen;
+using static Intersect.Client.Interface.Game.Techniques.CharteScreen;
 using Intersect.Client.Interface.Shared;
 using Intersect.Client.Localization;
 using Intersect.Client.Core;

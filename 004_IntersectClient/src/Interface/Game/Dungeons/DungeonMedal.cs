@@ -7,7 +7,7 @@ using Intersect.Client.Framework.File_Management;
 using Intersect.Client.Framework.Graphics;
 using Intersect.Client.Interface.Game.EntityPanel;
 using Intersect.Client.Interface.Game.Techniques;
-using Intersect.Client.Interface.Game.Techniques.CharteScreen;
+using static Intersect.Client.Interface.Game.Techniques.CharteScreen;
 using Intersect.Framework.Core.GameObjects.Dungeons;
 
 namespace Intersect.Client.Interface.Game.Dungeons;
@@ -100,7 +100,7 @@ internal static class DungeonMedal
                 // Relies on Speed, Life and Power having enum values 0, 1 and 2, giving one to
                 // three diamonds; reordering DungeonFeat changes the count.
                 var count = (int)info.Feat + 1;
-                var color = TechniqueArt.Alpha(Intersect.Client.Dungeons.Dungeon.DifficultyColor(info.Feat), alpha);
+                var color = TechniqueArt.Alpha(Intersect.Client.Dungeons.Dungeon.DifficultyColor((DungeonDifficulty)info.Feat), alpha);
                 var pip = (int)MathF.Round(9 * u);
                 var gap = (int)MathF.Round(1 * u);
                 // Row width for centring; with u = 1, three pips give 3*9 + 2*1 = 29 pixels.

@@ -4,7 +4,7 @@ using Intersect.Client.General;
 using Intersect.Client.Dungeons;
 using Intersect.Client.Interface.Game.Housing;
 using Intersect.Client.Interface.Game.Techniques;
-using Intersect.Client.Interface.Game.Techniques.CharteScreen;
+using static Intersect.Client.Interface.Game.Techniques.CharteScreen;
 using Intersect.Framework.Core;
 using Intersect.Framework.Core.GameObjects.Dungeons;
 using Intersect.Localization;

@@ -184,7 +184,7 @@ internal sealed class DecorationScreen : CharteScreen
             {
                 continue;
             }
-            DrawCard(renderer, card, catalogue[i].Item, catalogue[i].Furniture, catalogue[i].InBag);
+            DrawCard(renderer, card, catalogue[i].Item, catalogue[i].Furniture, catalogue[i].Count);
         }
         TechniqueArt.EndClip(renderer, clip);
 
@@ -327,9 +327,9 @@ internal sealed class DecorationScreen : CharteScreen
         }
         // A note is shown only until its Until time and is compared with the same clock as the
         // frame's now. It is appended under whichever content was chosen above.
-        if (Decoration.Note is { } note && note.Until > now)
+        if (Decoration.Note is { } note && note.Expires > now)
         {
-            lines.Add((note.Text, note.Success ? TechniqueArt.Green : TechniqueArt.Red));
+            lines.Add((note.Text, note.Ok ? TechniqueArt.Green : TechniqueArt.Red));
         }
 
         var bubbleWidth = TechniqueArt.Measure(renderer, TechniqueArt.Heavy, Pt(17f), title).X;

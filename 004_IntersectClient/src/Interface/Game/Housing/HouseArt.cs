@@ -7,7 +7,7 @@ using Intersect.Client.Framework.Gwen.Renderer;
 using Intersect.Client.Housing;
 using Intersect.Client.Interface.Game.EntityPanel;
 using Intersect.Client.Interface.Game.Techniques;
-using Intersect.Client.Interface.Game.Techniques.CharteScreen;
+using static Intersect.Client.Interface.Game.Techniques.CharteScreen;
 using Intersect.Client.Localization;
 using Intersect.Framework.Core.GameObjects.Housing;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.Framework.Gwen.Renderer;
+using Base = Intersect.Client.Framework.Gwen.Renderer.Base;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game.EntityPanel;
 using Intersect.Client.Interface.Game.Techniques;
@@ -207,9 +208,7 @@ internal sealed class HouseBuyWindow : CharteScreen
 
         // Terrain is copied and moved to the origin so the footprint comes out relative to the
         // plot rather than to the map.
-        var terrain = Terrain;
-        terrain.X = 0;
-        terrain.Y = 0;
+        var terrain = Terrain with { X = 0, Y = 0 };
         var footprint = HousingRules.Footprint(terrain, selected, _offsetX, _offsetY);
         if (IsUpgrade)
         {
@@ -314,9 +313,7 @@ internal sealed class HouseBuyWindow : CharteScreen
         TechniqueArt.Fill(renderer, area, A(new Color(255, 10, 18, 32)));
         TechniqueArt.Outline(renderer, area, A(TechniqueArt.Line2), 1);
 
-        var terrain = Terrain;
-        terrain.X = 0;
-        terrain.Y = 0;
+        var terrain = Terrain with { X = 0, Y = 0 };
         // A capsule that does not fit is not drawn, because its footprint would spill out of the
         // preview.
         CapsuleDescriptor capsule = Selected is { } chosen && HousingRules.CapsuleFits(chosen, terrain.Width, terrain.Height) ? chosen : null;

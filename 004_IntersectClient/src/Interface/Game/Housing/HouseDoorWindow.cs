@@ -124,7 +124,7 @@ internal sealed class HouseDoorWindow : CharteScreen
 
         // -------------------------------------------------------------- visitors
 
-        Heading(renderer, cardLeft + 18f, plateTop - 14f, CardWidth - 36f, Strings.Housing.PassersBy);
+        Heading(renderer, cardLeft + 18f, plateTop - 14f, CardWidth - 36f, Strings.Housing.PassersBy, null);
 
         // The name plate as passers-by see it.
         var plate = design.R(cardLeft + 18f, plateTop, CardWidth - 36f, plateHeight);
@@ -150,7 +150,7 @@ internal sealed class HouseDoorWindow : CharteScreen
         HouseArt.Plate(renderer, design, plate.X + plate.Width / 2, plate.Y + design.L(51f), plateContent, _fade);
         TechniqueArt.EndClip(renderer, clip);
 
-        Heading(renderer, cardLeft + 18f, peopleTop - 16f, CardWidth - 36f, Strings.Housing.InYourHouse);
+        Heading(renderer, cardLeft + 18f, peopleTop - 16f, CardWidth - 36f, Strings.Housing.InYourHouse, null);
 
         if (visitors.Length == 0)
         {
@@ -259,7 +259,7 @@ internal sealed class HouseDoorWindow : CharteScreen
             tag,
             rect.Right - design.L(12f),
             centerY,
-            design.Em(0.08f),
+            design.Em(0.08f, 12f),
             A(HouseArt.AccessColor(value))
         );
 

@@ -107,7 +107,7 @@ internal sealed class HouseHud : Base
             Strings.Housing.HudOwner.ToString(interior.OwnerName).ToUpperInvariant(),
             left,
             top + d.L(6f),
-            d.Em(0.3f),
+            d.Em(0.3f, 12f),
             TechniqueArt.Alpha(HouseArt.KiLight, alpha)
         );
         var displayTitle = title.ToUpperInvariant();
@@ -155,7 +155,7 @@ internal sealed class HouseHud : Base
                 TechniqueArt.Label,
                 d.Pt(12f),
                 displayLabel,
-                d.Em(0.2f)
+                d.Em(0.2f, 12f)
             );
             var capacityWidth = TechniqueArt.Measure(renderer, TechniqueArt.Heavy, d.Pt(18f), capacity).X;
             var valueWidth = TechniqueArt.Measure(renderer, TechniqueArt.Heavy, d.Pt(26f), value).X;
@@ -166,7 +166,7 @@ internal sealed class HouseHud : Base
                 displayLabel,
                 rightEdge,
                 top + d.L(22f),
-                d.Em(0.2f),
+                d.Em(0.2f, 12f),
                 TechniqueArt.Alpha(TechniqueArt.Dim, alpha)
             );
             TechniqueArt.TextRight(
@@ -326,7 +326,7 @@ internal sealed class HouseHud : Base
                 _upgrade,
                 upgradeText,
                 IsHovered && _upgrade.Contains(mouse.X, mouse.Y),
-                accent: TechniqueArt.Gold
+                color: TechniqueArt.Gold
             );
         }
 
@@ -344,7 +344,7 @@ internal sealed class HouseHud : Base
             _sell,
             sellText,
             sellHover,
-            accent: TechniqueArt.Red
+            color: TechniqueArt.Red
         );
     }
 

@@ -433,11 +433,17 @@ internal static class TechniqueArt
     /// <summary>Draws text with a vertical gradient and an optional italic lean. The text is rendered in
     /// thin horizontal slices (one pixel tall from size 24 up, two below), each clipped to its slice,
     /// coloured from <paramref name="stops"/> at its height and shifted by its distance from the lean pivot.</summary>
-    public static void Styled(Base renderer, IFont? font, int size, string text, int x, int y, Stops stops, float alpha = 1, bool italic = true)
+    public static void Styled(Base renderer, IFont? font, int size, string text, int x, int y, Stops stops, float alpha = 1, bool italic = true, bool shadow = false)
     {
         if (font == null || string.IsNullOrEmpty(text) || alpha <= 0)
         {
             return;
+        }
+
+        // A shadow is the same text in black, a little lower and to the right, under it.
+        if (shadow)
+        {
+            Styled(renderer, font, size, text, x + 1, y + 2, Stops.Solid(Black), alpha * 0.55f, italic);
         }
 
         var measured = Measure(renderer, font, size, text);
