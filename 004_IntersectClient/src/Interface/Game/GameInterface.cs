@@ -101,6 +101,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     public void Dispose()
     {
         GameMenu.Dispose();
+        Core.Input.KeyDown -= OnSocialKey;
         GameCanvas.Dispose();
     }
 }
