@@ -72,6 +72,6 @@ public static class TeachingTrials
     /// <summary>
     /// Secondary oath uses level 40, the main oath level 10.
     /// </summary>
-    public static TeachingTrialInfo ForOath(TeachingMaster master, bool secondary) =>
+    public static TeachingTrialInfo ForOath(TeachingMaster master, bool secondary = false) =>
         Find(master, secondary ? SecondaryLevel : MainLevel);
 }

@@ -57,6 +57,7 @@ public static partial class PacketHandler
             Globals.Achievements = packet.Achievements ?? [];
             Globals.AchievementPointsEarned = packet.EarnedPoints;
             Globals.AchievementPointsTotal = packet.TotalPoints;
+            Interface.Game.Annonces.ObserverSucces();
         });
         On<DragonBallsPacket>(packet => Globals.DragonBalls = packet.Owned ?? []);
         On<EmoteListPacket>(packet => Globals.OwnedEmotes = packet.OwnedEmoteIds ?? []);

@@ -104,6 +104,7 @@ public static partial class PacketHandler
                 quest => new QuestProgress { Completed = quest.Completed, TaskId = quest.TaskId, TaskProgress = quest.TaskProgress }
             );
             me.HiddenQuests = packet.HiddenQuests ?? [];
+            Interface.Game.Annonces.ObserverQuetes();
         }));
         On<PlayerTitlesPacket>(packet => WithMe(me =>
         {

@@ -1,11 +1,6 @@
-using System.Collections;
-using System.Reflection;
-
-using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game.Inventaire;
-using Intersect.Client.Interface.Game.Techniques;
 using Intersect.Client.Networking;
 using Intersect.Enums;
 using Intersect.Network.Packets.Client;
@@ -25,17 +20,6 @@ public sealed class FenetreInventaireTests : IDisposable
 
     public void Dispose() => _game.Dispose();
 
-    /// <summary>A click on the window's active zone of this key, where the last frame drew it.</summary>
-    private void ClickZone(FenetreCharte window, string key)
-    {
-        _game.Drawn();
-        var zones = (IEnumerable)typeof(FenetreCharte).GetField("_zones", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
-        var zone = zones.Cast<object>().Single(zone => (string)zone.GetType().GetProperty("Cle")!.GetValue(zone)! == key);
-        var rect = (Rectangle)zone.GetType().GetProperty("Rect")!.GetValue(zone)!;
-        var at = window.ToCanvas(new Point(rect.X + rect.Width / 2, rect.Y + rect.Height / 2));
-        _game.Click(at.X, at.Y);
-    }
-
     [Fact]
     public void TheCharacterEntryOpensTheStatsTabWherePointsPutAsideGoOutOnValidation()
     {
@@ -53,7 +37,7 @@ public sealed class FenetreInventaireTests : IDisposable
         Assert.Equal("5", box.Text);
         Assert.Empty(_game.Requests<UpgradeStatPacket>());
 
-        ClickZone(window, "valider");
+        _game.ClickZone(window, "valider");
 
         var upgrade = _game.Sent<UpgradeStatPacket>();
         Assert.Equal(((byte)Stat.Attack, 5), (upgrade.Stat, upgrade.Points));

@@ -1,6 +1,7 @@
+using System.Collections;
 using System.Net;
-using System.Reflection;
 using System.Net.Sockets;
+using System.Reflection;
 
 using Intersect.Client.Core;
 using Intersect.Client.Framework.GenericClasses;
@@ -134,6 +135,20 @@ internal sealed class InGame : IDisposable
         InputHandler.OnMouseButton(Canvas, MouseButton.Left, true);
         InputHandler.OnMouseButton(Canvas, MouseButton.Left, false);
         Wait(50);
+    }
+
+    /// <summary>
+    /// A left click on the zone of a full-screen charte screen that answers to <paramref name="key"/>,
+    /// as its last drawing laid it out.
+    /// </summary>
+    public void ClickHit(CharteScreen screen, string key)
+    {
+        Drawn();
+        var hits = (IEnumerable)typeof(CharteScreen).GetField("_hits", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(screen)!;
+        var hit = hits.Cast<object>().Last(hit => (string)hit.GetType().GetProperty("Key")!.GetValue(hit)! == key);
+        var rect = (Rectangle)hit.GetType().GetProperty("Rect")!.GetValue(hit)!;
+        var at = screen.ToCanvas(new Point(rect.X + rect.Width / 2, rect.Y + rect.Height / 2));
+        Click(at.X, at.Y);
     }
 
     /// <summary>

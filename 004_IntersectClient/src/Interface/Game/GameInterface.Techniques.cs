@@ -5,7 +5,8 @@ namespace Intersect.Client.Interface.Game;
 
 /// <summary>
 /// The techniques window (and the full-screen techniques screen that plays an evolution and owns the
-/// mastery toast), the teachings tree, and the master's trial HUD.
+/// mastery toast), the teachings tree, the master's trial HUD, and the announcements' banners the
+/// toast gives way to (with the golden capsule's pillar).
 /// </summary>
 public sealed partial class GameInterface
 {
@@ -18,6 +19,11 @@ public sealed partial class GameInterface
     /// so it stands from the HUD's creation.
     /// </summary>
     internal TechniquesWindow? TechniquesWindow { get; private set; }
+
+    /// <summary>The banners at the top of the screen: a place entered, a quest done, a golden capsule...</summary>
+    public Annonces? Annonces { get; private set; }
+
+    private CapsulePilier? _capsulePilier;
 
     internal FenetreTechniques FenetreTechniques =>
         _fenetreTechniques ??= new FenetreTechniques(GameCanvas, TechniquesWindow ??= new TechniquesWindow(GameCanvas));
@@ -38,7 +44,12 @@ public sealed partial class GameInterface
 
     partial void ToggleEnseignements() => EnseignementsScreen.Toggle();
 
-    partial void CreateTechniquesPieces() => TechniquesWindow = new TechniquesWindow(GameCanvas);
+    partial void CreateTechniquesPieces()
+    {
+        _capsulePilier = new CapsulePilier(GameCanvas);
+        Annonces = new Annonces(GameCanvas);
+        TechniquesWindow = new TechniquesWindow(GameCanvas);
+    }
 
     partial void UpdateTechniquesWindows()
     {
@@ -46,5 +57,7 @@ public sealed partial class GameInterface
         TechniquesWindow?.Update();
         _enseignements?.Update();
         TrialInterface.Update();
+        Annonces?.Update();
+        _capsulePilier?.Update();
     }
 }

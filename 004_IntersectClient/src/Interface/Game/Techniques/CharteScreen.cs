@@ -369,7 +369,7 @@ public abstract class CharteScreen : Base
         TechniqueArt.Patch(renderer, "tech_panneau.png", rect, A(TechniqueArt.White), 12);
 
     /// <summary>En-tête de section : libellé espacé capitales, détail à droite (dim).</summary>
-    protected void Heading(Renderer renderer, float x, float y, float width, string title, string detail, Intersect.Color? detailColor = null)
+    protected void Heading(Renderer renderer, float x, float y, float width, string title, string? detail = null, Intersect.Color? detailColor = null)
     {
         var cy = _d.Y(y + 9.4f);
         TechniqueArt.Spaced(renderer, TechniqueArt.Label, Pt(13), title.ToUpperInvariant(), _d.X(x), cy, _d.Em(0.16f, 13), A(TechniqueArt.Soft));
