@@ -31,6 +31,7 @@ public static partial class Graphics
         OnGroundDrawn();
         OnGroundDrawnLife();
         OnKiGroundDrawn();
+        OnGroundDrawnScenes();
 
         var entities = VisibleEntities(maps);
         PrepareCasseRows(me);
@@ -45,6 +46,7 @@ public static partial class Graphics
         OnEntitiesDrawn();
         OnEntitiesDrawnLife();
         OnKiEntitiesDrawn();
+        OnEntitiesDrawnScenes();
 
         foreach (var map in maps)
         {
@@ -79,6 +81,7 @@ public static partial class Graphics
         OnWorldDrawn();
         OnWorldDrawnLife();
         OnKiWorldDrawn();
+        OnWorldDrawnScenes();
     }
 
     /// <summary>Après l'éclairage : ce qui brille dans la nuit (fenêtres, pluie, reflets, éclairs).</summary>
@@ -132,6 +135,13 @@ public static partial class Graphics
 
     /// <summary>Le ki, le vol et les formes par-dessus tout le monde : les voiles, les repères.</summary>
     static partial void OnKiWorldDrawn();
+
+    /// <summary>Les scènes jouées dans le monde (la fin de Namek), au sol, parmi les entités, par-dessus tout.</summary>
+    static partial void OnGroundDrawnScenes();
+
+    static partial void OnEntitiesDrawnScenes();
+
+    static partial void OnWorldDrawnScenes();
 
     /// <summary>La caméra suit le joueur de ce client.</summary>
     static partial void CameraCenter(ref float x, ref float y)

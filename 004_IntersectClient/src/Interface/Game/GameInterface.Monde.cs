@@ -93,9 +93,6 @@ public sealed partial class GameInterface
         return key == Keys.Enter && (DungeonInterface.ConfirmOnEnter() || HouseInterface.ConfirmOnEnter());
     }
 
-    /// <summary>What the interface draws straight on the screen under its windows: the local map, while its key is held.</summary>
-    private static void DrawWorldUi() => LocalMap.Draw();
-
     public void ToggleCalendarWindow() => (CalendarWindow ??= new CalendarWindow(GameCanvas)).Toggle();
 
     public void ToggleWorldMapWindow() => (WorldMapWindow ??= new WorldMapWindow(GameCanvas)).Toggle();

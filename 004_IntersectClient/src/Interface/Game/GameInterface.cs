@@ -94,7 +94,6 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
 
     public void Draw()
     {
-        DrawWorldUi();
         GameCanvas.RenderCanvas();
     }
 

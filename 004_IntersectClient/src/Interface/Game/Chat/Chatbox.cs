@@ -80,6 +80,12 @@ public sealed class Chatbox : Base
             return;
         }
 
+        // A scene the client plays by itself is asked for in the chat, and goes no further.
+        if (NamekFinal.Commande(line))
+        {
+            return;
+        }
+
         PacketSender.SendChatMsg(line, CanalDeTchat.Local);
     }
 
