@@ -1,22 +1,6 @@
 // The smallest versions of the classes that the ki, flight and combat features call and whose first-commit
-// files are not in the build yet (CityLife.cs, Manette.cs: the town life, the gamepad). Only the members those files call are here, each doing what it does while its feature is absent.
+// files are not in the build yet (Manette.cs: the gamepad). Only the members those files call are here, each doing what it does while its feature is absent.
 // Delete each class here when its file enters the build: its real members replace it.
-
-namespace Intersect.Client.Entities
-{
-    /// <summary>Sans la vie de la ville, personne ne fuit un impact de ki.</summary>
-    public static class CityLife
-    {
-        public static void OnKiImpact(float x, float y, bool big)
-        {
-        }
-
-        /// <summary>Sans la vie de la ville, les fenêtres des maisons restent éteintes.</summary>
-        public static void DrawHouseWindows(Framework.Graphics.IGameTexture house, float x, float y)
-        {
-        }
-    }
-}
 
 namespace Intersect.Client.Core.Controls
 {
