@@ -79,19 +79,13 @@ public sealed partial class GameInterface
         MarketWindow?.Update();
     }
 
-    /// <summary>
-    /// The keys the dungeons' and the houses' screens answer before the game: the menu key closes
-    /// the one in front, Enter confirms the dungeon's entry or the house's choice.
-    /// </summary>
-    internal static bool HandleWorldKey(Keys modifier, Keys key)
-    {
-        if (Core.Controls.Controls.GetControlsFor(modifier, key).Contains(Control.OpenMenu))
-        {
-            return DungeonInterface.CloseOnEscape() || HouseInterface.CloseOnEscape();
-        }
+    /// <summary>The menu key closes the dungeons' and the houses' screen in front, before the game takes it.</summary>
+    internal static bool HandleWorldKey(Keys modifier, Keys key) =>
+        Core.Controls.Controls.GetControlsFor(modifier, key).Contains(Control.OpenMenu) &&
+        (DungeonInterface.CloseOnEscape() || HouseInterface.CloseOnEscape());
 
-        return key == Keys.Enter && (DungeonInterface.ConfirmOnEnter() || HouseInterface.ConfirmOnEnter());
-    }
+    /// <summary>Enter confirms the dungeon's entry or the house's choice on screen.</summary>
+    internal static bool ConfirmWorldScreen() => DungeonInterface.ConfirmOnEnter() || HouseInterface.ConfirmOnEnter();
 
     public void ToggleCalendarWindow() => (CalendarWindow ??= new CalendarWindow(GameCanvas)).Toggle();
 

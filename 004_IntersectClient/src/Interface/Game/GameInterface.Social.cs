@@ -140,7 +140,7 @@ public sealed partial class GameInterface
 
     /// <summary>
     /// Enter, while nothing else has the keyboard: the day's reward when its window is open and
-    /// it can be claimed, otherwise the chat's field.
+    /// it can be claimed, the dungeon's or the house's screen, otherwise the chat's field.
     /// </summary>
     private void OnSocialKey(Keys modifier, Keys key)
     {
@@ -150,7 +150,7 @@ public sealed partial class GameInterface
             return;
         }
 
-        if (_recompenses is { IsOpen: true } recompenses && recompenses.Reclamer())
+        if (_recompenses is { IsOpen: true } recompenses && recompenses.Reclamer() || ConfirmWorldScreen())
         {
             return;
         }
