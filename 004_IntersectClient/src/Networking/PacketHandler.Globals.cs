@@ -71,6 +71,10 @@ public static partial class PacketHandler
             Globals.VisitedMaps = [.. packet.VisitedMaps ?? []];
             Interface.Interface.GameUi?.OpenWorldMap(packet);
         });
-        On<CraftingTablePacket>(packet => Globals.ActiveCraftingTable = packet.Close ? null : CraftingTableDescriptor.Get(packet.TableId));
+        On<CraftingTablePacket>(packet =>
+        {
+            Globals.ActiveCraftingTable = packet.Close ? null : CraftingTableDescriptor.Get(packet.TableId);
+            Interface.Interface.GameUi?.OpenWorkshop(packet.JournalMode, packet.Close);
+        });
     }
 }

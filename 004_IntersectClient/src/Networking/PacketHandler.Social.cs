@@ -6,8 +6,9 @@ using Intersect.Network.Packets.Server;
 namespace Intersect.Client.Networking;
 
 /// <summary>
-/// What the chat, the rankings and the trade are told: a line of the chat, a ranking's page and a
-/// player's profile, the state of the trade.
+/// What the chat, the rankings, the clans and the trade are told: a line of the chat, a ranking's
+/// page and a player's profile, a page of the clans' directory or a clan's page, the state of the
+/// trade.
 /// </summary>
 public static partial class PacketHandler
 {
@@ -22,6 +23,14 @@ public static partial class PacketHandler
         )));
         On<RankingPacket>(RankingState.OnRanking);
         On<RankingProfilePacket>(RankingState.OnProfile);
+        On<GuildDirectoryPacket>(packet => WithMe(me =>
+        {
+            me.GuildDirectory = packet.Entries ?? [];
+            me.GuildDirectoryPage = packet.Page;
+            me.GuildDirectoryTotal = packet.Total;
+            me.GuildAppliedTo = packet.AppliedTo ?? string.Empty;
+            me.GuildProfile = packet.Profile ?? me.GuildProfile;
+        }));
         On<TradeStatusPacket>(packet => TradeState.Apply(packet.MyZeni, packet.TheirZeni, packet.MyReady, packet.TheirReady, packet.Revision));
     }
 }

@@ -1,7 +1,9 @@
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game.Recompenses;
+using Intersect.Client.Interface.Game.Succes;
 using Intersect.Client.Networking;
+using Intersect.Framework.Core.GameObjects.Achievements;
 using Intersect.Framework.Core.GameObjects.DailyRewards;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
@@ -21,6 +23,7 @@ public sealed class ProgressionTests : IDisposable
     public void Dispose()
     {
         Globals.DailyRewardCanClaim = false;
+        Globals.Achievements = [];
         _game.Dispose();
     }
 
@@ -47,5 +50,39 @@ public sealed class ProgressionTests : IDisposable
         Assert.False(window.IsOpen);
         _game.Press(Keys.Return);
         Assert.True(_game.Game.ChatFocussed);
+    }
+
+    [Fact]
+    public void AChainIsOneCardAtItsFirstStepLeftAndTheFiltersSplitDoneFromOngoing()
+    {
+        PacketHandler.HandlePacket(new AchievementsPacket
+        {
+            Achievements =
+            [
+                new AchievementProgress { Id = "loups-3", Name = "Loups III", Chain = "loups", ChainName = "Chasseur de loups", Points = 30, Objective = 50, Category = "Combat" },
+                new AchievementProgress { Id = "loups-1", Name = "Loups I", Chain = "loups", ChainName = "Chasseur de loups", Points = 10, Objective = 5, Value = 5, Completed = true, Category = "Combat" },
+                new AchievementProgress { Id = "loups-2", Name = "Loups II", Chain = "loups", ChainName = "Chasseur de loups", Points = 20, Objective = 20, Value = 7, Category = "Combat" },
+                new AchievementProgress { Id = "pecheur", Name = "Premier poisson", Points = 5, Objective = 1, Value = 1, Completed = true, Category = "Combat" },
+            ],
+        });
+        _game.Press(Keys.Y);
+        var window = _game.Canvas.Children.OfType<FenetreSucces>().Single();
+        _game.ClickZone(window, "rail-Combat");
+        // The chain's steps, sent out of order, make one card under its name, at its first step left.
+        var drawn = _game.Drawn();
+        Assert.Single(drawn, text => text == "Chasseur de loups");
+        Assert.Contains("Loups II :", drawn);
+        Assert.DoesNotContain("Loups III :", drawn);
+        Assert.Contains("Premier poisson", drawn);
+
+        _game.ClickZone(window, "filtre-2");
+        drawn = _game.Drawn();
+        Assert.DoesNotContain("Chasseur de loups", drawn);
+        Assert.Contains("Premier poisson", drawn);
+
+        _game.ClickZone(window, "filtre-1");
+        drawn = _game.Drawn();
+        Assert.Contains("Chasseur de loups", drawn);
+        Assert.DoesNotContain("Premier poisson", drawn);
     }
 }

@@ -67,18 +67,6 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     /// <summary>Puts a text in the chat's input field, ready to be finished and sent.</summary>
     public void SetChatboxText(string text) => Chatbox?.SetText(text);
 
-    public void ToggleAchievementsWindow()
-    {
-    }
-
-    public void ToggleProfessionsWindow()
-    {
-    }
-
-    public void ToggleRankingsScreen()
-    {
-    }
-
     public void ToggleTeachingsScreen() => ToggleEnseignements();
 
     /// <summary>Each frame: the menu's keys, the windows' own updates, then the canvas.</summary>

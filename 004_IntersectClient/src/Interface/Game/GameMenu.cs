@@ -52,21 +52,6 @@ public sealed partial class GameMenu : IDisposable
         _news.Remove(MenuBadge.Quests);
     }
 
-    public void ToggleFriendsWindow()
-    {
-        _news.Remove(MenuBadge.Friends);
-    }
-
-    public void TogglePartyWindow()
-    {
-        _news.Remove(MenuBadge.Party);
-    }
-
-    public void ToggleGuildWindow()
-    {
-        _news.Remove(MenuBadge.Guild);
-    }
-
     /// <summary>Opens the journal on a quest.</summary>
     public void OpenQuest(Guid questId)
     {
@@ -111,6 +96,7 @@ public sealed partial class GameMenu : IDisposable
     /// <summary>Each frame, with the interface.</summary>
     public void Update()
     {
+        UpdateSocial();
     }
 
     /// <summary>The keys bound to the windows, when nothing else has the keyboard.</summary>
