@@ -21,10 +21,11 @@ public sealed class ProfessionsTests : IDisposable
     public void TheRecipesOpenAtTheLevelReachedAndThoseStillLockedAreFilteredApartAndSorted()
     {
         _game.EnterAsPlayer();
-        string Recipe(string name, int level) =>
-            $$"""{"Id":"{{Guid.NewGuid()}}","Name":"{{name}}","ItemId":"{{Guid.NewGuid()}}","Quantity":1,"Profession":{{Craft}},"ProfessionLevel":{{level}},"Ingredients":[]}""";
+        var sabre = Guid.NewGuid();
+        string Recipe(Guid id, string name, int level) =>
+            $$"""{"Id":"{{id}}","Name":"{{name}}","ItemId":"{{Guid.NewGuid()}}","Quantity":1,"Profession":{{Craft}},"ProfessionLevel":{{level}},"Ingredients":[]}""";
         PacketHandler.HandlePacket(new GameObjectPacket("CraftingRecipeDescriptor", [
-            Recipe("Sabre", 1), Recipe("Armure", 1), Recipe("Bâton", 6),
+            Recipe(sabre, "Sabre", 1), Recipe(Guid.NewGuid(), "Armure", 1), Recipe(Guid.NewGuid(), "Bâton", 6),
         ]));
         PacketHandler.HandlePacket(new PlayerProfessionsPacket { Levels = [1, 1, 1, 1, 1, 3, 1, 1, 1], Experience = new long[9], NextLevel = new long[9] });
 
@@ -35,7 +36,8 @@ public sealed class ProfessionsTests : IDisposable
         List<string> Shown() => _game.Drawn().Where(text => text is "Sabre" or "Armure" or "Bâton").ToList();
         // By level, then by name.
         Assert.Equal(["Armure", "Sabre", "Bâton"], Shown().Distinct());
-        // The sheet keeps showing the lowest recipe (Sabre, the first given); the grid follows the filter.
+        // The sheet keeps showing the recipe picked; the grid follows the filter.
+        _game.ClickZone(window, $"carte-recette:{sabre}");
         _game.ClickZone(window, "filtre-1");
         Assert.DoesNotContain("Bâton", Shown());
         _game.ClickZone(window, "filtre-2");
