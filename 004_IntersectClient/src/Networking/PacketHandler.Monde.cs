@@ -26,12 +26,12 @@ public static partial class PacketHandler
                 GameUi?.OpenMarket();
             }
         });
-        On<MarketListingsPacket>(packet => GameUi?.MarketWindow?.OnListings(packet));
-        On<MarketMyListingsResultPacket>(packet => GameUi?.MarketWindow?.OnMyListings(packet));
+        On<MarketListingsPacket>(packet => GameUi?.Hdv?.OnListings(packet));
+        On<MarketMyListingsResultPacket>(packet => GameUi?.Hdv?.OnMyListings(packet));
         On<MarketPricesResultPacket>(MarketPrices.OnResult);
         On<MarketResultPacket>(packet =>
         {
-            var window = GameUi?.MarketWindow;
+            var window = GameUi?.Hdv;
             var (text, success, notify) = MarketWindow.Describe(packet, window is { IsOpen: true });
             window?.OnResult(packet, text, success);
             if (notify)

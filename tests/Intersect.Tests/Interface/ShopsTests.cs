@@ -78,14 +78,16 @@ public sealed class ShopsTests : IDisposable
         ));
 
         PacketHandler.HandlePacket(new MarketOpenPacket(true, false));
-        Assert.True(_game.Game.MarketWindow!.IsOpen);
+        var market = _game.Game.Hdv!;
+        Assert.True(market.IsOpen);
         Assert.Single(_game.Requests<MarketSearchPacket>());
         Assert.Single(_game.Requests<MarketMyListingsPacket>());
 
         var listing = new MarketListingInfo { Id = Guid.NewGuid(), ItemId = potion, Quantity = 10, UnitPrice = 120, SellerName = "Chaozu" };
         PacketHandler.HandlePacket(new MarketListingsPacket([listing], 0, 1, 1, zeni, 5));
-        _game.Wait(50);
-        _game.Click(Descendants(_game.Game.MarketWindow).OfType<Button>().Single(button => button.Name == "Action" && button.Text == "Acheter"));
+        Assert.Contains("Chaozu", _game.Drawn());
+        _game.ClickZone(market, $"annonce:{listing.Id}");
+        _game.ClickZone(market, "acheter");
 
         // 600 zeni buy five potions at 120: nine typed are brought back to five.
         var quantity = QuantityWindow.Current!;

@@ -6,6 +6,7 @@ using Intersect.Client.Interface.Game.Boss;
 using Intersect.Client.Interface.Game.Casino;
 using Intersect.Client.Interface.Game.DescriptionWindows;
 using Intersect.Client.Interface.Game.Dungeons;
+using Intersect.Client.Interface.Game.Hdv;
 using Intersect.Client.Interface.Game.Housing;
 using Intersect.Network.Packets.Server;
 
@@ -40,7 +41,8 @@ public sealed partial class GameInterface
 
     public CasinoWindow? CasinoWindow { get; private set; }
 
-    public MarketWindow? MarketWindow { get; private set; }
+    /// <summary>The market (the Hôtel des Ventes' counter; MarketWindow is its older window).</summary>
+    internal FenetreHdv? Hdv { get; private set; }
 
     public AuctionHouseWindow? AuctionHouseWindow { get; private set; }
 
@@ -76,7 +78,7 @@ public sealed partial class GameInterface
         CalendarWindow?.Update();
         WorldMapWindow?.Update();
         CasinoWindow?.Update();
-        MarketWindow?.Update();
+        Hdv?.Update();
     }
 
     /// <summary>The menu key closes the dungeons' and the houses' screen in front, before the game takes it.</summary>
@@ -138,7 +140,7 @@ public sealed partial class GameInterface
     /// <summary>The market the server opens: the window shows and asks for its lists.</summary>
     public void OpenMarket()
     {
-        var market = MarketWindow ??= new MarketWindow(GameCanvas);
+        var market = Hdv ??= new FenetreHdv(GameCanvas);
         if (!market.IsOpen)
         {
             market.Toggle();

@@ -6,4 +6,4 @@ namespace Intersect.Client.Interface.Shared;
 /// Currency and unit price shown by the shared quantity-confirmation modal, and whether the
 /// amount is earned or spent.
 /// </summary>
-public sealed record QuantityPricing(ItemDescriptor Currency, long UnitPrice, bool Earning);
+public sealed record QuantityPricing(ItemDescriptor Currency, long UnitPrice, bool Earning = false);
