@@ -1,9 +1,11 @@
 using Intersect.Client.Core;
+using Intersect.Client.Core.Controls;
 using Intersect.Client.General;
 using Intersect.Client.MonoGame.Graphics;
 using Intersect.Client.MonoGame.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
 
 namespace Intersect.Client.MonoGame;
 
@@ -13,6 +15,9 @@ public class IntersectGame : Game
     private readonly GraphicsDeviceManager _graphics;
 
     private MonoInput _input;
+
+    /// <summary>The gamepad as it was read the frame before.</summary>
+    private GamePadState _pad;
 
     public IntersectGame()
     {
@@ -66,6 +71,16 @@ public class IntersectGame : Game
 
         using var tour = ChronoImage.Etape("mise a jour", principale: true);
         _input.Active = IsActive;
+
+        // La manette d'abord : ce qu'elle joue s'ajoute au clavier et à la souris de la trame.
+        var pad = IsActive ? GamePad.GetState(PlayerIndex.One) : default;
+        if (pad.IsConnected && !_pad.IsConnected)
+        {
+            Manette.Nommer(GamePad.GetCapabilities(PlayerIndex.One).DisplayName);
+        }
+
+        _input.ApplyGamePad(Manette.Lire(pad, _pad, gameTime.ElapsedGameTime));
+        _pad = pad;
         _input.Update();
         Main.Update();
         base.Update(gameTime);

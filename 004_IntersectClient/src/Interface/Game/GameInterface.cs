@@ -64,6 +64,14 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
         ConfirmCardWindow.OpenNotice(heading, heading, message);
     }
 
+    /// <summary>
+    /// A window is open over the game (a window, a charte window or a blocking card): the gamepad
+    /// then drives the pointer rather than the player.
+    /// </summary>
+    public bool HasOpenWindows() =>
+        GameCanvas.Children.Any(child => child is WindowControl or Techniques.FenetreCharte && child.IsVisibleInTree) ||
+        Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree);
+
     /// <summary>Puts a text in the chat's input field, ready to be finished and sent.</summary>
     public void SetChatboxText(string text) => Chatbox?.SetText(text);
 

@@ -1,3 +1,4 @@
+using Intersect.Client.Core.Controls;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Input;
 using Microsoft.Xna.Framework;
@@ -27,6 +28,14 @@ public sealed class MonoInput : GameInput
     private readonly Dictionary<MouseButton, bool> _buttons = [];
 
     private readonly Dictionary<MouseButton, bool> _buttonsBefore = [];
+
+    /// <summary>The fractions of a pixel the gamepad moved the pointer by and that are still to be played.</summary>
+    private float _cursorRestX;
+
+    private float _cursorRestY;
+
+    /// <summary>Where the gamepad put the pointer this frame: the mouse did not move it there.</summary>
+    private Microsoft.Xna.Framework.Point? _cursorPlaced;
 
     public MonoInput(GameWindow? window)
     {
@@ -86,6 +95,33 @@ public sealed class MonoInput : GameInput
     /// <summary>The modifier held now, as a binding reads it.</summary>
     public Keys Modifier => ClientInput.Modifier(IsKeyDown(Keys.Shift), IsKeyDown(Keys.Control), IsKeyDown(Keys.Alt));
 
+    /// <summary>
+    /// What the gamepad plays this frame (<see cref="Manette.Lire"/>), before <see cref="Update"/>: its keys, its
+    /// clicks and wheel notches, and the pointer moved by its stick.
+    /// </summary>
+    public void ApplyGamePad(Manette.Sortie sortie)
+    {
+        ExtraKeys.Clear();
+        ExtraKeys.AddRange(sortie.Touches);
+        ExtraLeft = sortie.Gauche;
+        ExtraRight = sortie.Droit;
+        ExtraWheel = sortie.Molette;
+
+        _cursorRestX += sortie.CurseurX;
+        _cursorRestY += sortie.CurseurY;
+        var dx = (int)_cursorRestX;
+        var dy = (int)_cursorRestY;
+
+        if (dx != 0 || dy != 0)
+        {
+            _cursorRestX -= dx;
+            _cursorRestY -= dy;
+            var mouse = Mouse.GetState();
+            _cursorPlaced = new Microsoft.Xna.Framework.Point(mouse.X + dx, mouse.Y + dy);
+            Mouse.SetPosition(mouse.X + dx, mouse.Y + dy);
+        }
+    }
+
     /// <summary>Reads this frame's state and raises what changed.</summary>
     public override void Update()
     {
@@ -103,9 +139,28 @@ public sealed class MonoInput : GameInput
             }
         }
 
-        _held.UnionWith(ExtraKeys);
+        // A physical key pressed: the keyboard takes the hand back from the gamepad.
+        var typed = _held.Any(key => !_heldBefore.Contains(key) && !ExtraKeys.Contains(key));
+
+        foreach (var key in ExtraKeys)
+        {
+            // The gamepad plays a binding's modifier by its flag: it is held as the modifier's own key.
+            _held.Add(key switch { Keys.Shift => Keys.ShiftKey, Keys.Control => Keys.ControlKey, Keys.Alt => Keys.Menu, _ => key });
+        }
+
         _mouseBefore = _mouse;
         _mouse = active ? Mouse.GetState() : default;
+
+        var placed = _cursorPlaced;
+        _cursorPlaced = null;
+
+        if (active && (typed || _mouse.ScrollWheelValue != _mouseBefore.ScrollWheelValue ||
+                       (_mouse.LeftButton == ButtonState.Pressed && _mouseBefore.LeftButton != ButtonState.Pressed) ||
+                       (_mouse.RightButton == ButtonState.Pressed && _mouseBefore.RightButton != ButtonState.Pressed) ||
+                       (_mouse.Position != _mouseBefore.Position && _mouse.Position != placed)))
+        {
+            Manette.ClavierOuSouris();
+        }
 
         var modifier = Modifier;
 
