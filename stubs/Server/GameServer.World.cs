@@ -61,7 +61,7 @@ public sealed class MapData
 }
 
 /// <summary>
-/// Someone who stands on a map: an NPC of the data, a resource, or another player.
+/// Someone who stands on a map: an NPC of the data, a resource, an event, or another player.
 /// </summary>
 public sealed class Placement
 {
@@ -89,6 +89,11 @@ public sealed class Placement
     public long[] Vital { get; set; } = [100, 100];
 
     public long[] MaxVital { get; set; } = [100, 100];
+
+    /// <summary>
+    /// What an event says when the player acts on it.
+    /// </summary>
+    public EventDialogue? Dialogue { get; set; }
 }
 
 /// <summary>

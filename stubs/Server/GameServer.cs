@@ -65,6 +65,7 @@ public sealed partial class GameServer : IDisposable
         RegisterHouseHandlers();
         RegisterDungeonHandlers();
         RegisterWindowHandlers();
+        RegisterEventHandlers();
     }
 
     public GameData Data { get; }

@@ -4,6 +4,7 @@ using Intersect.Client.General;
 using Intersect.Client.Maps;
 using Intersect.Enums;
 using Intersect.Framework.Core;
+using Intersect.Framework.Core.GameObjects.Events;
 using Intersect.Network.Packets.Server;
 
 namespace Intersect.Client.Entities;
@@ -100,6 +101,7 @@ public partial class Entity
         }
 
         evt.Load(packet);
+        evt.Graphic = string.IsNullOrEmpty(packet.Sprite) ? null : new EventGraphic { Type = EventGraphicType.Sprite, Filename = packet.Sprite };
 
         if (map != null)
         {

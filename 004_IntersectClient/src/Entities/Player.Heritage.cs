@@ -224,6 +224,11 @@ public partial class Player
         }
 
         _attaqueTenue = tenue;
+        if (ActiverLEvenement())
+        {
+            return;
+        }
+
         if (Clash.LireLaTouche(this, neuf))
         {
             return;

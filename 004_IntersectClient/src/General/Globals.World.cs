@@ -121,6 +121,8 @@ public static partial class Globals
 
         Entities.Clear();
         PendingEvents.Clear();
+        EventDialogs.Clear();
+        EventHolds.Clear();
         Me = null;
         MapGrid = null;
         MapGridWidth = 0;

@@ -26,6 +26,7 @@ public static partial class PacketHandler
         RegisterSocial();
         RegisterCharacter();
         RegisterWorldUi();
+        RegisterEvents();
     }
 
     /// <summary>The combat's packets (PacketHandler.Combat.cs), once its files are in the build.</summary>
@@ -48,6 +49,9 @@ public static partial class PacketHandler
 
     /// <summary>The world's windows: shops, the law, detention, the world boss (PacketHandler.Monde.cs).</summary>
     static partial void RegisterWorldUi();
+
+    /// <summary>The map events' dialogues and holds (PacketHandler.Events.cs).</summary>
+    static partial void RegisterEvents();
 
     private static void On<T>(Action<T> handler) where T : IntersectPacket => Handlers[typeof(T)] = packet => handler((T)packet);
 

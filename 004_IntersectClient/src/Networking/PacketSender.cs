@@ -56,6 +56,10 @@ public static class PacketSender
 
     public static void SendEauDesCases(Guid mapId, byte[] cases) => Network.SendPacket(new EauDesCasesPacket(mapId, cases));
 
+    public static void SendActivateEvent(Guid eventId) => Network.SendPacket(new ActivateEventPacket(eventId));
+
+    public static void SendEventResponse(Guid eventId, byte response) => Network.SendPacket(new EventResponsePacket(eventId, response));
+
     public static void SendChatMsg(string message, byte channel, string target = "") => Network.SendPacket(new ChatMsgPacket(message, channel, target));
 
     // Inventory, equipment, stats and spells.

@@ -85,6 +85,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
         UpdateCharacterWindows();
         UpdateSocial(elapsedSeconds);
         UpdateWorldUi();
+        EventWindow?.Update();
         GameCanvas.DoThink();
     }
 
