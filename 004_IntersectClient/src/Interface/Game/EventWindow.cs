@@ -103,12 +103,12 @@ public sealed class EventWindow : WindowControl
     private bool HasOptions => _shown?.Options.Any(option => !string.IsNullOrEmpty(option)) == true;
 
     /// <summary>Answers the dialogue shown: an option (1 to 4) it offers, or 0 when it offers none.</summary>
-    public bool Answer(byte option)
+    public void Answer(byte option)
     {
         if (_shown is not { } dialogue ||
             (option == 0 ? HasOptions : option > dialogue.Options.Length || string.IsNullOrEmpty(dialogue.Options[option - 1])))
         {
-            return false;
+            return;
         }
 
         PacketSender.SendEventResponse(dialogue.EventId, option);
@@ -116,8 +116,6 @@ public sealed class EventWindow : WindowControl
         Blur();
         Hide();
         Refresh();
-
-        return true;
     }
 
     /// <summary>Closing goes on from a dialogue with no answers; one with answers waits for its answer.</summary>
