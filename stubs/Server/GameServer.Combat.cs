@@ -15,6 +15,7 @@ public sealed partial class GameServer
     private void RegisterCombatHandlers()
     {
         On<VanishRequestPacket>(OnVanishRequest);
+        On<DashRequestPacket>(OnDashRequest);
         On<SprintPacket>((session, packet) =>
             SendToMap(session.Character!.MapId, new EntitySprintPacket(session.Character.Id, EntityType.Player, session.Character.MapId, packet.Sprinting)));
         On<ChargeKiPacket>((session, packet) =>
@@ -96,6 +97,22 @@ public sealed partial class GameServer
                    .FirstOrDefault()
                    ?.Id ??
                character.Id;
+    }
+
+    /// <summary>
+    /// The dash slides the player two tiles the way it asked, shown to its map.
+    /// </summary>
+    private void OnDashRequest(Session session, DashRequestPacket packet)
+    {
+        var character = session.Character!;
+        var map = MapOf(character.MapId);
+        var toX = Math.Clamp(character.X + Math.Sign(packet.SensX) * 2, 0, (map?.Width ?? 32) - 1);
+        var toY = Math.Clamp(character.Y + Math.Sign(packet.SensY) * 2, 0, (map?.Height ?? 26) - 1);
+        (character.X, character.Y) = (toX, toY);
+        SendToMap(
+            character.MapId,
+            new EntityDashPacket(character.Id, character.MapId, toX, toY, character.Direction, NatureDeGlissade.Dash, character.Id, 220)
+        );
     }
 
     /// <summary>

@@ -232,7 +232,7 @@ public sealed partial class GameServer
             Gender.Male,
             [],
             0
-        );
+        ) { Aggression = (NpcAggression)(Data.Find(Kinds.Npc, placement.DescriptorId)?.Value<int?>("Aggression") ?? 0) };
 
     /// <summary>
     /// The maps that touch this one side by side, and those that touch them: one grid of the world.
@@ -381,7 +381,12 @@ public sealed partial class GameServer
     private void OnAttack(Session session, AttackPacket packet)
     {
         var character = session.Character!;
-        SendToMap(character.MapId, new EntityAttackPacket(character.Id, packet.Target, 400), session);
+        // A plain strike comes back to its striker too: the echo of its move keeps it going.
+        SendToMap(
+            character.MapId,
+            new EntityAttackPacket(character.Id, packet.Target, 400) { Coup = packet.Coup },
+            packet.Geste == GesteDeCoup.Ordinaire ? null : session
+        );
         if (packet.Target == Guid.Empty)
         {
             return;

@@ -41,5 +41,6 @@ public enum FlightEvent
 
     None = State,
 
-    Cloud = 6,
+    // The client's name for the takeoff (by ki or on the cloud).
+    Cloud = TakeOff,
 }

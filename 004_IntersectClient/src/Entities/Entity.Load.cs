@@ -23,6 +23,7 @@ public partial class Entity
         Level = packet.Level;
         Gender = packet.Gender;
         Sprite = packet.Sprite ?? string.Empty;
+        Aggression = packet.Aggression;
         CopyInto(packet.Vital, Vital);
         CopyInto(packet.MaxVital, MaxVital);
         CopyInto(packet.Stats, Stat);

@@ -229,6 +229,20 @@ public partial class Player
             return;
         }
 
+        // Un clic sur une ressource y envoie le joueur : il la récolte une fois devant elle.
+        if (neuf && RessourceCliquee() is { } cliquee)
+        {
+            RecolteAuClic = cliquee.Id;
+            TryTarget(cliquee);
+        }
+
+        if (RecolteDejaEnCours)
+        {
+            SuivreLaRecolteAuClic(now);
+
+            return;
+        }
+
         if (neuf || AppuiQuiAttendHeritage != 0 && !IsAttacking)
         {
             AppuiQuiAttendHeritage = 0;
@@ -272,7 +286,12 @@ public partial class Player
         }
 
         Heritage.AvantUneAutreAction();
-        var cible = Target is { IsDisposed: false, IsDying: false } visee && APortee(visee) ? visee : null;
+        var cible = Target is { IsDisposed: false, IsDying: false } visee && APortee(visee) ? visee : CibleAutomatique();
+        if (cible != null && cible != Target)
+        {
+            TryTarget(cible);
+        }
+
         if (!Heritage.Actif)
         {
             var duree = CalculateAttackTime();
@@ -307,7 +326,7 @@ public partial class Player
         _rangAvant = _rang;
         Jouer(cible, coup, rang, 0, HeritageRegles.DureeClient(coup, CalculateAttackTime()));
         Tourner(cible);
-        PacketSender.SendAttack(cible.Id);
+        PacketSender.SendAttack(cible.Id, coup: (byte)coup);
         Heritage.Lancer(this, cible, coup);
     }
 
@@ -354,6 +373,127 @@ public partial class Player
         CibleDuCoupEnCours = Guid.Empty;
     }
 
+    /// <summary>
+    /// La cible que l'attaque prend d'elle-même, faute d'une visée à portée : le corps le plus proche à portée du
+    /// coup (plus l'allonge des Arts de bataille), devant le joueur de préférence ; en combat, les ressources sont
+    /// laissées, et la référence de la série reste tenue tant qu'aucun autre n'est devant.
+    /// </summary>
+    private Entity? CibleAutomatique()
+    {
+        if (!PositionMonde(out var x, out var y))
+        {
+            return null;
+        }
+
+        var sansRessources = Heritage.Cible.IgnoreLesRessources(this);
+        var referenceId = Heritage.Cible.ReferenceDe(this);
+        Entity? meilleure = null;
+        Entity? reference = null;
+        var meilleureDevant = false;
+        var meilleureDistance = float.MaxValue;
+        foreach (var entite in Globals.Entities.Values)
+        {
+            if (entite == null || entite == this || entite.IsDisposed || entite.IsDying || entite.IsHidden || entite.IsDead ||
+                !entite.CanBeAttacked || entite is Critter ||
+                entite.Type is not (EntityType.GlobalEntity or EntityType.Resource) || entite is Resource && sansRessources ||
+                !entite.PositionMonde(out var ex, out var ey))
+            {
+                continue;
+            }
+
+            var (dx, dy) = (ex - x, ey - y);
+            var distance = dx * dx + dy * dy;
+            var portee = PorteeDuCoupCases * Options.Instance.Map.TileWidth + entite.RayonDuCorps + Heritage.Cible.AllongePour(this, entite, dx, dy);
+            if (distance > portee * portee)
+            {
+                continue;
+            }
+
+            if (entite.Id == referenceId && Heritage.Cible.ReferenceAPortee(dx, dy))
+            {
+                reference = entite;
+            }
+
+            var devant = Heritage.Cible.DansLArc(dx, dy, DirectionFacing);
+            if (meilleure == null || devant && !meilleureDevant || devant == meilleureDevant && distance < meilleureDistance)
+            {
+                (meilleure, meilleureDevant, meilleureDistance) = (entite, devant, distance);
+            }
+        }
+
+        return meilleure == null ? null : Heritage.Cible.Reference(meilleure, meilleureDevant, reference);
+    }
+
+    /// <summary>
+    /// La ressource que le clic du joueur désigne : un coin de pêche se prend sur son bouillon, une autre sur son
+    /// image ; rien sans clic dans le monde.
+    /// </summary>
+    private static Resource? RessourceCliquee()
+    {
+        if (Globals.InputManager is not { } entrees || !entrees.IsMouseButtonDown(MouseButton.Left) ||
+            Core.Input.IsTakenByInterface(MouseButton.Left))
+        {
+            return null;
+        }
+
+        var pointeur = Core.Graphics.ConvertToWorldPoint(entrees.GetMousePosition());
+
+        return Globals.Entities.Values.OfType<Resource>().FirstOrDefault(
+            ressource => !ressource.IsDead &&
+                         (ressource.Descriptor?.Tool == Recolte.Peche ? Recolte.SurLeBouillon(ressource, pointeur.X, pointeur.Y) : ressource.IsHovered));
+    }
+
+    /// <summary>
+    /// La récolte au clic : le joueur marche vers la ressource jusqu'à lui faire face (un coin de pêche : jusqu'à
+    /// l'avoir dans son lancer), puis la frappe coup après coup jusqu'à ce qu'elle soit épuisée. Une touche de
+    /// marche, ou un mur sur le chemin, y fait renoncer.
+    /// </summary>
+    private void SuivreLaRecolteAuClic(long now)
+    {
+        if (!Globals.Entities.TryGetValue(RecolteAuClic, out var entite) || entite is not Resource { IsDead: false, IsDisposed: false } ressource ||
+            InputDirection() != Direction.None)
+        {
+            AnnulerLaRecolteAuClic();
+
+            return;
+        }
+
+        if (FaitFaceA(ressource))
+        {
+            if (!IsAttacking)
+            {
+                Frapper(now);
+            }
+
+            return;
+        }
+
+        if (IsMoving || Dashing != null || IsBusy || !PositionMonde(out var x, out var y) || !ressource.PositionMonde(out var rx, out var ry))
+        {
+            return;
+        }
+
+        var demiCase = Options.Instance.Map.TileWidth / 2f;
+        var direction = DirectionFromInput(ry - y < -demiCase, ry - y > demiCase, rx - x < -demiCase, rx - x > demiCase, false, DirectionFacing);
+        if (direction == Direction.None || !TryMove(direction) && !FaitFaceA(ressource))
+        {
+            AnnulerLaRecolteAuClic();
+        }
+    }
+
+    /// <summary>Le joueur fait face à la ressource : sur la case devant lui, ou un coin de pêche dans son lancer.</summary>
+    private bool FaitFaceA(Resource ressource)
+    {
+        if (ressource.Descriptor?.Tool == Recolte.Peche)
+        {
+            return Recolte.CoinDePecheDevant(this) == ressource;
+        }
+
+        var (dx, dy) = Delta(DirectionFacing);
+
+        return ressource.MapId == MapId && ressource.X == X + dx && ressource.Y == Y + dy;
+    }
+
     /// <summary>La cible est assez près pour que le coup la touche.</summary>
     private bool APortee(Entity cible)
     {
@@ -371,7 +511,8 @@ public partial class Player
     private void Tourner(Entity? cible)
     {
         if (cible == null || !PositionMonde(out var x, out var y) || !cible.PositionMonde(out var cx, out var cy) ||
-            CorpsACorps.DirectionVers(cx - x, cy - y) is not (not Direction.None and var direction) ||
+            (Heritage.Actif ? Heritage.Cible.RegardVers(cx - x, cy - y, DirectionFacing) : CorpsACorps.DirectionVers(cx - x, cy - y))
+                is not (not Direction.None and var direction) ||
             direction == DirectionFacing)
         {
             return;

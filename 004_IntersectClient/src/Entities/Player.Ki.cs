@@ -22,6 +22,9 @@ public partial class Player
         (sbyte)((Controls.IsGameControlPressed(Control.MoveDown) ? 1 : 0) - (Controls.IsGameControlPressed(Control.MoveUp) ? 1 : 0))
     );
 
+    /// <summary>La touche du bond était tenue à l'image d'avant : seul l'appui compte.</summary>
+    private bool _bondTenu;
+
     partial void OnKiLocalUpdated(long now)
     {
         // Le sprint suit sa touche, et le serveur le sait à chaque changement.
@@ -33,6 +36,17 @@ public partial class Player
         }
 
         Vanish.UpdateInput(this);
+
+        // Le bond part à l'appui de sa touche, vers les touches tenues ou le regard : la glissade vient du serveur.
+        var bondit = Controls.IsGameControlPressed(Control.Jump);
+        if (bondit && !_bondTenu && !IsBusy && !IsDying && Dashing == null)
+        {
+            var (versX, versY) = DirectionTenuePourLeBond() is (0, 0) ? Delta(DirectionFacing) : DirectionTenuePourLeBond();
+            DashAnime.Appui(this, versX, versY);
+            PacketSender.SendDashRequest(versX, versY, TargetId);
+        }
+
+        _bondTenu = bondit;
         SprintDust.Observe(this, SprintSkid.Observe(this));
 
         // Le tir de Makankosappo chargé suit le pointeur.

@@ -40,22 +40,62 @@ public static partial class PacketHandler
         });
         On<ActionMsgPacket>(packet => Differer(packet.AttackerId, () => RecevoirLeMot(packet)));
         On<EntityAttackPacket>(RecevoirLeGeste);
+        On<EntityDashPacket>(RecevoirLaGlissade);
+    }
+
+    /// <summary>
+    /// Une glissade que le serveur fait faire : le corps se tient déjà sur sa case d'arrivée, et glisse depuis
+    /// l'endroit où il était.
+    /// </summary>
+    private static void RecevoirLaGlissade(EntityDashPacket packet)
+    {
+        if (!Globals.Entities.TryGetValue(packet.Id, out var entite) || entite == null ||
+            !MapInstance.TryGet(entite.MapId, out var depart) || !MapInstance.TryGet(packet.MapId, out var arrivee))
+        {
+            return;
+        }
+
+        var carte = Options.Instance.Map;
+        var debutX = depart.X + entite.X * carte.TileWidth + entite.OffsetX - (arrivee.X + packet.X * carte.TileWidth);
+        var debutY = depart.Y + entite.Y * carte.TileHeight + entite.OffsetY - (arrivee.Y + packet.Y * carte.TileHeight);
+        var maintenant = Timing.Global.Milliseconds;
+        var duree = Math.Max(1, packet.DureeMs);
+        entite.StopMoving();
+        (entite.MapId, entite.X, entite.Y) = (packet.MapId, packet.X, packet.Y);
+        (entite.OffsetX, entite.OffsetY) = (debutX, debutY);
+        entite.AddDash(
+            new Dash
+            {
+                AuteurId = packet.AuteurId,
+                Nature = packet.Nature,
+                FormeHeritage = packet.Forme,
+                ArretHeritage = packet.Arret,
+                DegatsDArretHeritage = packet.DegatsDArret,
+                StartOffset = (debutX, debutY),
+                EndOffset = (0f, 0f),
+                StartedAt = maintenant,
+                EndsAt = maintenant + duree,
+                FinAuServeur = (long)DeplacementLibre.TempsServeur + duree,
+            }
+        );
     }
 
     /// <summary>
     /// Un autre corps frappe : il joue son geste pour la durée dite, avec son souffle ; le joueur de ce client
-    /// joue les siens lui-même.
+    /// joue les siens lui-même, et l'écho du serveur recale (ou refuse) le coup des Arts de bataille.
     /// </summary>
     private static void RecevoirLeGeste(EntityAttackPacket packet)
     {
-        if (!Globals.Entities.TryGetValue(packet.Id, out var entite) || entite == null || entite == Globals.Me)
+        if (!Globals.Entities.TryGetValue(packet.Id, out var entite) || entite == null ||
+            Heritage.EchoSansRelance(entite, packet.Pas, packet.Coup, packet.AttackTimeMs) || entite == Globals.Me)
         {
             return;
         }
 
         entite.AttackTimer = Timing.Global.Milliseconds + Math.Max(1, packet.AttackTimeMs);
         entite.ResetSpriteFrame();
-        Heritage.SouffleDUnAutre(entite, 0);
+        Heritage.NoterLeGesteDeLEcho(entite, packet.Coup);
+        Heritage.SouffleDUnAutre(entite, packet.Coup);
         if (Globals.Me is { } me && packet.TargetId == me.Id)
         {
             CoupsDifferes.ViseMoi(entite.Id);

@@ -41,8 +41,8 @@ public static class PacketSender
 
     public static void SendNeedMap(ObjectCacheKey<MapDescriptor>[] keys) => Network.SendPacket(new GetObjectData<MapDescriptor>(keys));
 
-    public static void SendAttack(Guid target, bool heavy = false, GesteDeCoup geste = GesteDeCoup.Ordinaire) =>
-        Network.SendPacket(new AttackPacket(target, heavy, geste, 0, 0));
+    public static void SendAttack(Guid target, bool heavy = false, GesteDeCoup geste = GesteDeCoup.Ordinaire, byte coup = 0) =>
+        Network.SendPacket(new AttackPacket(target, heavy, geste, 0, 0) { Coup = coup });
 
     /// <summary>
     /// A press on a clash circle: the circle's number and how early (negative) or late it came.
@@ -53,6 +53,8 @@ public static class PacketSender
     public static void SendVanishRequest(sbyte sensX, sbyte sensY) => Network.SendPacket(new VanishRequestPacket(sensX, sensY));
 
     public static void SendSprint(bool sprinting) => Network.SendPacket(new SprintPacket(sprinting));
+
+    public static void SendDashRequest(float sensX, float sensY, Guid cibleId) => Network.SendPacket(new DashRequestPacket(sensX, sensY, cibleId));
 
     public static void SendEauDesCases(Guid mapId, byte[] cases) => Network.SendPacket(new EauDesCasesPacket(mapId, cases));
 

@@ -40,4 +40,10 @@ public class AttackPacket : IntersectPacket
     /// </summary>
     [Key(4)]
     public int Ecart { get; set; }
+
+    /// <summary>
+    /// The martial-arts move (CoupHeritage) the client plays for this strike; 0 for none.
+    /// </summary>
+    [Key(5)]
+    public byte Coup { get; set; }
 }

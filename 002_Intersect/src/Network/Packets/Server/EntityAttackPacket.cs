@@ -25,4 +25,16 @@ public class EntityAttackPacket : IntersectPacket
 
     [Key(2)]
     public int AttackTimeMs { get; set; }
+
+    /// <summary>
+    /// The strike's step in its series, 0 to keep the one the striker counts.
+    /// </summary>
+    [Key(3)]
+    public byte Pas { get; set; }
+
+    /// <summary>
+    /// The martial-arts move (CoupHeritage) struck; 0 for none, or, to the striker, a move refused.
+    /// </summary>
+    [Key(4)]
+    public byte Coup { get; set; }
 }

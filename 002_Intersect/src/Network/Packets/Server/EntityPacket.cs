@@ -97,4 +97,10 @@ public class EntityPacket : IntersectPacket
 
     [Key(18)]
     public int AccessLevel { get; set; }
+
+    /// <summary>
+    /// How an NPC behaves toward players (its descriptor's); Aggressive for the others.
+    /// </summary>
+    [Key(19)]
+    public NpcAggression Aggression { get; set; }
 }

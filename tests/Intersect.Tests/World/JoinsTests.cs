@@ -1,0 +1,161 @@
+using System.Text;
+using Intersect.Client.Core.Controls;
+using Intersect.Client.Entities;
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Gwen.Input;
+using Intersect.Client.General;
+using Intersect.Client.Maps;
+using Intersect.Client.MonoGame.Input;
+using Intersect.Client.Networking;
+using Intersect.Enums;
+using Intersect.Framework.Core;
+using Intersect.Framework.Core.Entities;
+using Intersect.Network.Packets.Server;
+using Xunit;
+using Keys = Intersect.Client.Framework.GenericClasses.Keys;
+
+namespace Intersect.Tests.World;
+
+/// <summary>
+/// The world's entry points as the running client reaches them: the attack key, a click on a resource, the
+/// dash key, and the server's entities, strikes and slides.
+/// </summary>
+[Collection(MapsCollection.Name)]
+public sealed class JoinsTests : IDisposable
+{
+    private readonly Guid _here = Guid.NewGuid();
+
+    private readonly Player _me = new(Guid.NewGuid());
+
+    private readonly GameStates _state = Globals.GameState;
+
+    private readonly MonoInput _input = new(null) { Active = false };
+
+    public JoinsTests()
+    {
+        Globals.SetMapGrid(new[,] { { _here } });
+        MapInstance.Lookup.Set(_here, new MapInstance(_here) { AttributeData = Encoding.UTF8.GetBytes("[]") });
+        Globals.Me = _me;
+        Globals.AddEntity(_me);
+        _me.MoveTo(_here, 5, 5, Direction.Right);
+        InputHandler.SetKeyboardFocus(null);
+        Controls.ActiveControls = new Controls();
+        Globals.InputManager = _input;
+        Globals.GameState = GameStates.InGame;
+    }
+
+    public void Dispose()
+    {
+        Globals.InputManager = null;
+        Globals.GameState = _state;
+        Options.Instance.Combat.Heritage.Actif = false;
+        Globals.ClearWorld();
+    }
+
+    private Entity Npc(int x, int y, NpcAggression aggression = NpcAggression.Aggressive, EntityType type = EntityType.Npc) =>
+        Entity.Receive(
+            new EntityPacket(Guid.NewGuid(), type, false, "Loup", "loup", "", 3, _here, x, y, Direction.Left, [100, 50], [100, 50], [], Guid.NewGuid(), Guid.Empty, Gender.Male, [], 0)
+            {
+                Aggression = aggression,
+            }
+        );
+
+    /// <summary>One frame with these keys held (and the left button when <paramref name="click"/>).</summary>
+    private void Frame(bool click, params Keys[] keys)
+    {
+        _input.ExtraKeys.Clear();
+        _input.ExtraKeys.AddRange(keys);
+        _input.ExtraLeft = click;
+        _input.Update();
+        _me.Update();
+    }
+
+    [Fact]
+    public void The_attack_key_takes_the_foe_in_reach_in_front_rather_than_the_one_behind()
+    {
+        Npc(4, 5);
+        var front = Npc(6, 5);
+        Npc(9, 5);
+
+        Frame(false, Keys.E);
+
+        Assert.Equal(front.Id, _me.TargetId);
+        Assert.True(_me.IsAttacking);
+    }
+
+    [Fact]
+    public void An_npc_the_server_calls_aggressive_puts_the_player_in_a_chase_and_a_neutral_one_does_not()
+    {
+        var neutral = Npc(7, 5, NpcAggression.Neutral);
+        Assert.Equal(NpcAggression.Neutral, neutral.Aggression);
+        Assert.False(Heritage.Cible.ChasseDePres(_me));
+
+        PacketHandler.HandlePacket(
+            new EntityPacket(neutral.Id, EntityType.Npc, false, "Loup", "loup", "", 3, _here, 7, 5, Direction.Left, [100, 50], [100, 50], [], Guid.Empty, Guid.Empty, Gender.Male, [], 0)
+            {
+                Aggression = NpcAggression.Aggressive,
+            }
+        );
+        Assert.True(Heritage.Cible.ChasseDePres(_me));
+    }
+
+    [Fact]
+    public void The_servers_echo_keeps_the_move_of_the_martial_arts_and_an_empty_echo_refuses_it()
+    {
+        Options.Instance.Combat.Heritage.Actif = true;
+        var foe = Npc(6, 5);
+        _me.AttackTimer = Timing.Global.Milliseconds + 2000;
+        _me.NoterLeCoupHeritage(CoupHeritage.Direct, 0, foe.Id);
+
+        PacketHandler.HandlePacket(new EntityAttackPacket(_me.Id, foe.Id, 400) { Coup = (byte)CoupHeritage.Direct });
+        Assert.Equal(CoupHeritage.Direct, _me.CoupEnCours);
+        Assert.False(_me.DernierCoupRefuseHeritage);
+
+        PacketHandler.HandlePacket(new EntityAttackPacket(_me.Id, foe.Id, 400));
+        Assert.True(_me.DernierCoupRefuseHeritage);
+        Assert.Equal(CoupHeritage.Aucun, _me.CoupEnCours);
+    }
+
+    [Fact]
+    public void A_click_on_a_tree_walks_the_player_to_it_and_strikes_it_once_in_front()
+    {
+        var tree = (Resource)Npc(8, 5, type: EntityType.Resource);
+        tree.IsHovered = true;
+
+        Frame(true);
+        Assert.Equal(tree.Id, _me.RecolteAuClic);
+        Assert.Equal((6, 5), (_me.X, _me.Y));
+        Assert.False(_me.IsAttacking);
+
+        _me.StopMoving();
+        _me.X = 7;
+        Frame(false);
+        Assert.True(_me.IsAttacking);
+        Assert.Equal(tree.Id, _me.TargetId);
+
+        // A walking key gives it up.
+        Frame(false, Keys.Up);
+        Assert.False(_me.RecolteDejaEnCours);
+    }
+
+    [Fact]
+    public void The_dash_key_leans_the_body_back_and_the_servers_slide_carries_it_from_where_it_stood()
+    {
+        var body = new FloatRect(100, 100, 32, 48);
+
+        Frame(false, Keys.Space);
+        Assert.NotEqual(body, DashAnime.Pose(_me, body));
+
+        var from = _me.Origin;
+        PacketHandler.HandlePacket(new EntityDashPacket(_me.Id, _here, 7, 5, Direction.Right, NatureDeGlissade.Dash, _me.Id, 200));
+        _me.Update();
+        Assert.Equal((7, 5), (_me.X, _me.Y));
+        Assert.NotNull(_me.Dashing);
+        Assert.InRange(_me.Origin.X, from.X - 1, from.X + Options.Instance.Map.TileWidth);
+
+        Thread.Sleep(260);
+        _me.Update();
+        Assert.Null(_me.Dashing);
+        Assert.Equal(from.X + 2 * Options.Instance.Map.TileWidth, _me.Origin.X);
+    }
+}
