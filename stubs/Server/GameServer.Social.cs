@@ -168,6 +168,16 @@ public sealed partial class GameServer
                 []
             )
         );
+
+        // The story is at the first of its quests (the data's Story list) not yet completed.
+        var story = Data.Raw("Story")?.FirstOrDefault(step =>
+            !(character.Quests.TryGetValue(step.Value<string>("Quest") is { } id ? Guid.Parse(id) : Guid.Empty, out var quest) && quest.Completed));
+        Send(
+            session,
+            story == null
+                ? new StoryPacket()
+                : new StoryPacket(Guid.Parse(story.Value<string>("Quest")!), story.Value<string>("Giver") ?? string.Empty, story.Value<string>("Place") ?? string.Empty)
+        );
     }
 
     private void OnAbandonQuest(Session session, AbandonQuestPacket packet)

@@ -64,6 +64,10 @@ public static partial class PacketHandler
             Interface.Interface.GameUi?.FamiliarWindow?.NotifyUpdate();
         });
         On<WorldMapPacket>(packet => Globals.VisitedMaps = [.. packet.VisitedMaps ?? []]);
-        On<CraftingTablePacket>(packet => Globals.ActiveCraftingTable = packet.Close ? null : CraftingTableDescriptor.Get(packet.TableId));
+        On<CraftingTablePacket>(packet =>
+        {
+            Globals.ActiveCraftingTable = packet.Close ? null : CraftingTableDescriptor.Get(packet.TableId);
+            Interface.Interface.GameUi?.OpenWorkshop(packet.JournalMode, packet.Close);
+        });
     }
 }

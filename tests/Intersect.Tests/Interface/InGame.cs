@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Net.Sockets;
 
 using Intersect.Client.Core;
@@ -8,6 +9,7 @@ using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game;
+using Intersect.Client.Interface.Game.Techniques;
 using Intersect.Client.Networking;
 using Intersect.Configuration;
 using Intersect.Enums;
@@ -149,6 +151,23 @@ internal sealed class InGame : IDisposable
     {
         Pump(() => Received.OfType<T>().Any());
         return Assert.Single(Received.OfType<T>());
+    }
+
+    /// <summary>
+    /// A left click on the zone of a charte window that answers to <paramref name="key"/>, as its
+    /// last drawing laid it out.
+    /// </summary>
+    public void ClickZone(FenetreCharte window, string key)
+    {
+        Drawn();
+        var zones = (System.Collections.IList)typeof(FenetreCharte).GetField("_zones", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var zone = zones.Cast<object>().Last(zone => (string)zone.GetType().GetProperty("Cle")!.GetValue(zone)! == key);
+        var rect = (Rectangle)zone.GetType().GetProperty("Rect")!.GetValue(zone)!;
+        var at = window.ToCanvas(new Point(rect.X + rect.Width / 2, rect.Y + rect.Height / 2));
+        InputHandler.OnMouseMoved(Canvas, at.X, at.Y);
+        InputHandler.OnMouseButton(Canvas, MouseButton.Left, true);
+        InputHandler.OnMouseButton(Canvas, MouseButton.Left, false);
+        Wait(50);
     }
 
     /// <summary>Every text the interface draws now.</summary>

@@ -2,8 +2,13 @@ using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game.Chat;
+using Intersect.Client.Interface.Game.Crafting;
 using Intersect.Client.Interface.Game.Emote;
 using Intersect.Client.Interface.Game.Familiar;
+using Intersect.Client.Interface.Game.Metiers;
+using Intersect.Client.Interface.Game.Rankings;
+using Intersect.Client.Interface.Game.Recompenses;
+using Intersect.Client.Interface.Game.Succes;
 using Intersect.Client.Localization;
 
 using Base = Intersect.Client.Framework.Gwen.Control.Base;
@@ -11,9 +16,10 @@ using Base = Intersect.Client.Framework.Gwen.Control.Base;
 namespace Intersect.Client.Interface.Game;
 
 /// <summary>
-/// The social and progression side of the game interface: the chat, the menu dock at the bottom
-/// right with its two dropdowns (progression, social), the gamepad's menu wheel, and the emote and
-/// familiar popups the dock opens.
+/// The social and progression side of the game interface: the chat, the quest tracker, the menu
+/// dock at the bottom right with its two dropdowns (progression, social), the gamepad's menu wheel,
+/// the emote and familiar popups the dock opens, the progression's windows (achievements, daily
+/// rewards, professions, rankings) and the workshop a crafting table opens.
 /// </summary>
 public sealed partial class GameInterface
 {
@@ -37,9 +43,41 @@ public sealed partial class GameInterface
 
     public FamiliarWindow? FamiliarWindow { get; private set; }
 
+    public QuestTrackerPanel? QuestTracker { get; private set; }
+
+    private FenetreSucces? _succes;
+
+    private FenetreRecompenses? _recompenses;
+
+    private FenetreMetiers? _metiers;
+
+    private FenetreClassements? _classements;
+
+    /// <summary>The workshop of the crafting table the server opened, until it closes it.</summary>
+    internal FenetreAtelier? Atelier { get; private set; }
+
+    public void ToggleAchievementsWindow() => (_succes ??= new FenetreSucces(GameCanvas)).Toggle();
+
+    public void ToggleDailyRewardWindow() => (_recompenses ??= new FenetreRecompenses(GameCanvas)).Toggle();
+
+    public void ToggleProfessionsWindow() => (_metiers ??= new FenetreMetiers(GameCanvas)).Toggle();
+
+    public void ToggleRankingsScreen() => (_classements ??= new FenetreClassements(GameCanvas)).Toggle();
+
+    /// <summary>
+    /// The server opened a crafting table (its recipes only, in journal mode) or closed it: a new
+    /// workshop takes the place of the last one.
+    /// </summary>
+    public void OpenWorkshop(bool journal, bool close)
+    {
+        Atelier?.Detach();
+        Atelier = close ? null : new FenetreAtelier(GameCanvas, journal);
+    }
+
     private void CreateSocialHud()
     {
         Chatbox = new Chatbox(GameCanvas);
+        QuestTracker = new QuestTrackerPanel(GameCanvas, null);
         ProgressionMenu = new ProgressionMenu(GameCanvas);
         SocialMenu = new SocialMenu(GameCanvas);
         EmoteWindow = new EmoteWindow(GameCanvas);
@@ -59,6 +97,7 @@ public sealed partial class GameInterface
         AddDockCase(Strings.GameMenu.Character, "character", Control.OpenCharacterInfo, () => GameMenu.ToggleCharacterWindow());
         AddDockCase(
             Strings.MenuWheel.Quests, "quests", Control.OpenQuests, () => GameMenu.ToggleQuestsWindow(),
+            open: () => GameMenu.JournalOpen,
             badge: () => GameMenu.HasNews(MenuBadge.Quests) ? -1 : 0
         );
         AddDockCase(Strings.MenuWheel.Map, "map", Control.OpenMap, ToggleWorldMapWindow);
@@ -142,5 +181,10 @@ public sealed partial class GameInterface
         }
 
         FamiliarWindow?.Update();
+        QuestTracker?.Update();
+        _succes?.Update();
+        _recompenses?.Update();
+        _metiers?.Update();
+        _classements?.Update();
     }
 }

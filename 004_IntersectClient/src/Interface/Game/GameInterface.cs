@@ -65,23 +65,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     /// <summary>Puts a text in the chat's input field, ready to be finished and sent.</summary>
     public void SetChatboxText(string text) => Chatbox?.SetText(text);
 
-    public void ToggleAchievementsWindow()
-    {
-    }
-
     public void ToggleCalendarWindow()
-    {
-    }
-
-    public void ToggleDailyRewardWindow()
-    {
-    }
-
-    public void ToggleProfessionsWindow()
-    {
-    }
-
-    public void ToggleRankingsScreen()
     {
     }
 

@@ -53,36 +53,6 @@ public sealed partial class GameMenu : IDisposable
     {
     }
 
-    public void ToggleQuestsWindow()
-    {
-        _news.Remove(MenuBadge.Quests);
-    }
-
-    public void ToggleFriendsWindow()
-    {
-        _news.Remove(MenuBadge.Friends);
-    }
-
-    public void TogglePartyWindow()
-    {
-        _news.Remove(MenuBadge.Party);
-    }
-
-    public void ToggleGuildWindow()
-    {
-        _news.Remove(MenuBadge.Guild);
-    }
-
-    /// <summary>Opens the journal on a quest.</summary>
-    public void OpenQuest(Guid questId)
-    {
-    }
-
-    /// <summary>Opens the journal on a contract (a bounty, a criminal, a Red Ribbon contract).</summary>
-    public void OpenContract(string key)
-    {
-    }
-
     /// <summary>
     /// The menu key: it closes what is open on top (the card, then the front window), and with
     /// nothing open it asks whether to quit the game.
@@ -108,6 +78,7 @@ public sealed partial class GameMenu : IDisposable
     /// <summary>Each frame, with the interface.</summary>
     public void Update()
     {
+        UpdateSocial();
     }
 
     /// <summary>The keys bound to the windows, when nothing else has the keyboard.</summary>

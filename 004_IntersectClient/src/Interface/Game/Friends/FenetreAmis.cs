@@ -723,6 +723,10 @@ internal sealed class FenetreAmis : FenetreCharte
         }
         actions.Add((cle + ":retirer", "galvoria_amis_icone_retirer.png", Strings.Friends.RemoveFriend, Rouge, () => DemanderRetrait(nom)));
 
+        // The whole-card hit only sets the selection; it is added before the buttons, since the
+        // zone added last wins where zones overlap.
+        AddHit(rec, cle, () => _choisi = nom);
+
         // Le retrait tient au bord droit de sa carte.
         var action = rec.Right - _d.L(12);
         // Walked in reverse so that removal, added last, takes the right edge and the others line
@@ -746,9 +750,6 @@ internal sealed class FenetreAmis : FenetreCharte
             AddHit(bouton, ac, () => { _choisi = nom; clic(); });
             action -= _d.L(26) + _d.L(6);
         }
-
-        // The whole-card hit is added after the buttons; it only sets the selection.
-        AddHit(rec, cle, () => _choisi = nom);
     }
 
     // ------------------------------------------------------------------ fiche --

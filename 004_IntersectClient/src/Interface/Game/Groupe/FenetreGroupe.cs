@@ -607,6 +607,10 @@ internal sealed class FenetreGroupe : FenetreCharte
             }
         }
 
+        // The card's own hit area is added before its buttons, since the zone added last wins
+        // where zones overlap.
+        AddHit(carte, cle, () => _choisi = idMembre);
+
         var droite = carte.Right - _d.L(12f);
         // Actions are placed from the right edge leftwards, so the list is reversed to keep the
         // first action leftmost.
@@ -638,10 +642,6 @@ internal sealed class FenetreGroupe : FenetreCharte
 
             droite -= _d.L(26f) + _d.L(6f);
         }
-
-        // The card's own hit area is added after its buttons. Order matters only if AddHit
-        // resolves overlaps by registration order.
-        AddHit(carte, cle, () => _choisi = idMembre);
     }
 
     // ---- Fiche : le membre retenu ----
