@@ -1,4 +1,5 @@
 using Intersect.Client.Framework.GenericClasses;
+using Intersect.Config;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game.Quetes;
 using Intersect.Client.Interface.Shared;
@@ -50,5 +51,26 @@ public sealed class JournalTests : IDisposable
 
         _game.Press(Keys.L);
         Assert.False(_game.Game.GameMenu.JournalOpen);
+    }
+
+    [Fact]
+    public void ABountyTakenShowsOnTheTrackerWhoseCardOpensItInTheJournalWhereItIsDropped()
+    {
+        var target = Guid.NewGuid();
+        PacketHandler.HandlePacket(new WantedContractsPacket([
+            new WantedContractEntryPacket { Kind = WantedContractKind.PoliceBounty, TargetId = target, Name = "Tao Pai Pai", Level = 30, Zeni = 5000 },
+        ]));
+        _game.Wait(50);
+        var tracker = _game.Game.QuestTracker!;
+        Assert.False(tracker.IsHidden);
+
+        _game.Click(tracker.Children.Single(child => child.Name == $"Contract_{target}"));
+        Assert.True(_game.Game.GameMenu.JournalOpen);
+        Assert.Contains("Arrêter Tao Pai Pai", _game.Drawn());
+
+        _game.ClickZone(Journal, "abandon-contrat");
+        ConfirmCardWindow.Current!.Confirm();
+        var drop = _game.Sent<WantedContractPacket>();
+        Assert.Equal((WantedContractKind.PoliceBounty, target, false), (drop.Kind, drop.TargetId, drop.Take));
     }
 }

@@ -67,6 +67,9 @@ public sealed class InputBox : WindowControl
         _field.Focus();
     }
 
+    /// <summary>The box handed the keyboard gives it to its field.</summary>
+    protected override void OnKeyboardFocus() => _field.Focus();
+
     private void Submit()
     {
         _onSubmit(this, new InputSubmissionEvent(new InputSubmissionEvent.StringSubmissionValue(_field.Text)));

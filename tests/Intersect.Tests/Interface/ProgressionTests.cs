@@ -1,0 +1,80 @@
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.General;
+using Intersect.Client.Interface.Game.Recompenses;
+using Intersect.Client.Interface.Game.Succes;
+using Intersect.Client.Networking;
+using Intersect.Framework.Core.GameObjects.Achievements;
+using Intersect.Framework.Core.GameObjects.DailyRewards;
+using Intersect.Network.Packets.Client;
+using Intersect.Network.Packets.Server;
+
+using Xunit;
+
+namespace Intersect.Tests.Interface;
+
+/// <summary>The progression's windows, opened by their keys: the day's reward and the achievements.</summary>
+[Collection(InterfaceCollection.Name)]
+public sealed class ProgressionTests : IDisposable
+{
+    private readonly InGame _game = new();
+
+    public ProgressionTests() => _game.EnterAsPlayer();
+
+    public void Dispose()
+    {
+        Globals.DailyRewardCanClaim = false;
+        Globals.Achievements = [];
+        _game.Dispose();
+    }
+
+    [Fact]
+    public void TheDaysRewardIsClaimedOnceWhileTheServerAllowsIt()
+    {
+        PacketHandler.HandlePacket(new DailyRewardsPacket(
+            [new DailyRewardEntry { Day = 1, Zeni = 100 }, new DailyRewardEntry { Day = 2, Zeni = 250 }], 2, true, 1
+        ));
+        _game.Press(Keys.U);
+        var window = _game.Canvas.Children.OfType<FenetreRecompenses>().Single();
+        Assert.True(window.IsOpen);
+
+        _game.ClickZone(window, "reclamer");
+        _game.Sent<DailyRewardClaimPacket>();
+        Assert.False(Globals.DailyRewardCanClaim);
+        Assert.False(window.Reclamer());
+        Assert.Single(_game.Requests<DailyRewardClaimPacket>());
+    }
+
+    [Fact]
+    public void AChainIsOneCardAtItsFirstStepLeftAndTheFiltersSplitDoneFromOngoing()
+    {
+        PacketHandler.HandlePacket(new AchievementsPacket
+        {
+            Achievements =
+            [
+                new AchievementProgress { Id = "loups-3", Name = "Loups III", Chain = "loups", ChainName = "Chasseur de loups", Points = 30, Objective = 50, Category = "Combat" },
+                new AchievementProgress { Id = "loups-1", Name = "Loups I", Chain = "loups", ChainName = "Chasseur de loups", Points = 10, Objective = 5, Value = 5, Completed = true, Category = "Combat" },
+                new AchievementProgress { Id = "loups-2", Name = "Loups II", Chain = "loups", ChainName = "Chasseur de loups", Points = 20, Objective = 20, Value = 7, Category = "Combat" },
+                new AchievementProgress { Id = "pecheur", Name = "Premier poisson", Points = 5, Objective = 1, Value = 1, Completed = true, Category = "Combat" },
+            ],
+        });
+        _game.Press(Keys.Y);
+        var window = _game.Canvas.Children.OfType<FenetreSucces>().Single();
+        _game.ClickZone(window, "rail-Combat");
+        // The chain's steps, sent out of order, make one card under its name, at its first step left.
+        var drawn = _game.Drawn();
+        Assert.Single(drawn, text => text == "Chasseur de loups");
+        Assert.Contains("Loups II :", drawn);
+        Assert.DoesNotContain("Loups III :", drawn);
+        Assert.Contains("Premier poisson", drawn);
+
+        _game.ClickZone(window, "filtre-2");
+        drawn = _game.Drawn();
+        Assert.DoesNotContain("Chasseur de loups", drawn);
+        Assert.Contains("Premier poisson", drawn);
+
+        _game.ClickZone(window, "filtre-1");
+        drawn = _game.Drawn();
+        Assert.Contains("Chasseur de loups", drawn);
+        Assert.DoesNotContain("Premier poisson", drawn);
+    }
+}
