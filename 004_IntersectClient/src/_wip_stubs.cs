@@ -54,23 +54,9 @@ namespace Intersect.Client.Interface.Game.Inventaire
 }
 namespace Intersect.Client.Interface.Game
 {
-    internal static class MarketWindow
-    {
-        internal static Guid KnownCurrencyId => Guid.Empty;
-        public static string FormatAmount(long value) => value.ToString();
-    }
-    internal static class WantedPlaces
-    {
-        public static string ZoneOf(Guid mapId) => "";
-        public static string Elapsed(int minutes) => "";
-    }
     public sealed class Annonces
     {
         public static void Histoire(Guid done, Guid next, string giver, string place) { }
-    }
-    internal static class WantedBoardWindow
-    {
-        internal static void IgnorerLeProchainPanneau() { }
     }
 }
 namespace Intersect.Client.Interface.Game.Enseignements

@@ -37,6 +37,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     {
         CreateEntityPanels();
         CreateSocialHud();
+        CreateWorldHud();
     }
 
     /// <summary>
@@ -65,15 +66,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     /// <summary>Puts a text in the chat's input field, ready to be finished and sent.</summary>
     public void SetChatboxText(string text) => Chatbox?.SetText(text);
 
-    public void ToggleCalendarWindow()
-    {
-    }
-
     public void ToggleTeachingsScreen()
-    {
-    }
-
-    public void ToggleWorldMapWindow()
     {
     }
 
@@ -83,6 +76,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
         GameMenu.Update();
         UpdateEntityPanels();
         UpdateSocial(elapsedSeconds);
+        UpdateWorldUi();
         GameCanvas.DoThink();
     }
 
