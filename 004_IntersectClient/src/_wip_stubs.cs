@@ -35,23 +35,6 @@ namespace Intersect.Client.Interface.Game.Housing
         public static void Zeni(Base renderer, Rectangle rect, int frame = 0, float alpha = 1f) { }
     }
 }
-namespace Intersect.Client.Interface.Game.Personnage
-{
-    internal static class PersonnageScreen
-    {
-        internal static string Normaliser(string texte) => texte;
-        internal static string NomRarete(int rarete) => "";
-        internal static Color CouleurRarete(int rarete) => Color.White;
-    }
-}
-namespace Intersect.Client.Interface.Game.Inventaire
-{
-    internal static class FenetreInventaire
-    {
-        internal static int NiveauRequis(ItemDescriptor objet) => 0;
-        internal static string SorteDe(ItemDescriptor objet) => "";
-    }
-}
 namespace Intersect.Client.Interface.Game
 {
     public sealed class Annonces

@@ -36,6 +36,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     private void CreateHud()
     {
         CreateEntityPanels();
+        CreateCharacterPieces();
         CreateSocialHud();
         CreateWorldHud();
     }
@@ -66,15 +67,14 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     /// <summary>Puts a text in the chat's input field, ready to be finished and sent.</summary>
     public void SetChatboxText(string text) => Chatbox?.SetText(text);
 
-    public void ToggleTeachingsScreen()
-    {
-    }
+    public void ToggleTeachingsScreen() => ToggleEnseignements();
 
     /// <summary>Each frame: the menu's keys, the windows' own updates, then the canvas.</summary>
     public void Update(float elapsedSeconds)
     {
         GameMenu.Update();
         UpdateEntityPanels();
+        UpdateCharacterWindows();
         UpdateSocial(elapsedSeconds);
         UpdateWorldUi();
         GameCanvas.DoThink();
@@ -88,6 +88,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     public void Dispose()
     {
         GameMenu.Dispose();
+        Core.Input.KeyDown -= OnSocialKey;
         GameCanvas.Dispose();
     }
 }

@@ -41,17 +41,11 @@ public sealed partial class GameMenu : IDisposable
         }
     }
 
-    public void ToggleInventoryWindow()
-    {
-    }
+    public void ToggleInventoryWindow() => _ui.ToggleInventaire(Inventaire.FenetreInventaire.Onglet.Sac);
 
-    public void ToggleSpellsWindow()
-    {
-    }
+    public void ToggleSpellsWindow() => _ui.ToggleTechniques();
 
-    public void ToggleCharacterWindow()
-    {
-    }
+    public void ToggleCharacterWindow() => _ui.ToggleInventaire(Inventaire.FenetreInventaire.Onglet.Caracteristiques);
 
     /// <summary>
     /// The menu key: it closes what is open on top (the card, then the front window), and with
@@ -65,9 +59,18 @@ public sealed partial class GameMenu : IDisposable
             return;
         }
 
-        if (_ui.GameCanvas.Children.OfType<WindowControl>().LastOrDefault(window => window.IsVisibleInTree) is { } front)
+        // The charte windows (Fenetre*) are no WindowControls: the front one is hidden.
+        if (_ui.GameCanvas.Children.LastOrDefault(child => child is WindowControl or Techniques.FenetreCharte && child.IsVisibleInTree) is { } front)
         {
-            front.Close();
+            if (front is WindowControl window)
+            {
+                window.Close();
+            }
+            else
+            {
+                front.Hide();
+            }
+
             return;
         }
 
@@ -85,7 +88,7 @@ public sealed partial class GameMenu : IDisposable
     private void OnKeyDown(Keys modifier, Keys key)
     {
         if (Globals.GameState != GameStates.InGame || Interface.GameUi?.GameMenu != this || Interface.HasInputFocus() ||
-            Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree))
+            _ui.HandleWindowKey(modifier, key) || Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree))
         {
             return;
         }
