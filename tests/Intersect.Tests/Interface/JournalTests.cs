@@ -3,6 +3,7 @@ using Intersect.Config;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game.Quetes;
 using Intersect.Client.Interface.Shared;
+using Intersect.Client.Localization;
 using Intersect.Client.Networking;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
@@ -72,5 +73,22 @@ public sealed class JournalTests : IDisposable
         ConfirmCardWindow.Current!.Confirm();
         var drop = _game.Sent<WantedContractPacket>();
         Assert.Equal((WantedContractKind.PoliceBounty, target, false), (drop.Kind, drop.TargetId, drop.Take));
+    }
+
+    [Fact]
+    public void TheStoryTheServerTellsHeadsTheTrackerWithWhomToSeeAndWhere()
+    {
+        var chapter = Guid.NewGuid();
+        PacketHandler.HandlePacket(new GameObjectPacket("QuestDescriptor", [$$"""
+            {"Id":"{{chapter}}","Name":"Le tournoi","Tasks":[{"Id":"{{Guid.NewGuid()}}","Objective":0,"Description":"Parler à la Tortue"}],"Folder":"Chapitre 1"}
+            """]));
+        PacketHandler.HandlePacket(new StoryPacket(chapter, "Tortue Géniale", "Kame House"));
+        _game.Wait(50);
+
+        Assert.False(_game.Game.QuestTracker!.IsHidden);
+        var drawn = _game.Drawn();
+        Assert.Contains("Le tournoi", drawn);
+        Assert.Contains(Strings.Story.Talk.ToString("Tortue Géniale"), drawn);
+        Assert.Contains("Kame House", drawn);
     }
 }
