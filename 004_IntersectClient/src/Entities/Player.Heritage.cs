@@ -192,6 +192,10 @@ public partial class Player
         Heritage.Lien.Tourner(this);
     }
 
+    /// <summary>Le joueur ne marche pas pendant le geste d'un coup qui fige, un clash qui le tient, ni étourdi.</summary>
+    partial void OnCombatMovement(Direction direction, ref bool held) =>
+        held |= Heritage.MarcheFigee(this) || Clash.Retient(this) || Echanges.EstSonne(this);
+
     /// <summary>Ce que les coups font du joueur de ce client à chaque image, après son pas.</summary>
     partial void OnLocalUpdated(long now) => UpdateCombat(now);
 
@@ -305,6 +309,22 @@ public partial class Player
         Tourner(cible);
         PacketSender.SendAttack(cible.Id);
         Heritage.Lancer(this, cible, coup);
+    }
+
+    /// <summary>Le joueur passe devant la cible qu'il vient de frapper (<see cref="Heritage.Devant"/>).</summary>
+    public override float SortY
+    {
+        get
+        {
+            if (!Heritage.Actif)
+            {
+                return base.SortY;
+            }
+
+            Heritage.RangeePourLeTri(this, (int)MathF.Floor(Origin.Y / Math.Max(1, Options.Instance.Map.TileHeight)));
+
+            return Heritage.PiedsPourLeTri(this);
+        }
     }
 
     /// <summary>Le rang du prochain coup : la suite de la série ouverte sur la même cible, sinon le premier.</summary>
