@@ -82,7 +82,6 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
 
     public void Draw()
     {
-        DrawWorldUi();
         GameCanvas.RenderCanvas();
     }
 
