@@ -47,21 +47,6 @@ public sealed partial class GameMenu : IDisposable
 
     public void ToggleCharacterWindow() => _ui.ToggleInventaire(Inventaire.FenetreInventaire.Onglet.Caracteristiques);
 
-    public void ToggleQuestsWindow()
-    {
-        _news.Remove(MenuBadge.Quests);
-    }
-
-    /// <summary>Opens the journal on a quest.</summary>
-    public void OpenQuest(Guid questId)
-    {
-    }
-
-    /// <summary>Opens the journal on a contract (a bounty, a criminal, a Red Ribbon contract).</summary>
-    public void OpenContract(string key)
-    {
-    }
-
     /// <summary>
     /// The menu key: it closes what is open on top (the card, then the front window), and with
     /// nothing open it asks whether to quit the game.
