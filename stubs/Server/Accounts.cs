@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 
+using Intersect.Config;
 using Intersect.Enums;
 
 namespace Intersect.Server;
@@ -64,6 +65,8 @@ public sealed class Character
     public int Y { get; set; }
 
     public Direction Direction { get; set; } = Direction.Down;
+
+    public FlightMode FlightMode { get; set; }
 
     public long Zeni { get; set; }
 

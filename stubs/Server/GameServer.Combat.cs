@@ -62,9 +62,10 @@ public sealed partial class GameServer
         {
             var character = session.Character!;
             var landing = argument == "fin";
+            character.FlightMode = landing ? FlightMode.None : FlightMode.Ki;
             SendToMap(
                 character.MapId,
-                new EntityFlightPacket(character.Id, character.MapId, character.X, character.Y, landing ? FlightMode.None : FlightMode.Ki, landing ? FlightEvent.Land : FlightEvent.TakeOff, 0)
+                new EntityFlightPacket(character.Id, character.MapId, character.X, character.Y, character.FlightMode, landing ? FlightEvent.Land : FlightEvent.TakeOff, 0)
             );
         });
         Command("alerte", "un PNJ proche prépare un coup imparable", (session, _) =>

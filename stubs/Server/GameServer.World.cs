@@ -209,7 +209,7 @@ public sealed partial class GameServer
             character.Gender,
             EquippedItems(character),
             0
-        );
+        ) { FlightMode = character.FlightMode };
 
     public EntityPacket EntityOf(Placement placement, Guid mapId) =>
         new(

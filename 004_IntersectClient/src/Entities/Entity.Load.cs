@@ -24,6 +24,11 @@ public partial class Entity
         Gender = packet.Gender;
         Sprite = packet.Sprite ?? string.Empty;
         Aggression = packet.Aggression;
+        if (packet.FlightMode != FlightMode)
+        {
+            Flight.SetState(this, packet.FlightMode);
+        }
+
         CopyInto(packet.Vital, Vital);
         CopyInto(packet.MaxVital, MaxVital);
         CopyInto(packet.Stats, Stat);

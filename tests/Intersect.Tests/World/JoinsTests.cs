@@ -7,6 +7,7 @@ using Intersect.Client.General;
 using Intersect.Client.Maps;
 using Intersect.Client.MonoGame.Input;
 using Intersect.Client.Networking;
+using Intersect.Config;
 using Intersect.Enums;
 using Intersect.Framework.Core;
 using Intersect.Framework.Core.Entities;
@@ -97,6 +98,22 @@ public sealed class JoinsTests : IDisposable
             }
         );
         Assert.True(Heritage.Cible.ChasseDePres(_me));
+    }
+
+    [Fact]
+    public void A_player_who_comes_into_view_flying_is_in_the_air_at_once_and_lands_when_the_server_says_so()
+    {
+        var flyer = new EntityPacket(Guid.NewGuid(), EntityType.Player, false, "Krilin", "krilin", "", 5, _here, 8, 5, Direction.Left, [100, 50], [100, 50], [], Guid.Empty, Guid.Empty, Gender.Male, [], 0)
+        {
+            FlightMode = FlightMode.Ki,
+        };
+        PacketHandler.HandlePacket(flyer);
+        var entity = Globals.Entities[flyer.Id];
+        Assert.True(Flight.IsAirborne(entity));
+
+        flyer.FlightMode = FlightMode.None;
+        PacketHandler.HandlePacket(flyer);
+        Assert.False(Flight.IsAirborne(entity));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using Intersect.Config;
 using Intersect.Enums;
 using MessagePack;
 
@@ -103,4 +104,10 @@ public class EntityPacket : IntersectPacket
     /// </summary>
     [Key(19)]
     public NpcAggression Aggression { get; set; }
+
+    /// <summary>
+    /// How the entity flies when it comes into view (posed at once, without its takeoff).
+    /// </summary>
+    [Key(20)]
+    public FlightMode FlightMode { get; set; }
 }
