@@ -1,7 +1,11 @@
+using System.Reflection;
+
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Config;
 using Intersect.Client.General;
+using Intersect.Client.Interface.Game;
 using Intersect.Client.Interface.Game.Quetes;
+using Intersect.Client.Interface.Game.Techniques;
 using Intersect.Client.Interface.Shared;
 using Intersect.Client.Localization;
 using Intersect.Client.Networking;
@@ -52,6 +56,90 @@ public sealed class JournalTests : IDisposable
 
         _game.Press(Keys.L);
         Assert.False(_game.Game.GameMenu.JournalOpen);
+    }
+
+    private static Guid NewQuest(string name, string more = "")
+    {
+        var id = Guid.NewGuid();
+        PacketHandler.HandlePacket(new GameObjectPacket("QuestDescriptor", [$$"""
+            {"Id":"{{id}}","Name":"{{name}}","Tasks":[{"Id":"{{Guid.NewGuid()}}","Objective":0,"Description":"Parler à {{name}}"}],"Folder":""{{more}}}
+            """]));
+        return id;
+    }
+
+    /// <summary>The quests the journal's list shows now, top to bottom (its rows' click zones).</summary>
+    private List<Guid> Rows()
+    {
+        _game.Drawn();
+        var zones = (System.Collections.IList)typeof(FenetreCharte).GetField("_zones", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Journal)!;
+        return zones.Cast<object>()
+            .Select(zone => (string)zone.GetType().GetProperty("Cle")!.GetValue(zone)!)
+            .Where(key => key.StartsWith("ligne:q:", StringComparison.Ordinal))
+            .Select(key => Guid.Parse(key["ligne:q:".Length..]))
+            .ToList();
+    }
+
+    [Fact]
+    public void UnderWayTheQuestsGoByKindThenRankAndTheLogLeavesOutWhatTheirSettingsHide()
+    {
+        var lettre = NewQuest("Porter une lettre", ""","OrderValue":1""");
+        var bois = NewQuest("Ramasser du bois", ""","OrderValue":-1""");
+        var entrainement = NewQuest("Entraînement du jour", ""","Repeatable":true,"OrderValue":-5""");
+        var vieille = NewQuest("Vieille affaire");
+        var gardee = NewQuest("Affaire classée", ""","LogAfterComplete":true""");
+        var rumeur = NewQuest("Rumeur du port", ""","LogBeforeOffer":true""");
+        var cachee = NewQuest("Rumeur cachée", ""","LogBeforeOffer":true""");
+        PacketHandler.HandlePacket(new QuestProgressPacket([
+            new QuestProgressEntryPacket(Quest, false, Task, 2),
+            new QuestProgressEntryPacket(lettre, false, Guid.NewGuid(), 0),
+            new QuestProgressEntryPacket(bois, false, Guid.NewGuid(), 0),
+            // A daily done once and taken again: under way, not finished.
+            new QuestProgressEntryPacket(entrainement, true, Guid.NewGuid(), 0),
+            new QuestProgressEntryPacket(vieille, true, Guid.Empty, 0),
+            new QuestProgressEntryPacket(gardee, true, Guid.Empty, 0),
+        ], [cachee]));
+        _game.Game.GameMenu.ToggleQuestsWindow();
+
+        // The side quests by rank, the dailies after them whatever their rank.
+        Assert.Equal([bois, Quest, lettre, entrainement], Rows());
+
+        _game.ClickZone(Journal, "categorie:AFaire");
+        Assert.Equal([rumeur], Rows());
+
+        _game.ClickZone(Journal, "categorie:Terminees");
+        Assert.Equal([gardee], Rows());
+    }
+
+    [Fact]
+    public void ASearchFindsAQuestByItsObjectiveWhateverTheCaseAndAccentsAndTheFollowedTabKeepsThePinnedOnes()
+    {
+        var lettre = NewQuest("Porter une lettre");
+        PacketHandler.HandlePacket(new QuestProgressPacket([
+            new QuestProgressEntryPacket(Quest, false, Task, 2),
+            new QuestProgressEntryPacket(lettre, false, Guid.NewGuid(), 0),
+        ], []));
+        _game.Game.GameMenu.ToggleQuestsWindow();
+
+        _game.ClickZone(Journal, "recherche");
+        _game.Type("LOUPS DES PLAINES");
+        Assert.Equal([Quest], Rows());
+        _game.ClickZone(Journal, "effacer");
+        _game.Type("eleve");
+        Assert.Equal([Quest], Rows());
+        _game.ClickZone(Journal, "effacer");
+        Assert.Equal(2, Rows().Count);
+
+        if (TrackedQuests.IsPinned(lettre))
+        {
+            _game.ClickZone(Journal, $"punaise:q:{lettre}");
+        }
+
+        Assert.False(TrackedQuests.IsPinned(lettre));
+        Assert.True(TrackedQuests.IsPinned(Quest));
+        _game.ClickZone(Journal, "filtre:suivies");
+        Assert.Equal([Quest], Rows());
+        _game.ClickZone(Journal, "filtre:toutes");
+        Assert.Equal(2, Rows().Count);
     }
 
     [Fact]
