@@ -15,6 +15,7 @@ public sealed partial class GameServer
     private void RegisterCombatHandlers()
     {
         On<VanishRequestPacket>(OnVanishRequest);
+        On<DashRequestPacket>(OnDashRequest);
         On<SprintPacket>((session, packet) =>
             SendToMap(session.Character!.MapId, new EntitySprintPacket(session.Character.Id, EntityType.Player, session.Character.MapId, packet.Sprinting)));
         On<ChargeKiPacket>((session, packet) =>
@@ -61,9 +62,10 @@ public sealed partial class GameServer
         {
             var character = session.Character!;
             var landing = argument == "fin";
+            character.FlightMode = landing ? FlightMode.None : FlightMode.Ki;
             SendToMap(
                 character.MapId,
-                new EntityFlightPacket(character.Id, character.MapId, character.X, character.Y, landing ? FlightMode.None : FlightMode.Ki, landing ? FlightEvent.Land : FlightEvent.TakeOff, 0)
+                new EntityFlightPacket(character.Id, character.MapId, character.X, character.Y, character.FlightMode, landing ? FlightEvent.Land : FlightEvent.TakeOff, 0)
             );
         });
         Command("alerte", "un PNJ proche prépare un coup imparable", (session, _) =>
@@ -96,6 +98,22 @@ public sealed partial class GameServer
                    .FirstOrDefault()
                    ?.Id ??
                character.Id;
+    }
+
+    /// <summary>
+    /// The dash slides the player two tiles the way it asked, shown to its map.
+    /// </summary>
+    private void OnDashRequest(Session session, DashRequestPacket packet)
+    {
+        var character = session.Character!;
+        var map = MapOf(character.MapId);
+        var toX = Math.Clamp(character.X + Math.Sign(packet.SensX) * 2, 0, (map?.Width ?? 32) - 1);
+        var toY = Math.Clamp(character.Y + Math.Sign(packet.SensY) * 2, 0, (map?.Height ?? 26) - 1);
+        (character.X, character.Y) = (toX, toY);
+        SendToMap(
+            character.MapId,
+            new EntityDashPacket(character.Id, character.MapId, toX, toY, character.Direction, NatureDeGlissade.Dash, character.Id, 220)
+        );
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ using Base = Intersect.Client.Framework.Gwen.Control.Base;
 namespace Intersect.Client.Interface.Game;
 
 /// <summary>
-/// The social and progression side of the game interface: the chat, the menu
+/// The social and progression side of the game interface: the chat, the quest tracker, the menu
 /// dock at the bottom right with its two dropdowns (progression, social), the gamepad's menu wheel,
 /// the emote and familiar popups the dock opens, the progression's windows (achievements, daily
 /// rewards, professions, rankings) and the workshop a crafting table opens.
@@ -44,6 +44,8 @@ public sealed partial class GameInterface
     public EmoteWindow? EmoteWindow { get; private set; }
 
     public FamiliarWindow? FamiliarWindow { get; private set; }
+
+    public QuestTrackerPanel? QuestTracker { get; private set; }
 
     private FenetreSucces? _succes;
 
@@ -78,6 +80,7 @@ public sealed partial class GameInterface
     {
         Input.KeyDown += OnSocialKey;
         Chatbox = new Chatbox(GameCanvas);
+        QuestTracker = new QuestTrackerPanel(GameCanvas, null);
         ProgressionMenu = new ProgressionMenu(GameCanvas);
         SocialMenu = new SocialMenu(GameCanvas);
         EmoteWindow = new EmoteWindow(GameCanvas);
@@ -97,6 +100,7 @@ public sealed partial class GameInterface
         AddDockCase(Strings.GameMenu.Character, "character", Control.OpenCharacterInfo, () => GameMenu.ToggleCharacterWindow());
         AddDockCase(
             Strings.MenuWheel.Quests, "quests", Control.OpenQuests, () => GameMenu.ToggleQuestsWindow(),
+            open: () => GameMenu.JournalOpen,
             badge: () => GameMenu.HasNews(MenuBadge.Quests) ? -1 : 0
         );
         AddDockCase(Strings.MenuWheel.Map, "map", Control.OpenMap, ToggleWorldMapWindow);
@@ -200,6 +204,7 @@ public sealed partial class GameInterface
         }
 
         FamiliarWindow?.Update();
+        QuestTracker?.Update();
         _succes?.Update();
         _recompenses?.Update();
         _metiers?.Update();

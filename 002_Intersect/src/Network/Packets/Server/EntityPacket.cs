@@ -1,3 +1,4 @@
+using Intersect.Config;
 using Intersect.Enums;
 using MessagePack;
 
@@ -97,4 +98,16 @@ public class EntityPacket : IntersectPacket
 
     [Key(18)]
     public int AccessLevel { get; set; }
+
+    /// <summary>
+    /// How an NPC behaves toward players (its descriptor's); Aggressive for the others.
+    /// </summary>
+    [Key(19)]
+    public NpcAggression Aggression { get; set; }
+
+    /// <summary>
+    /// How the entity flies when it comes into view (posed at once, without its takeoff).
+    /// </summary>
+    [Key(20)]
+    public FlightMode FlightMode { get; set; }
 }
