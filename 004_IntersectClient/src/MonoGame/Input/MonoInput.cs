@@ -21,6 +21,9 @@ public sealed class MonoInput : GameInput
 
     private readonly Queue<char> _typed = new();
 
+    /// <summary>Keys the window saw go down since the last frame, even those already up again.</summary>
+    private readonly HashSet<Keys> _downSinceUpdate = [];
+
     private MouseState _mouse;
 
     private MouseState _mouseBefore;
@@ -42,6 +45,7 @@ public sealed class MonoInput : GameInput
         if (window != null)
         {
             window.TextInput += (_, e) => _typed.Enqueue(e.Character);
+            window.KeyDown += (_, e) => _downSinceUpdate.Add(Convert(e.Key));
         }
     }
 
@@ -137,7 +141,12 @@ public sealed class MonoInput : GameInput
             {
                 _held.Add(Convert(key));
             }
+
+            // A key pressed and let go between two frames is held for this one.
+            _held.UnionWith(_downSinceUpdate);
         }
+
+        _downSinceUpdate.Clear();
 
         // A physical key pressed: the keyboard takes the hand back from the gamepad.
         var typed = _held.Any(key => !_heldBefore.Contains(key) && !ExtraKeys.Contains(key));
