@@ -643,7 +643,7 @@ internal static partial class Heritage
         /// Plusieurs cases a la fois se departagent par <see cref="CaseRetenue"/>.
         /// </para>
         /// </summary>
-        private static int CaseTenueDeLaBarre()
+        internal static int CaseTenueDeLaBarre()
         {
             var cases = Options.Instance.Player.HotbarSlotCount;
             var derniereTenue = -1;

@@ -1,3 +1,4 @@
+using Intersect.Client.Core.Controls;
 using Intersect.Client.Framework.Content;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
@@ -14,7 +15,7 @@ namespace Intersect.Client.Interface.Game.Hotbar;
 
 /// <summary>
 /// A case of the hotbar: the item or technique bound to its index, with the key that fires it. What
-/// the windows drop on it is bound to its index; a click fires it.
+/// the windows drop on it is bound to its index; a click or its key fires it.
 /// </summary>
 public partial class HotbarItem : ImagePanel
 {
@@ -41,7 +42,31 @@ public partial class HotbarItem : ImagePanel
 
     private void OnClicked(Base sender, MouseButtonState arguments)
     {
-        if (arguments.MouseButton != MouseButton.Left || Globals.Me is not { } me || Bound is var id && id == Guid.Empty)
+        if (arguments.MouseButton == MouseButton.Left)
+        {
+            Activate();
+        }
+    }
+
+    /// <summary>Whether the case's key was held at the last frame.</summary>
+    private bool _keyHeld;
+
+    /// <summary>Each frame: a new press of the case's key fires it once, if the bar says it is <paramref name="meant"/>.</summary>
+    internal void UpdateKey(bool meant)
+    {
+        var held = Controls.IsGameControlPressed(Framework.Input.Control.HotkeyOffset + SlotIndex + 1);
+        if (held && !_keyHeld && meant)
+        {
+            Activate();
+        }
+
+        _keyHeld = held;
+    }
+
+    /// <summary>Fires the case, by click or key: the bound item is used from the bag, the bound technique cast.</summary>
+    public void Activate()
+    {
+        if (Globals.Me is not { } me || Bound is var id && id == Guid.Empty)
         {
             return;
         }

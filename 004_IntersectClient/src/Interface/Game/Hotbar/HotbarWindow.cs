@@ -1,5 +1,6 @@
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.General;
+using Intersect.Client.Interface.Game.Techniques;
 
 namespace Intersect.Client.Interface.Game.Hotbar;
 
@@ -49,5 +50,14 @@ public sealed class HotbarWindow : Base
         }
 
         IsHidden = hidden;
+
+        // The keys fire their cases in the world: not while typing, while a charte screen or window holds the
+        // shortcuts, nor while the player is busy; of cases held together, the one the shortcut record retains.
+        var free = Globals.Me is { IsBusy: false } && !Interface.HasInputFocus() && !CharteScreen.EstOuvert && !FenetreCharte.RetientLesRaccourcis;
+        var meant = free ? Entities.Heritage.Appuis.CaseTenueDeLaBarre() : -1;
+        foreach (var item in _items)
+        {
+            item.UpdateKey(item.SlotIndex == meant);
+        }
     }
 }
