@@ -9,6 +9,7 @@ using Intersect.Enums;
 using Intersect.Framework.Core;
 using Intersect.Framework.Core.GameObjects.Items;
 using Intersect.Framework.Core.Sprites;
+using Intersect.GameObjects;
 
 namespace Intersect.Client.Entities;
 
@@ -397,6 +398,12 @@ public partial class Entity
 
     public readonly record struct ChatBubble(string Text, long ExpiresAt);
 
+    /// <summary>L'emote montrée au-dessus de la tête, et quand elle s'efface.</summary>
+    public (EmoteDescriptor Emote, long ExpiresAt)? Emote { get; private set; }
+
+    /// <summary>Une emote au-dessus de la tête, le temps qu'elle dure ; elle remplace la précédente.</summary>
+    public void ShowEmote(EmoteDescriptor emote) => Emote = (emote, Timing.Global.Milliseconds + emote.DurationMs);
+
     /// <summary>Si le nom est écrit au-dessus de l'entité.</summary>
     protected virtual bool ShowsName => !IsHidden && !string.IsNullOrWhiteSpace(Name);
 
@@ -443,6 +450,14 @@ public partial class Entity
             var box = new FloatRect(MathF.Round(centerX - size.X / 2f - 3), MathF.Round(top - 2), size.X + 6, size.Y + 4);
             Graphics.DrawGameTexture(renderer.WhitePixel, new FloatRect(0, 0, 1, 1), box, new Color(220, 255, 255, 255));
             TexteMonde.Ecrire(bubble.Text, Graphics.ActionMsgFont, TexteMonde.Taille(NameFontSize), box.X + 3, box.Y + 2, Color.Black);
+        }
+
+        // L'icône de l'emote, posée au-dessus de la tête à son décalage.
+        if (Emote is ({ } emote, var expiresAt) && expiresAt > Timing.Global.Milliseconds &&
+            Globals.ContentManager?.GetTexture(TextureType.Item, emote.Icon) is { } icon)
+        {
+            var head = GetTop() + emote.OffsetY;
+            Graphics.DrawGameTexture(icon, new FloatRect(0, 0, icon.Width, icon.Height), new FloatRect(centerX + emote.OffsetX - icon.Width / 2f, head - icon.Height, icon.Width, icon.Height), Color.White);
         }
     }
 

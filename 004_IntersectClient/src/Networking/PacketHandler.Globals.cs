@@ -1,4 +1,6 @@
 using Intersect.Client.General;
+using Intersect.Client.Interface.Game.Chat;
+using Intersect.Client.Localization;
 using Intersect.Framework.Core.GameObjects.Crafting;
 using Intersect.Network.Packets.Server;
 
@@ -59,6 +61,11 @@ public static partial class PacketHandler
             Globals.AchievementPointsTotal = packet.TotalPoints;
             Interface.Game.Annonces.ObserverSucces();
         });
+        On<AchievementUnlockedPacket>(packet => Interface.Interface.GameUi?.Annonces?.Succes(packet.Id, packet.Name, packet.Points));
+        On<DailyRewardGrantedPacket>(packet => ChatboxMsg.AddMessage(new ChatboxMsg(
+            $"{Strings.DailyRewards.Claimed} {(string.IsNullOrEmpty(packet.Label) ? Strings.DailyRewards.Day.ToString(packet.Day) : packet.Label)}",
+            CustomColors.Alerts.Accepted
+        )));
         On<DragonBallsPacket>(packet => Globals.DragonBalls = packet.Owned ?? []);
         On<EmoteListPacket>(packet => Globals.OwnedEmotes = packet.OwnedEmoteIds ?? []);
         On<FamiliarListPacket>(packet =>

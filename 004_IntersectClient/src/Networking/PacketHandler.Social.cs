@@ -3,12 +3,14 @@ using Intersect.Client.Interface.Game;
 using Intersect.Client.Interface.Game.Chat;
 using Intersect.Client.Interface.Game.Rankings;
 using Intersect.Client.Interface.Game.Trades;
+using Intersect.GameObjects;
 using Intersect.Network.Packets.Server;
 
 namespace Intersect.Client.Networking;
 
 /// <summary>
-/// What the chat, the rankings, the clans and the trade are told: a line of the chat, a ranking's
+/// What the chat, the rankings, the clans and the trade are told: a line of the chat and its
+/// corrected text, an emote over who plays it, a ranking's
 /// page and a player's profile, a page of the clans' directory or a clan's page, where the story
 /// stands, the state of the trade.
 /// </summary>
@@ -21,8 +23,17 @@ public static partial class PacketHandler
             packet.Message,
             string.IsNullOrEmpty(packet.Target) ? CustomColors.Alerts.Info : Color.White,
             packet.Type,
-            packet.Target
+            packet.Target,
+            packet.MessageId
         )));
+        On<ChatReprisePacket>(packet => ChatboxMsg.Reprendre(packet.MessageId, packet.Texte));
+        On<PlayEmoteResponsePacket>(packet => WithEntity(packet.EntityId, entity =>
+        {
+            if (EmoteDescriptor.Get(packet.EmoteId) is { } emote)
+            {
+                entity.ShowEmote(emote);
+            }
+        }));
         On<RankingPacket>(RankingState.OnRanking);
         On<RankingProfilePacket>(RankingState.OnProfile);
         On<GuildDirectoryPacket>(packet => WithMe(me =>

@@ -60,4 +60,19 @@ public sealed class ChatTests : IDisposable
         Assert.Contains("Krilin : Salut Goku !", drawn);
         Assert.Contains("Commande inconnue : /x", drawn);
     }
+
+    [Fact]
+    public void TheServersCorrectedTextReplacesTheLineOfItsIdAlone()
+    {
+        PacketHandler.HandlePacket(new ChatMessagePacket("je sui la", ChatMessageType.Local, "Krilin") { MessageId = 7 });
+        PacketHandler.HandlePacket(new ChatMessagePacket("sans numero", ChatMessageType.Local, "Yamcha"));
+
+        PacketHandler.HandlePacket(new ChatReprisePacket(7, "je suis là"));
+        PacketHandler.HandlePacket(new ChatReprisePacket(0, "rien"));
+
+        var drawn = _game.Drawn();
+        Assert.Contains("Krilin : je suis là", drawn);
+        Assert.DoesNotContain("Krilin : je sui la", drawn);
+        Assert.Contains("Yamcha : sans numero", drawn);
+    }
 }

@@ -1,5 +1,6 @@
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.General;
+using Intersect.Client.Interface.Game;
 using Intersect.Client.Interface.Game.Recompenses;
 using Intersect.Client.Interface.Game.Succes;
 using Intersect.Client.Networking;
@@ -84,5 +85,27 @@ public sealed class ProgressionTests : IDisposable
         drawn = _game.Drawn();
         Assert.Contains("Chasseur de loups", drawn);
         Assert.DoesNotContain("Premier poisson", drawn);
+    }
+
+    [Fact]
+    public void AnAchievementJustEarnedIsAnnouncedButAGoldenCapsuleLeavesItToItsChain()
+    {
+        PacketHandler.HandlePacket(new AchievementsPacket
+        {
+            Achievements =
+            [
+                new AchievementProgress { Id = "capsule-1", Name = "Première capsule", Chain = "variable:eb5709da217cb7e24d49782e70e18830", Points = 5, Objective = 1 },
+                new AchievementProgress { Id = "pecheur", Name = "Premier poisson", Points = 5, Objective = 1 },
+            ],
+        });
+
+        PacketHandler.HandlePacket(new AchievementUnlockedPacket("capsule-1", "Première capsule", 5));
+        _game.Wait(100);
+        Assert.False(Annonces.EstAffichee);
+
+        PacketHandler.HandlePacket(new AchievementUnlockedPacket("pecheur", "Premier poisson", 5));
+        _game.Wait(400);
+        Assert.True(Annonces.EstAffichee);
+        Assert.Contains("PREMIER POISSON", _game.Drawn());
     }
 }

@@ -194,6 +194,15 @@ namespace Intersect.Client.Interface.Game
             });
         }
 
+        /// <summary>Un succès obtenu, en file ; une capsule dorée a déjà la sienne, que compte sa chaîne.</summary>
+        public void Succes(string id, string nom, int points)
+        {
+            if (!Globals.Achievements.Any(succes => succes.Id == id && string.Equals(succes.Chain, ChaineDesCapsules, StringComparison.OrdinalIgnoreCase)))
+            {
+                Evenement(Strings.Achievements.Title, nom, Strings.Succes.Worth.ToString(points), TechniqueArt.Gold);
+            }
+        }
+
         /// <summary>Un message du serveur: la même familiarité que le lieu, jamais un bandeau à part.</summary>
         public void Serveur(string message, long dureeMs)
         {

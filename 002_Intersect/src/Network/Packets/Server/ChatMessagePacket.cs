@@ -29,4 +29,10 @@ public class ChatMessagePacket : IntersectPacket
     /// </summary>
     [Key(2)]
     public string Target { get; set; } = string.Empty;
+
+    /// <summary>
+    /// The server's id for the line, which a <see cref="ChatReprisePacket"/> names; 0 for none.
+    /// </summary>
+    [Key(3)]
+    public long MessageId { get; set; }
 }

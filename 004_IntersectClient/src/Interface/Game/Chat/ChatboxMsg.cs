@@ -13,15 +13,19 @@ public sealed class ChatboxMsg
 
     private static readonly List<ChatboxMsg> Messages = [];
 
-    public ChatboxMsg(string message, Color color, ChatMessageType type = ChatMessageType.Local, string target = "")
+    public ChatboxMsg(string message, Color color, ChatMessageType type = ChatMessageType.Local, string target = "", long messageId = 0)
     {
         Message = message ?? string.Empty;
         Color = color ?? Color.White;
         Type = type;
         Target = target ?? string.Empty;
+        MessageId = messageId;
     }
 
-    public string Message { get; }
+    public string Message { get; private set; }
+
+    /// <summary>The server's id for the line, 0 for a line it gave none.</summary>
+    public long MessageId { get; }
 
     public Color Color { get; }
 
@@ -43,6 +47,16 @@ public sealed class ChatboxMsg
         }
 
         Changed?.Invoke();
+    }
+
+    /// <summary>The server sent back a line's corrected text: the line with that id takes it.</summary>
+    public static void Reprendre(long messageId, string texte)
+    {
+        if (messageId != 0 && Messages.FindLast(line => line.MessageId == messageId) is { } line)
+        {
+            line.Message = texte ?? string.Empty;
+            Changed?.Invoke();
+        }
     }
 
     public static void ClearMessages()
