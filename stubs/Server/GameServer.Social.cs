@@ -80,6 +80,7 @@ public sealed partial class GameServer
     private void RegisterSocialHandlers()
     {
         On<AbandonQuestPacket>(OnAbandonQuest);
+        Command("quete", "/quete NOM : la quête NOM commence à sa première étape (/quete NOM fin : elle est finie)", OnQuestCommand);
         On<AddFriendPacket>(OnAddFriend);
         On<RemoveFriendPacket>(OnRemoveFriend);
         On<PartyInvitePacket>(OnPartyInvite);
@@ -178,6 +179,20 @@ public sealed partial class GameServer
                 ? new StoryPacket()
                 : new StoryPacket(Guid.Parse(story.Value<string>("Quest")!), story.Value<string>("Giver") ?? string.Empty, story.Value<string>("Place") ?? string.Empty)
         );
+    }
+
+    private void OnQuestCommand(Session session, string argument)
+    {
+        var done = argument.EndsWith(" fin", StringComparison.OrdinalIgnoreCase);
+        var name = done ? argument[..^4].Trim() : argument.Trim();
+        if (Data.Named("QuestDescriptor", name) is not { } quest)
+        {
+            return;
+        }
+
+        var firstTask = quest["Tasks"]?.FirstOrDefault()?.Value<string>("Id") is { } task ? Guid.Parse(task) : Guid.Empty;
+        session.Character!.Quests[GameData.IdOf(quest)] = done ? (true, Guid.Empty, 0) : (false, firstTask, 0);
+        SendQuests(session);
     }
 
     private void OnAbandonQuest(Session session, AbandonQuestPacket packet)

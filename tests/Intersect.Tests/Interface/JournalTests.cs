@@ -50,7 +50,7 @@ public sealed class JournalTests : IDisposable
         _game.Game.GameMenu.OpenQuest(Quest);
         _game.ClickZone(Journal, "abandon");
         Assert.Empty(_game.Requests<AbandonQuestPacket>());
-        ConfirmCardWindow.Current!.Confirm();
+        _game.Click(ConfirmCardWindow.Current!.Children.Single(child => child.Name == "Confirm"));
 
         Assert.Equal(Quest, _game.Sent<AbandonQuestPacket>().QuestId);
 

@@ -76,11 +76,13 @@ public sealed partial class GameInterface
         Atelier = close ? null : new FenetreAtelier(GameCanvas, journal);
     }
 
+    /// <summary>The quests' column, under the minimap it follows (so created after it).</summary>
+    private void CreateQuestTracker() => QuestTracker = new QuestTrackerPanel(GameCanvas, MiniMapPanel);
+
     private void CreateSocialHud()
     {
         Input.KeyDown += OnSocialKey;
         Chatbox = new Chatbox(GameCanvas);
-        QuestTracker = new QuestTrackerPanel(GameCanvas, null);
         ProgressionMenu = new ProgressionMenu(GameCanvas);
         SocialMenu = new SocialMenu(GameCanvas);
         EmoteWindow = new EmoteWindow(GameCanvas);

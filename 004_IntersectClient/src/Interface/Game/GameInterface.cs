@@ -39,6 +39,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
         CreateCharacterPieces();
         CreateSocialHud();
         CreateWorldHud();
+        CreateQuestTracker();
     }
 
     /// <summary>
