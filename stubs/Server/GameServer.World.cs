@@ -61,7 +61,7 @@ public sealed class MapData
 }
 
 /// <summary>
-/// Someone who stands on a map: an NPC of the data, a resource, or another player.
+/// Someone who stands on a map: an NPC of the data, a resource, an event, or another player.
 /// </summary>
 public sealed class Placement
 {
@@ -89,6 +89,11 @@ public sealed class Placement
     public long[] Vital { get; set; } = [100, 100];
 
     public long[] MaxVital { get; set; } = [100, 100];
+
+    /// <summary>
+    /// What an event says when the player acts on it.
+    /// </summary>
+    public EventDialogue? Dialogue { get; set; }
 }
 
 /// <summary>
@@ -209,7 +214,7 @@ public sealed partial class GameServer
             character.Gender,
             EquippedItems(character),
             0
-        );
+        ) { FlightMode = character.FlightMode };
 
     public EntityPacket EntityOf(Placement placement, Guid mapId) =>
         new(

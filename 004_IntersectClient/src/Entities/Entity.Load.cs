@@ -4,6 +4,7 @@ using Intersect.Client.General;
 using Intersect.Client.Maps;
 using Intersect.Enums;
 using Intersect.Framework.Core;
+using Intersect.Framework.Core.GameObjects.Events;
 using Intersect.Network.Packets.Server;
 
 namespace Intersect.Client.Entities;
@@ -24,6 +25,11 @@ public partial class Entity
         Gender = packet.Gender;
         Sprite = packet.Sprite ?? string.Empty;
         Aggression = packet.Aggression;
+        if (packet.FlightMode != FlightMode)
+        {
+            Flight.SetState(this, packet.FlightMode);
+        }
+
         CopyInto(packet.Vital, Vital);
         CopyInto(packet.MaxVital, MaxVital);
         CopyInto(packet.Stats, Stat);
@@ -101,6 +107,7 @@ public partial class Entity
         }
 
         evt.Load(packet);
+        evt.Graphic = string.IsNullOrEmpty(packet.Sprite) ? null : new EventGraphic { Type = EventGraphicType.Sprite, Filename = packet.Sprite };
 
         if (map != null)
         {
