@@ -1,3 +1,4 @@
+using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game;
@@ -64,6 +65,20 @@ public sealed class ShopsTests : IDisposable
         Assert.Contains("Solde: 1450 Zeni", Texts(casino));
 
         PacketHandler.HandlePacket(new CasinoPacket(zeni, 10, 2000, true));
+        Assert.True(casino.IsHidden);
+    }
+
+    [Fact]
+    public void OverTheCasinoAWindowKeyOpensNothingAndTheMenuKeyClosesIt()
+    {
+        var zeni = Descriptor("ItemDescriptor", """ "Name":"Zeni","ItemType":3 """);
+        PacketHandler.HandlePacket(new CasinoPacket(zeni, 10, 2000, false));
+        var casino = _game.Game.CasinoWindow!;
+
+        _game.Press(Keys.I);
+        Assert.Equal(casino, _game.Canvas.Children.Last(child => child.IsVisibleInTree));
+
+        _game.Press(Keys.Escape);
         Assert.True(casino.IsHidden);
     }
 

@@ -88,13 +88,19 @@ public sealed partial class GameMenu : IDisposable
     private void OnKeyDown(Keys modifier, Keys key)
     {
         if (Globals.GameState != GameStates.InGame || Interface.GameUi?.GameMenu != this || Interface.HasInputFocus() ||
-            _ui.HandleWindowKey(modifier, key) || GameInterface.HandleWorldKey(modifier, key) ||
-            Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree))
+            _ui.HandleWindowKey(modifier, key) || GameInterface.HandleWorldKey(modifier, key))
         {
             return;
         }
 
         var pressed = Core.Controls.Controls.GetControlsFor(modifier, key).ToHashSet();
+
+        // A blocking window keeps the window keys from the game; the menu key still closes it.
+        if (Interface.InputBlockingComponents.Any(component => component.IsVisibleInTree) && !pressed.Contains(Control.OpenMenu))
+        {
+            return;
+        }
+
         foreach (var (control, open) in Bindings)
         {
             if (pressed.Contains(control))
