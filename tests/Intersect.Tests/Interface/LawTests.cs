@@ -1,6 +1,8 @@
+using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game;
+using Intersect.Client.Interface.Shared;
 using Intersect.Client.Networking;
 using Intersect.Config;
 using Intersect.Network.Packets.Client;
@@ -109,5 +111,15 @@ public sealed class LawTests : IDisposable
         _game.Wait(50);
         Assert.False(Globals.Me.IsDetained);
         Assert.True(_game.Game.HellPanel!.Fenetre.IsHidden);
+    }
+
+    [Fact]
+    public void TheMenuKeyLeavesTheBailOfferThatClosesOnlyThroughItsButtonsAndAsksNoQuit()
+    {
+        PacketHandler.HandlePacket(new HellStatusPacket(90_000, 2500, DetentionPlace.Hell));
+        PacketHandler.HandlePacket(new HellBailOfferPacket(2500, DetentionPlace.Hell));
+        _game.Press(Keys.Escape);
+        Assert.False(HellBailWindow.Current!.IsHidden);
+        Assert.Null(ConfirmCardWindow.Current);
     }
 }

@@ -2,6 +2,7 @@ using Intersect.Client.Core;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.Framework.Gwen.Control;
+using Intersect.Client.Framework.Gwen.Control.Control;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Shared;
 using Intersect.Framework.Core;
@@ -59,10 +60,19 @@ public sealed partial class GameMenu : IDisposable
             return;
         }
 
-        // The charte windows (Fenetre*) are no WindowControls: the front one is hidden.
-        if (_ui.GameCanvas.Children.LastOrDefault(child => child is WindowControl or Techniques.FenetreCharte && child.IsVisibleInTree) is { } front)
+        // The charte windows (Fenetre*) are no WindowControls: the front one is hidden. A modal window stands on
+        // its layer, and closes there only if it may be closed.
+        if (_ui.GameCanvas.Children.LastOrDefault(child => child is WindowControl or Techniques.FenetreCharte && child.IsVisibleInTree ||
+                                                           child is Modal && child.Children.Any(window => !window.IsHidden)) is { } front)
         {
-            if (front is WindowControl window)
+            if (front is Modal)
+            {
+                if (front.Children.OfType<WindowControl>().FirstOrDefault(window => !window.IsHidden) is { IsClosable: true } modal)
+                {
+                    modal.Close();
+                }
+            }
+            else if (front is WindowControl window)
             {
                 window.Close();
             }
