@@ -67,7 +67,7 @@ public sealed class ContentTests : IDisposable
         {
             Loaded.Add(path);
 
-            return new Texture(name);
+            return new BlankTexture(name, 1, 1);
         }
 
         protected override IFont? LoadFont(string name, string path) => null;
@@ -75,31 +75,5 @@ public sealed class ContentTests : IDisposable
         protected override GameAudioSource? LoadSound(string name, string path) => null;
 
         protected override GameAudioSource? LoadMusic(string name, string path) => null;
-    }
-
-    private sealed class Texture(string name) : IGameTexture
-    {
-        public string Name { get; } = name;
-
-        public int Width => 1;
-
-        public int Height => 1;
-
-        public AtlasReference? AtlasReference => null;
-
-        public object? GetTexture() => null;
-
-        public Stream? OuvrirSource() => null;
-
-        public bool TryGetPixels(out Color[] pixels)
-        {
-            pixels = [];
-
-            return false;
-        }
-
-        public void Dispose()
-        {
-        }
     }
 }

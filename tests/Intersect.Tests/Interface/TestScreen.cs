@@ -47,7 +47,7 @@ internal sealed class TestScreen : GameRenderer, IDisposable
 
     public override int ScreenHeight => 1080;
 
-    public override IGameTexture WhitePixel { get; } = new Texture("pixel", 1, 1);
+    public override IGameTexture WhitePixel { get; } = new BlankTexture("pixel", 1, 1);
 
     public override Rectangle? ClipRectangle { get; set; }
 
@@ -83,11 +83,11 @@ internal sealed class TestScreen : GameRenderer, IDisposable
 
     public override IGameRenderTexture CreateRenderTexture(int width, int height) => new RenderTexture(width, height);
 
-    public override IGameTexture CreateTextureFromPixels(string name, int width, int height, byte[] rgba, Func<Stream>? source = null) => new Texture(name, width, height);
+    public override IGameTexture CreateTextureFromPixels(string name, int width, int height, byte[] rgba, Func<Stream>? source = null) => new BlankTexture(name, width, height);
 
-    public override IGameTexture CreateTextureFromStreamFactory(string name, Func<Stream> factory) => new Texture(name, 1, 1);
+    public override IGameTexture CreateTextureFromStreamFactory(string name, Func<Stream> factory) => new BlankTexture(name, 1, 1);
 
-    public override IGameTexture LoadTexture(string name, string filePath) => new Texture(name, 128, 192);
+    public override IGameTexture LoadTexture(string name, string filePath) => new BlankTexture(name, 128, 192);
 
     public override bool TryReadPixels(IGameTexture texture, out byte[] pixels, out int width, out int height)
     {
@@ -122,7 +122,7 @@ internal sealed class TestScreen : GameRenderer, IDisposable
 
     private sealed class Content : GameContentManager
     {
-        protected override IGameTexture? LoadTexture(string name, string path) => new Texture(name, 128, 192);
+        protected override IGameTexture? LoadTexture(string name, string path) => new BlankTexture(name, 128, 192);
 
         protected override IFont? LoadFont(string name, string path) => new Font(Path.GetFileNameWithoutExtension(name));
 
@@ -138,32 +138,7 @@ internal sealed class TestScreen : GameRenderer, IDisposable
         public IReadOnlyList<int> SupportedSizes { get; } = [];
     }
 
-    private class Texture(string name, int width, int height) : IGameTexture
-    {
-        public string Name { get; } = name;
-
-        public int Width { get; } = width;
-
-        public int Height { get; } = height;
-
-        public AtlasReference? AtlasReference => null;
-
-        public object? GetTexture() => null;
-
-        public Stream? OuvrirSource() => null;
-
-        public bool TryGetPixels(out Color[] pixels)
-        {
-            pixels = [];
-            return false;
-        }
-
-        public void Dispose()
-        {
-        }
-    }
-
-    private sealed class RenderTexture(int width, int height) : Texture("target", width, height), IGameRenderTexture
+    private sealed class RenderTexture(int width, int height) : BlankTexture("target", width, height), IGameRenderTexture
     {
         public void Clear(Color color)
         {

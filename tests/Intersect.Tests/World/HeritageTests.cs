@@ -140,29 +140,10 @@ public sealed class HeritageTests : IDisposable
         Assert.False(Heritage.Rayon.CloueParMoi(rocher));
     }
 
-    private sealed class Toile(int width, int height) : IGameTexture
+    private sealed class Toile(int width, int height) : BlankTexture("toile", width, height)
     {
         public bool Liberee { get; private set; }
 
-        public string Name => "toile";
-
-        public int Width { get; } = width;
-
-        public int Height { get; } = height;
-
-        public AtlasReference? AtlasReference => null;
-
-        public object? GetTexture() => null;
-
-        public Stream? OuvrirSource() => null;
-
-        public bool TryGetPixels(out Color[] pixels)
-        {
-            pixels = [];
-
-            return false;
-        }
-
-        public void Dispose() => Liberee = true;
+        public override void Dispose() => Liberee = true;
     }
 }

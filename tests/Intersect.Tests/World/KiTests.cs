@@ -197,7 +197,7 @@ public sealed class KiTests : IDisposable
     public void A_floating_event_hovers_above_its_shadow_and_lands_while_a_dialogue_with_it_is_open()
     {
         var evenement = new Event(Guid.NewGuid(), _here) { Passable = false };
-        evenement.AnimatedTextures[SpriteAnimations.Floating] = new Planche();
+        evenement.AnimatedTextures[SpriteAnimations.Floating] = new BlankTexture("flotte.png", 64, 192);
         evenement.Update();
 
         var source = new FloatRect(0, 0, 32, 48);
@@ -218,32 +218,6 @@ public sealed class KiTests : IDisposable
         finally
         {
             Globals.EventDialogs.Clear();
-        }
-    }
-
-    private sealed class Planche : IGameTexture
-    {
-        public string Name => "flotte.png";
-
-        public int Width => 64;
-
-        public int Height => 192;
-
-        public AtlasReference? AtlasReference => null;
-
-        public object? GetTexture() => null;
-
-        public Stream? OuvrirSource() => null;
-
-        public bool TryGetPixels(out Color[] pixels)
-        {
-            pixels = [];
-
-            return false;
-        }
-
-        public void Dispose()
-        {
         }
     }
 
