@@ -1,6 +1,4 @@
 using System.Collections;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 
 using Intersect.Client.Core;
@@ -12,14 +10,12 @@ using Intersect.Client.General;
 using Intersect.Client.Interface.Game;
 using Intersect.Client.Interface.Game.Techniques;
 using Intersect.Client.Networking;
-using Intersect.Configuration;
 using Intersect.Enums;
 using Intersect.Network;
 using Intersect.Network.Packets.Server;
 
 using Xunit;
 
-using ClientNetwork = Intersect.Client.Networking.Network;
 using Ui = Intersect.Client.Interface.Interface;
 
 namespace Intersect.Tests.Interface;
@@ -29,69 +25,27 @@ namespace Intersect.Tests.Interface;
 /// the interface opened by its owner, the client talking to a server on this machine that keeps
 /// each request it receives.
 /// </summary>
-internal sealed class InGame : IDisposable
+internal sealed class InGame : TestClient
 {
-    private readonly TestScreen _screen = new("hero.png");
-
-    private readonly ServerNetwork _server;
-
     public InGame()
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-        {
-            port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
-        }
-
-        _server = new ServerNetwork("127.0.0.1", port);
-        _server.PacketReceived += (_, packet) => Received.Add(packet);
-        Assert.True(_server.Start());
-        ClientConfiguration.Instance.Port = (ushort)port;
-
-        ClientNetwork.Close();
-        ClientNetwork.Connect();
-        Pump(() => ClientNetwork.IsConnected);
+        Connect();
         // The interface keeps the skin it first drew with: this screen's renderer takes its place.
         typeof(Ui).GetProperty(nameof(Ui.Skin))!.SetValue(null, null);
         Globals.GameState = GameStates.InGame;
         Ui.OpenGame();
     }
 
-    /// <summary>Every request the server received.</summary>
-    public List<IntersectPacket> Received { get; } = [];
-
     public GameInterface Game => Ui.GameUi!;
 
     public Canvas Canvas => Game.GameCanvas;
 
-    public void Dispose()
+    public override void Dispose()
     {
         Globals.GameState = GameStates.Menu;
         Ui.OpenMenu();
         Globals.ClearWorld();
-        ClientNetwork.Close();
-        _server.Dispose();
-        _screen.Dispose();
-    }
-
-    /// <summary>Runs the frames (network, interface) until <paramref name="done"/> or 5 seconds.</summary>
-    public void Pump(Func<bool> done)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (!done() && DateTime.UtcNow < deadline)
-        {
-            ClientNetwork.Update();
-            _server.Update();
-            Ui.Update(0.016f);
-            Thread.Sleep(5);
-        }
-    }
-
-    /// <summary>Runs the frames for a while.</summary>
-    public void Wait(int milliseconds)
-    {
-        var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
-        Pump(() => DateTime.UtcNow >= until);
+        base.Dispose();
     }
 
     /// <summary>The requests of one kind the server received, once they had the time to arrive.</summary>
@@ -185,17 +139,6 @@ internal sealed class InGame : IDisposable
         var zone = zones.Cast<object>().Last(zone => (string)zone.GetType().GetProperty("Cle")!.GetValue(zone)! == key);
         var rect = (Rectangle)zone.GetType().GetProperty("Rect")!.GetValue(zone)!;
         var at = window.ToCanvas(new Point(rect.X + rect.Width / 2, rect.Y + rect.Height / 2));
-        InputHandler.OnMouseMoved(Canvas, at.X, at.Y);
-        InputHandler.OnMouseButton(Canvas, MouseButton.Left, true);
-        InputHandler.OnMouseButton(Canvas, MouseButton.Left, false);
-        Wait(50);
-    }
-
-    /// <summary>Every text the interface draws now.</summary>
-    public List<string> Drawn()
-    {
-        _screen.Clear(Color.Black);
-        Ui.Draw();
-        return _screen.Texts;
+        Click(at.X, at.Y);
     }
 }

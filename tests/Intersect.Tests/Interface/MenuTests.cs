@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 
 using Intersect.Client.Core;
@@ -12,15 +10,12 @@ using Intersect.Client.Framework.Input;
 using Intersect.Client.Localization;
 using Intersect.Client.MonoGame.Input;
 using Intersect.Client.Networking;
-using Intersect.Configuration;
-using Intersect.Network;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
 
 using Xunit;
 
 using Base = Intersect.Client.Framework.Gwen.Control.Base;
-using ClientNetwork = Intersect.Client.Networking.Network;
 using Ui = Intersect.Client.Interface.Interface;
 
 namespace Intersect.Tests.Interface;
@@ -39,34 +34,17 @@ public sealed class InterfaceCollection
 [Collection(InterfaceCollection.Name)]
 public sealed class MenuTests : IDisposable
 {
-    private readonly TestScreen _screen = new("hero.png");
-
-    private readonly ServerNetwork _server;
-
-    private readonly List<IntersectPacket> _received = [];
+    private readonly TestClient _client = new();
 
     /// <summary>The keyboard, as the game reads it: each key goes to the menu's canvas, then to the scene.</summary>
     private readonly MonoInput _keyboard = new(null) { Active = false };
 
     public MenuTests()
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-        {
-            port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
-        }
-
-        _server = new ServerNetwork("127.0.0.1", port);
-        _server.PacketReceived += (_, packet) => _received.Add(packet);
-        Assert.True(_server.Start());
-        ClientConfiguration.Instance.Port = (ushort)port;
-
         Globals.GameState = GameStates.Menu;
         Globals.WaitingOnServer = false;
         Globals.JoiningGame = false;
-        ClientNetwork.Close();
-        ClientNetwork.Connect();
-        Pump(() => ClientNetwork.IsConnected);
+        _client.Connect();
         Globals.InputManager = _keyboard;
         Input.Attach(_keyboard);
         Ui.OpenMenu();
@@ -75,29 +53,7 @@ public sealed class MenuTests : IDisposable
     public void Dispose()
     {
         Ui.OpenMenu();
-        ClientNetwork.Close();
-        _server.Dispose();
-        _screen.Dispose();
-    }
-
-    /// <summary>Runs the frames (network, interface) until <paramref name="done"/> or 5 seconds.</summary>
-    private void Pump(Func<bool> done)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (!done() && DateTime.UtcNow < deadline)
-        {
-            ClientNetwork.Update();
-            _server.Update();
-            Ui.Update(0.016f);
-            Thread.Sleep(5);
-        }
-    }
-
-    /// <summary>Runs the frames for a while: the panels come in, the answers arrive.</summary>
-    private void Wait(int milliseconds)
-    {
-        var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
-        Pump(() => DateTime.UtcNow >= until);
+        _client.Dispose();
     }
 
     private void Press(Keys key)
@@ -106,7 +62,7 @@ public sealed class MenuTests : IDisposable
         _keyboard.Update();
         _keyboard.ExtraKeys.Remove(key);
         _keyboard.Update();
-        Wait(600);
+        _client.Wait(600);
     }
 
     /// <summary>The menu's text fields, in the order the scene makes them: login name and password, registration name, e-mail, password and confirmation...</summary>
@@ -117,33 +73,26 @@ public sealed class MenuTests : IDisposable
         typeof(MenuScene).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(Ui.MenuUi!.Scene, [id, MenuDraw.Maintenant]);
 
-    private List<string> Drawn()
-    {
-        _screen.Clear(Color.Black);
-        Ui.Draw();
-        return _screen.Texts;
-    }
-
     [Fact]
     public void TheLoginRefusesAnEmptyNameWithItsMessageAndSendsNothing()
     {
         Ui.MenuUi!.Scene.ShowLogin();
-        Wait(600);
+        _client.Wait(600);
         Fields[0].Text = "  ";
         Fields[1].Text = "secret123";
 
         Press(Keys.Return);
 
-        Assert.Contains(Drawn(), text => text == Strings.Compte.NomInvalide.ToString());
-        Assert.DoesNotContain(_received, packet => packet is LoginPacket);
+        Assert.Contains(_client.Drawn(), text => text == Strings.Compte.NomInvalide.ToString());
+        Assert.DoesNotContain(_client.Received, packet => packet is LoginPacket);
         Assert.False(Globals.WaitingOnServer);
 
         // A name and a password go to the server, the password as its hash.
         Fields[0].Text = "hero01";
         Press(Keys.Return);
-        Pump(() => _received.Count > 0);
+        _client.Pump(() => _client.Received.Count > 0);
 
-        var login = Assert.IsType<LoginPacket>(Assert.Single(_received));
+        var login = Assert.IsType<LoginPacket>(Assert.Single(_client.Received));
         Assert.Equal(("hero01", MenuScene.HashPassword("secret123")), (login.Username, login.Password));
         Assert.True(Globals.WaitingOnServer);
     }
@@ -152,7 +101,7 @@ public sealed class MenuTests : IDisposable
     public void RegisteringRefusesAShortOrUnconfirmedPasswordThenAsksForTheAccount()
     {
         Ui.MenuUi!.Scene.ShowRegister();
-        Wait(600);
+        _client.Wait(600);
         var fields = Fields;
         fields[2].Text = "hero01";
         fields[3].Text = "hero@example.fr";
@@ -160,17 +109,17 @@ public sealed class MenuTests : IDisposable
         fields[5].Text = "short";
 
         Press(Keys.Return);
-        Assert.Contains(Drawn(), text => text == Strings.Compte.MotDePasseTropCourt.ToString(8));
+        Assert.Contains(_client.Drawn(), text => text == Strings.Compte.MotDePasseTropCourt.ToString(8));
 
         fields[4].Text = "secret123";
         Press(Keys.Return);
-        Assert.Contains(Drawn(), text => text == Strings.Compte.MotsDePasseDifferents.ToString());
+        Assert.Contains(_client.Drawn(), text => text == Strings.Compte.MotsDePasseDifferents.ToString());
 
         fields[5].Text = "secret123";
         Press(Keys.Return);
-        Pump(() => _received.Count > 0);
+        _client.Pump(() => _client.Received.Count > 0);
 
-        var account = Assert.IsType<CreateAccountPacket>(Assert.Single(_received));
+        var account = Assert.IsType<CreateAccountPacket>(Assert.Single(_client.Received));
         Assert.Equal("hero01", account.Username);
         Assert.Equal("hero@example.fr", account.Email);
     }
@@ -179,15 +128,15 @@ public sealed class MenuTests : IDisposable
     public void TheForgottenPasswordFormAsksTheServerAndItsAnswerBringsBackTheLogin()
     {
         Ui.MenuUi!.Scene.ShowForgot();
-        Wait(600);
+        _client.Wait(600);
         Fields[6].Text = "hero@example.fr";
         Press(Keys.Return);
-        Pump(() => _received.Count > 0);
+        _client.Pump(() => _client.Received.Count > 0);
 
-        Assert.Equal("hero@example.fr", Assert.IsType<RequestPasswordResetPacket>(Assert.Single(_received)).NameOrEmail);
+        Assert.Equal("hero@example.fr", Assert.IsType<RequestPasswordResetPacket>(Assert.Single(_client.Received)).NameOrEmail);
         PacketHandler.HandlePacket(new PasswordResetSentPacket());
-        Wait(600);
-        Assert.Contains(Drawn(), text => text == Strings.MenuScene.ForgotSent.ToString());
+        _client.Wait(600);
+        Assert.Contains(_client.Drawn(), text => text == Strings.MenuScene.ForgotSent.ToString());
         Assert.False(Globals.WaitingOnServer);
     }
 
@@ -196,22 +145,22 @@ public sealed class MenuTests : IDisposable
     {
         var id = Guid.NewGuid();
         PacketHandler.HandlePacket(new CharactersPacket("hero01", [new CharacterPacket(id, "Sangoku", "hero.png", "", 12, "Guerrier", [])], true));
-        Wait(800);
+        _client.Wait(800);
 
-        Assert.Contains(Drawn(), text => text == "SANGOKU");
+        Assert.Contains(_client.Drawn(), text => text == "SANGOKU");
 
         // The first Return closes the welcome notice shown on arriving, the second plays.
         Press(Keys.Return);
-        Assert.Empty(_received);
+        Assert.Empty(_client.Received);
         Press(Keys.Return);
-        Pump(() => _received.Count > 0);
+        _client.Pump(() => _client.Received.Count > 0);
 
-        Assert.Equal(id, Assert.IsType<SelectCharacterPacket>(Assert.Single(_received)).CharacterId);
+        Assert.Equal(id, Assert.IsType<SelectCharacterPacket>(Assert.Single(_client.Received)).CharacterId);
         Assert.True(Globals.WaitingOnServer);
 
         // The server lets the character in: the menu's loading screen hands over to the game's interface.
         PacketHandler.HandlePacket(new JoinGamePacket());
-        Pump(() => Ui.HasInGameUI);
+        _client.Pump(() => Ui.HasInGameUI);
         Assert.True(Ui.HasInGameUI);
         Assert.Null(Ui.MenuUi);
     }
@@ -221,14 +170,14 @@ public sealed class MenuTests : IDisposable
     {
         var id = Guid.NewGuid();
         PacketHandler.HandlePacket(new CharactersPacket("hero01", [new CharacterPacket(id, "Sangoku", "hero.png", "", 12, "Guerrier", [])], false));
-        Wait(800);
+        _client.Wait(800);
 
         Click("select:delete");
-        Assert.Empty(_received);
+        Assert.Empty(_client.Received);
         Click("modal:confirm");
-        Pump(() => _received.Count > 0);
+        _client.Pump(() => _client.Received.Count > 0);
 
-        Assert.Equal(id, Assert.IsType<DeleteCharacterPacket>(Assert.Single(_received)).CharacterId);
+        Assert.Equal(id, Assert.IsType<DeleteCharacterPacket>(Assert.Single(_client.Received)).CharacterId);
     }
 
     [Fact]
