@@ -89,32 +89,16 @@ public class IntersectRenderer : Base
     /// <summary>Draws a texture turned by some degrees about its centre, in <see cref="Base.DrawColor"/>.</summary>
     public void DrawTextureRotated(IGameTexture? texture, float x, float y, float width, float height, float degrees)
     {
-        if (texture == null || width <= 0 || height <= 0)
+        if (texture != null)
         {
-            return;
+            DrawTextureBand(texture, 0, 0, texture.Width, texture.Height, x, y, width, height, degrees);
         }
-
-        _renderer.DrawTexture(
-            texture,
-            0,
-            0,
-            texture.Width,
-            texture.Height,
-            TranslateX(x),
-            TranslateY(y),
-            width * Scale,
-            height * Scale,
-            DrawColor,
-            null,
-            BlendMode,
-            null,
-            degrees
-        );
     }
 
     /// <summary>
     /// Draws a part of a texture given in texels to a local rectangle given in fractions of
-    /// units, in <see cref="Base.DrawColor"/>: the bands that shape a portrait line by line.
+    /// units, in <see cref="Base.DrawColor"/>, turned by some degrees about its centre: the bands
+    /// that shape a portrait line by line.
     /// </summary>
     public void DrawTextureBand(
         IGameTexture? texture,
@@ -125,7 +109,8 @@ public class IntersectRenderer : Base
         float x,
         float y,
         float width,
-        float height
+        float height,
+        float degrees = 0f
     )
     {
         if (texture == null || width <= 0 || height <= 0)
@@ -145,7 +130,9 @@ public class IntersectRenderer : Base
             height * Scale,
             DrawColor,
             null,
-            BlendMode
+            BlendMode,
+            null,
+            degrees
         );
     }
 
