@@ -160,25 +160,10 @@ public class VerticalScrollBar : ScrollBar
 }
 
 /// <summary>The thumb of a scroll bar, kept to its track.</summary>
-public class ScrollBarBar : Dragger
+public class ScrollBarBar : Thumb
 {
-    private readonly Dictionary<ComponentState, IGameTexture> _textures = [];
-
     public ScrollBarBar(ScrollBar parent) : base(parent, "Bar")
     {
-        Target = this;
-    }
-
-    public void SetStateTexture(ComponentState state, IGameTexture? texture)
-    {
-        if (texture == null)
-        {
-            _textures.Remove(state);
-        }
-        else
-        {
-            _textures[state] = texture;
-        }
     }
 
     protected override void MoveTarget(Base target, int x, int y)
@@ -191,18 +176,5 @@ public class ScrollBarBar : Dragger
         target.SetPosition(0, Math.Clamp(y, 0, Math.Max(0, track.Height - Height)));
     }
 
-    protected override void Render(Skin.Base skin)
-    {
-        base.Render(skin);
-        var state = IsHeld ? ComponentState.Active : IsHovered ? ComponentState.Hovered : ComponentState.Normal;
-        var texture = _textures.GetValueOrDefault(state) ?? _textures.GetValueOrDefault(ComponentState.Normal);
-        if (texture != null)
-        {
-            skin.Renderer.DrawTexturedRect(texture, RenderBounds, Color.White);
-            return;
-        }
-
-        skin.Renderer.DrawColor = state == ComponentState.Normal ? skin.ControlColorHovered : skin.BorderColor;
-        skin.Renderer.DrawFilledRect(RenderBounds);
-    }
+    protected override Color BusyColor(Skin.Base skin) => skin.BorderColor;
 }

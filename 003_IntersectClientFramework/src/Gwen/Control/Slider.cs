@@ -179,26 +179,13 @@ public class Slider : Base
     }
 
     /// <summary>The knob of a slider, kept to its track.</summary>
-    private sealed class SliderBar : Dragger
+    private sealed class SliderBar : Thumb
     {
-        private readonly Dictionary<ComponentState, IGameTexture> _textures = [];
-
         public SliderBar(Slider slider) : base(slider, "SliderBar")
         {
-            Target = this;
         }
 
-        public void SetStateTexture(ComponentState state, IGameTexture? texture)
-        {
-            if (texture == null)
-            {
-                _textures.Remove(state);
-            }
-            else
-            {
-                _textures[state] = texture;
-            }
-        }
+        protected override ComponentState State => Parent?.IsDisabled == true ? ComponentState.Disabled : base.State;
 
         protected override void MoveTarget(Base target, int x, int y)
         {
@@ -208,21 +195,6 @@ public class Slider : Base
             }
         }
 
-        protected override void Render(Skin.Base skin)
-        {
-            base.Render(skin);
-            var state = Parent?.IsDisabled == true
-                ? ComponentState.Disabled
-                : IsHeld ? ComponentState.Active : IsHovered ? ComponentState.Hovered : ComponentState.Normal;
-            var texture = _textures.GetValueOrDefault(state) ?? _textures.GetValueOrDefault(ComponentState.Normal);
-            if (texture != null)
-            {
-                skin.Renderer.DrawTexturedRect(texture, RenderBounds, Color.White);
-                return;
-            }
-
-            skin.Renderer.DrawColor = state == ComponentState.Normal ? skin.ControlColorHovered : skin.TextColor;
-            skin.Renderer.DrawFilledRect(RenderBounds);
-        }
+        protected override Color BusyColor(Skin.Base skin) => skin.TextColor;
     }
 }
