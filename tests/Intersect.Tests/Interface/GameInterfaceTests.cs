@@ -38,7 +38,7 @@ public sealed class GameInterfaceTests : IDisposable
     }
 
     [Fact]
-    public void TheMenuKeyAsksToQuitAndClosesTheCardItOpened()
+    public void TheMenuKeyAsksToQuitClosesTheCardItOpenedAndEnterAnswersIt()
     {
         Input.OnKeyDown(Keys.None, Keys.Escape);
         var card = ConfirmCardWindow.Current;
@@ -48,9 +48,11 @@ public sealed class GameInterfaceTests : IDisposable
         Assert.Null(ConfirmCardWindow.Current);
         Assert.True(Globals.IsRunning);
 
+        // Enter answers the card, the chat's field stays closed.
         Input.OnKeyDown(Keys.None, Keys.Escape);
-        ConfirmCardWindow.Current!.Confirm();
+        Input.OnKeyDown(Keys.None, Keys.Return);
         Assert.False(Globals.IsRunning);
+        Assert.False(Ui.HasInputFocus());
     }
 
     [Fact]

@@ -11,6 +11,7 @@ using Intersect.Client.Interface.Game.Metiers;
 using Intersect.Client.Interface.Game.Rankings;
 using Intersect.Client.Interface.Game.Recompenses;
 using Intersect.Client.Interface.Game.Succes;
+using Intersect.Client.Interface.Shared;
 using Intersect.Client.Localization;
 
 using Base = Intersect.Client.Framework.Gwen.Control.Base;
@@ -175,14 +176,21 @@ public sealed partial class GameInterface
     }
 
     /// <summary>
-    /// Enter, while nothing else has the keyboard: the day's reward when its window is open and
-    /// it can be claimed, the dungeon's or the house's screen, otherwise the chat's field.
+    /// Enter, while nothing else has the keyboard: the card in front (its confirm button wears the
+    /// Enter key), the day's reward when its window is open and it can be claimed, the dungeon's or
+    /// the house's screen, otherwise the chat's field.
     /// </summary>
     private void OnSocialKey(Keys modifier, Keys key)
     {
         if (key != Keys.Return || modifier != Keys.None || Globals.GameState != GameStates.InGame ||
             Interface.GameUi != this || Interface.HasInputFocus())
         {
+            return;
+        }
+
+        if (ConfirmCardWindow.Current is { } card)
+        {
+            card.Confirm();
             return;
         }
 
