@@ -62,10 +62,11 @@ public static partial class Graphics
 
         Casse.DessinerAir();
         Meteo.DessinerCiel();
-        foreach (var map in maps)
+        // Each adds the lights of every visible map itself (the player's lamp among them): once a frame, for the player's map.
+        if (Globals.Me?.MapInstance is MapInstance here)
         {
-            Meteo.AjouterLumieres(map);
-            Meteo.AjouterLampadaires(map);
+            Meteo.AjouterLumieres(here);
+            Meteo.AjouterLampadaires(here);
         }
 
         Casse.DessinerDansLaLumiere();
