@@ -14,4 +14,7 @@ public enum GameBlendModes
 
     /// <summary>Erases the target where the texture is opaque, leaving a hole by its alpha.</summary>
     Cutout,
+
+    /// <summary>Multiplies: what lies beneath is darkened by the colour, white leaves it as it is.</summary>
+    Multiply,
 }

@@ -22,6 +22,9 @@ public static partial class Graphics
 
     private static IGameTexture? _lightDisc;
 
+    /// <summary>The night over the view: the world's colour, lit by the lights, multiplied over the world.</summary>
+    private static IGameRenderTexture? _darkness;
+
     public static GameRenderer Renderer { get; set; }
 
     /// <summary>The font of the numbers and words that rise over the fighters.</summary>
@@ -248,32 +251,57 @@ public static partial class Graphics
         }
     }
 
-    /// <summary>The lights of the frame, added over the world.</summary>
+    /// <summary>
+    /// The lights. Outdoors the world takes its colour for the hour (Meteo.CouleurDuMonde) and the lights
+    /// brighten it, on a canvas multiplied over the view; indoors, with no colour, they are added onto the world.
+    /// </summary>
     private static void DrawLights()
     {
+        var tint = Globals.Me?.MapInstance is Maps.MapInstance here ? Maps.Meteo.CouleurDuMonde(here) : null;
+        IGameRenderTexture? target = null;
+        float offsetX = 0, offsetY = 0;
+        if (tint != null)
+        {
+            // A canvas the size of the screen: what is drawn on it is scaled by the view's zoom, as on the screen.
+            if (_darkness == null || _darkness.Width != Renderer.ScreenWidth || _darkness.Height != Renderer.ScreenHeight)
+            {
+                _darkness?.Dispose();
+                _darkness = Renderer.CreateRenderTexture(Renderer.ScreenWidth, Renderer.ScreenHeight);
+            }
+
+            target = _darkness;
+            target.Clear(tint);
+            (offsetX, offsetY) = (CurrentView.X, CurrentView.Y);
+        }
+
         foreach (var (texture, source, destination, color) in LightTextures)
         {
-            DrawGameTexture(texture, source, destination, color, null, GameBlendModes.Add);
+            var at = new FloatRect(destination.X - offsetX, destination.Y - offsetY, destination.Width, destination.Height);
+            DrawGameTexture(texture, source, at, color, target, GameBlendModes.Add);
         }
 
-        if (Lights.Count == 0)
+        if (Lights.Count > 0)
         {
-            return;
+            _lightDisc ??= LightDisc();
         }
-
-        _lightDisc ??= LightDisc();
 
         foreach (var (x, y, size, intensity, expand, color) in Lights)
         {
             var radius = size / 2f * (1f + Math.Clamp(expand, 0f, 100f) / 100f);
             DrawGameTexture(
-                _lightDisc,
-                new FloatRect(0, 0, _lightDisc.Width, _lightDisc.Height),
-                new FloatRect(x - radius, y - radius, radius * 2f, radius * 2f),
+                _lightDisc!,
+                new FloatRect(0, 0, _lightDisc!.Width, _lightDisc.Height),
+                new FloatRect(x - radius - offsetX, y - radius - offsetY, radius * 2f, radius * 2f),
                 new Color(intensity, color.R, color.G, color.B),
-                null,
+                target,
                 GameBlendModes.Add
             );
+        }
+
+        if (target != null)
+        {
+            target.End();
+            DrawGameTexture(target, target.Bounds, CurrentView, Color.White, null, GameBlendModes.Multiply);
         }
     }
 

@@ -31,6 +31,14 @@ public class MonoRenderer : GameRenderer
         AlphaDestinationBlend = Blend.InverseSourceAlpha,
     };
 
+    private static readonly BlendState Multiply = new()
+    {
+        ColorSourceBlend = Blend.DestinationColor,
+        AlphaSourceBlend = Blend.Zero,
+        ColorDestinationBlend = Blend.Zero,
+        AlphaDestinationBlend = Blend.One,
+    };
+
     private static readonly RasterizerState Scissored = new() { ScissorTestEnable = true, CullMode = CullMode.None };
 
     private readonly GraphicsDeviceManager _manager;
@@ -447,6 +455,7 @@ public class MonoRenderer : GameRenderer
                 GameBlendModes.Add => BlendState.Additive,
                 GameBlendModes.Alpha => BlendState.AlphaBlend,
                 GameBlendModes.Cutout => Cutout,
+                GameBlendModes.Multiply => Multiply,
                 _ => BlendState.NonPremultiplied,
             },
             _linear ? SamplerState.LinearClamp : SamplerState.PointClamp,
