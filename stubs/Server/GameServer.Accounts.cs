@@ -271,7 +271,7 @@ public sealed partial class GameServer
             Zeni = start.Zeni,
             StatPoints = start.StatPoints,
             Inventory = new (Guid, int)[start.InventorySlots],
-            Equipment = Enumerable.Repeat(-1, start.EquipmentSlots).ToArray(),
+            Equipment = Enumerable.Repeat(-1, Options.Instance.Equipment.Slots.Count).ToArray(),
             Spells = new Guid[start.SpellSlots],
             SpellRanks = Enumerable.Repeat(1, start.SpellSlots).ToArray(),
             SpellExperience = new int[start.SpellSlots],
@@ -337,8 +337,6 @@ public sealed class StartData
     public int StatPoints { get; set; }
 
     public int InventorySlots { get; set; } = 35;
-
-    public int EquipmentSlots { get; set; } = 12;
 
     public int SpellSlots { get; set; } = 35;
 

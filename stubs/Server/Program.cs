@@ -12,6 +12,7 @@ using Intersect.Core;
 
 using Microsoft.Extensions.Logging;
 
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Intersect.Server;
@@ -32,8 +33,13 @@ public static class Program
         var port = File.Exists(settings) ? JObject.Parse(File.ReadAllText(settings)).Value<int?>("Port") ?? 5400 : 5400;
         var data = GameData.Load(args.Length > 1 ? args[1] : DataFile);
 
-        // The stand-in answers the password resets, its console standing for the mail.
+        // The stand-in answers the password resets, its console standing for the mail. The settings
+        // the data names (the equipment slots the client knows...) replace the defaults.
         Options.Instance.SmtpValid = true;
+        if (data.Raw("Options") is { } options)
+        {
+            JsonConvert.PopulateObject(options.ToString(), Options.Instance, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
+        }
 
         using var server = new GameServer("127.0.0.1", port, data, logger);
         if (!server.Start())
