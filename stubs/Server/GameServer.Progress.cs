@@ -72,6 +72,14 @@ public sealed partial class GameServer
         });
 
         Command("succes", "/succes ID : débloque le succès ID", (session, id) => UnlockAchievement(session, id));
+        Command("niveau", "/niveau N : votre personnage passe au niveau N", (session, argument) =>
+        {
+            var character = session.Character!;
+            character.Level = int.TryParse(argument, out var level) ? Math.Max(1, level) : character.Level;
+            character.Experience = 0;
+            SendStats(session);
+            SendToMap(character.MapId, EntityOf(character, false), session);
+        });
         On<RankingRequestPacket>(OnRankingRequest);
         On<RankingProfileRequestPacket>(OnRankingProfileRequest);
 

@@ -213,8 +213,17 @@ public sealed partial class GameServer
             character.ClassId,
             character.Gender,
             EquippedItems(character),
-            0
+            AccessOf(character)
         ) { FlightMode = character.FlightMode };
+
+    /// <summary>
+    /// The access level that the data's "AccessLevels" gives the character's account by its name, 0 for none.
+    /// </summary>
+    public int AccessOf(Character character) =>
+        Accounts.FirstOrDefault(account => account.Characters.Contains(character)) is { } account &&
+        (Data.Raw("AccessLevels") as JObject)?.GetValue(account.Name, StringComparison.OrdinalIgnoreCase) is { } level
+            ? level.Value<int>()
+            : 0;
 
     public EntityPacket EntityOf(Placement placement, Guid mapId) =>
         new(

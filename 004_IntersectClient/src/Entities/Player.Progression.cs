@@ -82,7 +82,7 @@ public partial class Player
 
     public int ProfessionMaximumLevel { get; set; }
 
-    /// <summary>Ce que chaque niveau de métier ajoute à la vitesse, en part de un.</summary>
+    /// <summary>Ce que chaque niveau de métier ajoute à la vitesse, en pour cent.</summary>
     public double ProfessionSpeedPerLevel { get; set; }
 
     public double ProfessionRarityPerLevel { get; set; }
