@@ -165,7 +165,11 @@ public sealed partial class GameServer
         Send(
             session,
             new QuestProgressPacket(
-                character.Quests.Select(pair => new QuestProgressEntryPacket(pair.Key, pair.Value.Completed, pair.Value.TaskId, pair.Value.Progress)).ToArray(),
+                character.Quests.Select(pair =>
+                {
+                    var (map, x, y) = TargetOf(pair.Key, pair.Value.TaskId);
+                    return new QuestProgressEntryPacket(pair.Key, pair.Value.Completed, pair.Value.TaskId, pair.Value.Progress, map, x, y);
+                }).ToArray(),
                 []
             )
         );
@@ -179,6 +183,19 @@ public sealed partial class GameServer
                 ? new StoryPacket()
                 : new StoryPacket(Guid.Parse(story.Value<string>("Quest")!), story.Value<string>("Giver") ?? string.Empty, story.Value<string>("Place") ?? string.Empty)
         );
+    }
+
+    /// <summary>
+    /// Where a quest's task leads: the first one standing on a map of its target, the NPC itself or a
+    /// resource that drops the item; nowhere for no task.
+    /// </summary>
+    private (Guid Map, int X, int Y) TargetOf(Guid questId, Guid taskId)
+    {
+        var target = Data.Find("QuestDescriptor", questId)?["Tasks"]?.FirstOrDefault(task => task.Value<string>("Id") is { } id && Guid.Parse(id) == taskId)?.Value<string>("TargetId");
+        var sources = Data.Of("ResourceDescriptor").Where(resource => resource["Drops"]?.Any(drop => drop.Value<string>("ItemId") == target) == true).Select(GameData.IdOf).ToList();
+        return Maps.SelectMany(map => map.Entities.Select(placement => (map.Id, placement)))
+            .Where(pair => target != null && (pair.placement.DescriptorId == Guid.Parse(target) || sources.Contains(pair.placement.DescriptorId)))
+            .Select(pair => (pair.Id, pair.placement.X, pair.placement.Y)).FirstOrDefault();
     }
 
     private void OnQuestCommand(Session session, string argument)

@@ -128,6 +128,7 @@ public static partial class Globals
         MapGridWidth = 0;
         MapGridHeight = 0;
         GridMaps.Clear();
+        QuestTargets.Clear();
         NeedsMaps = true;
         ChargementDesCartes.Vider();
         Casse.Oublier();

@@ -104,6 +104,8 @@ public static partial class PacketHandler
                 quest => new QuestProgress { Completed = quest.Completed, TaskId = quest.TaskId, TaskProgress = quest.TaskProgress }
             );
             me.HiddenQuests = packet.HiddenQuests ?? [];
+            Globals.QuestTargets = (packet.Quests ?? []).Where(quest => quest.TargetMapId != Guid.Empty)
+                .Select(quest => (quest.QuestId, quest.TargetMapId, quest.TargetX, quest.TargetY)).ToList();
             Interface.Game.Annonces.ObserverQuetes();
         }));
         On<PlayerTitlesPacket>(packet => WithMe(me =>

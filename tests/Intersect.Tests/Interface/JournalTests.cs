@@ -143,6 +143,24 @@ public sealed class JournalTests : IDisposable
     }
 
     [Fact]
+    public void AQuestWhoseTaskTheServerPlacesIsFollowedFromTheJournalAndGuidedTo()
+    {
+        var map = Guid.NewGuid();
+        PacketHandler.HandlePacket(new MapGridPacket(new[,] { { map } }));
+        var lettre = NewQuest("Porter une lettre");
+        PacketHandler.HandlePacket(new QuestProgressPacket([
+            new QuestProgressEntryPacket(Quest, false, Task, 2, map, 24, 5),
+            new QuestProgressEntryPacket(lettre, false, Guid.NewGuid(), 0, map, 3, 3),
+        ], []));
+        _game.Game.GameMenu.OpenQuest(lettre);
+
+        _game.ClickZone(Journal, "fleche");
+
+        Assert.Equal(lettre, Intersect.Client.Entities.QuestMarkers.GuidedQuest());
+        Assert.Contains(Strings.QuestTracker.Following.ToString(), _game.Drawn());
+    }
+
+    [Fact]
     public void ABountyTakenShowsOnTheTrackerWhoseCardOpensItInTheJournalWhereItIsDropped()
     {
         var target = Guid.NewGuid();
