@@ -1,5 +1,6 @@
 using Intersect.Config;
 using Intersect.Enums;
+using Intersect.GameObjects;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
 
@@ -57,6 +58,17 @@ public sealed partial class GameServer
             }
 
             Send(session, new EchangePacket(evenement, session.Character!.Id, NearestNpc(session), 1500, 1, 0));
+        });
+        Command("charge", "vous chargez votre ki (/charge fin : vous arrêtez)", (session, argument) =>
+            SendToMap(session.Character!.MapId, new EntityChargePacket(session.Character.Id, EntityType.Player, session.Character.MapId, argument != "fin")));
+        Command("transformation", "/transformation FORME : vous prenez votre forme FORME, votre planche suivie de _FORME (kaioken...) ; /transformation fin : vous la quittez", (session, argument) =>
+        {
+            // The form lasts until it is left; the stand-in counts an hour.
+            var character = session.Character!;
+            StatusPacket[] statuses = argument is "" or "fin"
+                ? []
+                : [new StatusPacket { Type = SpellEffect.Transform, TransformSprite = $"{Path.GetFileNameWithoutExtension(character.Sprite)}_{argument}.png", TotalDuration = 3_600_000, TimeRemaining = 3_600_000 }];
+            SendToMap(character.MapId, new EntityStatusesPacket(character.Id, statuses));
         });
         Command("vol", "vous envolez sur votre ki (/vol fin : atterrir)", (session, argument) =>
         {

@@ -58,6 +58,24 @@ public sealed class MapData
     /// X, Y, Type and the attribute's own fields.
     /// </summary>
     public List<JObject> Attributes { get; set; } = [];
+
+    /// <summary>
+    /// Rectangles of the ground covered with the first tile of another tileset (a pond's water...).
+    /// </summary>
+    public List<Area> Areas { get; set; } = [];
+}
+
+public sealed class Area
+{
+    public Guid Tileset { get; set; }
+
+    public int X { get; set; }
+
+    public int Y { get; set; }
+
+    public int Width { get; set; } = 1;
+
+    public int Height { get; set; } = 1;
 }
 
 /// <summary>
@@ -318,7 +336,7 @@ public sealed partial class GameServer
         {
             for (var y = 0; y < height; y++)
             {
-                ground[x, y] = new Tile { TilesetId = map.Ground };
+                ground[x, y] = new Tile { TilesetId = map.Areas.LastOrDefault(area => x >= area.X && y >= area.Y && x < area.X + area.Width && y < area.Y + area.Height)?.Tileset ?? map.Ground };
             }
         }
 

@@ -13,6 +13,7 @@ using Intersect.Client.Networking;
 using Intersect.Client.Spells;
 using Intersect.Config;
 using Intersect.Enums;
+using Intersect.GameObjects;
 using Intersect.Network.Packets.Server;
 using Xunit;
 
@@ -85,6 +86,20 @@ public sealed class KiTests : IDisposable
         Assert.False(Flight.BlocksFlight(_me, new Point(lastColumn - 1, 5)));
         Assert.True(Flight.BlocksFlight(_me, new Point(lastColumn + 1, 5)));
         Assert.True(Flight.BlocksFlight(_me, new Point(lastColumn, -1)));
+    }
+
+    [Fact]
+    public void A_transformation_status_draws_the_body_in_its_form_until_the_statuses_drop_it()
+    {
+        _me.Sprite = "guerrier_m.png";
+        PacketHandler.HandlePacket(new EntityStatusesPacket(_me.Id, [new StatusPacket { Type = SpellEffect.Transform, TransformSprite = "guerrier_m_kaioken.png", TotalDuration = 5000, TimeRemaining = 5000 }]));
+
+        Assert.Equal("guerrier_m_kaioken.png", _me.TransformedSprite);
+        Assert.True(Assert.IsType<Status>(Assert.Single(_me.Status)).IsActive);
+
+        PacketHandler.HandlePacket(new EntityStatusesPacket(_me.Id, []));
+        Assert.Null(_me.TransformedSprite);
+        Assert.Empty(_me.Status);
     }
 
     [Fact]
