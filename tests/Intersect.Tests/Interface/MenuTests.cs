@@ -1,6 +1,7 @@
 using System.Reflection;
 
 using Intersect.Client.Core;
+using Intersect.Configuration;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
 using Intersect.Client.General;
@@ -163,6 +164,18 @@ public sealed class MenuTests : IDisposable
         _client.Pump(() => Ui.HasInGameUI);
         Assert.True(Ui.HasInGameUI);
         Assert.Null(Ui.MenuUi);
+    }
+
+    [Fact]
+    public void TheCreditsShowTheLinesOfTheirFile()
+    {
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "../../../../../004_IntersectClient/resources/credits.json"), Path.Combine(ClientConfiguration.ResourcesDirectory, "credits.json"));
+        Ui.MenuUi!.Scene.ShowCredits();
+        _client.Wait(600);
+
+        var drawn = _client.Drawn();
+        Assert.Contains("MONDE EXEMPLE", drawn);
+        Assert.Contains("Merci d'avoir joué !", drawn);
     }
 
     [Fact]
