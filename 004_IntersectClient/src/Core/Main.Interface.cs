@@ -30,6 +30,11 @@ public static partial class Main
         {
             Globals.ClearWorld();
         }
+        else
+        {
+            // From the menu itself the state does not change: the menu is built again.
+            Interface.Interface.ReopenMenu();
+        }
 
         Globals.GameState = GameStates.Menu;
     }

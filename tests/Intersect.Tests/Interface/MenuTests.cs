@@ -167,6 +167,29 @@ public sealed class MenuTests : IDisposable
     }
 
     [Fact]
+    public void LoggingOutOfTheCharacterListBringsBackTheMainMenuThenTheNextAccountsCharacters()
+    {
+        Ui.MenuUi!.Scene.ShowLogin();
+        PacketHandler.HandlePacket(new CharactersPacket("hero01", [new CharacterPacket(Guid.NewGuid(), "Sangoku", "hero.png", "", 12, "Guerrier", [])], false));
+        _client.Wait(800);
+
+        // The first Escape closes the welcome notice, the second logs out.
+        Press(Keys.Escape);
+        Press(Keys.Escape);
+        _client.Pump(() => _client.Received.Count > 0);
+
+        Assert.False(Assert.IsType<LogoutPacket>(Assert.Single(_client.Received)).ReturnToCharacterSelect);
+        Assert.Equal(MenuScreen.Main, Ui.MenuUi!.Scene.Screen);
+        Assert.Contains(Strings.MenuScene.LoggedOut.ToString(), _client.Drawn());
+
+        PacketHandler.HandlePacket(new CharactersPacket("hero02", [new CharacterPacket(Guid.NewGuid(), "Vegeta", "hero.png", "", 3, "Guerrier", [])], false));
+        _client.Wait(800);
+        var drawn = _client.Drawn();
+        Assert.Contains("VEGETA", drawn);
+        Assert.DoesNotContain("SANGOKU", drawn);
+    }
+
+    [Fact]
     public void TheCreditsShowTheLinesOfTheirFile()
     {
         File.Copy(Path.Combine(AppContext.BaseDirectory, "../../../../../004_IntersectClient/resources/credits.json"), Path.Combine(ClientConfiguration.ResourcesDirectory, "credits.json"));
