@@ -335,6 +335,12 @@ public static partial class Strings
         public static LocalizedString Social = new("Social");
         public static LocalizedString Friends = new("Amis");
         public static LocalizedString Party = new("Groupe");
+        public static LocalizedString Menu = new("Menu");
+        public static LocalizedString Options = new("Options");
+        public static LocalizedString Disposition = new("Disposition");
+        public static LocalizedString CharacterSelect = new("Changer de personnage");
+        public static LocalizedString Logout = new("Déconnexion");
+        public static LocalizedString Quit = new("Quitter");
     }
 
     /// <summary>La garde.</summary>

@@ -38,18 +38,17 @@ public sealed class GameInterfaceTests : IDisposable
     }
 
     [Fact]
-    public void TheMenuKeyAsksToQuitClosesTheCardItOpenedAndEnterAnswersIt()
+    public void TheMenuKeyClosesTheQuitCardAndEnterAnswersIt()
     {
-        Input.OnKeyDown(Keys.None, Keys.Escape);
-        var card = ConfirmCardWindow.Current;
-        Assert.NotNull(card);
+        Ui.GameUi!.GameMenu.AskQuit();
+        Assert.NotNull(ConfirmCardWindow.Current);
 
         Input.OnKeyDown(Keys.None, Keys.Escape);
         Assert.Null(ConfirmCardWindow.Current);
         Assert.True(Globals.IsRunning);
 
         // Enter answers the card, the chat's field stays closed.
-        Input.OnKeyDown(Keys.None, Keys.Escape);
+        Ui.GameUi.GameMenu.AskQuit();
         Input.OnKeyDown(Keys.None, Keys.Return);
         Assert.False(Globals.IsRunning);
         Assert.False(Ui.HasInputFocus());

@@ -91,6 +91,14 @@ internal sealed class InGame : TestClient
         Wait(50);
     }
 
+    /// <summary>A left click on a dropdown's row, where its last fitting laid it out.</summary>
+    public void ClickRow(DropdownPanel panel, int row)
+    {
+        var tops = (List<int>)typeof(DropdownPanel).GetField("_tops", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(panel)!;
+        var at = panel.ToCanvas(new Point(panel.Width / 2, tops[row] + panel.RowHeight / 2));
+        Click(at.X, at.Y);
+    }
+
     /// <summary>
     /// A left click on the zone of a full-screen charte screen that answers to <paramref name="key"/>,
     /// as its last drawing laid it out.

@@ -1,8 +1,13 @@
+using Intersect.Client.Core;
+using Intersect.Client.Framework.Database;
+using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game;
+using Intersect.Client.Interface.Shared;
 using Intersect.Client.Interface.Game.Rankings;
 using Intersect.Client.Localization;
 using Intersect.Client.Networking;
+using Intersect.Framework.Core;
 using Intersect.Framework.Core.GameObjects.Rankings;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
@@ -50,6 +55,68 @@ public sealed class MenuDockTests : IDisposable
         _game.Click(Case("social"));
         Assert.True(menu.IsHidden);
         Assert.False(_game.Game.SocialMenu!.IsHidden);
+    }
+
+    [Fact]
+    public void TheMenuKeyClosesAnOpenDropdownElseShowsTheGamesMenuWhoseEntriesReachTheirResults()
+    {
+        _game.Click(Case("progression"));
+        _game.Press(Keys.Escape);
+        Assert.True(_game.Game.ProgressionMenu!.IsHidden);
+        Assert.Null(ConfirmCardWindow.Current);
+
+        _game.Press(Keys.Escape);
+        var menu = _game.Canvas.Children.OfType<EscapeMenu>().Single();
+        var rows = menu.Children.OfType<DropdownPanel>().Single();
+        Assert.False(menu.IsHidden);
+
+        // Options: the settings window over the game; the menu key closes it.
+        _game.ClickRow(rows, 0);
+        var settings = _game.Canvas.Children.OfType<SettingsWindow>().Single();
+        Assert.True(menu.IsHidden && settings.IsVisibleInTree);
+        _game.Press(Keys.Escape);
+        Assert.False(settings.IsVisibleInTree);
+
+        // Disposition: the layout editor; the menu key closes it and its layout is kept on disk.
+        var database = Globals.Database;
+        var file = Path.Combine(Directory.CreateTempSubdirectory("layout").FullName, JsonDatabase.FileName);
+        Globals.Database = new JsonDatabase(file);
+        _game.Press(Keys.Escape);
+        _game.ClickRow(rows, 1);
+        Assert.True(Disposition.EnEdition);
+        Disposition.Masquer(Disposition.Piece.Police, true);
+        _game.Press(Keys.Escape);
+        Assert.False(Disposition.EnEdition);
+        Assert.StartsWith("Police;", new JsonDatabase(file).LoadPreference("DispositionInterface"));
+        Disposition.Remettre(Disposition.Piece.Police);
+        Globals.Database = database;
+
+        // Quitter: the quit card.
+        _game.Press(Keys.Escape);
+        _game.ClickRow(rows, 4);
+        Assert.NotNull(ConfirmCardWindow.Current);
+        _game.Press(Keys.Escape);
+
+        // Changer de personnage: out of the game, the server asked for the character list.
+        _game.Press(Keys.Escape);
+        _game.ClickRow(rows, 2);
+        Assert.True(_game.Sent<LogoutPacket>().ReturnToCharacterSelect);
+        Assert.Equal(GameStates.Menu, Globals.GameState);
+    }
+
+    [Fact]
+    public void InCombatALogoutAsksOnTheCardFirst()
+    {
+        _game.EnterAsPlayer();
+        Globals.Me!.CombatTimer = Timing.Global.Milliseconds + 60_000;
+
+        _game.Game.GameMenu.Logout(false);
+        Assert.Empty(_game.Requests<LogoutPacket>());
+        Assert.Equal(GameStates.InGame, Globals.GameState);
+
+        ConfirmCardWindow.Current!.Confirm();
+        Assert.False(_game.Sent<LogoutPacket>().ReturnToCharacterSelect);
+        Assert.Equal(GameStates.Menu, Globals.GameState);
     }
 
     [Fact]

@@ -190,6 +190,21 @@ public sealed class MenuTests : IDisposable
     }
 
     [Fact]
+    public void ALogoutFromAGameEnteredFromCreationShowsTheMainMenu()
+    {
+        Ui.MenuUi!.Scene.ShowLogin();
+        PacketHandler.HandlePacket(new CharacterCreationPacket(true));
+        _client.Wait(600);
+        PacketHandler.HandlePacket(new JoinGamePacket());
+        _client.Pump(() => Ui.HasInGameUI);
+
+        Main.Logout(false);
+        _client.Pump(() => Ui.MenuUi != null);
+        _client.Wait(300);
+        Assert.Equal(MenuScreen.Main, Ui.MenuUi!.Scene.Screen);
+    }
+
+    [Fact]
     public void TheCreditsShowTheLinesOfTheirFile()
     {
         File.Copy(Path.Combine(AppContext.BaseDirectory, "../../../../../004_IntersectClient/resources/credits.json"), Path.Combine(ClientConfiguration.ResourcesDirectory, "credits.json"));

@@ -20,6 +20,10 @@ public sealed partial class GameMenu : IDisposable
 
     private readonly HashSet<MenuBadge> _news = [];
 
+    private EscapeMenu? _escapeMenu;
+
+    private SettingsWindow? _settings;
+
     public GameMenu(GameInterface ui)
     {
         _ui = ui;
@@ -49,14 +53,26 @@ public sealed partial class GameMenu : IDisposable
     public void ToggleCharacterWindow() => _ui.ToggleInventaire(Inventaire.FenetreInventaire.Onglet.Caracteristiques);
 
     /// <summary>
-    /// The menu key: it closes what is open on top (the card, then the front window), and with
-    /// nothing open it asks whether to quit the game.
+    /// The menu key: it closes what is open on top (the card, a dropdown, the layout editor, then
+    /// the front window), and with nothing open it shows the game's menu.
     /// </summary>
     public void OpenMenu()
     {
         if (ConfirmCardWindow.Current is { } card)
         {
             card.Cancel();
+            return;
+        }
+
+        if (_ui.GameCanvas.Children.Any(child => child is Framework.Gwen.Control.Menu { IsHidden: false }))
+        {
+            _ui.GameCanvas.CloseMenus();
+            return;
+        }
+
+        if (_ui.DispositionEditeur is { IsHidden: false } editeur)
+        {
+            editeur.Fermer();
             return;
         }
 
@@ -84,8 +100,33 @@ public sealed partial class GameMenu : IDisposable
             return;
         }
 
-        var inCombat = (Globals.Me?.CombatTimer ?? 0) > Timing.Global.Milliseconds;
-        ConfirmCardWindow.OpenQuit(inCombat, () => Globals.IsRunning = false);
+        _escapeMenu ??= new EscapeMenu(_ui.GameCanvas, this);
+        _escapeMenu.Open(Framework.Gwen.Pos.None);
+    }
+
+    private static bool InCombat => (Globals.Me?.CombatTimer ?? 0) > Timing.Global.Milliseconds;
+
+    /// <summary>The quit card.</summary>
+    public void AskQuit() => ConfirmCardWindow.OpenQuit(InCombat, () => Globals.IsRunning = false);
+
+    /// <summary>Back to the character list or to the login: in combat the card asks first.</summary>
+    public void Logout(bool characterSelect)
+    {
+        if (InCombat)
+        {
+            ConfirmCardWindow.OpenLogoutInCombat(characterSelect, () => Main.Logout(characterSelect));
+        }
+        else
+        {
+            Main.Logout(characterSelect);
+        }
+    }
+
+    /// <summary>The options, over the game.</summary>
+    public void OpenSettings()
+    {
+        _settings ??= new SettingsWindow(_ui.GameCanvas);
+        _settings.Show();
     }
 
     /// <summary>Each frame, with the interface.</summary>

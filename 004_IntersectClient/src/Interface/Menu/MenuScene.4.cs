@@ -168,6 +168,9 @@ internal sealed partial class MenuScene : IDisposable
         }
 
         _disposed = true;
+        // Giving way to the game ends the session, even when the game opened before a frame saw
+        // it joining (from creation, with no loading screen up).
+        _sessionActive &= Globals.GameState != GameStates.InGame;
         Input.KeyDown -= OnKeyDown;
         DetachNetworkEvents();
         DisposeFields();
