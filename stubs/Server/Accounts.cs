@@ -3,6 +3,7 @@ using System.Text;
 
 using Intersect.Config;
 using Intersect.Enums;
+using Intersect.Framework.Core.GameObjects.Items;
 
 namespace Intersect.Server;
 
@@ -71,9 +72,9 @@ public sealed class Character
     public long Zeni { get; set; }
 
     /// <summary>
-    /// Each inventory slot: the item and how many (empty item for a free slot).
+    /// Each inventory slot: the item, how many and its rolls (empty item for a free slot).
     /// </summary>
-    public (Guid ItemId, int Quantity)[] Inventory { get; set; } = [];
+    public (Guid ItemId, int Quantity, ItemProperties? Properties)[] Inventory { get; set; } = [];
 
     /// <summary>
     /// The inventory slot worn in each equipment slot, -1 for none.

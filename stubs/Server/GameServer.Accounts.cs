@@ -1,4 +1,5 @@
 using Intersect.Enums;
+using Intersect.Framework.Core.GameObjects.Items;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
 
@@ -270,7 +271,7 @@ public sealed partial class GameServer
             Y = start.Y,
             Zeni = start.Zeni,
             StatPoints = start.StatPoints,
-            Inventory = new (Guid, int)[start.InventorySlots],
+            Inventory = new (Guid, int, ItemProperties?)[start.InventorySlots],
             Equipment = Enumerable.Repeat(-1, Options.Instance.Equipment.Slots.Count).ToArray(),
             Spells = new Guid[start.SpellSlots],
             SpellRanks = Enumerable.Repeat(1, start.SpellSlots).ToArray(),
@@ -279,7 +280,7 @@ public sealed partial class GameServer
 
         for (var index = 0; index < start.Items.Count && index < character.Inventory.Length; index++)
         {
-            character.Inventory[index] = (start.Items[index].ItemId, Math.Max(1, start.Items[index].Quantity));
+            character.Inventory[index] = (start.Items[index].ItemId, Math.Max(1, start.Items[index].Quantity), start.Items[index].Properties);
         }
 
         var spells = (classe["Spells"] as JArray ?? []).ToList();
@@ -348,4 +349,6 @@ public sealed class StartItem
     public Guid ItemId { get; set; }
 
     public int Quantity { get; set; } = 1;
+
+    public ItemProperties? Properties { get; set; }
 }

@@ -53,7 +53,7 @@ public sealed partial class GameServer
 
         foreach (var index in free)
         {
-            inventory[index] = (itemId, stackable ? quantity : 1);
+            inventory[index] = (itemId, stackable ? quantity : 1, null);
         }
 
         SendInventory(session, free);
@@ -74,7 +74,7 @@ public sealed partial class GameServer
         character.Inventory[slot].Quantity -= quantity;
         if (character.Inventory[slot].Quantity == 0)
         {
-            character.Inventory[slot] = (Guid.Empty, 0);
+            character.Inventory[slot] = (Guid.Empty, 0, null);
             if (Array.IndexOf(character.Equipment, slot) is var worn and >= 0)
             {
                 character.Equipment[worn] = -1;
@@ -89,7 +89,7 @@ public sealed partial class GameServer
     public void SendInventory(Session session, params int[] slots)
     {
         var inventory = session.Character!.Inventory;
-        Send(session, new InventoryPacket(slots.Select(slot => new InventorySlotPacket(slot, inventory[slot].ItemId, inventory[slot].Quantity)).ToArray()));
+        Send(session, new InventoryPacket(slots.Select(slot => new InventorySlotPacket(slot, inventory[slot].ItemId, inventory[slot].Quantity, inventory[slot].Properties)).ToArray()));
     }
 
     public void SendEquipment(Session session)

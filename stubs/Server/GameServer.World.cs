@@ -173,7 +173,7 @@ public sealed partial class GameServer
     public void SendPlayerState(Session session)
     {
         var character = session.Character!;
-        Send(session, new InventoryPacket(character.Inventory.Select((slot, index) => new InventorySlotPacket(index, slot.ItemId, slot.Quantity)).ToArray()));
+        Send(session, new InventoryPacket(character.Inventory.Select((slot, index) => new InventorySlotPacket(index, slot.ItemId, slot.Quantity, slot.Properties)).ToArray()));
         Send(session, new EquipmentPacket(character.Id, character.Equipment.ToArray(), EquippedItems(character)));
         SendSpells(session, Enumerable.Range(0, character.Spells.Length).ToArray());
         Send(session, new HotbarPacket(character.Hotbar.ToArray()));

@@ -72,7 +72,7 @@ public static partial class PacketHandler
             me.Inventory = Grown(me.Inventory, slots.Select(slot => slot.Slot));
             foreach (var slot in slots.Where(slot => slot.Slot >= 0))
             {
-                me.Inventory[slot.Slot] = new Item { ItemId = slot.ItemId, Quantity = slot.Quantity };
+                me.Inventory[slot.Slot] = new Item { ItemId = slot.ItemId, Quantity = slot.Quantity, ItemProperties = slot.Properties ?? new() };
             }
 
             PanoplieSuivi.ApresSacComplet();

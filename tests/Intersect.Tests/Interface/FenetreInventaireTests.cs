@@ -1,8 +1,14 @@
+using System.Reflection;
+
+using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Control;
+using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game.Inventaire;
+using Intersect.Client.Interface.Game.Personnage;
 using Intersect.Client.Networking;
 using Intersect.Enums;
+using Intersect.Framework.Core.GameObjects.Items;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
 
@@ -48,5 +54,30 @@ public sealed class FenetreInventaireTests : IDisposable
         Assert.Equal(FenetreInventaire.Onglet.Sac, window.OngletActif);
         _game.Game.GameMenu.OpenMenu();
         Assert.False(window.IsVisible());
+    }
+
+    [Fact]
+    public void AnItemComesWithItsRollsWhichItsTooltipAddsToItsStatAndRatesItsRarityBy()
+    {
+        var baton = Guid.NewGuid();
+        PacketHandler.HandlePacket(new GameObjectPacket("ItemDescriptor", [$$"""
+            {"Id":"{{baton}}","Name":"Bâton magique","ItemType":1,"Rarity":3,"EquipmentSlot":4,"StatsGiven":[12,0,0,0,0],
+             "EquipmentProperties":{"StatRanges":{"Attack":{"LowRange":0,"HighRange":6} } } }
+            """]));
+        PacketHandler.HandlePacket(new InventoryPacket([new InventorySlotPacket(0, baton, 1, new ItemProperties { StatModifiers = [2, 0, 0, 0, 0] })]));
+        _game.Game.GameMenu.ToggleInventoryWindow();
+        var window = _game.Game.FenetreInventaire;
+        _game.Drawn();
+
+        var cases = (List<(Rectangle, int)>)typeof(FenetreInventaire).GetField("_cases", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var slot = cases.Single(entry => entry.Item2 == 0).Item1;
+        var over = window.ToCanvas(new Point(slot.X + slot.Width / 2, slot.Y + slot.Height / 2));
+        InputHandler.OnMouseMoved(_game.Canvas, over.X, over.Y);
+
+        // A third of the range rolled: 12 + 2 strength, two stars of the three the staff can reach.
+        var drawn = _game.Drawn();
+        Assert.Contains("+14", drawn);
+        // The kind and rarity line is drawn letter by letter.
+        Assert.Contains(PersonnageScreen.NomRarete(2).ToUpperInvariant().Replace(" ", ""), string.Concat(drawn));
     }
 }

@@ -1,3 +1,5 @@
+using Intersect.Framework.Core.GameObjects.Items;
+
 using MessagePack;
 
 namespace Intersect.Network.Packets.Server;
@@ -10,11 +12,12 @@ public class InventorySlotPacket : IntersectPacket
 {
     public InventorySlotPacket() { }
 
-    public InventorySlotPacket(int slot, Guid itemId, int quantity)
+    public InventorySlotPacket(int slot, Guid itemId, int quantity, ItemProperties? properties = null)
     {
         Slot = slot;
         ItemId = itemId;
         Quantity = quantity;
+        Properties = properties;
     }
 
     [Key(0)]
@@ -25,4 +28,10 @@ public class InventorySlotPacket : IntersectPacket
 
     [Key(2)]
     public int Quantity { get; set; }
+
+    /// <summary>
+    /// The item's rolls; null when it carries none.
+    /// </summary>
+    [Key(3)]
+    public ItemProperties? Properties { get; set; }
 }
