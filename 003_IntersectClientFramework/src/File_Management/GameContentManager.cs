@@ -2,6 +2,8 @@ using Intersect.Client.Framework.Audio;
 using Intersect.Client.Framework.Content;
 using Intersect.Client.Framework.Graphics;
 using Intersect.Configuration;
+using Intersect.Core;
+using Microsoft.Extensions.Logging;
 
 namespace Intersect.Client.Framework.File_Management;
 
@@ -11,7 +13,8 @@ namespace Intersect.Client.Framework.File_Management;
 /// </summary>
 /// <remarks>
 /// A name is found with or without its extension and regardless of case. What a folder does not hold is
-/// answered null, and the answer is kept: asking again each frame does not go back to the disk.
+/// answered null, and the answer is kept: asking again each frame does not go back to the disk. A picture
+/// the resources lack is logged once, the first time its name is asked for.
 /// </remarks>
 public abstract class GameContentManager
 {
@@ -47,7 +50,7 @@ public abstract class GameContentManager
         _ => string.Empty,
     };
 
-    public IGameTexture? GetTexture(TextureType type, string name) => Charger(FolderOf(type), name, LoadTexture);
+    public IGameTexture? GetTexture(TextureType type, string name) => Charger(FolderOf(type), name, LoadTexture, signaler: true);
 
     /// <summary>A font the resources lack is answered with the engine's default one, so that the text still shows.</summary>
     public IFont? GetFont(string name) => Charger("fonts", name, LoadFont) ?? Charger("fonts", DefaultFontName, LoadFont);
@@ -72,7 +75,7 @@ public abstract class GameContentManager
     protected abstract GameAudioSource? LoadMusic(string name, string path);
 
     /// <summary>What a name gives in a folder, loaded from its file the first time; the file's own name is handed to the loader.</summary>
-    private T? Charger<T>(string dossier, string name, Func<string, string, T?> charger)
+    private T? Charger<T>(string dossier, string name, Func<string, string, T?> charger, bool signaler = false)
         where T : class
     {
         if (string.IsNullOrWhiteSpace(name))
@@ -83,7 +86,12 @@ public abstract class GameContentManager
         var cle = dossier + "/" + name;
         if (!_parNom.TryGetValue(cle, out var chargee))
         {
-            if (Trouver(dossier, name) is { } chemin && !_chargesParFichier.TryGetValue(chemin, out chargee))
+            var chemin = Trouver(dossier, name);
+            if (chemin == null && signaler)
+            {
+                ApplicationContext.Context.Value?.Logger.LogWarning("Image absente des ressources : {Image}", cle);
+            }
+            else if (chemin != null && !_chargesParFichier.TryGetValue(chemin, out chargee))
             {
                 chargee = charger(Path.GetFileName(chemin), chemin);
                 _chargesParFichier[chemin] = chargee;

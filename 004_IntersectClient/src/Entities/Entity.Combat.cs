@@ -78,8 +78,8 @@ public partial class Entity
 
     public bool IsBlocking { get; set; }
 
-    /// <summary>La jauge de garde, en pour cent.</summary>
-    public int GuardPercent { get; set; }
+    /// <summary>La jauge de garde, en pour cent : pleine tant que le serveur n'en a rien dit.</summary>
+    public int GuardPercent { get; set; } = 100;
 
     public float GuardBlend { get; set; }
 

@@ -3,6 +3,7 @@ using Intersect.Client.Framework.Content;
 using Intersect.Client.Framework.File_Management;
 using Intersect.Client.Framework.Graphics;
 using Intersect.Configuration;
+using Intersect.Core;
 using Xunit;
 
 namespace Intersect.Tests.Framework;
@@ -57,6 +58,27 @@ public sealed class ContentTests : IDisposable
         Assert.Null(content.GetTexture(TextureType.Gui, "absent.png"));
         Assert.Null(content.GetTexture(TextureType.Item, "panel.png"));
         Assert.Equal([Path.Combine(_resources, "gui", "Panel.png")], content.Loaded);
+    }
+
+    [Fact]
+    public void APictureTheResourcesLackIsLoggedOnceWhateverItsCase()
+    {
+        var journal = new SonsAbsentsTests.Journal();
+        var precedent = ApplicationContext.Context.Value;
+        ApplicationContext.Context.Value = journal;
+        try
+        {
+            var content = new Content();
+            content.GetTexture(TextureType.Gui, "absent.png");
+            content.GetTexture(TextureType.Gui, "ABSENT.png");
+            content.GetTexture(TextureType.Gui, "panel.png");
+        }
+        finally
+        {
+            ApplicationContext.Context.Value = precedent;
+        }
+
+        Assert.Equal(["Image absente des ressources : gui/absent.png"], journal.Messages);
     }
 
     private sealed class Content : GameContentManager

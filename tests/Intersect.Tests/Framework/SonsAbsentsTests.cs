@@ -30,7 +30,8 @@ public sealed class SonsAbsentsTests
         Assert.Single(journal.Messages);
     }
 
-    private sealed class Journal : IApplicationContext, ILogger
+    /// <summary>A logger that keeps its messages, as the application's context.</summary>
+    internal sealed class Journal : IApplicationContext, ILogger
     {
         public readonly List<string> Messages = [];
 

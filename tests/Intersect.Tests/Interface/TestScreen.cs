@@ -14,13 +14,14 @@ namespace Intersect.Tests.Interface;
 
 /// <summary>
 /// A screen for the interface's tests: a renderer that draws nothing but keeps the texts written
-/// on it, and content whose fonts and textures are files named in a resources folder of its own.
+/// on it and the names of the textures drawn, and content whose fonts and textures are files named in a resources folder of its own.
 /// </summary>
 internal sealed class TestScreen : GameRenderer, IDisposable
 {
     private readonly string _resources = Path.Combine(Path.GetTempPath(), "interface-tests-" + Guid.NewGuid().ToString("N"));
 
-    public TestScreen(params string[] entities)
+    /// <param name="files">The pictures the content holds: a bare name is an entity's sheet, "folder/name" a file of that folder.</param>
+    public TestScreen(params string[] files)
     {
         Directory.CreateDirectory(Path.Combine(_resources, "fonts"));
         Directory.CreateDirectory(Path.Combine(_resources, "entities"));
@@ -29,9 +30,11 @@ internal sealed class TestScreen : GameRenderer, IDisposable
             File.WriteAllBytes(Path.Combine(_resources, "fonts", font + ".ttf"), []);
         }
 
-        foreach (var entity in entities)
+        foreach (var file in files)
         {
-            File.WriteAllBytes(Path.Combine(_resources, "entities", entity), []);
+            var path = Path.Combine(_resources, file.Contains('/') ? file : Path.Combine("entities", file));
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllBytes(path, []);
         }
 
         ClientConfiguration.ResourcesDirectory = _resources;
@@ -42,6 +45,9 @@ internal sealed class TestScreen : GameRenderer, IDisposable
 
     /// <summary>Every text drawn since the last <see cref="Clear"/>.</summary>
     public List<string> Texts { get; } = [];
+
+    /// <summary>The name of every texture drawn.</summary>
+    public List<string> Drawn { get; } = [];
 
     public override int ScreenWidth => 1920;
 
@@ -63,6 +69,7 @@ internal sealed class TestScreen : GameRenderer, IDisposable
 
     public override void DrawTexture(IGameTexture texture, float sx, float sy, float sw, float sh, float tx, float ty, float tw, float th, Color renderColor, IGameRenderTexture? renderTarget = null, GameBlendModes blendMode = GameBlendModes.None, object? effect = null, float rotationDegrees = 0f)
     {
+        Drawn.Add(texture.Name);
     }
 
     public override void DrawString(string text, IFont font, int fontSize, float x, float y, float fontScale, Color fontColor, bool worldPos = true, IGameRenderTexture? renderTexture = null, FloatRect? viewport = null, Color? borderColor = null)

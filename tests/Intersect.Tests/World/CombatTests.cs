@@ -4,11 +4,12 @@ using Intersect.Client.Networking;
 using Intersect.Enums;
 using Intersect.Framework.Core;
 using Intersect.Network.Packets.Server;
+using Intersect.Tests.Interface;
 using Xunit;
 
 namespace Intersect.Tests.World;
 
-/// <summary>The fight as the server tells it: the guard's outcomes and a body falling.</summary>
+/// <summary>The fight as the server tells it: the guard's outcomes and gauge, and a body falling.</summary>
 [Collection(WorldCollection.Name)]
 public sealed class CombatTests : IDisposable
 {
@@ -43,6 +44,19 @@ public sealed class CombatTests : IDisposable
         Assert.True(_me.IsBlocking);
         Assert.Equal(80, _me.GuardPercent);
         Assert.True(_monstre.GuardStunnedUntil >= avant + 400);
+    }
+
+    [Fact]
+    public void The_guard_gauge_shows_only_once_the_guard_is_dented()
+    {
+        using var screen = new TestScreen("misc/castbackground.png", "misc/castbar.png");
+
+        CombatFeedback.Draw();
+        Assert.DoesNotContain("castbackground.png", screen.Drawn);
+
+        PacketHandler.HandlePacket(new GuardPacket(_me.Id, false, 60, GuardEvent.Blocked, _monstre.Id, 500));
+        CombatFeedback.Draw();
+        Assert.Contains("castbar.png", screen.Drawn);
     }
 
     [Fact]
