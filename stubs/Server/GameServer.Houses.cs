@@ -43,7 +43,11 @@ public sealed partial class GameServer
         On<HouseSetAccessPacket>(OnHouseSetAccess);
         On<HouseShowOutPacket>((session, _) => HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.ShownOut));
         On<HouseKnockAnswerPacket>((session, packet) =>
-            HouseResult(session, packet.Open ? Framework.Core.GameObjects.Housing.HouseResult.DoorOpened : Framework.Core.GameObjects.Housing.HouseResult.NobodyAnswers));
+            HouseResult(
+                SessionOf(packet.VisitorId) ?? session,
+                packet.Open ? Framework.Core.GameObjects.Housing.HouseResult.DoorOpened : Framework.Core.GameObjects.Housing.HouseResult.NobodyAnswers,
+                session.Character!.Name
+            ));
         On<HouseFurniturePlacePacket>(OnFurniturePlace);
         On<HouseFurnitureStorePacket>(OnFurnitureStore);
         On<HouseFurnitureUsePacket>((session, _) => HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Slept));

@@ -171,12 +171,18 @@ public sealed partial class GameServer
         var experience = _turnIn.Sum(entry => entry.Experience);
         Board.Reputation += _turnIn.Sum(entry => entry.Reputation);
         Board.Bounties = Board.Bounties.Where(bounty => _turnIn.All(entry => entry.NpcId != bounty.NpcId)).ToArray();
+        Board.Contracts = Board.Criminals.Count(criminal => criminal.Taken) + Board.Bounties.Count(bounty => bounty.Taken);
         var paid = _turnIn.Count > 0;
         _turnIn.Clear();
         Earn(session, zeni);
         GiveExperience(session, experience);
         Send(session, new WantedTurnInResultPacket { Paid = paid, Zeni = zeni, Experience = experience, ReputationBefore = before, ReputationAfter = Board.Reputation });
         Send(session, WantedContracts());
+
+        // The board behind the desk, recounted: the one its "Voir le tableau" opens.
+        Board.Behind = true;
+        Send(session, Board);
+        Board.Behind = false;
     }
 
     private void OnTrackingRadarLocate(Session session, TrackingRadarLocatePacket packet)

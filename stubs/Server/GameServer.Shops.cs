@@ -13,9 +13,9 @@ public sealed class CasinoData
     public int MaxBet { get; set; } = 1000;
 
     /// <summary>
-    /// How many symbols a reel has.
+    /// What three alike of each symbol pay, as a multiple of the bet: one entry a symbol of the reels.
     /// </summary>
-    public int Symbols { get; set; } = 6;
+    public int[] Payouts { get; set; } = [3, 5, 10, 25, 50];
 }
 
 public sealed class MarketData
@@ -39,7 +39,10 @@ public sealed class AuctionData
 /// </summary>
 public sealed partial class GameServer
 {
-    private const int MarketPageSize = 12;
+    /// <summary>
+    /// The rows FenetreHdv shows in buy mode.
+    /// </summary>
+    private const int MarketPageSize = 8;
 
     private AuctionData? _auction;
 
@@ -55,7 +58,33 @@ public sealed partial class GameServer
 
     private MarketData Market => _market ??= Data.Section<MarketData>("Market");
 
-    private AuctionData Auction => _auction ??= Data.Section<AuctionData>("AuctionHouse");
+    /// <summary>
+    /// The auction house of the data, its listings put up when the stand-in starts, each for as
+    /// long as the data gives it.
+    /// </summary>
+    private AuctionData Auction => _auction ??= Redated(Data.Section<AuctionData>("AuctionHouse"));
+
+    /// <summary>
+    /// Who sold each finished sale of the auction house, by the sale's id.
+    /// </summary>
+    private readonly Dictionary<Guid, Guid> _auctionSellers = [];
+
+    private static AuctionData Redated(AuctionData auction)
+    {
+        var now = DateTime.UtcNow.Ticks;
+        foreach (var listing in auction.Listings)
+        {
+            (listing.ListedAt, listing.ExpiresAt) = (now, now + listing.ExpiresAt - listing.ListedAt);
+        }
+
+        return auction;
+    }
+
+    /// <summary>
+    /// The finished sales of the auction house that the player sold.
+    /// </summary>
+    private CompletedSaleData[] SalesOf(Session session) =>
+        Auction.CompletedSales.Where(sale => _auctionSellers.GetValueOrDefault(sale.Id) == session.Character!.Id).ToArray();
 
     private void RegisterShopHandlers()
     {
@@ -78,29 +107,19 @@ public sealed partial class GameServer
     }
 
     /// <summary>
-    /// Three reels drawn at random: three alike pay ten times the bet, two alike twice.
+    /// Three reels drawn at random among the symbols of the payout table: three alike pay the bet
+    /// times their entry. A bet out of bounds or above the wallet is refused (negative reels).
     /// </summary>
     private void OnCasinoBet(Session session, CasinoBetPacket packet)
     {
-        if (packet.BetAmount < Casino.MinBet || packet.BetAmount > Casino.MaxBet)
+        if (packet.BetAmount < Casino.MinBet || packet.BetAmount > Casino.MaxBet || !Spend(session, packet.BetAmount))
         {
-            Tell(session, $"La mise va de {Casino.MinBet} à {Casino.MaxBet}.", ChatMessageType.StatusChannels);
+            Send(session, new CasinoResultPacket([-1, -1, -1], 0, session.Character!.Zeni));
             return;
         }
 
-        if (!Spend(session, packet.BetAmount))
-        {
-            return;
-        }
-
-        var reels = Enumerable.Range(0, 3).Select(_ => Random.Next(Math.Max(1, Casino.Symbols))).ToArray();
-        var alike = reels.GroupBy(reel => reel).Max(group => group.Count());
-        var winnings = alike switch
-        {
-            3 => packet.BetAmount * 10,
-            2 => packet.BetAmount * 2,
-            _ => 0,
-        };
+        var reels = Enumerable.Range(0, 3).Select(_ => Random.Next(Math.Max(1, Casino.Payouts.Length))).ToArray();
+        var winnings = reels.Distinct().Count() == 1 ? packet.BetAmount * Casino.Payouts[reels[0]] : 0;
         session.Character!.Zeni += winnings;
         Send(session, new CasinoResultPacket(reels, winnings, session.Character.Zeni));
         SendWallet(session);
@@ -339,7 +358,7 @@ public sealed partial class GameServer
             new AuctionHousePacket
             {
                 Listings = Auction.Listings.ToArray(),
-                CompletedSales = Auction.CompletedSales.Where(sale => sale.BuyerName != string.Empty).ToArray(),
+                CompletedSales = SalesOf(session),
                 CurrencyItemId = CurrencyItemId,
                 Close = close,
             }
@@ -348,18 +367,19 @@ public sealed partial class GameServer
     private void OnAuctionHouseAction(Session session, AuctionHouseActionPacket packet)
     {
         var character = session.Character!;
-        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var now = DateTime.UtcNow.Ticks;
         switch (packet.Action)
         {
             case AuctionHouseAction.CreateListing:
                 var itemId = packet.InventorySlot >= 0 && packet.InventorySlot < character.Inventory.Length ? character.Inventory[packet.InventorySlot].ItemId : Guid.Empty;
+                // The price typed is the unit price; the listing's is the lot's.
                 if (packet.Price > 0 && TakeItem(session, packet.InventorySlot, Math.Max(1, packet.Quantity)))
                 {
                     Auction.Listings.Add(
                         new AuctionListingData
                         {
                             Id = Guid.NewGuid(), SellerId = character.Id, SellerName = character.Name, ItemId = itemId, Quantity = Math.Max(1, packet.Quantity),
-                            Price = packet.Price, ListedAt = now, ExpiresAt = now + 7L * 24 * 3600 * 1000,
+                            Price = packet.Price * Math.Max(1, packet.Quantity), ListedAt = now, ExpiresAt = now + TimeSpan.FromDays(7).Ticks,
                         }
                     );
                 }
@@ -377,7 +397,7 @@ public sealed partial class GameServer
                             Id = bought.Id, BuyerName = character.Name, ItemId = bought.ItemId, Quantity = bought.Quantity, Price = bought.Price, SoldAt = now,
                         }
                     );
-                    _proceeds[bought.SellerId] = _proceeds.GetValueOrDefault(bought.SellerId) + bought.Price;
+                    _auctionSellers[bought.Id] = bought.SellerId;
                 }
 
                 break;
@@ -390,7 +410,7 @@ public sealed partial class GameServer
 
                 break;
             case AuctionHouseAction.CollectSale:
-                if (Auction.CompletedSales.FirstOrDefault(sale => sale.Id == packet.ListingId && !sale.Collected) is { } sale)
+                if (SalesOf(session).FirstOrDefault(sale => sale.Id == packet.ListingId && !sale.Collected) is { } sale)
                 {
                     sale.Collected = true;
                     Earn(session, sale.Price);
@@ -409,7 +429,7 @@ public sealed partial class GameServer
                                    ItemName(listing.ItemId).Contains(packet.SearchTerm.Trim(), StringComparison.OrdinalIgnoreCase)
                     )
                     .ToArray(),
-                CompletedSales = Auction.CompletedSales.ToArray(),
+                CompletedSales = SalesOf(session),
                 CurrencyItemId = CurrencyItemId,
             }
         );
