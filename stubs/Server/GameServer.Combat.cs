@@ -12,6 +12,13 @@ namespace Intersect.Server;
 /// </summary>
 public sealed partial class GameServer
 {
+    /// <summary>
+    /// How long a guard raised by /garde holds before it is let down.
+    /// </summary>
+    private const int GuardHeldMs = 3000;
+
+    private readonly Dictionary<Guid, Guid> _guards = [];
+
     private void RegisterCombatHandlers()
     {
         On<VanishRequestPacket>(OnVanishRequest);
@@ -38,14 +45,31 @@ public sealed partial class GameServer
             var attacker = NearestNpc(session);
             SendToMap(session.Character!.MapId, new CombatImpactPacket(attacker, session.Character.Id, 1, 1, Random.Next(4) == 0));
         });
-        Command("garde", "un coup vient mourir sur votre garde", (session, _) =>
-            Send(session, new GuardPacket(session.Character!.Id, true, 60, GuardEvent.Blocked, NearestNpc(session), 500)));
+        Command("garde", "un coup vient mourir sur votre garde (/garde fin : baisser la garde)", (session, argument) =>
+        {
+            var character = session.Character!;
+            if (argument == "fin")
+            {
+                ReleaseGuard(session);
+                return;
+            }
+
+            var guard = _guards[character.Id] = Guid.NewGuid();
+            Send(session, new GuardPacket(character.Id, true, 60, GuardEvent.Blocked, NearestNpc(session), 500));
+            Later(TimeSpan.FromMilliseconds(GuardHeldMs), () =>
+            {
+                if (session.Character == character && _guards.GetValueOrDefault(character.Id) == guard)
+                {
+                    ReleaseGuard(session);
+                }
+            });
+        });
         Command("clash", "deux boules de ki se heurtent devant vous", (session, _) =>
         {
             var character = session.Character!;
             Send(
                 session,
-                new KiClashPacket(character.MapId, character.X * 32 + 16, character.Y * 32 - 48, Guid.NewGuid(), 0, Guid.NewGuid(), 0, (KiClashOutcome)Random.Next(3), 1.5f)
+                new KiClashPacket(character.MapId, character.X, character.Y - 2, Guid.NewGuid(), 0, Guid.NewGuid(), 0, (KiClashOutcome)Random.Next(3), 1.5f)
             );
         });
         Command("echange", "/echange EVENEMENT : un échange de coups (Sonne, Choc, ClashDebut...)", (session, argument) =>
@@ -81,10 +105,29 @@ public sealed partial class GameServer
         Command("metier", "/metier N : votre métier N gagne un niveau", (session, argument) =>
         {
             var metier = int.TryParse(argument, out var value) ? value : 0;
-            var professions = Data.Section<PlayerProfessionsPacket>("Professions");
-            var level = metier >= 0 && metier < professions.Levels.Length ? professions.Levels[metier] + 1 : 2;
-            SendToMap(session.Character!.MapId, new MetierNiveauPacket(session.Character.Id, metier, level));
+            var professions = ProfessionsOf(session);
+            if (metier < 0 || metier >= professions.Levels.Length)
+            {
+                Tell(session, $"Les métiers vont de 0 à {professions.Levels.Length - 1}.", ChatMessageType.StatusChannels);
+                return;
+            }
+
+            professions.Levels[metier]++;
+            SendToMap(session.Character!.MapId, new MetierNiveauPacket(session.Character.Id, metier, professions.Levels[metier]));
+            Send(session, professions);
         });
+    }
+
+    /// <summary>
+    /// The guard is let down: the player may strike and vanish again.
+    /// </summary>
+    private void ReleaseGuard(Session session)
+    {
+        var character = session.Character!;
+        if (_guards.Remove(character.Id))
+        {
+            Send(session, new GuardPacket(character.Id, false, 60, GuardEvent.Released, Guid.Empty, 0));
+        }
     }
 
     /// <summary>

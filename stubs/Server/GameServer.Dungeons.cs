@@ -31,6 +31,11 @@ public sealed class DungeonRun
 /// </summary>
 public sealed partial class GameServer
 {
+    /// <summary>
+    /// How long a finished run stays open before its players are put out.
+    /// </summary>
+    private const int ExitInSeconds = 30;
+
     private readonly Dictionary<Guid, DungeonRun> _runs = [];
 
     private readonly Dictionary<(Guid Character, Guid Dungeon), int> _bestSeconds = [];
@@ -129,7 +134,8 @@ public sealed partial class GameServer
         }
 
         Send(session, new DungeonResultPacket { Result = result, Name = NameOf(run.Dungeon) });
-        Send(session, RunPacket(run, true));
+        // The run is over: no run id.
+        Send(session, new DungeonRunPacket { DungeonId = GameData.IdOf(run.Dungeon), Finished = true });
         if (Guid.TryParse(run.Dungeon.Value<string>("EntranceMapId"), out var entrance))
         {
             Warp(session, entrance, run.Dungeon.Value<int>("EntranceX"), run.Dungeon.Value<int>("EntranceY"));
@@ -198,10 +204,19 @@ public sealed partial class GameServer
             {
                 DungeonId = dungeonId, Seconds = seconds, BestSeconds = record ? seconds : best, NewRecord = record, BeansLeft = run.Beans,
                 BeansMax = run.Dungeon.Value<int?>("Beans") ?? 3, Kills = Rooms(run.Dungeon).Count, ChestOpened = true, Zeni = zeni,
-                Experience = experience, FirstClear = best == 0, ExitInSeconds = 30, Difficulty = run.Difficulty, Players = 1, Items = [], Unlocked = [],
+                Experience = experience, FirstClear = best == 0, ExitInSeconds = ExitInSeconds, Difficulty = run.Difficulty, Players = 1, Items = [], Unlocked = [],
                 Progress = [], ExperiencePercent = 100,
             }
         );
         Send(session, RunPacket(run, true));
+
+        // The exit the end window counts down to.
+        Later(TimeSpan.FromSeconds(ExitInSeconds), () =>
+        {
+            if (session.Character == character && _runs.GetValueOrDefault(character.Id) == run)
+            {
+                LeaveDungeon(session, DungeonResult.Left);
+            }
+        });
     }
 }

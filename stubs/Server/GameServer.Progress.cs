@@ -33,6 +33,16 @@ public sealed class Progress
 
     public Guid SummonedFamiliar { get; set; }
 
+    /// <summary>
+    /// The familiar summoned, as it stands in the world beside its owner; null when none is.
+    /// </summary>
+    public Placement? Familiar { get; set; }
+
+    /// <summary>
+    /// The professions' levels, from the data's at first.
+    /// </summary>
+    public PlayerProfessionsPacket? Professions { get; set; }
+
     public HashSet<Guid> VisitedMaps { get; } = [];
 }
 
@@ -90,12 +100,7 @@ public sealed partial class GameServer
             Send(session, new PlayerOrnamentsPacket { OrnamentIds = Ids(Kinds.Ornament).ToArray(), ActiveOrnamentId = packet.OrnamentId });
         });
         On<PlayEmotePacket>((session, packet) => SendToMap(session.Character!.MapId, new PlayEmoteResponsePacket { EntityId = session.Character.Id, EmoteId = packet.EmoteId }));
-        On<SummonFamiliarPacket>((session, packet) =>
-        {
-            var progress = ProgressOf(session);
-            progress.SummonedFamiliar = progress.SummonedFamiliar == packet.FamiliarId ? Guid.Empty : packet.FamiliarId;
-            Send(session, new FamiliarListPacket { OwnedFamiliarIds = Ids(Kinds.Familiar).ToArray(), SummonedFamiliarId = progress.SummonedFamiliar });
-        });
+        On<SummonFamiliarPacket>(OnSummonFamiliar);
 
         On<RetrieveFromEquippedBagPacket>((session, packet) => ChangeBag(session, packet.BagEquipIndex, packet.BagSlot, give: true));
         On<UseItemFromEquippedBagPacket>((session, packet) => ChangeBag(session, packet.BagEquipIndex, packet.BagSlot, give: false));
@@ -124,7 +129,7 @@ public sealed partial class GameServer
         SendDailyRewards(session);
         SendAchievements(session);
         Send(session, new TeachingsPacket { Main = progress.TeachingMain, Secondary = progress.TeachingSecondary, Ranks = progress.TeachingRanks, Trials = progress.Trials });
-        Send(session, Data.Section<PlayerProfessionsPacket>("Professions"));
+        Send(session, ProfessionsOf(session));
         Send(session, new PlayerTitlesPacket { TitleIds = Ids(Kinds.Title).ToArray(), ActiveTitleId = character.TitleId });
         Send(session, new PlayerOrnamentsPacket { OrnamentIds = Ids(Kinds.Ornament).ToArray(), ActiveOrnamentId = character.OrnamentId });
         Send(session, new EmoteListPacket { OwnedEmoteIds = Ids(Kinds.Emote).ToArray() });
@@ -133,6 +138,88 @@ public sealed partial class GameServer
         Send(session, Bags);
         SendHouseStates(session);
         SendDungeonStatuses(session);
+    }
+
+    public PlayerProfessionsPacket ProfessionsOf(Session session) =>
+        ProgressOf(session).Professions ??= Data.Section<PlayerProfessionsPacket>("Professions");
+
+    /// <summary>
+    /// A familiar is summoned (or dismissed, when it is the one summoned), unless the owner's level
+    /// is below the one it requires.
+    /// </summary>
+    private void OnSummonFamiliar(Session session, SummonFamiliarPacket packet)
+    {
+        var character = session.Character!;
+        var progress = ProgressOf(session);
+        var familiar = Data.Find(Kinds.Familiar, packet.FamiliarId);
+        var required = familiar?.Value<int?>("LevelRequired") ?? 0;
+        if (familiar != null && progress.SummonedFamiliar != packet.FamiliarId && character.Level < required)
+        {
+            Tell(session, $"Il faut être niveau {required} pour invoquer {familiar.Value<string>("Name")}.");
+        }
+        else
+        {
+            progress.SummonedFamiliar = progress.SummonedFamiliar == packet.FamiliarId || familiar == null ? Guid.Empty : packet.FamiliarId;
+            ShowFamiliar(session, character.MapId);
+        }
+
+        Send(session, new FamiliarListPacket { OwnedFamiliarIds = Ids(Kinds.Familiar).ToArray(), SummonedFamiliarId = progress.SummonedFamiliar });
+    }
+
+    /// <summary>
+    /// The familiar shown before leaves the map it stood on, and the one summoned appears on its
+    /// owner's tile.
+    /// </summary>
+    public void ShowFamiliar(Session session, Guid fromMapId)
+    {
+        var character = session.Character!;
+        var progress = ProgressOf(session);
+        if (progress.Familiar is { } shown)
+        {
+            SendToMap(fromMapId, new EntityLeftPacket(shown.Id, fromMapId));
+            if (fromMapId != character.MapId)
+            {
+                Send(session, new EntityLeftPacket(shown.Id, fromMapId));
+            }
+        }
+
+        progress.Familiar = Data.Find(Kinds.Familiar, progress.SummonedFamiliar) is { } familiar
+            ? new Placement
+            {
+                DescriptorId = progress.SummonedFamiliar, Name = familiar.Value<string>("Name") ?? string.Empty, Sprite = familiar.Value<string>("Sprite") ?? string.Empty,
+                X = character.X, Y = character.Y, Direction = character.Direction,
+            }
+            : null;
+        if (progress.Familiar != null)
+        {
+            SendToMap(character.MapId, FamiliarEntity(progress.Familiar, character.MapId));
+        }
+    }
+
+    /// <summary>
+    /// The familiar follows its owner: it takes the tile the owner left, or the owner's own tile
+    /// when the owner turns to face it.
+    /// </summary>
+    public void FollowOwner(Session session, int toX, int toY)
+    {
+        var character = session.Character!;
+        if (ProgressOf(session).Familiar is not { } familiar || (familiar.X, familiar.Y) == (toX, toY))
+        {
+            return;
+        }
+
+        (familiar.X, familiar.Y, familiar.Direction) = (toX, toY, character.Direction);
+        SendToMap(character.MapId, new EntityMovePacket(familiar.Id, character.MapId, toX, toY, familiar.Direction, false));
+    }
+
+    /// <summary>
+    /// A familiar as the world shows it: an entity of its sprite, that no one fights.
+    /// </summary>
+    public EntityPacket FamiliarEntity(Placement familiar, Guid mapId)
+    {
+        var entity = EntityOf(familiar, mapId);
+        entity.Aggression = NpcAggression.Neutral;
+        return entity;
     }
 
     private DailyRewardEntry[] DailyRewards => Data.Raw("DailyRewards")?.ToObject<DailyRewardEntry[]>() ?? [];
@@ -508,7 +595,9 @@ public sealed partial class GameServer
             SendToMap(character.MapId, new EntityLeftPacket(character.Id, character.MapId), session);
         }
 
+        var fromMapId = character.MapId;
         (character.MapId, character.X, character.Y) = (mapId, x, y);
+        ShowFamiliar(session, fromMapId);
         ProgressOf(session).VisitedMaps.Add(mapId);
         Send(session, new EntityMovePacket(character.Id, mapId, x, y, character.Direction, true));
         if (changed)

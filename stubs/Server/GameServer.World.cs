@@ -1,6 +1,7 @@
 using System.Text;
 
 using Intersect.Enums;
+using Intersect.Framework.Core.Entities;
 using Intersect.Framework.Core.GameObjects.Maps;
 using Intersect.Framework.Core.GameObjects.Maps.Attributes;
 using Intersect.Network.Packets.Client;
@@ -151,6 +152,7 @@ public sealed partial class GameServer
         SendPlayerState(session);
         SendMapArea(session);
         SendToMap(character.MapId, EntityOf(character, isLocal: false), session);
+        ShowFamiliar(session, character.MapId);
         SendToPlayers(new JoueursEnLignePacket(Players.Count()));
     }
 
@@ -164,6 +166,11 @@ public sealed partial class GameServer
         session.Character = null;
         _runs.Remove(character.Id);
         SendToMap(character.MapId, new EntityLeftPacket(character.Id, character.MapId));
+        if (_progress.GetValueOrDefault(character.Id)?.Familiar is { } familiar)
+        {
+            SendToMap(character.MapId, new EntityLeftPacket(familiar.Id, character.MapId));
+        }
+
         SendToPlayers(new JoueursEnLignePacket(Players.Count()));
     }
 
@@ -282,6 +289,10 @@ public sealed partial class GameServer
 
             var entities = map.Entities.Select(placement => EntityOf(placement, map.Id))
                 .Concat(Players.Where(other => other != session && other.Character!.MapId == map.Id).Select(other => EntityOf(other.Character!, false)))
+                .Concat(
+                    Players.Where(other => other.Character!.MapId == map.Id && ProgressOf(other).Familiar != null)
+                        .Select(other => FamiliarEntity(ProgressOf(other).Familiar!, map.Id))
+                )
                 .ToArray();
             Send(session, new MapEntitiesPacket(map.Id, entities));
         }
@@ -356,15 +367,18 @@ public sealed partial class GameServer
             SendToMap(character.MapId, new EntityLeftPacket(character.Id, character.MapId), session);
         }
 
+        var (fromMapId, fromX, fromY) = (character.MapId, character.X, character.Y);
         (character.MapId, character.X, character.Y, character.Direction) = (packet.MapId, packet.X, packet.Y, packet.Direction);
         if (changedMap)
         {
+            ShowFamiliar(session, fromMapId);
             SendMapArea(session);
             SendToMap(character.MapId, EntityOf(character, false), session);
         }
         else
         {
             SendToMap(character.MapId, new EntityMovePacket(character.Id, character.MapId, character.X, character.Y, character.Direction, false), session);
+            FollowOwner(session, fromX, fromY);
         }
 
         foreach (var trigger in map!.Triggers.Where(trigger => trigger.X == packet.X && trigger.Y == packet.Y))
@@ -378,6 +392,12 @@ public sealed partial class GameServer
         var character = session.Character!;
         character.Direction = packet.Direction;
         SendToMap(character.MapId, new EntityDirectionPacket(character.Id, packet.Direction), session);
+        if (ProgressOf(session).Familiar is { } familiar && Math.Abs(familiar.X - character.X) + Math.Abs(familiar.Y - character.Y) == 1 &&
+            CorpsACorps.DirectionVers(familiar.X - character.X, familiar.Y - character.Y) == packet.Direction)
+        {
+            // The owner turns to face its familiar: it makes way.
+            FollowOwner(session, character.X, character.Y);
+        }
     }
 
     /// <summary>

@@ -38,6 +38,8 @@ public sealed partial class GameServer : IDisposable
 
     private readonly Dictionary<int, Session> _sessions = [];
 
+    private readonly List<(DateTime At, Action Run)> _later = [];
+
     public GameServer(string host, int port, GameData data, ILogger logger)
     {
         Data = data;
@@ -78,7 +80,20 @@ public sealed partial class GameServer : IDisposable
 
     public bool Start() => _network.Start();
 
-    public void Update() => _network.Update();
+    public void Update()
+    {
+        _network.Update();
+        foreach (var due in _later.Where(due => due.At <= DateTime.UtcNow).ToList())
+        {
+            _later.Remove(due);
+            due.Run();
+        }
+    }
+
+    /// <summary>
+    /// What the server does on its own a while after a request (a guard let down, a run's exit).
+    /// </summary>
+    public void Later(TimeSpan delay, Action run) => _later.Add((DateTime.UtcNow + delay, run));
 
     public void Dispose() => _network.Dispose();
 
