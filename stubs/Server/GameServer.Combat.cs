@@ -45,7 +45,7 @@ public sealed partial class GameServer
             var character = session.Character!;
             Send(
                 session,
-                new KiClashPacket(character.MapId, character.X * 32 + 16, character.Y * 32 - 48, Guid.NewGuid(), 0, Guid.NewGuid(), 0, (KiClashOutcome)Random.Next(3), 1.5f)
+                new KiClashPacket(character.MapId, character.X * 32 + 16, character.Y * 32 - 48, Guid.NewGuid(), 0, Guid.NewGuid(), 0, new[] { KiClashOutcome.Tie, KiClashOutcome.FirstStronger, KiClashOutcome.SecondStronger }[Random.Next(3)], 1.5f)
             );
         });
         Command("echange", "/echange EVENEMENT : un échange de coups (Sonne, Choc, ClashDebut...)", (session, argument) =>
@@ -65,7 +65,7 @@ public sealed partial class GameServer
             character.FlightMode = landing ? FlightMode.None : FlightMode.Ki;
             SendToMap(
                 character.MapId,
-                new EntityFlightPacket(character.Id, character.MapId, character.X, character.Y, character.FlightMode, landing ? FlightEvent.Land : FlightEvent.TakeOff, 0)
+                new EntityFlightPacket(character.Id, character.MapId, character.X, character.Y, character.FlightMode, landing ? FlightEvent.Land : FlightEvent.Cloud, 0)
             );
         });
         Command("alerte", "un PNJ proche prépare un coup imparable", (session, _) =>
@@ -127,7 +127,7 @@ public sealed partial class GameServer
         var toY = Math.Clamp(character.Y + packet.SensY * 2, 0, (map?.Height ?? 26) - 1);
         var vanish = new VanishPacket(
             character.Id,
-            VanishEvent.Started,
+            VanishEvent.Cast,
             Guid.Empty,
             (byte)character.X,
             (byte)character.Y,

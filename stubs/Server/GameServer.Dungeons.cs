@@ -96,7 +96,7 @@ public sealed partial class GameServer
         var character = session.Character!;
         if (Data.Find(Kinds.Dungeon, packet.DungeonId) is not { } dungeon || Rooms(dungeon).Count == 0)
         {
-            Send(session, new DungeonResultPacket { Result = DungeonResult.InvalidDungeon });
+            Send(session, new DungeonResultPacket { Result = DungeonResult.Invalid });
             return;
         }
 

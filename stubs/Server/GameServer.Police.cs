@@ -190,12 +190,12 @@ public sealed partial class GameServer
         }
         else if (entry == null)
         {
-            result = TrackingRadarResult.NotWanted;
+            result = TrackingRadarResult.TargetNotWanted;
         }
         else
         {
             Radar.Radars--;
-            result = entry.Online ? TrackingRadarResult.Found : TrackingRadarResult.Offline;
+            result = entry.Online ? TrackingRadarResult.Found : TrackingRadarResult.TargetOffline;
             mapName = entry.Online && Maps.Count > 0 ? Maps[Random.Next(Maps.Count)].Name : string.Empty;
         }
 

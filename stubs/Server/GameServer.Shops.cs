@@ -351,7 +351,7 @@ public sealed partial class GameServer
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         switch (packet.Action)
         {
-            case AuctionHouseAction.CreateListing:
+            case AuctionHouseAction.Create:
                 var itemId = packet.InventorySlot >= 0 && packet.InventorySlot < character.Inventory.Length ? character.Inventory[packet.InventorySlot].ItemId : Guid.Empty;
                 if (packet.Price > 0 && TakeItem(session, packet.InventorySlot, Math.Max(1, packet.Quantity)))
                 {
@@ -365,7 +365,7 @@ public sealed partial class GameServer
                 }
 
                 break;
-            case AuctionHouseAction.BuyListing:
+            case AuctionHouseAction.Buy:
                 if (Auction.Listings.FirstOrDefault(listing => listing.Id == packet.ListingId && listing.SellerId != character.Id) is { } bought &&
                     character.Zeni >= bought.Price && GiveItem(session, bought.ItemId, bought.Quantity))
                 {
@@ -381,7 +381,7 @@ public sealed partial class GameServer
                 }
 
                 break;
-            case AuctionHouseAction.CancelListing:
+            case AuctionHouseAction.Cancel:
                 if (Auction.Listings.FirstOrDefault(listing => listing.Id == packet.ListingId && listing.SellerId == character.Id) is { } cancelled &&
                     GiveItem(session, cancelled.ItemId, cancelled.Quantity))
                 {

@@ -35,12 +35,11 @@ public enum FlightEvent
     /// </summary>
     CloudRefused,
 
-    Chute = Dive,
+    Chute,
 
-    Refuse = CloudRefused,
+    Refuse,
 
-    None = State,
+    None,
 
-    // The client's name for the takeoff (by ki or on the cloud).
-    Cloud = TakeOff,
+    Cloud,
 }

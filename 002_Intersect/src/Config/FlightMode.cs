@@ -14,5 +14,5 @@ public enum FlightMode
 
     Ki = 2,
 
-    Nuage = Cloud,
+    Nuage = 3,
 }

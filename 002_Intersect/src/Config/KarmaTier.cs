@@ -13,9 +13,8 @@ public enum KarmaTier
 
     Criminal,
 
-    Good = Hero,
+    Good,
 
+    // PersonnageScreen's band names the top tier Heroic and lights it for the player's tier, which TierOf gives as Hero.
     Heroic = Hero,
-
-    Villain = Criminal,
 }

@@ -16,6 +16,7 @@ public enum TechniqueDeMaitre : byte
 
     Makankosappo = 3,
 
+    // Maitres notes the charge as Makanko and Player.Ki reads it back as Makankosappo.
     Makanko = Makankosappo,
 
     Kihogeki = 4,

@@ -17,7 +17,7 @@ public enum TrackingRadarResult
 
     NotAllowed,
 
-    TargetNotWanted = NotWanted,
+    TargetNotWanted,
 
-    TargetOffline = Offline,
+    TargetOffline,
 }

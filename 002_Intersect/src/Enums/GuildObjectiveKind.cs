@@ -15,5 +15,5 @@ public enum GuildObjectiveKind
     Crafting,
     ClanExperience,
 
-    Crafts = Crafting,
+    Crafts,
 }

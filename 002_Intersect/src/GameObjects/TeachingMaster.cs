@@ -11,8 +11,10 @@ public enum TeachingMaster
     Tenshinhan = 3,
     Krillin = 4,
 
+    // The enrolment screens read the master of a player without one, None, as Aucun.
     Aucun = None,
 
+    // TeachingTexts keys it "tortue", the Tortue of Teachings.
     Roshi = Tortue,
 
     Kami = 5,

@@ -16,8 +16,10 @@ public enum TechniqueFamily
     /// <summary>A technique thrown as a projectile, shown like a beam.</summary>
     Projectile = 7,
 
-    /// <summary>The names older windows give to the families above.</summary>
+    // SpellMastery reads a family left unnamed, the default None, as Unknown.
     Unknown = None,
+    // TechniquesWindow filters with it the family SpellMastery gives as KiBlast.
     Ki = KiBlast,
+    // PersonnageScreen compares it with SpellMastery.FamilyOf, which gives Transformation.
     Form = Transformation,
 }

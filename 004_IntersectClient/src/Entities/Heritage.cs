@@ -583,8 +583,8 @@ internal static partial class Heritage
 
     private static void PromettreLeGrave(Entity cible, long maintenant)
     {
-        _impactGrave = _impactCoup == CoupHeritage.Fauche &&
-                       Coups.PiedCritique(cible, CoupHeritage.Fauche, maintenant);
+        _impactGrave = _impactCoup == CoupHeritage.Fort &&
+                       Coups.PiedCritique(cible, CoupHeritage.Fort, maintenant);
     }
 
     private static bool ImpactPromisGrave(Guid cibleId) => _impactGrave && cibleId == _impactCibleId;

@@ -88,7 +88,7 @@ public sealed class WantedTurnInWindow : WindowControl
     public static WantedTurnInWindow? Current => _open is { IsHidden: false, _finished: false } ? _open : null;
 
     /// <summary>Seuls les deux premiers paliers de karma font gagner de la réputation.</summary>
-    private static bool Honest => Globals.Me?.KarmaTier is Intersect.Config.KarmaTier.Villain or Intersect.Config.KarmaTier.Neutral;
+    private static bool Honest => Globals.Me?.KarmaTier is Intersect.Config.KarmaTier.Hero or Intersect.Config.KarmaTier.Neutral;
 
     /// <summary>La hauteur dépend du nombre de primes et de la promotion.</summary>
     public static int HeightOf(int rows, bool promotion) =>

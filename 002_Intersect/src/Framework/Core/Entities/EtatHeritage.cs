@@ -21,15 +21,24 @@ public enum EtatHeritage : byte
 
     Riposte = 7,
 
-    // The names the client's combat code reads, for the values above (same numbers).
+    // Lisere.Porte answers it for no state, Aucun.
     AucunTel = Aucun,
+    // HeritageRegles.Moments reads the Front state as its repousse.
     Front = Repousse,
+    // Lisere's tint of the state the Boule's moment reads as Front.
     Gele = Repousse,
+    // HeritageRegles.Moments reads the Contre state as its flanc.
     Contre = Flanc,
+    // PiedCritique reads it for a target taken on the flank.
     DeFlanc = Flanc,
+    // Lisere's tint for it is the flank's (TeinteDeFlanc).
     Ebranle = Flanc,
+    // HeritageRegles.Moments reads the Emporte state as its souleve.
     Emporte = Souleve,
+    // Lisere's tint of the state the Kiai's moment reads as Emporte.
     Enracine = Souleve,
+    // HeritageRegles.Moments reads the Lance state as its plante.
     Lance = Plante,
+    // EtatsVus starts the parry's riposte (Riposte.SurRiposte) on it.
     Parade = Riposte,
 }

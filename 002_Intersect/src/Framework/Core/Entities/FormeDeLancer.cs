@@ -20,13 +20,18 @@ public enum FormeDeLancer : byte
 
     DeLHeritage = 1 << 7,
 
+    // Lien compares the consumed form with it for none, Simple.
     Aucune = Simple,
 
+    // Heritage.Moment tests the slide's heritage flag with it.
     Heritage = DeLHeritage,
 
+    // Lien.FormesConsommees keeps it for HeritageRegles.Moments, which reads it as Long.
     Premiere = Long,
 
+    // Lien.FormesConsommees: read by HeritageRegles.Moments as Critique.
     Froide = Critique,
 
+    // Lien.FormesConsommees: read by HeritageRegles.Moments as Cueilli.
     Refraichie = Cueilli,
 }

@@ -15,6 +15,5 @@ public enum GenreDeCoupGarde : byte
 
     Rayon,
 
-    // The names the client's combat code reads, for the values above (same numbers).
-    LourdElyrien = Lourd,
+    LourdElyrien = 5,
 }

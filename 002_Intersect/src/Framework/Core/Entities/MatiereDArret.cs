@@ -28,14 +28,21 @@ public enum MatiereDArret : byte
 
     Bord = 9,
 
-    // The names the client's combat code reads, for the values above (same numbers).
-    Fer = Aucune,
+    Fer = 10,
+    // Decor plays the tree's sounds for it.
     Bois = Arbre,
+    // Decor plays the rock's sounds for it.
     Pierre = Rocher,
+    // Heritage.6 cuts marks in it as in rock.
     Rocheuse = Rocher,
+    // Decor plays the cliff's sounds for it.
     Roche = Falaise,
+    // Marques: the wall a strike marks, the cliff face.
     Cloison = Falaise,
+    // HeritageCoups breaks it with the body's shards (EclatsCorps).
     Mur = Corps,
+    // Marques: the ground a strike marks.
     Dalle = Sol,
+    // Chiffres puts the number of a strike on a step, the edge.
     Marche = Bord,
 }

@@ -16,9 +16,12 @@ public enum MomentHeritage : byte
 
     Signature = 1 << 3,
 
-    // The names the client's combat code reads, for the values above (same numbers).
+    // Heritage.Moment masks HeritageRegles.Moments with it, Aucun.
     HorsHeritage = Aucun,
+    // Heritage.Moment masks HeritageRegles.Moments, which sets Boule, with it.
     BouleHydro = Boule,
+    // Heritage.Moment masks HeritageRegles.Moments, which sets Onde, with it.
     OndeDeChoc = Onde,
+    // Heritage.Moment masks HeritageRegles.Moments, which sets Signature, with it.
     HachoirDeCanon = Signature,
 }

@@ -16,8 +16,10 @@ public enum SensDeDirection : byte
     /// </summary>
     DeCote,
 
-    // The names the client's combat code reads, for the values above (same numbers).
+    // Choix.Demande reads HeritageRegles.Sens, which answers VersLui.
     Parade = VersLui,
+    // Choix.Demande reads HeritageRegles.Sens, which answers Oppose.
     Contre = Oppose,
+    // Choix.Demande gives it to FaucheDuCote, which sweeps only for DeCote.
     Algorithme = DeCote,
 }

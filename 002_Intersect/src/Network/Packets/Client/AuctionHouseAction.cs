@@ -10,8 +10,8 @@ namespace Intersect.Network.Packets.Client;
         CancelListing = 3,
         GetCompletedSales = 4,
         CollectSale = 5,
-        Create = CreateListing,
-        Buy = BuyListing,
-        Cancel = CancelListing,
+        Create = 7,
+        Buy = 8,
+        Cancel = 9,
         SearchSold = 6,
     }

@@ -15,6 +15,5 @@ public enum GesteDeCoup : byte
 
     FrappeDeClash = 4,
 
-    // The names the client's combat code reads, for the values above (same numbers).
-    CancelChargedStrike = ChargeAnnulee,
+    CancelChargedStrike = 5,
 }

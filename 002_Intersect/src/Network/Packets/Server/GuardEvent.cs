@@ -13,12 +13,17 @@ public enum GuardEvent : byte
     /// <summary>The guard is let down.</summary>
     Released = 4,
 
-    // The names the client's combat code reads, for the values above (same numbers).
+    // Heritage.Garde reads an unset event, None, as Aucun.
     Aucun = None,
+    // Heritage.Garde plays the parry's sound (SonParade) for the Perfect that CombatFeedback reads.
     Ecourte = Perfect,
-    BreakLine = Perfect,
+    BreakLine = 5,
+    // Heritage.Garde breaks the guard (SonBrisee) on the Break that CombatFeedback reads as Broken.
     Rebuffade = Break,
+    // CombatFeedback breaks the guard on it (Strings.Guard.Break).
     Broken = Break,
+    // Heritage.Garde sparks the blocked hit that CombatFeedback reads as Hit.
     Coup = Blocked,
+    // CombatFeedback: the blocked hit.
     Hit = Blocked,
 }

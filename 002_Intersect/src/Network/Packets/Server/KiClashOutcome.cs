@@ -9,7 +9,7 @@ public enum KiClashOutcome : byte
     FirstWins = 1,
     SecondWins = 2,
 
-    FirstStronger = FirstWins,
+    FirstStronger = 3,
 
-    SecondStronger = SecondWins,
+    SecondStronger = 4,
 }

@@ -23,21 +23,29 @@ public enum NatureDeGlissade : byte
 
     Fauche,
 
-    // The names the client's combat code reads, for the values above (same numbers).
+    // Heritage.Moment reads the plain slide, Ordinaire, as Glissade.
     Glissade = Ordinaire,
+    // Heritage.Moment reads the projection that Echanges keeps in MesProjections as Lancee.
     Lancee = Projection,
-    GlissadeBallante = Projection,
-    FrapperPourSoulever = Projection,
+    GlissadeBallante = 9,
+    FrapperPourSoulever = 10,
+    // Echanges keeps it in Poursuites.
     Dodge = Poursuite,
-    Clignement = Poursuite,
+    Clignement = 11,
+    // Echanges keeps it as the rush (_rueeGlissade).
     Rush = Ruee,
+    // Heritage.SurGlissadeDeRuee reads the rush's slide as VersLaCible.
     VersLaCible = Ruee,
-    FlatChargeHit = Ruee,
+    FlatChargeHit = 12,
+    // Echanges keeps it as the bound (Bond).
     Bounce = Bond,
+    // Echanges starts the dash animation (DashAnime) on it.
     Roll = Dash,
-    Rafale = Dash,
+    Rafale = 13,
+    // Echanges starts the fall (ChuteDansLeVide) on it.
     PitBoss = Chute,
-    LeCoupLourd = Pousse,
-    Direction = Pousse,
+    LeCoupLourd = 14,
+    Direction = 15,
+    // Heritage.Moment turns it a quarter, as HeritageRegles.QuartDeTour turns the sweeps.
     FuiteHeraldique = Fauche,
 }

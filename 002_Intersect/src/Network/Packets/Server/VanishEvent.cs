@@ -15,10 +15,11 @@ public enum VanishEvent : byte
 
     Jetons = 4,
 
-    Cast = Started,
+    Cast = 7,
 
-    Denied = Refused,
+    Denied = 8,
 
+    // Heritage.8 keeps the rank on the dodge that Vanish reads as Evaded.
     Escape = Evaded,
 
     Blocked = 5,

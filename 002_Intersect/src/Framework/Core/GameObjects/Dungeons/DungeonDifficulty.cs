@@ -11,6 +11,6 @@ public enum DungeonDifficulty : byte
 
     Heroic = 2,
 
-    /// <summary>The lowest tier, under the name the dungeon rules give it.</summary>
+    // DungeonRules always opens it; the windows ask for the lowest tier as Normal.
     Easy = Normal,
 }

@@ -20,7 +20,9 @@ public enum DungeonEnragedAbilities : byte
     /// </summary>
     WhenEnraged = 1,
 
+    // DungeonRules sets Never and Dungeon reads it as None.
     None = Never,
 
+    // The settings default to WhenEnraged and Dungeon reads it as FromFight.
     FromFight = WhenEnraged,
 }

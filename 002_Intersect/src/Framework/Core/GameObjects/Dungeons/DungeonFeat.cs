@@ -49,13 +49,13 @@ public enum DungeonFeat : byte
     /// </summary>
     Legend = 22,
 
-    NoBeansLost = NoBeans,
+    NoBeansLost = 27,
 
-    FastRoom = RoomUnderSeconds,
+    FastRoom = 32,
 
-    NoRoomKo = RoomWithoutKo,
+    NoRoomKo = 33,
 
-    PerfectBoss = NpcUntouched,
+    PerfectBoss = 34,
 
     None = 23,
 
@@ -65,6 +65,7 @@ public enum DungeonFeat : byte
 
     Earning = 26,
 
+    // DungeonMedal counts its marks and colours from the values of Speed, Life and Power: 0, 1 and 2.
     Life = CompleteHard,
 
     NoAfk = 28,
@@ -75,7 +76,9 @@ public enum DungeonFeat : byte
 
     NoSurge = 31,
 
+    // DungeonMedal: the Heroic completion, 2.
     Power = CompleteHeroic,
 
+    // DungeonMedal: the Normal completion, 0.
     Speed = CompleteNormal,
 }

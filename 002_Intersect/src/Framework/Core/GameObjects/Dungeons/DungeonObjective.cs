@@ -20,6 +20,7 @@ public enum DungeonObjective : byte
     /// </summary>
     KillNpc = 2,
 
+    // Rooms default to KillAll, which DungeonHud reads as such and DungeonEntryWindow as KillAllMonsters.
     KillAllMonsters = KillAll,
 
     ReachRoom = 3,

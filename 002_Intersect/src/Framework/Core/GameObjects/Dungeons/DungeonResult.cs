@@ -67,7 +67,7 @@ public enum DungeonResult : byte
     /// </summary>
     DifficultyLocked = 12,
 
-    Invalid = InvalidDungeon,
+    Invalid = 13,
 
-    RoomFinished = RoomCleared,
+    RoomFinished = 14,
 }

@@ -13,11 +13,11 @@ public enum FurnitureCategory : byte
 
     Wall = 3,
 
-    Confort = Comfort,
+    Confort = 4,
 
-    Rangement = Storage,
+    Rangement = 5,
 
-    Decoration = Decor,
+    Decoration = 6,
 
-    Mur = Wall,
+    Mur = 7,
 }

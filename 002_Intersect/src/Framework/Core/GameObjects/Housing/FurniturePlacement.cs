@@ -13,11 +13,15 @@ public enum FurniturePlacement : byte
 
     Rug = 3,
 
+    // DecorationScreen labels the placement that HousingRules checks as Wall.
     Mur = Wall,
 
+    // DecorationScreen labels the placement that HousingRules checks as AgainstWall.
     ContreMur = AgainstWall,
 
+    // DecorationScreen labels the placement that HousingRules checks as Rug.
     Tapis = Rug,
 
+    // HouseWorld draws the wall pieces that HousingRules checks as Wall.
     WallItem = Wall,
 }

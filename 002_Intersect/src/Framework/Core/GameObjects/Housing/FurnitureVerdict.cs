@@ -19,13 +19,18 @@ public enum FurnitureVerdict : byte
 
     Occupied = 6,
 
+    // DecorationScreen reads the verdict that HousingRules gives as Ok.
     Allowed = Ok,
 
+    // Decoration reads the verdict that HousingRules gives as Ok.
     Clear = Ok,
 
+    // Houses words the verdict that HousingRules gives as OutsideRoom.
     Outside = OutsideRoom,
 
+    // Houses words the verdict that HousingRules gives as AgainstWallOnly.
     AgainstWall = AgainstWallOnly,
 
+    // Houses words the verdict that HousingRules gives as KeepEntranceFree.
     Entrance = KeepEntranceFree,
 }

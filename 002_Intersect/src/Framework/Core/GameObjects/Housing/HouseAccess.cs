@@ -20,7 +20,7 @@ public enum HouseAccess : byte
     /// </summary>
     Locked = 2,
 
-    Friends = FriendsAndGuild,
+    Friends = 5,
 
     Kick = 3,
 

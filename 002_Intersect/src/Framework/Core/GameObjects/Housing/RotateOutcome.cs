@@ -25,5 +25,6 @@ public enum RotateOutcome : byte
     /// </summary>
     Unmirrored = 3,
 
+    // Decoration words the outcome that HousingRules gives as NextVariant.
     Turned = NextVariant,
 }

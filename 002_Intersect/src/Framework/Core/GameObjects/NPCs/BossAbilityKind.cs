@@ -17,7 +17,7 @@ public enum BossAbilityKind : byte
 
     GoldRain = 5,
 
-    Rockfall = RockFall,
+    Rockfall = 15,
 
     Barrage = 6,
 

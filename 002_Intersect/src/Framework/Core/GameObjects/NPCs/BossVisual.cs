@@ -11,9 +11,10 @@ public enum BossVisual : byte
 
     Galvoria,
 
+    // Entities have the zero visual, Standard, which the client reads as Normal.
     Normal = Standard,
 
-    Colossus = GoldenColossus,
+    Colossus = 4,
 
     Histoire = 3,
 }

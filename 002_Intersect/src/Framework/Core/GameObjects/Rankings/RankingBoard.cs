@@ -19,8 +19,10 @@ public enum RankingBoard : byte
     /// <summary>The best times against one dungeon's boss.</summary>
     Boss = 10,
 
-    /// <summary>The names other windows give to the boards above.</summary>
+    // FenetreClassements asks for the board it labels Guilds (RankingsH.Guilds).
     Guild = Guilds,
+    // FenetreClassements labels it Heroes (RankingsH.Heroes), the board RankingRules reads as Heroes.
     Karma = Heroes,
+    // FenetreClassements labels it Feared (RankingsH.Feared).
     Shame = Feared,
 }

@@ -8,8 +8,10 @@ public enum RankingPeriod : byte
     Week = 0,
     AllTime = 1,
 
-    /// <summary>The names other windows give to the two periods.</summary>
+    // RankingRules rewards the weekly boards, which FenetreClassements asks for as Weekly.
     Current = Week,
+    // FenetreClassements labels it Week (RankingsH.Week).
     Weekly = Week,
+    // FenetreClassements labels it AllTime (RankingsH.AllTime).
     Global = AllTime,
 }

@@ -9,7 +9,7 @@ public enum TerrainKind : byte
 
     Prebuilt = 1,
 
-    Free = Buildable,
+    Free = 2,
 
-    Lot = Prebuilt,
+    Lot = 3,
 }
