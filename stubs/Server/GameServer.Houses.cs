@@ -30,6 +30,19 @@ public sealed partial class GameServer
 
     private JObject? Capsule(Guid id) => Data.Find(Kinds.Capsule, id);
 
+    /// <summary>
+    /// A plot of a map as its tiles lay it out: its name, its price and the size it covers.
+    /// </summary>
+    private (string Name, long Price, int Width, int Height) Plot(Guid mapId, Guid terrainId)
+    {
+        var tiles = MapOf(mapId)?.Attributes.Where(tile => tile.Value<string>("TerrainId") is { } id && Guid.TryParse(id, out var found) && found == terrainId).ToList() ?? [];
+        return tiles.Count == 0
+            ? (string.Empty, 0, 5, 5)
+            : (tiles[0].Value<string>("Name") ?? string.Empty, tiles[0].Value<long?>("Price") ?? 0,
+                tiles.Max(tile => tile.Value<int>("X")) - tiles.Min(tile => tile.Value<int>("X")) + 1,
+                tiles.Max(tile => tile.Value<int>("Y")) - tiles.Min(tile => tile.Value<int>("Y")) + 1);
+    }
+
     private void RegisterHouseHandlers()
     {
         Command("maisons", "renvoie l'état des maisons", (session, _) => SendHouseStates(session));
@@ -75,10 +88,11 @@ public sealed partial class GameServer
     private HouseInteriorPacket Interior(Session session, House house)
     {
         var capsule = Capsule(house.State.CapsuleId);
+        var plot = Plot(house.State.MapId, house.State.TerrainId);
         return new HouseInteriorPacket
         {
             HouseId = house.State.HouseId,
-            MapId = house.State.MapId,
+            MapId = Guid.TryParse(capsule?.Value<string>("InteriorMapId"), out var room) ? room : house.State.MapId,
             CapsuleId = house.State.CapsuleId,
             OwnerId = house.State.OwnerId,
             OwnerName = house.State.OwnerName,
@@ -86,19 +100,19 @@ public sealed partial class GameServer
             IsOwner = house.State.OwnerId == session.Character!.Id,
             Furniture = house.Furniture.ToArray(),
             Visitors = [],
-            TerrainName = MapOf(house.State.MapId)?.Name ?? string.Empty,
+            TerrainName = plot.Name,
             ResalePrice = (capsule?.Value<long?>("Price") ?? 0) / 2,
             CanUpgrade = Data.Of(Kinds.Capsule).Any(other => (other.Value<long?>("Price") ?? 0) > (capsule?.Value<long?>("Price") ?? 0)),
-            TerrainWidth = capsule?.Value<int?>("Width") ?? 5,
-            TerrainHeight = capsule?.Value<int?>("Height") ?? 5,
+            TerrainWidth = plot.Width,
+            TerrainHeight = plot.Height,
             OffsetX = house.State.OffsetX,
             OffsetY = house.State.OffsetY,
         };
     }
 
     /// <summary>
-    /// A free plot becomes the player's house for the price of its capsule (the cheapest when none
-    /// is chosen).
+    /// A free plot becomes the player's house for the price of the plot and of its capsule (the
+    /// cheapest when none is chosen).
     /// </summary>
     private void OnHouseBuy(Session session, HouseBuyPacket packet)
     {
@@ -124,7 +138,7 @@ public sealed partial class GameServer
             return;
         }
 
-        var price = capsule.Value<long?>("Price") ?? 0;
+        var price = Math.Max(0, Plot(packet.MapId, packet.TerrainId).Price) + (capsule.Value<long?>("Price") ?? 0);
         if (character.Zeni < price)
         {
             HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.NotEnoughZeni, capsule.Value<string>("Name") ?? string.Empty, price);
@@ -138,7 +152,7 @@ public sealed partial class GameServer
                 State = new HouseStateInfo
                 {
                     HouseId = Guid.NewGuid(), MapId = packet.MapId, TerrainId = packet.TerrainId, CapsuleId = GameData.IdOf(capsule), OwnerId = character.Id,
-                    OwnerName = character.Name, Access = HouseAccess.FriendsAndGuild, MayEnter = true, OffsetX = Math.Max(0, packet.OffsetX),
+                    OwnerName = character.Name, Access = HouseAccess.Friends, MayEnter = true, OffsetX = Math.Max(0, packet.OffsetX),
                     OffsetY = Math.Max(0, packet.OffsetY),
                 },
             }
@@ -166,7 +180,7 @@ public sealed partial class GameServer
             return;
         }
 
-        if (!owner && house.State.Access == HouseAccess.FriendsAndGuild &&
+        if (!owner && house.State.Access == HouseAccess.Friends &&
             !session.Character.Friends.Contains(house.State.OwnerName, StringComparer.OrdinalIgnoreCase))
         {
             HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.FriendsOnly, house.State.OwnerName);
