@@ -31,21 +31,49 @@ public sealed partial class GameServer
     private JObject? Capsule(Guid id) => Data.Find(Kinds.Capsule, id);
 
     /// <summary>
-    /// A plot of a map as its tiles lay it out: its name, its price and the size it covers.
+    /// A plot of a map as its tiles lay it out: its name, its price and the area it covers.
     /// </summary>
-    private (string Name, long Price, int Width, int Height) Plot(Guid mapId, Guid terrainId)
+    private (string Name, long Price, int X, int Y, int Width, int Height) Plot(Guid mapId, Guid terrainId)
     {
         var tiles = MapOf(mapId)?.Attributes.Where(tile => tile.Value<string>("TerrainId") is { } id && Guid.TryParse(id, out var found) && found == terrainId).ToList() ?? [];
-        return tiles.Count == 0
-            ? (string.Empty, 0, 5, 5)
-            : (tiles[0].Value<string>("Name") ?? string.Empty, tiles[0].Value<long?>("Price") ?? 0,
-                tiles.Max(tile => tile.Value<int>("X")) - tiles.Min(tile => tile.Value<int>("X")) + 1,
-                tiles.Max(tile => tile.Value<int>("Y")) - tiles.Min(tile => tile.Value<int>("Y")) + 1);
+        if (tiles.Count == 0)
+        {
+            return (string.Empty, 0, 0, 0, 5, 5);
+        }
+
+        var (x, y) = (tiles.Min(tile => tile.Value<int>("X")), tiles.Min(tile => tile.Value<int>("Y")));
+        return (tiles[0].Value<string>("Name") ?? string.Empty, tiles[0].Value<long?>("Price") ?? 0, x, y,
+            tiles.Max(tile => tile.Value<int>("X")) - x + 1, tiles.Max(tile => tile.Value<int>("Y")) - y + 1);
+    }
+
+    /// <summary>
+    /// The house each player last stepped into, which the way out leads back to.
+    /// </summary>
+    private readonly Dictionary<Guid, House> _visits = [];
+
+    /// <summary>
+    /// Out of the house: back in front of its door, the interior closed.
+    /// </summary>
+    private void LeaveHouse(Session session)
+    {
+        if (!_visits.Remove(session.Character!.Id, out var house))
+        {
+            return;
+        }
+
+        var plot = Plot(house.State.MapId, house.State.TerrainId);
+        var capsule = Capsule(house.State.CapsuleId);
+        Send(session, new HouseInteriorPacket());
+        Warp(
+            session, house.State.MapId, plot.X + house.State.OffsetX + (capsule?.Value<int?>("DoorX") ?? 0),
+            plot.Y + house.State.OffsetY + (capsule?.Value<int?>("Height") ?? 0)
+        );
     }
 
     private void RegisterHouseHandlers()
     {
         Command("maisons", "renvoie l'état des maisons", (session, _) => SendHouseStates(session));
+        Command("sortir", "sortir de la maison (la case sous sa pièce)", (session, _) => LeaveHouse(session));
         Command("toc", "quelqu'un frappe à votre porte", (session, _) =>
         {
             var visitor = People.FirstOrDefault(person => person.Id != session.Character!.Id && person.Online);
@@ -56,7 +84,7 @@ public sealed partial class GameServer
         On<HouseSetAccessPacket>(OnHouseSetAccess);
         On<HouseShowOutPacket>((session, _) => HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.ShownOut));
         On<HouseKnockAnswerPacket>((session, packet) =>
-            HouseResult(session, packet.Open ? Framework.Core.GameObjects.Housing.HouseResult.DoorOpened : Framework.Core.GameObjects.Housing.HouseResult.NobodyAnswers));
+            HouseResult(session, packet.Open ? Framework.Core.GameObjects.Housing.HouseResult.DoorOpened : Framework.Core.GameObjects.Housing.HouseResult.NobodyHome));
         On<HouseFurniturePlacePacket>(OnFurniturePlace);
         On<HouseFurnitureStorePacket>(OnFurnitureStore);
         On<HouseFurnitureUsePacket>((session, _) => HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Slept));
@@ -122,19 +150,19 @@ public sealed partial class GameServer
             : Data.Of(Kinds.Capsule).OrderBy(other => other.Value<long?>("Price") ?? 0).FirstOrDefault();
         if (HouseOf(session) != null)
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.AlreadyOwner);
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.AlreadyOwned);
             return;
         }
 
         if (Houses.Any(house => house.State.MapId == packet.MapId && house.State.TerrainId == packet.TerrainId))
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.TerrainTaken);
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.AreaTaken);
             return;
         }
 
         if (capsule == null)
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.InvalidTerrain);
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.NotPlotted);
             return;
         }
 
@@ -169,25 +197,28 @@ public sealed partial class GameServer
     {
         if (Houses.FirstOrDefault(house => house.State.MapId == packet.MapId && house.State.TerrainId == packet.TerrainId) is not { } house)
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.InvalidTerrain);
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.NotPlotted);
             return;
         }
 
         var owner = house.State.OwnerId == session.Character!.Id;
-        if (!owner && house.State.Access == HouseAccess.Locked)
+        if (!owner && (house.State.Access == HouseAccess.Locked || house.State.Access == HouseAccess.Friends &&
+                !session.Character.Friends.Contains(house.State.OwnerName, StringComparer.OrdinalIgnoreCase)))
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Locked, house.State.OwnerName);
-            return;
-        }
+            // Who may not step in knocks: the owner hears it when in the game.
+            if (SessionOf(house.State.OwnerId) is not { } host)
+            {
+                HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.OwnerAway, house.State.OwnerName);
+                return;
+            }
 
-        if (!owner && house.State.Access == HouseAccess.Friends &&
-            !session.Character.Friends.Contains(house.State.OwnerName, StringComparer.OrdinalIgnoreCase))
-        {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.FriendsOnly, house.State.OwnerName);
+            Send(host, new HouseKnockPacket { VisitorId = session.Character.Id, VisitorName = session.Character.Name });
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.KnockSent, house.State.OwnerName);
             return;
         }
 
         Send(session, Interior(session, house));
+        _visits[session.Character.Id] = house;
         if (Capsule(house.State.CapsuleId) is { } capsule && Guid.TryParse(capsule.Value<string>("InteriorMapId"), out var interior) && MapOf(interior) != null)
         {
             Warp(session, interior, capsule.Value<int>("InteriorX"), capsule.Value<int>("InteriorY"));
@@ -215,7 +246,7 @@ public sealed partial class GameServer
     {
         if (HouseOf(session) is not { } house)
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.CannotDecorate);
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.NotDecoratable);
             return;
         }
 
@@ -238,7 +269,7 @@ public sealed partial class GameServer
             var slot = Array.FindIndex(session.Character!.Inventory, slot => slot.ItemId == packet.ItemId && slot.Quantity > 0);
             if (!TakeItem(session, slot, 1))
             {
-                HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.FurnitureRefused);
+                HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.CannotPlace);
                 return;
             }
 
@@ -273,7 +304,7 @@ public sealed partial class GameServer
 
         if (packet.FurnitureId == Guid.Empty)
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.StoredAll);
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.PackedAll);
         }
 
         Send(session, Interior(session, house));
@@ -296,6 +327,11 @@ public sealed partial class GameServer
         Houses.Remove(house);
         Earn(session, refund);
         HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Sold, string.Empty, refund);
+        if (_visits.TryGetValue(session.Character!.Id, out var inside) && inside == house)
+        {
+            LeaveHouse(session);
+        }
+
         SendHouseStatesToAll();
     }
 
@@ -316,7 +352,7 @@ public sealed partial class GameServer
 
         house.State.CapsuleId = packet.CapsuleId;
         (house.State.OffsetX, house.State.OffsetY) = (Math.Max(0, packet.OffsetX), Math.Max(0, packet.OffsetY));
-        HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Upgraded, capsule.Value<string>("Name") ?? string.Empty, difference);
+        HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Upgraded, capsule.Value<string>("Name") ?? string.Empty);
         Send(session, Interior(session, house));
         SendHouseStatesToAll();
     }

@@ -57,6 +57,26 @@ public sealed class HeritageTests : IDisposable
     }
 
     [Fact]
+    public void Each_strike_the_server_sends_is_drawn_posed_weighed_and_heard_as_its_own_kind()
+    {
+        // The server's byte carries the seven strikes, 1 to 7: each part of the client knows them under its own names.
+        string[] bandes = ["direct", "crochet", "souffle", "langues", "pied", "fauche", "fauche"];
+        for (byte octet = 1; octet <= 7; octet++)
+        {
+            var coup = (CoupHeritage)octet;
+            var pied = coup == CoupHeritage.CoupDePied;
+            Assert.True(Heritage.Coups.DessinDe(coup, out var dessin));
+            Assert.Equal(bandes[octet - 1], dessin.Bande);
+            Assert.NotNull(Heritage.Image(coup, 200, 300, 0, Heritage.ImagesDUnePlanche));
+            Assert.Equal(pied ? CombatFeedback.Poids.Final : CombatFeedback.Poids.Coup, CombatFeedback.PoidsDuCoup(coup));
+            Assert.Equal(pied ? "strongcoup.wav" : "coup.wav", Heritage.Son.FichierDuCoup(coup));
+        }
+
+        // A name that is none of the seven stands apart: only the forward strike weighs as a critical one.
+        Assert.Equal(CombatFeedback.Poids.Critique, CombatFeedback.PoidsDuCoup(CoupHeritage.Avant));
+    }
+
+    [Fact]
     public void A_direct_shows_its_wind_up_strike_follow_through_and_return_frames()
     {
         // Direct: impact at 60 ms, held 100 ms; over 300 ms it returns at 160 and turns back at 230.
