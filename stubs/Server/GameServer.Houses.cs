@@ -84,7 +84,11 @@ public sealed partial class GameServer
         On<HouseSetAccessPacket>(OnHouseSetAccess);
         On<HouseShowOutPacket>((session, _) => HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.ShownOut));
         On<HouseKnockAnswerPacket>((session, packet) =>
-            HouseResult(session, packet.Open ? Framework.Core.GameObjects.Housing.HouseResult.DoorOpened : Framework.Core.GameObjects.Housing.HouseResult.NobodyHome));
+            HouseResult(
+                SessionOf(packet.VisitorId) ?? session,
+                packet.Open ? Framework.Core.GameObjects.Housing.HouseResult.DoorOpened : Framework.Core.GameObjects.Housing.HouseResult.NobodyHome,
+                session.Character!.Name
+            ));
         On<HouseFurniturePlacePacket>(OnFurniturePlace);
         On<HouseFurnitureStorePacket>(OnFurnitureStore);
         On<HouseFurnitureUsePacket>((session, _) => HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Slept));
