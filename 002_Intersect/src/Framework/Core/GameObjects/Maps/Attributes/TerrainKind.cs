@@ -11,5 +11,6 @@ public enum TerrainKind : byte
 
     Free = 2,
 
-    Lot = 3,
+    // Houses.cs buys "unheld lots without a house": the plot that can be built on.
+    Lot = Buildable,
 }
