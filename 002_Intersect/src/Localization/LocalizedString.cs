@@ -23,7 +23,8 @@ public class LocalizedString
             .Distinct()
             .Count();
 
-    public static implicit operator string(LocalizedString? str) => str?._value ?? string.Empty;
+    /// <summary>No text stays no text: a null string, which the windows tell from an empty one.</summary>
+    public static implicit operator string(LocalizedString? str) => str?._value;
 
     public static explicit operator LocalizedString(string str) => new(str);
 

@@ -90,6 +90,23 @@ public sealed class LawTests : IDisposable
     }
 
     [Fact]
+    public void AnOpenRedRibbonContractIsTakenFromItsPoster()
+    {
+        PacketHandler.HandlePacket(new RubanRougePacket
+        {
+            Reputation = 150,
+            Contracts = [new RibbonContractEntryPacket { Key = "contrebande-1", Kind = RibbonContractKind.Smuggling, Grade = 1, Online = true }],
+        });
+        _game.Wait(50);
+        var take = Named(RubanRougeWindow.Current!, "ContractButton");
+        Assert.Equal(("Prendre", false), (take.Text, take.IsDisabled));
+
+        _game.Click(take);
+        var taken = _game.Sent<RibbonContractPacket>();
+        Assert.Equal(("contrebande-1", true), (taken.Key, taken.Take));
+    }
+
+    [Fact]
     public void DetentionShowsItsSentenceAndTheBailIsPaidOnlyWithTheMoneyForIt()
     {
         PacketHandler.HandlePacket(new HellStatusPacket(90_000, 2500, DetentionPlace.Hell));
