@@ -119,14 +119,14 @@ public sealed partial class GameServer
     }
 
     /// <summary>
-    /// The guard is let down: the player may strike and vanish again.
+    /// The guard is let down, whole again: the player may strike and vanish again.
     /// </summary>
     private void ReleaseGuard(Session session)
     {
         var character = session.Character!;
         if (_guards.Remove(character.Id))
         {
-            Send(session, new GuardPacket(character.Id, false, 60, GuardEvent.Released, Guid.Empty, 0));
+            Send(session, new GuardPacket(character.Id, false, 100, GuardEvent.Released, Guid.Empty, 0));
         }
     }
 
