@@ -69,10 +69,10 @@ public sealed partial class GameServer
             var character = session.Character!;
             Send(
                 session,
-                new KiClashPacket(character.MapId, character.X, character.Y - 2, Guid.NewGuid(), 0, Guid.NewGuid(), 0, (KiClashOutcome)Random.Next(3), 1.5f)
+                new KiClashPacket(character.MapId, character.X, character.Y - 2, Guid.NewGuid(), 0, Guid.NewGuid(), 0, new[] { KiClashOutcome.Tie, KiClashOutcome.FirstStronger, KiClashOutcome.SecondStronger }[Random.Next(3)], 1.5f)
             );
         });
-        Command("echange", "/echange EVENEMENT : un échange de coups (Sonne, Choc, ClashDebut...)", (session, argument) =>
+        Command("echange", "/echange EVENEMENT : un échange de coups (Protection, Clash, DebutDuClash...)", (session, argument) =>
         {
             if (!Enum.TryParse<EchangeEvent>(argument, true, out var evenement))
             {
@@ -89,7 +89,7 @@ public sealed partial class GameServer
             character.FlightMode = landing ? FlightMode.None : FlightMode.Ki;
             SendToMap(
                 character.MapId,
-                new EntityFlightPacket(character.Id, character.MapId, character.X, character.Y, character.FlightMode, landing ? FlightEvent.Land : FlightEvent.TakeOff, 0)
+                new EntityFlightPacket(character.Id, character.MapId, character.X, character.Y, character.FlightMode, landing ? FlightEvent.Land : FlightEvent.Cloud, 0)
             );
         });
         Command("alerte", "un PNJ proche prépare un coup imparable", (session, _) =>
@@ -170,7 +170,7 @@ public sealed partial class GameServer
         var toY = Math.Clamp(character.Y + packet.SensY * 2, 0, (map?.Height ?? 26) - 1);
         var vanish = new VanishPacket(
             character.Id,
-            VanishEvent.Started,
+            VanishEvent.Cast,
             Guid.Empty,
             (byte)character.X,
             (byte)character.Y,

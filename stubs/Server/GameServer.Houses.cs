@@ -30,9 +30,50 @@ public sealed partial class GameServer
 
     private JObject? Capsule(Guid id) => Data.Find(Kinds.Capsule, id);
 
+    /// <summary>
+    /// A plot of a map as its tiles lay it out: its name, its price and the area it covers.
+    /// </summary>
+    private (string Name, long Price, int X, int Y, int Width, int Height) Plot(Guid mapId, Guid terrainId)
+    {
+        var tiles = MapOf(mapId)?.Attributes.Where(tile => tile.Value<string>("TerrainId") is { } id && Guid.TryParse(id, out var found) && found == terrainId).ToList() ?? [];
+        if (tiles.Count == 0)
+        {
+            return (string.Empty, 0, 0, 0, 5, 5);
+        }
+
+        var (x, y) = (tiles.Min(tile => tile.Value<int>("X")), tiles.Min(tile => tile.Value<int>("Y")));
+        return (tiles[0].Value<string>("Name") ?? string.Empty, tiles[0].Value<long?>("Price") ?? 0, x, y,
+            tiles.Max(tile => tile.Value<int>("X")) - x + 1, tiles.Max(tile => tile.Value<int>("Y")) - y + 1);
+    }
+
+    /// <summary>
+    /// The house each player last stepped into, which the way out leads back to.
+    /// </summary>
+    private readonly Dictionary<Guid, House> _visits = [];
+
+    /// <summary>
+    /// Out of the house: back in front of its door, the interior closed.
+    /// </summary>
+    private void LeaveHouse(Session session)
+    {
+        if (!_visits.Remove(session.Character!.Id, out var house))
+        {
+            return;
+        }
+
+        var plot = Plot(house.State.MapId, house.State.TerrainId);
+        var capsule = Capsule(house.State.CapsuleId);
+        Send(session, new HouseInteriorPacket());
+        Warp(
+            session, house.State.MapId, plot.X + house.State.OffsetX + (capsule?.Value<int?>("DoorX") ?? 0),
+            plot.Y + house.State.OffsetY + (capsule?.Value<int?>("Height") ?? 0)
+        );
+    }
+
     private void RegisterHouseHandlers()
     {
         Command("maisons", "renvoie l'état des maisons", (session, _) => SendHouseStates(session));
+        Command("sortir", "sortir de la maison (la case sous sa pièce)", (session, _) => LeaveHouse(session));
         Command("toc", "quelqu'un frappe à votre porte", (session, _) =>
         {
             var visitor = People.FirstOrDefault(person => person.Id != session.Character!.Id && person.Online);
@@ -45,7 +86,7 @@ public sealed partial class GameServer
         On<HouseKnockAnswerPacket>((session, packet) =>
             HouseResult(
                 SessionOf(packet.VisitorId) ?? session,
-                packet.Open ? Framework.Core.GameObjects.Housing.HouseResult.DoorOpened : Framework.Core.GameObjects.Housing.HouseResult.NobodyAnswers,
+                packet.Open ? Framework.Core.GameObjects.Housing.HouseResult.DoorOpened : Framework.Core.GameObjects.Housing.HouseResult.NobodyHome,
                 session.Character!.Name
             ));
         On<HouseFurniturePlacePacket>(OnFurniturePlace);
@@ -79,10 +120,11 @@ public sealed partial class GameServer
     private HouseInteriorPacket Interior(Session session, House house)
     {
         var capsule = Capsule(house.State.CapsuleId);
+        var plot = Plot(house.State.MapId, house.State.TerrainId);
         return new HouseInteriorPacket
         {
             HouseId = house.State.HouseId,
-            MapId = house.State.MapId,
+            MapId = Guid.TryParse(capsule?.Value<string>("InteriorMapId"), out var room) ? room : house.State.MapId,
             CapsuleId = house.State.CapsuleId,
             OwnerId = house.State.OwnerId,
             OwnerName = house.State.OwnerName,
@@ -90,19 +132,19 @@ public sealed partial class GameServer
             IsOwner = house.State.OwnerId == session.Character!.Id,
             Furniture = house.Furniture.ToArray(),
             Visitors = [],
-            TerrainName = MapOf(house.State.MapId)?.Name ?? string.Empty,
+            TerrainName = plot.Name,
             ResalePrice = (capsule?.Value<long?>("Price") ?? 0) / 2,
             CanUpgrade = Data.Of(Kinds.Capsule).Any(other => (other.Value<long?>("Price") ?? 0) > (capsule?.Value<long?>("Price") ?? 0)),
-            TerrainWidth = capsule?.Value<int?>("Width") ?? 5,
-            TerrainHeight = capsule?.Value<int?>("Height") ?? 5,
+            TerrainWidth = plot.Width,
+            TerrainHeight = plot.Height,
             OffsetX = house.State.OffsetX,
             OffsetY = house.State.OffsetY,
         };
     }
 
     /// <summary>
-    /// A free plot becomes the player's house for the price of its capsule (the cheapest when none
-    /// is chosen).
+    /// A free plot becomes the player's house for the price of the plot and of its capsule (the
+    /// cheapest when none is chosen).
     /// </summary>
     private void OnHouseBuy(Session session, HouseBuyPacket packet)
     {
@@ -112,23 +154,23 @@ public sealed partial class GameServer
             : Data.Of(Kinds.Capsule).OrderBy(other => other.Value<long?>("Price") ?? 0).FirstOrDefault();
         if (HouseOf(session) != null)
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.AlreadyOwner);
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.AlreadyOwned);
             return;
         }
 
         if (Houses.Any(house => house.State.MapId == packet.MapId && house.State.TerrainId == packet.TerrainId))
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.TerrainTaken);
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.AreaTaken);
             return;
         }
 
         if (capsule == null)
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.InvalidTerrain);
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.NotPlotted);
             return;
         }
 
-        var price = capsule.Value<long?>("Price") ?? 0;
+        var price = Math.Max(0, Plot(packet.MapId, packet.TerrainId).Price) + (capsule.Value<long?>("Price") ?? 0);
         if (character.Zeni < price)
         {
             HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.NotEnoughZeni, capsule.Value<string>("Name") ?? string.Empty, price);
@@ -142,7 +184,7 @@ public sealed partial class GameServer
                 State = new HouseStateInfo
                 {
                     HouseId = Guid.NewGuid(), MapId = packet.MapId, TerrainId = packet.TerrainId, CapsuleId = GameData.IdOf(capsule), OwnerId = character.Id,
-                    OwnerName = character.Name, Access = HouseAccess.FriendsAndGuild, MayEnter = true, OffsetX = Math.Max(0, packet.OffsetX),
+                    OwnerName = character.Name, Access = HouseAccess.Friends, MayEnter = true, OffsetX = Math.Max(0, packet.OffsetX),
                     OffsetY = Math.Max(0, packet.OffsetY),
                 },
             }
@@ -159,25 +201,28 @@ public sealed partial class GameServer
     {
         if (Houses.FirstOrDefault(house => house.State.MapId == packet.MapId && house.State.TerrainId == packet.TerrainId) is not { } house)
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.InvalidTerrain);
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.NotPlotted);
             return;
         }
 
         var owner = house.State.OwnerId == session.Character!.Id;
-        if (!owner && house.State.Access == HouseAccess.Locked)
+        if (!owner && (house.State.Access == HouseAccess.Locked || house.State.Access == HouseAccess.Friends &&
+                !session.Character.Friends.Contains(house.State.OwnerName, StringComparer.OrdinalIgnoreCase)))
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Locked, house.State.OwnerName);
-            return;
-        }
+            // Who may not step in knocks: the owner hears it when in the game.
+            if (SessionOf(house.State.OwnerId) is not { } host)
+            {
+                HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.OwnerAway, house.State.OwnerName);
+                return;
+            }
 
-        if (!owner && house.State.Access == HouseAccess.FriendsAndGuild &&
-            !session.Character.Friends.Contains(house.State.OwnerName, StringComparer.OrdinalIgnoreCase))
-        {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.FriendsOnly, house.State.OwnerName);
+            Send(host, new HouseKnockPacket { VisitorId = session.Character.Id, VisitorName = session.Character.Name });
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.KnockSent, house.State.OwnerName);
             return;
         }
 
         Send(session, Interior(session, house));
+        _visits[session.Character.Id] = house;
         if (Capsule(house.State.CapsuleId) is { } capsule && Guid.TryParse(capsule.Value<string>("InteriorMapId"), out var interior) && MapOf(interior) != null)
         {
             Warp(session, interior, capsule.Value<int>("InteriorX"), capsule.Value<int>("InteriorY"));
@@ -205,7 +250,7 @@ public sealed partial class GameServer
     {
         if (HouseOf(session) is not { } house)
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.CannotDecorate);
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.NotDecoratable);
             return;
         }
 
@@ -228,7 +273,7 @@ public sealed partial class GameServer
             var slot = Array.FindIndex(session.Character!.Inventory, slot => slot.ItemId == packet.ItemId && slot.Quantity > 0);
             if (!TakeItem(session, slot, 1))
             {
-                HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.FurnitureRefused);
+                HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.CannotPlace);
                 return;
             }
 
@@ -263,7 +308,7 @@ public sealed partial class GameServer
 
         if (packet.FurnitureId == Guid.Empty)
         {
-            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.StoredAll);
+            HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.PackedAll);
         }
 
         Send(session, Interior(session, house));
@@ -286,6 +331,11 @@ public sealed partial class GameServer
         Houses.Remove(house);
         Earn(session, refund);
         HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Sold, string.Empty, refund);
+        if (_visits.TryGetValue(session.Character!.Id, out var inside) && inside == house)
+        {
+            LeaveHouse(session);
+        }
+
         SendHouseStatesToAll();
     }
 
@@ -306,7 +356,7 @@ public sealed partial class GameServer
 
         house.State.CapsuleId = packet.CapsuleId;
         (house.State.OffsetX, house.State.OffsetY) = (Math.Max(0, packet.OffsetX), Math.Max(0, packet.OffsetY));
-        HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Upgraded, capsule.Value<string>("Name") ?? string.Empty, difference);
+        HouseResult(session, Framework.Core.GameObjects.Housing.HouseResult.Upgraded, capsule.Value<string>("Name") ?? string.Empty);
         Send(session, Interior(session, house));
         SendHouseStatesToAll();
     }

@@ -370,7 +370,7 @@ public sealed partial class GameServer
         var now = DateTime.UtcNow.Ticks;
         switch (packet.Action)
         {
-            case AuctionHouseAction.CreateListing:
+            case AuctionHouseAction.Create:
                 var itemId = packet.InventorySlot >= 0 && packet.InventorySlot < character.Inventory.Length ? character.Inventory[packet.InventorySlot].ItemId : Guid.Empty;
                 // The price typed is the unit price; the listing's is the lot's.
                 if (packet.Price > 0 && TakeItem(session, packet.InventorySlot, Math.Max(1, packet.Quantity)))
@@ -385,7 +385,7 @@ public sealed partial class GameServer
                 }
 
                 break;
-            case AuctionHouseAction.BuyListing:
+            case AuctionHouseAction.Buy:
                 if (Auction.Listings.FirstOrDefault(listing => listing.Id == packet.ListingId && listing.SellerId != character.Id) is { } bought &&
                     character.Zeni >= bought.Price && GiveItem(session, bought.ItemId, bought.Quantity))
                 {
@@ -401,7 +401,7 @@ public sealed partial class GameServer
                 }
 
                 break;
-            case AuctionHouseAction.CancelListing:
+            case AuctionHouseAction.Cancel:
                 if (Auction.Listings.FirstOrDefault(listing => listing.Id == packet.ListingId && listing.SellerId == character.Id) is { } cancelled &&
                     GiveItem(session, cancelled.ItemId, cancelled.Quantity))
                 {
