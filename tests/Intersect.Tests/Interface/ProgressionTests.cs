@@ -88,7 +88,7 @@ public sealed class ProgressionTests : IDisposable
     }
 
     [Fact]
-    public void AnAchievementJustEarnedIsAnnouncedButAGoldenCapsuleLeavesItToItsChain()
+    public void AnAchievementJustEarnedIsAnnouncedButAGoldenCapsuleLeavesItToItsChainAndTheBannerIsWhatTheGameReports()
     {
         PacketHandler.HandlePacket(new AchievementsPacket
         {
@@ -102,10 +102,13 @@ public sealed class ProgressionTests : IDisposable
         PacketHandler.HandlePacket(new AchievementUnlockedPacket("capsule-1", "Première capsule", 5));
         _game.Wait(100);
         Assert.False(Annonces.EstAffichee);
+        Assert.False(_game.Game.IsAnnouncementShowing);
 
         PacketHandler.HandlePacket(new AchievementUnlockedPacket("pecheur", "Premier poisson", 5));
         _game.Wait(400);
         Assert.True(Annonces.EstAffichee);
+        // The quest arrow keeps clear of the banner that the game interface reports.
+        Assert.True(_game.Game.IsAnnouncementShowing);
         Assert.Contains("PREMIER POISSON", _game.Drawn());
     }
 }

@@ -30,7 +30,7 @@ public sealed partial class GameInterface : IInterfaceOwner, IDisposable
     public bool ChatFocussed => Chatbox?.IsFocussed ?? false;
 
     /// <summary>A banner of the announcements is on screen.</summary>
-    public bool IsAnnouncementShowing => false;
+    public bool IsAnnouncementShowing => Annonces?.IsShowing ?? false;
 
     /// <summary>Creates the HUD: the panels that stay on screen through the game.</summary>
     private void CreateHud()
