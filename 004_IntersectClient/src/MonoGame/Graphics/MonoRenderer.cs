@@ -18,7 +18,8 @@ namespace Intersect.Client.MonoGame.Graphics;
 /// <para>
 /// Coordinates: on the screen they go through the view (its origin taken off, then scaled by
 /// <see cref="Scale"/>); into a render texture they are already relative to the view and are only
-/// scaled. Text drawn "at the view" has the view's origin added first.
+/// scaled. World text given a viewport is placed from the view's origin, which is added first;
+/// world text with none is at its world position.
 /// </para>
 /// </summary>
 public class MonoRenderer : GameRenderer
@@ -200,7 +201,7 @@ public class MonoRenderer : GameRenderer
             return;
         }
 
-        if (worldPos && renderTexture == null)
+        if (worldPos && renderTexture == null && viewport != null)
         {
             x += _view.X;
             y += _view.Y;
