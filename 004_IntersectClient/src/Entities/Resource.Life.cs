@@ -9,6 +9,8 @@ public partial class Resource
     public override bool Update()
     {
         var vivante = base.Update();
+        // Survolée sur son image, pas sur le cadre d'une planche d'entité.
+        SurvolerLeCoinDePeche();
         if (_epuisee is { } avant && avant != IsDead)
         {
             if (IsDead)

@@ -1,6 +1,8 @@
 using System.Text;
 using Intersect.Client.Core.Controls;
+using Intersect.Client.Core;
 using Intersect.Client.Entities;
+using Intersect.Client.Entities.Events;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.General;
@@ -153,6 +155,30 @@ public sealed class JoinsTests : IDisposable
         // A walking key gives it up.
         Frame(false, Keys.Up);
         Assert.False(_me.RecolteDejaEnCours);
+    }
+
+    [Fact]
+    public void A_click_goes_to_the_tree_drawn_under_the_pointer_and_the_action_key_to_the_event_in_front()
+    {
+        var moine = new Event(Guid.NewGuid(), _here) { X = 6, Y = 5 };
+        MapInstance.Get(_here)!.AddEvent(moine.Id, moine);
+        var tree = (Resource)Npc(9, 3, type: EntityType.Resource);
+        tree.Texture = new BlankTexture("arbre", 64, 96);
+        var view = Graphics.CurrentView;
+        // The pointer, at the screen's corner, on the tree's crown: far above the frame-sized box at its foot.
+        Graphics.CurrentView = new FloatRect(tree.RenderDestination.X + 32, tree.RenderDestination.Y + 10, 1280, 720);
+        moine.Update();
+        tree.Update();
+        Graphics.CurrentView = view;
+        Assert.True(tree.IsHovered);
+
+        // The action key goes to the event in front: no strike.
+        Frame(false, Keys.E);
+        Assert.False(_me.IsAttacking);
+
+        Frame(false);
+        Frame(true);
+        Assert.Equal(tree.Id, _me.RecolteAuClic);
     }
 
     [Fact]
