@@ -271,7 +271,8 @@ public partial class Player
 
     /// <summary>
     /// Un appui sur la touche d'attaque. Pendant un geste, l'appui attend sa fin. Sinon le coup part vers la
-    /// cible : celui que les touches demandent dans la série quand les Arts de bataille sont actifs.
+    /// cible : celui que les touches demandent dans la série quand les Arts de bataille sont actifs ; lourd
+    /// avec la touche de l'attaque lourde tenue.
     /// </summary>
     private void Frapper(long now)
     {
@@ -304,7 +305,7 @@ public partial class Player
             ResetSpriteFrame();
             Tourner(cible);
             CombatAudio.Swing(this);
-            PacketSender.SendAttack(cible?.Id ?? Guid.Empty);
+            PacketSender.SendAttack(cible?.Id ?? Guid.Empty, Controls.IsGameControlPressed(Control.AttackInteractModifier));
             if (cible != null)
             {
                 CombatFeedback.OnLocalStrike(cible, duree);
@@ -331,7 +332,7 @@ public partial class Player
         _rangAvant = _rang;
         Jouer(cible, coup, rang, 0, HeritageRegles.DureeClient(coup, CalculateAttackTime()));
         Tourner(cible);
-        PacketSender.SendAttack(cible.Id, coup: (byte)coup);
+        PacketSender.SendAttack(cible.Id, Controls.IsGameControlPressed(Control.AttackInteractModifier), coup: (byte)coup);
         Heritage.Lancer(this, cible, coup);
     }
 

@@ -25,6 +25,9 @@ public partial class Player
     /// <summary>La touche du bond était tenue à l'image d'avant : seul l'appui compte.</summary>
     private bool _bondTenu;
 
+    /// <summary>La touche pour se retourner était tenue à l'image d'avant.</summary>
+    private bool _retourTenu;
+
     partial void OnKiLocalUpdated(long now)
     {
         // Le sprint suit sa touche, et le serveur le sait à chaque changement.
@@ -47,6 +50,17 @@ public partial class Player
         }
 
         _bondTenu = bondit;
+
+        // Se retourner : à l'appui de sa touche, le joueur fait face à l'autre sens, et le dit au serveur.
+        var retourne = Controls.IsGameControlPressed(Control.TurnAround);
+        if (retourne && !_retourTenu && !IsBusy && !IsDying && DirectionFacing != Direction.None)
+        {
+            var (dx, dy) = Delta(DirectionFacing);
+            DirectionFacing = DirectionOf(-dx, -dy);
+            PacketSender.SendDirection(DirectionFacing);
+        }
+
+        _retourTenu = retourne;
         SprintDust.Observe(this, SprintSkid.Observe(this));
 
         // Le tir de Makankosappo chargé suit le pointeur.

@@ -13,7 +13,9 @@ using Intersect.Config;
 using Intersect.Enums;
 using Intersect.Framework.Core;
 using Intersect.Framework.Core.Entities;
+using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
+using Intersect.Tests.Interface;
 using Xunit;
 using Keys = Intersect.Client.Framework.GenericClasses.Keys;
 
@@ -179,6 +181,24 @@ public sealed class JoinsTests : IDisposable
         Frame(false);
         Frame(true);
         Assert.Equal(tree.Id, _me.RecolteAuClic);
+    }
+
+    [Fact]
+    public void The_turn_key_faces_the_player_the_other_way_and_the_heavy_key_with_the_attack_key_strikes_heavy()
+    {
+        using var server = new TestClient();
+        server.Connect();
+        Globals.InputManager = _input;
+
+        Frame(false, Keys.R);
+        Assert.Equal(Direction.Left, _me.DirectionFacing);
+        Frame(false, Keys.R);
+        Assert.Equal(Direction.Left, _me.DirectionFacing);
+
+        Frame(false, Keys.ControlKey, Keys.F);
+        server.Pump(() => server.Received.OfType<AttackPacket>().Any());
+        Assert.True(Assert.Single(server.Received.OfType<AttackPacket>()).Heavy);
+        Assert.Equal(Direction.Left, Assert.Single(server.Received.OfType<DirectionPacket>()).Direction);
     }
 
     [Fact]
