@@ -20,14 +20,7 @@ public sealed partial class GameServer
             SendToMap(session.Character!.MapId, new EntitySprintPacket(session.Character.Id, EntityType.Player, session.Character.MapId, packet.Sprinting)));
         On<ChargeKiPacket>((session, packet) =>
             SendToMap(session.Character!.MapId, new EntityChargePacket(session.Character.Id, EntityType.Player, session.Character.MapId, packet.Charging)));
-        On<BeamRequestPacket>((session, packet) =>
-        {
-            var phase = packet.Cancel ? BeamPhase.None : packet.Charging ? BeamPhase.Charging : BeamPhase.Firing;
-            SendToMap(
-                session.Character!.MapId,
-                new EntityBeamPacket(session.Character.Id, EntityType.Player, session.Character.MapId, phase, packet.Angle, 1, packet.CibleLiee, 8f) { Courbe = packet.Courbe }
-            );
-        });
+        On<BeamRequestPacket>(OnBeamRequest);
         On<ChatPhrasePacket>((session, packet) =>
             SendToMap(session.Character!.MapId, new ChatMessagePacket(string.IsNullOrEmpty(packet.PhraseNom) ? packet.PhraseId : packet.PhraseNom, ChatMessageType.Local, session.Character.Name)));
         On<OfferTradeZeniPacket>((session, packet) =>
@@ -85,6 +78,38 @@ public sealed partial class GameServer
             var level = metier >= 0 && metier < professions.Levels.Length ? professions.Levels[metier] + 1 : 2;
             SendToMap(session.Character!.MapId, new MetierNiveauPacket(session.Character.Id, metier, level));
         });
+    }
+
+    /// <summary>
+    /// A beam: its charge begins, is dropped, or fires at the level its hold reached (BeamOptions' charge tiers),
+    /// as far as that level reaches, and ends when that level's hold is over.
+    /// </summary>
+    private void OnBeamRequest(Session session, BeamRequestPacket packet)
+    {
+        var character = session.Character!;
+        var beam = Options.Instance.Beam;
+        var phase = packet.Cancel ? BeamPhase.None : packet.Charging ? BeamPhase.Charging : BeamPhase.Firing;
+        if (packet.Charging)
+        {
+            session.BeamChargedAt = Environment.TickCount64;
+        }
+
+        var start = session.BeamChargedAt;
+        var level = phase == BeamPhase.Firing ? beam.LevelFor(Environment.TickCount64 - start) : 0;
+        EntityBeamPacket Beam(BeamPhase shown) =>
+            new(character.Id, EntityType.Player, character.MapId, shown, packet.Angle, level, packet.CibleLiee, beam.RangeTiles[level]) { Courbe = packet.Courbe };
+        SendToMap(character.MapId, Beam(phase));
+        if (phase == BeamPhase.Firing)
+        {
+            // A beam charged again meanwhile is not ended by this one.
+            Later(beam.HoldMs[level], () =>
+            {
+                if (session.BeamChargedAt == start)
+                {
+                    SendToMap(character.MapId, Beam(BeamPhase.None));
+                }
+            });
+        }
     }
 
     /// <summary>

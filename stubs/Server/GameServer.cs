@@ -22,6 +22,9 @@ public sealed class Session
     public Character? Character { get; set; }
 
     public bool InGame => Character != null;
+
+    /// <summary>When the beam held last began its charge (Environment.TickCount64).</summary>
+    public long BeamChargedAt { get; set; }
 }
 
 /// <summary>
@@ -78,7 +81,18 @@ public sealed partial class GameServer : IDisposable
 
     public bool Start() => _network.Start();
 
-    public void Update() => _network.Update();
+    private readonly List<(long At, Action Act)> _later = [];
+
+    /// <summary>Does something once <paramref name="milliseconds"/> have passed (at the next update after).</summary>
+    public void Later(long milliseconds, Action act) => _later.Add((Environment.TickCount64 + milliseconds, act));
+
+    public void Update()
+    {
+        _network.Update();
+        var due = _later.Where(later => later.At <= Environment.TickCount64).ToList();
+        _later.RemoveAll(due.Contains);
+        due.ForEach(later => later.Act());
+    }
 
     public void Dispose() => _network.Dispose();
 

@@ -151,6 +151,16 @@ public partial class Player
     }
 
     /// <summary>
+    /// Le rayon d'une case du livre, visé devant soi : sa charge commence (et sa cible liée se fixe), puis il part
+    /// ou s'annule.
+    /// </summary>
+    public void TryBeam(int slot, bool charging, bool cancel)
+    {
+        var (dx, dy) = Delta(DirectionFacing);
+        PacketSender.SendBeam(slot, charging, cancel, MathF.Atan2(dy, dx), Heritage.Lien.CibleVisee(this, charging));
+    }
+
+    /// <summary>
     /// Ce que les coups font d'une technique lancée : la retenir le temps de juger le coup en cours, la lier à sa
     /// cible (écrit avec le combat).
     /// </summary>

@@ -74,6 +74,9 @@ public static class PacketSender
 
     public static void SendUseSpell(int slot, Guid targetId = default) => Network.SendPacket(new UseSpellPacket(slot, targetId));
 
+    public static void SendBeam(int slot, bool charging, bool cancel, float angle, Guid cibleLiee) =>
+        Network.SendPacket(new BeamRequestPacket(slot, charging, cancel, angle) { CibleLiee = cibleLiee });
+
     public static void SendUnequipItem(int slot) => Network.SendPacket(new UnequipItemPacket(slot));
 
     public static void SendUpgradeStat(byte stat, int points) => Network.SendPacket(new UpgradeStatPacket(stat, points));

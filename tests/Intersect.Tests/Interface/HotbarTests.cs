@@ -133,4 +133,23 @@ public sealed class HotbarTests : IDisposable
 
         Assert.Empty(_game.Requests<UseSpellPacket>());
     }
+
+    [Fact]
+    public void ABeamCaseChargesWhileItsKeyIsHeldFiresWhenLetGoAndTheCancelKeyDropsIt()
+    {
+        var kamehameha = Options.Instance.Beam.SpellIds[0];
+        PacketHandler.HandlePacket(new GameObjectPacket("SpellDescriptor", [$$"""{"Id":"{{kamehameha}}","Name":"Kamehameha"}"""]));
+        PacketHandler.HandlePacket(new SpellsPacket([new SpellSlotPacket(4, kamehameha)]));
+        Globals.Me!.AddToHotbar(2, 1, 4);
+
+        Hold(Keys.D3, true);
+        Hold(Keys.D3, false);
+        Hold(Keys.D3, true);
+        Hold(Keys.Back, true);
+        Hold(Keys.D3, false);
+
+        var beams = _game.Requests<BeamRequestPacket>().Select(beam => (beam.Slot, beam.Charging, beam.Cancel)).ToList();
+        Assert.Equal([(4, true, false), (4, false, false), (4, true, false), (4, false, true)], beams);
+        Assert.Empty(_game.Requests<UseSpellPacket>());
+    }
 }

@@ -51,7 +51,13 @@ public partial class HotbarItem : ImagePanel
     /// <summary>Whether the case's key was held at the last frame.</summary>
     private bool _keyHeld;
 
-    /// <summary>Each frame: a new press of the case's key fires it once, if the bar says it is <paramref name="meant"/>.</summary>
+    /// <summary>The book slot of the beam the case is charging, or -1.</summary>
+    private int _beam = -1;
+
+    /// <summary>
+    /// Each frame: a new press of the case's key fires it once, if the bar says it is <paramref name="meant"/>; a beam
+    /// charges while the key is held, fires when it is let go, and is dropped by the Cancel key.
+    /// </summary>
     internal void UpdateKey(bool meant)
     {
         var held = Controls.IsGameControlPressed(Framework.Input.Control.HotkeyOffset + SlotIndex + 1);
@@ -59,11 +65,16 @@ public partial class HotbarItem : ImagePanel
         {
             Activate();
         }
+        else if (_beam >= 0 && (!held || Controls.IsGameControlPressed(Framework.Input.Control.Cancel)))
+        {
+            Globals.Me?.TryBeam(_beam, false, held);
+            _beam = -1;
+        }
 
         _keyHeld = held;
     }
 
-    /// <summary>Fires the case, by click or key: the bound item is used from the bag, the bound technique cast.</summary>
+    /// <summary>Fires the case, by click or key: the bound item is used from the bag, the bound technique cast (a beam begins its charge).</summary>
     public void Activate()
     {
         if (Globals.Me is not { } me || Bound is var id && id == Guid.Empty)
@@ -80,7 +91,15 @@ public partial class HotbarItem : ImagePanel
         }
         else if (TechniqueProgress.SlotOf(id) is var spell and >= 0)
         {
-            me.TryUseSpell(spell);
+            if (Options.Instance.Beam.IsBeamSpell(id))
+            {
+                _beam = spell;
+                me.TryBeam(spell, true, false);
+            }
+            else
+            {
+                me.TryUseSpell(spell);
+            }
         }
     }
 
