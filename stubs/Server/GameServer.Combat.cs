@@ -1,5 +1,6 @@
 using Intersect.Config;
 using Intersect.Enums;
+using Intersect.GameObjects;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
 
@@ -12,6 +13,13 @@ namespace Intersect.Server;
 /// </summary>
 public sealed partial class GameServer
 {
+    /// <summary>
+    /// How long a guard raised by /garde holds before it is let down.
+    /// </summary>
+    private const int GuardHeldMs = 3000;
+
+    private readonly Dictionary<Guid, Guid> _guards = [];
+
     private void RegisterCombatHandlers()
     {
         On<VanishRequestPacket>(OnVanishRequest);
@@ -31,17 +39,34 @@ public sealed partial class GameServer
             var attacker = NearestNpc(session);
             SendToMap(session.Character!.MapId, new CombatImpactPacket(attacker, session.Character.Id, 1, 1, Random.Next(4) == 0));
         });
-        Command("garde", "un coup vient mourir sur votre garde", (session, _) =>
-            Send(session, new GuardPacket(session.Character!.Id, true, 60, GuardEvent.Blocked, NearestNpc(session), 500)));
+        Command("garde", "un coup vient mourir sur votre garde (/garde fin : baisser la garde)", (session, argument) =>
+        {
+            var character = session.Character!;
+            if (argument == "fin")
+            {
+                ReleaseGuard(session);
+                return;
+            }
+
+            var guard = _guards[character.Id] = Guid.NewGuid();
+            Send(session, new GuardPacket(character.Id, true, 60, GuardEvent.Blocked, NearestNpc(session), 500));
+            Later(TimeSpan.FromMilliseconds(GuardHeldMs), () =>
+            {
+                if (session.Character == character && _guards.GetValueOrDefault(character.Id) == guard)
+                {
+                    ReleaseGuard(session);
+                }
+            });
+        });
         Command("clash", "deux boules de ki se heurtent devant vous", (session, _) =>
         {
             var character = session.Character!;
             Send(
                 session,
-                new KiClashPacket(character.MapId, character.X * 32 + 16, character.Y * 32 - 48, Guid.NewGuid(), 0, Guid.NewGuid(), 0, (KiClashOutcome)Random.Next(3), 1.5f)
+                new KiClashPacket(character.MapId, character.X, character.Y - 2, Guid.NewGuid(), 0, Guid.NewGuid(), 0, new[] { KiClashOutcome.Tie, KiClashOutcome.FirstStronger, KiClashOutcome.SecondStronger }[Random.Next(3)], 1.5f)
             );
         });
-        Command("echange", "/echange EVENEMENT : un échange de coups (Sonne, Choc, ClashDebut...)", (session, argument) =>
+        Command("echange", "/echange EVENEMENT : un échange de coups (Protection, Clash, DebutDuClash...)", (session, argument) =>
         {
             if (!Enum.TryParse<EchangeEvent>(argument, true, out var evenement))
             {
@@ -51,6 +76,17 @@ public sealed partial class GameServer
 
             Send(session, new EchangePacket(evenement, session.Character!.Id, NearestNpc(session), 1500, 1, 0));
         });
+        Command("charge", "vous chargez votre ki (/charge fin : vous arrêtez)", (session, argument) =>
+            SendToMap(session.Character!.MapId, new EntityChargePacket(session.Character.Id, EntityType.Player, session.Character.MapId, argument != "fin")));
+        Command("transformation", "/transformation FORME : vous prenez votre forme FORME, votre planche suivie de _FORME (kaioken...) ; /transformation fin : vous la quittez", (session, argument) =>
+        {
+            // The form lasts until it is left; the stand-in counts an hour.
+            var character = session.Character!;
+            StatusPacket[] statuses = argument is "" or "fin"
+                ? []
+                : [new StatusPacket { Type = SpellEffect.Transform, TransformSprite = $"{Path.GetFileNameWithoutExtension(character.Sprite)}_{argument}.png", TotalDuration = 3_600_000, TimeRemaining = 3_600_000 }];
+            SendToMap(character.MapId, new EntityStatusesPacket(character.Id, statuses));
+        });
         Command("vol", "vous envolez sur votre ki (/vol fin : atterrir)", (session, argument) =>
         {
             var character = session.Character!;
@@ -58,7 +94,7 @@ public sealed partial class GameServer
             character.FlightMode = landing ? FlightMode.None : FlightMode.Ki;
             SendToMap(
                 character.MapId,
-                new EntityFlightPacket(character.Id, character.MapId, character.X, character.Y, character.FlightMode, landing ? FlightEvent.Land : FlightEvent.TakeOff, 0)
+                new EntityFlightPacket(character.Id, character.MapId, character.X, character.Y, character.FlightMode, landing ? FlightEvent.Land : FlightEvent.Cloud, 0)
             );
         });
         Command("alerte", "un PNJ proche prépare un coup imparable", (session, _) =>
@@ -74,9 +110,16 @@ public sealed partial class GameServer
         Command("metier", "/metier N : votre métier N gagne un niveau", (session, argument) =>
         {
             var metier = int.TryParse(argument, out var value) ? value : 0;
-            var professions = Data.Section<PlayerProfessionsPacket>("Professions");
-            var level = metier >= 0 && metier < professions.Levels.Length ? professions.Levels[metier] + 1 : 2;
-            SendToMap(session.Character!.MapId, new MetierNiveauPacket(session.Character.Id, metier, level));
+            var professions = ProfessionsOf(session);
+            if (metier < 0 || metier >= professions.Levels.Length)
+            {
+                Tell(session, $"Les métiers vont de 0 à {professions.Levels.Length - 1}.", ChatMessageType.StatusChannels);
+                return;
+            }
+
+            professions.Levels[metier]++;
+            SendToMap(session.Character!.MapId, new MetierNiveauPacket(session.Character.Id, metier, professions.Levels[metier]));
+            Send(session, professions);
         });
     }
 
@@ -102,13 +145,25 @@ public sealed partial class GameServer
         if (phase == BeamPhase.Firing)
         {
             // A beam charged again meanwhile is not ended by this one.
-            Later(beam.HoldMs[level], () =>
+            Later(TimeSpan.FromMilliseconds(beam.HoldMs[level]), () =>
             {
                 if (session.BeamChargedAt == start)
                 {
                     SendToMap(character.MapId, Beam(BeamPhase.None));
                 }
             });
+        }
+    }
+
+    /// <summary>
+    /// The guard is let down: the player may strike and vanish again.
+    /// </summary>
+    private void ReleaseGuard(Session session)
+    {
+        var character = session.Character!;
+        if (_guards.Remove(character.Id))
+        {
+            Send(session, new GuardPacket(character.Id, false, 60, GuardEvent.Released, Guid.Empty, 0));
         }
     }
 
@@ -152,7 +207,7 @@ public sealed partial class GameServer
         var toY = Math.Clamp(character.Y + packet.SensY * 2, 0, (map?.Height ?? 26) - 1);
         var vanish = new VanishPacket(
             character.Id,
-            VanishEvent.Started,
+            VanishEvent.Cast,
             Guid.Empty,
             (byte)character.X,
             (byte)character.Y,

@@ -1,6 +1,7 @@
 using System.Text;
 
 using Intersect.Enums;
+using Intersect.Framework.Core.Entities;
 using Intersect.Framework.Core.GameObjects.Maps;
 using Intersect.Framework.Core.GameObjects.Maps.Attributes;
 using Intersect.Network.Packets.Client;
@@ -58,6 +59,24 @@ public sealed class MapData
     /// X, Y, Type and the attribute's own fields.
     /// </summary>
     public List<JObject> Attributes { get; set; } = [];
+
+    /// <summary>
+    /// Rectangles of the ground covered with the first tile of another tileset (a pond's water...).
+    /// </summary>
+    public List<Area> Areas { get; set; } = [];
+}
+
+public sealed class Area
+{
+    public Guid Tileset { get; set; }
+
+    public int X { get; set; }
+
+    public int Y { get; set; }
+
+    public int Width { get; set; } = 1;
+
+    public int Height { get; set; } = 1;
 }
 
 /// <summary>
@@ -151,6 +170,7 @@ public sealed partial class GameServer
         SendPlayerState(session);
         SendMapArea(session);
         SendToMap(character.MapId, EntityOf(character, isLocal: false), session);
+        ShowFamiliar(session, character.MapId);
         SendToPlayers(new JoueursEnLignePacket(Players.Count()));
     }
 
@@ -164,6 +184,11 @@ public sealed partial class GameServer
         session.Character = null;
         _runs.Remove(character.Id);
         SendToMap(character.MapId, new EntityLeftPacket(character.Id, character.MapId));
+        if (_progress.GetValueOrDefault(character.Id)?.Familiar is { } familiar)
+        {
+            SendToMap(character.MapId, new EntityLeftPacket(familiar.Id, character.MapId));
+        }
+
         SendToPlayers(new JoueursEnLignePacket(Players.Count()));
     }
 
@@ -291,6 +316,10 @@ public sealed partial class GameServer
 
             var entities = map.Entities.Select(placement => EntityOf(placement, map.Id))
                 .Concat(Players.Where(other => other != session && other.Character!.MapId == map.Id).Select(other => EntityOf(other.Character!, false)))
+                .Concat(
+                    Players.Where(other => other.Character!.MapId == map.Id && ProgressOf(other).Familiar != null)
+                        .Select(other => FamiliarEntity(ProgressOf(other).Familiar!, map.Id))
+                )
                 .ToArray();
             Send(session, new MapEntitiesPacket(map.Id, entities));
         }
@@ -318,7 +347,7 @@ public sealed partial class GameServer
         {
             for (var y = 0; y < height; y++)
             {
-                ground[x, y] = new Tile { TilesetId = map.Ground };
+                ground[x, y] = new Tile { TilesetId = map.Areas.LastOrDefault(area => x >= area.X && y >= area.Y && x < area.X + area.Width && y < area.Y + area.Height)?.Tileset ?? map.Ground };
             }
         }
 
@@ -365,15 +394,18 @@ public sealed partial class GameServer
             SendToMap(character.MapId, new EntityLeftPacket(character.Id, character.MapId), session);
         }
 
+        var (fromMapId, fromX, fromY) = (character.MapId, character.X, character.Y);
         (character.MapId, character.X, character.Y, character.Direction) = (packet.MapId, packet.X, packet.Y, packet.Direction);
         if (changedMap)
         {
+            ShowFamiliar(session, fromMapId);
             SendMapArea(session);
             SendToMap(character.MapId, EntityOf(character, false), session);
         }
         else
         {
             SendToMap(character.MapId, new EntityMovePacket(character.Id, character.MapId, character.X, character.Y, character.Direction, false), session);
+            FollowOwner(session, fromX, fromY);
         }
 
         foreach (var trigger in map!.Triggers.Where(trigger => trigger.X == packet.X && trigger.Y == packet.Y))
@@ -387,6 +419,12 @@ public sealed partial class GameServer
         var character = session.Character!;
         character.Direction = packet.Direction;
         SendToMap(character.MapId, new EntityDirectionPacket(character.Id, packet.Direction), session);
+        if (ProgressOf(session).Familiar is { } familiar && Math.Abs(familiar.X - character.X) + Math.Abs(familiar.Y - character.Y) == 1 &&
+            CorpsACorps.DirectionVers(familiar.X - character.X, familiar.Y - character.Y) == packet.Direction)
+        {
+            // The owner turns to face its familiar: it makes way.
+            FollowOwner(session, character.X, character.Y);
+        }
     }
 
     /// <summary>

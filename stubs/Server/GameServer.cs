@@ -41,6 +41,8 @@ public sealed partial class GameServer : IDisposable
 
     private readonly Dictionary<int, Session> _sessions = [];
 
+    private readonly List<(DateTime At, Action Run)> _later = [];
+
     public GameServer(string host, int port, GameData data, ILogger logger)
     {
         Data = data;
@@ -81,18 +83,20 @@ public sealed partial class GameServer : IDisposable
 
     public bool Start() => _network.Start();
 
-    private readonly List<(long At, Action Act)> _later = [];
-
-    /// <summary>Does something once <paramref name="milliseconds"/> have passed (at the next update after).</summary>
-    public void Later(long milliseconds, Action act) => _later.Add((Environment.TickCount64 + milliseconds, act));
-
     public void Update()
     {
         _network.Update();
-        var due = _later.Where(later => later.At <= Environment.TickCount64).ToList();
-        _later.RemoveAll(due.Contains);
-        due.ForEach(later => later.Act());
+        foreach (var due in _later.Where(due => due.At <= DateTime.UtcNow).ToList())
+        {
+            _later.Remove(due);
+            due.Run();
+        }
     }
+
+    /// <summary>
+    /// What the server does on its own a while after a request (a guard let down, a run's exit).
+    /// </summary>
+    public void Later(TimeSpan delay, Action run) => _later.Add((DateTime.UtcNow + delay, run));
 
     public void Dispose() => _network.Dispose();
 

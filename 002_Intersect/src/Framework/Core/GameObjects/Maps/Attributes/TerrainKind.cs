@@ -9,7 +9,8 @@ public enum TerrainKind : byte
 
     Prebuilt = 1,
 
-    Free = Buildable,
+    Free = 2,
 
-    Lot = Prebuilt,
+    // Houses.cs buys "unheld lots without a house": the plot that can be built on.
+    Lot = Buildable,
 }
