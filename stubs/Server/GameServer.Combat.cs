@@ -20,6 +20,9 @@ public sealed partial class GameServer
 
     private readonly Dictionary<Guid, Guid> _guards = [];
 
+    /// <summary>The points left to each breakable struck, by map and index; none for one never struck.</summary>
+    private readonly Dictionary<(Guid Map, int Index), int> _decorPoints = [];
+
     private void RegisterCombatHandlers()
     {
         On<VanishRequestPacket>(OnVanishRequest);
@@ -121,6 +124,7 @@ public sealed partial class GameServer
             SendToMap(session.Character!.MapId, new MetierNiveauPacket(session.Character.Id, metier, professions.Levels[metier]));
             Send(session, professions);
         });
+        Command("casse", "le décor cassable devant vous prend un coup", (session, _) => StrikeDecor(session));
     }
 
     /// <summary>
@@ -151,6 +155,48 @@ public sealed partial class GameServer
                 {
                     SendToMap(character.MapId, Beam(BeamPhase.None));
                 }
+            });
+        }
+    }
+
+    /// <summary>
+    /// The breakable the player faces takes a body's strike (the server's to tell, the client striking only
+    /// bodies): it loses that damage of its genre's points, is broken with none left, and stands whole
+    /// again after its genre's time; the map sees each.
+    /// </summary>
+    private void StrikeDecor(Session session)
+    {
+        var character = session.Character!;
+        var (x, y) = character.Direction switch
+        {
+            Direction.Up => (character.X, character.Y - 1),
+            Direction.Down => (character.X, character.Y + 1),
+            Direction.Left => (character.X - 1, character.Y),
+            _ => (character.X + 1, character.Y),
+        };
+        var map = MapOf(character.MapId);
+        var index = map?.Decor.FindIndex(decor => x >= decor.X && y >= decor.Y && x < decor.X + decor.Width && y < decor.Y + decor.Height) ?? -1;
+        var casse = Options.Instance.Casse;
+        var max = index < 0 ? 0 : casse.Points.ElementAtOrDefault((int)map!.Decor[index].Genre);
+        if (max <= 0 || _decorPoints.GetValueOrDefault((map!.Id, index), max) == 0)
+        {
+            return;
+        }
+
+        var points = Math.Max(0, _decorPoints.GetValueOrDefault((map.Id, index), max) - casse.DegatsCorps);
+        _decorPoints[(map.Id, index)] = points;
+        var (tileWidth, tileHeight) = (Options.Instance.Map.TileWidth, Options.Instance.Map.TileHeight);
+        SendToMap(map.Id, new CasseCoupPacket
+        {
+            MapId = map.Id, Objet = index, Coup = CasseCoup.Eclats, X = x * tileWidth + tileWidth / 2, Y = y * tileHeight + tileHeight / 2,
+            Etat = points > 0 ? CasseEtat.Abime : CasseEtat.Casse, Points = points, PointsMax = max, Graine = Random.Next(),
+        });
+        if (points == 0)
+        {
+            Later(TimeSpan.FromSeconds(casse.RetourSecondes.ElementAtOrDefault((int)map.Decor[index].Genre)), () =>
+            {
+                _decorPoints.Remove((map.Id, index));
+                SendToMap(map.Id, new CasseCoupPacket { MapId = map.Id, Objet = index, Coup = CasseCoup.Repare, Etat = CasseEtat.Intact, Points = max, PointsMax = max });
             });
         }
     }

@@ -1,7 +1,9 @@
 using System.Text;
 
+using Intersect.Config;
 using Intersect.Enums;
 using Intersect.Framework.Core.Entities;
+using Intersect.Framework.Core.GameObjects.Casse;
 using Intersect.Framework.Core.GameObjects.Maps;
 using Intersect.Framework.Core.GameObjects.Maps.Attributes;
 using Intersect.Network.Packets.Client;
@@ -64,6 +66,32 @@ public sealed class MapData
     /// Rectangles of the ground covered with the first tile of another tileset (a pond's water...).
     /// </summary>
     public List<Area> Areas { get; set; } = [];
+
+    /// <summary>
+    /// The breakables standing on it, in the order of the client's casse.json for this map.
+    /// </summary>
+    public List<Decor> Decor { get; set; } = [];
+}
+
+/// <summary>
+/// A breakable (the client's Casse): the block of its tileset's cells laid on a layer from (X, Y), and
+/// its genre, whose points and time to come back are the settings' (Options' Casse).
+/// </summary>
+public sealed class Decor
+{
+    public Guid Tileset { get; set; }
+
+    public string Layer { get; set; } = "Mask 1";
+
+    public int X { get; set; }
+
+    public int Y { get; set; }
+
+    public int Width { get; set; } = 1;
+
+    public int Height { get; set; } = 1;
+
+    public CasseGenre Genre { get; set; }
 }
 
 public sealed class Area
@@ -351,6 +379,24 @@ public sealed partial class GameServer
             }
         }
 
+        var layers = new Dictionary<string, Tile[,]> { ["Ground"] = ground };
+        foreach (var decor in map.Decor)
+        {
+            if (!layers.TryGetValue(decor.Layer, out var tiles))
+            {
+                layers[decor.Layer] = tiles = new Tile[width, height];
+            }
+
+            for (var x = 0; x < decor.Width; x++)
+            {
+                for (var y = 0; y < decor.Height; y++)
+                {
+                    tiles[decor.X + x, decor.Y + y] = new Tile { TilesetId = decor.Tileset, X = x, Y = y };
+                }
+            }
+        }
+
+        var tileData = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(layers));
         var attributes = map.Blocked.Where(tile => tile.Length == 2)
             .Select(tile => new JObject { ["X"] = tile[0], ["Y"] = tile[1], ["Type"] = (int)MapAttributeType.Blocked })
             .Concat(map.Attributes);
@@ -367,9 +413,9 @@ public sealed partial class GameServer
             Data = new JObject
             {
                 ["Name"] = map.Name, ["Music"] = map.Music, ["Brightness"] = map.Brightness, ["IsIndoors"] = map.IsIndoors, ["Revision"] = map.Revision,
-                ["ZoneType"] = map.ZoneType,
+                ["ZoneType"] = map.ZoneType, ["CasseSignature"] = CasseDonnees.Signature(tileData),
             }.ToString(Formatting.None),
-            TileData = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new Dictionary<string, Tile[,]> { ["Ground"] = ground })),
+            TileData = tileData,
             AttributeData = Encoding.UTF8.GetBytes(new JArray(attributes).ToString(Formatting.None)),
         };
     }

@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+
 namespace Intersect.Client.Maps;
 
 /// <summary>
@@ -12,6 +14,7 @@ public partial class MapInstance
     private readonly HashSet<int> _casseDessines = [];
 
     /// <summary>La signature de la casse de cette carte (dans ses données), comparée à celle de casse.json.</summary>
+    [JsonProperty]
     public string CasseSignature { get; set; } = string.Empty;
 
     /// <summary>Les objets touchés de la carte.</summary>

@@ -1,5 +1,6 @@
 using Intersect.Client.Maps;
 using Intersect.Config;
+using Intersect.Framework.Core.GameObjects.Casse;
 using Intersect.Network.Packets.Server;
 using Xunit;
 
@@ -97,5 +98,21 @@ public sealed class CasseTests : IDisposable
         Assert.Equal((CasseEtat.Feu, 30, 80), (feu.Etat, feu.Points, feu.Max));
         Assert.InRange(feu.Depuis, avant - 5000, apres - 5000);
         Assert.Equal([2], _map.CasseObjets);
+    }
+
+    [Fact]
+    public void The_shipped_catalogue_gives_the_village_wall_to_the_map_whose_data_carries_its_signature()
+    {
+        var village = Guid.Parse("615daae1-eb5f-5d02-859b-33f50396d46f");
+        var catalogue = CasseDonnees.Lire(Path.Combine(AppContext.BaseDirectory, "../../../../../004_IntersectClient/resources/casse.json"));
+        var reperee = catalogue.Cartes[village];
+
+        var carte = new MapInstance(village);
+        carte.LireDonnees($$"""{ "Name": "Village du Sud", "CasseSignature": "{{reperee.Signature}}" }""");
+
+        Assert.Equal(reperee.Signature, carte.CasseSignature);
+        // The wall stands on (14, 22) to (16, 23); a strike on its middle finds it.
+        var mur = reperee.ObjetAuPixel(15 * 32 + 16, 22 * 32 + 16, 32);
+        Assert.Equal((0, CasseGenre.Muret), (mur, reperee.Objets[0].Genre));
     }
 }

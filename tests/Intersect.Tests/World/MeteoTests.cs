@@ -1,3 +1,5 @@
+using System.Reflection;
+
 using Intersect.Client.Maps;
 using Intersect.Configuration;
 using Xunit;
@@ -43,5 +45,16 @@ public sealed class MeteoTests : IDisposable
         Assert.Equal(Meteo.GenreZone.Foret, Meteo.GenreDuCiel(new MapInstance(nonDeclaree)));
         Assert.Equal(Meteo.GenreZone.Foret, Meteo.GenreDuCiel(new MapInstance(montagne)));
         Assert.Equal(Meteo.GenreZone.Interieur, Meteo.GenreDuCiel(new MapInstance(dedans) { IsIndoors = true }));
+    }
+
+    [Fact]
+    public void The_shipped_weather_file_makes_the_eastern_plain_a_desert()
+    {
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "../../../../../004_IntersectClient/resources/meteo.json"), Path.Combine(_resources.FullName, "meteo.json"));
+        ClientConfiguration.ResourcesDirectory = _resources.FullName;
+        // The file is looked at every two seconds at most: this reading is a new one.
+        typeof(Meteo).GetField("_verificationFichier", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, 0L);
+
+        Assert.Equal(Meteo.GenreZone.Desert, Meteo.ZoneDe(new MapInstance(Guid.Parse("8fd61ded-9b3d-50ce-bda8-a6f252740018"))));
     }
 }
