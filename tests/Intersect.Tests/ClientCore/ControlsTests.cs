@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 using Intersect.Client.Core.Controls;
 using Intersect.Client.Framework.Database;
 using Intersect.Client.Framework.Gwen.Input;
@@ -97,5 +99,30 @@ public class ControlsTests
             Globals.Database = database;
             File.Delete(file);
         }
+    }
+
+    private delegate int SdlPushEvent(byte[] sdlEvent);
+
+    [Fact]
+    public void AClickShorterThanAFrameIsPressedThatFrameAndLetGoTheNext()
+    {
+        var input = new MonoInput(null);
+        var changes = new List<(MouseButton, bool)>();
+        input.MouseButtonChanged += (button, down) => changes.Add((button, down));
+
+        // Le bouton gauche descend puis remonte entre deux images, tel que SDL le voit.
+        var sdl = NativeLibrary.Load("libSDL2-2.0.so.0", typeof(Microsoft.Xna.Framework.Game).Assembly, null);
+        var push = Marshal.GetDelegateForFunctionPointer<SdlPushEvent>(NativeLibrary.GetExport(sdl, "SDL_PushEvent"));
+        foreach (var type in new[] { 0x401, 0x402 })
+        {
+            var sdlEvent = new byte[56];
+            BitConverter.GetBytes(type).CopyTo(sdlEvent, 0);
+            sdlEvent[16] = 1;
+            push(sdlEvent);
+        }
+
+        input.Update();
+        input.Update();
+        Assert.Equal([(MouseButton.Left, true), (MouseButton.Left, false)], changes);
     }
 }

@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 using Intersect.Client.Core.Controls;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Input;
@@ -24,6 +26,19 @@ public sealed class MonoInput : GameInput
     /// <summary>Keys the window saw go down since the last frame, even those already up again.</summary>
     private readonly HashSet<Keys> _downSinceUpdate = [];
 
+    /// <summary>
+    /// The mouse buttons SDL saw go down since the last frame, even those already up again (one bit a
+    /// <see cref="MouseButton"/>): MonoGame reads the buttons as a state once a frame, and a click shorter
+    /// than a frame (a long one, as when a window opens) would be lost.
+    /// </summary>
+    private static int _pressedSinceUpdate;
+
+    /// <summary>The watch SDL calls, kept alive while it does.</summary>
+    private static SdlEventWatch? _buttonWatch;
+
+    /// <summary>Those of them this frame holds.</summary>
+    private int _pressedThisFrame;
+
     private MouseState _mouse;
 
     private MouseState _mouseBefore;
@@ -42,6 +57,7 @@ public sealed class MonoInput : GameInput
 
     public MonoInput(GameWindow? window)
     {
+        _buttonWatch ??= WatchButtons();
         if (window != null)
         {
             window.TextInput += (_, e) => _typed.Enqueue(e.Character);
@@ -88,11 +104,13 @@ public sealed class MonoInput : GameInput
 
     public override bool IsMouseButtonDown(MouseButton button) => button switch
     {
-        MouseButton.Left => _mouse.LeftButton == ButtonState.Pressed || ExtraLeft,
-        MouseButton.Right => _mouse.RightButton == ButtonState.Pressed || ExtraRight,
-        MouseButton.Middle => _mouse.MiddleButton == ButtonState.Pressed,
+        MouseButton.Left => _mouse.LeftButton == ButtonState.Pressed || ExtraLeft || PressedThisFrame(button),
+        MouseButton.Right => _mouse.RightButton == ButtonState.Pressed || ExtraRight || PressedThisFrame(button),
+        MouseButton.Middle => _mouse.MiddleButton == ButtonState.Pressed || PressedThisFrame(button),
         _ => false,
     };
+
+    private bool PressedThisFrame(MouseButton button) => (_pressedThisFrame & (1 << (int)button)) != 0;
 
     public override bool WasMouseButtonDown(MouseButton button) => _buttonsBefore.GetValueOrDefault(button);
 
@@ -159,6 +177,10 @@ public sealed class MonoInput : GameInput
 
         _mouseBefore = _mouse;
         _mouse = active ? Mouse.GetState() : default;
+
+        // A button pressed and let go between two frames is held for this one.
+        var pressed = Interlocked.Exchange(ref _pressedSinceUpdate, 0);
+        _pressedThisFrame = active ? pressed : 0;
 
         var placed = _cursorPlaced;
         _cursorPlaced = null;
@@ -229,6 +251,35 @@ public sealed class MonoInput : GameInput
             _buttons[button] = now;
             MouseButtonChanged?.Invoke(button, now);
         }
+    }
+
+    private delegate int SdlEventWatch(IntPtr userData, IntPtr sdlEvent);
+
+    private delegate void SdlAddEventWatch(SdlEventWatch watch, IntPtr userData);
+
+    /// <summary>Watches SDL's events (the library MonoGame runs on) for the mouse's buttons going down.</summary>
+    private static SdlEventWatch? WatchButtons()
+    {
+        var name = OperatingSystem.IsWindows() ? "SDL2.dll" : OperatingSystem.IsMacOS() ? "libSDL2-2.0.0.dylib" : "libSDL2-2.0.so.0";
+        if (!NativeLibrary.TryLoad(name, typeof(Game).Assembly, null, out var sdl) ||
+            !NativeLibrary.TryGetExport(sdl, "SDL_AddEventWatch", out var addEventWatch))
+        {
+            return null;
+        }
+
+        SdlEventWatch watch = (_, sdlEvent) =>
+        {
+            // SDL_MOUSEBUTTONDOWN, whose button (1 left, 2 middle, 3 right) is its 17th byte.
+            if (Marshal.ReadInt32(sdlEvent) == 0x401 && Marshal.ReadByte(sdlEvent, 16) is >= 1 and <= 3 and var button)
+            {
+                var pressed = button switch { 1 => MouseButton.Left, 2 => MouseButton.Middle, _ => MouseButton.Right };
+                Interlocked.Or(ref _pressedSinceUpdate, 1 << (int)pressed);
+            }
+
+            return 1;
+        };
+        Marshal.GetDelegateForFunctionPointer<SdlAddEventWatch>(addEventWatch)(watch, IntPtr.Zero);
+        return watch;
     }
 
     /// <summary>MonoGame's keys carry the same virtual-key codes as the game's.</summary>
