@@ -90,6 +90,21 @@ public sealed class LawTests : IDisposable
     }
 
     [Fact]
+    public void TheRadarClosesWithTheMenuKeyAndWithItsCross()
+    {
+        var radar = new TrackingRadarPacket { Entries = [], Radars = 2 };
+        PacketHandler.HandlePacket(radar);
+        _game.Press(Keys.Escape);
+        Assert.Null(TrackingRadarWindow.Current);
+
+        PacketHandler.HandlePacket(radar);
+        _game.Wait(50);
+        _game.Click(Named(TrackingRadarWindow.Current!, "Close"));
+        Assert.Null(TrackingRadarWindow.Current);
+        Assert.Null(ConfirmCardWindow.Current);
+    }
+
+    [Fact]
     public void DetentionShowsItsSentenceAndTheBailIsPaidOnlyWithTheMoneyForIt()
     {
         PacketHandler.HandlePacket(new HellStatusPacket(90_000, 2500, DetentionPlace.Hell));

@@ -77,13 +77,18 @@ public sealed partial class GameMenu : IDisposable
         }
 
         // The charte windows (Fenetre*) are no WindowControls: the front one is hidden. A modal window stands on
-        // its layer, and closes there only if it may be closed.
+        // its layer, and closes there only if it may be closed; the radar's own close (its cross) clears its search.
         if (_ui.GameCanvas.Children.LastOrDefault(child => child is WindowControl or Techniques.FenetreCharte && child.IsVisibleInTree ||
                                                            child is Modal && child.Children.Any(window => !window.IsHidden)) is { } front)
         {
             if (front is Modal)
             {
-                if (front.Children.OfType<WindowControl>().FirstOrDefault(window => !window.IsHidden) is { IsClosable: true } modal)
+                var modal = front.Children.OfType<WindowControl>().FirstOrDefault(window => !window.IsHidden);
+                if (modal is TrackingRadarWindow radar)
+                {
+                    radar.CloseRadar();
+                }
+                else if (modal is { IsClosable: true })
                 {
                     modal.Close();
                 }
