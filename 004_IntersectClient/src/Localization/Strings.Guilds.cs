@@ -105,7 +105,7 @@ public static partial class Strings
         public static LocalizedString PageLoading = new("Chargement…");
         public static LocalizedString PageKicker = new("Clan · niveau {00}");
         public static LocalizedString DirectoryLeader = new("Chef : {00}");
-        public static LocalizedString FoundedLabel = new("Fondé il y a");
+        public static LocalizedString FoundedLabel = new("Fondé");
         public static LocalizedString DirectoryMembers = new("{00} membres");
         public static LocalizedString PageNextLevel = new("{00} / {01} EXP avant le niveau {02}");
         public static LocalizedString PageRank = new("Rang");

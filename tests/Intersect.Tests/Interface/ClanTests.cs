@@ -49,6 +49,15 @@ public sealed class ClanTests : IDisposable
     }
 
     [Fact]
+    public void AClanOfTheDirectoryTellsHowLongAgoItWasFounded()
+    {
+        var founded = DateTimeOffset.UtcNow.AddDays(-386).AddHours(-1).ToUnixTimeMilliseconds();
+        PacketHandler.HandlePacket(new GuildDirectoryPacket([new GuildDirectoryEntry("Kame Sennin", 4, "Tortue Géniale", founded)], string.Empty, 0, 1));
+
+        Assert.Contains("Fondé il y a 386 j", _game.Drawn());
+    }
+
+    [Fact]
     public void TheLeaderWritesTheMessageInItsBoxAndKicksAMemberAfterTheCard()
     {
         var krilin = Guid.NewGuid();
