@@ -22,6 +22,9 @@ public sealed class Session
     public Character? Character { get; set; }
 
     public bool InGame => Character != null;
+
+    /// <summary>When the beam held last began its charge (Environment.TickCount64).</summary>
+    public long BeamChargedAt { get; set; }
 }
 
 /// <summary>
