@@ -260,7 +260,9 @@ public class MonoRenderer : GameRenderer
 
         var measure = sprite.MeasureString(text);
 
-        return new Vector2(measure.X * fontScale, measure.Y * fontScale);
+        // The height is the font's line height, a line at a time, whatever ink this text has: the
+        // windows place and slice their text within it.
+        return new Vector2(measure.X * fontScale, (text.Count(c => c == '\n') + 1) * sprite.LineHeight * fontScale);
     }
 
     /// <summary>The rows the drawn ink spans, from the top of the line: (top, bottom).</summary>
