@@ -24,6 +24,10 @@ public sealed class MarketData
 
     public int MaxListings { get; set; } = 10;
 
+    /// <summary>
+    /// The listings of the data, whose ExpiresAt there is the time each has left when the stand-in
+    /// starts, in milliseconds.
+    /// </summary>
     public List<MarketListingInfo> Listings { get; set; } = [];
 }
 
@@ -56,7 +60,7 @@ public sealed partial class GameServer
 
     private CasinoData Casino => _casino ??= Data.Section<CasinoData>("Casino");
 
-    private MarketData Market => _market ??= Data.Section<MarketData>("Market");
+    private MarketData Market => _market ??= Redated(Data.Section<MarketData>("Market"));
 
     /// <summary>
     /// The auction house of the data, its listings put up when the stand-in starts, each for as
@@ -68,6 +72,13 @@ public sealed partial class GameServer
     /// Who sold each finished sale of the auction house, by the sale's id.
     /// </summary>
     private readonly Dictionary<Guid, Guid> _auctionSellers = [];
+
+    private static MarketData Redated(MarketData market)
+    {
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        market.Listings.ForEach(listing => listing.ExpiresAt += now);
+        return market;
+    }
 
     private static AuctionData Redated(AuctionData auction)
     {
