@@ -85,7 +85,7 @@ public static partial class Input
         {
             if (Canvas() is { } canvas)
             {
-                InputHandler.OnMouseWheel(canvas, notches * 120);
+                InputHandler.OnMouseWheel(canvas, notches);
             }
         };
     }

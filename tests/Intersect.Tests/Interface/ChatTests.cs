@@ -1,4 +1,6 @@
 using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Gwen.Control;
+using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.Networking;
 using Intersect.Enums;
 using Intersect.Network.Packets.Client;
@@ -59,6 +61,31 @@ public sealed class ChatTests : IDisposable
         var drawn = _game.Drawn();
         Assert.Contains("Krilin : Salut Goku !", drawn);
         Assert.Contains("Commande inconnue : /x", drawn);
+    }
+
+    [Fact]
+    public void ALongLineIsWrappedWholeAndTheWheelScrollsTheLogBackToTheFirstLines()
+    {
+        for (var number = 1; number <= 12; number++)
+        {
+            PacketHandler.HandlePacket(new ChatMessagePacket($"ligne {number}", ChatMessageType.StatusChannels, string.Empty));
+        }
+
+        var longLine = string.Join(" ", Enumerable.Repeat("kamehameha", 20));
+        PacketHandler.HandlePacket(new ChatMessagePacket(longLine, ChatMessageType.StatusChannels, string.Empty));
+
+        // Each row is drawn twice, its shadow first.
+        var drawn = _game.Drawn();
+        var rows = drawn.Where(text => text.StartsWith("kamehameha")).Where((_, index) => index % 2 == 0).ToList();
+        Assert.True(rows.Count > 1);
+        Assert.Equal(longLine, string.Join(" ", rows));
+        Assert.DoesNotContain("ligne 1", drawn);
+
+        var log = _game.Game.Chatbox!.Children.OfType<ScrollControl>().Single();
+        var over = log.ToCanvas(new Point(10, 10));
+        InputHandler.OnMouseMoved(_game.Canvas, over.X, over.Y);
+        InputHandler.OnMouseWheel(_game.Canvas, 20);
+        Assert.Contains("ligne 1", _game.Drawn());
     }
 
     [Fact]

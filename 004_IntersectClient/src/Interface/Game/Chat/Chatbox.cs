@@ -4,6 +4,7 @@ using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Input;
 using Intersect.Client.General;
 using Intersect.Client.Interface.Game.EntityPanel;
+using Intersect.Client.Interface.Game.Techniques;
 using Intersect.Client.Networking;
 using Intersect.Enums;
 
@@ -13,8 +14,8 @@ using Rectangle = Intersect.Client.Framework.GenericClasses.Rectangle;
 namespace Intersect.Client.Interface.Game.Chat;
 
 /// <summary>
-/// The chat, at the bottom left of the game: the last lines of <see cref="ChatboxMsg"/> over the
-/// field the player types in. Enter (handed on by the game interface) takes the keyboard to the
+/// The chat, at the bottom left of the game: the lines of <see cref="ChatboxMsg"/>, wrapped to its
+/// width in a log that scrolls back (the wheel, the bar), over the field the player types in. Enter (handed on by the game interface) takes the keyboard to the
 /// field, and Enter in it sends the line: "/pm NAME text" to one player, any other line (the
 /// server's commands included) to the local channel.
 /// </summary>
@@ -33,9 +34,25 @@ public sealed class Chatbox : Base
 
     private readonly TextBox _field;
 
+    private readonly ScrollControl _log;
+
+    /// <summary>The wrapped lines, in the log's scrolled panel.</summary>
+    private readonly Base _lines;
+
+    private readonly List<(string Text, Color Color)> _wrapped = [];
+
+    private readonly Action _rewrap;
+
+    private int _wrappedWidth = -1;
+
     public Chatbox(Canvas gameCanvas) : base(gameCanvas, nameof(Chatbox))
     {
         MouseInputEnabled = false;
+        _log = new ScrollControl(this, "ChatLog");
+        _log.EnableScroll(false, true);
+        _lines = new Lines(_log, this);
+        _rewrap = () => _wrappedWidth = -1;
+        ChatboxMsg.Changed += _rewrap;
         _field = new TextBox(this, "ChatInput")
         {
             MaximumLength = 255,
@@ -110,6 +127,7 @@ public sealed class Chatbox : Base
         if (X != Margin || Y != y || Width != BoxWidth)
         {
             SetBounds(Margin, y, BoxWidth, BoxHeight);
+            _log.SetBounds(0, 0, BoxWidth, BoxHeight - FieldHeight);
             _field.SetBounds(0, BoxHeight - FieldHeight, BoxWidth, FieldHeight);
         }
     }
@@ -125,21 +143,70 @@ public sealed class Chatbox : Base
         var renderer = skin.Renderer;
         renderer.DrawColor = Back;
         renderer.DrawFilledRect(new Rectangle(0, 0, Width, Height - FieldHeight));
+        Wrap(renderer);
+    }
 
-        // The newest line sits just above the field; older ones climb as long as they fit.
-        var messages = ChatboxMsg.GetMessages();
-        var y = Height - FieldHeight - LineHeight - 2;
-        for (var index = messages.Count - 1; index >= 0 && y >= 0; index--, y -= LineHeight)
+    /// <summary>
+    /// Wraps the lines to the log's width when they or the width changed; a log at its newest line
+    /// stays there, one scrolled back stays where it is.
+    /// </summary>
+    private void Wrap(Framework.Gwen.Renderer.Base renderer)
+    {
+        var width = _log.Width - _log.VerticalScrollBar.Width - 2 * Margin;
+        if (width == _wrappedWidth)
         {
-            var message = messages[index];
-            var text = string.IsNullOrEmpty(message.Target) ? message.Message : $"{message.Target} : {message.Message}";
-            GalvoriaHud.Text(renderer, GalvoriaHud.SmallFont, FontSize, text, Margin, y, message.Color);
+            return;
         }
+
+        var newest = _log.VerticalScroll >= _lines.Height - _log.Height - LineHeight;
+        _wrappedWidth = width;
+        _wrapped.Clear();
+        foreach (var message in ChatboxMsg.GetMessages())
+        {
+            var text = string.IsNullOrEmpty(message.Target) ? message.Message : $"{message.Target} : {message.Message}";
+            foreach (var line in TechniqueArt.Wrap(renderer, GalvoriaHud.SmallFont, FontSize, text, width, int.MaxValue))
+            {
+                _wrapped.Add((line, message.Color));
+            }
+        }
+
+        _lines.SetSize(width, Math.Max(_log.Height, _wrapped.Count * LineHeight + 4));
+        _log.UpdateScrollBars();
+        if (newest)
+        {
+            _log.VerticalScroll = int.MaxValue;
+        }
+    }
+
+    /// <summary>The rows in view: the newest just above the field, older ones climbing.</summary>
+    private void DrawLines(Framework.Gwen.Renderer.Base renderer)
+    {
+        var top = _lines.Height - _wrapped.Count * LineHeight - 2;
+        var first = Math.Max(0, (_log.VerticalScroll - top) / LineHeight);
+        var last = Math.Min(_wrapped.Count, (_log.VerticalScroll + _log.Height - top) / LineHeight + 1);
+        for (var index = first; index < last; index++)
+        {
+            GalvoriaHud.Text(renderer, GalvoriaHud.SmallFont, FontSize, _wrapped[index].Text, Margin, top + index * LineHeight, _wrapped[index].Color);
+        }
+    }
+
+    private sealed class Lines : Base
+    {
+        private readonly Chatbox _chat;
+
+        public Lines(Base log, Chatbox chat) : base(log, nameof(Lines))
+        {
+            _chat = chat;
+            MouseInputEnabled = false;
+        }
+
+        protected override void Render(Framework.Gwen.Skin.Base skin) => _chat.DrawLines(skin.Renderer);
     }
 
     protected override void Dispose(bool disposing)
     {
         Interface.FocusComponents.Remove(_field);
+        ChatboxMsg.Changed -= _rewrap;
         base.Dispose(disposing);
     }
 }
