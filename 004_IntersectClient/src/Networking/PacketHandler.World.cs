@@ -1,5 +1,6 @@
 using Intersect.Client.Entities;
 using Intersect.Client.General;
+using Intersect.Client.Interface.Game;
 using Intersect.Client.Items;
 using Intersect.Client.Maps;
 using Intersect.Client.Spells;
@@ -99,6 +100,7 @@ public static partial class PacketHandler
         }));
         On<QuestProgressPacket>(packet => WithMe(me =>
         {
+            var before = me.QuestProgress;
             me.QuestProgress = (packet.Quests ?? []).ToDictionary(
                 quest => quest.QuestId,
                 quest => new QuestProgress { Completed = quest.Completed, TaskId = quest.TaskId, TaskProgress = quest.TaskProgress }
@@ -107,6 +109,8 @@ public static partial class PacketHandler
             Globals.QuestTargets = (packet.Quests ?? []).Where(quest => quest.TargetMapId != Guid.Empty)
                 .Select(quest => (quest.QuestId, quest.TargetMapId, quest.TargetX, quest.TargetY)).ToList();
             Interface.Game.Annonces.ObserverQuetes();
+            News(me, MenuBadge.Quests, me.QuestProgress.Any(quest => !before.TryGetValue(quest.Key, out var old) ||
+                old.Completed != quest.Value.Completed || old.TaskId != quest.Value.TaskId || old.TaskProgress != quest.Value.TaskProgress));
         }));
         On<PlayerTitlesPacket>(packet => WithMe(me =>
         {
@@ -150,8 +154,10 @@ public static partial class PacketHandler
             }
         }));
 
-        On<PartyPacket>(packet => WithMe(me => me.Party = (packet.Members ?? [])
-            .Select(member => (Framework.Entities.IPartyMember)new PartyMember
+        On<PartyPacket>(packet => WithMe(me =>
+        {
+            var before = me.Party.Select(member => member.Id).ToHashSet();
+            me.Party = (packet.Members ?? []).Select(member => (Framework.Entities.IPartyMember)new PartyMember
             {
                 Id = member.Id,
                 Name = member.Name,
@@ -161,9 +167,13 @@ public static partial class PacketHandler
                 MapId = member.MapId,
                 Sprite = Globals.Entities.TryGetValue(member.Id, out var entity) ? entity.Sprite : string.Empty,
             })
-            .ToList()));
-        On<FriendsPacket>(packet => WithMe(me => me.Friends = (packet.Friends ?? [])
-            .Select(friend => (Framework.Entities.IFriendInstance)new FriendInstance
+            .ToList();
+            News(me, MenuBadge.Party, !before.SetEquals(me.Party.Select(member => member.Id)));
+        }));
+        On<FriendsPacket>(packet => WithMe(me =>
+        {
+            var before = me.Friends.Select(friend => friend.Name).ToHashSet();
+            me.Friends = (packet.Friends ?? []).Select(friend => (Framework.Entities.IFriendInstance)new FriendInstance
             {
                 Name = friend.Name,
                 Sprite = friend.Sprite,
@@ -173,7 +183,9 @@ public static partial class PacketHandler
                 Map = friend.Map,
                 LastSeenMinutes = friend.LastSeenMinutes,
             })
-            .ToList()));
+            .ToList();
+            News(me, MenuBadge.Friends, me.Friends.Any(friend => !before.Contains(friend.Name)));
+        }));
         On<GuildPacket>(packet => WithMe(me =>
         {
             me.Guild = packet.Name ?? string.Empty;
@@ -189,9 +201,35 @@ public static partial class PacketHandler
             me.GuildMembers = packet.Members ?? [];
             me.GuildObjectives = packet.Objectives ?? [];
             me.GuildObjectivesEndAt = Intersect.Framework.Core.Timing.Global.Milliseconds + packet.ObjectivesRemainingMs;
+            var before = me.GuildApplications.Select(application => application.Id).ToHashSet();
             me.GuildApplications = packet.Applications ?? [];
+            News(me, MenuBadge.Guild, me.GuildApplications.Any(application => !before.Contains(application.Id)));
             me.GuildActivity = packet.Activity ?? [];
         }));
+    }
+
+    /// <summary>The characters whose first list of a kind came: that list, at the entry in the game, is no news.</summary>
+    private static readonly HashSet<(Guid, MenuBadge)> ListsReceived = [];
+
+    /// <summary>
+    /// Lights a dock entry's badge when the server's list brings something new (a friend, a party
+    /// change, a clan application, a quest's step) and its window is closed; opening it clears it.
+    /// </summary>
+    private static void News(Player me, MenuBadge badge, bool news)
+    {
+        if (ListsReceived.Add((me.Id, badge)) || !news || Interface.Interface.GameUi?.GameMenu is not { } menu)
+        {
+            return;
+        }
+
+        var open = badge switch
+        {
+            MenuBadge.Quests => menu.JournalOpen,
+            MenuBadge.Friends => menu.FriendsOpen,
+            MenuBadge.Party => menu.PartyOpen,
+            _ => menu.GuildOpen,
+        };
+        menu.SetNews(badge, !open);
     }
 
     private static void WithEntity(Guid id, Action<Entity> action)

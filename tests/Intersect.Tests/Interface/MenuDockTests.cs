@@ -28,6 +28,27 @@ public sealed class MenuDockTests : IDisposable
         _game.Dispose();
     }
 
+    [Fact]
+    public void ANewFriendOrQuestStepLightsItsBadgeUntilItsWindowIsOpenedButTheListsAtTheEntryDoNot()
+    {
+        _game.EnterAsPlayer();
+        var menu = _game.Game.GameMenu;
+        var quest = Guid.NewGuid();
+        PacketHandler.HandlePacket(new FriendsPacket([new FriendEntryPacket { Name = "Krilin" }]));
+        PacketHandler.HandlePacket(new QuestProgressPacket([new QuestProgressEntryPacket(quest, false, Guid.NewGuid(), 0)], []));
+        Assert.False(menu.HasNews(MenuBadge.Friends) || menu.HasNews(MenuBadge.Quests));
+
+        PacketHandler.HandlePacket(new FriendsPacket([new FriendEntryPacket { Name = "Krilin" }, new FriendEntryPacket { Name = "Yamcha" }]));
+        Assert.True(menu.HasNews(MenuBadge.Friends));
+        _game.Press(Keys.O);
+        Assert.False(menu.HasNews(MenuBadge.Friends));
+
+        PacketHandler.HandlePacket(new QuestProgressPacket([new QuestProgressEntryPacket(quest, true, Guid.Empty, 0)], []));
+        Assert.True(menu.HasNews(MenuBadge.Quests));
+        _game.Press(Keys.L);
+        Assert.False(menu.HasNews(MenuBadge.Quests));
+    }
+
     private MenuDockCase Case(string icon) =>
         _game.Canvas.Children.Single(child => child.Name == "MenuDock").Children.OfType<MenuDockCase>().Single(dockCase => dockCase.Icon == icon);
 
