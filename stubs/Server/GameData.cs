@@ -70,6 +70,8 @@ public static class Kinds
 
     public const string Npc = "NPCDescriptor";
 
+    public const string Resource = "ResourceDescriptor";
+
     public const string Crafts = "CraftingRecipeDescriptor";
 
     public const string CraftTables = "CraftingTableDescriptor";

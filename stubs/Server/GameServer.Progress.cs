@@ -1,6 +1,7 @@
 using Intersect.Enums;
 using Intersect.Framework.Core.GameObjects.Achievements;
 using Intersect.Framework.Core.GameObjects.DailyRewards;
+using Intersect.Framework.Core.GameObjects.Resources;
 using Intersect.Framework.Core.GameObjects.Rankings;
 using Intersect.Framework.Core.GameObjects.WorldMap;
 using Intersect.Network.Packets.Client;
@@ -65,6 +66,11 @@ public sealed class Destination
 /// </summary>
 public sealed partial class GameServer
 {
+    /// <summary>
+    /// How long a harvested resource takes to grow back.
+    /// </summary>
+    private const int ResourceRegrowSeconds = 30;
+
     private readonly Dictionary<Guid, Progress> _progress = [];
 
     public Progress ProgressOf(Session session) =>
@@ -150,6 +156,79 @@ public sealed partial class GameServer
 
     public PlayerProfessionsPacket ProfessionsOf(Session session) =>
         ProgressOf(session).Professions ??= Data.Section<PlayerProfessionsPacket>("Professions");
+
+    /// <summary>
+    /// The fishing spot a line is cast at: the nearest resource of the rod within three steps in front of
+    /// the player, no wider than it is far (the client's cone).
+    /// </summary>
+    private Placement? FishingSpotFacing(Character character, MapData map) =>
+        map.Entities.Where(placement => placement.Type == EntityType.Resource &&
+                                        Data.Find(Kinds.Resource, placement.DescriptorId)?.Value<int?>("Tool") == ResourceDescriptor.ResourceTool.FishingRod)
+            .Select(placement => (Spot: placement, Dx: placement.X - character.X, Dy: placement.Y - character.Y))
+            .Where(spot => spot.Dx * spot.Dx + spot.Dy * spot.Dy is > 0 and <= 10 && character.Direction switch
+            {
+                Direction.Right => spot.Dx >= 1 && Math.Abs(spot.Dy) <= spot.Dx,
+                Direction.Left => spot.Dx <= -1 && Math.Abs(spot.Dy) <= -spot.Dx,
+                Direction.Down => spot.Dy >= 1 && Math.Abs(spot.Dx) <= spot.Dy,
+                _ => spot.Dy <= -1 && Math.Abs(spot.Dx) <= -spot.Dy,
+            })
+            .OrderBy(spot => spot.Dx * spot.Dx + spot.Dy * spot.Dy)
+            .Select(spot => spot.Spot)
+            .FirstOrDefault();
+
+    /// <summary>
+    /// A strike on a resource takes its share of the resource's life, a quarter more by the profession's
+    /// speed per level (the profession is its tool's); the last one harvests it: the player gets its drops,
+    /// more by the abundance per level, and the experience it gives, and it grows back a while after.
+    /// </summary>
+    public void Harvest(Session session, MapData map, Placement resource)
+    {
+        var character = session.Character!;
+        var professions = ProfessionsOf(session);
+        if (Data.Find(Kinds.Resource, resource.DescriptorId) is not { } descriptor || resource.Vital[0] <= 0 ||
+            descriptor.Value<int?>("Tool") is not (>= 0 and var profession) || profession >= professions.Levels.Length ||
+            professions.Levels[profession] < (descriptor.Value<int?>("ProfessionLevel") ?? 0))
+        {
+            return;
+        }
+
+        var bonus = Math.Max(0, professions.Levels[profession] - 1);
+        var strike = Math.Max(1L, (long)Math.Round(resource.MaxVital[0] / 4d * (1 + professions.SpeedPerLevel * bonus / 100)));
+        resource.Vital[0] = Math.Max(0, resource.Vital[0] - strike);
+        SendToMap(map.Id, new ActionMsgPacket(resource.Id, character.Id, $"-{strike}"));
+        SendToMap(map.Id, new EntityVitalsPacket(resource.Id, resource.Vital, resource.MaxVital));
+        if (resource.Vital[0] > 0)
+        {
+            return;
+        }
+
+        foreach (var drop in descriptor["Drops"]?.Children<JObject>() ?? [])
+        {
+            var (itemId, quantity) = (Guid.Parse(drop.Value<string>("ItemId")!), (int)Math.Round(drop.Value<int>("Quantity") * (1 + professions.AbundancePerLevel * bonus / 100)));
+            if (Random.Next(100) < (drop.Value<int?>("Chance") ?? 100) && GiveItem(session, itemId, quantity))
+            {
+                Send(session, new ItemPickedUpPacket(itemId, quantity));
+            }
+        }
+
+        var gained = descriptor.Value<long?>("ProfessionExperience") ?? 0;
+        professions.Experience[profession] += gained;
+        while (professions.Experience[profession] >= professions.NextLevel[profession] && professions.Levels[profession] < professions.MaximumLevel)
+        {
+            professions.Experience[profession] -= professions.NextLevel[profession];
+            professions.Levels[profession]++;
+            SendToMap(map.Id, new MetierNiveauPacket(character.Id, profession, professions.Levels[profession]));
+        }
+
+        (professions.GainedProfession, professions.Gained) = (profession, gained);
+        Send(session, professions);
+        (professions.GainedProfession, professions.Gained) = (-1, 0);
+        Later(TimeSpan.FromSeconds(ResourceRegrowSeconds), () =>
+        {
+            resource.Vital[0] = resource.MaxVital[0];
+            SendToMap(map.Id, new EntityVitalsPacket(resource.Id, resource.Vital, resource.MaxVital));
+        });
+    }
 
     /// <summary>
     /// A familiar is summoned (or dismissed, when it is the one summoned), unless the owner's level

@@ -474,7 +474,8 @@ public sealed partial class GameServer
     }
 
     /// <summary>
-    /// A strike is shown to the others; striking an entity the data names opens what it names.
+    /// A strike is shown to the others; striking an entity the data names opens what it names, and
+    /// striking a resource harvests it, as a strike at nobody does the fishing spot it casts at.
     /// </summary>
     private void OnAttack(Session session, AttackPacket packet)
     {
@@ -487,12 +488,22 @@ public sealed partial class GameServer
         );
         if (packet.Target == Guid.Empty)
         {
+            if (MapOf(character.MapId) is { } here && FishingSpotFacing(character, here) is { } spot)
+            {
+                Harvest(session, here, spot);
+            }
+
             return;
         }
 
         foreach (var trigger in MapOf(character.MapId)?.Triggers.Where(trigger => trigger.EntityId == packet.Target) ?? [])
         {
             RunCommand(session, trigger.Open);
+        }
+
+        if (MapOf(character.MapId) is { } map && map.Entities.FirstOrDefault(placement => placement.Id == packet.Target && placement.Type == EntityType.Resource) is { } resource)
+        {
+            Harvest(session, map, resource);
         }
     }
 

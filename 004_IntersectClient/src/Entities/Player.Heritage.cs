@@ -298,7 +298,8 @@ public partial class Player
             TryTarget(cible);
         }
 
-        if (!Heritage.Actif)
+        // Un coin de pêche n'est pas un corps à frapper : la ligne s'y lance d'un coup simple, Arts de bataille ou non.
+        if (!Heritage.Actif || cible == null && Recolte.CoinDePecheDevant(this) != null)
         {
             var duree = CalculateAttackTime();
             AttackTimer = now + duree;

@@ -13,6 +13,7 @@ using Intersect.Config;
 using Intersect.Enums;
 using Intersect.Framework.Core;
 using Intersect.Framework.Core.Entities;
+using Intersect.Framework.Core.GameObjects.Resources;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
 using Intersect.Tests.Interface;
@@ -157,6 +158,27 @@ public sealed class JoinsTests : IDisposable
         // A walking key gives it up.
         Frame(false, Keys.Up);
         Assert.False(_me.RecolteDejaEnCours);
+    }
+
+    [Fact]
+    public void Under_the_martial_arts_the_attack_key_casts_at_the_fishing_spot_two_steps_ahead()
+    {
+        using var server = new TestClient();
+        server.Connect();
+        Globals.InputManager = _input;
+        Options.Instance.Combat.Heritage.Actif = true;
+        var rod = new ResourceDescriptor(Guid.NewGuid()) { Tool = ResourceDescriptor.ResourceTool.FishingRod };
+        ResourceDescriptor.Lookup.Set(rod.Id, rod);
+        var spot = new Resource(Guid.NewGuid(), rod.Id);
+        spot.MoveTo(_here, 7, 5, Direction.Down);
+        spot.MaxVital[(int)Vital.Health] = spot.Vital[(int)Vital.Health] = 100;
+        Globals.AddEntity(spot);
+
+        Frame(false, Keys.E);
+
+        Assert.True(_me.IsAttacking);
+        server.Pump(() => server.Received.OfType<AttackPacket>().Any());
+        Assert.Equal(Guid.Empty, Assert.Single(server.Received.OfType<AttackPacket>()).Target);
     }
 
     [Fact]
