@@ -21,8 +21,8 @@ public partial class Entity
     {
         Echanges.Observer(this);
 
-        // La vie tombée à zéro : le corps meurt, une seule fois.
-        if (IsDead && !IsDying)
+        // La vie tombée à zéro : le corps meurt, une seule fois ; une ressource, elle, s'épuise puis repousse (Resource.Life).
+        if (IsDead && !IsDying && this is not Resource)
         {
             CombatFeedback.OnDeath(this);
             Mort.Commencer(this);

@@ -182,6 +182,20 @@ public sealed class JoinsTests : IDisposable
     }
 
     [Fact]
+    public void A_harvested_resource_does_not_die_and_is_struck_again_once_grown_back()
+    {
+        var ore = (Resource)Npc(6, 5, type: EntityType.Resource);
+        PacketHandler.HandlePacket(new EntityVitalsPacket(ore.Id, [0, 50], [100, 50]));
+        ore.Update();
+        Assert.False(ore.IsDying);
+
+        PacketHandler.HandlePacket(new EntityVitalsPacket(ore.Id, [100, 50], [100, 50]));
+        ore.Update();
+        Frame(false, Keys.E);
+        Assert.Equal(ore.Id, _me.TargetId);
+    }
+
+    [Fact]
     public void A_click_goes_to_the_tree_drawn_under_the_pointer_and_the_action_key_to_the_event_in_front()
     {
         var moine = new Event(Guid.NewGuid(), _here) { X = 6, Y = 5 };
