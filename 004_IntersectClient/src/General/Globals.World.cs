@@ -129,6 +129,7 @@ public static partial class Globals
         MapGridHeight = 0;
         GridMaps.Clear();
         QuestTargets.Clear();
+        Networking.PacketHandler.ListsReceived.Clear();
         NeedsMaps = true;
         ChargementDesCartes.Vider();
         Casse.Oublier();

@@ -208,8 +208,11 @@ public static partial class PacketHandler
         }));
     }
 
-    /// <summary>The characters whose first list of a kind came: that list, at the entry in the game, is no news.</summary>
-    private static readonly HashSet<(Guid, MenuBadge)> ListsReceived = [];
+    /// <summary>
+    /// The characters whose first list of a kind came since the world was last cleared: that list, at
+    /// the entry in the game, is no news.
+    /// </summary>
+    internal static readonly HashSet<(Guid, MenuBadge)> ListsReceived = [];
 
     /// <summary>
     /// Lights a dock entry's badge when the server's list brings something new (a friend, a party

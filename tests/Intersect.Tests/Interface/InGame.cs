@@ -117,9 +117,9 @@ internal sealed class InGame : TestClient
     /// The local player as the server announces it: level 3, 250 of 320 life, 80 of 120 ki; the
     /// frames that follow show it.
     /// </summary>
-    public Guid EnterAsPlayer()
+    public Guid EnterAsPlayer(Guid? character = null)
     {
-        var id = Guid.NewGuid();
+        var id = character ?? Guid.NewGuid();
         Globals.ClearWorld();
         PacketHandler.HandlePacket(new EntityPacket(
             id, EntityType.Player, true, "Sangoku", "hero.png", "", 3, Guid.NewGuid(), 3, 4, Direction.Down,

@@ -31,7 +31,7 @@ public sealed class MenuDockTests : IDisposable
     [Fact]
     public void ANewFriendOrQuestStepLightsItsBadgeUntilItsWindowIsOpenedButTheListsAtTheEntryDoNot()
     {
-        _game.EnterAsPlayer();
+        var character = _game.EnterAsPlayer();
         var menu = _game.Game.GameMenu;
         var quest = Guid.NewGuid();
         PacketHandler.HandlePacket(new FriendsPacket([new FriendEntryPacket { Name = "Krilin" }]));
@@ -47,6 +47,12 @@ public sealed class MenuDockTests : IDisposable
         Assert.True(menu.HasNews(MenuBadge.Quests));
         _game.Press(Keys.L);
         Assert.False(menu.HasNews(MenuBadge.Quests));
+
+        // The same character back in the game, its friends closed: the lists of its entry are no news either.
+        _game.Press(Keys.O);
+        _game.EnterAsPlayer(character);
+        PacketHandler.HandlePacket(new FriendsPacket([new FriendEntryPacket { Name = "Krilin" }]));
+        Assert.False(menu.HasNews(MenuBadge.Friends));
     }
 
     private MenuDockCase Case(string icon) =>
