@@ -183,6 +183,15 @@ public sealed partial class GameServer
                 ? new StoryPacket()
                 : new StoryPacket(Guid.Parse(story.Value<string>("Quest")!), story.Value<string>("Giver") ?? string.Empty, story.Value<string>("Place") ?? string.Empty)
         );
+
+        // The events that offer or take a quest show its mark as the character's quests now stand.
+        foreach (var map in Maps)
+        {
+            foreach (var evenement in map.Entities.Where(placement => placement.Gives != Guid.Empty || placement.Ends != Guid.Empty))
+            {
+                Send(session, EntityOf(evenement, map.Id, character));
+            }
+        }
     }
 
     /// <summary>

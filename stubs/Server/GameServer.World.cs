@@ -141,6 +141,13 @@ public sealed class Placement
     /// What an event says when the player acts on it.
     /// </summary>
     public EventDialogue? Dialogue { get; set; }
+
+    /// <summary>
+    /// The quest an event offers, and the one whose turn-in it takes.
+    /// </summary>
+    public Guid Gives { get; set; }
+
+    public Guid Ends { get; set; }
 }
 
 /// <summary>
@@ -278,7 +285,11 @@ public sealed partial class GameServer
             ? level.Value<int>()
             : 0;
 
-    public EntityPacket EntityOf(Placement placement, Guid mapId) =>
+    /// <summary>
+    /// Someone of the data as the character sees it: an event marks the quest it takes the turn-in of while the
+    /// character runs it, else the quest it offers while the character has not taken it.
+    /// </summary>
+    public EntityPacket EntityOf(Placement placement, Guid mapId, Character? viewer = null) =>
         new(
             placement.Id,
             placement.Type,
@@ -299,7 +310,13 @@ public sealed partial class GameServer
             Gender.Male,
             [],
             0
-        ) { Aggression = (NpcAggression)(Data.Find(Kinds.Npc, placement.DescriptorId)?.Value<int?>("Aggression") ?? 0) };
+        )
+        {
+            Aggression = (NpcAggression)(Data.Find(Kinds.Npc, placement.DescriptorId)?.Value<int?>("Aggression") ?? 0),
+            QuestMarker = viewer == null ? 0
+                : viewer.Quests.TryGetValue(placement.Ends, out var quest) && !quest.Completed ? 2
+                : placement.Gives != Guid.Empty && !viewer.Quests.ContainsKey(placement.Gives) ? 1 : 0,
+        };
 
     /// <summary>
     /// The maps that touch this one side by side, and those that touch them: one grid of the world.
@@ -342,7 +359,7 @@ public sealed partial class GameServer
         foreach (var map in group.Where(map => Math.Abs(map.GridX - current.GridX) <= 1 && Math.Abs(map.GridY - current.GridY) <= 1))
         {
 
-            var entities = map.Entities.Select(placement => EntityOf(placement, map.Id))
+            var entities = map.Entities.Select(placement => EntityOf(placement, map.Id, character))
                 .Concat(Players.Where(other => other != session && other.Character!.MapId == map.Id).Select(other => EntityOf(other.Character!, false)))
                 .Concat(
                     Players.Where(other => other.Character!.MapId == map.Id && ProgressOf(other).Familiar != null)

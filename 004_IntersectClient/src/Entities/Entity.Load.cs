@@ -107,6 +107,7 @@ public partial class Entity
         }
 
         evt.Load(packet);
+        evt.QuestMarker = packet.QuestMarker;
         evt.Graphic = string.IsNullOrEmpty(packet.Sprite) ? null : new EventGraphic { Type = EventGraphicType.Sprite, Filename = packet.Sprite };
 
         if (map != null)

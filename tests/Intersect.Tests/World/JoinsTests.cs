@@ -220,6 +220,24 @@ public sealed class JoinsTests : IDisposable
     }
 
     [Fact]
+    public void An_event_the_server_marks_for_the_player_wears_its_quest_mark()
+    {
+        using var screen = new TestScreen("gui/hud_quete_marques.png");
+        PacketHandler.HandlePacket(
+            new EntityPacket(Guid.NewGuid(), EntityType.Event, false, "Moine", "moine_m", "", 1, _here, 6, 5, Direction.Down, [], [], [], Guid.Empty, Guid.Empty, Gender.Male, [], 0)
+            {
+                QuestMarker = 1,
+            }
+        );
+
+        var view = Graphics.CurrentView;
+        Graphics.CurrentView = new FloatRect(0, 0, 1280, 720);
+        QuestMarkers.Draw();
+        Graphics.CurrentView = view;
+        Assert.Contains("hud_quete_marques.png", screen.Drawn);
+    }
+
+    [Fact]
     public void The_turn_key_faces_the_player_the_other_way_and_the_heavy_key_with_the_attack_key_strikes_heavy()
     {
         using var server = new TestClient();

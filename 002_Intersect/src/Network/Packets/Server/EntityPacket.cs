@@ -110,4 +110,10 @@ public class EntityPacket : IntersectPacket
     /// </summary>
     [Key(20)]
     public FlightMode FlightMode { get; set; }
+
+    /// <summary>
+    /// The quest mark an event shows the player it is sent to: 0 none, 1 it offers a quest, 2 it takes a quest's turn-in.
+    /// </summary>
+    [Key(21)]
+    public int QuestMarker { get; set; }
 }
