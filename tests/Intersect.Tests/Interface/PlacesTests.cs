@@ -6,6 +6,7 @@ using Intersect.Client.Interface.Game;
 using Intersect.Client.Interface.Game.Dungeons;
 using Intersect.Client.Interface.Game.Housing;
 using Intersect.Client.Maps;
+using Intersect.Client.Networking;
 using Intersect.Client.Interface.Shared;
 using Intersect.Framework.Core.GameObjects.Dungeons;
 using Intersect.Framework.Core.GameObjects.Maps.Attributes;
@@ -78,6 +79,22 @@ public sealed class PlacesTests : IDisposable
         // The cabin is cheaper but wider than the plot: the dome is the cheapest that fits.
         var buy = _game.Sent<HouseBuyPacket>();
         Assert.Equal((me.MapId, plot, dome), (buy.MapId, buy.TerrainId, buy.CapsuleId));
+    }
+
+    [Fact]
+    public void InOnesOwnHouseHStartsDecoratingAndEndsItAgainAndAgain()
+    {
+        var capsule = Descriptor("CapsuleDescriptor", """ "Name":"Capsule dôme","Width":5,"Height":3 """);
+        PacketHandler.HandlePacket(new HouseInteriorPacket { HouseId = Guid.NewGuid(), MapId = Intersect.Client.General.Globals.Me!.MapId, CapsuleId = capsule, IsOwner = true });
+        _game.Wait(50);
+
+        // The screen that opens ends decorating on H: the key that starts it does not end it too.
+        foreach (var active in new[] { true, false, true })
+        {
+            _game.Press(Keys.H);
+            _game.Wait(50);
+            Assert.Equal(active, Decoration.Active);
+        }
     }
 
     [Fact]

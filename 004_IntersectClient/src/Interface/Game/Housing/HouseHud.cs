@@ -37,19 +37,38 @@ internal sealed class HouseHud : Base
 
     private bool _doorOpen;
 
+    private bool _decorateKey;
+
     public HouseHud(Canvas canvas)
         : base(canvas, nameof(HouseHud))
     {
         MouseInputEnabled = true;
         KeyboardInputEnabled = false;
         IsHidden = true;
+        Input.KeyDown += OnKeyDown;
     }
+
+    protected override void Dispose(bool disposing)
+    {
+        Input.KeyDown -= OnKeyDown;
+        base.Dispose(disposing);
+    }
+
+    /// <summary>H, the key cap beside Décorer, starts decorating at the next Update: the decoration screen
+    /// it opens, which ends decorating on H, does not take the same key.</summary>
+    private void OnKeyDown(Keys modifier, Keys key) => _decorateKey |= key == Keys.H && !IsHidden && !Input.TextInputFocused;
 
     protected override bool ShouldClip => false;
 
     public void Update(bool doorOpen)
     {
         _doorOpen = doorOpen;
+        if (_decorateKey)
+        {
+            _decorateKey = false;
+            Decoration.Start();
+        }
+
         // Shown only to the owner of the house the player is in, and hidden while decorating so it
         // stays out of that mode.
         var shouldShow = Houses.InHouse
