@@ -887,7 +887,7 @@ public static partial class Strings
         public static LocalizedString TitleOne = new("Prime à encaisser");
         public static LocalizedString Total = new("Total");
         public static LocalizedString ReputationGain = new("+{00} réputation");
-        public static LocalizedString ReputationFrozen = new("Réputation au plus haut");
+        public static LocalizedString ReputationFrozen = new("Réputation gelée");
         public static LocalizedString Wallet = new("Ta bourse");
         public static LocalizedString Later = new("Plus tard");
         public static LocalizedString CashInAll = new("Tout encaisser");
