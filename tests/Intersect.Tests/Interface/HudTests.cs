@@ -1,7 +1,14 @@
+using System.Reflection;
+
+using Intersect.Client.Core;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Input;
+using Intersect.Client.Framework.Input;
 using Intersect.Client.General;
+using Intersect.Client.Interface.Game;
+using Intersect.Client.Interface.Game.Chat;
 using Intersect.Client.Interface.Game.DescriptionWindows;
+using Intersect.Client.Interface.Game.Inventaire;
 using Intersect.Client.Interface.Game.Techniques;
 using Intersect.Client.Networking;
 using Intersect.Framework.Core.GameObjects.Items;
@@ -60,6 +67,42 @@ public sealed class HudTests : IDisposable
         Assert.True(card.Y + card.Height <= hotbar.Items[1].ToCanvas(new Point(0, 0)).Y);
         InputHandler.OnMouseMoved(_game.Canvas, 5, 5);
         Assert.Empty(_game.Canvas.Children.OfType<TechniqueTooltip>());
+    }
+
+    [Fact]
+    public void AtTheDefaultSizeABagItemDroppedOnAnyHotbarCaseFillsItAndTheChatAndTheDockFollowTheLayout()
+    {
+        ((TestScreen)Graphics.Renderer!).Size = new Point(1280, 720);
+        var senzu = Descriptor("ItemDescriptor", """ "Name":"Senzu","ItemType":2 """);
+        PacketHandler.HandlePacket(new InventoryPacket([new InventorySlotPacket(0, senzu, 2)]));
+        var game = Ui.GameUi!;
+        game.GameMenu.ToggleInventoryWindow();
+        _game.Wait(50);
+        _game.Drawn();
+        var bag = game.FenetreInventaire;
+        var cases = (List<(Rectangle Rect, int Slot)>)typeof(FenetreInventaire).GetField("_cases", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(bag)!;
+        var cell = cases.Single(cell => cell.Slot == 0).Rect;
+        var from = bag.ToCanvas(new Point(cell.X + cell.Width / 2, cell.Y + cell.Height / 2));
+        foreach (var item in game.Hotbar!.Items)
+        {
+            var to = item.ToCanvas(new Point(item.Width / 2, item.Height / 2));
+            InputHandler.OnMouseMoved(_game.Canvas, from.X, from.Y);
+            InputHandler.OnMouseButton(_game.Canvas, MouseButton.Left, true);
+            InputHandler.OnMouseMoved(_game.Canvas, to.X, to.Y);
+            InputHandler.OnMouseButton(_game.Canvas, MouseButton.Left, false);
+            Assert.Equal(senzu, Globals.Me!.Hotbar[item.SlotIndex]?.ItemOrSpellId);
+
+            // The next press on the bag is no double click, which would use the item.
+            _game.Wait((int)InputHandler.DoubleClickMs);
+        }
+
+        // As the layout editor leaves them: the chat where it was put, the dock hidden.
+        Disposition.Deplacer(Disposition.Piece.Tchat, new Rectangle(600, 300, Chatbox.BoxWidth, Chatbox.BoxHeight), 1280, 720);
+        Disposition.Masquer(Disposition.Piece.Menus, true);
+        _game.Wait(50);
+        Disposition.ToutRemettre();
+        Assert.Equal((600, 300), (game.Chatbox!.X, game.Chatbox.Y));
+        Assert.True(_game.Canvas.Children.Single(child => child.Name == "MenuDock").IsHidden);
     }
 
     [Fact]

@@ -49,9 +49,12 @@ internal sealed class TestScreen : GameRenderer, IDisposable
     /// <summary>The name of every texture drawn.</summary>
     public List<string> Drawn { get; } = [];
 
-    public override int ScreenWidth => 1920;
+    /// <summary>The screen's size, which a test may set (the program's window opens at 1280×720).</summary>
+    public Point Size { get; set; } = new(1920, 1080);
 
-    public override int ScreenHeight => 1080;
+    public override int ScreenWidth => Size.X;
+
+    public override int ScreenHeight => Size.Y;
 
     public override IGameTexture WhitePixel { get; } = new BlankTexture("pixel", 1, 1);
 

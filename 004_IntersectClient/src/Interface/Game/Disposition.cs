@@ -186,6 +186,25 @@ namespace Intersect.Client.Interface.Game
         }
 
         /// <summary>
+        /// Le haut de base d'une pièce posée en bas de l'écran, remontée au-dessus des pièces
+        /// affichées qu'elle couvrirait : sur un écran étroit, le tchat et les menus montent
+        /// au-dessus des raccourcis et de la vie.
+        /// </summary>
+        public static int AuDessusDe(int x, int largeur, int y, int hauteur, params Piece[] pieces)
+        {
+            foreach (var piece in pieces)
+            {
+                var vue = VueDe(piece);
+                if (vue.Presente && vue.Bornes.IntersectsWith(new Rectangle(x, y, largeur, hauteur)))
+                {
+                    y = vue.Bornes.Y - hauteur - 6;
+                }
+            }
+
+            return y;
+        }
+
+        /// <summary>
         /// Ajuste le contrôle : sa taille, ses alignements d'origine ou sa position mémorisée.
         /// </summary>
         public static void Aligner(

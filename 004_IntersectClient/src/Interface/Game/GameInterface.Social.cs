@@ -154,7 +154,10 @@ public sealed partial class GameInterface
         _dockCases.Add((dockCase, open, badge ?? (() => 0)));
     }
 
-    /// <summary>Keeps the dock at the bottom right of the canvas.</summary>
+    /// <summary>
+    /// Keeps the dock where the layout puts it (the Menus piece: at the bottom right of the canvas,
+    /// above the hotbar and the life it would cover), or hidden.
+    /// </summary>
     private void PlaceDock()
     {
         if (_dock == null)
@@ -164,10 +167,12 @@ public sealed partial class GameInterface
 
         var width = _dockCases.Count * MenuDockCase.Side + (_dockCases.Count - 1) * DockGap;
         var x = GameCanvas.Width - width - 4;
-        var y = GameCanvas.Height - MenuDockCase.Height - 10;
-        if (_dock.X != x || _dock.Y != y || _dock.Width != width)
+        var y = Disposition.AuDessusDe(x, width, GameCanvas.Height - MenuDockCase.Height - 10, MenuDockCase.Height, Disposition.Piece.Raccourcis, Disposition.Piece.VieEtKi);
+        _dock.IsHidden = Disposition.Masquee(Disposition.Piece.Menus);
+        var place = Disposition.Poser(Disposition.Piece.Menus, width, MenuDockCase.Height, x, y, GameCanvas, !_dock.IsHidden);
+        if (_dock.X != place.X || _dock.Y != place.Y || _dock.Width != width)
         {
-            _dock.SetBounds(x, y, width, MenuDockCase.Height);
+            _dock.SetBounds(place.X, place.Y, width, MenuDockCase.Height);
             for (var index = 0; index < _dockCases.Count; index++)
             {
                 _dockCases[index].Case.SetPosition(index * (MenuDockCase.Side + DockGap), 0);
@@ -202,9 +207,10 @@ public sealed partial class GameInterface
         Chatbox?.Open();
     }
 
-    /// <summary>Each frame: the dock follows the canvas, its cases their windows, the familiars their list.</summary>
+    /// <summary>Each frame: the chat and the dock follow the layout, the dock's cases their windows, the familiars their list.</summary>
     private void UpdateSocial(float elapsedSeconds)
     {
+        Chatbox?.Place();
         PlaceDock();
         foreach (var (dockCase, open, badge) in _dockCases)
         {

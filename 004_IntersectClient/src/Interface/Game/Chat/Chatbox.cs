@@ -115,27 +115,27 @@ public sealed class Chatbox : Base
         }
     }
 
-    /// <summary>Keeps the box at the bottom left of the canvas, the field under the lines.</summary>
-    private void Place()
+    /// <summary>
+    /// Keeps the box where the layout puts it (the Tchat piece: at the bottom left of the canvas,
+    /// above the hotbar and the life it would cover), or hidden, the field under the lines; each
+    /// frame, by the game interface.
+    /// </summary>
+    public void Place()
     {
         if (Parent is not { } canvas)
         {
             return;
         }
 
-        var y = canvas.Height - BoxHeight - 10;
-        if (X != Margin || Y != y || Width != BoxWidth)
+        IsHidden = Disposition.Masquee(Disposition.Piece.Tchat);
+        var y = Disposition.AuDessusDe(Margin, BoxWidth, canvas.Height - BoxHeight - 10, BoxHeight, Disposition.Piece.Raccourcis, Disposition.Piece.VieEtKi);
+        var place = Disposition.Poser(Disposition.Piece.Tchat, BoxWidth, BoxHeight, Margin, y, canvas, !IsHidden);
+        if (X != place.X || Y != place.Y || Width != BoxWidth)
         {
-            SetBounds(Margin, y, BoxWidth, BoxHeight);
+            SetBounds(place.X, place.Y, BoxWidth, BoxHeight);
             _log.SetBounds(0, 0, BoxWidth, BoxHeight - FieldHeight);
             _field.SetBounds(0, BoxHeight - FieldHeight, BoxWidth, FieldHeight);
         }
-    }
-
-    public override void Think()
-    {
-        base.Think();
-        Place();
     }
 
     protected override void Render(Framework.Gwen.Skin.Base skin)
