@@ -111,6 +111,14 @@ public sealed partial class GameServer
             return;
         }
 
+        // The tier's level range, as the entry window shows it.
+        var levelMin = dungeon.ToObject<DungeonDescriptor>()!.Settings(packet.Difficulty).LevelMin;
+        if (character.Level < levelMin)
+        {
+            Tell(session, $"Il faut être niveau {levelMin} pour entrer dans {NameOf(dungeon)} à cette difficulté.", ChatMessageType.StatusChannels);
+            return;
+        }
+
         var run = new DungeonRun { Dungeon = dungeon, Difficulty = packet.Difficulty, Beans = dungeon.Value<int?>("Beans") ?? 3 };
         _runs[character.Id] = run;
         Send(session, new DungeonResultPacket { Result = DungeonResult.Entered, Name = NameOf(dungeon) });
