@@ -404,6 +404,7 @@ public sealed partial class GameServer
                     {
                         Id = Guid.Empty, Name = guild.Name, Value = query.Board == RankingBoard.GuildLevel ? guild.Level : guild.Experience,
                         Members = guild.Members.Count, GuildName = guild.Name, GuildTag = guild.Tag, GuildEmblem = guild.Emblem, GuildColor = guild.Color,
+                        LeaderName = NameOf(guild.Members.FirstOrDefault(pair => pair.Value == 0).Key),
                     }
                 )
                 .ToList();
@@ -421,14 +422,15 @@ public sealed partial class GameServer
                 .ToList();
         }
 
-        entries = entries.OrderByDescending(entry => entry.Value).ToList();
+        // A time ranks lowest first, any other value highest first.
+        entries = (query.Board is RankingBoard.Dungeon or RankingBoard.Boss ? entries.OrderBy(entry => entry.Value) : entries.OrderByDescending(entry => entry.Value)).ToList();
         for (var index = 0; index < entries.Count; index++)
         {
             entries[index].Rank = index + 1;
         }
 
         var me = entries.FirstOrDefault(entry => entry.Id == session.Character!.Id);
-        var ahead = me != null && me.Rank > 1 ? entries[me.Rank - 2].Value - me.Value : 0;
+        var ahead = me != null && me.Rank > 1 ? Math.Abs(entries[me.Rank - 2].Value - me.Value) : 0;
         Send(
             session,
             new RankingPacket
