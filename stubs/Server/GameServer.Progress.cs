@@ -73,6 +73,16 @@ public sealed partial class GameServer
 
     private readonly Dictionary<Guid, Progress> _progress = [];
 
+    /// <summary>
+    /// The world boss standing on its map while its fight lasts, null otherwise; when its fight
+    /// began; the announce or fight whose countdown may still start or end it.
+    /// </summary>
+    private Placement? _boss;
+
+    private DateTime _bossSince;
+
+    private Guid _bossCall;
+
     public Progress ProgressOf(Session session) =>
         _progress.TryGetValue(session.Character!.Id, out var progress) ? progress : _progress[session.Character.Id] = new Progress();
 
@@ -124,7 +134,7 @@ public sealed partial class GameServer
             Send(session, new CraftingTablePacket(Ids(Kinds.CraftTables).FirstOrDefault(), argument == "journal", false)));
         On<CraftItemPacket>(OnCraftItem);
 
-        Command("boss", "un boss mondial apparaît (/boss fin : son résultat)", OnBossCommand);
+        Command("boss", "un boss mondial s'annonce (/boss combat : son combat commence, /boss fin : son résultat)", OnBossCommand);
 
         Command("carte", "ouvre la carte du monde", (session, _) => SendWorldMap(session, false));
         On<WorldMapTeleportPacket>(OnWorldMapTeleport);
@@ -588,19 +598,140 @@ public sealed partial class GameServer
         );
     }
 
+    /// <summary>
+    /// The world boss: its announce counts down to its fight (or /boss combat starts it now), in
+    /// which it stands on its map as an NPC that players strike; its defeat, /boss fin or the fight's
+    /// own countdown (a retreat) ends it.
+    /// </summary>
     private void OnBossCommand(Session session, string argument)
     {
-        if (argument == "fin")
+        switch (argument)
         {
-            var result = Data.Section<BossMondialResultPacket>("WorldBossResult");
-            result.Joueurs = Players.Count();
-            SendToPlayers(result);
+            case "fin":
+                EndBoss(retreat: false);
+                break;
+            case "combat":
+                StartBossFight();
+                break;
+            default:
+                var call = _bossCall = Guid.NewGuid();
+                var announce = BossState(1, true);
+                SendToPlayers(announce);
+                Later(TimeSpan.FromMilliseconds(announce.RestantMs), () =>
+                {
+                    if (_bossCall == call)
+                    {
+                        StartBossFight();
+                    }
+                });
+                break;
+        }
+    }
+
+    /// <summary>
+    /// The data's world boss in a state, with its life and the time left to its fight while it
+    /// stands; the announce's banner only when it is asked for.
+    /// </summary>
+    private BossMondialPacket BossState(int etat, bool banner)
+    {
+        var state = Data.Section<BossMondialPacket>("WorldBoss");
+        (state.Etat, state.Joueurs) = (etat, Players.Count());
+        if (_boss != null)
+        {
+            state.Vie = _boss.Vital[0];
+            state.RestantMs = Math.Max(0, state.RestantMs - (long)(DateTime.UtcNow - _bossSince).TotalMilliseconds);
+        }
+
+        if (!banner)
+        {
+            state.Annonce = string.Empty;
+        }
+
+        return state;
+    }
+
+    /// <summary>
+    /// The fight begins: the boss stands on its map (its place and sprite from the data, its name
+    /// and life the announce's) for the announce's time.
+    /// </summary>
+    private void StartBossFight()
+    {
+        var state = Data.Section<BossMondialPacket>("WorldBoss");
+        if (_boss != null || MapOf(state.CarteId) is not { } map)
+        {
             return;
         }
 
-        var boss = Data.Section<BossMondialPacket>("WorldBoss");
-        boss.Joueurs = Players.Count();
-        SendToPlayers(boss);
+        var call = _bossCall = Guid.NewGuid();
+        _bossSince = DateTime.UtcNow;
+        _boss = Data.Section<Placement>("WorldBoss");
+        (_boss.Name, _boss.Vital, _boss.MaxVital) = (state.Nom, [state.Vie, 100], [state.VieMax, 100]);
+        map.Entities.Add(_boss);
+        SendToMap(map.Id, EntityOf(_boss, map.Id));
+        SendToPlayers(BossState(2, true));
+        Later(TimeSpan.FromMilliseconds(state.RestantMs), () =>
+        {
+            if (_bossCall == call)
+            {
+                EndBoss(retreat: true);
+            }
+        });
+    }
+
+    /// <summary>
+    /// A strike takes the data's "Coup" from the boss's life, shown to its map and to every player's
+    /// bar; the last one defeats it.
+    /// </summary>
+    private void StrikeBoss(Session session, MapData map)
+    {
+        var strike = Math.Min(_boss!.Vital[0], Data.Raw("WorldBoss")?.Value<long?>("Coup") ?? 1);
+        _boss.Vital[0] -= strike;
+        SendToMap(map.Id, new ActionMsgPacket(_boss.Id, session.Character!.Id, $"-{strike}"));
+        SendToMap(map.Id, new EntityVitalsPacket(_boss.Id, _boss.Vital, _boss.MaxVital));
+        if (_boss.Vital[0] > 0)
+        {
+            SendToPlayers(BossState(2, false));
+        }
+        else
+        {
+            EndBoss(retreat: false);
+        }
+    }
+
+    /// <summary>
+    /// The end: the boss leaves its map, then each player gets the end and the data's result (the
+    /// fight's own length) and its loot; a boss that retreats leaves none.
+    /// </summary>
+    private void EndBoss(bool retreat)
+    {
+        _bossCall = Guid.Empty;
+        var result = Data.Section<BossMondialResultPacket>("WorldBossResult");
+        result.Joueurs = Players.Count();
+        if (retreat)
+        {
+            (result.Victoire, result.Butin) = (false, []);
+        }
+
+        if (_boss != null && MapOf(Data.Section<BossMondialPacket>("WorldBoss").CarteId) is { } map)
+        {
+            result.DureeMs = (long)(DateTime.UtcNow - _bossSince).TotalMilliseconds;
+            map.Entities.Remove(_boss);
+            SendToMap(map.Id, new EntityLeftPacket(_boss.Id, map.Id));
+        }
+
+        _boss = null;
+        SendToPlayers(BossState(3, false));
+        foreach (var player in Players)
+        {
+            Send(player, result);
+            foreach (var item in result.Butin.Select(name => Data.Named(Kinds.Item, name)).OfType<JObject>())
+            {
+                if (GiveItem(player, GameData.IdOf(item), 1))
+                {
+                    Send(player, new ItemPickedUpPacket(GameData.IdOf(item), 1));
+                }
+            }
+        }
     }
 
     private Dictionary<string, Destination> Teleports => Data.Raw("Teleports")?.ToObject<Dictionary<string, Destination>>() ?? [];

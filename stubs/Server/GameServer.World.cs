@@ -474,8 +474,9 @@ public sealed partial class GameServer
     }
 
     /// <summary>
-    /// A strike is shown to the others; striking an entity the data names opens what it names, and
-    /// striking a resource harvests it, as a strike at nobody does the fishing spot it casts at.
+    /// A strike is shown to the others; striking an entity the data names opens what it names,
+    /// striking a resource harvests it, as a strike at nobody does the fishing spot it casts at, and
+    /// striking the world boss wounds it.
     /// </summary>
     private void OnAttack(Session session, AttackPacket packet)
     {
@@ -504,6 +505,10 @@ public sealed partial class GameServer
         if (MapOf(character.MapId) is { } map && map.Entities.FirstOrDefault(placement => placement.Id == packet.Target && placement.Type == EntityType.Resource) is { } resource)
         {
             Harvest(session, map, resource);
+        }
+        else if (_boss != null && packet.Target == _boss.Id && MapOf(character.MapId) is { } arena && arena.Entities.Contains(_boss))
+        {
+            StrikeBoss(session, arena);
         }
     }
 
