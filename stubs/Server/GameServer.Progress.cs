@@ -211,23 +211,32 @@ public sealed partial class GameServer
             }
         }
 
-        var gained = descriptor.Value<long?>("ProfessionExperience") ?? 0;
-        professions.Experience[profession] += gained;
-        while (professions.Experience[profession] >= professions.NextLevel[profession] && professions.Levels[profession] < professions.MaximumLevel)
-        {
-            professions.Experience[profession] -= professions.NextLevel[profession];
-            professions.Levels[profession]++;
-            SendToMap(map.Id, new MetierNiveauPacket(character.Id, profession, professions.Levels[profession]));
-        }
-
-        (professions.GainedProfession, professions.Gained) = (profession, gained);
-        Send(session, professions);
-        (professions.GainedProfession, professions.Gained) = (-1, 0);
+        GainProfessionExperience(session, profession, descriptor.Value<long?>("ProfessionExperience") ?? 0);
         Later(TimeSpan.FromSeconds(ResourceRegrowSeconds), () =>
         {
             resource.Vital[0] = resource.MaxVital[0];
             SendToMap(map.Id, new EntityVitalsPacket(resource.Id, resource.Vital, resource.MaxVital));
         });
+    }
+
+    /// <summary>
+    /// A profession's experience, with a level for each threshold passed (shown to the map), then sent
+    /// with what was gained.
+    /// </summary>
+    private void GainProfessionExperience(Session session, int profession, long gained)
+    {
+        var professions = ProfessionsOf(session);
+        professions.Experience[profession] += gained;
+        while (professions.Experience[profession] >= professions.NextLevel[profession] && professions.Levels[profession] < professions.MaximumLevel)
+        {
+            professions.Experience[profession] -= professions.NextLevel[profession];
+            professions.Levels[profession]++;
+            SendToMap(session.Character!.MapId, new MetierNiveauPacket(session.Character.Id, profession, professions.Levels[profession]));
+        }
+
+        (professions.GainedProfession, professions.Gained) = (profession, gained);
+        Send(session, professions);
+        (professions.GainedProfession, professions.Gained) = (-1, 0);
     }
 
     /// <summary>
@@ -571,16 +580,25 @@ public sealed partial class GameServer
             GiveItem(session, Guid.Parse(recipe.Value<string>("ItemId")!), Math.Max(1, recipe.Value<int?>("Quantity") ?? 1));
         }
 
+        // Each item made gives the recipe's experience, or its time's at the professions' rate per second.
+        var profession = recipe.Value<int?>("Profession") ?? 0;
         if (made == 0)
         {
             Tell(session, "Il vous manque des ingrédients.", ChatMessageType.StatusChannels);
+        }
+        else if (profession >= 0 && profession < ProfessionsOf(session).Levels.Length)
+        {
+            var each = recipe.Value<long?>("ProfessionExperience") is > 0 and var experience
+                ? experience
+                : Math.Max(1L, (long)Math.Round((recipe.Value<long?>("Time") ?? 1000) / 1000d * ProfessionsOf(session).CraftExperiencePerSecond));
+            GainProfessionExperience(session, profession, made * each);
         }
 
         Send(
             session,
             new CraftingActivityPacket
             {
-                EntityId = character.Id, RecipeId = packet.CraftId, Profession = recipe.Value<int?>("Profession") ?? 0, Duration = recipe.Value<long?>("Time") ?? 1000,
+                EntityId = character.Id, RecipeId = packet.CraftId, Profession = profession, Duration = recipe.Value<long?>("Time") ?? 1000,
                 Index = made, Count = Math.Max(1, packet.Quantity), Finished = true,
             }
         );

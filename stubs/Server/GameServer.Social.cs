@@ -88,15 +88,13 @@ public sealed partial class GameServer
         On<PartyLeavePacket>((session, _) => LeaveParty(session.Character!.Id, null));
         On<GuildCreatePacket>(OnGuildCreate);
         On<GuildInvitePacket>(OnGuildInvite);
-        On<GuildKickPacket>((session, packet) => ChangeGuild(session, guild => guild.Members.Remove(packet.MemberId), 2, NameOf(packet.MemberId)));
+        On<GuildKickPacket>((session, packet) => ChangeGuild(session, guild => guild.Members.Remove(packet.MemberId), 4, NameOf(packet.MemberId)));
         On<GuildLeavePacket>((session, _) => ChangeGuild(session, guild => guild.Members.Remove(session.Character!.Id), 3, string.Empty));
         On<GuildTransferPacket>(OnGuildTransfer);
-        On<GuildMemberRankPacket>(
-            (session, packet) => ChangeGuild(session, guild => guild.Members[packet.MemberId] = Math.Max(1, packet.Rank), 4, NameOf(packet.MemberId))
-        );
-        On<GuildMotdPacket>((session, packet) => ChangeGuild(session, guild => guild.Motd = packet.Motd ?? string.Empty, 5, string.Empty));
+        On<GuildMemberRankPacket>(OnGuildMemberRank);
+        On<GuildMotdPacket>((session, packet) => ChangeGuild(session, guild => guild.Motd = packet.Motd ?? string.Empty, 9, string.Empty));
         On<GuildIdentityPacket>(
-            (session, packet) => ChangeGuild(session, guild => (guild.Tag, guild.Emblem, guild.Color) = (packet.Tag, packet.Emblem, packet.Color), 6, string.Empty)
+            (session, packet) => ChangeGuild(session, guild => (guild.Tag, guild.Emblem, guild.Color) = (packet.Tag, packet.Emblem, packet.Color), null, string.Empty)
         );
         On<GuildDisbandPacket>(OnGuildDisband);
         On<GuildApplyPacket>(OnGuildApply);
@@ -390,10 +388,10 @@ public sealed partial class GameServer
     }
 
     /// <summary>
-    /// A change the player makes to its guild, logged in its activity, then shown to its members
-    /// (and to whoever it removed).
+    /// A change the player makes to its guild, logged in its activity under the client's code (by
+    /// the player, or by the actor named), then shown to its members (and to whoever it removed).
     /// </summary>
-    private void ChangeGuild(Session session, Action<Guild> change, int activity, string target)
+    private void ChangeGuild(Session session, Action<Guild> change, int? activity, string target, string meta = "", string? actor = null)
     {
         if (GuildOf(session) is not { } guild)
         {
@@ -403,7 +401,11 @@ public sealed partial class GameServer
 
         var before = guild.Members.Keys.ToArray();
         change(guild);
-        guild.Log(activity, session.Character!.Name, target);
+        if (activity is { } type)
+        {
+            guild.Log(type, actor ?? session.Character!.Name, target, meta);
+        }
+
         if (guild.Members.Count > 0 && !guild.Members.ContainsValue(0))
         {
             guild.Members[guild.Members.Keys.First()] = 0;
@@ -426,6 +428,11 @@ public sealed partial class GameServer
             return;
         }
 
+        if (!Spend(session, Options.Instance.Guild.CreationCost))
+        {
+            return;
+        }
+
         var guild = new Guild { Name = name, Members = { [session.Character!.Id] = 0 } };
         guild.Log(0, session.Character.Name);
         Guilds.Add(guild);
@@ -440,7 +447,22 @@ public sealed partial class GameServer
             return;
         }
 
-        ChangeGuild(session, guild => guild.Members[person.Id] = Math.Max(1, guild.Members.Values.DefaultIfEmpty(0).Max()), 1, person.Name);
+        ChangeGuild(session, guild => guild.Members[person.Id] = Options.Instance.Guild.Ranks.Length - 1, 2, string.Empty, actor: person.Name);
+    }
+
+    /// <summary>
+    /// A member's new rank, logged as a promotion when it is above the one he had (0 being the highest).
+    /// </summary>
+    private void OnGuildMemberRank(Session session, GuildMemberRankPacket packet)
+    {
+        var rank = Math.Max(1, packet.Rank);
+        ChangeGuild(
+            session,
+            guild => guild.Members[packet.MemberId] = rank,
+            GuildOf(session)?.Members.GetValueOrDefault(packet.MemberId) > rank ? 5 : 6,
+            NameOf(packet.MemberId),
+            Options.Instance.Guild.Ranks.ElementAtOrDefault(rank)?.Title ?? string.Empty
+        );
     }
 
     private void OnGuildTransfer(Session session, GuildTransferPacket packet) =>
@@ -492,11 +514,12 @@ public sealed partial class GameServer
             {
                 if (guild.Applications.RemoveAll(application => application.Id == packet.ApplicantId) > 0 && packet.Accept)
                 {
-                    guild.Members[packet.ApplicantId] = Math.Max(1, guild.Members.Values.DefaultIfEmpty(0).Max());
+                    guild.Members[packet.ApplicantId] = Options.Instance.Guild.Ranks.Length - 1;
                 }
             },
-            packet.Accept ? 1 : 8,
-            NameOf(packet.ApplicantId)
+            packet.Accept ? 2 : null,
+            string.Empty,
+            actor: NameOf(packet.ApplicantId)
         );
 
     /// <summary>
