@@ -614,6 +614,9 @@ public sealed partial class GameServer
                 Index = made, Count = Math.Max(1, packet.Quantity), Finished = true,
             }
         );
+
+        // Once its gesture is over, an empty recipe ends the work the client shows.
+        Later(TimeSpan.FromMilliseconds(recipe.Value<long?>("Time") ?? 1000), () => Send(session, new CraftingActivityPacket { EntityId = character.Id, Finished = true }));
     }
 
     /// <summary>
