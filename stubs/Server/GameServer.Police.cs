@@ -80,7 +80,7 @@ public sealed partial class GameServer
                 session,
                 new RecherchePacket
                 {
-                    Chaleur = chaleur / 100f,
+                    Chaleur = chaleur,
                     Cran = (byte)Math.Min(3, (int)(chaleur / 34) + 1),
                     Etat = chaleur > 0 ? RechercheEtat.Poursuite : RechercheEtat.Calme,
                     Temoins = (int)(chaleur / 20),
