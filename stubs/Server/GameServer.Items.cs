@@ -1,4 +1,5 @@
 using Intersect.Enums;
+using Intersect.Framework.Core.GameObjects.Items;
 using Intersect.Network.Packets.Client;
 using Intersect.Network.Packets.Server;
 
@@ -97,7 +98,28 @@ public sealed partial class GameServer
         var character = session.Character!;
         Send(session, new EquipmentPacket(character.Id, character.Equipment.ToArray(), EquippedItems(character)));
         SendToMap(character.MapId, new EquipmentPacket(character.Id, [], EquippedItems(character)), session);
+        SendStats(session);
     }
+
+    /// <summary>
+    /// The character's stats with what its worn items give: their data's stats and their rolls.
+    /// </summary>
+    public int[] StatsOf(Character character) =>
+        character.Stats.Select(
+                (stat, index) => stat + (int)Worn(character).Sum(worn => Given(worn.ItemId, "StatsGiven", index) + (worn.Properties?.StatModifiers ?? []).ElementAtOrDefault(index))
+            )
+            .ToArray();
+
+    /// <summary>
+    /// The character's maximum vitals with what its worn items give.
+    /// </summary>
+    public long[] MaxVitalsOf(Character character) =>
+        character.MaxVitals.Select((vital, index) => vital + Worn(character).Sum(worn => Given(worn.ItemId, "VitalsGiven", index))).ToArray();
+
+    private IEnumerable<(Guid ItemId, int Quantity, ItemProperties? Properties)> Worn(Character character) =>
+        character.Equipment.Where(slot => slot >= 0 && slot < character.Inventory.Length).Select(slot => character.Inventory[slot]);
+
+    private long Given(Guid itemId, string field, int index) => (Item(itemId)?[field]?.ToObject<long[]>() ?? []).ElementAtOrDefault(index);
 
     /// <summary>
     /// Spends zeni; false, with a word in the chat, when the player has too few.
@@ -239,7 +261,8 @@ public sealed partial class GameServer
     public void SendStats(Session session)
     {
         var character = session.Character!;
-        Send(session, new EntityStatsPacket(character.Id, character.Stats.ToArray()));
+        Send(session, new EntityStatsPacket(character.Id, StatsOf(character)));
+        Send(session, new EntityVitalsPacket(character.Id, character.Vitals.ToArray(), MaxVitalsOf(character)));
         Send(session, new ExperiencePacket(character.Level, character.Experience, ExperienceToNext(character), character.StatPoints));
     }
 
