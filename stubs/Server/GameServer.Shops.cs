@@ -397,8 +397,16 @@ public sealed partial class GameServer
 
                 break;
             case AuctionHouseAction.Buy:
-                if (Auction.Listings.FirstOrDefault(listing => listing.Id == packet.ListingId && listing.SellerId != character.Id) is { } bought &&
-                    character.Zeni >= bought.Price && GiveItem(session, bought.ItemId, bought.Quantity))
+                if (Auction.Listings.FirstOrDefault(listing => listing.Id == packet.ListingId && listing.SellerId != character.Id) is not { } bought)
+                {
+                    break;
+                }
+
+                if (character.Zeni < bought.Price)
+                {
+                    Tell(session, "Vous n'avez pas assez de zeni.", ChatMessageType.StatusChannels);
+                }
+                else if (GiveItem(session, bought.ItemId, bought.Quantity))
                 {
                     Spend(session, bought.Price);
                     Auction.Listings.Remove(bought);
