@@ -161,6 +161,12 @@ public sealed partial class GameServer
         Send(session, Data.Section<DragonBallsPacket>("DragonBalls"));
         Send(session, Bags);
         SendHouseStates(session);
+        if (_visits.TryGetValue(character.Id, out var house))
+        {
+            // Back in the game inside the house it stepped into: its interior again.
+            Send(session, Interior(session, house));
+        }
+
         SendDungeonStatuses(session);
     }
 
