@@ -1466,6 +1466,7 @@ public static class Echanges
 
         Choc.Draw(pixel);
         Clash.Draw(pixel);
+        KiBeam.Draw(pixel);
 
         // Les anneaux de protection.
         if (Etats.Count > 0)

@@ -1,3 +1,5 @@
+using Intersect.Client.Framework.GenericClasses;
+using Intersect.Client.Framework.Graphics;
 using Intersect.Client.General;
 using Intersect.Config;
 using Intersect.Network.Packets.Server;
@@ -6,11 +8,11 @@ namespace Intersect.Client.Entities;
 
 /// <summary>
 /// Le rayon de ki de chaque entité tel que le serveur le dit (<see cref="EntityBeamPacket"/>) : sa phase, où
-/// il vise ; et d'où il part.
+/// il vise, jusqu'où et à quel niveau ; d'où il part, et le rayon tiré que le client dessine.
 /// </summary>
 public static class KiBeam
 {
-    private sealed record Rayon(BeamPhase Phase, float Angle);
+    private sealed record Rayon(BeamPhase Phase, float Angle, int Level, float ReachTiles);
 
     private static readonly Dictionary<Guid, Rayon> Rayons = [];
 
@@ -23,7 +25,7 @@ public static class KiBeam
         }
         else
         {
-            Rayons[packet.Id] = new Rayon(packet.Phase, packet.Angle);
+            Rayons[packet.Id] = new Rayon(packet.Phase, packet.Angle, packet.Level, packet.ReachTiles);
         }
 
         if (Globals.Entities.TryGetValue(packet.Id, out var entity) && entity is Player player)
@@ -55,6 +57,31 @@ public static class KiBeam
         var portee = corps.Width / 2f;
 
         return (x + MathF.Cos(rayon.Angle) * portee, y + MathF.Sin(rayon.Angle) * portee);
+    }
+
+    /// <summary>
+    /// Les rayons tirés, avec le pixel des effets du ki : de l'origine du tir dans l'angle visé, aussi loin que le
+    /// serveur le dit, plus larges à chaque niveau ; un cœur blanc dans un halo bleu.
+    /// </summary>
+    public static void Draw(IGameTexture pixel)
+    {
+        foreach (var (id, rayon) in Rayons)
+        {
+            if (rayon.Phase != BeamPhase.Firing || !Globals.Entities.TryGetValue(id, out var entity) || OrigineDuTir(entity) is not (var x, var y))
+            {
+                continue;
+            }
+
+            var longueur = rayon.ReachTiles * Options.Instance.Map.TileWidth;
+            var (cx, cy) = (x + MathF.Cos(rayon.Angle) * longueur / 2, y + MathF.Sin(rayon.Angle) * longueur / 2);
+            foreach (var (largeur, couleur) in new[] { (10f + 6f * rayon.Level, new Color(200, 90, 170, 255)), (4f + 3f * rayon.Level, Color.White) })
+            {
+                Core.Graphics.DrawGameTexture(
+                    pixel, new FloatRect(0, 0, 1, 1), new FloatRect(cx - longueur / 2, cy - largeur / 2, longueur, largeur), couleur, null,
+                    GameBlendModes.Add, null, rayon.Angle * 180f / MathF.PI
+                );
+            }
+        }
     }
 
     private static bool EnCours(BeamPhase phase) => phase is BeamPhase.Charging or BeamPhase.Firing or BeamPhase.FlyingUp;

@@ -162,6 +162,19 @@ public sealed class KiTests : IDisposable
     }
 
     [Fact]
+    public void A_fired_beam_is_drawn_with_the_pixel_of_the_ki_and_a_charging_one_is_not()
+    {
+        using var screen = new Intersect.Tests.Interface.TestScreen();
+        PacketHandler.HandlePacket(new EntityBeamPacket(_me.Id, EntityType.Player, _here, BeamPhase.Charging, 0f, 0, Guid.Empty, 0f));
+        Echanges.DrawFront();
+        Assert.Empty(screen.Drawn);
+
+        PacketHandler.HandlePacket(new EntityBeamPacket(_me.Id, EntityType.Player, _here, BeamPhase.Firing, 0f, 1, Guid.Empty, 8f));
+        Echanges.DrawFront();
+        Assert.Contains("pixel", screen.Drawn);
+    }
+
+    [Fact]
     public void Casting_a_held_master_technique_starts_its_charge_at_once_and_an_instant_one_does_not()
     {
         var maitres = Options.Instance.Maitres;
