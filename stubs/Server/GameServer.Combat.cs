@@ -41,6 +41,7 @@ public sealed partial class GameServer
         {
             var attacker = NearestNpc(session);
             SendToMap(session.Character!.MapId, new CombatImpactPacket(attacker, session.Character.Id, 1, 1, Random.Next(4) == 0));
+            SendToMap(session.Character.MapId, new ActionMsgPacket(session.Character.Id, attacker, "-1"));
         });
         Command("garde", "un coup vient mourir sur votre garde (/garde fin : baisser la garde)", (session, argument) =>
         {

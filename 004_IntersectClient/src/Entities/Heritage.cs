@@ -207,6 +207,10 @@ internal static partial class Heritage
         }
 
         DernierCoupRecuA = Timing.Global.Milliseconds;
+        if (Globals.Me is { } moi)
+        {
+            moi.CombatTimer = DernierCoupRecuA + Options.Instance.Combat.Heritage.EnCombatMs;
+        }
 
         DernierAttaquantId = attaquantId;
     }

@@ -60,6 +60,24 @@ public sealed class CombatTests : IDisposable
     }
 
     [Fact]
+    public void A_hit_taken_under_the_martial_arts_counts_the_player_in_combat_for_their_span()
+    {
+        Options.Instance.Combat.Heritage.Actif = true;
+        try
+        {
+            var avant = Timing.Global.Milliseconds;
+            PacketHandler.HandlePacket(new ActionMsgPacket(_me.Id, _monstre.Id, "-12"));
+
+            var enCombat = Options.Instance.Combat.Heritage.EnCombatMs;
+            Assert.InRange(_me.CombatTimer, avant + enCombat, Timing.Global.Milliseconds + enCombat);
+        }
+        finally
+        {
+            Options.Instance.Combat.Heritage.Actif = false;
+        }
+    }
+
+    [Fact]
     public void A_body_whose_life_falls_to_zero_starts_dying_once()
     {
         var vie = (int)Vital.Health;
