@@ -306,6 +306,7 @@ public sealed partial class GameServer
     {
         var entity = EntityOf(familiar, mapId);
         entity.Aggression = NpcAggression.Neutral;
+        entity.CanBeAttacked = false;
         return entity;
     }
 

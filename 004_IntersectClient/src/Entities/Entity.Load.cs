@@ -25,6 +25,7 @@ public partial class Entity
         Gender = packet.Gender;
         Sprite = packet.Sprite ?? string.Empty;
         Aggression = packet.Aggression;
+        CanBeAttacked = packet.CanBeAttacked;
         if (packet.FlightMode != FlightMode)
         {
             Flight.SetState(this, packet.FlightMode);

@@ -161,6 +161,22 @@ public sealed class JoinsTests : IDisposable
     }
 
     [Fact]
+    public void A_familiar_the_server_says_may_not_be_attacked_is_not_the_attack_keys_target()
+    {
+        PacketHandler.HandlePacket(
+            new EntityPacket(Guid.NewGuid(), EntityType.Npc, false, "Karin", "karin", "", 1, _here, 6, 5, Direction.Left, [100, 50], [100, 50], [], Guid.Empty, Guid.Empty, Gender.Male, [], 0)
+            {
+                Aggression = NpcAggression.Neutral,
+                CanBeAttacked = false,
+            }
+        );
+
+        Frame(false, Keys.E);
+
+        Assert.Equal(Guid.Empty, _me.TargetId);
+    }
+
+    [Fact]
     public void Under_the_martial_arts_the_attack_key_casts_at_the_fishing_spot_two_steps_ahead()
     {
         using var server = new TestClient();

@@ -110,4 +110,10 @@ public class EntityPacket : IntersectPacket
     /// </summary>
     [Key(20)]
     public FlightMode FlightMode { get; set; }
+
+    /// <summary>
+    /// Whether the entity may be struck (a familiar may not).
+    /// </summary>
+    [Key(21)]
+    public bool CanBeAttacked { get; set; } = true;
 }
