@@ -158,7 +158,7 @@ public partial class Player : Entity
     {
         IEntity? blockedBy = null;
 
-        return IsTileBlocked(new Point(x, y), Z, mapId, ref blockedBy, true, true, true) != -1;
+        return IsTileBlocked(new Point(x, y), Z, mapId, ref blockedBy, false, true, true) != -1;
     }
 
     /// <summary>Se tourne vers une direction, et le dit au serveur quand elle change.</summary>

@@ -161,6 +161,24 @@ public sealed class JoinsTests : IDisposable
     }
 
     [Fact]
+    public void A_click_on_a_vein_one_row_off_walks_beside_it_faces_it_and_strikes()
+    {
+        var vein = (Resource)Npc(8, 6, type: EntityType.Resource);
+        vein.IsHovered = true;
+
+        Frame(true);
+        for (var pas = 0; pas < 5 && !_me.IsAttacking; pas++)
+        {
+            _me.StopMoving();
+            Frame(false);
+        }
+
+        Assert.Equal((8, 5, Direction.Down), (_me.X, _me.Y, _me.DirectionFacing));
+        Assert.True(_me.IsAttacking);
+        Assert.Equal(vein.Id, _me.TargetId);
+    }
+
+    [Fact]
     public void A_familiar_the_server_says_may_not_be_attacked_is_not_the_attack_keys_target()
     {
         PacketHandler.HandlePacket(
