@@ -112,8 +112,14 @@ public class EntityPacket : IntersectPacket
     public FlightMode FlightMode { get; set; }
 
     /// <summary>
-    /// Whether the entity may be struck (a familiar may not).
+    /// The quest mark an event shows the player it is sent to: 0 none, 1 it offers a quest, 2 it takes a quest's turn-in.
     /// </summary>
     [Key(21)]
+    public int QuestMarker { get; set; }
+
+    /// <summary>
+    /// Whether the entity may be struck (a familiar may not).
+    /// </summary>
+    [Key(22)]
     public bool CanBeAttacked { get; set; } = true;
 }
