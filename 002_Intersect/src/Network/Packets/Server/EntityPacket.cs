@@ -116,4 +116,10 @@ public class EntityPacket : IntersectPacket
     /// </summary>
     [Key(21)]
     public int QuestMarker { get; set; }
+
+    /// <summary>
+    /// Whether the entity may be struck (a familiar may not).
+    /// </summary>
+    [Key(22)]
+    public bool CanBeAttacked { get; set; } = true;
 }
