@@ -601,6 +601,7 @@ public sealed partial class GameServer
 
         // Each item made gives the recipe's experience, or its time's at the professions' rate per second.
         var profession = recipe.Value<int?>("Profession") ?? 0;
+        var duration = recipe.Value<long?>("Time") ?? 1000;
         if (made == 0)
         {
             Tell(session, "Il vous manque des ingrédients.", ChatMessageType.StatusChannels);
@@ -609,7 +610,7 @@ public sealed partial class GameServer
         {
             var each = recipe.Value<long?>("ProfessionExperience") is > 0 and var experience
                 ? experience
-                : Math.Max(1L, (long)Math.Round((recipe.Value<long?>("Time") ?? 1000) / 1000d * ProfessionsOf(session).CraftExperiencePerSecond));
+                : Math.Max(1L, (long)Math.Round(duration / 1000d * ProfessionsOf(session).CraftExperiencePerSecond));
             GainProfessionExperience(session, profession, made * each);
         }
 
@@ -617,13 +618,13 @@ public sealed partial class GameServer
             session,
             new CraftingActivityPacket
             {
-                EntityId = character.Id, RecipeId = packet.CraftId, Profession = profession, Duration = recipe.Value<long?>("Time") ?? 1000,
+                EntityId = character.Id, RecipeId = packet.CraftId, Profession = profession, Duration = duration,
                 Index = made, Count = Math.Max(1, packet.Quantity), Finished = true,
             }
         );
 
         // Once its gesture is over, an empty recipe ends the work the client shows.
-        Later(TimeSpan.FromMilliseconds(recipe.Value<long?>("Time") ?? 1000), () => Send(session, new CraftingActivityPacket { EntityId = character.Id, Finished = true }));
+        Later(TimeSpan.FromMilliseconds(duration), () => Send(session, new CraftingActivityPacket { EntityId = character.Id, Finished = true }));
     }
 
     /// <summary>
