@@ -201,8 +201,10 @@ public sealed partial class GameServer
             _bestSeconds[(character.Id, dungeonId)] = seconds;
         }
 
-        var zeni = run.Dungeon.Value<long?>("ChestZeni") ?? 0;
-        var experience = run.Dungeon.Value<long?>("ChestExperience") ?? 0;
+        // The chosen tier's chest and experience rate, as the entry window shows them.
+        var settings = run.Dungeon.ToObject<DungeonDescriptor>()!.Settings(run.Difficulty);
+        var zeni = settings.ChestZeni;
+        var experience = settings.ChestExperience;
         Earn(session, zeni);
         GiveExperience(session, experience);
         run.Room = Rooms(run.Dungeon).Count;
@@ -213,7 +215,7 @@ public sealed partial class GameServer
                 DungeonId = dungeonId, Seconds = seconds, BestSeconds = record ? seconds : best, NewRecord = record, BeansLeft = run.Beans,
                 BeansMax = run.Dungeon.Value<int?>("Beans") ?? 3, Kills = Rooms(run.Dungeon).Count, ChestOpened = true, Zeni = zeni,
                 Experience = experience, FirstClear = best == 0, ExitInSeconds = ExitInSeconds, Difficulty = run.Difficulty, Players = 1, Items = [], Unlocked = [],
-                Progress = [], ExperiencePercent = 100,
+                Progress = [], ExperiencePercent = settings.ExperiencePercent,
             }
         );
         Send(session, RunPacket(run, true));

@@ -167,7 +167,8 @@ public sealed partial class GameServer
             return;
         }
 
-        if (TakeItem(session, packet.Slot, 1))
+        // Only a consumable is used up; a material or any other item stays as it is.
+        if ((ItemType)(item.Value<int?>("ItemType") ?? 0) == ItemType.Consumable && TakeItem(session, packet.Slot, 1))
         {
             Tell(session, $"Vous utilisez {item.Value<string>("Name")}.", ChatMessageType.StatusChannels);
         }

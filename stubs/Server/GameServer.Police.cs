@@ -81,8 +81,8 @@ public sealed partial class GameServer
                 new RecherchePacket
                 {
                     Chaleur = chaleur,
-                    Cran = (byte)Math.Min(3, (int)(chaleur / 34) + 1),
-                    Etat = chaleur > 0 ? RechercheEtat.Poursuite : RechercheEtat.Calme,
+                    Cran = (byte)(Options.Instance.Recherche.Crans ?? []).Count(cran => chaleur >= cran),
+                    Etat = chaleur > 0 ? RechercheEtat.Poursuite : RechercheEtat.Indifferent,
                     Temoins = (int)(chaleur / 20),
                     Montant = (long)(chaleur * 10),
                 }

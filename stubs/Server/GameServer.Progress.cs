@@ -408,12 +408,14 @@ public sealed partial class GameServer
     }
 
     /// <summary>
-    /// A board's value for one player: level-based boards from the characters, the others from the
-    /// data's "Rankings" table, by player name.
+    /// A board's value for one player: level-based boards from the characters, a dungeon's time from
+    /// the best run played in the <paramref name="target"/> dungeon, the others from the data's
+    /// "Rankings" table, by player name.
     /// </summary>
-    private long RankingValue(PlayerInfo person, RankingBoard board) =>
+    private long RankingValue(PlayerInfo person, RankingBoard board, Guid target = default) =>
         board switch
         {
+            RankingBoard.Dungeon or RankingBoard.Boss when _bestSeconds.TryGetValue((person.Id, target), out var best) => best,
             RankingBoard.Level => person.Level,
             RankingBoard.Power => person.Level * 100L + person.MaxVital.Sum() / 10,
             _ => Data.Raw("Rankings")?[person.Name]?[board.ToString()]?.Value<long>() ?? 0,
@@ -441,7 +443,7 @@ public sealed partial class GameServer
                     person => new RankingEntryInfo
                     {
                         Id = person.Id, Name = person.Name, ClassId = person.ClassId, Sprite = person.Sprite, Level = person.Level,
-                        Value = RankingValue(person, query.Board), GuildName = Guilds.FirstOrDefault(guild => guild.Members.ContainsKey(person.Id))?.Name ?? string.Empty,
+                        Value = RankingValue(person, query.Board, query.Target), GuildName = Guilds.FirstOrDefault(guild => guild.Members.ContainsKey(person.Id))?.Name ?? string.Empty,
                     }
                 )
                 .Where(entry => entry.Value > 0)
@@ -455,7 +457,10 @@ public sealed partial class GameServer
             entries[index].Rank = index + 1;
         }
 
-        var me = entries.FirstOrDefault(entry => entry.Id == session.Character!.Id);
+        // On the clan boards, one's place is one's clan's entry.
+        var me = query.Board is RankingBoard.Guilds or RankingBoard.GuildLevel
+            ? entries.FirstOrDefault(entry => entry.Name == GuildOf(session)?.Name)
+            : entries.FirstOrDefault(entry => entry.Id == session.Character!.Id);
         var ahead = me != null && me.Rank > 1 ? Math.Abs(entries[me.Rank - 2].Value - me.Value) : 0;
         Send(
             session,

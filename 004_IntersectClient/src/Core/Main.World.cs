@@ -1,5 +1,6 @@
 using Intersect.Client.Entities;
 using Intersect.Client.General;
+using Intersect.Client.Interface.Menu;
 using Intersect.Client.Maps;
 
 namespace Intersect.Client.Core;
@@ -38,6 +39,7 @@ public static partial class Main
             }
         }
 
+        MenuLastPlaces.Track();
         UpdateWeather();
         OnWorldUpdated();
         OnWorldUpdatedLife();

@@ -1,11 +1,14 @@
+using System.Reflection;
 using System.Text;
 using Intersect.Client.Core.Controls;
 using Intersect.Client.Core;
 using Intersect.Client.Entities;
 using Intersect.Client.Entities.Events;
+using Intersect.Client.Framework.Database;
 using Intersect.Client.Framework.GenericClasses;
 using Intersect.Client.Framework.Gwen.Input;
 using Intersect.Client.General;
+using Intersect.Client.Interface.Menu;
 using Intersect.Client.Maps;
 using Intersect.Client.MonoGame.Input;
 using Intersect.Client.Networking;
@@ -308,5 +311,27 @@ public sealed class JoinsTests : IDisposable
         _me.Update();
         Assert.Null(_me.Dashing);
         Assert.Equal(from.X + 2 * Options.Instance.Map.TileWidth, _me.Origin.X);
+    }
+
+    [Fact]
+    public void A_frame_in_the_world_keeps_the_characters_map_for_the_character_list_after_a_restart()
+    {
+        var database = Globals.Database;
+        var file = Path.Combine(Path.GetTempPath(), $"lieu-{Guid.NewGuid():N}.json");
+        Globals.Database = new JsonDatabase(file);
+        MapInstance.Get(_here)!.Name = "Village du Sud";
+        try
+        {
+            // The frame's world turn alone: the whole frame would also wake the Discord presence.
+            typeof(Main).GetMethod("UpdateWorld", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+            Globals.Database = new JsonDatabase(file);
+            Assert.Equal("Village du Sud", Globals.Database.LoadPreference($"DernierLieu_{_me.Id:N}"));
+            Assert.Equal("Village du Sud", MenuLastPlaces.Get(_me.Id));
+        }
+        finally
+        {
+            Globals.Database = database;
+            File.Delete(file);
+        }
     }
 }
