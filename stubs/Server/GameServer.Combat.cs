@@ -106,9 +106,9 @@ public sealed partial class GameServer
         Command("ramasser", "/ramasser OBJET : vous ramassez un objet de ce nom", (session, argument) =>
         {
             var item = Data.Named(Kinds.Item, argument) ?? Data.Of(Kinds.Item).FirstOrDefault();
-            if (item != null && GiveItem(session, GameData.IdOf(item), 1))
+            if (item != null)
             {
-                Send(session, new ItemPickedUpPacket(GameData.IdOf(item), 1));
+                PickUp(session, GameData.IdOf(item), 1);
             }
         });
         Command("metier", "/metier N : votre métier N gagne un niveau", (session, argument) =>

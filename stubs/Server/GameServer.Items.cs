@@ -31,6 +31,17 @@ public sealed partial class GameServer
     public string ItemName(Guid id) => Item(id)?.Value<string>("Name") ?? "?";
 
     /// <summary>
+    /// Items the player picks up: into the inventory, and shown as picked up when they fit.
+    /// </summary>
+    public void PickUp(Session session, Guid itemId, int quantity)
+    {
+        if (GiveItem(session, itemId, quantity))
+        {
+            Send(session, new ItemPickedUpPacket(itemId, quantity));
+        }
+    }
+
+    /// <summary>
     /// Puts items in the inventory, on a stack of the same item or in free slots; false, and nothing
     /// changed, when they do not fit.
     /// </summary>

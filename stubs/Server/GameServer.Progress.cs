@@ -221,9 +221,9 @@ public sealed partial class GameServer
         foreach (var drop in descriptor["Drops"]?.Children<JObject>() ?? [])
         {
             var (itemId, quantity) = (Guid.Parse(drop.Value<string>("ItemId")!), (int)Math.Round(drop.Value<int>("Quantity") * (1 + professions.AbundancePerLevel * bonus / 100)));
-            if (Random.Next(100) < (drop.Value<int?>("Chance") ?? 100) && GiveItem(session, itemId, quantity))
+            if (Random.Next(100) < (drop.Value<int?>("Chance") ?? 100))
             {
-                Send(session, new ItemPickedUpPacket(itemId, quantity));
+                PickUp(session, itemId, quantity);
             }
         }
 
@@ -760,10 +760,7 @@ public sealed partial class GameServer
             Send(player, result);
             foreach (var item in result.Butin.Select(name => Data.Named(Kinds.Item, name)).OfType<JObject>())
             {
-                if (GiveItem(player, GameData.IdOf(item), 1))
-                {
-                    Send(player, new ItemPickedUpPacket(GameData.IdOf(item), 1));
-                }
+                PickUp(player, GameData.IdOf(item), 1);
             }
         }
     }

@@ -56,8 +56,7 @@ public partial class Player
         if (retourne && !_retourTenu && !IsBusy && !IsDying && DirectionFacing != Direction.None)
         {
             var (dx, dy) = Delta(DirectionFacing);
-            DirectionFacing = DirectionOf(-dx, -dy);
-            PacketSender.SendDirection(DirectionFacing);
+            TurnTo(DirectionOf(-dx, -dy));
         }
 
         _retourTenu = retourne;
