@@ -38,7 +38,7 @@ public sealed partial class GameServer
 
     private readonly Dictionary<Guid, DungeonRun> _runs = [];
 
-    private readonly Dictionary<(Guid Character, Guid Dungeon), int> _bestSeconds = [];
+    private readonly Dictionary<(Guid Character, Guid Dungeon, DungeonDifficulty Difficulty), int> _bestSeconds = [];
 
     private void RegisterDungeonHandlers()
     {
@@ -62,14 +62,18 @@ public sealed partial class GameServer
                     .Select(
                         dungeon =>
                         {
-                            var best = _bestSeconds.GetValueOrDefault((character.Id, GameData.IdOf(dungeon)));
+                            // Each tier's best time, 0 while it has not been cleared.
+                            var bests = Enumerable.Range(0, DungeonRules.DifficultyCount)
+                                .Select(tier => _bestSeconds.GetValueOrDefault((character.Id, GameData.IdOf(dungeon), (DungeonDifficulty)tier)))
+                                .ToArray();
+                            var best = bests.Where(seconds => seconds > 0).DefaultIfEmpty().Min();
                             return new DungeonStatusInfo
                             {
                                 DungeonId = GameData.IdOf(dungeon),
                                 BestSeconds = best,
-                                BestByDifficulty = [best, 0],
+                                BestByDifficulty = bests,
                                 Completions = best > 0 ? 1 : 0,
-                                ClearedMask = (byte)(best > 0 ? (1 << Rooms(dungeon).Count) - 1 : 0),
+                                ClearedMask = (byte)bests.Select((seconds, tier) => seconds > 0 ? DungeonRules.Bit((DungeonDifficulty)tier) : 0).Sum(),
                                 RoomSprites = Rooms(dungeon).Select(room => room.Value<string>("NpcSprite") ?? string.Empty).ToArray(),
                                 RoomBosses = Rooms(dungeon).Select(room => room.Value<string>("NpcName") ?? string.Empty).ToArray(),
                             };
@@ -187,18 +191,18 @@ public sealed partial class GameServer
     }
 
     /// <summary>
-    /// Every room counts as cleared: the chest pays, the time is kept if it is the best.
+    /// Every room counts as cleared: the chest pays, the time is kept if it is the tier's best.
     /// </summary>
     private void CompleteDungeon(Session session, DungeonRun run)
     {
         var character = session.Character!;
         var dungeonId = GameData.IdOf(run.Dungeon);
         var seconds = Math.Max(1, (int)(DateTime.UtcNow - run.StartedAt).TotalSeconds);
-        var best = _bestSeconds.GetValueOrDefault((character.Id, dungeonId));
+        var best = _bestSeconds.GetValueOrDefault((character.Id, dungeonId, run.Difficulty));
         var record = best == 0 || seconds < best;
         if (record)
         {
-            _bestSeconds[(character.Id, dungeonId)] = seconds;
+            _bestSeconds[(character.Id, dungeonId, run.Difficulty)] = seconds;
         }
 
         // The chosen tier's chest and experience rate, as the entry window shows them.

@@ -1,6 +1,7 @@
 using Intersect.Enums;
 using Intersect.Framework.Core.GameObjects.Achievements;
 using Intersect.Framework.Core.GameObjects.DailyRewards;
+using Intersect.Framework.Core.GameObjects.Dungeons;
 using Intersect.Framework.Core.GameObjects.Resources;
 using Intersect.Framework.Core.GameObjects.Rankings;
 using Intersect.Framework.Core.GameObjects.WorldMap;
@@ -409,16 +410,16 @@ public sealed partial class GameServer
 
     /// <summary>
     /// A board's value for one player: level-based boards from the characters, a dungeon's time from
-    /// the best run played in the <paramref name="target"/> dungeon, the others from the data's
-    /// "Rankings" table, by player name.
+    /// the best solo run played in the query's dungeon (its target) at the query's tier (its option),
+    /// the others from the data's "Rankings" table, by player name.
     /// </summary>
-    private long RankingValue(PlayerInfo person, RankingBoard board, Guid target = default) =>
-        board switch
+    private long RankingValue(PlayerInfo person, RankingQuery query) =>
+        query.Board switch
         {
-            RankingBoard.Dungeon or RankingBoard.Boss when _bestSeconds.TryGetValue((person.Id, target), out var best) => best,
+            RankingBoard.Dungeon or RankingBoard.Boss when !query.Group && _bestSeconds.TryGetValue((person.Id, query.Target, (DungeonDifficulty)query.Option), out var best) => best,
             RankingBoard.Level => person.Level,
             RankingBoard.Power => person.Level * 100L + person.MaxVital.Sum() / 10,
-            _ => Data.Raw("Rankings")?[person.Name]?[board.ToString()]?.Value<long>() ?? 0,
+            _ => Data.Raw("Rankings")?[person.Name]?[query.Board.ToString()]?.Value<long>() ?? 0,
         };
 
     private void OnRankingRequest(Session session, RankingRequestPacket packet)
@@ -430,7 +431,7 @@ public sealed partial class GameServer
             entries = Guilds.Select(
                     guild => new RankingEntryInfo
                     {
-                        Id = Guid.Empty, Name = guild.Name, Value = query.Board == RankingBoard.GuildLevel ? guild.Level : guild.Experience,
+                        Id = Guid.Empty, Name = guild.Name, Value = query.Period == RankingPeriod.Week ? guild.WeekExperience : guild.Experience, Detail = guild.Level,
                         Members = guild.Members.Count, GuildName = guild.Name, GuildTag = guild.Tag, GuildEmblem = guild.Emblem, GuildColor = guild.Color,
                         LeaderName = NameOf(guild.Members.FirstOrDefault(pair => pair.Value == 0).Key),
                     }
@@ -443,7 +444,7 @@ public sealed partial class GameServer
                     person => new RankingEntryInfo
                     {
                         Id = person.Id, Name = person.Name, ClassId = person.ClassId, Sprite = person.Sprite, Level = person.Level,
-                        Value = RankingValue(person, query.Board, query.Target), GuildName = Guilds.FirstOrDefault(guild => guild.Members.ContainsKey(person.Id))?.Name ?? string.Empty,
+                        Value = RankingValue(person, query), GuildName = Guilds.FirstOrDefault(guild => guild.Members.ContainsKey(person.Id))?.Name ?? string.Empty,
                     }
                 )
                 .Where(entry => entry.Value > 0)
@@ -481,7 +482,7 @@ public sealed partial class GameServer
             new RankingProfilePacket
             {
                 PlayerId = packet.PlayerId, Found = person != null, Name = person?.Name ?? string.Empty, ClassId = person?.ClassId ?? Guid.Empty,
-                Sprite = person?.Sprite ?? string.Empty, Level = person?.Level ?? 0, Power = person != null ? RankingValue(person, RankingBoard.Power) : 0,
+                Sprite = person?.Sprite ?? string.Empty, Level = person?.Level ?? 0, Power = person != null ? RankingValue(person, new RankingQuery { Board = RankingBoard.Power }) : 0,
                 GuildName = person != null ? Guilds.FirstOrDefault(guild => guild.Members.ContainsKey(person.Id))?.Name ?? string.Empty : string.Empty,
                 Online = person?.Online ?? false,
             }
