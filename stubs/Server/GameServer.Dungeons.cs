@@ -63,13 +63,14 @@ public sealed partial class GameServer
                         dungeon =>
                         {
                             // Each tier's best time, 0 while it has not been cleared.
+                            var dungeonId = GameData.IdOf(dungeon);
                             var bests = Enumerable.Range(0, DungeonRules.DifficultyCount)
-                                .Select(tier => _bestSeconds.GetValueOrDefault((character.Id, GameData.IdOf(dungeon), (DungeonDifficulty)tier)))
+                                .Select(tier => _bestSeconds.GetValueOrDefault((character.Id, dungeonId, (DungeonDifficulty)tier)))
                                 .ToArray();
                             var best = bests.Where(seconds => seconds > 0).DefaultIfEmpty().Min();
                             return new DungeonStatusInfo
                             {
-                                DungeonId = GameData.IdOf(dungeon),
+                                DungeonId = dungeonId,
                                 BestSeconds = best,
                                 BestByDifficulty = bests,
                                 Completions = best > 0 ? 1 : 0,
