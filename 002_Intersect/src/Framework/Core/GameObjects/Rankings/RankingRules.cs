@@ -51,7 +51,7 @@ public static class RankingRules
     }
 
     /// <summary>Whether the week's award covers this board.</summary>
-    public static bool IsRewarded(RankingQuery query) => query.Period == RankingPeriod.Current
+    public static bool IsRewarded(RankingQuery query) => query.Period == RankingPeriod.Week
         && query.Board switch
         {
             RankingBoard.Level or RankingBoard.Power or RankingBoard.Achievements
