@@ -2319,6 +2319,11 @@ public static class DungeonWorld
                 // 1 at the shot, falling to 0 after 280 ms.
                 var impact = now >= telegraph.FiresAt ? 1f - (now - telegraph.FiresAt) / 280f : 0f;
 
+                if (now >= telegraph.FiresAt && impact <= 0)
+                {
+                    continue;
+                }
+
                 foreach (var forme in telegraph.Packet.Shapes ?? Array.Empty<DungeonTelegraphShape>())
                 {
                     DrawShape(carte, forme, progression, impact, now);
