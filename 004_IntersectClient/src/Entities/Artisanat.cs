@@ -1444,7 +1444,7 @@ public static class Artisanat
             new FloatRect(x, y, l, h),
             couleur,
             null,
-            GameBlendModes.Add
+            GameBlendModes.Alpha
         );
     }
 
