@@ -487,7 +487,7 @@ public static class CityLife
                 }
             }
 
-            var daytime = Meteo.LampesActuelles > 0.5f;
+            var daytime = Meteo.LampesActuelles <= 0.5f;
 
             foreach (var puff in Puffs)
             {
