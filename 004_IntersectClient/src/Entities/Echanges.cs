@@ -659,6 +659,7 @@ public static class Echanges
                 // Direction of flight along X; a zero offset counts as +1.
                 e.Sens = arrivee - depart >= 0 ? 1 : -1;
                 e.Glisse = false;
+                e.Recuperee = false;
                 e.ChuteDebut = 0;
                 // A fresh flight cancels any pending fall, stun or stagger left from earlier.
                 e.SonneJusqua = 0;

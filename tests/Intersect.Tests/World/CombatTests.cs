@@ -1,5 +1,7 @@
+using System.Text;
 using Intersect.Client.Entities;
 using Intersect.Client.General;
+using Intersect.Client.Maps;
 using Intersect.Client.Networking;
 using Intersect.Enums;
 using Intersect.Framework.Core;
@@ -95,5 +97,26 @@ public sealed class CombatTests : IDisposable
 
         _monstre.Update();
         Assert.Equal(mort, _monstre.DyingAt);
+    }
+
+    [Fact]
+    public void A_body_thrown_again_after_getting_up_is_seen_flying_again()
+    {
+        var ici = Guid.NewGuid();
+        MapInstance.Lookup.Set(ici, new MapInstance(ici) { AttributeData = Encoding.UTF8.GetBytes("[]") });
+        _monstre.MoveTo(ici, 5, 5, Direction.Left);
+
+        PacketHandler.HandlePacket(new EntityDashPacket(_monstre.Id, ici, 7, 5, Direction.Left, NatureDeGlissade.Projection, _me.Id, 60));
+        _monstre.Update();
+        Assert.True(Echanges.EstProjetee(_monstre));
+
+        // Landed and stunned on the ground, it gets up, and is thrown again at once.
+        Thread.Sleep(80);
+        _monstre.Update();
+        Assert.False(Echanges.EstProjetee(_monstre));
+        PacketHandler.HandlePacket(new EchangePacket(EchangeEvent.Recovery, _monstre.Id));
+        PacketHandler.HandlePacket(new EntityDashPacket(_monstre.Id, ici, 9, 5, Direction.Left, NatureDeGlissade.Projection, _me.Id, 400));
+        _monstre.Update();
+        Assert.True(Echanges.EstProjetee(_monstre));
     }
 }
