@@ -295,9 +295,9 @@ public partial class Figurant : Critter
             var v = donn.Vitres[Globals.Random.Next(donn.Vitres.Length)];
             // Window bounds are divided by tile size, so they are in pixels. The target is the
             // centre column and the row just below the bottom edge. For example, X0=64, L=32,
-            // Y0=32, H=64 with 32 px tiles gives tile (2, 4).
+            // Y0=32, H=64 with 32 px tiles gives tile (2, 3).
             var vx = (v.X0 + v.L / 2) / Options.Instance.Map.TileWidth;
-            var vy = (v.Y0 + v.H) / Options.Instance.Map.TileHeight + 1;
+            var vy = (v.Y0 + v.H) / Options.Instance.Map.TileHeight;
 
             // la case juste sous la vitrine : on y va seulement si un chemin s'y rend, sinon on choisit du trottoir
             if (Figurants.Trottoir(Foyer, vx, vy) && Figurants.PeutSArreter(Foyer, vx, vy, this))
