@@ -2095,7 +2095,7 @@ public static class Flight
                         new FloatRect(MathF.Round(x + p.LineX * k), MathF.Round(y + p.LineY * k), 1, 1),
                         color,
                         null,
-                        p.Additive ? GameBlendModes.None : GameBlendModes.Add
+                        p.Additive ? GameBlendModes.Add : GameBlendModes.None
                     );
                 }
             }
@@ -2107,7 +2107,7 @@ public static class Flight
                     new FloatRect(MathF.Round(x), MathF.Round(y), size, size),
                     color,
                     null,
-                    p.Additive ? GameBlendModes.None : GameBlendModes.Add
+                    p.Additive ? GameBlendModes.Add : GameBlendModes.None
                 );
             }
         }
