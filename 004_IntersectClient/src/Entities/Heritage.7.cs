@@ -860,8 +860,8 @@ internal static partial class Heritage
         {
             return sens switch
             {
-                Intersect.Enums.Direction.Left or Intersect.Enums.Direction.RightUp or Intersect.Enums.Direction.LeftDown => (-1, 0),
-                Intersect.Enums.Direction.Right or Intersect.Enums.Direction.RightDown or Intersect.Enums.Direction.LeftUp => (1, 0),
+                Intersect.Enums.Direction.Left or Intersect.Enums.Direction.LeftUp or Intersect.Enums.Direction.LeftDown => (-1, 0),
+                Intersect.Enums.Direction.Right or Intersect.Enums.Direction.RightDown or Intersect.Enums.Direction.RightUp => (1, 0),
                 Intersect.Enums.Direction.Up => (0, -1),
                 _ => (0, 1),
             };
