@@ -60,7 +60,7 @@ internal static partial class Heritage
         internal static Direction SensDuFront(Direction dit, Direction regard) =>
             EstUnSens(dit) ? dit : EstUnSens(regard) ? regard : Direction.Down;
 
-        private static bool EstUnSens(Direction sens) => sens >= Direction.Up && sens <= Direction.DownLeft;
+        private static bool EstUnSens(Direction sens) => sens >= Direction.Up && sens <= Direction.DownRight;
 
         internal static bool JouerALHeure(Entity lanceur, EchangePacket paquet, long maintenant)
         {

@@ -57,6 +57,14 @@ public sealed class HeritageTests : IDisposable
     }
 
     [Fact]
+    public void A_shout_said_down_right_and_a_shockwave_facing_an_upper_diagonal_lead_to_their_own_side()
+    {
+        Assert.Equal(Direction.DownRight, Heritage.Kiai.SensDuFront(Direction.DownRight, Direction.Up));
+        Assert.Equal((1f, 0f), Heritage.Onde.AxeDe(Direction.UpRight));
+        Assert.Equal((-1f, 0f), Heritage.Onde.AxeDe(Direction.UpLeft));
+    }
+
+    [Fact]
     public void Each_strike_the_server_sends_is_drawn_posed_weighed_and_heard_as_its_own_kind()
     {
         // The server's byte carries the seven strikes, 1 to 7: each part of the client knows them under its own names.
