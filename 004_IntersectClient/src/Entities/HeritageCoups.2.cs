@@ -239,8 +239,8 @@ internal static partial class Heritage
         }
 
         /// <summary>
-        /// Relies on Arbre through Petit being contiguous in the enum; Mur lies outside this range,
-        /// so it never passes here.
+        /// Relies on Arbre through Petit being contiguous in the enum; Mur is Corps, so it lies in
+        /// this range.
         /// </summary>
         internal static bool SeVoit(MatiereDArret matiere) => matiere is >= MatiereDArret.Arbre and <= MatiereDArret.Petit;
 
