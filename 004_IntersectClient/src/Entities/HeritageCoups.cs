@@ -339,9 +339,9 @@ internal static partial class Heritage
             }
 
             var dernier = entite.DernierCoupHeritage;
-            // The last strike is still reported for RefusSonEcartMs after it ends; from then on it
+            // The last strike is still reported for CoupFiniDepuisMs after it ends; from then on it
             // counts as none.
-            if (dernier == default || maintenant >= entite.FinDuDernierCoupHeritage + RefusSonEcartMs)
+            if (dernier == default || maintenant >= entite.FinDuDernierCoupHeritage + CoupFiniDepuisMs)
             {
                 return default;
             }
