@@ -70,9 +70,8 @@ public static partial class Recolte
                         {
                             poisson.Pause = 0;
                             // Targets alternate along the fish's current bearing from the float: 4
-                            // units out on one leg, PorteeDeLancerAuCarre out on the next.
-                            // Vertical spread is halved.
-                            var largeur = poisson.Approche ? PorteeDeLancerAuCarre : 4;
+                            // units out on one leg, 10 out on the next. Vertical spread is halved.
+                            var largeur = poisson.Approche ? 10 : 4;
                             poisson.Approche = !poisson.Approche;
                             poisson.CibleX = bouchonX + ecartX / ecart * largeur;
                             poisson.CibleY = bouchonY + 2f + ecartY / ecart * largeur * 0.5f;
