@@ -76,7 +76,7 @@ public static partial class Recolte
                 // The three fish start side by side around the centre, with offsets of -1, 0 and
                 // +1 times the spacing; an exhausted shoal starts fully transparent.
                 var p = Nouveau(
-                    centreX + (i - 1) * PorteeDeLancerAuCarre,
+                    centreX + (i - 1) * 10,
                     centreY + (i - 1) * 3,
                     i
                 );
