@@ -246,17 +246,17 @@ public static partial class Recolte
             var zone = new FloatRect(calque * modele.Largeur, 0f, modele.Largeur, modele.Hauteur);
             if (decalage == 0f)
             {
-                Graphics.DrawGameTexture(modele.Atlas, zone, destination, teinte, null, GameBlendModes.Add, null, 0f, false);
+                Graphics.DrawGameTexture(modele.Atlas, zone, destination, teinte, null, GameBlendModes.None, null, 0f, false);
                 return;
             }
             // Between two whole pixels: the nearer one drawn fully, the other faded by its share
             Vent.Glisse(decalage, out var bas, out var haut, out var part);
             var (principal, secondaire, poids) = part > 0.5f ? (haut, bas, 1f - part) : (bas, haut, part);
-            Graphics.DrawGameTexture(modele.Atlas, zone, new FloatRect(destination.X + principal, destination.Y, destination.Width, destination.Height), teinte, null, GameBlendModes.Add, null, 0f, false);
+            Graphics.DrawGameTexture(modele.Atlas, zone, new FloatRect(destination.X + principal, destination.Y, destination.Width, destination.Height), teinte, null, GameBlendModes.None, null, 0f, false);
             // A share under 1/64 is too faint to matter, so the second draw is skipped.
             if (poids >= 1f / 64f)
             {
-                Graphics.DrawGameTexture(modele.Atlas, zone, new FloatRect(destination.X + secondaire, destination.Y, destination.Width, destination.Height), Fondu(teinte, poids), null, GameBlendModes.Add, null, 0f, false);
+                Graphics.DrawGameTexture(modele.Atlas, zone, new FloatRect(destination.X + secondaire, destination.Y, destination.Width, destination.Height), Fondu(teinte, poids), null, GameBlendModes.None, null, 0f, false);
             }
         }
         // Layers 3 to 5 stay still; layers 2, 1 and 0 sway more and later, so the top whips after
