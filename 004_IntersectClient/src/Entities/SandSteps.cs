@@ -116,12 +116,12 @@ public static class SandSteps
             return;
         }
 
-        // Diagonals fold onto the horizontal axis. UpLeft and DownRight both lead left, and
-        // UpRight and DownLeft both lead right, so a diagonal print always lies flat.
+        // Diagonals fold onto the horizontal axis. UpLeft and DownLeft both lead left, and
+        // UpRight and DownRight both lead right, so a diagonal print always lies flat.
         var (dirX, dirY) = entity.DirectionFacing switch
         {
-            Direction.Left or Direction.UpLeft or Direction.DownRight => (-1, 0),
-            Direction.Right or Direction.UpRight or Direction.DownLeft => (1, 0),
+            Direction.Left or Direction.UpLeft or Direction.DownLeft => (-1, 0),
+            Direction.Right or Direction.UpRight or Direction.DownRight => (1, 0),
             Direction.Up => (0, -1),
             Direction.Down => (0, 1),
             _ => (0, 1),
