@@ -787,7 +787,7 @@ public static partial class Transformation
         {
             // Already running for longer than its sequence: shown settled,
             // as if the light had already come up and gone down.
-            show.Established = show.Burst = show.Opened = show.RocksLifted = show.MoreCracks = true;
+            show.Established = show.Burst = show.Blown = show.Opened = show.RocksLifted = show.MoreCracks = true;
             // Dated so that the hold and the settle have both already passed, which makes Look
             // return no aura at once.
             show.BurstAt = now - AuraHoldMs - AuraSettleMs;
@@ -850,7 +850,7 @@ public static partial class Transformation
 
         // Ends them where they are instead of dropping them, so what has
         // already risen comes back down under the character.
-        foreach (var rock in show.Rocks.Where(rock => rock.State == 0))
+        foreach (var rock in show.Rocks.Where(rock => rock.State is 0 or 4 or 5))
         {
             rock.State = 2;
             rock.Vy = 0;
