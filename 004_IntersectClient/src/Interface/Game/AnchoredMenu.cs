@@ -59,6 +59,7 @@ public abstract class AnchoredMenu : Framework.Gwen.Control.Menu
         if (!IsHidden)
         {
             Close();
+            _closedOnAnchorAt = 0;
             return;
         }
 
