@@ -330,9 +330,8 @@ public sealed partial class PersonnageScreen : CharteScreen
         }
 
         var sources = new List<(string Method, string Item, string Icon)>();
-        // This picks recipes that use the item as an ingredient with a positive quantity, not
-        // recipes that produce it.
-        var recettes = DatabaseObject<CraftingRecipeDescriptor>.Lookup.Values.OfType<CraftingRecipeDescriptor>().Where(recette => recette.Ingredients.Any(e => e.ItemId == objet.Id && e.Quantity > 0));
+        // This picks recipes that produce the item.
+        var recettes = DatabaseObject<CraftingRecipeDescriptor>.Lookup.Values.OfType<CraftingRecipeDescriptor>().Where(recette => recette.ItemId == objet.Id);
 
         foreach (var recette in recettes)
         {
