@@ -259,7 +259,7 @@ internal static class TechniqueArt
         // The blend mode is restored in `finally`, even if `draw` throws. Renderers other than
         // `IntersectRenderer` draw with their current blend.
         var previous = intersect.BlendMode;
-        intersect.BlendMode = GameBlendModes.None;
+        intersect.BlendMode = GameBlendModes.Add;
         try
         {
             draw();
