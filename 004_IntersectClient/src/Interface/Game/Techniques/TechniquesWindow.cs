@@ -2116,10 +2116,12 @@ public sealed class TechniquesWindow : CharteScreen
         for (var index = 0; index < visible; index++)
         {
             contents[index] = hotbar[index]?.ItemOrSpellId ?? Guid.Empty;
+            _casesDessinees[index] = _d.R(Inner + index * step, top + 14 + 17.4f + 10, width, width);
         }
 
-        // The drop target is taken from the case rectangles recorded on the previous frame, since
-        // this frame's cases aren't drawn yet.
+        // The drop target is taken from this frame's case rectangles, laid out above before the
+        // cases are drawn.
+        _casesVisibles = visible;
         var target = EnTransport ? CaseSous(_porteSouris) : -1;
         var sentence = EnTransport
             ? PhraseDuTransport(contents, target, spell.Id, IndexEnTouche)
@@ -2130,6 +2132,7 @@ public sealed class TechniquesWindow : CharteScreen
         // The panel is left out when it does not fit above the footer.
         if (_d.Y(top + height) > _d.Y(870))
         {
+            _casesVisibles = 0;
             return;
         }
 
