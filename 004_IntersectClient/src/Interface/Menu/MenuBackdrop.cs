@@ -170,7 +170,7 @@ internal sealed class MenuBackdrop
         var y = frame.Y(0);
         var width = paintingWidth * frame.Cover * frame.Scale;
         var height = paintingHeight * frame.Cover * frame.Scale;
-        MenuDraw.Renderer.DrawTexture(texture, 0, 0, texture.Width, texture.Height, x, y, width, height, color, target, GameBlendModes.Add, null);
+        MenuDraw.Renderer.DrawTexture(texture, 0, 0, texture.Width, texture.Height, x, y, width, height, color, target, GameBlendModes.None, null);
     }
 
     private static void Analyze()
@@ -373,15 +373,15 @@ internal sealed class MenuBackdrop
         // other effects never reach it.
         DrawPainting(frame, strong, painting.Width, painting.Height, Color.White, target);
         (var width, var height) = (renderer.ScreenWidth, renderer.ScreenHeight);
-        renderer.DrawTexture(MenuDraw.Pixel, 0, 0, 1, 1, 0, 0, width, height, MenuDraw.Rgba(0, 0, 0, 0.5f * blur), target, GameBlendModes.Add, null);
+        renderer.DrawTexture(MenuDraw.Pixel, 0, 0, 1, 1, 0, 0, width, height, MenuDraw.Rgba(0, 0, 0, 0.5f * blur), target, GameBlendModes.None, null);
         if (VeilLeft is { } leftVeil)
         {
-            renderer.DrawTexture(leftVeil, 0, 0, leftVeil.Width, 1, 0, 0, width, height, MenuDraw.Alpha(Color.White, veil), target, GameBlendModes.Add, null);
+            renderer.DrawTexture(leftVeil, 0, 0, leftVeil.Width, 1, 0, 0, width, height, MenuDraw.Alpha(Color.White, veil), target, GameBlendModes.None, null);
         }
 
         if (VeilBottom is { } bottomVeil)
         {
-            renderer.DrawTexture(bottomVeil, 0, 0, 1, bottomVeil.Height, 0, 0, width, height, MenuDraw.Alpha(Color.White, veil), target, GameBlendModes.Add, null);
+            renderer.DrawTexture(bottomVeil, 0, 0, 1, bottomVeil.Height, 0, 0, width, height, MenuDraw.Alpha(Color.White, veil), target, GameBlendModes.None, null);
         }
 
         target.End();
@@ -412,22 +412,22 @@ internal sealed class MenuBackdrop
         if (blur > 0.001f && MenuTextures.PaintingBlurredSoft is { } soft)
         {
             DrawPainting(frame, soft, painting.Width, painting.Height, MenuDraw.Alpha(Color.White, blur));
-            MenuDraw.ScreenRect(0, 0, screenWidth, screenHeight, MenuDraw.Rgba(0, 0, 0, 0.5f * blur), GameBlendModes.Add);
+            MenuDraw.ScreenRect(0, 0, screenWidth, screenHeight, MenuDraw.Rgba(0, 0, 0, 0.5f * blur), GameBlendModes.None);
         }
 
         if (VeilLeft is { } leftVeil)
         {
-            renderer.DrawTexture(leftVeil, 0, 0, leftVeil.Width, 1, 0, 0, screenWidth, screenHeight, MenuDraw.Alpha(Color.White, veil), null, GameBlendModes.Add, null);
+            renderer.DrawTexture(leftVeil, 0, 0, leftVeil.Width, 1, 0, 0, screenWidth, screenHeight, MenuDraw.Alpha(Color.White, veil), null, GameBlendModes.None, null);
         }
 
         if (VeilBottom is { } bottomVeil)
         {
-            renderer.DrawTexture(bottomVeil, 0, 0, 1, bottomVeil.Height, 0, 0, screenWidth, screenHeight, MenuDraw.Alpha(Color.White, veil), null, GameBlendModes.Add, null);
+            renderer.DrawTexture(bottomVeil, 0, 0, 1, bottomVeil.Height, 0, 0, screenWidth, screenHeight, MenuDraw.Alpha(Color.White, veil), null, GameBlendModes.None, null);
         }
 
         if (VeilTop is { } topVeil)
         {
-            renderer.DrawTexture(topVeil, 0, 0, 1, topVeil.Height, 0, 0, screenWidth, screenHeight, MenuDraw.Alpha(Color.White, veil), null, GameBlendModes.Add, null);
+            renderer.DrawTexture(topVeil, 0, 0, 1, topVeil.Height, 0, 0, screenWidth, screenHeight, MenuDraw.Alpha(Color.White, veil), null, GameBlendModes.None, null);
         }
 
         // The dramatic spotlight: a halo around the menu plus a dimming ring around it.
@@ -438,12 +438,12 @@ internal sealed class MenuBackdrop
             // These draws dereference Radial and Ring without a null check, so both textures must
             // be loaded whenever spotlight is above 0.001.
             MenuDraw.Renderer.DrawTexture(MenuTextures.Radial!, 0, 0, 128, 128, halo - 450 * scale, (MenuDraw.Height * 0.68f - 375) * scale, 900 * scale, 750 * scale, MenuDraw.Rgba(120, 160, 255, 0.14f * spotlight), null, GameBlendModes.Add, null);
-            MenuDraw.Renderer.DrawTexture(MenuTextures.Ring!, 0, 0, 128, 128, halo - 1500 * scale, (MenuDraw.Height * 0.6f - 1000) * scale, 3000 * scale, 2000 * scale, MenuDraw.Rgba(3, 5, 10, 0.6f * spotlight), null, GameBlendModes.Add, null);
+            MenuDraw.Renderer.DrawTexture(MenuTextures.Ring!, 0, 0, 128, 128, halo - 1500 * scale, (MenuDraw.Height * 0.6f - 1000) * scale, 3000 * scale, 2000 * scale, MenuDraw.Rgba(3, 5, 10, 0.6f * spotlight), null, GameBlendModes.None, null);
         }
 
         if (MenuTextures.Ring is { } ring)
         {
-            MenuDraw.Renderer.DrawTexture(ring, 0, 0, 128, 128, screenWidth * -0.58f, screenHeight * -0.42f, screenWidth * 2.4f, screenHeight * 1.8f, MenuDraw.Rgba(0, 0, 0, 0.55f), null, GameBlendModes.Add, null);
+            MenuDraw.Renderer.DrawTexture(ring, 0, 0, 128, 128, screenWidth * -0.58f, screenHeight * -0.42f, screenWidth * 2.4f, screenHeight * 1.8f, MenuDraw.Rgba(0, 0, 0, 0.55f), null, GameBlendModes.None, null);
         }
 
         DrawGrain(now, screenWidth, screenHeight);
