@@ -305,7 +305,7 @@ internal static class MenuDraw
             {
                 // Source and destination use the same screen rect, so each row copies the pixels
                 // that lie behind it, followed by the tint.
-                Renderer.DrawTexture(refraction, left, top, w, h, left, top, w, h, Alpha(Color.White, alpha), null, GameBlendModes.Add);
+                Renderer.DrawTexture(refraction, left, top, w, h, left, top, w, h, Alpha(Color.White, alpha), null, GameBlendModes.None);
             }
 
             ScreenRect(left, top, w, h, Alpha(tint, alpha));
