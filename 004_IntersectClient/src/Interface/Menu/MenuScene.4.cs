@@ -558,7 +558,7 @@ internal sealed partial class MenuScene : IDisposable
         var fade = _black.Value(now);
         if (fade > 0.001f)
         {
-            MenuDraw.Rect(0, 0, MenuDraw.Width, MenuDraw.Height, MenuDraw.Rgba(0, 0, 0, fade), GameBlendModes.Add);
+            MenuDraw.Rect(0, 0, MenuDraw.Width, MenuDraw.Height, MenuDraw.Rgba(0, 0, 0, fade), GameBlendModes.Alpha);
         }
 
         var farewellAlpha = _farewell.Value(now);
