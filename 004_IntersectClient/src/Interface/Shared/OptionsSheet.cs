@@ -154,7 +154,7 @@ internal sealed class OptionsSheet : Base
                 case OptionRowKind.Slider:
                     // The slider's widget is its hit area, taller than the bar that is drawn,
                     // and stays clear of the value's column at the far right.
-                    control.SetSize(row.WidgetWidth, ToggleWidth);
+                    control.SetSize(row.WidgetWidth, 2 * ChipGap);
                     // Keeps ValueWidth plus 12 pixels free at the right for the value readout; the
                     // top is the row's middle minus ChipGap, i.e. minus 10.
                     control.SetPosition(right - ValueWidth - 12 - row.WidgetWidth, row.Top + row.Height / 2 - ChipGap);
