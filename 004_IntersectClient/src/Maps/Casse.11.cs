@@ -737,7 +737,7 @@ public static partial class Casse
 
             if (s.FroidDessus is { } froid)
             {
-                Graphics.DrawGameTexture(froid, carte.X + s.Gauche, carte.Y + s.Haut, null, GameBlendModes.Add, null, 0);
+                Graphics.DrawGameTexture(froid, carte.X + s.Gauche, carte.Y + s.Haut, null, GameBlendModes.None, null, 0);
 
                 // L'éclat du bris, qui s'éteint.
                 var part = Chaleur(s, maintenant);
