@@ -390,7 +390,7 @@ public static partial class Casse
             }
 
             // A gap of zero or less means the chunk already touches or overlaps. It is not lifted.
-            if (pas > 0)
+            if (pas > 0 && bornes.Count > 0)
             {
                 // When landing on rubble, the chunk sinks a further 30% of its height (1..5 rows)
                 // so it nests into the pile.
