@@ -342,12 +342,13 @@ public static partial class Casse
 
     /// <summary>
     /// Builds the tree image for a pattern from the tileset tiles it covers, and caches it per
-    /// planche. A tile that cannot be read yet gives null and nothing is cached. A tile that was
+    /// planche and tree box. A tile that cannot be read yet gives null and nothing is cached. A tile that was
     /// read but has no pixels stays transparent.
     /// </summary>
     private static byte[] ArbreDuMotif(Func<string, int, int, (bool, byte[])> lirePlanche, MotifDeForet motif)
     {
-        if (ArbresDesMotifs.TryGetValue(motif.Planche, out var garde))
+        var cle = $"{motif.Planche}|{motif.ArbreX}|{motif.ArbreY}|{motif.ArbreL}|{motif.ArbreH}";
+        if (ArbresDesMotifs.TryGetValue(cle, out var garde))
         {
             return garde;
         }
@@ -389,7 +390,7 @@ public static partial class Casse
             }
         }
 
-        ArbresDesMotifs[motif.Planche] = arbre;
+        ArbresDesMotifs[cle] = arbre;
         return arbre;
     }
 
