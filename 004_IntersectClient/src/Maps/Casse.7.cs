@@ -459,7 +459,7 @@ public static partial class Casse
                     new FloatRect(MathF.Round(x), MathF.Round(y), m.L, m.H),
                     Teinte(Color.White, alpha),
                     null,
-                    GameBlendModes.Add,
+                    GameBlendModes.None,
                     null,
                     0f,
                     false
