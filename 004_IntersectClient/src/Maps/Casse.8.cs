@@ -547,7 +547,7 @@ public static partial class Casse
         rendu.Vue = Timing.Global.Milliseconds;
         if (rendu.Couches.TryGetValue(couche, out var texture))
         {
-            Graphics.DrawGameTexture(texture, carte.X + o.X * Case, carte.Y + o.Y * Case, null, GameBlendModes.Add);
+            Graphics.DrawGameTexture(texture, carte.X + o.X * Case, carte.Y + o.Y * Case, null, GameBlendModes.None);
         }
 
         if (rendu.Fentes is { } fentes && couche == rendu.CoucheHaute)
@@ -594,7 +594,7 @@ public static partial class Casse
         }
 
         var cible = new FloatRect(carte.X + decor.X, carte.Y + decor.Y, decor.Source.Width, decor.Source.Height);
-        Graphics.DrawGameTexture(texture, decor.Source, cible, Color.White, null, GameBlendModes.Add);
+        Graphics.DrawGameTexture(texture, decor.Source, cible, Color.White, null, GameBlendModes.None);
         // Embers need a valid part index. Without one, only the decor is drawn.
         if (decor.Partie < 0 || decor.Partie >= o.Parties.Length)
         {
