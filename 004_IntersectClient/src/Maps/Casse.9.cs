@@ -736,7 +736,7 @@ public static partial class Casse
                                 {
                                     AjouterDecor(decors, "casse_souche.png", basse,
                                         pied.Item1 - 40, pied.Item2 - 22,
-                                        0f, 0f, AngleDeBascule, HautDeSouche, partie, !SousLesCorps(haute), pied.Item2);
+                                        0f, 0f, 80f, HautDeSouche, partie, !SousLesCorps(haute), pied.Item2);
                                 }
                             }
                         }
