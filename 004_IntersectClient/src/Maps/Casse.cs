@@ -479,7 +479,7 @@ public static partial class Casse
             new FloatRect(MathF.Round(cx - l / 2f), MathF.Round(cy - h / 2f), l, h),
             couleur,
             null,
-            GameBlendModes.Add,
+            GameBlendModes.None,
             null,
             angle,
             false
