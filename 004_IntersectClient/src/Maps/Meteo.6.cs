@@ -676,7 +676,7 @@ public static partial class Meteo
     {
         if (immersion <= 0 || _enPanne)
         {
-            Core.Graphics.DrawGameTexture(texture, source, destination, couleur, null, GameBlendModes.Add);
+            Core.Graphics.DrawGameTexture(texture, source, destination, couleur, null, GameBlendModes.None);
         }
         else
         {
@@ -692,7 +692,7 @@ public static partial class Meteo
                     new FloatRect(destination.X, destination.Y, destination.Width, seche * facteur),
                     couleur,
                     null,
-                    GameBlendModes.Add);
+                    GameBlendModes.None);
             }
             DessinerImmerge(texture, source, destination, couleur, immersion);
         }
