@@ -795,7 +795,7 @@ public static partial class Meteo
             Texture(
                 silhouette, visible.X - MargeOmbres, visible.Y - MargeOmbres,
                 a.L + 2 * MargeOmbres, a.H + 2 * MargeOmbres, 255, 255, 255, brume,
-                Intersect.Client.Framework.Graphics.GameBlendModes.Add
+                Intersect.Client.Framework.Graphics.GameBlendModes.None
             );
         }
     }
