@@ -736,7 +736,7 @@ public static partial class Recolte
                 break;
 
             case Professions.HerboristeId:
-                LancerFeuilles(ressource.MapId, carte, ix, iy, pose, sens, precis ? PorteeDeLancerAuCarre : 6, maintenant);
+                LancerFeuilles(ressource.MapId, carte, ix, iy, pose, sens, precis ? 10 : 6, maintenant);
                 break;
 
             case Professions.MineurId:

@@ -120,7 +120,7 @@ public static partial class Recolte
                 Sol = pied - carte.Y + 3 - (float)Hasard.NextDouble() * 8,
                 Couleur = CouleursFeuilles[Hasard.Next(CouleursFeuilles.Length)],
                 Taille = Hasard.Next(3) == 0 ? 2 : 1,
-                Ne = maintenant + i * PorteeDeLancerAuCarre,
+                Ne = maintenant + i * 10,
             });
         }
 
