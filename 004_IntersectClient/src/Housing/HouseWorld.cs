@@ -68,9 +68,10 @@ public static class HouseWorld
             return -1;
         }
 
-        // Maps one grid row above the player's start at row 0, the player's own map at MapHeight,
-        // the one below at 2 × MapHeight. With a MapHeight of 26, tile 4 on the map below draws in
-        // row 56. Maps further away get -1 and are skipped by the callers.
+        // Maps one grid row above the player's start at row MapHeight, the player's own map at
+        // 2 × MapHeight, the one below at 3 × MapHeight, as the bodies' rows are counted. With a
+        // MapHeight of 26, tile 4 on the map below draws in row 82. Maps further away get -1 and
+        // are skipped by the callers.
         return Options.Instance.Map.MapHeight * (2 + gridYDelta) + tileY;
     }
 

@@ -66,8 +66,8 @@ internal static class OptionsStyle
     public static void Caps(Renderer renderer, string text, int x, int y, int height, Color color)
     {
         var width = GalvoriaHud.SpacedWidth(renderer, Body, CapsSize, text, 2);
-        // Starts the text at x plus its own width, so the caps are drawn relative to that point
-        // rather than from x.
+        // TextSpaced aligns the text's right edge on the point it is given, so x plus the text's
+        // width starts the caps at x.
         GalvoriaHud.TextSpaced(renderer, Body, CapsSize, text, x + width, y, height, 2, color);
     }
 
