@@ -2316,8 +2316,8 @@ public static class DungeonWorld
             {
                 var duree = Math.Max(1, telegraph.Packet.DurationMs);
                 var progression = Math.Clamp((float)(now - telegraph.ReceivedAt) / duree, 0f, 1f);
-                // 1 at the shot, falling to 0 after 280 ms.
-                var impact = now >= telegraph.FiresAt ? 1f - (now - telegraph.FiresAt) / 280f : 0f;
+                // 1 at the shot, falling to 0 after Dungeon.ImpactMs.
+                var impact = now >= telegraph.FiresAt ? 1f - (now - telegraph.FiresAt) / (float)Dungeon.ImpactMs : 0f;
 
                 if (now >= telegraph.FiresAt && impact <= 0)
                 {
