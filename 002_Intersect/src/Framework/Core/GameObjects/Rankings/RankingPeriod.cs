@@ -8,8 +8,6 @@ public enum RankingPeriod : byte
     Week = 0,
     AllTime = 1,
 
-    // RankingRules rewards the weekly boards, which FenetreClassements asks for as Weekly.
-    Current = Week,
     // FenetreClassements labels it Week (RankingsH.Week).
     Weekly = Week,
     // FenetreClassements labels it AllTime (RankingsH.AllTime).
