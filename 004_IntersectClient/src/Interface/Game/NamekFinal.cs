@@ -217,7 +217,7 @@ namespace Intersect.Client.Interface.Game
         /// </summary>
         private static FloatRect Vue => Intersect.Client.Core.Graphics.WorldViewport;
 
-        private static void Ajouter(P p)
+        private static void Ajouter(Particule p)
         {
             // This is a hard cap of 1400 particles. Past it, new particles are silently dropped,
             // including one-shot effects such as a death ray or its ghost.
@@ -239,7 +239,7 @@ namespace Intersect.Client.Interface.Game
         {
             for (var i = 0; i < n; i++)
             {
-                Ajouter(new P
+                Ajouter(new Particule
                 {
                     Type = "lave",
                     X = x,
@@ -259,7 +259,7 @@ namespace Intersect.Client.Interface.Game
             {
                 var angle = Entre(0f, MathF.PI * 2f);
                 var v = Entre(40f, 150f);
-                Ajouter(new P
+                Ajouter(new Particule
                 {
                     Type = "etincelle",
                     X = x,
@@ -276,7 +276,7 @@ namespace Intersect.Client.Interface.Game
         /// <summary>Une colonne de lave, avec son cratère.</summary>
         private static void Colonne(float x, float y, float hMax)
         {
-            Ajouter(new P
+            Ajouter(new Particule
             {
                 Type = "colonne",
                 X = x,
@@ -654,7 +654,7 @@ namespace Intersect.Client.Interface.Game
                 // This is the time the meteor needs to fall from 30 px above the view to its
                 // landing height. Starting it dx·ent to the left makes it hit exactly (mx, my).
                 var ent = (my - (vue.Y - 30f)) / vy;
-                Ajouter(new P
+                Ajouter(new Particule
                 {
                     Type = "meteore",
                     X = mx - dx * ent,
@@ -703,7 +703,7 @@ namespace Intersect.Client.Interface.Game
             // at any frame rate.
             for (var n = (int)(dt * 70f + Hasard.NextDouble()); n > 0; n--)
             {
-                Ajouter(new P
+                Ajouter(new Particule
                 {
                     Type = "braise",
                     X = Entre(vue.X, vue.X + vue.Width),
@@ -718,7 +718,7 @@ namespace Intersect.Client.Interface.Game
             if (Chance(20f))
             {
                 var (fx, fy) = SolAuHasard();
-                Ajouter(new P
+                Ajouter(new Particule
                 {
                     Type = "fumee",
                     X = fx,
@@ -873,7 +873,7 @@ namespace Intersect.Client.Interface.Game
                     // The ray aims at Goku's chest, 26 px above his feet. The ghost below is
                     // placed back at foot level, ty + 26.
                     var ty = _ay - _gHaut - 26f;
-                    Ajouter(new P
+                    Ajouter(new Particule
                     {
                         Type = "rayonMortel",
                         X = _ax + _fx - 14f,
@@ -885,7 +885,7 @@ namespace Intersect.Client.Interface.Game
                     Explosion(tx, _ay - 4f, 18f, 0.45f);
                     Eclaboussure(tx, _ay, 16, 1f);
                     Crateres.Add(new Cratere { X = tx, Y = _ay, R = 12f });
-                    Ajouter(new P { Type = "fantome", X = tx, Y = ty + 26f, Vie = 0.25f, G = 0f, Anim = _gAnim, Col = _gCol, Row = _gRow });
+                    Ajouter(new Particule { Type = "fantome", X = tx, Y = ty + 26f, Vie = 0.25f, G = 0f, Anim = _gAnim, Col = _gCol, Row = _gRow });
                     // The next spot is an offset from the starting position. The current shot has
                     // already hit where Goku stood, so he reappears elsewhere.
                     _telX = -Ecart + new float[] { -60f, 0f, 40f, -30f }[Hasard.Next(4)];
@@ -914,7 +914,7 @@ namespace Intersect.Client.Interface.Game
                 _bouleR = 3f + k * 20f;
                 if (Chance(24f))
                 {
-                    Ajouter(new P
+                    Ajouter(new Particule
                     {
                         Type = "debris",
                         X = _ax + _gx + Entre(-40f, 40f),
@@ -1081,7 +1081,7 @@ namespace Intersect.Client.Interface.Game
                     _hoquetFin = _t + 0.12f;
                     for (var n = 0; n < 4; n++)
                     {
-                        Ajouter(new P
+                        Ajouter(new Particule
                         {
                             Type = "vapeur",
                             X = _ax + CapsuleX + Entre(-10f, 10f),
@@ -1128,7 +1128,7 @@ namespace Intersect.Client.Interface.Game
                     Ondes.Add(new Onde { X = _ax + CapsuleX, Y = _ay + CapsuleSol, Rmax = 90f, Duree = 0.8f, C = Hex(0xffe0b0) });
                     for (var n = 0; n < 14; n++)
                     {
-                        Ajouter(new P
+                        Ajouter(new Particule
                         {
                             Type = "vapeur",
                             X = _ax + CapsuleX + Entre(-14f, 14f),
@@ -1219,7 +1219,7 @@ namespace Intersect.Client.Interface.Game
                 {
                     // Projections de lave depuis le haut de la colonne.
                     var haut = p.Hmax * MathF.Pow(MathF.Sin(MathF.PI * p.Age / p.Vie), 0.7f);
-                    Ajouter(new P
+                    Ajouter(new Particule
                     {
                         Type = "lave",
                         X = p.X + Entre(-5f, 5f),
@@ -1709,7 +1709,7 @@ namespace Intersect.Client.Interface.Game
         /// </summary>
         private static long _dernier = -1;
         private static readonly System.Random Hasard = new();
-        private static readonly List<P> Parts = new();
+        private static readonly List<Particule> Parts = new();
         private static readonly List<Onde> Ondes = new();
         private static readonly List<Explo> Explosions = new();
         private static readonly List<Cratere> Crateres = new();
@@ -1722,7 +1722,7 @@ namespace Intersect.Client.Interface.Game
         /// and meteors, X2 and Y2 for rays, Anim, Col and Row for ghosts, Largeur and Hmax for
         /// columns, R for smoke and steam.
         /// </summary>
-        private sealed class P
+        private sealed class Particule
         {
             public string Type = "";
             public float X;
