@@ -25,7 +25,7 @@ public enum CasseEtat : byte
     /// </summary>
     Casse,
 
-    // Casse.2 times the fire of a Feu part and Casse.4 and Casse.9 draw the flames of an EnFeu one: one burning state.
+    // Casse.Reception times the fire of a Feu part and Casse.Feux and Casse.Peinture draw the flames of an EnFeu one: one burning state.
     EnFeu = Feu,
 
     Abattu = 4,
