@@ -302,7 +302,7 @@ public static class CityLife
 
     private static bool Fallen(MapInstance map, int x0, int y0, int width, int height) => Casse.TombeIci(map, x0, y0, width, height);
 
-    private static float WindowOn(Vitre2 window, float lamps, float hour)
+    private static float WindowOn(VitreEclairee window, float lamps, float hour)
     {
         // Each window has its own lamp threshold and fades in over 0.12 of lamp level; for a
         // threshold of 0.4, the window is half lit at 0.46 and fully lit at 0.52.
@@ -618,7 +618,7 @@ public static class CityLife
         }
     }
 
-    private static void DrawWindow(IGameTexture mask, Vitre2 window, float x, float y, int sourceX, int sourceY, float lamps, float hour, long now, float sweep, FloatRect view)
+    private static void DrawWindow(IGameTexture mask, VitreEclairee window, float x, float y, int sourceX, int sourceY, float lamps, float hour, long now, float sweep, FloatRect view)
     {
         if (!Inside(x + (window.L / 2f), y + (window.H / 2f), view, 60f))
         {
@@ -746,13 +746,13 @@ public static class CityLife
     /// Les fenetres de chaque image de maison et leur masque, tires une
     /// seule fois par image.
     /// </summary>
-    static readonly Dictionary<IGameTexture, (Vitre2[] vitres, IGameTexture? mask)> HouseWindows = new();
+    static readonly Dictionary<IGameTexture, (VitreEclairee[] vitres, IGameTexture? mask)> HouseWindows = new();
 
     /// <summary>
     /// Results are cached per house texture, including the empty result, so a house without windows
     /// is examined only once.
     /// </summary>
-    static (Vitre2[] vitres, IGameTexture? mask) WindowsOfHouse(IGameTexture house)
+    static (VitreEclairee[] vitres, IGameTexture? mask) WindowsOfHouse(IGameTexture house)
     {
         if (HouseWindows.TryGetValue(house, out var cached))
         {
@@ -761,7 +761,7 @@ public static class CityLife
 
         // Stays empty when the image has no windows or the renderer is not the MonoGame one; in
         // both cases callers skip the house because the mask is null.
-        var empty = (Array.Empty<Vitre2>(), (IGameTexture?)null);
+        var empty = (Array.Empty<VitreEclairee>(), (IGameTexture?)null);
 
         if (Meteo.FenetresDImage(house) is { } image && image.vitres.Length > 0 && Core.Graphics.Renderer is MonoRenderer renderer)
         {
@@ -775,7 +775,7 @@ public static class CityLife
         return empty;
     }
 
-    private static IEnumerable<(IGameTexture, Vitre2, float, float)> HouseWindowsInView(FloatRect view)
+    private static IEnumerable<(IGameTexture, VitreEclairee, float, float)> HouseWindowsInView(FloatRect view)
     {
         var tileWidth = Options.Instance.Map.TileWidth;
         var tileHeight = Options.Instance.Map.TileHeight;

@@ -228,7 +228,7 @@ public static partial class Meteo
 
         public (short porche, short route, bool desert)[] Routes = [];
 
-        public Vitre2[] Vitres = [];
+        public VitreEclairee[] Vitres = [];
 
         public (short X, short Y, short Width, short Height, byte R, byte G, byte B)[] Enseignes = [];
 
@@ -244,7 +244,7 @@ public static partial class Meteo
     /// <summary>
     /// The record struct compares by value, so two windows with equal fields are equal.
     /// </summary>
-    internal readonly record struct Vitre2(short X0, short Y0, short L, short H, float Seuil, float Extinction, bool Haut);
+    internal readonly record struct VitreEclairee(short X0, short Y0, short L, short H, float Seuil, float Extinction, bool Haut);
 
     internal sealed class ReperesConnus
     {

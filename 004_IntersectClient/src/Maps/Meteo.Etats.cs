@@ -44,7 +44,7 @@ public static partial class Meteo
         public bool Facade(int i) => FacadeRvb(couleurs[i].R, couleurs[i].G, couleurs[i].B, couleurs[i].A);
 
         /// <summary>La vitre d'une tache : ses pixels passent blancs dans le masque, son cadre devient la vitre.</summary>
-        public Vitre2 Forme((List<int> ListIdx, int MinL, int MinH, int MaxL, int MaxH) tache)
+        public VitreEclairee Forme((List<int> ListIdx, int MinL, int MinH, int MaxL, int MaxH) tache)
         {
             foreach (var k in tache.ListIdx)
             {
@@ -56,11 +56,11 @@ public static partial class Meteo
     }
 
     /// <summary>Le cadre d'une vitre, le seuil des lampes où elle s'allume et l'heure où elle s'éteint (0 : jamais).</summary>
-    private static Vitre2 FormeDeVitre((List<int> ListIdx, int MinL, int MinH, int MaxL, int MaxH) tache, Random hasard, bool haut)
+    private static VitreEclairee FormeDeVitre((List<int> ListIdx, int MinL, int MinH, int MaxL, int MaxH) tache, Random hasard, bool haut)
     {
         var seuil = 0.15f + (float)hasard.NextDouble() * 0.5f;
         var extinction = hasard.NextDouble() < 0.35 ? 0.5f + (float)hasard.NextDouble() * 4.5f : 0f;
-        return new Vitre2(
+        return new VitreEclairee(
             (short)tache.MinL,
             (short)tache.MinH,
             (short)(tache.MaxL - tache.MinL + 1),
@@ -131,7 +131,7 @@ public static partial class Meteo
         }
 
         /// <summary>La vitre d'une tache : ses pixels passent dans le masque des vitres, de leur couleur, opaques.</summary>
-        public Vitre2 Forme((List<int> ListIdx, int MinL, int MinH, int MaxL, int MaxH) tache)
+        public VitreEclairee Forme((List<int> ListIdx, int MinL, int MinH, int MaxL, int MaxH) tache)
         {
             var dessus = 0;
             foreach (var k in tache.ListIdx)
@@ -160,9 +160,9 @@ public static partial class Meteo
             !connues.Any(c => Math.Abs(c.X - point.X) < 24 && Math.Abs(c.Y - point.Y) < 24);
 
         /// <summary>La vitre la plus proche d'un point, une vitre vide s'il n'y en a pas.</summary>
-        public Vitre2 PlusProcheTuile(short x, short y)
+        public VitreEclairee PlusProcheTuile(short x, short y)
         {
-            Vitre2 proche = default;
+            VitreEclairee proche = default;
             var meilleure = float.MaxValue;
             foreach (var vitre in v.Vitres)
             {

@@ -11,7 +11,7 @@ namespace Intersect.Client.Maps;
 
 public static partial class Meteo
 {
-    internal static (Vitre2[] vitres, byte[] data, int width, int height)? FenetresDImage(IGameTexture texture)
+    internal static (VitreEclairee[] vitres, byte[] data, int width, int height)? FenetresDImage(IGameTexture texture)
     {
         var etat = new EtatImage();
         var texture2D = texture.GetTexture<Texture2D>();
