@@ -33,7 +33,7 @@ public enum MatiereDArret : byte
     Bois = Arbre,
     // Decor plays the rock's sounds for it.
     Pierre = Rocher,
-    // Heritage.6 cuts marks in it as in rock.
+    // Heritage.Creux cuts marks in it as in rock.
     Rocheuse = Rocher,
     // Decor plays the cliff's sounds for it.
     Roche = Falaise,
