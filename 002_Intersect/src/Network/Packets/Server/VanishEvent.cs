@@ -19,7 +19,7 @@ public enum VanishEvent : byte
 
     Denied = 8,
 
-    // Heritage.ParticulesEtPoussee keeps the rank on the dodge that Vanish reads as Evaded.
+    // Heritage.Rang keeps the rank on the dodge that Vanish reads as Evaded.
     Escape = Evaded,
 
     Blocked = 5,
