@@ -57,6 +57,17 @@ public sealed class FenetreInventaireTests : IDisposable
     }
 
     [Fact]
+    public void TheCharacterScreensRibbonLeadsBackToTheEquipmentTab()
+    {
+        var screen = new PersonnageScreen(_game.Canvas);
+        screen.Open(PersonnageScreen.Onglet.Caracteristiques);
+
+        _game.ClickHit(screen, "onglet:Equipement");
+
+        Assert.Equal(PersonnageScreen.Onglet.Equipement, screen.OngletActif);
+    }
+
+    [Fact]
     public void AnItemComesWithItsRollsWhichItsTooltipAddsToItsStatAndRatesItsRarityBy()
     {
         var baton = Guid.NewGuid();

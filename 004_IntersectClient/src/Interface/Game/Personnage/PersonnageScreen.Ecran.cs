@@ -197,6 +197,7 @@ public sealed partial class PersonnageScreen : CharteScreen
 
         var onglets = new (Onglet Onglet, string Libelle, string? Badge)[]
         {
+            (Onglet.Equipement, Strings.Personnage.CategoryEquipment, null),
             (Onglet.Caracteristiques, Strings.Personnage.TabStats, "C"),
             (Onglet.Personnalisation, Strings.Personnage.TabCustomization, null)
         };
