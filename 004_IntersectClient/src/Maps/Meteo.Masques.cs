@@ -153,7 +153,7 @@ public static partial class Meteo
                 var j = px[o + 2];
                 // Puddle ground is taken only from pixels still marked as ground. The edge pass
                 // below clears any that later become water.
-                if (ciel[i] == 0 && r > 185 && v > LampadairePiedY && j < 205 && r > j + 30 && v <= r)
+                if (ciel[i] == 0 && r > 185 && v > 150 && j < 205 && r > j + 30 && v <= r)
                 {
                     pied[i] = 1;
                 }
