@@ -947,7 +947,7 @@ public static partial class Casse
                         // The fire climbs from the top: h2 is 0 at the top row, and the top chars
                         // first. At calcine=0.5 and h2=0, with neutral noise, (0.675)*2.2 is
                         // clamped to 1, so the mark is 0.86.
-                        var marque = System.Math.Clamp((calcine * 1.35f - (h2 * 0.9f) + ((bruit - 0.5f) * Casse.AtterrissageTemps)) * 2.2f, 0f, 1f) * 0.86f;
+                        var marque = System.Math.Clamp((calcine * 1.35f - (h2 * 0.9f) + ((bruit - 0.5f) * 0.45f)) * 2.2f, 0f, 1f) * 0.86f;
                         if (vif)
                         {
                             // A broken column is always strongly marked, between 0.74 and 0.92,
